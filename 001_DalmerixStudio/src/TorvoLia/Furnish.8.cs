@@ -1,0 +1,6 @@
+namespace TorvoLia
+{
+public static partial class Furnish
+{
+}
+}

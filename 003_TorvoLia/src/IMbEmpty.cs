@@ -1,0 +1,4 @@
+namespace TorvoLia
+{
+    public interface IMbEmpty { bool IsEmpty { get; } }
+}
