@@ -250,6 +250,8 @@ static class Program
         // không spawn process mới. Studio (--studio/--studio-run) luôn vào cửa sổ riêng.
         if (!Studio && Args.Length > 0 && !Args[0].StartsWith("--") && SingleInstance.SendToRunning(Args))
             return 0;
+        // Cửa sổ chạy dưới bản quyền như chạy ngầm (lệnh BQ, chế độ xem).
+        LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(Args);
     }
 

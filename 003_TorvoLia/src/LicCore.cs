@@ -134,12 +134,9 @@ namespace TorvoLia
                 byte[] raw = FromB32(text, 70);
                 if (raw == null || raw[0] != 1) return null;
                 byte[] payload = raw.Take(6).ToArray(), sig = raw.Skip(6).ToArray();
-                using (var raw2 = CngKey.Import(Blob(0x3153_4345, Convert.FromBase64String(Pub)), CngKeyBlobFormat.EccPublicBlob))
-                using (var ecdsa = new ECDsaCng(raw2))
-                {
-                    ecdsa.HashAlgorithm = CngAlgorithm.Sha256;
-                    if (!ecdsa.VerifyData(Message(payload, machine10), sig)) return null;
-                }
+                byte[] pub = Convert.FromBase64String(Pub);   // X‖Y của khoá công khai; soi được cả ngoài Windows
+                using (var ecdsa = ECDsa.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = pub.Take(32).ToArray(), Y = pub.Skip(32).ToArray() } }))
+                    if (!ecdsa.VerifyData(Message(payload, machine10), sig, HashAlgorithmName.SHA256)) return null;
                 int e = payload[1] | payload[2] << 8;
                 return new Key { Ver = payload[0], Expiry = e == 0 ? (DateTime?)null : Epoch.AddDays(e), Serial = payload[3] | payload[4] << 8, Pack = payload[5] };
             }
