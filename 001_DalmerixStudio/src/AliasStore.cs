@@ -20,11 +20,11 @@ public static class AliasStore
     {
         // Both stores are cleared before reading, so entries missing from the files do not survive
         // a reload, and an absent or unreadable file leaves them empty.
-        Dalmerix.EditController.UserAliases.Clear();
+        Dalmerix.Studio.EditController.UserAliases.Clear();
         Keys.Clear();
         // Lines failing Valid are dropped; keys and values are upper-cased to match what Set
         // stores.
-        Read(AliasFile, (a, b) => { if (Valid(a)) Dalmerix.EditController.UserAliases[a.ToUpperInvariant()] = b.Trim().ToUpperInvariant(); });
+        Read(AliasFile, (a, b) => { if (Valid(a)) Dalmerix.Studio.EditController.UserAliases[a.ToUpperInvariant()] = b.Trim().ToUpperInvariant(); });
         Read(KeyFile, (a, b) =>
         {
             string phim = NormKey(a);
@@ -37,7 +37,7 @@ public static class AliasStore
     public static void Save()
     {
         // Sorted by key so the written files are stable between saves.
-        Write(AliasFile, Dalmerix.EditController.UserAliases.OrderBy(k => k.Key).Select(k => k.Key + "\t" + k.Value));
+        Write(AliasFile, Dalmerix.Studio.EditController.UserAliases.OrderBy(k => k.Key).Select(k => k.Key + "\t" + k.Value));
         Write(KeyFile, Keys.OrderBy(k => k.Key).Select(k => k.Key + "\t" + k.Value));
     }
 
@@ -78,7 +78,7 @@ public static class AliasStore
         a.All(ch => (char.IsLetterOrDigit(ch) && ch < 128) || ch == '-' || ch == '_');
 
     /// <summary>Lệnh mà tên tắt này hiện hiểu thành (đủ tầng gồm người dùng); null nếu Lorlefen chưa hiểu.</summary>
-    public static string Meaning(string t) => string.IsNullOrWhiteSpace(t) ? null : Dalmerix.EditController.Alias(t.Trim());
+    public static string Meaning(string t) => string.IsNullOrWhiteSpace(t) ? null : Dalmerix.Studio.EditController.Alias(t.Trim());
 
     /// <summary>Lệnh nghĩa MẶC ĐỊNH của Lorlefen (bỏ qua tên tắt người dùng).</summary>
     public static string BuiltIn(string t)
@@ -86,10 +86,10 @@ public static class AliasStore
         // User aliases are cleared so Meaning sees only built-in layers, then restored in finally
         // even if the lookup throws; the snapshot is a copy because the dictionary itself is
         // emptied.
-        var sav = new List<KeyValuePair<string, string>>(Dalmerix.EditController.UserAliases);
-        Dalmerix.EditController.UserAliases.Clear();
+        var sav = new List<KeyValuePair<string, string>>(Dalmerix.Studio.EditController.UserAliases);
+        Dalmerix.Studio.EditController.UserAliases.Clear();
         try { return Meaning(t); }
-        finally { foreach (var kv in sav) Dalmerix.EditController.UserAliases[kv.Key] = kv.Value; }
+        finally { foreach (var kv in sav) Dalmerix.Studio.EditController.UserAliases[kv.Key] = kv.Value; }
     }
 
     /// <summary>Đặt (cmd) hoặc gỡ (cmd rỗng) một tên tắt; kiểm tra hợp lệ và lệnh tồn tại.
@@ -101,17 +101,17 @@ public static class AliasStore
         // the alias instead of setting it.
         alias = (alias ?? "").Trim().ToUpperInvariant(); cmd = (cmd ?? "").Trim().ToUpperInvariant();
         if (!Valid(alias)) return "Tên tắt \"" + alias + "\" không hợp lệ (chữ / số, không dấu cách, ≤ 31 ký tự)";
-        if (cmd.Length == 0) { Dalmerix.EditController.UserAliases.Remove(alias); return null; }
+        if (cmd.Length == 0) { Dalmerix.Studio.EditController.UserAliases.Remove(alias); return null; }
         if (string.Equals(alias, cmd, StringComparison.OrdinalIgnoreCase)) return "Tên tắt trùng tên lệnh";
         // Gỡ tạm tên tắt cũ rồi kiểm lệnh đích; lệnh không có thì khôi phục như trước.
-        var sav = new List<KeyValuePair<string, string>>(Dalmerix.EditController.UserAliases);
-        Dalmerix.EditController.UserAliases.Remove(alias);
+        var sav = new List<KeyValuePair<string, string>>(Dalmerix.Studio.EditController.UserAliases);
+        Dalmerix.Studio.EditController.UserAliases.Remove(alias);
         if (Meaning(cmd) == null)
         {
-            foreach (var kv in sav) Dalmerix.EditController.UserAliases[kv.Key] = kv.Value;
+            foreach (var kv in sav) Dalmerix.Studio.EditController.UserAliases[kv.Key] = kv.Value;
             return "Lorlefen không có lệnh \"" + cmd + "\"";
         }
-        Dalmerix.EditController.UserAliases[alias] = cmd;
+        Dalmerix.Studio.EditController.UserAliases[alias] = cmd;
         return null;
     }
 

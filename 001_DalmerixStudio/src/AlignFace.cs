@@ -5,8 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Dalmerix.Core;
-using Dalmerix.Export;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,8 +5,7 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
-using Dalmerix.Core;
-using DynBlock;
+using static Dalmerix.Studio.DynBlock;
 
 namespace Dalmerix.Studio;
 

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

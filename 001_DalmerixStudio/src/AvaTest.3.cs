@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using ACadSharp;
-using Dalmerix.Core;
 using Dalmerix.Studio.Lisp;
 using SkiaSharp;
 

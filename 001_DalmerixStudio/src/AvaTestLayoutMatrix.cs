@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using SK=SkiaSharp;
-using Core;
 
 namespace Dalmerix.Studio;
 

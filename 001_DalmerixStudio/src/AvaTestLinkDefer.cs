@@ -13,7 +13,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using Avalonia;
 using Avalonia.Controls;
-using Core;
 
 namespace Dalmerix.Studio;
 

@@ -1,6 +1,3 @@
-using Dalmerix.Ai;
-using Dalmerix.Cad;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

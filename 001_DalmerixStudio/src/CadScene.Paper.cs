@@ -3,7 +3,6 @@ using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Dxf;
 using SkiaSharp;
 using System;
 using System.Collections.Concurrent;

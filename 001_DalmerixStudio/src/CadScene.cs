@@ -14,7 +14,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
-using static Dalmerix.Studio.Prims;
 using AcEnt = ACadSharp.Entities.Entity;
 using SharpColor = ACadSharp.Color;
 

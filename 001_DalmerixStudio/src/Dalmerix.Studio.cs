@@ -16,7 +16,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 using SkiaSharp;
 using System;
 using System.Text.Json;
@@ -421,11 +420,11 @@ public sealed partial class MainWindow : Window
         vpInfo.IsVisible = true;
         if (vp == null)
         {
-            vpInfo.Content = Dalmerix.Core.Lang.T("GIẤY"); ToolTip.SetTip(vpInfo, Dalmerix.Core.Lang.T("Không gian giấy (PSPACE) — chọn một khung nhìn hoặc nháy đúp vào nó để đặt tỉ lệ"));
+            vpInfo.Content = Dalmerix.Studio.Lang.T("GIẤY"); ToolTip.SetTip(vpInfo, Dalmerix.Studio.Lang.T("Không gian giấy (PSPACE) — chọn một khung nhìn hoặc nháy đúp vào nó để đặt tỉ lệ"));
             return;
         }
-        vpInfo.Content = (InMspace ? Dalmerix.Core.Lang.T("MÔ HÌNH") + "  " : "") + Dalmerix.Core.Lang.T("Khung nhìn ") + LayoutOps.ScaleText(vp) + (LayoutOps.Locked(vp) ? " 🔒" : "");
-        ToolTip.SetTip(vpInfo, Dalmerix.Core.Lang.T("Bấm: chọn tỉ lệ chuẩn / khóa khung nhìn"));
+        vpInfo.Content = (InMspace ? Dalmerix.Studio.Lang.T("MÔ HÌNH") + "  " : "") + Dalmerix.Studio.Lang.T("Khung nhìn ") + LayoutOps.ScaleText(vp) + (LayoutOps.Locked(vp) ? " 🔒" : "");
+        ToolTip.SetTip(vpInfo, Dalmerix.Studio.Lang.T("Bấm: chọn tỉ lệ chuẩn / khóa khung nhìn"));
     }
     public List<Tuple<string, bool, Action>?> VpMenuItems()
     {
@@ -439,7 +438,7 @@ public sealed partial class MainWindow : Window
         // A null entry becomes a separator in ShowVpMenu. It is added only when scale items
         // precede the lock item.
         if (items.Count > 0) items.Add(null);
-        items.Add(Tuple.Create<string, bool, Action>(Dalmerix.Core.Lang.T(lk ? "Mở khóa khung nhìn" : "Khóa khung nhìn (không đổi tỉ lệ khi lăn chuột)"), false, () => { LayoutOps.SetFlag(Ed!, new ACadSharp.Entities.Viewport[] { vp }, ACadSharp.Entities.ViewportStatusFlags.ViewportZoomLocking, !lk, lk ? "Mở khóa khung nhìn" : "Khóa khung nhìn"); AfterVpEdit(); }));
+        items.Add(Tuple.Create<string, bool, Action>(Dalmerix.Studio.Lang.T(lk ? "Mở khóa khung nhìn" : "Khóa khung nhìn (không đổi tỉ lệ khi lăn chuột)"), false, () => { LayoutOps.SetFlag(Ed!, new ACadSharp.Entities.Viewport[] { vp }, ACadSharp.Entities.ViewportStatusFlags.ViewportZoomLocking, !lk, lk ? "Mở khóa khung nhìn" : "Khóa khung nhìn"); AfterVpEdit(); }));
         return items;
     }
     void ShowVpMenu()
@@ -502,7 +501,7 @@ public sealed partial class MainWindow : Window
             var ov = new Grid { Background = new SolidColorBrush(snap != null ? Avalonia.Media.Color.FromRgb(sc.Red, sc.Green, sc.Blue) : Avalonia.Media.Color.FromRgb(21, 25, 29), 1), IsHitTestVisible = false };
             var pill = new Border { Background = new SolidColorBrush(Avalonia.Media.Color.FromArgb(200, 21, 25, 29), 1), CornerRadius = new CornerRadius(6), Padding = new Thickness(14, 8),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = snap != null ? VerticalAlignment.Bottom : VerticalAlignment.Center, Margin = snap != null ? new Thickness(0, 0, 0, 16) : default };
-            pill.Child = new TextBlock { Text = Dalmerix.Core.Lang.T("Đang mở ") + name + "…", Foreground = Brushes.White, FontSize = 14 };
+            pill.Child = new TextBlock { Text = Dalmerix.Studio.Lang.T("Đang mở ") + name + "…", Foreground = Brushes.White, FontSize = 14 };
             ov.Children.Add(pill);
             canvasHost.Children.Add(ov);
             openOverlay = ov;

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Core;
 using TorvoLia;
 using static Dalmerix.Studio.DnCmds;
 

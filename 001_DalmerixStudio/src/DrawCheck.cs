@@ -4,7 +4,6 @@ using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio
 {

@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CSMath;
-using Dalmerix.Core;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

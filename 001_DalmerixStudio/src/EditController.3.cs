@@ -5,8 +5,6 @@ using ACadSharp.Entities;
 using ACadSharp.IO;
 using CSMath;
 using Dalmerix;
-using Dalmerix.IO;
-using Dalmerix.Ext;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

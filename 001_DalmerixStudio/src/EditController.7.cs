@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Core;
 using SkiaSharp;
 using ACadSharp;
 using ACadSharp.Entities;

@@ -10,7 +10,6 @@ using SkiaSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio;

@@ -5,15 +5,6 @@ using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core.Draw;
-using Dalmerix.Core.Dim;
-using Dalmerix.Core.DrawOrder;
-using Dalmerix.Core.Groups;
-using Dalmerix.Core.Objects;
-using Dalmerix.Core.Script;
-using Dalmerix.Core.Standards;
-using Dalmerix.Core.Pdf;
-using Dalmerix.Core.Snap;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -316,7 +307,7 @@ public sealed partial class EditController
         get
         {
             if (Ed == null) return 1;
-            var vp = Dalmerix.Core.Dim.UcsOps.Active(Ed.Doc);
+            var vp = Dalmerix.Studio.UcsOps.Active(Ed.Doc);
             // Only the two low bits are kept. With no editor or no active viewport, the mode
             // defaults to 1 (shown, in the corner).
             return vp == null ? 1 : (int)vp.UcsIconDisplay & 3;

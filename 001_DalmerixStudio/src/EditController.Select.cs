@@ -29,7 +29,6 @@ using System.Xml.Linq;
 using CSMath;
 using ACadSharp.Objects;
 using ACadSharp.Tables.Collections;
-using Dalmerix.Core;
 using Dalmerix.Studio;
 
 namespace Dalmerix.Studio;

@@ -4,7 +4,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Cad;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,8 +4,6 @@ using System.Text;
 using ACadSharp;
 using ACadSharp.IO;
 using ACadSharp.Tables;
-using Dalmerix.CadDwg.DwgShx;
-using Dalmerix.Studio.Ui;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -7,7 +7,6 @@ using System.Text;
 using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio

@@ -10,7 +10,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio

@@ -13,7 +13,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Dalmerix.Core;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -6,8 +6,7 @@ using System.Text;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
-using Dalmerix.Core;
-using static Dalmerix.Core.Kx;
+using static Dalmerix.Studio.Kx;
 
 namespace Dalmerix.Studio;
 

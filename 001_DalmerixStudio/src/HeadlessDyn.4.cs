@@ -1,8 +1,7 @@
 using System.Text;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 using SkiaSharp;
-using static Dalmerix.Core.PolyOps;
+using static Dalmerix.Studio.PolyOps;
 
 namespace Dalmerix.Studio;
 

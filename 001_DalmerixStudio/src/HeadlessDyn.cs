@@ -6,8 +6,7 @@ using System.Text;
 using ACadSharp.Entities;
 using ACadSharp.Objects.Evaluations;
 using CSMath;
-using Dalmerix.Core;
-using static Dalmerix.Core.DynBlock;
+using static Dalmerix.Studio.DynBlock;
 
 namespace Dalmerix.Studio;
 
@@ -43,7 +42,7 @@ public static partial class HeadlessDyn
                 // blocks are exercised.
                 if (dd is not { Unsupported: null }) continue;
                 var grips = new List<Grip>();
-                Dalmerix.Core.Grips.For(ins, null, grips);
+                Dalmerix.Studio.Grips.For(ins, null, grips);
                 foreach (var p in dd.XYs.Cast<BlockParameter>().Concat(dd.Polars))
                 {
                     // Each XY or polar parameter must own exactly one grip of kind DynPoint; with
@@ -67,7 +66,7 @@ public static partial class HeadlessDyn
                         nx = ins.InsertPoint.X - (g.Y - ins.InsertPoint.Y) * 1.5;
                         ny = ins.InsertPoint.Y + (g.X - ins.InsertPoint.X) * 1.5;
                     }
-                    Dalmerix.Core.Grips.Apply(ed, g, nx, ny);
+                    Dalmerix.Studio.Grips.Apply(ed, g, nx, ny);
                     runs++;
                     var v1 = DynBlock.Values(ins);
                     var he = GeomCheck(ins);
@@ -91,7 +90,7 @@ public static partial class HeadlessDyn
                     // check guarantees at least two choices exist. If both are equal to the
                     // current value, First throws.
                     var target = ch.First(s => s != cur);
-                    Dalmerix.Core.Grips.DynVisPick(ed, g, target);
+                    Dalmerix.Studio.Grips.DynVisPick(ed, g, target);
                     runs++;
                     var after = DynBlock.Values(ins).Look[lk.Id];
                     var heL = GeomCheck(ins);

@@ -1,4 +1,3 @@
-using Dalmerix.Core;
 using System;
 using System.Linq;
 using System.Text;

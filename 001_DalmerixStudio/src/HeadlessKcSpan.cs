@@ -1,11 +1,9 @@
 using ACadSharp.Entities;
-using Dalmerix.Core;
-using static KcAutoDesign;
-using static KcFootDesign;
+using static Dalmerix.Studio.KcAutoDesign;
+using static Dalmerix.Studio.KcFootDesign;
 using System.Linq;
 using System.Text;
 using TorvoLia;
-using static Dalmerix.Core.Geom;
 
 namespace Dalmerix.Studio;
 

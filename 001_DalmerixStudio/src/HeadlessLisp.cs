@@ -3,8 +3,6 @@ using System.Text;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
-using Dalmerix.Core.Core;
-using Dalmerix.Core.Services;
 using Dalmerix.Studio.Lisp;
 
 namespace Dalmerix.Studio;

@@ -1,5 +1,4 @@
 using ACadSharp;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -8,7 +8,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
-using Dalmerix.Core;
 using TorvoLia;
 using CSMath;
 using SkiaSharp;
@@ -151,7 +150,7 @@ public static class HeadlessTrinhDien
     {
         try
         {
-            var cs = Dalmerix.Core.CadScene.From(X.Doc, "td_png");
+            var cs = Dalmerix.Studio.CadScene.From(X.Doc, "td_png");
             // Pixel size comes from the drawing width in metres at pxPerM. For example, a 21 000
             // mm wide window at 70 px/m gives 1 470 px. The size is then clamped to 200 to 6 000
             // on each axis.

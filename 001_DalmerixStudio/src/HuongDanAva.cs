@@ -4,10 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Dalmerix.CleanTool;
-using Dalmerix.Core;
-using Dalmerix.CoreCad;
-using Dalmerix.Studio.Ui;
 
 namespace Dalmerix.Studio;
 
@@ -46,7 +42,7 @@ internal static class HuongDanAva
     /// </summary>
     private static string IconSvg(string? key)
     {
-        if (key is null || !Ui.Icons.Defs.TryGetValue(key, out var p)) return "";
+        if (key is null || !Icons.Defs.TryGetValue(key, out var p)) return "";
         var b = new StringBuilder("<svg class=\"ic\" viewBox=\"0 0 24 24\" fill=\"none\" stroke-width=\"1.6\" stroke-linecap=\"round\" stroke-linejoin=\"round\">");
         foreach (var raw in p.Split('|'))
         {
@@ -118,7 +114,7 @@ internal static class HuongDanAva
     /// <summary>Mã gõ được bộ soạn (EditController), ScriptCmds, lệnh cửa sổ chính hoặc bảng lệnh (mã/chữ gõ) nhận.</summary>
     private static bool KnownTyped(string t, Dictionary<string, Cmd> cmds)
         => EditController.Alias(t) != null
-        || ScriptCmds.Alias(t) != null || Dalmerix.Studio.Ui.MainWindow.WinCmdTyped(t)
+        || ScriptCmds.Alias(t) != null || Dalmerix.Studio.MainWindow.WinCmdTyped(t)
         || cmds.Values.Any(u => string.Equals(u.Id, t, StringComparison.OrdinalIgnoreCase)
                              || (u.Typed ?? "").Split(new[] { ' ', ',', '/' }, StringSplitOptions.RemoveEmptyEntries).Any(a => string.Equals(a, t, StringComparison.OrdinalIgnoreCase)));
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Avalonia.Media.Imaging;
-using Dalmerix.Studio.Ui;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using Dalmerix.Studio.Ui;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -8,7 +8,6 @@ using ACadSharp.IO;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using ACadSharp.XData;
-using Dalmerix.Core.Draw;
 
 namespace Dalmerix.Studio
 {

@@ -6,9 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using ACadSharp;
 using ACadSharp.Entities;
-using Dalmerix.Core;
-using Dalmerix.Core.Cad;
-using Dalmerix.Core.Docs;
 using Types = ACadSharp.Types;
 
 // Bản không giao diện: không có cửa sổ chủ cho hộp thoại.

@@ -6,7 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using Clipper2Lib;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio
 {

@@ -6,7 +6,7 @@ using ACadSharp;
 using ACadSharp.Entities;
 using Clipper2Lib;
 using TorvoLia;
-using static KtModel;
+using static Dalmerix.Studio.KtModel;
 
 namespace Dalmerix.Studio {
     public static partial class Kt3D {

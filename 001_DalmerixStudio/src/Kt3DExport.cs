@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using ACadSharp;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 
@@ -149,7 +148,7 @@ public static class Kt3DExport
     static string Ascii(string s)
     {
         var b = new StringBuilder();
-        foreach (char ch in Dalmerix.Core.KtDoors.Norm(s ?? ""))
+        foreach (char ch in Dalmerix.Studio.KtDoors.Norm(s ?? ""))
             b.Append(ch >= 'A' && ch <= 'Z' || ch >= '0' && ch <= '9' ? ch : '_');
         string t = b.ToString();
         while (t.Contains("__")) t = t.Replace("__", "_");

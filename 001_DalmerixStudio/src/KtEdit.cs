@@ -5,7 +5,6 @@ using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.XData;
-using Dalmerix.Core.Cad;
 using CSMath;
 
 namespace Dalmerix.Studio

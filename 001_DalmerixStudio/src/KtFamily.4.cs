@@ -1,7 +1,6 @@
 using ACadSharp.Entities;
 using Anthropic;
 using Clipper2Lib;
-using Dalmerix.Core;
 using SkiaSharp;
 using System;
 using System.Collections.Concurrent;

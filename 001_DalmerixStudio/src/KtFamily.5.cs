@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dalmerix.Core.Kt;
 
 namespace Dalmerix.Studio
 {

@@ -6,7 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using TorvoLia;
 using static Dalmerix.Studio.App;
-using static Dalmerix.Studio.KtEngine;
 
 namespace Dalmerix.Studio;
 

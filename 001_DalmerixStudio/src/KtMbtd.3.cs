@@ -8,7 +8,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

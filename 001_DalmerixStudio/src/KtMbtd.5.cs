@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ACadSharp;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Threading;
-using Dalmerix.Core.Engine;
-using Dalmerix.Core.Engine.LephleeEngine;
-using Dalmerix.Core.Imports;
 using AEnt = ACadSharp.Entities;
 using ALine = ACadSharp.Entities.Line;
 

@@ -6,8 +6,7 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using CSMath;
-using Dalmerix.Core;
-using static Dalmerix.Core.Kx;
+using static Dalmerix.Studio.Kx;
 
 namespace Dalmerix.Studio;
 

@@ -3,7 +3,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
 using Clipper2Lib;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -6,8 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
 using Avalonia.Controls;
-using Dalmerix.Studio.Modules.Common;
-using KcCad = Dalmerix.Studio.Modules.Structure.CadReader;
 using static Dalmerix.Studio.CadEditor;
 
 namespace Dalmerix.Studio

@@ -1,7 +1,6 @@
 using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

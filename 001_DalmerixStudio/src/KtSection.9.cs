@@ -50,7 +50,7 @@ public static partial class KtSection
     /// <summary>Style mặc định của mặt đứng: true khi trạng thái mặt bằng đặt Style = 1.</summary>
     public static bool ElevStyleDefault()
     {
-        try { Dalmerix.Studio.TorvoLia.PlanState.Load(); return Dalmerix.Studio.TorvoLia.PlanState.Opt != null && Dalmerix.Studio.TorvoLia.PlanState.Opt.Style == 1; } catch { return false; }
+        try { TorvoLia.PlanState.Load(); return TorvoLia.PlanState.Opt != null && TorvoLia.PlanState.Opt.Style == 1; } catch { return false; }
     }
 
     /// <summary>Mặt đứng chọn tay: nếu tìm được tầng trước đường cắt thì dời

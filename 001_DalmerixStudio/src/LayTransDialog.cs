@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using ACadSharp;
 using ACadSharp.Tables;
-using Dalmerix.Core;
 using static Dalmerix.Studio.DlgUi;
 
 namespace Dalmerix.Studio;

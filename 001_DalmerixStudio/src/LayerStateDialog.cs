@@ -12,7 +12,6 @@ using Avalonia.Media;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
-using static Dalmerix.Studio.ToolCommon;
 namespace Dalmerix.Studio
 {
 /// <summary>Trạng thái lớp (LAYERSTATE) — lưu/trả/xóa, lưu vào bản vẽ.</summary>
@@ -29,7 +28,7 @@ public sealed class LayerStateDialog : AvaDialog
         Title = Lang.T("Trạng thái lớp (LAYERSTATE)");
         DlgUi.Resizable(this, 480, 380, 420, 300);
         list = new ListBox { MinHeight = 120 };
-        info = new TextBlock { Foreground = ToolCommon.DlgUi.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+        info = new TextBlock { Foreground = DlgUi.Dim, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         var save = DlgUi.Btn("Lưu mới…");
         save.Click += delegate
         {
@@ -68,7 +67,7 @@ public sealed class LayerStateDialog : AvaDialog
         // The info line must be docked before the list is added, so the list fills the remaining
         // space.
         DockPanel.SetDock(info, Dock.Bottom); body.Children.Add(info);
-        body.Children.Add(new Border { BorderBrush = ToolCommon.DlgUi.Frame, BorderThickness = new Thickness(1), Child = list });
+        body.Children.Add(new Border { BorderBrush = DlgUi.Frame, BorderThickness = new Thickness(1), Child = list });
         Content = DlgUi.Shell(body, DlgUi.BarLR(new Control[] { save, del }, new[] { rest, close }), false);
         Fill();
     }

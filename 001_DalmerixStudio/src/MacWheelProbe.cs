@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
-using Dalmerix.Studio.UI;
 
 namespace Dalmerix.Studio;
 

@@ -16,7 +16,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using ACadSharp.Objects;
-using DalmerixWall;
 
 namespace Dalmerix.Studio
 {

@@ -12,7 +12,6 @@ using Avalonia.Threading;
 using Avalonia.Media;
 using AC = ACadSharp;
 using ACE = ACadSharp.Entities;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

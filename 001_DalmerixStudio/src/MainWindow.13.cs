@@ -10,7 +10,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

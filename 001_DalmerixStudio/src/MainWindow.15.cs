@@ -11,7 +11,6 @@ using Avalonia.Media;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio
 {
@@ -74,7 +73,7 @@ namespace Dalmerix.Studio
             Tabs.Remove(old); ForgetTab(old); RefreshDocTabs();
         }
 
-        static double[] OwnerBox(Dalmerix.Core.Model3D m, object o)
+        static double[] OwnerBox(Dalmerix.Studio.Model3D m, object o)
         {
             double x0 = double.MaxValue, y0 = x0, z0 = x0, x1 = double.MinValue, y1 = x1, z1 = x1;
             foreach (var it in m.Items)

@@ -11,8 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Core;
-using Dalmerix.Engine;
 using SkiaSharp;
 using TorvoLia;
 

@@ -6,7 +6,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio;

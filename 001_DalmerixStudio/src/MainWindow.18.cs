@@ -11,7 +11,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Core.Geometry;
 using Dalmerix.Studio.Plugins;
 
 namespace Dalmerix.Studio;

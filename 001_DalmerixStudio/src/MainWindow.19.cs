@@ -9,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Dalmerix.Core.Cad;
-using Dalmerix.Core.Properties;
 
 namespace Dalmerix.Studio;
 

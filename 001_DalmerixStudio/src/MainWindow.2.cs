@@ -16,8 +16,6 @@ using Avalonia.Threading;
 using Avalonia.Interactivity;
 using ACadSharp.Entities;
 using ACadSharp.IO;
-using Dalmerix.CAD;
-using Document = Dalmerix.CAD.Document;
 
 namespace Dalmerix.Studio
 {

@@ -17,7 +17,6 @@ using ACadSharp.Tables;
 using ACadSharp.Attributes;
 using ACadSharp.Objects;
 using ACadSharp.IO;
-using Dalmerix.Core.Imaging;
 // ReSharper disable AccessToModifiedClosure
 // ReSharper disable PossiblyMistakenUseOfParamsMethod
 

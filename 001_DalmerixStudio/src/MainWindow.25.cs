@@ -1,4 +1,3 @@
-using Dalmerix.Core;
 using Avalonia;
 using Avalonia.Controls;
 using Clipper2Lib;

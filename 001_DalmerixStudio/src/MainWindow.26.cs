@@ -182,17 +182,6 @@ namespace Dalmerix.Studio
             public Image Img;
         }
 
-        private sealed class TourStep
-        {
-            public string Title;
-            public string Text;
-            public Func<bool> Done;
-            public bool Ok;
-            public TextBlock Mark;
-            public TextBlock Head;
-            public TextBlock Body;
-        }
-
         private sealed class UxTask
         {
             public string Title;

@@ -7,8 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Core;
-using Dalmerix.Studio.Draw;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -12,8 +12,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Dalmerix.Cad;
-using Dalmerix.Compute;
 
 namespace Dalmerix.Studio;
 

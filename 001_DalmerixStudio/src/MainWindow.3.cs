@@ -9,7 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using ACadSharp;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

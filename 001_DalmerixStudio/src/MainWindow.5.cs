@@ -22,7 +22,6 @@ using Avalonia.Threading;
 using SkiaSharp;
 using Dalmerix.Studio;
 using Dalmerix.Studio.Lisp;
-using Dalmerix.Studio.Runtime;
 
 namespace Dalmerix.Studio;
 

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Dalmerix.Core;
 using System;
 using System.Collections.Generic;
 using System.IO;

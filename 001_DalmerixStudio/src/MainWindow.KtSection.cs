@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Dalmerix.Studio.Win;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

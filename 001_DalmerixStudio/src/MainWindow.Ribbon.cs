@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Viewer;
 
 namespace Dalmerix.Studio;
 

@@ -1,4 +1,3 @@
-using Dalmerix.Core;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using Avalonia;
@@ -48,12 +47,6 @@ public sealed partial class MainWindow : Window
     // [TEST ONLY] kết quả dán ảnh iris cuối.
     internal string? ChatPasteErr;
 
-    // [TEST ONLY] chụp cửa sổ báo lỗi (không gửi thật).
-    internal Action<Window>? BugReportProbe;
-    internal string? LastBugZip;
-    internal Action? BugAccept;
-    internal Func<int>? BugStrokes;
-    internal Action<double[]>? BugAddStroke;
 
     // ────── AUTOCOMPLETE — tìm tên khi gõ ──────
     Avalonia.Controls.Primitives.Popup? acPopup;

@@ -124,7 +124,7 @@ public static class ModifyOps
     {
         why = null;
         if (ins.Block == null) { why = "block rỗng"; return null; }
-        if (Dalmerix.Core.XrefCache.IsXref(ins.Block)) { why = "tham chiếu ngoài (XREF) — gắn vào bản vẽ (XREF → Gắn) rồi mới phá"; return null; }
+        if (Dalmerix.Studio.XrefCache.IsXref(ins.Block)) { why = "tham chiếu ngoài (XREF) — gắn vào bản vẽ (XREF → Gắn) rồi mới phá"; return null; }
         if (Math.Abs(ins.Normal.X) > 1e-12 || Math.Abs(ins.Normal.Y) > 1e-12) { why = "block không nằm trên mặt XY"; return null; }
         double sx = ins.XScale, sy = ins.YScale;
         if (Math.Abs(sx) < 1e-12 || Math.Abs(sy) < 1e-12) { why = "tỉ lệ 0"; return null; }

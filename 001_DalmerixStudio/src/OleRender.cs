@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using SkiaSharp;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -3,7 +3,6 @@ namespace Dalmerix.Studio;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
-using Dalmerix.Core.Cad;
 using SkiaSharp;
 
 /// <summary>

@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio
 {
@@ -50,7 +49,7 @@ namespace Dalmerix.Studio
         static bool lastPortrait = false;    // khổ đứng hay ngang (chọn A4D luôn đứng)
         static string lastThin = "0.13", lastBold = "0.30", lastHeavy = "0.50";
         static bool lastExact = true;
-        static bool lastStamp = Dalmerix.TorvoLia.UiMem.Get("plotstamp_on") == "1";
+        static bool lastStamp = TorvoLia.UiMem.Get("plotstamp_on") == "1";
         static string lastTable = "";        // khóa bảng kiểu in đang dùng
 
         readonly List<PlotPage> sheets;
@@ -529,7 +528,7 @@ Lang.En ? $"Layouts ({layouts.Count})"
             PlotStyleTable.ExtraDir = dir;
             // Storing the folder is best effort. A failure to save it still leaves ExtraDir set
             // for this session.
-            try { Dalmerix.TorvoLia.UiMem.Set("ctb_dir", dir); } catch { }
+            try { TorvoLia.UiMem.Set("ctb_dir", dir); } catch { }
             FillTables();
         }
 
@@ -587,7 +586,7 @@ Lang.En ? $"Layouts ({layouts.Count})"
         /// <summary>
         /// Line weights must parse as numbers and be strictly positive; 0 is rejected.
         /// </summary>
-        bool Num(TextBox b, out double v) => Dalmerix.Core.PropModel.Num(b.Text, out v) && v > 0;
+        bool Num(TextBox b, out double v) => Dalmerix.Studio.PropModel.Num(b.Text, out v) && v > 0;
 
         static bool ParseScale(string s, out double k)
         {
@@ -597,8 +596,8 @@ Lang.En ? $"Layouts ({layouts.Count})"
             s = (s ?? "").Trim().Replace(" ", "");
             int c = s.IndexOf(':');
             if (c < 0) c = s.IndexOf('=');
-            if (c < 0) return Dalmerix.Core.PropModel.Num(s, out k) && k > 0;        // chỉ một con số = 1:số
-            if (!Dalmerix.Core.PropModel.Num(s.Substring(0, c), out double a) || !Dalmerix.Core.PropModel.Num(s.Substring(c + 1), out double b) || a <= 0 || b <= 0) return false;
+            if (c < 0) return Dalmerix.Studio.PropModel.Num(s, out k) && k > 0;        // chỉ một con số = 1:số
+            if (!Dalmerix.Studio.PropModel.Num(s.Substring(0, c), out double a) || !Dalmerix.Studio.PropModel.Num(s.Substring(c + 1), out double b) || a <= 0 || b <= 0) return false;
             // Here k is drawing units per paper millimetre. "1:100" gives 100, "2:1" gives 0.5,
             // and a bare "100" means the same as "1:100".
             k = b / a;                                         // 1:100 = 1mm giấy / 100mm bản vẽ
@@ -639,7 +638,7 @@ Lang.En ? $"Layouts ({layouts.Count})"
                 DwgName = DwgName };
             // The stamp switch is stored only when it changes. Under StampProbe nothing is written
             // to the settings store.
-            if (lastStamp != (stampBox.IsChecked == true)) { lastStamp = stampBox.IsChecked == true; if (StampProbe == null) Dalmerix.TorvoLia.UiMem.Set("plotstamp_on", lastStamp ? "1" : "0"); }  // nhớ — lần sau mở sẵn
+            if (lastStamp != (stampBox.IsChecked == true)) { lastStamp = stampBox.IsChecked == true; if (StampProbe == null) TorvoLia.UiMem.Set("plotstamp_on", lastStamp ? "1" : "0"); }  // nhớ — lần sau mở sẵn
             lastTable = tkey;
             PdfPath = pdf;
             OpenAfter = openBox.IsChecked == true;

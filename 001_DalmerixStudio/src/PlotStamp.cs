@@ -2,7 +2,6 @@ namespace Dalmerix.Studio;
 
 using ACadSharp.Entities;
 using ACadSharp.Tables;
-using Dalmerix.Core.Cad;
 using SkiaSharp;
 using System.Globalization;
 

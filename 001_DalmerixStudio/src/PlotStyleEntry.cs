@@ -1,7 +1,6 @@
 namespace Dalmerix.Studio;
 
 using ACadSharp.Tables;
-using Dalmerix.Core.Cad;
 using SkiaSharp;
 
 /// <summary>

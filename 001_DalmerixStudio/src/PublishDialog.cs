@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
 using System.Runtime.InteropServices;
-using Dalmerix.Core.Acad;
 
 namespace Dalmerix.Studio;
 

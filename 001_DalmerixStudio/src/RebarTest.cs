@@ -1,6 +1,5 @@
 using System.Text;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -5,7 +5,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using Clipper2Lib;
 using CSMath;
-using DalmerixCore;
 
 namespace Dalmerix.Studio;
 

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Ac = ACadSharp;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -9,7 +9,6 @@ using ACadSharp.Tables.Collections;
 using ACadSharp.Objects;
 using ACadSharp.Objects.Evaluations;
 using CSMath;
-using Dalmerix.Core.Platform;
 
 namespace Dalmerix.Studio;
 
@@ -111,7 +110,7 @@ public static partial class ScriptCmds
 				// Each section stops after 200 lines and ends with an ellipsis, but the counts in
 				// the header line stay complete.
 				if (++k > 200) { rep.AppendLine("    …"); return; }
-				rep.AppendLine("    " + tag + " " + global::Dalmerix.Core.PropModel.TypeName(x) + " handle " + x.Handle.ToString("X") + " lớp " + x.Layer?.Name);
+				rep.AppendLine("    " + tag + " " + global::Dalmerix.Studio.PropModel.TypeName(x) + " handle " + x.Handle.ToString("X") + " lớp " + x.Layer?.Name);
 			}
 		};
 		section("+", add); section("−", sub); section("≈", pairs);
@@ -228,10 +227,10 @@ public static partial class ScriptCmds
 			default: code = null; break;
 		}
 		c.C.RaiseAidsChanged();
-		if (code == null) { c.Note("Đã lấy thuộc tính của " + global::Dalmerix.Core.PropModel.TypeName(src) + " làm hiện hành (chưa có lệnh tạo tương ứng)"); yield break; }
+		if (code == null) { c.Note("Đã lấy thuộc tính của " + global::Dalmerix.Studio.PropModel.TypeName(src) + " làm hiện hành (chưa có lệnh tạo tương ứng)"); yield break; }
 		var name = EditController.Alias(code) ?? code;
 		// mở lệnh tạo tương ứng sau khi lệnh này kết thúc
-		c.Note("Tạo giống " + global::Dalmerix.Core.PropModel.TypeName(src) + ": lớp " + src.Layer?.Name + " — lệnh " + code);
+		c.Note("Tạo giống " + global::Dalmerix.Studio.PropModel.TypeName(src) + ": lớp " + src.Layer?.Name + " — lệnh " + code);
 		// The creation command starts only after this script has finished, so that it does not run
 		// while this command is still active.
 		c.Later(() => c.C.Start(name));

@@ -2,7 +2,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core.Math;
 
 namespace Dalmerix.Studio;
 

@@ -1,7 +1,6 @@
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

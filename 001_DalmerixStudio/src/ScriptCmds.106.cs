@@ -3,7 +3,6 @@ using ACadSharp.Entities;
 using ACadSharp.IO;
 using Avalonia;
 using CSMath;
-using Dalmerix.Core.Vn;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -7,8 +7,6 @@ using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
-using Dalmerix.Studio.Render;
 using MText = ACadSharp.Entities.MText;
 using static Dalmerix.Studio.ScriptCmds;
 using LineType = ACadSharp.Tables.LineType;

@@ -12,7 +12,6 @@ using ACadSharp.Header;
 using ACadSharp.Attributes;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
-using Dalmerix.Core;
 using ACadSharp.Blocks;
 
 namespace Dalmerix.Studio;

@@ -11,8 +11,6 @@ using Avalonia.Platform;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
 using SkiaSharp;
-using static Dalmerix.Core.AcEntities;
-using static Dalmerix.Core.AcCad;
 using static Dalmerix.Studio.XrefCache;
 namespace Dalmerix.Studio;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

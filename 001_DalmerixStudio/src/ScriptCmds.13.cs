@@ -10,7 +10,6 @@ using ACadSharp.Tables.Collections;
 using ACadSharp.Objects;
 using ACadSharp.IO;
 using CSUtilities.Converters;
-using Dalmerix.Core;
 using SKColor=SkiaSharp.SKColor;
 using Color=Avalonia.Media.Color;
 

@@ -6,10 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core.Cad;
-using Dalmerix.Cad;
-using Dalmerix.Cad.Render;
-using Dalmerix.LT;
 
 namespace Dalmerix.Studio;
 

@@ -10,7 +10,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
 using SkiaSharp;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio
 {

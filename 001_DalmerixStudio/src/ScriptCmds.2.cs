@@ -46,7 +46,7 @@ public static partial class ScriptCmds
         /// The environment variable, when set, replaces the default folder under the local
         /// application data directory. An empty value is not null, so it is used as given.
         /// </summary>
-        readonly static string MacroDir = Environment.GetEnvironmentVariable("LORLEFEN_MACRO_DIR")
+        public static string MacroDir = Environment.GetEnvironmentVariable("LORLEFEN_MACRO_DIR")
             ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalmerixStudio", "thaotac");
         readonly static string[][] GeoTypes =
         [
@@ -100,9 +100,9 @@ public static partial class ScriptCmds
             ["Binhnl",     "BNL"      ],
             ["Tudien",     "TD"       ],
         ];
-        static string MTextAskLine = "\u0001";
+        public static string MTextAskLine = "\u0001";
         readonly static System.Globalization.CultureInfo D2C = System.Globalization.CultureInfo.InvariantCulture;
-        static FieldSpec FieldAskLine = new FieldSpec();
+        public static FieldSpec FieldAskLine = new FieldSpec();
         readonly static string[][] FieldKinds =
         [
             ["N", "ngày hôm nay", "Date", "", "dd/MM/yyyy"],
@@ -123,7 +123,7 @@ public static partial class ScriptCmds
             ["DK", "đường kính", "", "Diameter", "%lu2%pr0"],
             ["CV", "chu vi đường tròn", "", "Circumference", "%lu2%pr0"],
         ];
-        readonly static string[] Vs3Names = ["Khung dây", "Khuất", "Tô bóng", "Tô bóng có cạnh", "Màu đồng nhất", "Thực tế", "Dò tia"];
+        public readonly static string[] Vs3Names = ["Khung dây", "Khuất", "Tô bóng", "Tô bóng có cạnh", "Màu đồng nhất", "Thực tế", "Dò tia"];
         readonly static string[] IsoNames = ["Trái", "Trên", "Phải"];
         readonly static string[][] TitleInfoKeys =
         [
@@ -143,28 +143,28 @@ public static partial class ScriptCmds
         ];
         readonly static System.Globalization.CultureInfo KIC = System.Globalization.CultureInfo.InvariantCulture;
         readonly static System.Globalization.CultureInfo SIC = System.Globalization.CultureInfo.InvariantCulture;
-        readonly static string[] ShellQty = ["MX", "MY", "MXY", "UZ"];
+        internal readonly static string[] ShellQty = ["MX", "MY", "MXY", "UZ"];
         /// <summary>
         /// Twelve RGB triples, each component 0..255. They run from blue through green and yellow
         /// to red, in order of position.
         /// </summary>
-        readonly static int[][] ShellRamp =
+        internal readonly static int[][] ShellRamp =
         [
             [30, 60, 200], [30, 110, 235], [40, 160, 245], [40, 200, 230], [50, 210, 170], [90, 200, 90],
             [160, 215, 60], [225, 225, 40], [250, 190, 40], [245, 140, 35], [235, 85, 30], [210, 30, 30],
         ];
-        readonly static string[] KlCsvHeaders = ["BAN_VE", "BO_MON", "TANG", "MA_HIEU", "HANG_MUC", "QUY_CACH", "DVT", "KHOI_LUONG", "DVT_DM", "KL_DM", "GHI_CHU"];
+        public readonly static string[] KlCsvHeaders = ["BAN_VE", "BO_MON", "TANG", "MA_HIEU", "HANG_MUC", "QUY_CACH", "DVT", "KHOI_LUONG", "DVT_DM", "KL_DM", "GHI_CHU"];
         readonly static System.Globalization.CultureInfo KlvCI = System.Globalization.CultureInfo.InvariantCulture;
-        readonly static string[] KlSumHeaders = ["BO_MON", "MA_HIEU", "HANG_MUC", "QUY_CACH", "DVT", "KHOI_LUONG", "DVT_DM", "KL_DM", "SO_BAN_VE"];
+        public readonly static string[] KlSumHeaders = ["BO_MON", "MA_HIEU", "HANG_MUC", "QUY_CACH", "DVT", "KHOI_LUONG", "DVT_DM", "KL_DM", "SO_BAN_VE"];
         /// <summary>
         /// Column indexes into KlSumHeaders that form the grouping key: BO_MON through DVT.
         /// </summary>
-        readonly static int[] KlSumKey = [0, 1, 2, 3, 4];
+        public readonly static int[] KlSumKey = [0, 1, 2, 3, 4];
         /// <summary>
         /// Column indexes 0..6 into KlCsvHeaders, BAN_VE through DVT, used as the detail grouping
         /// key.
         /// </summary>
-        readonly static int[] KlDetKey = [0, 1, 2, 3, 4, 5, 6];
+        public readonly static int[] KlDetKey = [0, 1, 2, 3, 4, 5, 6];
         readonly static string[] SymbolKinds = ["Cao độ", "Mặt cắt", "Chi tiết", "Hướng Bắc", "Độ dốc"];
         /// <summary>
         /// Layer names are compared without regard to case. LevelLayer is a constant defined
@@ -179,12 +179,12 @@ public static partial class ScriptCmds
             ["CANH DEU"] = Tuple.Create("Distance1", 90d, "Distance2"),
             ["EDITDOORXINGFA 03"] = Tuple.Create("d2", 90d, "d1"),
         };
-        readonly static string[] DoorTableHeaders = ["STT", "Mã", "Loại", "Rộng (mm)", "Cao (mm)", "Bệ (mm)", "Vật liệu", "Số lượng theo tầng", "Tổng SL", "DT 1 bộ (m²)", "Tổng (m²)"];
+        internal readonly static string[] DoorTableHeaders = ["STT", "Mã", "Loại", "Rộng (mm)", "Cao (mm)", "Bệ (mm)", "Vật liệu", "Số lượng theo tầng", "Tổng SL", "DT 1 bộ (m²)", "Tổng (m²)"];
         /// <summary>
         /// There is one width per entry in DoorTableHeaders, 11 in total. Both arrays must keep the
         /// same length and order.
         /// </summary>
-        readonly static double?[] DoorTableWidths = [6, 10, 12, 12, 12, 12, 20, 26, 10, 14, 14];
+        internal readonly static double?[] DoorTableWidths = [6, 10, 12, 12, 12, 12, 20, 26, 10, 14, 14];
         readonly static string[] YesNo = ["Không", "Có"];
         readonly static System.Globalization.CultureInfo KlCI = System.Globalization.CultureInfo.InvariantCulture;
         readonly static char[] LayoutBadChars = "<>/\\\":;?*|,=`".ToCharArray();
@@ -253,19 +253,18 @@ public static partial class ScriptCmds
         /// once its CadDocument is collected.
         /// </summary>
         readonly static ConditionalWeakTable<CadDocument, IsoState> iso = new();
-        readonly static string[] MarkupStates = ["Chưa xem", "Câu hỏi", "Cần xem xét", "Đã xong"];
+        public readonly static string[] MarkupStates = ["Chưa xem", "Câu hỏi", "Cần xem xét", "Đã xong"];
         static string mlStyle = "Standard";
         readonly static char[] BadName = ['<', '>', '/', '\\', '"', ':', ';', '?', '*', '|', '=', '`', ','];
-        static HashSet<string> ULayersAskLine = new();
-        readonly static string PdfImageDirName = "PDF Images";
+        public static HashSet<string> ULayersAskLine = new();
+        public readonly static string PdfImageDirName = "PDF Images";
         static string qsLayers = "";
         static string wrWall = "*WALL*";
         static string wrDoor = "*DOOR*,*WIND*";
         static string wrFloor = "T1";
         static double wrH = 3000d;
         static double wrDoorH = 2200d;
-        static Func<CadDocument, string> DocFile = d => DalmerixCad.PathOf(d);
-        static List<AcisWriter.Brep> SolidLog = new();
+        public static Func<CadDocument, string> DocFile = d => DalmerixCad.PathOf(d);
         readonly static Dictionary<string, short> Mh3dColor = new()
         {
             { "KT-3D-TUONG", 254 }, { "KT-3D-SAN", 252 }, { "KT-3D-COT", 251 }, { "KT-3D-THANG", 41 },
@@ -278,12 +277,12 @@ public static partial class ScriptCmds
             new("TRON", 'e'), new("THANG", 'u'), new("BDMAT", 'd'), new("BDDUONG", 'k'),
             new("DAO", 'h'), new("DAOTP", 't'),
         ];
-        static LayTransPlan LayTransAskLine = new LayTransPlan();
+        public static LayTransPlan LayTransAskLine = new LayTransPlan();
         readonly static System.Globalization.CultureInfo U11 = System.Globalization.CultureInfo.InvariantCulture;
-        readonly static string[] RenameKinds = ["Block", "Lớp", "Kiểu đường", "Kiểu chữ", "Kiểu kích thước", "Kiểu bảng", "Layout"];
-        readonly static string[] QProps = ["Lớp", "Màu", "Kiểu đường", "Tên block", "Nội dung chữ", "Chiều cao chữ"];
+        public readonly static string[] RenameKinds = ["Block", "Lớp", "Kiểu đường", "Kiểu chữ", "Kiểu kích thước", "Kiểu bảng", "Layout"];
+        public readonly static string[] QProps = ["Lớp", "Màu", "Kiểu đường", "Tên block", "Nội dung chữ", "Chiều cao chữ"];
         readonly static System.Globalization.CultureInfo IC = System.Globalization.CultureInfo.InvariantCulture;
-        static PropertyInfo[] DimProps = SettableProps(typeof(DimensionStyle));
+        internal static PropertyInfo[] DimProps = SettableProps(typeof(DimensionStyle));
         readonly static PropertyInfo?[] TsProps =
         [
             typeof(TextStyle).GetProperty("Filename"),
@@ -293,14 +292,14 @@ public static partial class ScriptCmds
             typeof(TextStyle).GetProperty("ObliqueAngle"),
         ];
         readonly static PropertyInfo? RecValue = typeof(ExtendedDataRecord).GetProperty("Value");
-        readonly static UnitsType[] UnitChoices =
+        public readonly static UnitsType[] UnitChoices =
         [
             UnitsType.Unitless, UnitsType.Millimeters, UnitsType.Centimeters, UnitsType.Meters, UnitsType.Inches, UnitsType.Feet,
         ];
         /// <summary>
         /// Paired by index with UnitChoices.
         /// </summary>
-        readonly static string[] UnitNames = ["Không đơn vị", "Milimét", "Centimét", "Mét", "Inch", "Feet"];
+        public readonly static string[] UnitNames = ["Không đơn vị", "Milimét", "Centimét", "Mét", "Inch", "Feet"];
         readonly static string[] JustKeys = ["L", "C", "R", "M", "TL", "TC", "TR", "ML", "MC", "MR", "BL", "BC", "BR"];
         readonly static System.Globalization.CultureInfo U7 = System.Globalization.CultureInfo.InvariantCulture;
         readonly static HashSet<string> RegenVars = new(StringComparer.OrdinalIgnoreCase)
@@ -323,9 +322,9 @@ public static partial class ScriptCmds
             { "DIMJUST", 280 }, { "DIMSD1", 281 }, { "DIMSD2", 282 }, { "DIMTOLJ", 283 }, { "DIMTZIN", 284 }, { "DIMALTZ", 285 },
             { "DIMALTTZ", 286 }, { "DIMUPT", 288 }, { "DIMATFIT", 289 }, { "DIMLWD", 371 }, { "DIMLWE", 372 },
         };
-        static bool MLeaderStyleUi = true;
+        public static bool MLeaderStyleUi = true;
         readonly static string[] GradNames = ["LINEAR", "CYLINDER", "INVCYLINDER", "SPHERICAL", "INVSPHERICAL", "HEMISPHERICAL", "INVHEMISPHERICAL", "CURVED", "INVCURVED"];
-        static KtModelVis.ViewState VgAskLine = new KtModelVis.ViewState();
+        public static KtModelVis.ViewState VgAskLine = new KtModelVis.ViewState();
         /// <summary>
         /// Matches the last number in a string, because the lookahead forbids any digit after the
         /// match. It takes an optional minus sign and a dot or comma decimal part. For example,

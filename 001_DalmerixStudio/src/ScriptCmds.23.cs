@@ -1,9 +1,6 @@
 using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Script;
-using Dalmerix.Studio.Dialogs;
-using DalmerixCmds;
 using TorvoLia;
 using static TorvoLia.MepCmds;
 

@@ -3,7 +3,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
 using SkiaSharp;
-using Dalmerix.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

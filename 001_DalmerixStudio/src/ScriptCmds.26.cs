@@ -6,7 +6,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio {
 /// <summary>Các lệnh ScriptCtx. Chạy qua Run.cs.</summary>

@@ -12,7 +12,6 @@ namespace Dalmerix.Studio;
 // khiển với R = kết quả.
 public static partial class ScriptCmds
 {
-    public static readonly Dictionary<string, Def> All = new(StringComparer.OrdinalIgnoreCase);
 
     // ===== PLINE =====
     // Vẽ polyline: mỗi điểm nhấn thêm một endpoint; LINE ⇄ ARC đổi phân đoạn tiếp theo

@@ -6,8 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using CsvCad;
-using CsvCad.Overkill;
 
 namespace Dalmerix.Studio;
 

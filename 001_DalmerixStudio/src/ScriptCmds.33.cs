@@ -6,7 +6,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -1,11 +1,8 @@
 using ACadSharp.Entities;
 using CSMath;
-using KcAnalytic;
-using Kx = Dalmerix.Studio.WallUtil.Ex;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using static Dalmerix.Studio.WallUtil;
 
 namespace Dalmerix.Studio;
 

@@ -7,7 +7,6 @@ using ACadSharp;
 using ACadSharp.Tables;
 using CSMath;
 using TorvoLia;
-using TorvoLia.Cad;
 
 namespace Dalmerix.Studio;
 

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using TorvoLia;
-using static Dalmerix.Studio.Ui;
 
 namespace Dalmerix.Studio;
 

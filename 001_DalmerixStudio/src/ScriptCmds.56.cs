@@ -2,7 +2,6 @@ using System.Globalization;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using static Dalmerix.Studio.KtUi;
 
 namespace Dalmerix.Studio;
 

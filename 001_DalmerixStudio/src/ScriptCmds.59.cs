@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Core;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;

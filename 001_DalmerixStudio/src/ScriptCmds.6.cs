@@ -9,7 +9,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using Clipper2Lib;
 using CSMath;
-using Dalmerix.Core;
 using SkiaSharp;
 
 namespace Dalmerix.Studio

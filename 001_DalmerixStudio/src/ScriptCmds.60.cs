@@ -7,7 +7,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
-using Dalmerix.Core;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Dalmerix.Core.Kt;
 namespace Dalmerix.Studio
 {
 public static partial class ScriptCmds

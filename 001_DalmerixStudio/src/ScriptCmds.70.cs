@@ -3,10 +3,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core.Cad;
-using Dalmerix.Core.Drawing;
-using Dalmerix.Core.Programming;
-using Dalmerix.Core.Review;
 using Dalmerix.Studio.Lisp;
 
 namespace Dalmerix.Studio;

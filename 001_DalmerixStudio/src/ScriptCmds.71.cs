@@ -6,9 +6,7 @@ using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
-using Cad;
 using CSMath;
-using Pdf;
 
 namespace Dalmerix.Studio {
 public static partial class ScriptCmds {

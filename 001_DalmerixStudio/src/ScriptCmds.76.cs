@@ -4,7 +4,6 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.Blocks;
 using CSMath;
-using Dalmerix.Studio.UI;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 

@@ -11,7 +11,6 @@ namespace Dalmerix.Studio;
 
 public static partial class ScriptCmds
 {
-    static readonly CultureInfo U11 = CultureInfo.InvariantCulture;
 
     /// <summary>MREDO — làm lại nhiều bước (số bước, A = tất cả, L = bước cuối).</summary>
     static IEnumerable<Ask> MRedoCmd(ScriptCtx c)

@@ -5,8 +5,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
-using Dalmerix.Core.IO.Dxf;
 
 namespace Dalmerix.Studio;
 

@@ -6,7 +6,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

@@ -10,7 +10,6 @@ using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using CSMath;
-using Dalmerix.Core;
 using TorvoLia;
 
 namespace Dalmerix.Studio;

@@ -9,7 +9,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using static Dalmerix.Studio.TextFmt;
 
 namespace Dalmerix.Studio;
 

@@ -8,13 +8,11 @@ using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Objects;
-using Dalmerix.Core;
 
 namespace Dalmerix.Studio;
 
 public static partial class ScriptCmds
 {
-    private static readonly CultureInfo U7 = CultureInfo.InvariantCulture;
 
     // ── G003 ĐỊNH NGHĨA NHÓM (GROUP) — sửa/bớt/thêm nhóm, đổi tên ──
 

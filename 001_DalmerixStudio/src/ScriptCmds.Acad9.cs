@@ -7,9 +7,7 @@ using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Studio.Core;
 using TorvoLia;
-using static Dalmerix.Studio.Ui;
 
 namespace Dalmerix.Studio;
 

@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using System.Globalization;
 using Avalonia.Input; using Avalonia.Media; using ACadSharp; using ACadSharp.Entities; using ACadSharp.Tables;
-using CSMath; using Dalmerix.Core; using Dalmerix.Domain;
+using CSMath;
 
 namespace Dalmerix.Studio;
 

@@ -9,7 +9,6 @@ using System.Linq;
 using ACadSharp;
 using ACadSharp.Blocks;
 using ACadSharp.Entities;
-using Dalmerix.Core;
 using Dalmerix.Studio;
 using TorvoLia;
 using static TorvoLia.St;

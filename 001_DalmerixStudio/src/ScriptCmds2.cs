@@ -4,7 +4,6 @@ using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using CSMath;
-using Dalmerix.Core;
 
 using System;
 using System.Collections.Generic;
@@ -42,18 +41,9 @@ public static partial class ScriptCmds
         public string Current;
         public readonly List<Tuple<Layer, bool, bool>> Saved = new();
     }
-    public sealed class MarkupInfo
-    {
-        public string Id, Type, Text, Author, Date, Source;
-        public int Num;
-        public int State;
-        public double[] Box;
-        public List<Entity> Ents = new();
-    }
 
     // ==================================================== clip-paste lớp nhóm
 
-    sealed class MlEl { public double Ox, Oy, Dx, Dy, L, D; public int K, S; }
     sealed class ClipData
     {
         public CadDocument Src;
@@ -66,7 +56,6 @@ public static partial class ScriptCmds
 
     // =========================================================== cắt lớp nhóm
 
-    sealed class BaseRect { public double X1, Y1, X2, Y2; public double? H; public bool Center; }
 
     internal sealed class TeamSyncResult
     {
@@ -79,14 +68,6 @@ public static partial class ScriptCmds
 
     // ==================================================== Tìm/Thay (Find/Replace)
 
-    public sealed class TextHit
-    {
-        public Entity E;          // đối tượng chứa chuỗi
-        public string Where;
-        public Func<string> Get;
-        public Action<string> Set;
-        public int Row = -1, Col = -1;   // ô trong bảng / hàng trong cột
-    }
     // ==================== `= toán`: lời tính ngay trong bản vẽ ==========
 
     sealed class CalcExpr

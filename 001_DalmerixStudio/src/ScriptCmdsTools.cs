@@ -14,9 +14,7 @@ using ACadSharp.Tables;
 
 using CSMath;
 
-using Dalmerix.App;
 
-using Dalmerix.Core;
 
 
 // Command-line-only content tools: LSUM (line length), DSUM (area),

@@ -4,8 +4,6 @@ using ACadSharp.IO;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Rx;
-using Dalmerix.Tapp;
 
 namespace Dalmerix.Studio;
 

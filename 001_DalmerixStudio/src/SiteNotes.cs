@@ -7,7 +7,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables.Collections;
 using CSMath;
-using Dalmerix.Cad;
 using SkiaSharp;
 
 namespace Dalmerix.Studio;

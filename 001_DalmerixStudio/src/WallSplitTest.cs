@@ -8,10 +8,6 @@ using Avalonia.Platform.Storage;
 using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
-using Dalmerix.Core;
-using Dalmerix.Core.Cad;
-using Dalmerix.Core.Docs;
-using Dalmerix.Core.Scripting;
 using Types = ACadSharp.Types;
 
 /// <summary>

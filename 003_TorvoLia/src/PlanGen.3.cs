@@ -1,4 +1,3 @@
-using Dalmerix.Core.Corss;
 
 namespace TorvoLia;
 

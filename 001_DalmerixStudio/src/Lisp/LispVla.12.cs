@@ -11,7 +11,6 @@ using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using CSMath;
-using Dalmerix.Lib;
 
 namespace Dalmerix.Studio.Lisp
 {

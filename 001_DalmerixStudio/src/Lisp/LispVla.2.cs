@@ -8,8 +8,6 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Dalmerix.Core.Cad;
-using Dalmerix.Studio.Cad;
 
 namespace Dalmerix.Studio.Lisp;
 

@@ -24,7 +24,6 @@ public static partial class Furnish
     public static bool Importing;
     const double DoorClear = 600d;
     static List<FurnCat.Row> tplOf;
-    const double RG = 50;
 
     [ThreadStatic] static bool[] ubase;
     [ThreadStatic] static bool[] ubad;
