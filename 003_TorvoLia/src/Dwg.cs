@@ -482,7 +482,7 @@ namespace TorvoLia
             T(x, y, name, BubTxt, 'c', 'm', 0, "TEXT");
         }
         // tên hình (đậm, cỡ 5) + gạch dưới + dòng phụ (tỉ lệ) nếu có
-        public void Title(double x, double y, string a, string b)
+        public void Title(double x, double y, string a, string b = null)
         {
             T(x, y, a, 5, 'c', 'b', 0, "TEXT", true);
             // The underline width is estimated at 2.75 units per character of the bold title.
