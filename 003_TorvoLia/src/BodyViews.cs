@@ -142,7 +142,7 @@ public static class BodyViews
             // The index is clamped at 0 so a top zone holding a single tie can still be tagged.
             if (tb2.Count > 0) d.StirrupTag(xt, tb2, tb2[Math.Max(0, tb2.Count / 2 - 1)], ax, stR.Mk, sh + "a" + I(p["s1"]));
             // chú thích thép dọc
-            var tm = r.BarOf(k == 0 ? "m" : "m" + k), tms = r.BarOf((k == 0 ? "m" : "m" + k) + "s");
+            Bar tm = r.BarOf(k == 0 ? "m" : "m" + k), tms = r.BarOf((k == 0 ? "m" : "m" + k) + "s");
             if (tms == null) d.BarsTag(new[] { -xt0, xt0 }, y + z + (Htt - 2 * z) * 0.18, ax, tm.Mk, tm.Lab);
             else
             {
@@ -402,6 +402,13 @@ public static class BodyViews
     /// <summary>
     /// With no candidates, the wanted value itself is returned.
     /// </summary>
+    /// <summary>Các mốc của chuỗi kích thước: tăng dần, bỏ mốc cách mốc trước dưới 0,5.</summary>
+    public static double[] Uniq(this IEnumerable<double> xs)
+    {
+        var o = new List<double>();
+        foreach (var x in xs.OrderBy(v => v)) if (o.Count == 0 || x - o[o.Count - 1] >= 0.5) o.Add(x);
+        return o.ToArray();
+    }
     static double Near(IEnumerable<double> xs, double want) => xs.OrderBy(x => Math.Abs(x - want)).DefaultIfEmpty(want).First();
     // khoảng hạ thêm cho kích thước tổng khi chuỗi có đoạn ngắn
     static double Row2(IList<double> ch, double S)

@@ -37,7 +37,7 @@ namespace TorvoLia
         { Es.Add(new E { T = 'D', X1 = x, Y1 = y, R = r, Ly = ly }); }
         public void Bar(double x, double y, double d)
         { D(x, y, Math.Max(d / 2, 0.55 * S), "THEP"); }
-        public void T(double x, double y, string s, double h, char ha = 'l', char va = 'b', double rot = 0, string ly = "TEXT", bool b = false)
+        public void T(double x, double y, string s, double h = 2.5, char ha = 'l', char va = 'b', double rot = 0, string ly = "TEXT", bool b = false)
         { Es.Add(new E { T = 'T', X1 = x, Y1 = y, S = s, H = h * S, Ha = ha, Va = va, Rot = rot, Ly = ly, Bold = b }); }
 
         // ---------- tô vật liệu (hatch) ----------
@@ -453,7 +453,7 @@ namespace TorvoLia
             P(new List<double[]> { new[] { x1 - S, y }, new[] { m - h, y }, new[] { m - h / 2, y + h }, new[] { m + h / 2, y - h }, new[] { m + h, y }, new[] { x2 + S, y } }, false, "BT");
         }
         // dấu mặt cắt: vạch dài 5 trên lớp CAT + tên mặt cắt đậm
-        public void SecMark(double x, double y, double dx, double dy, string lab, double vx, double vy)
+        public void SecMark(double x, double y, double dx, double dy, string lab, double vx = 0, double vy = 0)
         {
             L(x, y, x + dx * 5 * S, y + dy * 5 * S, "CAT");
             T(x + dx * 2.5 * S + vx * 3.5 * S, y + dy * 2.5 * S + vy * 3.5 * S, lab, 5, 'c', 'm', 0, "TEXT", true);

@@ -91,3 +91,12 @@ public class PgEType : MbMore
   /// </summary>
   public PgEType Clone() => (PgEType)MemberwiseClone();
 }
+
+/// <summary>Thư viện của file bố trí: các loại phần tử và vật liệu dùng chung.</summary>
+public class PgLib : MbMore, IMbEmpty
+{
+  public List<PgEType> Types = new();
+  public List<PgMat> Mats = new();
+  public bool IsEmpty => Types.Count == 0 && Mats.Count == 0;
+  public PgLib Clone() => new PgLib { Types = Types.Select(t => t.Clone()).ToList(), Mats = Mats.Select(m => m.Clone()).ToList() };
+}

@@ -116,6 +116,15 @@ public static partial class PlanGen
         return m == null ? FreeOpenDefSill(kind) : m.Window ? m.Sill : 0;
     }
 
+    // Mặc định theo loại khi không chọn mẫu: như mẫu thư viện cùng loại (gỗ 2200, nhôm kính 2400,
+    // cuốn 3000; cửa sổ 1400 bậu 900, cửa sổ WC lá sách 600 bậu 1500).
+    public static double FreeOpenDefH(string kind) => kind switch
+    {
+        "CUON" => 3000, "SO" => 1400, "SOWC" => 600, "CUACHINH" or "CUABC" or "CUASAU" => 2400, _ => 2200
+    };
+
+    public static double FreeOpenDefSill(string kind) => kind == "SO" ? 900 : kind == "SOWC" ? 1500 : 0;
+
     public static string FreeOpenName(string kind) => kind switch
     {
         "CUA" => "Cửa đi 1 cánh", "CUA2" => "Cửa đi 2 cánh", "CUAWC" => "Cửa WC",

@@ -253,8 +253,8 @@ public static partial class PlanGen
     /// <summary>
     /// A cell of a band: kind, width and minimum width; U and E are set by CU and CE.
     /// </summary>
-    class Cs { public string K; public double W, Min; public bool U, E; public Cs(string k, double w, double min) { K = k; W = w; Min = min; } }
-    class Band
+    internal class Cs { public string K; public double W, Min; public bool U, E; public Cs(string k, double w, double min) { K = k; W = w; Min = min; } }
+    internal class Band
     {
         public string Id; public double Min, Tgt, Max; public bool Out;
         public List<Cs> Cells = new(); public double Wt = 1;
@@ -262,7 +262,7 @@ public static partial class PlanGen
         /// <summary>
         /// C, CU and CE return the band so cells can be chained in one expression.
         /// </summary>
-        public Band C(string k, double w, double min) { Cells.Add(new Cs(k, w, min)); return this; }
+        public Band C(string k, double w = -1, double min = 0) { Cells.Add(new Cs(k, w, min)); return this; }
         public Band CU(string k, double w, double min) { var c = new Cs(k, w, min); c.U = true; Cells.Add(c); return this; }
         public Band CE(string k, double w, double min) { var c = new Cs(k, w, min); c.E = true; Cells.Add(c); return this; }
     }
@@ -331,4 +331,38 @@ public static partial class PlanGen
         public bool E;
         public TyB( string k, double x0, double y0, double x1, double y1, string n, bool e ) { K = k; X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; N = n; this.E = e; }
     }
+
+    /// <summary>Số liệu chung của một lô khi tạo phương án theo mẫu (Typo): lô, tường, lõi thang,
+    /// WC cạnh thang; Why khác null là lý do không dựng được.</summary>
+    class TyG
+    {
+        public PgOpt O;
+        public string Why;
+        public double W, D, To, Ti, Hw, N;        // lô, tường ngoài/trong, nửa tường trong, lọt lòng
+        public double YF, YR;                     // mép xây dựng trước / sau
+        public double H;                          // tầng cao nhất (dựng thang)
+        public double[] Hs;                       // chiều cao từng tầng
+        public bool Lift, Und;
+        public double Lw, LW, Cx, Sx, Wx, Bd, Bd1; // sảnh, hố thang máy, mép lõi, dải bên, mép WC, sâu WC
+        public double Sd, SW, SB, SLand;          // sâu lõi, vế, bậc, chiếu nghỉ
+        public int Turn, K180;
+    }
+
+    /// <summary>Khoảng dưới thang: WC và kho [x0, y0, x1, y1], phía đặt, chuỗi mô tả cho lõi.</summary>
+    class TyU
+    {
+        public bool Front, AtX0;
+        public double[] Wc, Kho;
+        public string Spec;
+    }
+
+    /// <summary>Ứng viên vị trí lõi: cs = mép trước lõi, Gt = bề rộng giếng trời, các tầng đã xếp.</summary>
+    class TyCand
+    {
+        public double Cs, Gt, Cost;
+        public bool Und;
+        public List<List<TyB>> Floors;
+    }
+
+    static class StairKind { public const int IRun = 0, IRunTurn = 1, Uturn = 3; }   // PgStair.Kind: thẳng · thẳng có chiếu nghỉ · chữ U
 }

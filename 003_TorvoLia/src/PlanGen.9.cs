@@ -313,7 +313,7 @@ namespace TorvoLia {
                 plan.Notes.AddRange(PlanGen.CheckStack(plan));
             }
             plan.Summary = "Tự bố trí — " + PlanGen.TplName(v.Tpl) + (v.Tpl == "C" && e.O.Lift ? (v.LiftX ? " + thang máy, có ô phòng cạnh" : " + thang máy sát tường") : "") + (v.Mirror ? " (thang bên phải)" : " (thang bên trái)");
-            plan.Src = new() { V = v, Yc = e.Yc, O = o };
+            plan.Src = new PlanGen.PlanSrc { V = v, Yc = e.Yc, O = o };
             return plan;
         }
 

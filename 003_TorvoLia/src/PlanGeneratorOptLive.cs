@@ -205,6 +205,7 @@ namespace TorvoLia
         public double Extra;                    // khoang mong them (BH gan vach cua so: mep trong la mep cua)
         public bool Ext;                        // phong lo mat ngoai
         public List<PgFurn> Furn;
+        public int Type;                        // 1 = sảnh / hiên trước cửa (bậc tam cấp bám theo)
         public double NetW { get { return NX1 - NX0; } }
         public double NetD { get { return NY1 - NY0; } }
         /// <summary>
@@ -247,6 +248,7 @@ namespace TorvoLia
         public string RoomA, RoomB;
         public PgCell CA, CB;
         public object Tag;          // nguoi goi tu gan (cho thong minh)
+        public double Ground;       // cốt nền ngoài cửa so với sàn (mm, âm = thấp hơn)
         /// <summary>
         /// This is a shallow copy, so CA, CB and Tag stay shared with the original.
         /// </summary>
@@ -315,5 +317,38 @@ namespace TorvoLia
         public bool Villa;
         public double[] Bay;
         internal object Src;
+    }
+
+    /// <summary>Phương án đang sửa tay: mẫu lõi (Tpl, gương), vị trí lõi Yc và chiều dài lõi,
+    /// thông số gốc O0 / đã chỉnh O, biến thể V (PlanGen.Variant) và các tầng.</summary>
+    public class PgEdit
+    {
+        public string Tpl, Name, CoreKey;
+        public bool Mirror;
+        public object V;
+        public PgOpt O, O0;
+        public double Yc, CoreLen, StairW, StairL;
+        public List<PgEditFloor> Floors = new List<PgEditFloor>();
+    }
+
+    /// <summary>Một tầng của phương án sửa tay: các mô-đun trước / sau lõi, dải lõi và các ô lõi
+    /// người dùng đã đổi ("hàng:ô" → loại).</summary>
+    public class PgEditFloor
+    {
+        public List<PgMod> Front = new List<PgMod>(), Rear = new List<PgMod>();
+        internal List<PlanGen.Band> Core = new List<PlanGen.Band>();
+        public Dictionary<string, string> CoreSet = new Dictionary<string, string>();
+        public PgEditFloor Clone() => new PgEditFloor { Front = Front.Select(m => m.Clone()).ToList(), Rear = Rear.Select(m => m.Clone()).ToList(),
+            Core = new List<PlanGen.Band>(Core), CoreSet = new Dictionary<string, string>(CoreSet) };
+    }
+
+    /// <summary>Mô-đun phòng của một dải: mã U, chiều sâu ép (0 = tự do), đồ đạc đặt trong đó.</summary>
+    public class PgMod
+    {
+        public string U;
+        public double Depth;
+        public List<PgFurn> Furn = new List<PgFurn>();
+        public PgMod(string u) { U = u; }
+        public PgMod Clone() => new PgMod(U) { Depth = Depth, Furn = Furn.Select(f => f.Clone()).ToList() };
     }
 }

@@ -1230,7 +1230,7 @@ public static class StairShop {
     var d = new Dwg(S);
     double B = k.G.W, t = k.t, a = k.a;
     d.R(-B/2,0,B/2,t,"BT");                                 // bề dày bản = t
-    var bLb=At(r,"f1b"),bLn=At(r,"f1p"),bLl=At(r,"f1l"),bLq=At(r,"f1q");
+    Bar bLb=At(r,"f1b"),bLn=At(r,"f1p"),bLl=At(r,"f1l"),bLq=At(r,"f1q");
     var xsB=new List<double>();for(double x=-B/2+a+k.d1/2; x<=B/2-a-k.d1/2+1; x+=k.s1)xsB.Add(x);
     double yb=a+k.d1/2;foreach(var x in xsB)d.Bar(x,yb,k.d1);                 // thép lớp dưới, bước s1
     double yLn=yb+k.d1/2+k.dp/2;d.L(-B/2+a,yLn,B/2-a,yLn,"THEP");           // thép phân bố lớp dưới

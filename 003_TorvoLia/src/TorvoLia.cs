@@ -16,7 +16,7 @@ namespace TorvoLia
         public double[] OV;         // giá trị sổ xuống (null = tự do)
         public string[] OL;         // nhãn theo giá trị
         public Fld(string k, string l, string u, string t) { K = k; L = l; U = u; T = t; }
-        public Fld Opt(double[] v, string[] l) { OV = v; OL = l; return this; }
+        public Fld Opt(double[] v, params string[] l) { OV = v; OL = l; return this; }
     }
 
     // Một nhóm thông số trong form
