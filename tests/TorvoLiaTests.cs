@@ -21,4 +21,33 @@ public class TorvoLiaTests
         var big = new List<SheetBox> { Box("C", 250, 150), Box("D", 250, 150) };
         Assert.Equal(2, SheetPacker.Pack(big, Paper.Of("A3"), new List<string>()).Count);
     }
+
+    [Fact]
+    public void Quantity_workbook_round_trips_with_formulas_and_appends_below_old_rows()
+    {
+        // One item on one storey: a 2 × 1.5 × 0.5 footing counted twice (3 m³) plus a lump 1.2 m³.
+        var it = new KtXlsx.Item { Storey = "Tầng 1", Title = "Bê tông móng", Unit = "m3" };
+        it.Lines.Add(new KtXlsx.Line { Name = "M1", D = 2, R = 1.5, C = 0.5, K = 2 });
+        it.Lines.Add(new KtXlsx.Line { Name = "Giằng", Kl = 1.2 });
+        it.Sum = it.Lines.Sum(KtXlsx.Value);
+        var path = Path.Combine(Path.GetTempPath(), "kl-" + Guid.NewGuid() + ".xlsx");
+        try
+        {
+            Xlsx.Save(path, null, KtXlsx.Build(new List<KtXlsx.Item> { it }, "", "", "Nhà A", null));
+            var old = XOld.Read(path);
+            // Rows 1–4 are title, meta, blank and header; row 5 the storey, row 6 the item, 7–8 its lines.
+            var det = old.Sheets["KL chi tiết"];
+            Assert.Contains("<f>SUM(H7:H8)</f><v>4.2</v>", det.RowsXml);
+            Assert.Contains("<f>PRODUCT(D7:F7)</f><v>1.5</v>", det.RowsXml);
+            Assert.Contains("<f>C7*G7</f><v>3</v>", det.RowsXml);
+            Assert.Equal(11, det.Last);
+            Assert.Contains("SUMIF(&apos;KL chi tiết&apos;!J1:J11,&quot;KT01&quot;,&apos;KL chi tiết&apos;!H1:H11)".Replace("&apos;", "'"), old.Sheets["Tổng hợp"].RowsXml);
+            // Updating the same file puts the new export two rows below the old content.
+            Xlsx.Save(path, old, KtXlsx.Build(new List<KtXlsx.Item> { it }, "", "", "Nhà A", old));
+            var again = XOld.Read(path);
+            Assert.Equal(11 + 2 + 11, again.Sheets["KL chi tiết"].Last);
+            Assert.Contains("<f>SUM(H20:H21)</f>", again.Sheets["KL chi tiết"].RowsXml);
+        }
+        finally { File.Delete(path); }
+    }
 }
