@@ -50,4 +50,18 @@ public class TorvoLiaTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void Plumbing_hangs_the_water_heater_on_the_wall_behind_the_shower()
+    {
+        // A 2 × 2 m WC with a shower backing onto the top wall: its back point (500, 1800) snaps to
+        // the wall at (500, 2000); the heater's cold-water point sits 100 mm inside, at (500, 1900).
+        var room = new DnRoom { Kind = "WC", Poly = new List<DnPt> { new(0, 0), new(2000, 0), new(2000, 2000), new(0, 2000) }, X1 = 2000, Y1 = 2000 };
+        var f = new DnFloor { Rooms = { room }, Items = { new DnItem { Type = "SEN", C = new DnPt(500, 1500), Room = 0 } }, X1 = 2000, Y1 = 2000 };
+        var r = DnPlumb.Build(new List<DnFloor> { f }, new DnOpt(), null);
+        Assert.True(r.HeaterOf.ContainsKey("0:0"));
+        var bnl = Assert.Single(r.Marks, m => m.Note == "BNL");
+        Assert.Equal(500, bnl.P.X, 6);
+        Assert.Equal(1900, bnl.P.Y, 6);
+    }
 }
