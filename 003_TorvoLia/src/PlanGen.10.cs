@@ -316,6 +316,50 @@ public static partial class PlanGen
         return a1 > a0;
     }
 
+    /// <summary>Kẹp cửa (tâm X, Y) vào khoảng thông thuỷ của tường chủ trên tầng đã dựng: hẹp lại
+    /// nếu rộng hơn khoảng đó, dời tâm để cả cánh nằm trong; không thấy tường chủ thì để nguyên.</summary>
+    public static void FreeOpenFit(PgFloor fl, PgFreeOpen q)
+    {
+        if (!FreeOpenSpan(fl, new PgOpen { X = q.X, Y = q.Y, AlongX = q.AlongX, Width = q.Width }, out double a0, out double a1)) return;
+        double w = Math.Min(q.Width, a1 - a0), c = Math.Max(a0 + w / 2, Math.Min(a1 - w / 2, q.AlongX ? q.X : q.Y));
+        q.Width = w;
+        if (q.AlongX) q.X = c; else q.Y = c;
+    }
+
+    /// <summary>Cửa riêng cho từng phòng kín (mọi hộp không phải thang, thang máy, ô thông / lộ thiên
+    /// hay ô gộp sinh hoạt) chưa có cửa trên cạnh: đặt giữa đoạn cạnh chung dài nhất với ô sinh hoạt
+    /// kề bên (WC riêng thì với phòng ngủ), mở vào phòng. Chỉ chạy khi DoorVer còn 0 và bỏ qua tầng
+    /// tự thiết kế; trả số cửa đã đặt.</summary>
+    public static int FreeOwnDoors(PgFree f)
+    {
+        if (f.DoorVer >= 1) return 0;
+        int n = 0;
+        foreach (var ff in f.Floors.Where(x => !x.NoAuto))
+            foreach (var rm in ff.Boxes.Where(b => !b.IsStair && b.Kind != "TM" && b.Kind != "TRONG" && !FreeMergeKinds.Contains(b.Kind) && !OpenSky(b.Kind)).ToList())
+            {
+                if (ff.Opens.Any(q => !q.Kind.StartsWith("SO") && (q.AlongX
+                    ? (Math.Abs(q.Y - rm.Y0) < 150 || Math.Abs(q.Y - rm.Y1) < 150) && q.X > rm.X0 && q.X < rm.X1
+                    : (Math.Abs(q.X - rm.X0) < 150 || Math.Abs(q.X - rm.X1) < 150) && q.Y > rm.Y0 && q.Y < rm.Y1))) continue;
+                bool wc = rm.Kind == "WC" || rm.Kind == "WCR";
+                double w = wc ? 700 : 800;
+                PgFreeOpen best = null; double bl = 0;
+                foreach (var h in ff.Boxes.Where(b => b != rm && !b.IsStair && (rm.Kind == "WCR" ? b.Kind == "PN" : b.Kind is "HALL" or "COR" or "SHC" or "KHACH" or "ANBEP" or "AN" or "BEP")))
+                {
+                    // Cạnh chung dọc (hai hộp kề theo X) hoặc ngang (kề theo Y), đủ chỗ cho cánh và 2 × 100 khuôn.
+                    bool side = Math.Abs(h.X1 - rm.X0) < 1 || Math.Abs(h.X0 - rm.X1) < 1, top = Math.Abs(h.Y1 - rm.Y0) < 1 || Math.Abs(h.Y0 - rm.Y1) < 1;
+                    double a0 = side ? Math.Max(h.Y0, rm.Y0) : Math.Max(h.X0, rm.X0), a1 = side ? Math.Min(h.Y1, rm.Y1) : Math.Min(h.X1, rm.X1);
+                    if (!(side || top) || a1 - a0 < w + 200 || a1 - a0 <= bl) continue;
+                    bl = a1 - a0;
+                    best = side
+                        ? new PgFreeOpen { Kind = wc ? "CUAWC" : "CUA", AlongX = false, X = Math.Abs(h.X1 - rm.X0) < 1 ? rm.X0 : rm.X1, Y = (a0 + a1) / 2, Width = w, Into = Math.Abs(h.X1 - rm.X0) < 1 ? 1 : -1, Hinge = 1 }
+                        : new PgFreeOpen { Kind = wc ? "CUAWC" : "CUA", AlongX = true, X = (a0 + a1) / 2, Y = Math.Abs(h.Y1 - rm.Y0) < 1 ? rm.Y0 : rm.Y1, Width = w, Into = Math.Abs(h.Y1 - rm.Y0) < 1 ? 1 : -1, Hinge = 1 };
+                }
+                if (best != null) { ff.Opens.Add(best); n++; }
+            }
+        f.DoorVer = 1;
+        return n;
+    }
+
     public static PgWall FreeWallAt(PgFloor fl, double x, double y, double tol,
         out double cx, out double cy)
     {

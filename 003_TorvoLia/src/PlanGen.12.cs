@@ -346,7 +346,7 @@ public static partial class PlanGen
             // is never removed.
             if (bo == null && bottom && rooms.Count(x => x == "WC") > 1) bo = "WC";
             if (bo == null) break;
-            rooms.Remove(bo); naThu.Add(VnName(VKind(bo)));
+            rooms.Remove(bo); naThu.Add(VnName(UMain(bo)));
             arrs = VArrange(o, g, L, rooms, bottom);
         }
         if (best != null && naThu.Count > 0) best.Notes.Insert(0, "Phần xây không đủ cho chương trình tầng — đã bớt " + string.Join(", ", naThu));
