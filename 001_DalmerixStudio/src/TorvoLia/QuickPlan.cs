@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.Layout;
-using Geo;
 using SkiaSharp;
 
 namespace TorvoLia
