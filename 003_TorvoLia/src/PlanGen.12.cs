@@ -271,6 +271,41 @@ public static partial class PlanGen
         return outp.OrderBy(Flat).Take(Math.Max(2, o.Max)).ToList();
     }
 
+    /// Loại ô của một mã phòng biệt thự: phòng khách phần hai là phòng khách, còn lại như mô-đun (PNE → PN).
+    private static string VKind(string k) => k == "KHACH2" ? "KHACH" : UMain(k);
+
+    /// Bề ngang một phòng dọc dải biệt thự: tối thiểu / tối đa (mm) và có cố định không (WC, giặt,
+    /// kho lấy đúng tối đa). Tối thiểu như chiều sâu tối thiểu của phòng cùng loại ở nhà phố
+    /// (SideBand), WC rộng VWcr.
+    private static void VSize(string k, out double mn, out double mx, out bool fix)
+    {
+        fix = k is "WC" or "GIAT" or "KHO";
+        (mn, mx) = k switch
+        {
+            "WC" => (1500, VWcr), "GIAT" => (1500, 1800), "KHO" => (1200, 1800),
+            "PN" => (3000, 4500), "PNE" => (3000, 5000), "THO" => (2400, 4000), "SHC" => (3000, 5000),
+            "KHACH" => (3600, 6000), "KHACH2" => (3000, 5000), "ANBEP" => (3000, 5000), "AN" => (2700, 4000), "BEP" => (2000, 3300),
+            "HALL" => (1200, 3000), _ => (1200, 4000)
+        };
+    }
+
+    /// Một biến thể biệt thự trên lưới g: mọi tầng xếp được thì điểm là tổng điểm các tầng, một tầng
+    /// không xếp được thì bỏ cả lưới (null).
+    private static PgPlan GenerateVillaVariant(PgOpt o, VGrid g, string[] porch)
+    {
+        var p = new PgPlan { W = o.W, D = o.D };
+        for (int i = 0; i < o.Levels.Count; i++)
+        {
+            var f = VFloor(o, g, i, porch);
+            if (f == null) return null;
+            p.Floors.Add(f); p.Score += f.Score;
+        }
+        return p;
+    }
+
+    /// Điểm phạt của cả phương án (thấp hơn là tốt hơn).
+    private static double Flat(PgPlan p) => p.Score;
+
     /// Diện tích (m²) một tầng cần cho chương trình phòng của nó.
     private static double VNeed(PgLevel L, bool bottom)
     {
@@ -346,7 +381,7 @@ public static partial class PlanGen
             // is never removed.
             if (bo == null && bottom && rooms.Count(x => x == "WC") > 1) bo = "WC";
             if (bo == null) break;
-            rooms.Remove(bo); naThu.Add(VnName(UMain(bo)));
+            rooms.Remove(bo); naThu.Add(VnName(VKind(bo)));
             arrs = VArrange(o, g, L, rooms, bottom);
         }
         if (best != null && naThu.Count > 0) best.Notes.Insert(0, "Phần xây không đủ cho chương trình tầng — đã bớt " + string.Join(", ", naThu));

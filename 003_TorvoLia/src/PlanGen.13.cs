@@ -156,7 +156,7 @@ namespace TorvoLia
             void rect(string k, double x0, double y0, double x1, double y1)
             {
                 if (x1 - x0 < 1 || y1 - y0 < 1) return;
-                var z = new PgCell(UMain(k), x0, y0, x1, y1);
+                var z = new PgCell(VKind(k), x0, y0, x1, y1);
                 if (k == "THONG" || k == "SAN" || k == "SANSAU" || k == "HIEN" || k == "BAL" || k == "STHUONG") z.Air = true;
                 f.Cells.Add(z);
             }
@@ -242,7 +242,7 @@ namespace TorvoLia
         {
             Func<string, double, double, double, double, PgCell> add = (kk, a0, b0, a1, b1) =>
             {
-                var z = new PgCell(UMain(kk), a0, b0, a1, b1);
+                var z = new PgCell(VKind(kk), a0, b0, a1, b1);
                 if (kk == "STHUONG") z.Air = true;
                 f.Cells.Add(z);
                 return z;
