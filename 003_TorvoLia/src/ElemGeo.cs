@@ -969,3 +969,45 @@ public static class ElemGeo
     }
 }
 }
+
+/// <summary>Đường tường: các điểm P, mép phải R / trái L (góc vát), độ lệch hai mặt A0 / A1 so với
+/// đường vẽ; Segs là số cạnh (kín thì thêm cạnh khép).</summary>
+public class WallPath
+{
+    public List<double[]> P = new(), R = new(), L = new();
+    public bool Closed;
+    public double A0, A1;
+    public int Segs => Closed ? P.Count : Math.Max(0, P.Count - 1);
+}
+
+/// <summary>Khối của một tầng phần tử tự do: khối đặc, cửa trên tường, lan can, cấu kiện có mô hình,
+/// mái, phòng.</summary>
+public class ElemOut
+{
+    public List<ElemSolid> Solids = new();
+    public List<ElemOpenOut> Opens = new();
+    public List<ElemRailOut> Rails = new();
+    public List<ElemCompOut> Comps = new();
+    public List<ElemRoofOut> Roofs = new();
+    public List<ElemRoomOut> Rooms = new();
+}
+/// <summary>Khối lăng trụ đứng: vành Ring (có thể có lỗ) từ Z0 tới Z1.</summary>
+public class ElemSolid
+{
+    public int Id; public string Kind, Mat; public double Z0, Z1;
+    public List<double[]> Ring;
+    public List<List<double[]>> Holes = new();
+}
+public class ElemOpenOut { public int Id, Host; public PgOpen Q; public double Ang; }
+public class ElemRailOut { public int Id; public string Style, Mat; public double Z0, Z1, T; public List<double[]> Pts = new(); }
+public class ElemCompOut { public int Id; public PgComp C; public double X, Y, Z, Ang, SX, SY, SZ; }
+public class ElemRoofOut { public int Id, Kind; public bool Gable; public double Pitch, Over, FallX, FallY, Z; public List<double[]> Poly, Eave; }
+public class ElemRoomOut { public int Id; public string Kind, Name; public double X, Y, Area; public List<double[]> Poly; }
+
+/// <summary>Tra thư viện của file bố trí theo mã: loại phần tử, cấu kiện, vật liệu; không có thì null.</summary>
+public static class ElemLib
+{
+    public static PgEType Type(PgFree e, string id) => string.IsNullOrEmpty(id) ? null : e?.Lib?.Types.FirstOrDefault(t => t.Id == id);
+    public static PgComp Comp(PgFree e, string id) => string.IsNullOrEmpty(id) ? null : e?.Lib?.Comps.FirstOrDefault(c => c.Id == id);
+    public static PgMat Mat(PgFree e, string id) => string.IsNullOrEmpty(id) ? null : e?.Lib?.Mats.FirstOrDefault(m => m.Id == id);
+}

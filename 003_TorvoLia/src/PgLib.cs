@@ -97,6 +97,16 @@ public class PgLib : MbMore, IMbEmpty
 {
   public List<PgEType> Types = new();
   public List<PgMat> Mats = new();
-  public bool IsEmpty => Types.Count == 0 && Mats.Count == 0;
-  public PgLib Clone() => new PgLib { Types = Types.Select(t => t.Clone()).ToList(), Mats = Mats.Select(m => m.Clone()).ToList() };
+  public List<PgComp> Comps = new();
+  public bool IsEmpty => Types.Count == 0 && Mats.Count == 0 && Comps.Count == 0;
+  public PgLib Clone() => new PgLib { Types = Types.Select(t => t.Clone()).ToList(), Mats = Mats.Select(m => m.Clone()).ToList(), Comps = Comps.Select(c => c.Clone()).ToList() };
+}
+
+/// <summary>Cấu kiện thư viện: kích thước bao, mô hình 3D (Glb, tỉ lệ) và các phần tử con (toạ độ cục bộ).</summary>
+public class PgComp : MbMore
+{
+  public string Id, Name, Glb;
+  public double W, D, H, GlbScale = 1;
+  public List<PgElem> Elems = new();
+  public PgComp Clone() { var c = (PgComp)MemberwiseClone(); c.Elems = (Elems ?? new()).Select(x => x.Clone()).ToList(); return c; }
 }
