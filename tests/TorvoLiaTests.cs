@@ -23,6 +23,25 @@ public class TorvoLiaTests
     }
 
     [Fact]
+    public void Pack_folds_a_table_taller_than_the_sheet_and_repeats_its_header()
+    {
+        // A 200 × 400 mm table (rows every 10 mm, header row 400–390). The tallest slot wide enough
+        // is the 287 mm strip beside the title box, 279 mm after the gap, so the first piece runs
+        // down to the lowest row line it can reach: 130 (the cut keeps 0.6 + 2 mm above it, 127.4).
+        // The rest, rows 130–0, goes on a second sheet with the header moved down by 390 − 130.
+        var t = Box("BẢNG THỐNG KÊ", 200, 400);
+        t.HLines = Enumerable.Range(0, 41).Select(i => new double[] { 400 - 10 * i, 0, 200 }).ToList();
+        var warn = new List<string>();
+        var sheets = SheetPacker.Pack(new List<SheetBox> { t }, Paper.Of("A3"), warn);
+        Assert.Equal(2, sheets.Count);
+        var pieces = sheets.SelectMany(s => s.Boxes).ToList();
+        Assert.All(pieces, p => Assert.Same(t, p.Whole));
+        Assert.Equal(127.4, pieces[0].Y0, 6);
+        Assert.Equal(-260, pieces[1].Parts[1][5], 6);
+        Assert.Contains(warn, w => w.StartsWith("BẢNG THỐNG KÊ: cao hơn khổ giấy"));
+    }
+
+    [Fact]
     public void Quantity_workbook_round_trips_with_formulas_and_appends_below_old_rows()
     {
         // One item on one storey: a 2 × 1.5 × 0.5 footing counted twice (3 m³) plus a lump 1.2 m³.
