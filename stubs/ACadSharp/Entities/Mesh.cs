@@ -1,0 +1,8 @@
+// Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
+// program's calls, doing the real work.
+namespace ACadSharp.Entities
+{
+	public partial class Mesh : Entity
+	{
+	}
+}
