@@ -5,10 +5,55 @@ namespace ACadSharp
 	/// <summary>Any object of a drawing database: it has a handle, an owner and a document.</summary>
 	public abstract partial class CadObject
 	{
+		/// <summary>The object's handle; 0 until a document takes it (or kept if still free there).</summary>
 		public ulong Handle { get; internal set; }
 
 		public CadObject Owner { get; internal set; }
 
 		public CadDocument Document { get; internal set; }
+
+		public virtual ObjectType ObjectType => ObjectType.UNLISTED;
+
+		/// <summary>The DXF name of the object, e.g. LINE.</summary>
+		public virtual string ObjectName => GetType().Name.ToUpperInvariant();
+
+		/// <summary>The DXF subclass marker of the object's last class, e.g. AcDbLine.</summary>
+		public virtual string SubclassMarker => "AcDb" + GetType().Name;
+
+		readonly List<CadObject> _reactors = new List<CadObject>();
+
+		/// <summary>The objects that follow this one (an associative hatch on its boundary …).</summary>
+		public IEnumerable<CadObject> Reactors => _reactors;
+
+		public void AddReactor(CadObject reactor)
+		{
+			if (!_reactors.Contains(reactor)) _reactors.Add(reactor);
+		}
+
+		public bool RemoveReactor(CadObject reactor) => _reactors.Remove(reactor);
+
+		/// <summary>A detached copy: no handle, owner, document or reactors.</summary>
+		public virtual CadObject Clone()
+		{
+			var c = (CadObject)MemberwiseClone();
+			c.Handle = 0;
+			c.Owner = null;
+			c.Document = null;
+			typeof(CadObject).GetField(nameof(_reactors), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.SetValue(c, new List<CadObject>());
+			return c;
+		}
+
+		/// <summary>Called when the object joins a document; owners register what they hold here.</summary>
+		internal virtual void AssignDocument(CadDocument doc)
+		{
+			doc.RegisterCadObject(this);
+		}
+
+		/// <summary>Called when the object leaves its document.</summary>
+		internal virtual void UnassignDocument()
+		{
+			Document?.RemoveCadObject(this);
+		}
 	}
 }
