@@ -14,6 +14,8 @@ namespace ACadSharp.Entities
 
 		public AttributeType AttributeType { get; set; } = AttributeType.SingleLine;
 
+		public string Prompt { get; set; } = string.Empty;
+
 		/// <summary>The text of a multi-line attribute.</summary>
 		public MText MText { get; set; }
 
@@ -28,8 +30,6 @@ namespace ACadSharp.Entities
 	/// <summary>The tag, prompt and default value of an attribute in a block.</summary>
 	public partial class AttributeDefinition : AttributeBase
 	{
-		public string Prompt { get; set; } = string.Empty;
-
 		public override string ObjectName => "ATTDEF";
 	}
 

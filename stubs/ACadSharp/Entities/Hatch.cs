@@ -67,6 +67,9 @@ namespace ACadSharp.Entities
 		{
 			public BoundaryPathFlags Flags { get; set; }
 
+			/// <summary>Whether the path is one polyline edge rather than separate edges.</summary>
+			public bool IsPolyline => (Flags & BoundaryPathFlags.Polyline) != 0;
+
 			public List<Edge> Edges { get; private set; } = new List<Edge>();
 
 			/// <summary>The drawing objects the path was made from, for an associative hatch.</summary>

@@ -27,6 +27,7 @@ namespace ACadSharp.Entities
 	{
 		Default = 0,
 		ClosedPolylineOrClosedPolygonMeshInM = 1,
+		ClosedPolylineOrPolygonMeshInM = ClosedPolylineOrClosedPolygonMeshInM,
 		CurveFit = 2,
 		SplineFit = 4,
 		Polyline3D = 8,

@@ -1,8 +1,0 @@
-// Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
-// program's calls, doing the real work.
-namespace ACadSharp.Entities
-{
-	public partial class Solid3D : Entity
-	{
-	}
-}
