@@ -60,4 +60,8 @@ namespace ACadSharp.Objects
 	public partial class PdfUnderlayDefinition : CadObject { }
 
 	public partial class MLineStyle : CadObject { }
+
+	public partial class MultiLeaderStyle : CadObject { }
+
+	public abstract partial class AnnotScaleObjectContextData : CadObject { }
 }
