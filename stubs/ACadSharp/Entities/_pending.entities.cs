@@ -64,4 +64,11 @@ namespace ACadSharp.Objects
 	public partial class MultiLeaderStyle : CadObject { }
 
 	public abstract partial class AnnotScaleObjectContextData : CadObject { }
+
+	public partial class TableStyle : CadObject
+	{
+		public partial class CellStyle { }
+
+		public partial class ContentFormat { }
+	}
 }
