@@ -16,6 +16,14 @@ namespace ACadSharp.Entities
 
 		public double Thickness { get; set; }
 
+		public Circle() { }
+
+		public Circle(XYZ center, double radius)
+		{
+			Center = center;
+			Radius = radius;
+		}
+
 		public override string ObjectName => "CIRCLE";
 
 		public override BoundingBox GetBoundingBox() => Geometry.Box(Outline(0, 2 * Math.PI));

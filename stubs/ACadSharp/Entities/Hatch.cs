@@ -7,7 +7,7 @@ namespace ACadSharp.Entities
 	/// <summary>A filled area: boundary paths, a pattern or a solid fill, or a gradient.</summary>
 	public partial class Hatch : Entity
 	{
-		public List<BoundaryPath> Paths { get; private set; } = new List<BoundaryPath>();
+		public List<BoundaryPath> Paths { get; set; } = new List<BoundaryPath>();
 
 		public HatchPattern Pattern { get; set; } = HatchPattern.Solid;
 
@@ -74,6 +74,10 @@ namespace ACadSharp.Entities
 
 			/// <summary>The drawing objects the path was made from, for an associative hatch.</summary>
 			public List<Entity> Entities { get; set; } = new List<Entity>();
+
+			public BoundaryPath() { }
+
+			public BoundaryPath(IEnumerable<Edge> edges) { Edges.AddRange(edges); }
 
 			public BoundaryPath Clone()
 			{

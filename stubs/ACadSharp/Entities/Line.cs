@@ -15,6 +15,14 @@ namespace ACadSharp.Entities
 
 		public double Thickness { get; set; }
 
+		public Line() { }
+
+		public Line(XYZ startPoint, XYZ endPoint)
+		{
+			StartPoint = startPoint;
+			EndPoint = endPoint;
+		}
+
 		public override string ObjectName => "LINE";
 
 		public override BoundingBox GetBoundingBox() => Geometry.Box(new[] { StartPoint, EndPoint });

@@ -38,6 +38,10 @@ namespace ACadSharp.Entities
 		/// <summary>The clip outline, in pixel coordinates (column, row from the top).</summary>
 		public List<XY> ClipBoundaryVertices { get; set; } = new List<XY>();
 
+		public RasterImage() { }
+
+		public RasterImage(ImageDefinition definition) { Definition = definition; }
+
 		public override string ObjectName => "IMAGE";
 
 		/// <summary>The box of the picture's corners, or of the clip outline when clipping is on.</summary>

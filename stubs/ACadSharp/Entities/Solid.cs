@@ -19,6 +19,16 @@ namespace ACadSharp.Entities
 
 		public double Thickness { get; set; }
 
+		public Solid() { }
+
+		public Solid(XYZ firstCorner, XYZ secondCorner, XYZ thirdCorner, XYZ fourthCorner)
+		{
+			FirstCorner = firstCorner;
+			SecondCorner = secondCorner;
+			ThirdCorner = thirdCorner;
+			FourthCorner = fourthCorner;
+		}
+
 		public override string ObjectName => "SOLID";
 
 		public override BoundingBox GetBoundingBox() =>

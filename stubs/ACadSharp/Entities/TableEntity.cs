@@ -87,7 +87,7 @@ namespace ACadSharp.Entities
 
 			public List<CustomDataEntry> CustomDataCollection { get; } = new List<CustomDataEntry>();
 
-			public List<Cell> Cells { get; } = new List<Cell>();
+			public List<Cell> Cells { get; set; } = new List<Cell>();
 		}
 
 		/// <summary>One column: its name, width, style and overrides.</summary>
@@ -111,7 +111,7 @@ namespace ACadSharp.Entities
 		{
 			public CellType Type { get; set; } = CellType.Value;
 
-			public CellStateFlags StateFlags { get; set; }
+			public Table.CellStateFlags StateFlags { get; set; }
 
 			public string ToolTip { get; set; } = string.Empty;
 
@@ -180,7 +180,11 @@ namespace ACadSharp.Entities
 			public CadValue Value { get; } = new CadValue();
 		}
 	}
+}
 
+namespace ACadSharp.Entities.Table
+{
+	/// <summary>The lock and link state of a table cell.</summary>
 	[Flags]
 	public enum CellStateFlags
 	{
