@@ -97,6 +97,23 @@ namespace ACadSharp.Entities
 			return pts.Count > 0 ? Geometry.Box(pts) : new BoundingBox(InsertPoint, InsertPoint);
 		}
 
+		/// <summary>The attributes join the document with their insert, which owns them.</summary>
+		internal override void AssignDocument(CadDocument doc)
+		{
+			base.AssignDocument(doc);
+			foreach (var a in Attributes)
+			{
+				a.Owner = this;
+				a.AssignDocument(doc);
+			}
+		}
+
+		internal override void UnassignDocument()
+		{
+			foreach (var a in Attributes) a.UnassignDocument();
+			base.UnassignDocument();
+		}
+
 		public override CadObject Clone()
 		{
 			var c = (Insert)base.Clone();
