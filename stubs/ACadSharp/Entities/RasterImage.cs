@@ -7,13 +7,11 @@ using CSMath;
 namespace ACadSharp.Entities
 {
 	/// <summary>
-	/// A raster picture from an image file: <see cref="Size"/> pixels placed by the insertion point
-	/// (the lower left corner) and the vectors of one pixel along u and v, optionally clipped.
+	/// What images and wipeouts share: <see cref="Size"/> pixels placed by the insertion point (the
+	/// lower left corner) and the vectors of one pixel along u and v, optionally clipped.
 	/// </summary>
-	public partial class RasterImage : Entity
+	public abstract partial class CadWipeoutBase : Entity
 	{
-		public ImageDefinition Definition { get; set; }
-
 		public XYZ InsertPoint { get; set; }
 
 		/// <summary>One pixel along the image's width.</summary>
@@ -38,12 +36,6 @@ namespace ACadSharp.Entities
 		/// <summary>The clip outline, in pixel coordinates (column, row from the top).</summary>
 		public List<XY> ClipBoundaryVertices { get; set; } = new List<XY>();
 
-		public RasterImage() { }
-
-		public RasterImage(ImageDefinition definition) { Definition = definition; }
-
-		public override string ObjectName => "IMAGE";
-
 		/// <summary>The box of the picture's corners, or of the clip outline when clipping is on.</summary>
 		public override BoundingBox GetBoundingBox()
 		{
@@ -55,10 +47,22 @@ namespace ACadSharp.Entities
 
 		public override CadObject Clone()
 		{
-			var c = (RasterImage)base.Clone();
+			var c = (CadWipeoutBase)base.Clone();
 			c.ClipBoundaryVertices = new List<XY>(ClipBoundaryVertices);
 			return c;
 		}
+	}
+
+	/// <summary>A raster picture from an image file.</summary>
+	public partial class RasterImage : CadWipeoutBase
+	{
+		public ImageDefinition Definition { get; set; }
+
+		public RasterImage() { }
+
+		public RasterImage(ImageDefinition definition) { Definition = definition; }
+
+		public override string ObjectName => "IMAGE";
 	}
 
 	/// <summary>A blank area that hides what lies under it: an image with no picture, seen through its clip outline.</summary>
@@ -85,7 +89,7 @@ namespace ACadSharp.Entities.Image
 	internal static class Frame
 	{
 		/// <summary>The drawing point of pixel coordinates p (column, row from the top; whole numbers at pixel centres).</summary>
-		public static XYZ ToWorld(RasterImage image, XY p) =>
+		public static XYZ ToWorld(CadWipeoutBase image, XY p) =>
 			image.InsertPoint + image.UVector * (p.X + 0.5) + image.VVector * (image.Size.Y - p.Y - 0.5);
 	}
 }
