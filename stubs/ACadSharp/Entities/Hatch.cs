@@ -18,7 +18,7 @@ namespace ACadSharp.Entities
 
 		public double PatternScale { get; set; } = 1.0;
 
-		public bool IsSolid { get; set; }
+		public bool IsSolid { get; set; } = true;
 
 		/// <summary>A user-defined pattern drawn a second time at right angles.</summary>
 		public bool IsDouble { get; set; }
