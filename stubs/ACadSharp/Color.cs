@@ -30,11 +30,11 @@ namespace ACadSharp
 		/// <summary>The 0xRRGGBB value of a true colour; -1 for an index colour.</summary>
 		public int TrueColor => IsTrueColor ? _value & 0xFFFFFF : -1;
 
-		public byte R => Rgb()[0];
+		public byte R => GetRgb()[0];
 
-		public byte G => Rgb()[1];
+		public byte G => GetRgb()[1];
 
-		public byte B => Rgb()[2];
+		public byte B => GetRgb()[2];
 
 		public static Color FromTrueColor(uint rgb) => new Color((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 
@@ -57,9 +57,10 @@ namespace ACadSharp
 
 		public byte GetApproxIndex() => IsTrueColor ? ApproxIndex(R, G, B) : (byte)Math.Clamp((int)_value, 0, 255);
 
-		byte[] Rgb() => IsTrueColor
+		/// <summary>Red, green and blue: of the true colour, or from the index table (black for ByLayer/ByBlock).</summary>
+		public byte[] GetRgb() => IsTrueColor
 			? new[] { (byte)(_value >> 16), (byte)(_value >> 8), (byte)_value }
-			: _value is > 0 and < 256 ? IndexRgb[_value] : new byte[3];
+			: _value is > 0 and < 256 ? (byte[])IndexRgb[_value].Clone() : new byte[3];
 
 		static readonly byte[][] IndexRgb = BuildIndexTable();
 
