@@ -28,11 +28,11 @@ namespace ACadSharp.Entities
 
 		public override BoundingBox GetBoundingBox() => Geometry.Box(Outline(0, 2 * Math.PI));
 
-		/// <summary>Points that bound the part of the circle from angle a0 counter-clockwise to a1.</summary>
+		/// <summary>Points, in drawing coordinates, that bound the part of the circle from angle a0 counter-clockwise to a1.</summary>
 		protected IEnumerable<XYZ> Outline(double a0, double a1)
 		{
-			foreach (var p in Geometry.ArcExtremes(Radius, a0, a1))
-				yield return Geometry.ToWorld(Normal, new XYZ(Center.X + p.X, Center.Y + p.Y, Center.Z));
+			Geometry.Ocs(Normal, out var ax, out var ay);
+			return Geometry.CurveExtremes(Geometry.ToWorld(Normal, Center), ax * Radius, ay * Radius, a0, Geometry.Sweep(a0, a1));
 		}
 	}
 }

@@ -46,16 +46,9 @@ namespace ACadSharp.Entities
 		/// <summary>The box of the ends and of the points where the curve turns in x, y or z.</summary>
 		public override BoundingBox GetBoundingBox()
 		{
-			XYZ minor = XYZ.Cross(Normal.Normalize(), MajorAxisEndPoint) * RadiusRatio, a = MajorAxisEndPoint;
-			double t0 = StartParameter, sweep = IsFullEllipse ? 2 * Math.PI : Geometry.Norm(EndParameter - StartParameter);
-			var pts = new List<XYZ> { PointAt(t0), PointAt(t0 + sweep) };
-			foreach (var (ca, cb) in new[] { (a.X, minor.X), (a.Y, minor.Y), (a.Z, minor.Z) })
-			{
-				double t = Math.Atan2(cb, ca);
-				foreach (double tt in new[] { t, t + Math.PI })
-					if (Geometry.Norm(tt - t0) <= sweep) pts.Add(PointAt(tt));
-			}
-			return Geometry.Box(pts);
+			XYZ minor = XYZ.Cross(Normal.Normalize(), MajorAxisEndPoint) * RadiusRatio;
+			double sweep = IsFullEllipse ? 2 * Math.PI : Geometry.Norm(EndParameter - StartParameter);
+			return Geometry.Box(Geometry.CurveExtremes(Center, MajorAxisEndPoint, minor, StartParameter, sweep));
 		}
 	}
 }
