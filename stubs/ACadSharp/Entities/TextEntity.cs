@@ -47,23 +47,22 @@ namespace ACadSharp.Entities
 		public override BoundingBox GetBoundingBox()
 		{
 			double w = Height * WidthFactor * (Value ?? string.Empty).Length, h = Height;
-			bool aligned = HorizontalAlignment != TextHorizontalAlignment.Left || VerticalAlignment != TextVerticalAlignmentType.Baseline;
-			XYZ anchor = aligned && HorizontalAlignment != TextHorizontalAlignment.Aligned && HorizontalAlignment != TextHorizontalAlignment.Fit
-				? AlignmentPoint : InsertPoint;
-			double dx = anchor.Equals(InsertPoint) ? 0 : HorizontalAlignment switch
+			bool fitted = HorizontalAlignment == TextHorizontalAlignment.Aligned || HorizontalAlignment == TextHorizontalAlignment.Fit;
+			bool byAlignmentPoint = !fitted && (HorizontalAlignment != TextHorizontalAlignment.Left || VerticalAlignment != TextVerticalAlignmentType.Baseline);
+			XYZ anchor = byAlignmentPoint ? AlignmentPoint : InsertPoint;
+			if (fitted) w = (AlignmentPoint - InsertPoint).GetLength();
+			double dx = !byAlignmentPoint ? 0 : HorizontalAlignment switch
 			{
 				TextHorizontalAlignment.Center or TextHorizontalAlignment.Middle => -w / 2,
 				TextHorizontalAlignment.Right => -w,
 				_ => 0,
 			};
-			double dy = anchor.Equals(InsertPoint) ? 0 : HorizontalAlignment == TextHorizontalAlignment.Middle ? -h / 2 : VerticalAlignment switch
+			double dy = !byAlignmentPoint ? 0 : HorizontalAlignment == TextHorizontalAlignment.Middle ? -h / 2 : VerticalAlignment switch
 			{
 				TextVerticalAlignmentType.Middle => -h / 2,
 				TextVerticalAlignmentType.Top => -h,
 				_ => 0,
 			};
-			if (HorizontalAlignment == TextHorizontalAlignment.Aligned || HorizontalAlignment == TextHorizontalAlignment.Fit)
-				w = (AlignmentPoint - InsertPoint).GetLength();
 			double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
 			var pts = new List<XYZ>();
 			foreach (var (x, y) in new[] { (dx, dy), (dx + w, dy), (dx + w, dy + h), (dx, dy + h) })
