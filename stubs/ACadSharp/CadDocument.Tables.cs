@@ -96,6 +96,12 @@ namespace ACadSharp
 			Scales.Add(new Scale("1:1", 1, 1));
 		}
 
+		public bool TryGetLayer(string name, out Layer layer) => Layers.TryGetValue(name, out layer);
+
+		public bool TryGetLinetype(string name, out LineType lineType) => LineTypes.TryGetValue(name, out lineType);
+
+		public bool TryGetTextStyleRecord(string name, out TextStyle style) => TextStyles.TryGetValue(name, out style);
+
 		T Join<T>(T table) where T : CadObject
 		{
 			table.AssignDocument(this);

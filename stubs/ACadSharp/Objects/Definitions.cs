@@ -36,7 +36,14 @@ namespace ACadSharp.Objects
 	/// <summary>The drawing's raster image settings (IMAGEFRAME, quality, units).</summary>
 	public partial class RasterVariables : NonGraphicalObject
 	{
-		public bool IsDisplayFrameShown { get; set; } = true;
+		/// <summary>IMAGEFRAME: 0 hidden, 1 shown and plotted, 2 shown but not plotted.</summary>
+		public short DisplayFrame { get; set; } = 1;
+
+		public bool IsDisplayFrameShown
+		{
+			get => DisplayFrame != 0;
+			set => DisplayFrame = (short)(value ? 1 : 0);
+		}
 
 		public bool IsHighQualityDisplay { get; set; } = true;
 

@@ -134,6 +134,9 @@ namespace ACadSharp.Objects
 
 		public CellStyle DataCellStyle { get; set; } = CellStyle.DefaultDataCellStyle;
 
+		/// <summary>The further named cell styles of the table style.</summary>
+		public List<CellStyle> CellStyles { get; } = new List<CellStyle>();
+
 		public CellStyle TableCellStyle { get; set; } = new CellStyle { Name = "_TABLE", Type = CellStyleType.Table };
 
 		public TableStyle() { }

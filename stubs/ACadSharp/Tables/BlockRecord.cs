@@ -65,6 +65,13 @@ namespace ACadSharp.Tables
 			Init();
 		}
 
+		/// <summary>An external reference block to the drawing at <paramref name="xrefFile"/>, attached or overlaid.</summary>
+		public BlockRecord(string name, string xrefFile, bool isOverlay = false) : this(name)
+		{
+			Flags = isOverlay ? BlockTypeFlags.XRef | BlockTypeFlags.XRefOverlay : BlockTypeFlags.XRef;
+			BlockEntity.XRefPath = xrefFile;
+		}
+
 		void Init()
 		{
 			Entities = new CadObjectCollection<Entity>(this);

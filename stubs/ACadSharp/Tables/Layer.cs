@@ -42,6 +42,13 @@ namespace ACadSharp.Tables
 		/// <summary>Whether the layer is on (off layers are kept but not shown).</summary>
 		public bool IsOn { get; set; } = true;
 
+		public bool IsFrozen => Flags.HasFlag(LayerFlags.Frozen);
+
+		public bool IsLocked => Flags.HasFlag(LayerFlags.Locked);
+
+		/// <summary>The plot style object of the layer, in a drawing with named plot styles.</summary>
+		public CadObject PlotStyle { get; set; }
+
 		public Layer(string name) : base(name) { }
 
 		public override CadObject Clone()

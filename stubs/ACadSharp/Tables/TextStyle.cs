@@ -28,6 +28,13 @@ namespace ACadSharp.Tables
 		/// <summary>The height last used with the style.</summary>
 		public double LastHeight { get; set; } = 2.5;
 
+		/// <summary>Whether the entry names a shape file rather than a text font (flag bit 1).</summary>
+		public bool IsShapeFile
+		{
+			get => ((short)Flags & 1) != 0;
+			set => Flags = (StandardFlags)(value ? (short)Flags | 1 : (short)Flags & ~1);
+		}
+
 		public TextStyle(string name) : base(name) { }
 	}
 }
