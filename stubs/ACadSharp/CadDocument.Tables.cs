@@ -158,6 +158,28 @@ namespace ACadSharp
 			return entry;
 		}
 
+		/// <summary>The entities of every block, and the layers, that refer to the entry.</summary>
+		internal IEnumerable<CadObject> ReferencesOf(TableEntry entry)
+		{
+			foreach (var l in Layers)
+				if (l.LineType == entry) yield return l;
+			foreach (var b in BlockRecords)
+				foreach (var e in b.Entities)
+				{
+					TableEntry style = e switch
+					{
+						TextEntity t => t.Style,
+						MText m => m.Style,
+						Dimension d => d.Style,
+						Leader l => l.Style,
+						Tolerance tl => tl.Style,
+						Insert i => i.Block,
+						_ => null,
+					};
+					if (e.Layer == entry || e.LineType == entry || style == entry) yield return e;
+				}
+		}
+
 		/// <summary>Points an entity that joins the drawing at the drawing's own layer, line type, styles and block.</summary>
 		internal void TakeEntity(Entity e)
 		{

@@ -26,6 +26,9 @@ namespace ACadSharp.Tables
 		/// <summary>The layout whose space this block is, for model and paper space.</summary>
 		public Layout Layout { get; internal set; }
 
+		/// <summary>For a variant of a dynamic block, the block it was made from.</summary>
+		public BlockRecord Source { get; set; }
+
 		public UnitsType Units { get; set; } = UnitsType.Unitless;
 
 		public bool IsExplodable { get; set; } = true;

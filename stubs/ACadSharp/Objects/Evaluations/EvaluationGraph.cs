@@ -80,5 +80,21 @@ namespace ACadSharp.Objects.Evaluations
 	public abstract partial class EvaluationExpression : CadObject
 	{
 		public int Id { get; set; }
+
+		public int Value98 { get; set; }
+
+		public int Value99 { get; set; }
+	}
+}
+
+namespace ACadSharp.Objects
+{
+	/// <summary>The object that keeps a dynamic block's definition from being purged.</summary>
+	public partial class DynamicBlockPurgePreventer : NonGraphicalObject
+	{
+		public short Version { get; set; } = 1;
+
+		/// <summary>The block it keeps.</summary>
+		internal Tables.BlockRecord Block { get; set; }
 	}
 }

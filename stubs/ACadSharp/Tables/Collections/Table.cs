@@ -34,6 +34,13 @@ namespace ACadSharp.Tables.Collections
 			return name != null && _entries.TryGetValue(name, out entry);
 		}
 
+		/// <summary>The drawing's objects that refer to the entry of that name (none when it is not here).</summary>
+		public IEnumerable<CadObject> GetReferences(string name)
+		{
+			if (Document == null || !TryGetValue(name, out var entry)) return Enumerable.Empty<CadObject>();
+			return Document.ReferencesOf(entry);
+		}
+
 		public void Add(T entry)
 		{
 			if (entry == null) throw new ArgumentNullException(nameof(entry));
