@@ -1,5 +1,7 @@
 // Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
 // program's calls, doing the real work.
+using ACadSharp.Header;
+
 namespace ACadSharp
 {
 	/// <summary>One drawing: its tables, blocks, objects and header.</summary>
@@ -10,6 +12,19 @@ namespace ACadSharp
 
 		/// <summary>The next free handle.</summary>
 		ulong _handleSeed = 1;
+
+		CadHeader _header;
+
+		public CadHeader Header => _header ??= new CadHeader(this);
+
+		public CadSummaryInfo SummaryInfo { get; set; } = new CadSummaryInfo();
+
+		/// <summary>The next free handle ($HANDSEED); it is never set below one in use.</summary>
+		internal ulong HandleSeed
+		{
+			get => _handleSeed;
+			set { if (value > _handleSeed) _handleSeed = value; }
+		}
 
 		public bool TryGetCadObject<T>(ulong handle, out T cadObject) where T : CadObject
 		{

@@ -1,9 +1,12 @@
 // Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
 // program's calls, doing the real work.
+using ACadSharp.Objects;
+using ACadSharp.XData;
+
 namespace ACadSharp
 {
 	/// <summary>Any object of a drawing database: it has a handle, an owner and a document.</summary>
-	public abstract partial class CadObject
+	public abstract partial class CadObject : IHandledCadObject
 	{
 		/// <summary>The object's handle; 0 until a document takes it (or kept if still free there).</summary>
 		public ulong Handle { get; internal set; }
@@ -11,6 +14,25 @@ namespace ACadSharp
 		public CadObject Owner { get; internal set; }
 
 		public CadDocument Document { get; internal set; }
+
+		/// <summary>The extended data of the object, by application.</summary>
+		public ExtendedDataDictionary ExtendedData { get; private set; }
+
+		/// <summary>The object's extension dictionary, if it has one.</summary>
+		public CadDictionary XDictionary { get; private set; }
+
+		protected CadObject()
+		{
+			ExtendedData = new ExtendedDataDictionary(this);
+		}
+
+		/// <summary>Gives the object an extension dictionary (a new one each call).</summary>
+		public CadDictionary CreateExtendedDictionary()
+		{
+			XDictionary = new CadDictionary { Owner = this };
+			if (Document != null) XDictionary.AssignDocument(Document);
+			return XDictionary;
+		}
 
 		public virtual ObjectType ObjectType => ObjectType.UNLISTED;
 
@@ -20,7 +42,8 @@ namespace ACadSharp
 		/// <summary>The DXF subclass marker of the object's last class, e.g. AcDbLine.</summary>
 		public virtual string SubclassMarker => "AcDb" + GetType().Name;
 
-		readonly List<CadObject> _reactors = new List<CadObject>();
+		/// <summary>The program reads and edits this list by reflection.</summary>
+		List<CadObject> _reactors = new List<CadObject>();
 
 		/// <summary>The objects that follow this one (an associative hatch on its boundary …).</summary>
 		public IEnumerable<CadObject> Reactors => _reactors;
@@ -32,15 +55,20 @@ namespace ACadSharp
 
 		public bool RemoveReactor(CadObject reactor) => _reactors.Remove(reactor);
 
-		/// <summary>A detached copy: no handle, owner, document or reactors.</summary>
+		/// <summary>A detached copy: no handle, owner, document or reactors; its own extended data and dictionary.</summary>
 		public virtual CadObject Clone()
 		{
 			var c = (CadObject)MemberwiseClone();
 			c.Handle = 0;
 			c.Owner = null;
 			c.Document = null;
-			typeof(CadObject).GetField(nameof(_reactors), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-				.SetValue(c, new List<CadObject>());
+			c._reactors = new List<CadObject>();
+			c.ExtendedData = ExtendedData.CloneFor(c);
+			if (XDictionary != null)
+			{
+				c.XDictionary = (CadDictionary)XDictionary.Clone();
+				c.XDictionary.Owner = c;
+			}
 			return c;
 		}
 
@@ -48,11 +76,14 @@ namespace ACadSharp
 		internal virtual void AssignDocument(CadDocument doc)
 		{
 			doc.RegisterCadObject(this);
+			ExtendedData.AssignDocument(doc);
+			XDictionary?.AssignDocument(doc);
 		}
 
 		/// <summary>Called when the object leaves its document.</summary>
 		internal virtual void UnassignDocument()
 		{
+			XDictionary?.UnassignDocument();
 			Document?.RemoveCadObject(this);
 		}
 	}

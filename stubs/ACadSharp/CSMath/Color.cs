@@ -1,8 +1,10 @@
 // Stand-in for the CSMath library (no registry here serves it): written from the program's calls.
-namespace CSMath
+// ScriptCmds.85.cs aliases the name CSMath.Color and uses nothing under it. It is a namespace here:
+// a type of that name would clash with ACadSharp.Color in every file that imports both.
+namespace CSMath.Color
 {
-	/// <summary>An RGB colour; the program only names the type (ScriptCmds.85.cs aliases it).</summary>
-	public readonly struct Color
+	/// <summary>Holds the namespace CSMath.Color; nothing calls it.</summary>
+	public static class ColorNames
 	{
 	}
 }
