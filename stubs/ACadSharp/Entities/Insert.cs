@@ -97,13 +97,14 @@ namespace ACadSharp.Entities
 			return pts.Count > 0 ? Geometry.Box(pts) : new BoundingBox(InsertPoint, InsertPoint);
 		}
 
-		/// <summary>The attributes join the document with their insert, which owns them.</summary>
+		/// <summary>The attributes join the document with their insert, which owns them, and take its layers and styles.</summary>
 		internal override void AssignDocument(CadDocument doc)
 		{
 			base.AssignDocument(doc);
 			foreach (var a in Attributes)
 			{
 				a.Owner = this;
+				doc.TakeEntity(a);
 				a.AssignDocument(doc);
 			}
 		}
