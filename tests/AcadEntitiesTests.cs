@@ -49,6 +49,22 @@ public class AcadEntitiesTests
     }
 
     [Fact]
+    public void Hatch_scale_and_angle_carry_the_pattern_lines_but_the_stored_fields_do_not()
+    {
+        var pat = new HatchPattern("U");
+        pat.Lines.Add(new HatchPattern.Line { Offset = new XY(0, 3), DashLengths = new List<double> { 4, -1 } });
+        var h = new Hatch { IsSolid = false, Pattern = pat };
+        h.PatternScale = 2;
+        Near(6, pat.Lines[0].Offset.Y); Near(-2, pat.Lines[0].DashLengths[1]);
+        h.PatternAngle = Math.PI / 2;
+        Near(-6, pat.Lines[0].Offset.X); Near(Math.PI / 2, pat.Lines[0].Angle);
+
+        // The program stores a scale it has already put into the lines through the backing field.
+        typeof(Hatch).GetField("_patternScale", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(h, 5.0);
+        Near(5, h.PatternScale); Near(-6, pat.Lines[0].Offset.X);
+    }
+
+    [Fact]
     public void Spline_and_ellipse_sample_their_own_curves()
     {
         // A clamped cubic passes its end control points and, halfway, (P0 + 3P1 + 3P2 + P3) / 8.

@@ -13,10 +13,31 @@ namespace ACadSharp.Entities
 
 		public HatchPatternType PatternType { get; set; } = HatchPatternType.PreDefined;
 
-		/// <summary>Radians.</summary>
-		public double PatternAngle { get; set; }
+		/// <summary>The angle of the pattern, radians: setting it turns the pattern's lines by the change.</summary>
+		public double PatternAngle
+		{
+			get => _patternAngle;
+			set
+			{
+				Pattern?.Transform(1, value - _patternAngle);
+				_patternAngle = value;
+			}
+		}
 
-		public double PatternScale { get; set; } = 1.0;
+		/// <summary>The scale of the pattern: setting it scales the pattern's lines by the change.</summary>
+		public double PatternScale
+		{
+			get => _patternScale;
+			set
+			{
+				if (_patternScale != 0 && value != 0) Pattern?.Transform(value / _patternScale, 0);
+				_patternScale = value;
+			}
+		}
+
+		private double _patternAngle;
+
+		private double _patternScale = 1.0;
 
 		public bool IsSolid { get; set; } = true;
 

@@ -25,6 +25,20 @@ namespace ACadSharp.Entities
 			return c;
 		}
 
+		/// <summary>Scales every line family by k about the origin and turns it by angle (radians).</summary>
+		internal void Transform(double k, double angle)
+		{
+			double c = Math.Cos(angle), s = Math.Sin(angle);
+			XY Map(XY p) => new XY((p.X * c - p.Y * s) * k, (p.X * s + p.Y * c) * k);
+			foreach (var l in Lines)
+			{
+				l.Angle += angle;
+				l.BasePoint = Map(l.BasePoint);
+				l.Offset = Map(l.Offset);
+				l.DashLengths = l.DashLengths.Select(d => d * k).ToList();
+			}
+		}
+
 		/// <summary>
 		/// One family of lines: through <see cref="BasePoint"/> at <see cref="Angle"/> (radians), repeated
 		/// every <see cref="Offset"/>, dashed by <see cref="DashLengths"/> (negative for gaps).
