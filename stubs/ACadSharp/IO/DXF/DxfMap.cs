@@ -1,0 +1,181 @@
+// Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
+// program's calls, doing the real work.
+using CSMath;
+
+namespace ACadSharp.IO.DXF
+{
+	/// <summary>The groups of one record as read, with a cursor the field readers move on.</summary>
+	internal sealed class DxfRecord
+	{
+		public string Name { get; }
+
+		public List<DxfPair> Pairs { get; } = new List<DxfPair>();
+
+		/// <summary>The index of the group being read.</summary>
+		public int Index;
+
+		public DxfRecord(string name) { Name = name; }
+
+		public DxfPair Current => Pairs[Index];
+
+		/// <summary>The value of the first group of that code, or null.</summary>
+		public string Find(int code) => Pairs.FirstOrDefault(p => p.Code == code).Value;
+
+		/// <summary>The double of the group just after the current one when it has that code, else 0.</summary>
+		public double Next(int code)
+		{
+			if (Index + 1 < Pairs.Count && Pairs[Index + 1].Code == code) { Index++; return Current.AsDouble; }
+			return 0;
+		}
+
+		/// <summary>The group just after the current one when it has that code (and moves onto it).</summary>
+		public DxfPair? Take(int code)
+		{
+			if (Index + 1 < Pairs.Count && Pairs[Index + 1].Code == code) return Pairs[++Index];
+			return null;
+		}
+
+		public int Int(int code) => Take(code)?.AsInt ?? 0;
+
+		public ulong Handle(int code) => Take(code)?.AsHandle ?? 0;
+
+		/// <summary>The point whose x group follows the current one.</summary>
+		public XYZ TakePoint(int code) => Take(code) == null ? default : Point();
+
+		/// <summary>The point that starts at the current group (x, then y at code+10 and z at code+20).</summary>
+		public XYZ Point()
+		{
+			int code = Current.Code;
+			double x = Current.AsDouble, y = Next(code + 10), z = Next(code + 20);
+			return new XYZ(x, y, z);
+		}
+	}
+
+	/// <summary>One group (or run of groups) of a kind of record: how it is written and read.</summary>
+	internal sealed class DxfField
+	{
+		public int Code;
+
+		/// <summary>The subclass marker (group 100) the group stands under.</summary>
+		public string Subclass;
+
+		public Action<DxfStreamWriter, CadObject, DxfContext> Write;
+
+		public Action<DxfRecord, CadObject, DxfContext> Read;
+	}
+
+	/// <summary>
+	/// The groups of one kind of record (an entity, table entry or object), written in order and
+	/// read by code; a kind takes the groups of the kind it derives from first.
+	/// </summary>
+	internal class DxfMap
+	{
+		public string DxfName;
+		public Type Type;
+		public Func<CadObject> Create;
+		/// <summary>The kind this one derives from, looked up when used (the kinds are static fields of several files).</summary>
+		public Func<DxfMap> Parent;
+		public readonly List<DxfField> Own = new List<DxfField>();
+		protected string Subclass;
+
+		/// <summary>The records that follow this one up to a SEQEND (attributes, vertices).</summary>
+		public Func<CadObject, IEnumerable<Entities.Entity>> ChildrenOf;
+		public Action<CadObject, Entities.Entity> AddChild;
+		public DxfMap ChildMap;
+
+		/// <summary>The members these groups hold, when the kind's other members follow as named groups.</summary>
+		public string[] Covered;
+
+		public IEnumerable<DxfField> Fields => Parent == null ? Own : Parent().Fields.Concat(Own);
+
+		public void WriteFields(DxfStreamWriter w, CadObject o, DxfContext ctx)
+		{
+			string sub = null;
+			foreach (var f in Fields)
+			{
+				if (f.Subclass != sub && f.Subclass != null) w.Write(100, f.Subclass);
+				sub = f.Subclass;
+				f.Write(w, o, ctx);
+			}
+		}
+
+		/// <summary>Reads every group of the record that the kind knows; the others are left.</summary>
+		public void ReadFields(DxfRecord r, CadObject o, DxfContext ctx)
+		{
+			var fields = Fields.ToList();
+			string sub = null;
+			for (r.Index = 0; r.Index < r.Pairs.Count; r.Index++)
+			{
+				var p = r.Current;
+				if (p.Code == 100) { sub = p.Value; continue; }
+				var f = fields.LastOrDefault(x => x.Code == p.Code && (x.Subclass == sub || sub == null || x.Subclass == null))
+					?? fields.LastOrDefault(x => x.Code == p.Code);
+				f?.Read(r, o, ctx);
+			}
+		}
+	}
+
+	internal sealed class DxfMap<T> : DxfMap where T : CadObject
+	{
+		public DxfMap(string dxfName, Func<DxfMap> parent = null, Func<T> create = null)
+		{
+			DxfName = dxfName;
+			Type = typeof(T);
+			Parent = parent;
+			Create = create;
+		}
+
+		public DxfMap<T> Sub(string marker) { Subclass = marker; return this; }
+
+		/// <summary>Names the members the groups so far hold; the type's other members follow as named groups.</summary>
+		public DxfMap<T> Rest(params string[] covered) { Covered = covered; return this; }
+
+		public DxfMap<T> Children<TChild>(Func<T, IEnumerable<TChild>> get, Action<T, Entities.Entity> add, DxfMap childMap)
+			where TChild : Entities.Entity
+		{
+			ChildrenOf = o => get((T)o);
+			AddChild = (o, e) => add((T)o, e);
+			ChildMap = childMap;
+			return this;
+		}
+
+		public DxfMap<T> Field(int code, Action<DxfStreamWriter, T, DxfContext> write, Action<DxfRecord, T, DxfContext> read)
+		{
+			Own.Add(new DxfField
+			{
+				Code = code,
+				Subclass = Subclass,
+				Write = (w, o, c) => write?.Invoke(w, (T)o, c),
+				Read = (r, o, c) => read?.Invoke(r, (T)o, c),
+			});
+			return this;
+		}
+
+		public DxfMap<T> Str(int code, Func<T, string> get, Action<T, string> set) =>
+			Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, v); }, (r, o, c) => set?.Invoke(o, r.Current.Value));
+
+		public DxfMap<T> Dbl(int code, Func<T, double> get, Action<T, double> set) =>
+			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsDouble));
+
+		public DxfMap<T> Int(int code, Func<T, long> get, Action<T, long> set) =>
+			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsLong));
+
+		public DxfMap<T> Bool(int code, Func<T, bool> get, Action<T, bool> set) =>
+			Field(code, (w, o, c) => w.Write(code, get(o) ? 1 : 0), (r, o, c) => set?.Invoke(o, r.Current.AsBool));
+
+		public DxfMap<T> Pt(int code, Func<T, XYZ> get, Action<T, XYZ> set) =>
+			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Point()));
+
+		public DxfMap<T> Pt2(int code, Func<T, XY> get, Action<T, XY> set) =>
+			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => { var p = r.Point(); set?.Invoke(o, new XY(p.X, p.Y)); });
+
+		/// <summary>An angle kept in radians and written in degrees, as the file keeps angles.</summary>
+		public DxfMap<T> Deg(int code, Func<T, double> get, Action<T, double> set) =>
+			Dbl(code, o => get(o) * 180 / Math.PI, (o, v) => set?.Invoke(o, v * Math.PI / 180));
+
+		/// <summary>A reference to another object by its handle, set once every record is read.</summary>
+		public DxfMap<T> Ref<TRef>(int code, Func<T, TRef> get, Action<T, TRef> set) where TRef : CadObject =>
+			Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, c.HandleOf(v)); },
+				(r, o, c) => { ulong h = r.Current.AsHandle; c.Later(() => { if (c.Lookup(h) is TRef t) set(o, t); }); });
+	}
+}

@@ -1,0 +1,138 @@
+// Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
+// program's calls, doing the real work.
+using System.Reflection;
+using ACadSharp.Objects;
+using CSMath;
+
+namespace ACadSharp.IO.DXF
+{
+	internal static partial class DxfMaps
+	{
+		/// <summary>Every kind of record, by the static fields of this class.</summary>
+		static List<DxfMap> _all;
+
+		static List<DxfMap> All => _all ??= typeof(DxfMaps).GetFields(BindingFlags.NonPublic | BindingFlags.Static)
+			.Where(f => typeof(DxfMap).IsAssignableFrom(f.FieldType)).Select(f => (DxfMap)f.GetValue(null))
+			.Where(m => m?.DxfName != null).ToList();
+
+		static readonly object Lock = new object();
+
+		static Dictionary<string, DxfMap> _generic;
+
+		/// <summary>
+		/// The kinds with no groups of their own here, one for each concrete class of the library,
+		/// named by the object's name, or by its class name where that name is taken.
+		/// </summary>
+		static Dictionary<string, DxfMap> Generic()
+		{
+			if (_generic != null) return _generic;
+			var types = typeof(CadObject).Assembly.GetTypes().Where(t => typeof(CadObject).IsAssignableFrom(t) && !t.IsAbstract
+				&& !t.ContainsGenericParameters && t.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes) != null
+				&& All.All(m => m.Type != t)).ToList();
+			var names = types.Select(t => (Type: t, Name: NameOf(t))).ToList();
+			var generic = new Dictionary<string, DxfMap>();
+			foreach (var (t, n) in names)
+			{
+				string name = n == null || All.Any(m => m.DxfName == n) || names.Count(x => x.Name == n) > 1 ? t.Name.ToUpperInvariant() : n;
+				generic[name] = new DxfGenericMap(t, name, BaseOf(t));
+			}
+			return _generic = generic;
+		}
+
+		static string NameOf(Type t)
+		{
+			try { return ((CadObject)Activator.CreateInstance(t, true)).ObjectName; }
+			catch (Exception) { return null; }
+		}
+
+		/// <summary>The map of the nearest base type that has groups of its own.</summary>
+		static DxfMap BaseOf(Type type)
+		{
+			for (var t = type.BaseType; t != null; t = t.BaseType)
+			{
+				if (t == typeof(Entities.Entity)) return EntityMap;
+				var m = All.FirstOrDefault(x => x.Type == t);
+				if (m != null) return m;
+			}
+			return null;
+		}
+
+		static readonly Dictionary<DxfMap, DxfMap> _rest = new Dictionary<DxfMap, DxfMap>();
+
+		/// <summary>A kind whose groups hold some members only, with its other members as named groups.</summary>
+		static DxfMap WithRest(DxfMap m) => m?.Covered == null ? m
+			: _rest.TryGetValue(m, out var r) ? r : _rest[m] = new DxfGenericMap(m.Type, m.DxfName, m, m.Covered);
+
+		/// <summary>The kind of a record name (LINE, LAYER, DICTIONARY …), or null.</summary>
+		public static DxfMap For(string dxfName)
+		{
+			lock (Lock) return WithRest(All.FirstOrDefault(m => m.DxfName == dxfName)) ?? (Generic().TryGetValue(dxfName, out var g) ? g : null);
+		}
+
+		/// <summary>The kind of a record; a POLYLINE is three-dimensional by its flags (70, bit 8).</summary>
+		public static DxfMap For(DxfRecord r) =>
+			r.Name != "POLYLINE" ? For(r.Name) : r.Pairs.Any(p => p.Code == 70 && (p.AsInt & 8) != 0) ? Polyline3DMap : Polyline2DMap;
+
+		/// <summary>The kind of a type: its own groups, or the groups of its members after those of its mapped base.</summary>
+		public static DxfMap For(Type type)
+		{
+			lock (Lock) return WithRest(All.FirstOrDefault(x => x.Type == type)) ?? Generic().Values.FirstOrDefault(m => m.Type == type);
+		}
+
+		static readonly DxfMap<CadDictionary> DictionaryMap = new DxfMap<CadDictionary>("DICTIONARY", null, () => new CadDictionary())
+			.Sub("AcDbDictionary")
+			.Field(3, (w, o, c) =>
+			{
+				foreach (var e in o)
+				{
+					w.Write(3, e.Name);
+					w.Write(350, c.HandleOf(e));
+				}
+				if (o == c.Document.RootDictionary && c.PropsHandle != 0) { w.Write(3, "DWGPROPS"); w.Write(350, c.PropsHandle); }
+			}, (r, o, c) =>
+			{
+				string name = r.Current.Value;
+				ulong h = (r.Take(350) ?? r.Take(360))?.AsHandle ?? 0;
+				c.Later(() => { if (c.Lookup(h) is NonGraphicalObject e) { e.Name = name; o.Add(e); } }, true);
+			});
+
+		static readonly DxfMap<XRecord> XRecordMap = new DxfMap<XRecord>("XRECORD", null, () => new XRecord())
+			.Sub("AcDbXrecord")
+			.Field(-1, (w, o, c) =>
+			{
+				foreach (var e in o.Entries)
+				{
+					switch (e.Value)
+					{
+						case XYZ p: w.Write(e.Code, p); break;
+						case XY p: w.Write(e.Code, p); break;
+						case CadObject x: w.Write(e.Code, x.Handle); break;
+						default: w.Write(e.Code, e.Value); break;
+					}
+				}
+			}, null);
+
+		/// <summary>Reads the groups of an XRECORD as its entries, points kept whole, values of the code's type.</summary>
+		public static void ReadEntries(DxfRecord r, XRecord x)
+		{
+			for (r.Index = 0; r.Index < r.Pairs.Count; r.Index++)
+			{
+				var p = r.Current;
+				if (p.Code == 100) continue;
+				object v = DxfPair.TypeOf(p.Code) switch
+				{
+					GroupCodeValueType.Double when p.Code is >= 10 and <= 18 or >= 110 and <= 112 or >= 1010 and <= 1013 => r.Point(),
+					GroupCodeValueType.Double => p.AsDouble,
+					GroupCodeValueType.Int16 => p.AsShort,
+					GroupCodeValueType.Int32 => p.AsInt,
+					GroupCodeValueType.Int64 => p.AsLong,
+					GroupCodeValueType.Bool => p.AsBool,
+					GroupCodeValueType.Handle => p.AsHandle,
+					GroupCodeValueType.Binary => p.AsBinary,
+					_ => p.Value,
+				};
+				x.CreateEntry(p.Code, v);
+			}
+		}
+	}
+}
