@@ -96,6 +96,7 @@ namespace ACadSharp.IO.DXF
 				.Dbl(41, o => o.WidthFactor, (o, v) => o.WidthFactor = v)
 				.Deg(51, o => o.ObliqueAngle, (o, v) => o.ObliqueAngle = v)
 				.Field(7, (w, o, c) => w.Write(7, o.Style?.Name ?? "Standard"), (r, o, c) => o.Style = c.TextStyle(r.Current.Value))
+				.Covers(nameof(TextEntity.Style))
 				.Int(71, o => (long)o.Mirror, (o, v) => o.Mirror = (TextMirrorFlag)v)
 				.Int(72, o => (long)o.HorizontalAlignment, (o, v) => o.HorizontalAlignment = (TextHorizontalAlignment)v)
 				.Pt(11, o => o.AlignmentPoint, (o, v) => o.AlignmentPoint = v)
@@ -136,6 +137,7 @@ namespace ACadSharp.IO.DXF
 			.Pt(210, o => o.Normal, (o, v) => o.Normal = v)
 			.Pt(11, o => o.AlignmentPoint, (o, v) => o.AlignmentPoint = v)
 			.Field(50, null, (r, o, c) => o.Rotation = r.Current.AsDouble * Math.PI / 180)
+			.Covers(nameof(MText.Value), nameof(MText.Style), nameof(MText.Rotation))
 			.Int(73, o => (long)o.LineSpacingStyle, (o, v) => o.LineSpacingStyle = (LineSpacingStyleType)v)
 			.Dbl(44, o => o.LineSpacingFactor, (o, v) => o.LineSpacingFactor = v)
 			.Int(90, o => (long)o.BackgroundFillFlags, (o, v) => o.BackgroundFillFlags = (BackgroundFillFlags)v)
@@ -160,6 +162,7 @@ namespace ACadSharp.IO.DXF
 			.Field(40, null, (r, o, c) => o.Vertices.Last().StartWidth = r.Current.AsDouble)
 			.Field(41, null, (r, o, c) => o.Vertices.Last().EndWidth = r.Current.AsDouble)
 			.Field(42, null, (r, o, c) => o.Vertices.Last().Bulge = r.Current.AsDouble)
+			.Covers(nameof(LwPolyline.Vertices))
 			.Pt(210, o => o.Normal, (o, v) => o.Normal = v);
 
 		static readonly DxfMap<Spline> SplineMap = E<Spline>("SPLINE").Sub("AcDbSpline")
@@ -175,11 +178,13 @@ namespace ACadSharp.IO.DXF
 			.Field(40, (w, o, c) => o.Knots.ForEach(k => w.Write(40, k)), (r, o, c) => o.Knots.Add(r.Current.AsDouble))
 			.Field(41, (w, o, c) => o.Weights.ForEach(k => w.Write(41, k)), (r, o, c) => o.Weights.Add(r.Current.AsDouble))
 			.Field(10, (w, o, c) => o.ControlPoints.ForEach(p => w.Write(10, p)), (r, o, c) => o.ControlPoints.Add(r.Point()))
-			.Field(11, (w, o, c) => o.FitPoints.ForEach(p => w.Write(11, p)), (r, o, c) => o.FitPoints.Add(r.Point()));
+			.Field(11, (w, o, c) => o.FitPoints.ForEach(p => w.Write(11, p)), (r, o, c) => o.FitPoints.Add(r.Point()))
+			.Covers(nameof(Spline.Knots), nameof(Spline.Weights), nameof(Spline.ControlPoints), nameof(Spline.FitPoints));
 
 		static readonly DxfMap<Insert> InsertMap = E<Insert>("INSERT").Sub("AcDbBlockReference")
 			.Field(66, (w, o, c) => { if (o.Attributes.Count > 0) w.Write(66, 1); }, null)
 			.Field(2, (w, o, c) => w.Write(2, o.Block?.Name ?? ""), (r, o, c) => { string n = r.Current.Value; c.Later(() => o.Block = c.Block(n)); })
+			.Covers(nameof(Insert.Block))
 			.Pt(10, o => o.InsertPoint, (o, v) => o.InsertPoint = v)
 			.Dbl(41, o => o.XScale, (o, v) => o.XScale = v)
 			.Dbl(42, o => o.YScale, (o, v) => o.YScale = v)
@@ -197,7 +202,8 @@ namespace ACadSharp.IO.DXF
 			.Pt(10, o => new XYZ(0, 0, o.Elevation), (o, v) => o.Elevation = v.Z)
 			.Dbl(39, o => o.Thickness, (o, v) => o.Thickness = v)
 			.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (PolylineFlags)v)
-			.Pt(210, o => o.Normal, (o, v) => o.Normal = v);
+			.Pt(210, o => o.Normal, (o, v) => o.Normal = v)
+			.Covers(nameof(Entities.Polyline.Elevation), nameof(Entities.Polyline.IsClosed));
 
 		static readonly DxfMap<Polyline2D> Polyline2DMap = Polyline<Polyline2D>("AcDb2dPolyline")
 			.Children(o => o.Vertices, (o, v) => o.Vertices.Add((Vertex2D)v), Vertex<Vertex2D>("AcDb2dVertex"));

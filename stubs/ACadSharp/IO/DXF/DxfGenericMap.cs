@@ -23,16 +23,19 @@ namespace ACadSharp.IO.DXF
 		sealed record Member(string Name, Type Type, Func<object, object> Get, Action<object, object> Set);
 		readonly string _marker;
 
-		public DxfGenericMap(Type type, string dxfName, DxfMap baseMap, string[] covered = null)
+		public DxfGenericMap(Type type, string dxfName, DxfMap baseMap, ICollection<string> covered = null)
 		{
 			Type = type;
 			DxfName = dxfName;
 			Parent = baseMap == null ? null : () => baseMap;
 			Create = () => (CadObject)Activator.CreateInstance(type, true);
 			_marker = "AcDb" + type.Name;
-			var stop = baseMap == null ? typeof(Objects.NonGraphicalObject) : baseMap.Type == type ? type.BaseType : baseMap.Type;
+			// Below the kind's own groups (or those of the kind it derives from) come the members they leave.
+			var stop = baseMap == null ? typeof(Objects.NonGraphicalObject)
+				: baseMap.Type != type ? baseMap.Type
+				: baseMap.Parent?.Invoke().Type ?? (typeof(Tables.TableEntry).IsAssignableFrom(type) ? typeof(Tables.TableEntry) : typeof(CadObject));
 			_properties = Members(type, stop).Where(m => covered == null || !covered.Contains(m.Name)).ToList();
-			Own.Add(new DxfField
+			if (_properties.Count > 0) Own.Add(new DxfField
 			{
 				Code = 300,
 				Subclass = _marker,

@@ -92,7 +92,9 @@ namespace ACadSharp.IO.DXF
 			.Dbl(460, o => o.GradientColor.Angle, (o, v) => o.GradientColor.Angle = v)
 			.Dbl(461, o => o.GradientColor.Shift, (o, v) => o.GradientColor.Shift = v)
 			.Dbl(462, o => o.GradientColor.ColorTint, (o, v) => o.GradientColor.ColorTint = v)
-			.Str(470, o => o.GradientColor.Name, (o, v) => o.GradientColor.Name = v);
+			.Str(470, o => o.GradientColor.Name, (o, v) => o.GradientColor.Name = v)
+			.Covers(nameof(Hatch.Elevation), nameof(Hatch.Pattern), nameof(Hatch.Paths), nameof(Hatch.PatternAngle), nameof(Hatch.PatternScale),
+				nameof(Hatch.IsDouble), nameof(Hatch.SeedPoints), nameof(Hatch.GradientColor));
 
 		static void WritePath(DxfStreamWriter w, Path p, DxfContext c)
 		{

@@ -1,5 +1,7 @@
 // Stand-in for the ACadSharp drawing library (no registry here serves it): written from the
 // program's calls, doing the real work.
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using CSMath;
 
 namespace ACadSharp.IO.DXF
@@ -83,8 +85,8 @@ namespace ACadSharp.IO.DXF
 		public Action<CadObject, Entities.Entity> AddChild;
 		public DxfMap ChildMap;
 
-		/// <summary>The members these groups hold, when the kind's other members follow as named groups.</summary>
-		public string[] Covered;
+		/// <summary>The members these groups hold; the kind's other members follow as named groups (null: none follow).</summary>
+		public HashSet<string> Covered = new HashSet<string>();
 
 		public IEnumerable<DxfField> Fields => Parent == null ? Own : Parent().Fields.Concat(Own);
 
@@ -125,14 +127,42 @@ namespace ACadSharp.IO.DXF
 			Create = create;
 		}
 
-		public DxfMap<T> Sub(string marker) { Subclass = marker; return this; }
+		/// <summary>Starts the groups of a subclass (group 100); a subclass with no groups of its own still shows its marker.</summary>
+		public DxfMap<T> Sub(string marker)
+		{
+			if (Subclass != null && Own.LastOrDefault()?.Subclass != Subclass)
+				Own.Add(new DxfField { Code = -1, Subclass = Subclass, Write = (w, o, c) => { }, Read = (r, o, c) => { } });
+			Subclass = marker;
+			return this;
+		}
 
-		/// <summary>Names the members the groups so far hold; the type's other members follow as named groups.</summary>
-		public DxfMap<T> Rest(params string[] covered) { Covered = covered; return this; }
+		/// <summary>Names members that groups written by hand hold, so that they do not follow again as named groups.</summary>
+		public DxfMap<T> Covers(params string[] members)
+		{
+			Covered.UnionWith(members);
+			return this;
+		}
 
-		public DxfMap<T> Children<TChild>(Func<T, IEnumerable<TChild>> get, Action<T, Entities.Entity> add, DxfMap childMap)
+		/// <summary>Notes the member a getter such as "o => o.Radius" or "o => (long)o.Flags" reads.</summary>
+		DxfMap<T> Cover(string getter)
+		{
+			var m = getter == null ? null : Regex.Match(getter, @"^\s*\w+\s*=>\s*(\(\w+\)\s*)?\w+\.(\w+)\s*$");
+			if (m != null && m.Success) Covered.Add(m.Groups[2].Value);
+			return this;
+		}
+
+		/// <summary>The groups hold the whole object: no member follows as a named group.</summary>
+		public DxfMap<T> Whole()
+		{
+			Covered = null;
+			return this;
+		}
+
+		public DxfMap<T> Children<TChild>(Func<T, IEnumerable<TChild>> get, Action<T, Entities.Entity> add, DxfMap childMap,
+			[CallerArgumentExpression(nameof(get))] string getText = null)
 			where TChild : Entities.Entity
 		{
+			Covered?.Add(getText.Split('.').Last().Trim());
 			ChildrenOf = o => get((T)o);
 			AddChild = (o, e) => add((T)o, e);
 			ChildMap = childMap;
@@ -151,27 +181,27 @@ namespace ACadSharp.IO.DXF
 			return this;
 		}
 
-		public DxfMap<T> Str(int code, Func<T, string> get, Action<T, string> set) =>
-			Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, v); }, (r, o, c) => set?.Invoke(o, r.Current.Value));
+		public DxfMap<T> Str(int code, Func<T, string> get, Action<T, string> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, v); }, (r, o, c) => set?.Invoke(o, r.Current.Value));
 
-		public DxfMap<T> Dbl(int code, Func<T, double> get, Action<T, double> set) =>
-			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsDouble));
+		public DxfMap<T> Dbl(int code, Func<T, double> get, Action<T, double> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsDouble));
 
-		public DxfMap<T> Int(int code, Func<T, long> get, Action<T, long> set) =>
-			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsLong));
+		public DxfMap<T> Int(int code, Func<T, long> get, Action<T, long> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Current.AsLong));
 
-		public DxfMap<T> Bool(int code, Func<T, bool> get, Action<T, bool> set) =>
-			Field(code, (w, o, c) => w.Write(code, get(o) ? 1 : 0), (r, o, c) => set?.Invoke(o, r.Current.AsBool));
+		public DxfMap<T> Bool(int code, Func<T, bool> get, Action<T, bool> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o) ? 1 : 0), (r, o, c) => set?.Invoke(o, r.Current.AsBool));
 
-		public DxfMap<T> Pt(int code, Func<T, XYZ> get, Action<T, XYZ> set) =>
-			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Point()));
+		public DxfMap<T> Pt(int code, Func<T, XYZ> get, Action<T, XYZ> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => set?.Invoke(o, r.Point()));
 
-		public DxfMap<T> Pt2(int code, Func<T, XY> get, Action<T, XY> set) =>
-			Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => { var p = r.Point(); set?.Invoke(o, new XY(p.X, p.Y)); });
+		public DxfMap<T> Pt2(int code, Func<T, XY> get, Action<T, XY> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o)), (r, o, c) => { var p = r.Point(); set?.Invoke(o, new XY(p.X, p.Y)); });
 
 		/// <summary>An angle kept in radians and written in degrees, as the file keeps angles.</summary>
-		public DxfMap<T> Deg(int code, Func<T, double> get, Action<T, double> set) =>
-			Dbl(code, o => get(o) * 180 / Math.PI, (o, v) => set?.Invoke(o, v * Math.PI / 180));
+		public DxfMap<T> Deg(int code, Func<T, double> get, Action<T, double> set, [CallerArgumentExpression(nameof(get))] string member = null) =>
+			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o) * 180 / Math.PI), (r, o, c) => set?.Invoke(o, r.Current.AsDouble * Math.PI / 180));
 
 		/// <summary>A reference to another object by its handle, set once every record is read.</summary>
 		public DxfMap<T> Ref<TRef>(int code, Func<T, TRef> get, Action<T, TRef> set) where TRef : CadObject =>

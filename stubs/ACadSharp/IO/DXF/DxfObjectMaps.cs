@@ -60,8 +60,9 @@ namespace ACadSharp.IO.DXF
 		static readonly Dictionary<DxfMap, DxfMap> _rest = new Dictionary<DxfMap, DxfMap>();
 
 		/// <summary>A kind whose groups hold some members only, with its other members as named groups.</summary>
-		static DxfMap WithRest(DxfMap m) => m?.Covered == null ? m
-			: _rest.TryGetValue(m, out var r) ? r : _rest[m] = new DxfGenericMap(m.Type, m.DxfName, m, m.Covered);
+		static DxfMap WithRest(DxfMap m) => m?.Covered == null || m.DxfName == null ? m
+			: _rest.TryGetValue(m, out var r) ? r
+			: _rest[m] = new DxfGenericMap(m.Type, m.DxfName, m, m.Covered) { ChildrenOf = m.ChildrenOf, AddChild = m.AddChild, ChildMap = m.ChildMap };
 
 		/// <summary>The kind of a record name (LINE, LAYER, DICTIONARY …), or null.</summary>
 		public static DxfMap For(string dxfName)
@@ -69,9 +70,13 @@ namespace ACadSharp.IO.DXF
 			lock (Lock) return WithRest(All.FirstOrDefault(m => m.DxfName == dxfName)) ?? (Generic().TryGetValue(dxfName, out var g) ? g : null);
 		}
 
-		/// <summary>The kind of a record; a POLYLINE is three-dimensional by its flags (70, bit 8).</summary>
-		public static DxfMap For(DxfRecord r) =>
-			r.Name != "POLYLINE" ? For(r.Name) : r.Pairs.Any(p => p.Code == 70 && (p.AsInt & 8) != 0) ? Polyline3DMap : Polyline2DMap;
+		/// <summary>The kind of a record; a POLYLINE is three-dimensional by its flags (70, bit 8), a DIMENSION's kind is in its flags.</summary>
+		public static DxfMap For(DxfRecord r) => r.Name switch
+		{
+			"POLYLINE" => r.Pairs.Any(p => p.Code == 70 && (p.AsInt & 8) != 0) ? Polyline3DMap : Polyline2DMap,
+			"DIMENSION" => WithRest(DimensionKind(r)),
+			_ => For(r.Name),
+		};
 
 		/// <summary>The kind of a type: its own groups, or the groups of its members after those of its mapped base.</summary>
 		public static DxfMap For(Type type)
@@ -80,7 +85,7 @@ namespace ACadSharp.IO.DXF
 		}
 
 		static readonly DxfMap<CadDictionary> DictionaryMap = new DxfMap<CadDictionary>("DICTIONARY", null, () => new CadDictionary())
-			.Sub("AcDbDictionary")
+			.Sub("AcDbDictionary").Whole()
 			.Field(3, (w, o, c) =>
 			{
 				foreach (var e in o)
@@ -97,7 +102,7 @@ namespace ACadSharp.IO.DXF
 			});
 
 		static readonly DxfMap<XRecord> XRecordMap = new DxfMap<XRecord>("XRECORD", null, () => new XRecord())
-			.Sub("AcDbXrecord")
+			.Sub("AcDbXrecord").Whole()
 			.Field(-1, (w, o, c) =>
 			{
 				foreach (var e in o.Entries)

@@ -8,12 +8,13 @@ namespace ACadSharp.IO.DXF
 	internal static partial class DxfMaps
 	{
 		/// <summary>The groups every table entry starts with; an entry is made with its name by the reader.</summary>
-		static DxfMap<T> T<T>(string name, string marker) where T : TableEntry =>
-			new DxfMap<T>(name).Sub("AcDbSymbolTableRecord").Sub(marker)
-				.Str(2, o => o.Name, (o, v) => o.Name = v)
-				.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (StandardFlags)v);
+		static DxfMap<T> T<T>(string name, string marker, bool flags = true) where T : TableEntry
+		{
+			var m = new DxfMap<T>(name).Sub("AcDbSymbolTableRecord").Sub(marker).Str(2, o => o.Name, (o, v) => o.Name = v);
+			return flags ? m.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (StandardFlags)v) : m;
+		}
 
-		static readonly DxfMap<Layer> LayerMap = T<Layer>("LAYER", "AcDbLayerTableRecord")
+		static readonly DxfMap<Layer> LayerMap = T<Layer>("LAYER", "AcDbLayerTableRecord", false)
 			.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (LayerFlags)v)
 			// An off layer keeps its colour negative.
 			.Field(62, (w, o, c) =>
@@ -31,7 +32,7 @@ namespace ACadSharp.IO.DXF
 			.Field(6, (w, o, c) => w.Write(6, o.LineType?.Name ?? "Continuous"), (r, o, c) => o.LineType = c.LineType(r.Current.Value))
 			.Bool(290, o => o.PlotFlag, (o, v) => o.PlotFlag = v)
 			.Int(370, o => (long)o.LineWeight, (o, v) => o.LineWeight = (LineWeightType)v)
-			.Rest(nameof(Layer.Flags), nameof(Layer.Color), nameof(Layer.IsOn), nameof(Layer.LineType), nameof(Layer.PlotFlag), nameof(Layer.IsPlottable), nameof(Layer.LineWeight));
+			.Covers(nameof(Layer.Color), nameof(Layer.IsOn), nameof(Layer.LineType), nameof(Layer.IsPlottable));
 
 		static readonly DxfMap<LineType> LineTypeMap = T<LineType>("LTYPE", "AcDbLinetypeTableRecord")
 			.Str(3, o => o.Description, (o, v) => o.Description = v)
@@ -65,8 +66,7 @@ namespace ACadSharp.IO.DXF
 				s.Offset = new CSMath.XY(r.Take(44)?.AsDouble ?? 0, r.Take(45)?.AsDouble ?? 0);
 				s.Text = r.Take(9)?.Value ?? "";
 				o.AddSegment(s);
-			})
-			.Rest(nameof(LineType.Flags), nameof(LineType.Description));
+			});
 
 		static readonly DxfMap<TextStyle> TextStyleMap = T<TextStyle>("STYLE", "AcDbTextStyleTableRecord")
 			.Dbl(40, o => o.Height, (o, v) => o.Height = v)
@@ -75,9 +75,7 @@ namespace ACadSharp.IO.DXF
 			.Int(71, o => (long)o.MirrorFlag, (o, v) => o.MirrorFlag = (Entities.TextMirrorFlag)v)
 			.Dbl(42, o => o.LastHeight, (o, v) => o.LastHeight = v)
 			.Str(3, o => o.Filename, (o, v) => o.Filename = v)
-			.Str(4, o => o.BigFontFilename, (o, v) => o.BigFontFilename = v)
-			.Rest(nameof(TextStyle.Flags), nameof(TextStyle.Height), nameof(TextStyle.Width), nameof(TextStyle.ObliqueAngle),
-				nameof(TextStyle.MirrorFlag), nameof(TextStyle.LastHeight), nameof(TextStyle.Filename), nameof(TextStyle.BigFontFilename));
+			.Str(4, o => o.BigFontFilename, (o, v) => o.BigFontFilename = v);
 
 		static readonly DxfMap<DimensionStyle> DimensionStyleMap = T<DimensionStyle>("DIMSTYLE", "AcDbDimStyleTableRecord")
 			.Dbl(40, o => o.ScaleFactor, (o, v) => o.ScaleFactor = v)
@@ -87,12 +85,9 @@ namespace ACadSharp.IO.DXF
 			.Dbl(140, o => o.TextHeight, (o, v) => o.TextHeight = v)
 			.Dbl(144, o => o.LinearScaleFactor, (o, v) => o.LinearScaleFactor = v)
 			.Dbl(147, o => o.DimensionLineGap, (o, v) => o.DimensionLineGap = v)
-			.Int(271, o => o.DecimalPlaces, (o, v) => o.DecimalPlaces = (short)v)
-			.Rest(nameof(DimensionStyle.Flags), nameof(DimensionStyle.ScaleFactor), nameof(DimensionStyle.ArrowSize),
-				nameof(DimensionStyle.ExtensionLineOffset), nameof(DimensionStyle.ExtensionLineExtension), nameof(DimensionStyle.TextHeight),
-				nameof(DimensionStyle.LinearScaleFactor), nameof(DimensionStyle.DimensionLineGap), nameof(DimensionStyle.DecimalPlaces));
+			.Int(271, o => o.DecimalPlaces, (o, v) => o.DecimalPlaces = (short)v);
 
-		static readonly DxfMap<AppId> AppIdMap = T<AppId>("APPID", "AcDbRegAppTableRecord").Rest(nameof(AppId.Flags));
+		static readonly DxfMap<AppId> AppIdMap = T<AppId>("APPID", "AcDbRegAppTableRecord");
 
 		static readonly DxfMap<VPort> VPortMap = T<VPort>("VPORT", "AcDbViewportTableRecord")
 			.Pt2(10, o => o.BottomLeft, (o, v) => o.BottomLeft = v)
@@ -101,9 +96,7 @@ namespace ACadSharp.IO.DXF
 			.Pt(16, o => o.Direction, (o, v) => o.Direction = v)
 			.Pt(17, o => o.Target, (o, v) => o.Target = v)
 			.Dbl(40, o => o.ViewHeight, (o, v) => o.ViewHeight = v)
-			.Dbl(41, o => o.AspectRatio, (o, v) => o.AspectRatio = v)
-			.Rest(nameof(VPort.Flags), nameof(VPort.BottomLeft), nameof(VPort.TopRight), nameof(VPort.Center), nameof(VPort.Direction),
-				nameof(VPort.Target), nameof(VPort.ViewHeight), nameof(VPort.AspectRatio));
+			.Dbl(41, o => o.AspectRatio, (o, v) => o.AspectRatio = v);
 
 		static readonly DxfMap<View> ViewMap = T<View>("VIEW", "AcDbViewTableRecord")
 			.Dbl(40, o => o.Height, (o, v) => o.Height = v)
@@ -111,20 +104,17 @@ namespace ACadSharp.IO.DXF
 			.Dbl(41, o => o.Width, (o, v) => o.Width = v)
 			.Pt(11, o => o.Direction, (o, v) => o.Direction = v)
 			.Pt(12, o => o.Target, (o, v) => o.Target = v)
-			.Dbl(42, o => o.LensLength, (o, v) => o.LensLength = v)
-			.Rest(nameof(View.Flags), nameof(View.Height), nameof(View.Center), nameof(View.Width), nameof(View.Direction),
-				nameof(View.Target), nameof(View.LensLength));
+			.Dbl(42, o => o.LensLength, (o, v) => o.LensLength = v);
 
 		static readonly DxfMap<UCS> UcsMap = T<UCS>("UCS", "AcDbUCSTableRecord")
 			.Pt(10, o => o.Origin, (o, v) => o.Origin = v)
 			.Pt(11, o => o.XAxis, (o, v) => o.XAxis = v)
 			.Pt(12, o => o.YAxis, (o, v) => o.YAxis = v)
-			.Dbl(146, o => o.Elevation, (o, v) => o.Elevation = v)
-			.Rest(nameof(UCS.Flags), nameof(UCS.Origin), nameof(UCS.XAxis), nameof(UCS.YAxis), nameof(UCS.Elevation));
+			.Dbl(146, o => o.Elevation, (o, v) => o.Elevation = v);
 
 		/// <summary>The entities of a block follow its BLOCK record; the record holds the rest.</summary>
 		static readonly DxfMap<BlockRecord> BlockRecordMap = T<BlockRecord>("BLOCK_RECORD", "AcDbBlockTableRecord")
-			.Rest(nameof(BlockRecord.Flags), nameof(BlockRecord.Entities), nameof(BlockRecord.BlockEntity), nameof(BlockRecord.BlockEnd));
+			.Covers(nameof(BlockRecord.Entities), nameof(BlockRecord.BlockEntity), nameof(BlockRecord.BlockEnd));
 
 		static readonly DxfMap<Block> BlockMap = new DxfMap<Block>("BLOCK", () => EntityMap, () => new Block()).Sub("AcDbBlockBegin")
 			.Field(2, (w, o, c) => w.Write(2, c.BlockName), null)
@@ -132,7 +122,6 @@ namespace ACadSharp.IO.DXF
 			.Pt(10, o => o.BasePoint, (o, v) => o.BasePoint = v)
 			.Field(3, (w, o, c) => w.Write(3, c.BlockName), null)
 			.Str(1, o => o.XRefPath, (o, v) => o.XRefPath = v)
-			.Str(4, o => o.Comments, (o, v) => o.Comments = v)
-			.Rest(nameof(Block.BasePoint), nameof(Block.Flags), nameof(Block.XRefPath), nameof(Block.Comments));
+			.Str(4, o => o.Comments, (o, v) => o.Comments = v);
 	}
 }
