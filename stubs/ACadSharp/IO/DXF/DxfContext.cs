@@ -37,11 +37,38 @@ namespace ACadSharp.IO.DXF
 
 		public ulong HandleOf(CadObject o) => o?.Handle ?? 0;
 
+		/// <summary>The objects read from the file (kept apart from those the new document made itself).</summary>
+		readonly HashSet<CadObject> _fromFile = new HashSet<CadObject>();
+
 		/// <summary>Notes the handle the file gave an object.</summary>
 		public void Keep(ulong handle, CadObject o)
 		{
 			if (handle == 0) return;
-			lock (_read) _read[handle] = o;
+			lock (_read) { _read[handle] = o; _fromFile.Add(o); }
+		}
+
+		/// <summary>
+		/// Gives an object the handle the file gave it, so that handles stay the same from save to
+		/// open: an object the new document made itself that holds that handle moves to a new one.
+		/// </summary>
+		public void Claim(ulong handle, CadObject o)
+		{
+			if (handle == 0) return;
+			lock (_read)
+			{
+				Keep(handle, o);
+				if (Document.TryGetCadObject(handle, out CadObject x) && x != o && !_fromFile.Contains(x)) Rehandle(x, 0);
+				if (o.Document == Document) Rehandle(o, handle);
+				else if (o.Document == null) o.Handle = handle;
+			}
+		}
+
+		void Rehandle(CadObject o, ulong handle)
+		{
+			if (o.Handle == handle) return;
+			Document.RemoveCadObject(o);
+			o.Handle = handle;
+			Document.RegisterCadObject(o);
 		}
 
 		public CadObject Lookup(ulong handle)

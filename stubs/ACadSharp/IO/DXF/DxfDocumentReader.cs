@@ -20,6 +20,7 @@ namespace ACadSharp.IO.DXF
 		readonly Dictionary<string, List<DxfRecord>> _sections = new Dictionary<string, List<DxfRecord>>();
 		DxfContext _c;
 		CadDocument _doc;
+		ulong _maxHandle;
 
 		public DxfDocumentReader(DxfStreamReader reader, CadReaderConfiguration config, object sender, NotificationEventHandler notification)
 		{
@@ -62,6 +63,7 @@ namespace ACadSharp.IO.DXF
 					else if (variable != null) _header[variable].Add(g);
 					continue;
 				}
+				if ((g.Code == 5 || g.Code == 105) && g.AsHandle > _maxHandle) _maxHandle = g.AsHandle;
 				if (g.Code == 0) section.Add(record = new DxfRecord(g.Value));
 				else record?.Pairs.Add(g);
 			}
@@ -72,6 +74,8 @@ namespace ACadSharp.IO.DXF
 			_doc = new CadDocument();
 			_c = new DxfContext(_doc, _sender, _notification);
 			DxfHeader.Read(_header, _doc.Header, _c);
+			// New objects of the document take handles above every handle of the file.
+			_doc.Header.HandleSeed = _maxHandle + 1;
 			ReadTables(Records("TABLES"));
 			ReadBlocks(Records("BLOCKS"));
 			ReadEntities(Records("ENTITIES"), null);
@@ -112,7 +116,7 @@ namespace ACadSharp.IO.DXF
 			}
 			r.Pairs.Clear();
 			r.Pairs.AddRange(rest);
-			if (o != null) { o.Handle = handle; _c.Keep(handle, o); }
+			if (o != null) _c.Claim(handle, o);
 			return handle;
 		}
 
@@ -180,10 +184,9 @@ namespace ACadSharp.IO.DXF
 			string name = r.Find(2) ?? "";
 			var entry = _c.Entry(map.Type, name) ?? (TableEntry)Activator.CreateInstance(map.Type, name);
 			entry.Name = name;
-			ulong h = ReadCommon(r, null, out _);
+			ReadCommon(r, entry, out _);
 			map.ReadFields(r, entry, _c);
 			_c.AddEntry(entry);
-			_c.Keep(h, entry);
 		}
 
 		void ReadBlocks(List<DxfRecord> records)
@@ -284,7 +287,7 @@ namespace ACadSharp.IO.DXF
 				}
 				catch (Exception ex) { _c.Notify($"Object {r.Name} could not be read: {ex.Message}", NotificationType.Error, ex); }
 			}
-			if (root != null) _c.Later(() => Merge(root, _doc.RootDictionary));
+			if (root != null) _c.Later(() => { _c.Claim(root.Handle, _doc.RootDictionary); Merge(root, _doc.RootDictionary); });
 		}
 
 		/// <summary>The drawing's properties from the record DWGPROPS.</summary>
@@ -307,7 +310,7 @@ namespace ACadSharp.IO.DXF
 			foreach (var e in from.ToList())
 			{
 				from.Remove(e.Name);
-				if (e is CadDictionary d && into.TryGetEntry(e.Name, out CadDictionary have)) { Merge(d, have); continue; }
+				if (e is CadDictionary d && into.TryGetEntry(e.Name, out CadDictionary have)) { _c.Claim(d.Handle, have); Merge(d, have); continue; }
 				if (into.ContainsKey(e.Name)) into.Remove(e.Name);
 				into.Add(e);
 			}
