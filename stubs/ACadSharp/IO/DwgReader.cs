@@ -13,9 +13,7 @@ namespace ACadSharp.IO
 	{
 		public enum PreviewType
 		{
-			Unknown = 0,
 			Bmp = 2,
-			Wmf = 3,
 			Png = 6,
 		}
 

@@ -10,7 +10,6 @@ namespace ACadSharp.IO
 	{
 		None,
 		NotImplemented,
-		NotSupported,
 		Warning,
 		Error,
 	}

@@ -32,6 +32,9 @@ namespace ACadSharp.IO.DXF
 		/// <summary>The handle of the record DWGPROPS (the drawing's properties) that the root dictionary names.</summary>
 		public ulong PropsHandle;
 
+		/// <summary>The objects that written members refer to by handle.</summary>
+		public readonly HashSet<CadObject> Referenced = new HashSet<CadObject>();
+
 		/// <summary>The name of the block whose BLOCK record is being written.</summary>
 		public string BlockName;
 

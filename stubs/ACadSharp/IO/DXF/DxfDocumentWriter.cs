@@ -61,6 +61,11 @@ namespace ACadSharp.IO.DXF
 			_w.Write(0, "ENDSEC");
 		}
 
+		IEnumerable<TableEntry> Entries() => new IEnumerable<TableEntry>[]
+		{
+			_doc.VPorts, _doc.LineTypes, _doc.Layers, _doc.TextStyles, _doc.Views, _doc.UCSs, _doc.AppIds, _doc.DimensionStyles, _doc.BlockRecords,
+		}.SelectMany(t => t);
+
 		void WriteTables()
 		{
 			Table("VPORT", _doc.VPorts);
@@ -172,10 +177,12 @@ namespace ACadSharp.IO.DXF
 			var written = new HashSet<CadObject>();
 			var queue = new List<CadObject> { root };
 			// Extension dictionaries of everything in the tables, blocks and entities.
-			foreach (var b in _doc.BlockRecords)
-				queue.AddRange(b.Entities.Select(e => e.XDictionary).Append(b.XDictionary).Where(x => x != null));
-			for (int i = 0; i < queue.Count; i++)
+			queue.AddRange(Entries().Cast<CadObject>().Concat(_doc.BlockRecords.SelectMany(b => b.Entities)).Select(e => e.XDictionary).Where(x => x != null));
+			for (int i = 0; ; i++)
 			{
+				// Then the objects of the drawing that members refer to and no dictionary holds.
+				if (i == queue.Count) queue.AddRange(_c.Referenced.Except(written));
+				if (i == queue.Count) break;
 				var o = queue[i];
 				if (!written.Add(o)) continue;
 				var map = DxfMaps.For(o.GetType());

@@ -103,7 +103,10 @@ namespace ACadSharp.IO.DXF
 					w.Write(91, bytes.Length);
 					for (int i = 0; i < bytes.Length; i += 127) w.Write(310, bytes.AsSpan(i, Math.Min(127, bytes.Length - i)).ToArray());
 					return;
-				case CadObject x when x.Handle != 0 && x.Document == c.Document: w.Write(330, x.Handle); return;
+				case CadObject x when x.Handle != 0 && x.Document == c.Document:
+					w.Write(330, x.Handle);
+					if (x is Objects.NonGraphicalObject) c.Referenced.Add(x);
+					return;
 				case CadValue cv:
 					w.Write(302, "{");
 					w.Write(300, "ValueType"); w.Write(90, (long)cv.ValueType);

@@ -139,7 +139,7 @@ namespace ACadSharp.IO.DXF
 		/// <summary>Names members that groups written by hand hold, so that they do not follow again as named groups.</summary>
 		public DxfMap<T> Covers(params string[] members)
 		{
-			Covered.UnionWith(members);
+			Covered?.UnionWith(members);
 			return this;
 		}
 
@@ -147,7 +147,7 @@ namespace ACadSharp.IO.DXF
 		DxfMap<T> Cover(string getter)
 		{
 			var m = getter == null ? null : Regex.Match(getter, @"^\s*\w+\s*=>\s*(\(\w+\)\s*)?\w+\.(\w+)\s*$");
-			if (m != null && m.Success) Covered.Add(m.Groups[2].Value);
+			if (m != null && m.Success) Covered?.Add(m.Groups[2].Value);
 			return this;
 		}
 

@@ -86,12 +86,14 @@ namespace ACadSharp.IO.DXF
 
 		static readonly DxfMap<CadDictionary> DictionaryMap = new DxfMap<CadDictionary>("DICTIONARY", null, () => new CadDictionary())
 			.Sub("AcDbDictionary").Whole()
+			.Bool(280, o => o.HardOwnerFlag, (o, v) => o.HardOwnerFlag = v)
+			.Int(281, o => (long)o.ClonningFlags, (o, v) => o.ClonningFlags = (DictionaryCloningFlags)v)
 			.Field(3, (w, o, c) =>
 			{
 				foreach (var e in o)
 				{
 					w.Write(3, e.Name);
-					w.Write(350, c.HandleOf(e));
+					w.Write(o.HardOwnerFlag ? 360 : 350, c.HandleOf(e));
 				}
 				if (o == c.Document.RootDictionary && c.PropsHandle != 0) { w.Write(3, "DWGPROPS"); w.Write(350, c.PropsHandle); }
 			}, (r, o, c) =>
@@ -103,6 +105,7 @@ namespace ACadSharp.IO.DXF
 
 		static readonly DxfMap<XRecord> XRecordMap = new DxfMap<XRecord>("XRECORD", null, () => new XRecord())
 			.Sub("AcDbXrecord").Whole()
+			.Int(280, o => (long)o.ClonningFlags, null)
 			.Field(-1, (w, o, c) =>
 			{
 				foreach (var e in o.Entries)
@@ -123,7 +126,12 @@ namespace ACadSharp.IO.DXF
 			for (r.Index = 0; r.Index < r.Pairs.Count; r.Index++)
 			{
 				var p = r.Current;
-				if (p.Code == 100) continue;
+				if (p.Code == 100)
+				{
+					// The cloning flags stand first, just after the marker.
+					if (r.Take(280) is DxfPair f) x.ClonningFlags = (DictionaryCloningFlags)f.AsShort;
+					continue;
+				}
 				object v = DxfPair.TypeOf(p.Code) switch
 				{
 					GroupCodeValueType.Double when p.Code is >= 10 and <= 18 or >= 110 and <= 112 or >= 1010 and <= 1013 => r.Point(),
