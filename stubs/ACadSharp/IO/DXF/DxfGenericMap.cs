@@ -56,7 +56,7 @@ namespace ACadSharp.IO.DXF
 			for (var t = type; t != null && t != stop && t != typeof(CadObject) && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
 				list.InsertRange(0, t.GetProperties(Instance | BindingFlags.DeclaredOnly)
 					.Where(p => p.GetIndexParameters().Length == 0 && p.GetGetMethod(true) != null
-						&& (p.GetSetMethod() != null || t.GetField($"<{p.Name}>k__BackingField", Instance) != null))
+						&& (p.GetSetMethod(true) != null || t.GetField($"<{p.Name}>k__BackingField", Instance) != null))
 					.Select(p => new Member(p.Name, p.PropertyType, p.GetValue, p.GetSetMethod(true) == null ? null : p.SetValue)));
 			if (list.Count == 0)
 				list.AddRange(type.GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => new Member(f.Name, f.FieldType, f.GetValue, f.SetValue)));

@@ -204,8 +204,9 @@ namespace ACadSharp.IO.DXF
 			Cover(member).Field(code, (w, o, c) => w.Write(code, get(o) * 180 / Math.PI), (r, o, c) => set?.Invoke(o, r.Current.AsDouble * Math.PI / 180));
 
 		/// <summary>A reference to another object by its handle, set once every record is read.</summary>
-		public DxfMap<T> Ref<TRef>(int code, Func<T, TRef> get, Action<T, TRef> set) where TRef : CadObject =>
-			Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, c.HandleOf(v)); },
+		public DxfMap<T> Ref<TRef>(int code, Func<T, TRef> get, Action<T, TRef> set, [CallerArgumentExpression(nameof(get))] string member = null)
+			where TRef : CadObject =>
+			Cover(member).Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, c.HandleOf(v)); },
 				(r, o, c) => { ulong h = r.Current.AsHandle; c.Later(() => { if (c.Lookup(h) is TRef t) set(o, t); }); });
 	}
 }

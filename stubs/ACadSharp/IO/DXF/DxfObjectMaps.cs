@@ -120,6 +120,62 @@ namespace ACadSharp.IO.DXF
 				}
 			}, null);
 
+		static readonly DxfMap<Group> GroupMap = new DxfMap<Group>("GROUP", null, () => new Group()).Sub("AcDbGroup")
+			.Str(300, o => o.Description, (o, v) => o.Description = v)
+			.Int(70, o => o.IsUnnamed ? 1 : 0, null)
+			.Bool(71, o => o.Selectable, (o, v) => o.Selectable = v)
+			.Field(340, (w, o, c) => { foreach (var e in o.Entities) w.Write(340, e.Handle); },
+				(r, o, c) => { ulong h = r.Current.AsHandle; c.Later(() => { if (c.Lookup(h) is Entities.Entity e) o.Add(e); }); });
+
+		static readonly DxfMap<MLineStyle> MLineStyleMap = new DxfMap<MLineStyle>("MLINESTYLE", null, () => new MLineStyle()).Sub("AcDbMlineStyle")
+			.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (MLineStyleFlags)v)
+			.Str(3, o => o.Description, (o, v) => o.Description = v)
+			.Field(62, (w, o, c) => WriteColor(w, 62, o.FillColor), (r, o, c) => o.FillColor = ReadColor(r))
+			.Deg(51, o => o.StartAngle, (o, v) => o.StartAngle = v)
+			.Deg(52, o => o.EndAngle, (o, v) => o.EndAngle = v)
+			.Field(71, (w, o, c) =>
+			{
+				w.Write(71, o.Elements.Count());
+				foreach (var e in o.Elements)
+				{
+					w.Write(49, e.Offset);
+					WriteColor(w, 62, e.Color);
+					w.Write(6, e.LineType?.Name ?? "ByLayer");
+				}
+			}, (r, o, c) =>
+			{
+				for (int n = r.Current.AsInt; n > 0 && r.Take(49) is DxfPair offset; n--)
+				{
+					var e = new MLineStyle.Element { Offset = offset.AsDouble };
+					if (r.Take(62) != null) e.Color = ReadColor(r);
+					if (r.Take(6) is DxfPair lt) e.LineType = c.LineType(lt.Value);
+					o.AddElement(e);
+				}
+			});
+
+		static readonly DxfMap<SortEntitiesTable> SortEntitiesMap = new DxfMap<SortEntitiesTable>("SORTENTSTABLE", null, () => new SortEntitiesTable())
+			.Sub("AcDbSortentsTable")
+			.Ref(330, o => o.BlockOwner, (o, v) => o.BlockOwner = v)
+			.Field(331, (w, o, c) => { foreach (var s in o) { w.Write(331, s.Entity.Handle); w.Write(5, s.SortHandle); } }, (r, o, c) =>
+			{
+				ulong h = r.Current.AsHandle, sort = r.Handle(5);
+				c.Later(() => { if (c.Lookup(h) is Entities.Entity e) o.Add(e, sort); });
+			});
+
+		/// <summary>An index colour (code) with the true colour after it (420) when it has one.</summary>
+		static void WriteColor(DxfStreamWriter w, int code, Color color)
+		{
+			w.Write(code, color.IsTrueColor ? color.GetApproxIndex() : color.Index);
+			if (color.IsTrueColor) w.Write(420, color.TrueColor);
+		}
+
+		/// <summary>The colour whose index group is the current one, with its true colour if one follows.</summary>
+		static Color ReadColor(DxfRecord r)
+		{
+			short index = r.Current.AsShort;
+			return r.Take(420) is DxfPair tc ? Color.FromTrueColor((uint)tc.AsInt) : new Color(index);
+		}
+
 		/// <summary>Reads the groups of an XRECORD as its entries, points kept whole, values of the code's type.</summary>
 		public static void ReadEntries(DxfRecord r, XRecord x)
 		{
