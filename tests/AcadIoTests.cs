@@ -40,6 +40,10 @@ public class AcadIoTests
         edges.Edges.Add(new Hatch.BoundaryPath.Arc { Center = new XY(5, 2), Radius = 2, StartAngle = -Math.PI / 2, EndAngle = Math.PI / 2 });
         hatch.Paths.Add(poly);
         hatch.Paths.Add(edges);
+        var gradient = new Hatch { GradientColor = new HatchGradientPattern { Enabled = true, Name = "LINEAR", Angle = 0.3 } };
+        gradient.GradientColor.Colors.Add(new GradientColor { Value = 0, Color = new Color((short)1) });
+        gradient.GradientColor.Colors.Add(new GradientColor { Value = 1, Color = new Color(200, 220, 255) });
+        gradient.Paths.Add(poly.Clone());
 
         var lw = new LwPolyline { Flags = LwPolylineFlags.Closed, ConstantWidth = 0.2 };
         lw.Vertices.Add(new LwPolyline.Vertex { Location = new XY(0, 0), Bulge = 0.5 });
@@ -76,7 +80,7 @@ public class AcadIoTests
             new Point { Location = new XYZ(7, 8, 9) },
             new TextEntity { Value = "Nhà ở ^ 100%", InsertPoint = new XYZ(1, 1, 0), Height = 3.5, Rotation = 0.5, HorizontalAlignment = TextHorizontalAlignment.Center, AlignmentPoint = new XYZ(2, 1, 0) },
             new MText { Value = new string('x', 300) + "\\Pdòng hai", InsertPoint = new XYZ(0, 10, 0), Height = 2, RectangleWidth = 40, AttachmentPoint = AttachmentPointType.MiddleCenter },
-            lw, p2, p3, insert, hatch, spline, table, leader,
+            lw, p2, p3, insert, hatch, gradient, spline, table, leader,
             new Solid { FirstCorner = XYZ.Zero, SecondCorner = new XYZ(1, 0, 0), ThirdCorner = new XYZ(0, 1, 0), FourthCorner = new XYZ(1, 1, 0) },
             new Face3D { FirstCorner = XYZ.Zero, SecondCorner = new XYZ(1, 0, 1), ThirdCorner = new XYZ(0, 1, 1), FourthCorner = new XYZ(0, 1, 1) },
             new Ray { StartPoint = XYZ.Zero, Direction = XYZ.AxisX },

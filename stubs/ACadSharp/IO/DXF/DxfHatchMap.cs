@@ -89,10 +89,10 @@ namespace ACadSharp.IO.DXF
 					o.GradientColor.Colors.Add(gc);
 				}
 			})
-			.Dbl(460, o => o.GradientColor.Angle, (o, v) => o.GradientColor.Angle = v)
-			.Dbl(461, o => o.GradientColor.Shift, (o, v) => o.GradientColor.Shift = v)
-			.Dbl(462, o => o.GradientColor.ColorTint, (o, v) => o.GradientColor.ColorTint = v)
-			.Str(470, o => o.GradientColor.Name, (o, v) => o.GradientColor.Name = v)
+			.Field(460, null, (r, o, c) => o.GradientColor.Angle = r.Current.AsDouble)
+			.Field(461, null, (r, o, c) => o.GradientColor.Shift = r.Current.AsDouble)
+			.Field(462, null, (r, o, c) => o.GradientColor.ColorTint = r.Current.AsDouble)
+			.Field(470, null, (r, o, c) => o.GradientColor.Name = r.Current.Value)
 			.Covers(nameof(Hatch.Elevation), nameof(Hatch.Pattern), nameof(Hatch.Paths), nameof(Hatch.PatternAngle), nameof(Hatch.PatternScale),
 				nameof(Hatch.IsDouble), nameof(Hatch.SeedPoints), nameof(Hatch.GradientColor));
 
