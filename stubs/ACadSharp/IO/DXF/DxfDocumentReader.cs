@@ -124,6 +124,7 @@ namespace ACadSharp.IO.DXF
 		{
 			if (_c.Lookup(h) is not CadDictionary read) return;
 			var x = o.XDictionary ?? o.CreateExtendedDictionary();
+			_c.Claim(h, x);
 			foreach (var e in read.ToList()) { read.Remove(e.Name); x.Add(e); }
 		}
 

@@ -63,7 +63,13 @@ namespace ACadSharp.IO.DXF
 			return list;
 		}
 
-		static Member Find(Type t, string name) => Members(t, null).FirstOrDefault(m => m.Name == name);
+		static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, List<Member>> AllMembers =
+			new System.Collections.Concurrent.ConcurrentDictionary<Type, List<Member>>();
+
+		/// <summary>Every member of a type (kept once worked out).</summary>
+		static List<Member> Members(Type t) => AllMembers.GetOrAdd(t, x => Members(x, null));
+
+		static Member Find(Type t, string name) => Members(t).FirstOrDefault(m => m.Name == name);
 
 		static void WriteMembers(DxfStreamWriter w, object o, List<Member> members, DxfContext c, int depth)
 		{
@@ -111,7 +117,7 @@ namespace ACadSharp.IO.DXF
 					w.Write(302, "{");
 					w.Write(300, "ValueType"); w.Write(90, (long)cv.ValueType);
 					if (cv.Value != null) { w.Write(300, "Value"); WriteValue(w, typeof(object), cv.Value, c, depth + 1); }
-					WriteMembers(w, cv, Members(typeof(CadValue), null).Where(p => p.Name != "Value" && p.Name != "ValueType").ToList(), c, depth + 1);
+					WriteMembers(w, cv, Members(typeof(CadValue)).Where(p => p.Name != "Value" && p.Name != "ValueType").ToList(), c, depth + 1);
 					w.Write(302, "}");
 					return;
 				case IList list:
@@ -122,7 +128,7 @@ namespace ACadSharp.IO.DXF
 			}
 			if (depth > 16 || t.IsPrimitive) { w.Write(302, "~"); return; }
 			w.Write(302, "{");
-			WriteMembers(w, v, Members(t, null), c, depth + 1);
+			WriteMembers(w, v, Members(t), c, depth + 1);
 			w.Write(302, "}");
 		}
 

@@ -88,7 +88,10 @@ namespace ACadSharp.IO.DXF
 		/// <summary>The members these groups hold; the kind's other members follow as named groups (null: none follow).</summary>
 		public HashSet<string> Covered = new HashSet<string>();
 
-		public IEnumerable<DxfField> Fields => Parent == null ? Own : Parent().Fields.Concat(Own);
+		List<DxfField> _fields;
+
+		/// <summary>The groups of the kinds this one derives from, then its own (worked out once all are made).</summary>
+		public List<DxfField> Fields => _fields ??= (Parent == null ? Own : Parent().Fields.Concat(Own)).ToList();
 
 		public void WriteFields(DxfStreamWriter w, CadObject o, DxfContext ctx)
 		{
@@ -104,7 +107,7 @@ namespace ACadSharp.IO.DXF
 		/// <summary>Reads every group of the record that the kind knows; the others are left.</summary>
 		public void ReadFields(DxfRecord r, CadObject o, DxfContext ctx)
 		{
-			var fields = Fields.ToList();
+			var fields = Fields;
 			string sub = null;
 			for (r.Index = 0; r.Index < r.Pairs.Count; r.Index++)
 			{
