@@ -209,7 +209,13 @@ namespace ACadSharp.IO.DXF
 		/// <summary>A reference to another object by its handle, set once every record is read.</summary>
 		public DxfMap<T> Ref<TRef>(int code, Func<T, TRef> get, Action<T, TRef> set, [CallerArgumentExpression(nameof(get))] string member = null)
 			where TRef : CadObject =>
-			Cover(member).Field(code, (w, o, c) => { var v = get(o); if (v != null) w.Write(code, c.HandleOf(v)); },
+			Cover(member).Field(code, (w, o, c) =>
+				{
+					var v = get(o);
+					if (v == null) return;
+					w.Write(code, c.HandleOf(v));
+					if (v is Objects.NonGraphicalObject) c.Referenced.Add(v);
+				},
 				(r, o, c) => { ulong h = r.Current.AsHandle; c.Later(() => { if (c.Lookup(h) is TRef t) set(o, t); }); });
 	}
 }
