@@ -9,8 +9,9 @@ namespace ACadSharp.IO.DXF
 {
 	/// <summary>
 	/// The groups of a kind that has no groups of its own in the maps (multileaders, tables,
-	/// layouts, styles …): under the subclass marker AcDb + class name, each member that the class
-	/// adds to its mapped base is a group 300 with its name followed by its value. Values go by
+	/// styles …): under the subclass marker AcDb + class name, each member that the class adds to
+	/// its mapped base is a group 300 with its name followed by its value. A kind with groups of its
+	/// own gives the members they leave the same way, under AcDb + class name + Members. Values go by
 	/// their type: 1 text, 40 real, 90/160 integer, 290 bool, 10 point, 62/420 colour, 330 handle
 	/// of an object of the drawing, 91 count of a list, 302 { … 302 } a nested object, 303 the
 	/// type of a value whose member is declared more widely, 302 ~ nothing.
@@ -29,7 +30,8 @@ namespace ACadSharp.IO.DXF
 			DxfName = dxfName;
 			Parent = baseMap == null ? null : () => baseMap;
 			Create = () => (CadObject)Activator.CreateInstance(type, true);
-			_marker = "AcDb" + type.Name;
+			// Members after a kind's own groups stand under a marker of their own, apart from those groups.
+			_marker = "AcDb" + type.Name + (baseMap?.Type == type ? "Members" : "");
 			// Below the kind's own groups (or those of the kind it derives from) come the members they leave.
 			var stop = baseMap == null ? typeof(Objects.NonGraphicalObject)
 				: baseMap.Type != type ? baseMap.Type

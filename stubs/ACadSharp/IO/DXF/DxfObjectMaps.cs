@@ -162,6 +162,58 @@ namespace ACadSharp.IO.DXF
 				c.Later(() => { if (c.Lookup(h) is Entities.Entity e) o.Add(e, sort); });
 			});
 
+		static readonly DxfMap<Scale> ScaleMap = new DxfMap<Scale>("SCALE", null, () => new Scale()).Sub("AcDbScale")
+			.Int(70, o => 0, null)
+			.Str(300, o => o.Name, (o, v) => o.Name = v)
+			.Dbl(140, o => o.PaperUnits, (o, v) => o.PaperUnits = v)
+			.Dbl(141, o => o.DrawingUnits, (o, v) => o.DrawingUnits = v)
+			.Bool(290, o => o.IsUnitScale, (o, v) => o.IsUnitScale = v);
+
+		/// <summary>LAYOUT: its plot settings (AcDbPlotSettings), then the sheet (AcDbLayout) with the block that holds it.</summary>
+		static readonly DxfMap<Layout> LayoutMap = new DxfMap<Layout>("LAYOUT", null, () => new Layout()).Sub("AcDbPlotSettings")
+			.Str(1, o => o.PageName, (o, v) => o.PageName = v)
+			.Str(2, o => o.SystemPrinterName, (o, v) => o.SystemPrinterName = v)
+			.Str(4, o => o.PaperSize, (o, v) => o.PaperSize = v)
+			.Str(6, o => o.PlotViewName, (o, v) => o.PlotViewName = v)
+			.Field(40, (w, o, c) =>
+			{
+				var m = o.UnprintableMargin;
+				w.Write(40, m.Left); w.Write(41, m.Bottom); w.Write(42, m.Right); w.Write(43, m.Top);
+			}, (r, o, c) => o.UnprintableMargin = new PaperMargin(r.Current.AsDouble, r.Take(41)?.AsDouble ?? 0, r.Take(42)?.AsDouble ?? 0, r.Take(43)?.AsDouble ?? 0))
+			.Dbl(44, o => o.PaperWidth, (o, v) => o.PaperWidth = v)
+			.Dbl(45, o => o.PaperHeight, (o, v) => o.PaperHeight = v)
+			.Dbl(46, o => o.PlotOriginX, (o, v) => o.PlotOriginX = v)
+			.Dbl(47, o => o.PlotOriginY, (o, v) => o.PlotOriginY = v)
+			.Field(48, (w, o, c) => { w.Write(48, o.WindowLowerLeft.X); w.Write(49, o.WindowLowerLeft.Y); },
+				(r, o, c) => o.WindowLowerLeft = new XY(r.Current.AsDouble, r.Take(49)?.AsDouble ?? 0))
+			.Field(140, (w, o, c) => { w.Write(140, o.WindowUpperRight.X); w.Write(141, o.WindowUpperRight.Y); },
+				(r, o, c) => o.WindowUpperRight = new XY(r.Current.AsDouble, r.Take(141)?.AsDouble ?? 0))
+			.Dbl(142, o => o.NumeratorScale, (o, v) => o.NumeratorScale = v)
+			.Dbl(143, o => o.DenominatorScale, (o, v) => o.DenominatorScale = v)
+			.Int(70, o => (long)o.Flags, (o, v) => o.Flags = (PlotFlags)v)
+			.Int(72, o => (long)o.PaperUnits, (o, v) => o.PaperUnits = (PlotPaperUnits)v)
+			.Int(73, o => (long)o.PaperRotation, (o, v) => o.PaperRotation = (PlotRotation)v)
+			.Int(74, o => (long)o.PlotType, (o, v) => o.PlotType = (PlotType)v)
+			.Str(7, o => o.StyleSheet, (o, v) => o.StyleSheet = v)
+			.Int(75, o => (long)o.ScaledFit, (o, v) => o.ScaledFit = (ScaledType)v)
+			.Dbl(147, o => o.StandardScale, (o, v) => o.StandardScale = v)
+			.Pt2(148, o => o.PaperImageOrigin, (o, v) => o.PaperImageOrigin = v)
+			.Sub("AcDbLayout")
+			.Str(1, o => o.Name, (o, v) => o.Name = v)
+			.Int(70, o => (long)o.LayoutFlags, (o, v) => o.LayoutFlags = (LayoutFlags)v)
+			.Int(71, o => o.TabOrder, (o, v) => o.TabOrder = (int)v)
+			.Pt2(10, o => o.MinLimits, (o, v) => o.MinLimits = v)
+			.Pt2(11, o => o.MaxLimits, (o, v) => o.MaxLimits = v)
+			.Pt(12, o => o.InsertionBasePoint, (o, v) => o.InsertionBasePoint = v)
+			.Pt(14, o => o.MinExtents, (o, v) => o.MinExtents = v)
+			.Pt(15, o => o.MaxExtents, (o, v) => o.MaxExtents = v)
+			.Dbl(146, o => o.Elevation, (o, v) => o.Elevation = v)
+			.Pt(13, o => o.Origin, (o, v) => o.Origin = v)
+			.Pt(16, o => o.XAxis, (o, v) => o.XAxis = v)
+			.Pt(17, o => o.YAxis, (o, v) => o.YAxis = v)
+			.Ref(330, o => o.AssociatedBlock, (o, v) => o.AssociatedBlock = v)
+			.Covers(nameof(Layout.UnprintableMargin), nameof(Layout.WindowLowerLeft), nameof(Layout.WindowUpperRight));
+
 		/// <summary>An index colour (code) with the true colour after it (420) when it has one.</summary>
 		static void WriteColor(DxfStreamWriter w, int code, Color color)
 		{
