@@ -77,6 +77,23 @@ public sealed partial class CadScene
     {
     }
 
+    /// <summary>Một ô của dung sai hình học: các đoạn chữ và mép trái / phải của mực.</summary>
+    sealed class TolField
+    {
+        public string Raw;
+        public readonly List<TolRun> Runs = new();
+        public double InkL, InkR;
+        public bool Empty => InkL > InkR;
+    }
+
+    /// <summary>Một đoạn của ô dung sai: chữ thường hay ký hiệu phông gdt, vị trí, mực, advance.</summary>
+    sealed class TolRun
+    {
+        public string S;
+        public bool Gdt, Ink;
+        public double X, L, R, Adv;
+    }
+
     /// <summary>Phần còn chờ dựng sau lần dựng theo khung nhìn (FromWindow → FinishRest).</summary>
     public sealed class Pending
     {
