@@ -242,7 +242,7 @@ public sealed partial class CadEditor
     public string Scale(IEnumerable<Entity> ents, double bx, double by, double k) => Xform(ents.ToList(), Xf2.Scale(bx, by, k), "Tỉ lệ");
 
     /// <summary>Biến đổi các đối tượng theo t thành một bước; trả lý do đầu tiên nếu có đối tượng không biến đổi được.</summary>
-    public string Xform(List<Entity> ents, Xf2 t, string name)
+    public string Xform(IEnumerable<Entity> ents, Xf2 t, string name)
     {
         var list = ents.Where(e => e != null).Distinct().ToList();
         if (list.Count == 0) return null;
@@ -251,7 +251,7 @@ public sealed partial class CadEditor
         string fail = null;
         foreach (var e in list) fail ??= XformDetached(e, t);
         Changes(name, list, before);
-        LastNote = name;
+        LastNote = fail ?? name;
         return fail;
     }
 
@@ -270,17 +270,19 @@ public sealed partial class CadEditor
         var list = ents.Where(e => e != null).ToList();
         var pairs = new List<KeyValuePair<Entity, Entity>>();
         var owners = new List<BlockRecord>();
+        string fail = null;
         foreach (var t in xfs)
             foreach (var e in list)
             {
                 var c = CloneEntity(e);
-                if (XformDetached(c, t) != null) continue;
+                string why = XformDetached(c, t);
+                if (why != null) { fail ??= why; continue; }
                 pairs.Add(new(e, c));
                 owners.Add(space ?? e.Owner as BlockRecord ?? Space);
             }
         LastCopyPairs = pairs;
         var copies = pairs.Select(p => p.Value).ToList();
-        if (copies.Count == 0) return copies;
+        if (copies.Count == 0) { LastNote = fail ?? "không có đối tượng để chép"; return copies; }
         Guard(name);
         Record(name, () => { for (int i = 0; i < copies.Count; i++) Attach(owners[i], copies[i]); },
             () => { foreach (var c in copies) Remove(c); }, copies, true);

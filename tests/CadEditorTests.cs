@@ -1,0 +1,51 @@
+using ACadSharp;
+using ACadSharp.Entities;
+using CSMath;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+public class CadEditorTests
+{
+    static List<(ulong, double)> Lines(CadDocument doc) =>
+        doc.Entities.OfType<Line>().Select(l => (l.Handle, l.StartPoint.Y)).OrderBy(x => x.Handle).ToList();
+
+    [Fact]
+    public void Begin_End_makes_one_undo_step_and_redo_gives_the_same_entities_back()
+    {
+        var doc = new CadDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var a = new Line { StartPoint = new XYZ(0, 0, 0), EndPoint = new XYZ(10, 0, 0) };
+        ed.AddEntities(new List<Entity> { a }, "a");
+        var before = Lines(doc);
+
+        ed.Begin("group");
+        var b = new Line { StartPoint = new XYZ(0, 5, 0), EndPoint = new XYZ(10, 5, 0) };
+        ed.AddEntities(new List<Entity> { b }, "b");
+        ed.Move(new[] { a }, 0, 100);
+        ed.End();
+        var after = Lines(doc);
+
+        Assert.Equal(2, ed.UndoCount);
+        Assert.Equal("group", ed.UndoName);
+        Assert.True(ed.Undo());
+        Assert.Equal(before, Lines(doc));
+        Assert.True(ed.Redo());
+        Assert.Equal(after, Lines(doc));
+        Assert.Same(b, doc.Entities.OfType<Line>().Single(l => l.StartPoint.Y == 5));
+    }
+
+    [Fact]
+    public void AbortOpen_puts_the_open_group_back_and_records_no_step()
+    {
+        var doc = new CadDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        ed.Begin("group");
+        ed.AddLine(0, 0, 10, 0);
+        ed.AddLine(0, 5, 10, 5);
+        Assert.Equal(2, ed.AbortOpen());
+        Assert.Empty(doc.Entities);
+        Assert.Equal(0, ed.UndoCount);
+        Assert.False(ed.Modified);
+    }
+}
