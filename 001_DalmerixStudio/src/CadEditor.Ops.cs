@@ -140,16 +140,29 @@ public sealed partial class CadEditor
     /// Đặt lại trạng thái của e theo ảnh chụp s (e giữ danh tính, handle, chủ). Tham chiếu tới
     /// đối tượng của bản vẽ (lớp, kiểu, block) lấy nguyên; phần còn lại lấy từ một bản sao mới.
     /// </summary>
-    static void Put(Entity e, Shot s)
+    static void Put(Entity e, Shot s) => Restore(e, s.Flat, s.Deep.Clone());
+
+    static readonly string[] Identity = { "handle", "owner", "document", "xdictionary", "reactors" };
+
+    static void Restore(object live, object flat, object fresh)
     {
-        var fresh = (Entity)s.Deep.Clone();
-        for (var t = e.GetType(); t != null && t != typeof(object); t = t.BaseType)
+        for (var t = live.GetType(); t != null && t != typeof(object); t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (f.Name.Contains("Handle") || f.Name.Contains("Owner") || f.Name.Contains("Document")
-                    || f.Name.Contains("XDictionary") || f.Name.Contains("Reactors")) continue;
-                object flat = f.GetValue(s.Flat);
-                f.SetValue(e, flat is CadObject co && co.Document != null ? flat : f.GetValue(fresh));
+                if (Identity.Any(n => f.Name.Contains(n, StringComparison.OrdinalIgnoreCase))) continue;
+                object was = f.GetValue(flat), now = f.GetValue(live), copy = f.GetValue(fresh);
+                if (was is CadObject co && co.Document != null) { f.SetValue(live, was); continue; }
+                // Parts the entity owns keep their identity (and owner): their state is put back
+                // in place, attached sub-entities one by one.
+                if (now is ACadSharp.XData.ExtendedDataDictionary && copy != null) { Restore(now, copy, copy); continue; }
+                if (now is System.Collections.IEnumerable live1 && now is not string && copy is System.Collections.IEnumerable copy1
+                    && live1.Cast<object>().FirstOrDefault() is CadObject { Document: not null })
+                {
+                    var a = live1.Cast<object>().ToList(); var b = copy1.Cast<object>().ToList();
+                    if (a.Count == b.Count) for (int i = 0; i < a.Count; i++) Restore(a[i], b[i], b[i]);
+                    continue;
+                }
+                f.SetValue(live, copy);
             }
     }
 
