@@ -389,7 +389,7 @@ public sealed partial class CadEditor
     }
 
     /// <summary>Đưa danh sách thuộc tính về rỗng.</summary>
-    public static void ResetEmpty(SeqendCollection<AttributeEntity> atts)
+    public static void ResetEmpty(ICollection<AttributeEntity> atts)
     {
         foreach (var a in atts.ToList()) atts.Remove(a);
     }
