@@ -130,7 +130,8 @@ public sealed partial class CadEditor
         open = null;
         if (s.Acts.Count == 0) return;
         // An edit another team member holds is put back as before the step.
-        string why = KtTeam.Record(this, s.Touched);
+        string why = null;
+        TeamCheck(s.Touched, ref why);
         if (why != null)
         {
             for (int i = s.Acts.Count - 1; i >= 0; i--) s.Acts[i].Undo();
@@ -145,6 +146,9 @@ public sealed partial class CadEditor
         LastNote = s.Name;
         Touched(s.Touched);
     }
+
+    /// <summary>Nhật ký nhóm làm việc ghi bước; why = lý do trả lại bước (CadEditor.Team.cs).</summary>
+    partial void TeamCheck(HashSet<Entity> touched, ref string why);
 
     /// <summary>Đổi tên bước đang mở, hoặc bước vừa ghi.</summary>
     public void Rename(string name)
@@ -322,13 +326,23 @@ public sealed partial class CadEditor
         spaceBeforeBlockEdit = Space;
         BlockEdit = b;
         blockEditMark = undo.Count;
+        StartDyn(b);
         SetSpace(b);
     }
+
+    /// <summary>Mô hình block động của block đang sửa (CadEditor.Dyn.cs).</summary>
+    partial void StartDyn(BlockRecord b);
+
+    /// <summary>Ghi tham số block động đã soạn vào block thành một bước (CadEditor.Dyn.cs).</summary>
+    partial void CommitDyn();
+
+    partial void EndDyn();
 
     /// <summary>Gom các bước sửa block thành một bước; trả số bước đã gom.</summary>
     public int SaveBlockEdit()
     {
         if (BlockEdit == null) return 0;
+        CommitDyn();
         int n = BlockEditSteps;
         if (n > 0)
         {
@@ -357,6 +371,7 @@ public sealed partial class CadEditor
         }
         var b = BlockEdit;
         BlockEdit = null;
+        EndDyn();
         blockScenes.Remove(b);
         SetSpace(spaceBeforeBlockEdit);
     }
