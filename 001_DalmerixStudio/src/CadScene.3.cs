@@ -27,7 +27,7 @@ public sealed partial class CadScene
     {
         if (tp == null) return;
         var f = DimGen.ShxOf(st);
-        if (f != null) { if (tp.UseShx(f, null, false)) return; var e = DimGen.LegacyOfName(st); if (e != VnEnc.Plain) { tp.Text = VnLegacy.ToUnicode(tp.Text, e); tp.Bounds(tp.TextBox()); } }
+        if (f != null) { if (tp.UseShx(f, null, false)) return; var e = DimGen.LegacyOfName(st); if (e != VnEnc.None) { tp.Text = VnLegacy.ToUnicode(tp.Text, e); tp.Bounds(tp.TextBox()); } }
     }
     /// <summary>True when an SHX-styled single-line TextEntity's stored alignment point agrees (within 8% of the
     /// height) with the offset computed for its alignment, so it can be re-anchored from the SHX advance.</summary>
@@ -380,10 +380,10 @@ public sealed partial class CadScene
                     var d = W(s.Dx * pt, s.Dy * pt);
                     // Only a fresh run records its start point. Later segments continue from the
                     // previous end.
-                    if (pts.Count == 0) { pts.Add(a[0]); pts.Add(a[1]); S(a[0], a[1], SnapKind.Endpoint); }       // first point of a run
-                    if (s.K == 0) { pts.Add(d[0]); pts.Add(d[1]); S((a[0] + d[0]) / 2, (a[1] + d[1]) / 2, SnapKind.Midpoint); }
+                    if (pts.Count == 0) { pts.Add(a[0]); pts.Add(a[1]); S(a[0], a[1], SnapKind.End); }       // first point of a run
+                    if (s.K == 0) { pts.Add(d[0]); pts.Add(d[1]); S((a[0] + d[0]) / 2, (a[1] + d[1]) / 2, SnapKind.Mid); }
                     else { fl.Clear(); PdfVector.Flatten(s, 0.2, fl); for (int i = 0; i + 1 < fl.Count; i += 2) { var c = W(fl[i] * pt, fl[i + 1] * pt); pts.Add(c[0]); pts.Add(c[1]); } }
-                    S(d[0], d[1], SnapKind.Endpoint);
+                    S(d[0], d[1], SnapKind.End);
                 }
                 // The run is closed only if no segment of the sub-path was clipped away.
                 FlushSnapRun(pts, inc && sh.Closed[k], col, ly);          // end of the sub-path
@@ -397,13 +397,13 @@ public sealed partial class CadScene
                     if (r.Min() > 1e-6 && r.Max() - r.Min() < 0.02 * r.Max())
                     {
                         var c = W(cx * pt, cy * pt); S(c[0], c[1], SnapKind.Center);
-                        foreach (var s in sub) { var e = W(s.Ax * pt, s.Ay * pt); S(e[0], e[1], SnapKind.Quadrant); }
+                        foreach (var s in sub) { var e = W(s.Ax * pt, s.Ay * pt); S(e[0], e[1], SnapKind.Quad); }
                     }
                 }
             }
         foreach (var t in vp.Texts)
             if (keep(t.X, t.Y) && !(off?.Count > 0 && t.Layer != null && off.Contains(t.Layer)))       // a hidden layer's captions stay out too
-            { var w = W(t.X * pt, t.Y * pt); S(w[0], w[1], SnapKind.TextAnchor); }                       // caption anchors
+            { var w = W(t.X * pt, t.Y * pt); S(w[0], w[1], SnapKind.Node); }                       // caption anchors
     }
 
     private void S(Xf m, double x, double y, SnapKind k)

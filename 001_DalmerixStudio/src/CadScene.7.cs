@@ -458,7 +458,7 @@ public sealed partial class CadScene
             f = ShxFont.Find(font.EndsWith(".shx", StringComparison.OrdinalIgnoreCase) ? font : font + ".shx");
         if (f != null) pr.UseShx(f);
         else { pr.Face = DimGen.TextFace(new TextStyle("PROXY") { Filename = string.IsNullOrEmpty(font) ? "arial.ttf" : font }, out var ck); pr.CapK = ck; }
-        S(x, y, SnapKind.Text);
+        S(x, y, SnapKind.Node);
     }
 
     // Shared text style for GD&T symbols, created on first use.

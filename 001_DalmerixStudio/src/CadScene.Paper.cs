@@ -276,7 +276,7 @@ partial class CadScene {
             for (int i = 0; i < cols.Count - 1; i++)
                 HRule(cols[i], r2, cols[i], r1);
         }
-        S(ax, ay, SnapKind.Insert);
+        S(ax, ay, SnapKind.Node);
     }
 
     /// <summary>Toạ độ nét của từng ký hiệu GD&T theo đơn vị cao chữ (cao = 1).</summary>
