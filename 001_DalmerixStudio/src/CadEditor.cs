@@ -287,10 +287,9 @@ public sealed partial class CadEditor
     public void RegenScenes()
     {
         var t0 = Prof != null ? Stopwatch.StartNew() : null;
-        ModelCs = CadScene.From(Doc, ModelCs?.Scene.Title);
+        ModelCs.RegenAll();
         PT("Model", t0);
-        foreach (var b in blockScenes.Keys.ToList())
-            blockScenes[b] = CadScene.FromBlock(Doc, b, b.Layout?.Name ?? b.Name, true);
+        foreach (var cs in blockScenes.Values) cs.RegenAll();
         PT("Layouts", t0);
     }
 
