@@ -229,7 +229,13 @@ public sealed partial class CadEditor
         bool on0 = l.IsOn; var f0 = l.Flags;
         var f1 = frozen ? f0 | LayerFlags.Frozen : f0 & ~LayerFlags.Frozen;
         if (on0 == on && f0 == f1) return;
-        RunFn("Lớp " + l.Name, () => { l.IsOn = on; l.Flags = f1; Regen(); }, () => { l.IsOn = on0; l.Flags = f0; Regen(); });
+        void State(bool o, LayerFlags f)
+        {
+            l.IsOn = o; l.Flags = f;
+            ModelCs.SyncLayers();
+            foreach (var cs in blockScenes.Values) cs.SyncLayers();
+        }
+        RunFn("Lớp " + l.Name, () => State(on, f1), () => State(on0, f0));
     }
 
     /// <summary>Thay các đối tượng của block b bằng ents; refresh = các bản chèn vẽ lại theo.</summary>

@@ -137,14 +137,15 @@ public sealed partial class CadEditor
             for (int i = s.Acts.Count - 1; i >= 0; i--) s.Acts[i].Undo();
             Rejected++;
             AutoNote = why;
-            Touched(s.Touched);
+            Refresh(s.Touched);
+            Notify(s.Touched);
             return;
         }
         s.Serial = ++serial;
         undo.Add(s);
         redo.Clear();
         LastNote = s.Name;
-        Touched(s.Touched);
+        Notify(s.Touched);
     }
 
     /// <summary>Nhật ký nhóm làm việc ghi bước; why = lý do trả lại bước (CadEditor.Team.cs).</summary>
@@ -170,7 +171,8 @@ public sealed partial class CadEditor
             a.Undo();
             if (a.Touched != null) gone.UnionWith(a.Touched);
         }
-        Touched(gone);
+        Refresh(gone);
+        Changed?.Invoke();
     }
 
     /// <summary>Bỏ cả nhóm đang mở: hoàn tác mọi thay đổi của nó, không ghi bước nào; trả số thay đổi đã bỏ.</summary>
@@ -194,7 +196,8 @@ public sealed partial class CadEditor
         undo.RemoveAt(undo.Count - 1);
         for (int i = s.Acts.Count - 1; i >= 0; i--) s.Acts[i].Undo();
         redo.Add(s);
-        Touched(s.Touched);
+        Refresh(s.Touched);
+        Notify(s.Touched);
         return true;
     }
 
@@ -205,7 +208,8 @@ public sealed partial class CadEditor
         redo.RemoveAt(redo.Count - 1);
         foreach (var a in s.Acts) a.Redo();
         undo.Add(s);
-        Touched(s.Touched);
+        Refresh(s.Touched);
+        Notify(s.Touched);
         return true;
     }
 
@@ -223,6 +227,7 @@ public sealed partial class CadEditor
             var t = touched?.Where(e => e != null).ToList() ?? new List<Entity>();
             open.Acts.Add(new Act { Redo = doIt, Undo = undoIt, Touched = t });
             open.Touched.UnionWith(t);
+            Refresh(t);
             if (AfterStep != null && !inAfterStep)
             {
                 inAfterStep = true;
@@ -250,17 +255,20 @@ public sealed partial class CadEditor
     /// <summary>Một thay đổi không gắn đối tượng (vd. cờ của bộ nhớ đệm) trong nhóm đang mở.</summary>
     public void AddMarker(Action doIt, Action undoIt) => Record(open?.Name ?? "", doIt, undoIt, null, true);
 
-    /// <summary>Cập nhật cảnh theo các đối tượng vừa chạm và báo cho người nghe.</summary>
-    void Touched(HashSet<Entity> ents)
+    /// <summary>Cảnh theo kịp các đối tượng vừa chạm.</summary>
+    void Refresh(IEnumerable<Entity> ents)
+    {
+        var list = ents.ToList();
+        if (list.Count == 0) return;
+        ModelCs.Update(list);
+        foreach (var cs in blockScenes.Values) cs.Update(list);
+    }
+
+    /// <summary>Báo một bước đã ghi, hoàn tác hay làm lại cho người nghe.</summary>
+    void Notify(HashSet<Entity> ents)
     {
         EditStamp++;
-        var list = ents.ToList();
-        if (list.Count > 0)
-        {
-            ModelCs.Update(list);
-            foreach (var cs in blockScenes.Values) cs.Update(list);
-            AnyTouched?.Invoke(this, ents);
-        }
+        if (ents.Count > 0) AnyTouched?.Invoke(this, ents);
         Selection.RemoveWhere(e => e.Document == null);
         Changed?.Invoke();
     }
