@@ -108,8 +108,8 @@ public sealed class LayTransDialog : AvaDialog
         opts.Children.Add(fc); opts.Children.Add(fl);
         Grid.SetRow(opts, 5);
         grid.Children.Add(opts);
-        var okBtn = DlgUi.Btn("Đổi lớp", primary: true); okBtn.Name = "ok";
-        var noBtn = DlgUi.Btn("Thôi", escape: true); noBtn.Name = "cancel";
+        var okBtn = DlgUi.Btn("Đổi lớp", accent: true); okBtn.Name = "ok";
+        var noBtn = DlgUi.Btn("Thôi", cancel: true); noBtn.Name = "cancel";
         Content = DlgUi.Shell(grid, DlgUi.Bar(okBtn, noBtn));
 
         ktBtn.Click += (_, _) => SetStd(null, null);

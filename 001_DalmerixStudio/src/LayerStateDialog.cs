@@ -41,7 +41,7 @@ public sealed class LayerStateDialog : AvaDialog
             // with the count.
             Done = e1 ?? "Đã lưu trạng thái lớp " + n.Trim(); Fill(); info.Text = Lang.T(Done);
         };
-        var rest = DlgUi.Btn("Trả lại", inner: true);
+        var rest = DlgUi.Btn("Trả lại");
         rest.Click += delegate
         {
             string n = list.SelectedItem as string; if (n == null) return;

@@ -77,7 +77,7 @@ public sealed class LinetypeDialog : AvaDialog
         };
         var apply = DlgUi.Btn("Áp dụng tỉ lệ", true);
         apply.Name = "apply"; apply.Click += (_, _) => Scales();
-        var close = DlgUi.Btn("Đóng", isCancel: true);
+        var close = DlgUi.Btn("Đóng", cancel: true);
         close.Name = "cancel"; close.Click += (_, _) => Close();
 
         // bảng: tiêu đề + danh sách chọn 1
@@ -226,7 +226,7 @@ public sealed class LinetypeDialog : AvaDialog
             pick.Items.Add(new ListBoxItem { Content = d.Name + Sep + d.Desc, Tag = d.Name, Padding = new Thickness(6, 2, 6, 2), MinHeight = 0 });
         var ok = DlgUi.Btn("Nạp", true);
         ok.Name = "ok";
-        var cancel = DlgUi.Btn("Thôi", isCancel: true);
+        var cancel = DlgUi.Btn("Thôi", cancel: true);
         cancel.Name = "cancel";
         var all = DlgUi.Btn("Chọn hết");
         all.Name = "all";

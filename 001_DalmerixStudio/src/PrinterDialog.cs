@@ -60,7 +60,7 @@ public sealed class PrinterDialog : AvaDialog
             + L(" — mỗi khổ giấy gửi một việc in (khổ chọn theo tờ, hướng theo trang).",
                 " — one print job per paper size (paper from the sheet, orientation from the page)."))); 
 
-        var okBtn = DlgUi.Btn(L("In", "Print"), def: true); okBtn.Name = "ok";
+        var okBtn = DlgUi.Btn(L("In", "Print"), accent: true); okBtn.Name = "ok";
         var cancel = DlgUi.Btn(L("Thôi", "Cancel"), cancel: true);
         cancel.Name = "cancel";               // headless test nhắm nút Thôi bằng tên
         var err = DlgUi.Note(""); err.Foreground = DlgUi.Err;

@@ -116,7 +116,7 @@ public sealed class RevisionDialog : AvaDialog
         stack.Children.Add(rowShow);
         stack.Children.Add(info);
 
-        var ok = DlgUi.Btn(L("Đồng ý", "OK"), primary: true); ok.Name = "ok";
+        var ok = DlgUi.Btn(L("Đồng ý", "OK"), accent: true); ok.Name = "ok";
         var cancel = DlgUi.Btn(L("Thôi", "Cancel"), false, true); cancel.Name = "cancel";
         ok.Click += (_, _) =>
         {

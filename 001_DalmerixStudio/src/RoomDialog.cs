@@ -101,7 +101,7 @@ public sealed class RoomDialog : AvaDialog {
             Width = 410, Margin = new Avalonia.Thickness(0, 8, 0, 0),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left
         };
-        var ok = DlgUi.Btn("Đặt nhãn", dflt: true); ok.Name = "ok";
+        var ok = DlgUi.Btn("Đặt nhãn", accent: true); ok.Name = "ok";
         var cancel = DlgUi.Btn("Thôi", cancel: true); cancel.Name = "cancel";
         err.Margin = new Avalonia.Thickness(0, 4, 0, 0);
         var body = new StackPanel();

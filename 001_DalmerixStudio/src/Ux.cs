@@ -248,7 +248,7 @@ public static class PathMap
     static bool Same(string a, string b) =>
         string.Equals(a, b, System.StringComparison.OrdinalIgnoreCase);
 
-    static string Native(string p) => Win ? p.Replace('/', '\\') : p.Replace('\\', '/');
+    internal static string Native(string p) => Win ? p.Replace('/', '\\') : p.Replace('\\', '/');
 
     static string Join(string root, string rest)
     {

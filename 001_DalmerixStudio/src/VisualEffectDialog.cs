@@ -74,7 +74,7 @@ public sealed class VisualEffectDialog : AvaDialog
         var body = new StackPanel { Orientation = Orientation.Horizontal, Margin = DlgUi.Pad };
         hgrp.Margin = new Thickness(0, 0, 12, 0);
         body.Children.Add(hgrp); body.Children.Add(agrp);
-        var ok = DlgUi.Btn("OK", isDefault: true); ok.Name = "ok"; ok.Width = 90;
+        var ok = DlgUi.Btn("OK", accent: true); ok.Name = "ok"; ok.Width = 90;
         var cancel = DlgUi.Btn(L("Thôi", "Cancel"), false, true); cancel.Name = "cancel"; cancel.Width = 90;
         // OK only sets DialogResult, and the caller reads the public fields afterwards. Cancel
         // closes without a result, but the fields may already hold edited values.
@@ -245,7 +245,7 @@ public sealed class VisualEffectDialog : AvaDialog
         }
         var body = Group(L("Không tô sáng khi rê các đối tượng:", "Exclude objects from selection preview:"), box);
         body.Margin = DlgUi.Pad;
-        var ok = DlgUi.Btn("OK", isDefault: true); ok.Name = "ok"; ok.Width = 90;
+        var ok = DlgUi.Btn("OK", accent: true); ok.Name = "ok"; ok.Width = 90;
         var cancel = DlgUi.Btn(L("Thôi", "Cancel"), false, true); cancel.Name = "cancel"; cancel.Width = 90;
         ok.Click += (_, __) => d.DialogResult = true; cancel.Click += (_, __) => d.Close();
         var root = new StackPanel();

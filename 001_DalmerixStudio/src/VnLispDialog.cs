@@ -69,9 +69,9 @@ public sealed class VnLispDialog : AvaDialog
             BorderBrush = DlgUi.Frame, BorderThickness = new Thickness(1),
         });
 
-        var ok = DlgUi.Btn("Chạy lệnh", primary: true);   // Enter ở đâu cũng chạy ô chọn
+        var ok = DlgUi.Btn("Chạy lệnh", accent: true);   // Enter ở đâu cũng chạy ô chọn
         ok.Name = "ok"; ok.MinWidth = 110;
-        var cancel = DlgUi.Btn("Đóng", cancelBtn: true);
+        var cancel = DlgUi.Btn("Đóng", cancel: true);
         cancel.Name = "cancel";
         ok.Click += (_, _) => Run();
         cancel.Click += (_, _) => Close();

@@ -1,0 +1,14 @@
+namespace Dalmerix.Studio;
+
+public static partial class ScriptCmds
+{
+    /// <summary>Một lệnh kịch bản đã đăng ký (<see cref="All"/>): mã, tên hiện và thân lệnh.</summary>
+    public sealed class Def
+    {
+        public string Id, Label;
+        public Func<ScriptCtx, IEnumerable<Ask>> Run;
+    }
+
+    /// <summary>Số trong thông báo lệnh: cùng dạng người dùng gõ lại được (<see cref="Ask.F"/>).</summary>
+    static string F(double v) => Ask.F(v);
+}
