@@ -18,13 +18,21 @@ public sealed class BlockPalette : DockPanel
     public BlockPalette(MainWindow owner)
     {
         w = owner;
-        info = new TextBlock { Foreground = DlgUi.Dim, FontSize = 11, Margin = new Thickness(6, 4, 6, 6), TextWrapping = TextWrapping.Wrap };
-        DockPanel.SetDock(info, Dock.Top);
-        Children.Add(info);
-        list = new ListBox { Name = "bp_list" };
-        DlgUi.Compact(list);
+        (info, list) = Build(this, "bp_list", null);
         list.DoubleTapped += (_, _) => { if (list.SelectedItem is string n) Insert(n); };
-        Children.Add(list);
+    }
+
+    /// <summary>Khung chung của bảng bên: dòng ghi chú, thanh trên (nếu có), danh sách lấp phần còn lại.</summary>
+    internal static (TextBlock info, ListBox list) Build(DockPanel p, string listName, Control top)
+    {
+        var info = new TextBlock { Foreground = DlgUi.Dim, FontSize = 11, Margin = new Thickness(6, 4, 6, 6), TextWrapping = TextWrapping.Wrap };
+        DockPanel.SetDock(info, Dock.Top);
+        p.Children.Add(info);
+        if (top != null) { DockPanel.SetDock(top, Dock.Top); p.Children.Add(top); }
+        var list = new ListBox { Name = listName };
+        DlgUi.Compact(list);
+        p.Children.Add(list);
+        return (info, list);
     }
 
     /// <summary>Block đặt tên: bỏ *Model_Space, *Paper_Space, block vô danh (*…) và tham chiếu ngoài.</summary>

@@ -17,17 +17,10 @@ public sealed class SheetSetPanel : DockPanel
     public SheetSetPanel(MainWindow owner)
     {
         w = owner;
-        info = new TextBlock { Foreground = DlgUi.Dim, FontSize = 11, Margin = new Thickness(6, 4, 6, 6), TextWrapping = TextWrapping.Wrap };
-        DockPanel.SetDock(info, Dock.Top);
-        Children.Add(info);
         var open = DlgUi.Btn("Tập bản vẽ…", false, false); open.Name = "ss_cmd"; open.Margin = new Thickness(6, 0, 6, 6);
         open.Click += (_, _) => w.StartCmd("SHEETSET");
-        DockPanel.SetDock(open, Dock.Top);
-        Children.Add(open);
-        list = new ListBox { Name = "ss_list" };
-        DlgUi.Compact(list);
+        (info, list) = BlockPalette.Build(this, "ss_list", open);
         list.DoubleTapped += (_, _) => { if (list.SelectedIndex >= 0) OpenSheet(list.SelectedIndex); };
-        Children.Add(list);
         var prev = ScriptCmds.SheetSetChanged;
         ScriptCmds.SheetSetChanged = () => { prev?.Invoke(); Avalonia.Threading.Dispatcher.UIThread.Post(Refresh); };
     }
