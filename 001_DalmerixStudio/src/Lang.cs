@@ -3,27 +3,27 @@ using System.IO;
 namespace Dalmerix.Studio;
 
 /// <summary>
-/// Ngôn ngữ giao diện: chữ trong mã là tiếng Việt; khi <see cref="En"/> thì dịch sang tiếng Anh
-/// theo bảng Lang.tsv (dòng "tiếng Việt TAB tiếng Anh"). Lựa chọn lưu ở UiMem "ava_lang"
-/// (SetLanguage) và có hiệu lực từ lần mở sau, nên chỉ đọc một lần.
+/// Ngôn ngữ giao diện. Chữ trong mã viết bằng tiếng Việt; En bật tiếng Anh: những chỗ có sẵn hai
+/// bản (L("vi", "en"), Lang.En ? … : …) chọn bản tiếng Anh, còn T và X dịch theo bảng Lang.tsv
+/// (dòng "tiếng Việt TAB tiếng Anh"), không có mục thì trả nguyên chữ. En đặt lúc khởi động theo
+/// lựa chọn đã lưu (UiMem "ava_lang").
 /// </summary>
 public static class Lang
 {
-    static bool? en;
+    /// <summary>Giao diện tiếng Anh.</summary>
+    public static bool En;
+
     static Dictionary<string, string> table;
 
-    /// <summary>Giao diện tiếng Anh.</summary>
-    public static bool En => en ??= TorvoLia.UiMem.Get("ava_lang") == "en";
-
-    /// <summary>Chữ viết trong mã: bản tiếng Anh khi En và bảng có mục đó, còn lại trả nguyên.</summary>
-    public static string T(string text)
+    /// <summary>Chữ giao diện theo ngôn ngữ đang dùng.</summary>
+    public static string T(string s)
     {
-        if (!En || string.IsNullOrEmpty(text)) return text;
-        return Table().TryGetValue(text, out var t) ? t : text;
+        if (!En || string.IsNullOrEmpty(s)) return s;
+        return Table().TryGetValue(s, out var t) ? t : s;
     }
 
-    /// <summary>Tên lấy từ dữ liệu (danh mục, loại, đơn vị…): cùng bảng, cùng quy tắc với T.</summary>
-    public static string X(string name) => T(name);
+    /// <summary>Tên mục trong danh sách (loại, kiểu) theo ngôn ngữ đang dùng: cùng bảng với T.</summary>
+    public static string X(string s) => T(s);
 
     static Dictionary<string, string> Table()
     {
