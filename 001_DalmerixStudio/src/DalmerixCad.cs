@@ -12,7 +12,7 @@ namespace Dalmerix.Studio;
 /// và phiên bản trong bộ nhớ; bản vẽ dạng cũ đi qua <see cref="SaveCompat"/>. Thông báo của bộ
 /// đọc / ghi được đếm trong <see cref="Notes"/>.
 /// </summary>
-public static class DalmerixCad
+public static partial class DalmerixCad
 {
     static readonly ConditionalWeakTable<CadDocument, string> paths = new();
     [ThreadStatic] static int depth;
@@ -136,7 +136,7 @@ public static class DalmerixCad
             using var w = dxf ? new DxfWriter(ms, doc) : new DwgWriter(ms, doc);
             w.OnNotification += (_, e) =>
             {
-                if (e.NotificationType is NotificationType.NotImplemented or NotificationType.NotSupported && !string.IsNullOrEmpty(e.Message))
+                if (e.NotificationType == NotificationType.NotImplemented && !string.IsNullOrEmpty(e.Message))
                     kinds.Add(e.Message.Split(' ')[0]);
             };
             w.Write();
@@ -144,14 +144,5 @@ public static class DalmerixCad
         catch { }   // lỗi ghi thật sẽ báo ở lần lưu
         finally { doc.Header.Version = old; }
         return kinds.GroupBy(k => k).Select(g => g.Count() + " " + g.Key).ToList();
-    }
-
-    /// <summary>Bản vẽ mới từ các hình của động cơ TorvoLia, mỗi hình dời theo (dx, dy).</summary>
-    public static CadDocument ToDocument(IEnumerable<Tuple<TorvoLia.Dwg, double, double>> parts)
-    {
-        var doc = NewDocument();
-        foreach (var p in parts)
-            foreach (var e in KcCad.Emit(doc, p.Item1, p.Item2, p.Item3, null, null)) doc.Entities.Add(e);
-        return doc;
     }
 }

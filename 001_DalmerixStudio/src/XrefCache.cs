@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using ACadSharp;
+using ACadSharp.Blocks;
 using ACadSharp.Tables;
 
 namespace Dalmerix.Studio;
