@@ -33,6 +33,8 @@ public sealed class App : Application
 
         // Tải cài đặt giao diện đã lưu ngay, để giao diện đầu tiên đã đúng
         ThemeAva.LoadSaved(Program.Args);
+        // Ngôn ngữ đã chọn (SetLanguage lưu ở UiMem), có hiệu lực từ lần mở này
+        Lang.En = TorvoLia.UiMem.Get("ava_lang") == "en";
         // Chế độ tự động: theo sáng / tối của hệ điều hành
         if (ThemeAva.Auto)
         {
