@@ -140,16 +140,29 @@ public sealed partial class CadEditor
     /// Đặt lại trạng thái của e theo ảnh chụp s (e giữ danh tính, handle, chủ). Tham chiếu tới
     /// đối tượng của bản vẽ (lớp, kiểu, block) lấy nguyên; phần còn lại lấy từ một bản sao mới.
     /// </summary>
-    static void Put(Entity e, Shot s)
+    static void Put(Entity e, Shot s) => Restore(e, s.Flat, s.Deep.Clone());
+
+    static readonly string[] Identity = { "handle", "owner", "document", "xdictionary", "reactors" };
+
+    static void Restore(object live, object flat, object fresh)
     {
-        var fresh = (Entity)s.Deep.Clone();
-        for (var t = e.GetType(); t != null && t != typeof(object); t = t.BaseType)
+        for (var t = live.GetType(); t != null && t != typeof(object); t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (f.Name.Contains("Handle") || f.Name.Contains("Owner") || f.Name.Contains("Document")
-                    || f.Name.Contains("XDictionary") || f.Name.Contains("Reactors")) continue;
-                object flat = f.GetValue(s.Flat);
-                f.SetValue(e, flat is CadObject co && co.Document != null ? flat : f.GetValue(fresh));
+                if (Identity.Any(n => f.Name.Contains(n, StringComparison.OrdinalIgnoreCase))) continue;
+                object was = f.GetValue(flat), now = f.GetValue(live), copy = f.GetValue(fresh);
+                if (was is CadObject co && co.Document != null) { f.SetValue(live, was); continue; }
+                // Parts the entity owns keep their identity (and owner): their state is put back
+                // in place, attached sub-entities one by one.
+                if (now is ACadSharp.XData.ExtendedDataDictionary && copy != null) { Restore(now, copy, copy); continue; }
+                if (now is System.Collections.IEnumerable live1 && now is not string && copy is System.Collections.IEnumerable copy1
+                    && live1.Cast<object>().FirstOrDefault() is CadObject { Document: not null })
+                {
+                    var a = live1.Cast<object>().ToList(); var b = copy1.Cast<object>().ToList();
+                    if (a.Count == b.Count) for (int i = 0; i < a.Count; i++) Restore(a[i], b[i], b[i]);
+                    continue;
+                }
+                f.SetValue(live, copy);
             }
     }
 
@@ -216,7 +229,13 @@ public sealed partial class CadEditor
         bool on0 = l.IsOn; var f0 = l.Flags;
         var f1 = frozen ? f0 | LayerFlags.Frozen : f0 & ~LayerFlags.Frozen;
         if (on0 == on && f0 == f1) return;
-        RunFn("Lớp " + l.Name, () => { l.IsOn = on; l.Flags = f1; Regen(); }, () => { l.IsOn = on0; l.Flags = f0; Regen(); });
+        void State(bool o, LayerFlags f)
+        {
+            l.IsOn = o; l.Flags = f;
+            ModelCs.SyncLayers();
+            foreach (var cs in blockScenes.Values) cs.SyncLayers();
+        }
+        RunFn("Lớp " + l.Name, () => State(on, f1), () => State(on0, f0));
     }
 
     /// <summary>Thay các đối tượng của block b bằng ents; refresh = các bản chèn vẽ lại theo.</summary>
@@ -376,7 +395,7 @@ public sealed partial class CadEditor
     }
 
     /// <summary>Đưa danh sách thuộc tính về rỗng.</summary>
-    public static void ResetEmpty(SeqendCollection<AttributeEntity> atts)
+    public static void ResetEmpty(ICollection<AttributeEntity> atts)
     {
         foreach (var a in atts.ToList()) atts.Remove(a);
     }
