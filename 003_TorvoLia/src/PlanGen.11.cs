@@ -423,4 +423,54 @@ public static partial class PlanGen
   // ══ MẶT BẰNG TỪ HỘP TỰ DO ═════════════════════════════
   /// <summary>Dựng mặt bằng từ các hộp tự do.</summary>
   public static PgPlan FreeBuild(PgFree e) => FreeBuild(e, false);
+
+  /// <summary>Dựng mặt bằng từ các hộp tự do: mỗi hộp một ô, ô cùng loại dính liền gộp một phòng
+  /// (không tường giữa), tường theo cạnh ô, dày vẽ tay, cửa, cột lưới và thang. bare: chỉ ô và
+  /// tường, không cửa, cột, thang.</summary>
+  public static PgPlan FreeBuild(PgFree e, bool bare)
+  {
+    var o = e.O;
+    var p = new PgPlan { Grid = e.Grid, Cuts = e.Cuts, W = o.W, D = o.D, Src = e };
+    for (int k = 0; k < e.Floors.Count; k++)
+    {
+      var ff = e.Floors[k];
+      var f = new PgFloor { Level = k, Title = k == 0 ? "TẦNG 1" : "TẦNG " + (k + 1), Height = FreeFloorH(e, k) };
+      foreach (var b in ff.Boxes.Where(b => b.X1 - b.X0 >= 1 && b.Y1 - b.Y0 >= 1))
+      {
+        var c = new PgCell(b.Kind, b.X0, b.Y0, b.X1, b.Y1);
+        if (!string.IsNullOrEmpty(b.Name)) c.Name = b.Name;
+        if (b.Furn.Count > 0) c.Furn = b.Furn;
+        f.Cells.Add(c);
+      }
+      var groups = FreeMergeSame(f.Cells);
+      Walls(f, o);
+      // Walls on an edge shared by two members of a merged room are taken out again.
+      foreach (var g in groups)
+        foreach (var a in g) foreach (var n in g)
+        {
+          if (ReferenceEquals(a, n)) continue;
+          if (Math.Abs(a.X1 - n.X0) < 1) f.Walls.RemoveAll(w => w.X1 - w.X0 <= w.T + 1 && w.X0 <= a.X1 + 1 && w.X1 >= a.X1 - 1 && w.Y0 >= Math.Max(a.Y0, n.Y0) - 1 && w.Y1 <= Math.Min(a.Y1, n.Y1) + 1);
+          if (Math.Abs(a.Y1 - n.Y0) < 1) f.Walls.RemoveAll(w => w.Y1 - w.Y0 <= w.T + 1 && w.Y0 <= a.Y1 + 1 && w.Y1 >= a.Y1 - 1 && w.X0 >= Math.Max(a.X0, n.X0) - 1 && w.X1 <= Math.Min(a.X1, n.X1) + 1);
+        }
+      FreeWallsT(f, ff.Walls);
+      Nets(f, o);
+      p.Floors.Add(f);
+      if (bare) continue;
+      foreach (var q in ff.Opens)
+      {
+        var op = new PgOpen { Kind = q.Kind, X = q.X, Y = q.Y, AlongX = q.AlongX, Width = q.Width, Leaves = q.Leaves, Model = q.Model, Into = q.Into, Hinge = q.Hinge,
+          Height = q.Height > 0 ? q.Height : FreeOpenDefH(q.Kind, q.Model), Sill = q.Sill >= 0 ? q.Sill : FreeOpenDefSill(q.Kind, q.Model) };
+        op.WallT = FreeWallAt(f, q.X, q.Y, 300, out _, out _)?.T ?? o.Ti;
+        f.Opens.Add(op);
+      }
+      f.Cols.AddRange(FreeGridCols(e, k));
+      foreach (var b in ff.Boxes.Where(b => b.IsStair))
+      {
+        var g = FreeStairGeo(b, o, f.Height, b.SView);
+        var s = new PgStair { X0 = g.FX0, Y0 = g.FY0, X1 = g.FX1, Y1 = g.FY1, SX = g.SX, SY = g.SY, EX = g.EX, EY = g.EY, Walk = g.Walk, Lines = g.Lines, OX = g.OX, OY = g.OY, Ang = g.Ang, Spec = g.Spec, Kind = b.SKind };
+        if (f.Stair == null) f.Stair = s; else f.Stairs.Add(s);
+      }
+    }
+    return p;
+  }
 }
