@@ -83,4 +83,106 @@ public class TorvoLiaTests
         Assert.Equal(500, bnl.P.X, 6);
         Assert.Equal(1900, bnl.P.Y, 6);
     }
+
+    [Fact]
+    public void Plan_generator_fills_a_5_by_20_m_lot_with_rooms_and_a_stair_on_every_floor()
+    {
+        var o = PgOpt.TypicalFor(3, false, 5000, 20000, 0, 0, 220);
+        o.W = 5000; o.D = 20000;
+        var plans = PlanGen.Generate(o);
+        Assert.NotEmpty(plans);
+        foreach (var f in plans[0].Floors)
+        {
+            // The cells tile the lot: their gross areas add up to 5 m × 20 m = 100 m².
+            Assert.Equal(100, f.Cells.Sum(c => (c.X1 - c.X0) * (c.Y1 - c.Y0)) / 1e6, 6);
+            Assert.Contains(f.Cells, c => c.Kind == "THANG");
+            Assert.NotNull(f.Stair);
+        }
+        Assert.Contains(plans[0].Floors[0].Cells, c => c.Kind == "KHACH");
+    }
+
+    static Project BeamProject(out Mong d1)
+    {
+        var prj = Project.Blank(); Ctx.Prj = prj;
+        d1 = Project.NewItem("dam", "D1");   // 220×400, spans 4200 3600 4200, slab 100, columns 220
+        prj.Items.Add(d1);
+        Calc.SyncSpans(d1);
+        return prj;
+    }
+
+    [Fact]
+    public void Beam_design_gives_its_stirrup_and_a_mid_span_section_with_the_bottom_bars()
+    {
+        BeamProject(out var d1);
+        var views = Views.Detail(d1, 1, out var r);
+        // Closed stirrup: b − 2c = 220 − 50 by h − c − top cover = 400 − 25 − 40.
+        var st = Assert.Single(r.Bars, b => b.Key == "st");
+        Assert.Equal(new[] { 170, 335 }, st.Dims);
+        Assert.Equal(new[] { "Khai triển dầm", "Mặt cắt 1-1 (gối)", "Mặt cắt 2-2 (nhịp)", "Thống kê thép" }, views.Select(v => v.Title));
+        // Mid-span of the first span: 2Ø18 through bottom bars plus 1Ø16 span bar at the bottom,
+        // the 2Ø16 through top bars at the top.
+        var bars = views[2].D.Es.Where(e => e.T == 'D').ToList();
+        Assert.Equal(3, bars.Count(e => e.Y1 < 200));
+        Assert.Equal(2, bars.Count(e => e.Y1 > 200));
+    }
+
+    [Fact]
+    public void Bill_of_quantities_sums_beam_concrete_and_formwork()
+    {
+        var prj = BeamProject(out _);
+        var m = QModel.Build(prj, new Dictionary<string, int>(), new List<StripInst>(), true);
+        // Clear length 12000 − 110 − 220 − 220 − 110 = 11340; depth below the slab 400 − 100.
+        Assert.Equal(11.34 * 0.22 * 0.30, m.SumOf("BTD"), 6);
+        Assert.Equal(2 * 11.34 * 0.30 + 11.34 * 0.22, m.SumOf("VKD"), 6);
+    }
+
+    [Fact]
+    public void Slab_plan_from_two_panels_counts_its_bars_and_concrete()
+    {
+        var prj = Project.Blank(); Ctx.Prj = prj;
+        var s1 = Project.NewItem("san", "S1"); prj.Items.Add(s1);
+        var pans = new[] { 2000.0, 6000.0 }.Select(x => new SlabRun.Pan { Item = "S1", P = new Dictionary<string, double>(s1.P) { ["Lx"] = 4000, ["Ly"] = 3000 }, X = x, Y = 1500, L = 4000, W = 3000 }).ToList();
+        SlabRun.Result run;
+        using (Ctx.BodyMode(true)) run = SlabRun.Build(pans, "MB1", null, null, Views.AxisNum, Views.AxisChu);
+        var plan = Project.NewItem("san", "MB1"); prj.Items.Add(plan);
+        SlabShop.SetEmb("MB1", run.Lines); plan.T["nguon"] = "@MB1"; Calc.SyncSpans(plan);
+        Res r; using (Ctx.BodyMode(true)) r = Calc.Run("san", plan.P);
+        // Bottom X bars run 0…8000 across both panels, spread over 110…2890 at 200: 14 bars.
+        var bx = Assert.Single(r.Bars, b => b.Name == "Thép lớp dưới phương X");
+        Assert.Equal((8000, 14), (bx.Len, bx.N));
+        // Two panels of 3780 × 2780 clear, 100 thick.
+        Assert.Equal(2 * 3.78 * 2.78 * 0.1, r.Parts.Single(q => q.Code == "BTS").V, 6);
+        Assert.Equal(new[] { Tuple.Create(2000.0, 1500.0, "MB1"), Tuple.Create(6000.0, 1500.0, "MB1") }, SlabShop.Covered(prj));
+    }
+
+    [Fact]
+    public void Slab_plan_cuts_a_bar_longer_than_Lmax_into_lapped_pieces_staggered_in_two_sets()
+    {
+        Ctx.Prj = Project.Blank();
+        var it = Project.NewItem("san", "MB2");
+        SlabShop.SetEmb("MB2", new List<string> { "DAY 120", "NHOM B X 10 200 0 20000 500 0 1000 0 0 thử" });
+        it.T["nguon"] = "@MB2"; Calc.SyncSpans(it);
+        var g = SlabShop.Load(it.P, out _).G.Single();
+        double lap = Math.Ceiling(Tcvn.Lap(10, 0, null) / 10 - 1e-9) * 10;
+        Assert.Equal(new[] { 0, 11700 - lap }, g.PA.Select(q => q.X0));
+        Assert.Equal(20000, g.PA[1].X0 + g.PA[1].L, 6);
+        Assert.NotEqual(g.PA[1].X0, g.PB[1].X0);
+        Assert.All(g.PB, q => Assert.True(q.L <= 11700));
+    }
+
+    [Fact]
+    public void Free_plan_joins_touching_boxes_of_one_kind_into_a_room_without_a_wall_between()
+    {
+        var o = PgOpt.TypicalFor(1, false, 5000, 12000, 0, 0, 220); o.W = 5000; o.D = 12000;
+        var f = PlanGen.FreeNew(o);
+        f.Floors[0].Boxes.Clear();
+        f.Floors[0].Boxes.Add(new PgBox { Kind = "KHACH", X0 = 0, Y0 = 0, X1 = 5000, Y1 = 4000 });
+        f.Floors[0].Boxes.Add(new PgBox { Kind = "KHACH", X0 = 0, Y0 = 4000, X1 = 5000, Y1 = 7000 });
+        f.Floors[0].Boxes.Add(new PgBox { Kind = "WC", X0 = 0, Y0 = 7000, X1 = 2000, Y1 = 9000 });
+        var fl = PlanGen.FreeBuild(f).Floors[0];
+        Assert.DoesNotContain(fl.Walls, w => w.Y0 < 4000 && w.Y1 > 4000 && w.X1 - w.X0 > 1000);
+        Assert.Contains(fl.Walls, w => w.Y0 < 7000 && w.Y1 > 7000 && w.X0 < 1000);
+        // The outer wall 220 thick trims the clear width of the WC to 2000 − 220 − 220.
+        Assert.Equal(1560, fl.Cells.Single(c => c.Kind == "WC").NetW, 6);
+    }
 }

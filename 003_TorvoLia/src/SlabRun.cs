@@ -102,7 +102,7 @@ namespace TorvoLia
             res.Lines.Add("GOIX " + string.Join(" ", us.Select(delegate (double x) { return I(x - u0); })));
             res.Lines.Add("GOIY " + string.Join(" ", vs.Select(delegate (double y) { return I(y - v0); })));
             // Lỗ sàn: ô lưới trống kẹp giữa các ô sàn; chỉ xét khi tuỳ chọn bật.
-            bool loSan = Ctx.G("") > 0;
+            bool loSan = Ctx.G("kcGcSan") > 0;
             List<double[]> lo = loSan ? Holes(pans, us, vs) : new List<double[]>();
             double hh = pans.Min(delegate (Pan p) { return p.H; });
             List<double[]> loThu = lo.Select(delegate (double[] o) { return new double[] { o[0] - hh - u0, o[1] - hh - v0, o[2] + hh - u0, o[3] + hh - v0 }; }).ToList();
