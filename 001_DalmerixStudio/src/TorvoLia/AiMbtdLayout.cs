@@ -180,7 +180,7 @@ namespace TorvoLia
                 if (rct == null)
                 {
                     double FW = 0, FD = 0;
-                    PlanGen.FreeStairSize(s, o, hext, ref FW, ref FD);
+                    PlanGen.FreeStairSize(s, o, hext, out FW, out FD);
                     // This reuses the at point already checked in the else branch above, so it is
                     // never null here. The frame is centred on that point.
                     var at = Pt(AiJson.Get(d, "at"));
@@ -273,7 +273,7 @@ namespace TorvoLia
                     // exists only after FreeBuild, so doors must be read after every room, stair
                     // and shaft has been placed. A door with no wall in range is dropped with a
                     // warning rather than raising an error.
-                    var wall = PlanGen.FreeWallAt(plan.Floors[fi], at[0], at[1], 400, ref atX, ref atY);
+                    var wall = PlanGen.FreeWallAt(plan.Floors[fi], at[0], at[1], 400, out atX, out atY);
                     if (wall == null) { warn.Add("tầng " + (fi + 1) + ": cửa " + code + " tại [" + F(at[0]) + ", " + F(at[1]) + "] không nằm trên tường nào (≤ 400 mm) — bỏ"); continue; }
                     var op = new PgFreeOpen { Kind = mdef[2], X = atX, Y = atY, AlongX = wall.AlongX, Width = AiJson.Num(d, "width", double.Parse(mdef[3], CI)), Leaves = (int)AiJson.Num(d, "leaves", PlanGen.OpenModuleLeaves(code)) };
                     string model = AiJson.Str(d, "model", PlanGen.OpenModuleModel(code));

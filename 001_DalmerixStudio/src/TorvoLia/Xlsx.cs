@@ -51,7 +51,8 @@ public static class Xlsx
     public static XC[] Row(params object[] parts) =>
         parts.SelectMany(p => p is XC c ? new[] { c } : p is IEnumerable<XC> cs ? cs : Enumerable.Empty<XC>()).ToArray();
 
-    public static void Save(string path, params XSheet[] sheets) => Save(path, null, sheets);
+    public static void Save(string path, XSheet sheet) => Save(path, null, sheet);
+    public static void Save(string path, XSheet[] sheets) => Save(path, null, sheets);
 
     public static void Save(string path, XOld old, params XSheet[] sheets)
     {
