@@ -19,6 +19,12 @@ namespace ACadSharp
 
 		public CadSummaryInfo SummaryInfo { get; set; } = new CadSummaryInfo();
 
+		/// <summary>
+		/// Raw records of a DWG file that no object owned, kept to write them back. The DWG
+		/// stand-in of this library reads no binary records, so it stays empty.
+		/// </summary>
+		public List<byte[]> DalmerixRawOrphans { get; } = new List<byte[]>();
+
 		/// <summary>The next free handle ($HANDSEED); it is never set below one in use.</summary>
 		internal ulong HandleSeed
 		{

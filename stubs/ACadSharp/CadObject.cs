@@ -34,6 +34,12 @@ namespace ACadSharp
 			return XDictionary;
 		}
 
+		/// <summary>
+		/// The object's bytes as a DWG file held them, kept to write the object back unchanged. The
+		/// DWG stand-in of this library reads no binary records, so it stays null.
+		/// </summary>
+		public byte[] DalmerixRawDwg { get; internal set; }
+
 		public virtual ObjectType ObjectType => ObjectType.UNLISTED;
 
 		/// <summary>The DXF name of the object, e.g. LINE.</summary>
