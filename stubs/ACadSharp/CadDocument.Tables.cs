@@ -96,6 +96,12 @@ namespace ACadSharp
 			Scales.Add(new Scale("1:1", 1, 1));
 		}
 
+		public bool TryGetLayer(string name, out Layer layer) => Layers.TryGetValue(name, out layer);
+
+		public bool TryGetLinetype(string name, out LineType lineType) => LineTypes.TryGetValue(name, out lineType);
+
+		public bool TryGetTextStyleRecord(string name, out TextStyle style) => TextStyles.TryGetValue(name, out style);
+
 		T Join<T>(T table) where T : CadObject
 		{
 			table.AssignDocument(this);
@@ -150,6 +156,28 @@ namespace ACadSharp
 			if (entry.Owner != null && entry.Owner != table) entry = (T)entry.Clone();
 			table.Add(entry);
 			return entry;
+		}
+
+		/// <summary>The entities of every block, and the layers, that refer to the entry.</summary>
+		internal IEnumerable<CadObject> ReferencesOf(TableEntry entry)
+		{
+			foreach (var l in Layers)
+				if (l.LineType == entry) yield return l;
+			foreach (var b in BlockRecords)
+				foreach (var e in b.Entities)
+				{
+					TableEntry style = e switch
+					{
+						TextEntity t => t.Style,
+						MText m => m.Style,
+						Dimension d => d.Style,
+						Leader l => l.Style,
+						Tolerance tl => tl.Style,
+						Insert i => i.Block,
+						_ => null,
+					};
+					if (e.Layer == entry || e.LineType == entry || style == entry) yield return e;
+				}
 		}
 
 		/// <summary>Points an entity that joins the drawing at the drawing's own layer, line type, styles and block.</summary>

@@ -26,6 +26,9 @@ namespace ACadSharp.Tables
 		/// <summary>The layout whose space this block is, for model and paper space.</summary>
 		public Layout Layout { get; internal set; }
 
+		/// <summary>For a variant of a dynamic block, the block it was made from.</summary>
+		public BlockRecord Source { get; set; }
+
 		public UnitsType Units { get; set; } = UnitsType.Unitless;
 
 		public bool IsExplodable { get; set; } = true;
@@ -63,6 +66,13 @@ namespace ACadSharp.Tables
 		public BlockRecord(string name) : base(name)
 		{
 			Init();
+		}
+
+		/// <summary>An external reference block to the drawing at <paramref name="xrefFile"/>, attached or overlaid.</summary>
+		public BlockRecord(string name, string xrefFile, bool isOverlay = false) : this(name)
+		{
+			Flags = isOverlay ? BlockTypeFlags.XRef | BlockTypeFlags.XRefOverlay : BlockTypeFlags.XRef;
+			BlockEntity.XRefPath = xrefFile;
 		}
 
 		void Init()
