@@ -4,6 +4,14 @@ using CSMath;
 
 namespace ACadSharp.Objects
 {
+	/// <summary>The unit of an image's resolution.</summary>
+	public enum ResolutionUnit : byte
+	{
+		None = 0,
+		Centimeters = 2,
+		Inches = 5,
+	}
+
 	/// <summary>A raster image file that image entities show.</summary>
 	public partial class ImageDefinition : NonGraphicalObject
 	{
@@ -16,6 +24,8 @@ namespace ACadSharp.Objects
 		public XY DefaultSize { get; set; } = new XY(1, 1);
 
 		public bool IsLoaded { get; set; } = true;
+
+		public ResolutionUnit Units { get; set; }
 
 		public ImageDefinition() { }
 

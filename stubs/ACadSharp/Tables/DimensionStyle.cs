@@ -127,5 +127,12 @@ namespace ACadSharp.Tables
 		public BlockRecord DimArrow2 { get; set; }
 
 		public BlockRecord LeaderArrow { get; set; }
+
+		/// <summary>The line types of the dimension line and of the two extension lines.</summary>
+		public LineType LineType { get; set; }
+
+		public LineType LineTypeExt1 { get; set; }
+
+		public LineType LineTypeExt2 { get; set; }
 	}
 }

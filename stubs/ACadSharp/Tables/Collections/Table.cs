@@ -112,9 +112,14 @@ namespace ACadSharp.Tables.Collections
 		protected override void OnJoin(DimensionStyle entry, CadDocument doc)
 		{
 			base.OnJoin(entry, doc);
-			if (entry.Style != null) entry.Style = doc.TakeEntry(doc.TextStyles, entry.Style);
-			foreach (var b in new[] { entry.ArrowBlock, entry.DimArrow1, entry.DimArrow2, entry.LeaderArrow })
-				if (b != null) doc.TakeEntry(doc.BlockRecords, b);
+			entry.Style = doc.TakeEntry(doc.TextStyles, entry.Style);
+			entry.ArrowBlock = doc.TakeEntry(doc.BlockRecords, entry.ArrowBlock);
+			entry.DimArrow1 = doc.TakeEntry(doc.BlockRecords, entry.DimArrow1);
+			entry.DimArrow2 = doc.TakeEntry(doc.BlockRecords, entry.DimArrow2);
+			entry.LeaderArrow = doc.TakeEntry(doc.BlockRecords, entry.LeaderArrow);
+			entry.LineType = doc.TakeEntry(doc.LineTypes, entry.LineType);
+			entry.LineTypeExt1 = doc.TakeEntry(doc.LineTypes, entry.LineTypeExt1);
+			entry.LineTypeExt2 = doc.TakeEntry(doc.LineTypes, entry.LineTypeExt2);
 		}
 	}
 
