@@ -51,20 +51,6 @@ namespace ACadSharp.Objects
 			StackedVertical = 4,
 		}
 
-		/// <summary>Where a cell's content sits: 1 top left … 9 bottom right, row by row.</summary>
-		public enum CellAlignmentType
-		{
-			TopLeft = 1,
-			TopCenter = 2,
-			TopRight = 3,
-			MiddleLeft = 4,
-			MiddleCenter = 5,
-			MiddleRight = 6,
-			BottomLeft = 7,
-			BottomCenter = 8,
-			BottomRight = 9,
-		}
-
 		[Flags]
 		public enum MarginFlags
 		{
@@ -110,7 +96,8 @@ namespace ACadSharp.Objects
 			public string Name { get; set; } = string.Empty;
 			public int Id { get; set; }
 			public bool HasData { get; set; } = true;
-			public CellAlignmentType CellAlignment { get; set; } = CellAlignmentType.TopLeft;
+			/// <summary>Where the content sits: 1 top left … 9 bottom right, row by row.</summary>
+			public Entities.AttachmentPointType CellAlignment { get; set; } = Entities.AttachmentPointType.TopLeft;
 			public CellStyleType Type { get; set; } = CellStyleType.Cell;
 			public CellStylePropertyFlags TableCellStylePropertyFlags { get; set; }
 			/// <summary>The flags the program sets itself; when given they count before <see cref="ContentFormat.PropertyOverrideFlags"/>.</summary>
