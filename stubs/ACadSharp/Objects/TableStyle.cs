@@ -96,6 +96,8 @@ namespace ACadSharp.Objects
 			public string Name { get; set; } = string.Empty;
 			public int Id { get; set; }
 			public bool HasData { get; set; } = true;
+			/// <summary>Where the content sits: 1 top left … 9 bottom right, row by row.</summary>
+			public Entities.AttachmentPointType CellAlignment { get; set; } = Entities.AttachmentPointType.TopLeft;
 			public CellStyleType Type { get; set; } = CellStyleType.Cell;
 			public CellStylePropertyFlags TableCellStylePropertyFlags { get; set; }
 			/// <summary>The flags the program sets itself; when given they count before <see cref="ContentFormat.PropertyOverrideFlags"/>.</summary>
