@@ -166,6 +166,11 @@ public class AcadIoTests
         Assert.Equal("D7", insert.Attributes.Single().Value);
         Assert.Equal(new[] { "Line", "AttributeDefinition" }, insert.Block.Entities.Select(e => e.GetType().Name));
         Assert.Equal(new XYZ(4, 5, 6), ((Polyline3D)ents[7]).Vertices[1].Location);
+        Assert.True(doc.RootDictionary.TryGetEntry("ROOM_DATA", out XRecord room));
+        Assert.Equal(new object[] { "Bếp", 12.5 }, room.Entries.Select(en => en.Value));
+        Assert.True(doc.RootDictionary.TryGetEntry("AcDbVariableDictionary", out CadDictionary vars));
+        Assert.Equal("1:50", vars.GetEntry<DictionaryVariable>("CANNOSCALE").Value);
+        Assert.Empty(notes);
     }
 
     [Fact]

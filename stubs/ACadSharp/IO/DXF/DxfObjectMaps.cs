@@ -169,6 +169,19 @@ namespace ACadSharp.IO.DXF
 			.Dbl(141, o => o.DrawingUnits, (o, v) => o.DrawingUnits = v)
 			.Bool(290, o => o.IsUnitScale, (o, v) => o.IsUnitScale = v);
 
+		static readonly DxfMap<DictionaryVariable> DictionaryVariableMap = new DxfMap<DictionaryVariable>("DICTIONARYVAR", null, () => new DictionaryVariable())
+			.Sub("DictionaryVariables")
+			.Int(280, o => o.ObjectSchemaNumber, (o, v) => o.ObjectSchemaNumber = (short)v)
+			.Str(1, o => o.Value, (o, v) => o.Value = v);
+
+		static readonly DxfMap<ImageDefinition> ImageDefinitionMap = new DxfMap<ImageDefinition>("IMAGEDEF", null, () => new ImageDefinition())
+			.Sub("AcDbRasterImageDef")
+			.Int(90, o => 0, null)
+			.Str(1, o => o.FileName, (o, v) => o.FileName = v)
+			.Pt2(10, o => o.Size, (o, v) => o.Size = v)
+			.Pt2(11, o => o.DefaultSize, (o, v) => o.DefaultSize = v)
+			.Bool(280, o => o.IsLoaded, (o, v) => o.IsLoaded = v);
+
 		/// <summary>LAYOUT: its plot settings (AcDbPlotSettings), then the sheet (AcDbLayout) with the block that holds it.</summary>
 		static readonly DxfMap<Layout> LayoutMap = new DxfMap<Layout>("LAYOUT", null, () => new Layout()).Sub("AcDbPlotSettings")
 			.Str(1, o => o.PageName, (o, v) => o.PageName = v)
