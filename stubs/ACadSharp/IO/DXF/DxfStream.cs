@@ -81,11 +81,16 @@ namespace ACadSharp.IO.DXF
 			_lines = Decode(bytes.ToArray()).Split('\n');
 		}
 
-		/// <summary>UTF-8 when the bytes are valid UTF-8, else the one-byte code page of older files.</summary>
+		/// <summary>UTF-8 when the bytes are valid UTF-8, else the code page the header names ($DWGCODEPAGE, e.g. ANSI_1258).</summary>
 		static string Decode(byte[] bytes)
 		{
 			try { return new UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); }
-			catch (DecoderFallbackException) { return Encoding.Latin1.GetString(bytes); }
+			catch (DecoderFallbackException) { }
+			string text = Encoding.Latin1.GetString(bytes);
+			var page = System.Text.RegularExpressions.Regex.Match(text, @"\$DWGCODEPAGE\s*\r?\n\s*3\s*\r?\n\s*ANSI_(\d+)");
+			if (!page.Success) return text;
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+			return Encoding.GetEncoding(int.Parse(page.Groups[1].Value, CultureInfo.InvariantCulture)).GetString(bytes);
 		}
 
 		/// <summary>The next group, or null at the end of the text.</summary>
