@@ -101,7 +101,8 @@ public class AcadIoTests
         model[0].ExtendedData.Add("LORLEFEN", new ExtendedData(new ExtendedDataRecord[]
         {
             new ExtendedDataControlString(false), new ExtendedDataString("tường"), new ExtendedDataReal(2.5),
-            new ExtendedDataInteger16(7), new ExtendedDataInteger32(70000), new ExtendedDataCoordinate(new XYZ(1, 2, 3)), new ExtendedDataControlString(true),
+            new ExtendedDataInteger16(7), new ExtendedDataInteger32(70000), new ExtendedDataCoordinate(new XYZ(1, 2, 3)), new ExtendedDataLayer(walls.Handle),
+            new ExtendedDataControlString(true),
         }));
         doc.PaperSpace.Entities.Add(new Viewport { Center = new XYZ(100, 100, 0), Width = 200, Height = 150, ViewHeight = 300, FrozenLayers = { walls } });
         var record = new XRecord("LORLEFEN_DATA");

@@ -148,8 +148,7 @@ namespace ACadSharp.IO.DXF
 					case 1000: records.Add(new ExtendedDataString(p.Value)); break;
 					case 1002: records.Add(new ExtendedDataControlString(p.Value == "}")); break;
 					case 1003:
-						string layer = p.Value;
-						records.Add(new ExtendedDataLayer(_doc.Layers.TryGetValue(layer, out var l) ? l.Handle : p.AsHandle));
+						records.Add(new ExtendedDataLayer(_c.Layer(p.Value).Handle));
 						break;
 					case 1005: records.Add(new ExtendedDataHandle(p.AsHandle)); break;
 					case 1010: records.Add(new ExtendedDataCoordinate(r.Point())); break;

@@ -164,6 +164,8 @@ namespace ACadSharp.IO.DXF
 					switch (r.RawValue)
 					{
 						case XYZ p: _w.Write((int)r.Code, p); break;
+						// A layer goes by its name.
+						case ulong h when r is ExtendedDataLayer: _w.Write(1003, _doc.GetCadObject<Layer>(h)?.Name ?? ""); break;
 						case ulong h: _w.Write((int)r.Code, h); break;
 						default: _w.Write((int)r.Code, r.RawValue); break;
 					}
