@@ -46,8 +46,7 @@ namespace ACadSharp.IO.DXF
 			if (_preview?.RawImage != null) Section("THUMBNAILIMAGE", () =>
 			{
 				_w.Write(90, _preview.RawImage.Length);
-				for (int i = 0; i < _preview.RawImage.Length; i += 127)
-					_w.Write(310, _preview.RawImage.AsSpan(i, Math.Min(127, _preview.RawImage.Length - i)).ToArray());
+				_w.WriteBinary(310, _preview.RawImage);
 			});
 			_w.Write(0, "EOF");
 			_w.Flush();

@@ -109,7 +109,7 @@ namespace ACadSharp.IO.DXF
 				case TimeSpan s: w.Write(40, s.TotalDays); return;
 				case byte[] bytes:
 					w.Write(91, bytes.Length);
-					for (int i = 0; i < bytes.Length; i += 127) w.Write(310, bytes.AsSpan(i, Math.Min(127, bytes.Length - i)).ToArray());
+					w.WriteBinary(310, bytes);
 					return;
 				case CadObject x when x.Handle != 0 && x.Document == c.Document:
 					w.Write(330, x.Handle);

@@ -154,6 +154,12 @@ namespace ACadSharp.IO.DXF
 			Write(code + 10, value.Y);
 		}
 
+		/// <summary>Bytes as groups of at most 127 bytes each, in hexadecimal.</summary>
+		public void WriteBinary(int code, byte[] bytes)
+		{
+			for (int i = 0; i < bytes.Length; i += 127) Write(code, bytes.AsSpan(i, Math.Min(127, bytes.Length - i)).ToArray());
+		}
+
 		static string Format(int code, object value) => value switch
 		{
 			null => "",
