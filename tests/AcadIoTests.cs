@@ -90,7 +90,11 @@ public class AcadIoTests
             new DimensionAligned(XYZ.Zero, new XYZ(3, 4, 0)) { DefinitionPoint = new XYZ(3, 6, 0) },
             new DimensionRadius { DefinitionPoint = new XYZ(5, 5, 0), AngleVertex = new XYZ(8, 5, 0) },
             new DimensionDiameter { DefinitionPoint = new XYZ(2, 5, 0), AngleVertex = new XYZ(8, 5, 0) },
-            new MLine { StartPoint = XYZ.Zero, ScaleFactor = 240, Vertices = { new MLine.Vertex { Position = XYZ.Zero, Direction = XYZ.AxisX } } },
+            new MLine
+            {
+                StartPoint = XYZ.Zero, ScaleFactor = 240,
+                Vertices = { new MLine.Vertex { Position = XYZ.Zero, Direction = XYZ.AxisX, Segments = { new MLine.Vertex.Segment { Parameters = { 0, 5 } } } } },
+            },
             new Tolerance { InsertionPoint = new XYZ(1, 1, 0), Direction = XYZ.AxisX, Text = "{\\Fgdt;j}%%v0.1" },
             new Mesh { Vertices = { XYZ.Zero, XYZ.AxisX, XYZ.AxisY }, Faces = { new[] { 0, 1, 2 } } },
             new Region { AcisData = Encoding.ASCII.GetBytes("region data") },

@@ -7,7 +7,7 @@ using CSMath;
 
 namespace ACadSharp.IO.DXF
 {
-	/// <summary>The usual groups of leaders, viewports, images, wipeouts and tolerances.</summary>
+	/// <summary>The usual groups of leaders, multilines, viewports, images, wipeouts and tolerances.</summary>
 	internal static partial class DxfMaps
 	{
 		static readonly DxfMap<Leader> LeaderMap = E<Leader>("LEADER").Sub("AcDbLeader")
@@ -22,6 +22,41 @@ namespace ACadSharp.IO.DXF
 			.Pt(210, o => o.Normal, (o, v) => o.Normal = v)
 			.Pt(211, o => o.HorizontalDirection, (o, v) => o.HorizontalDirection = v)
 			.Covers(nameof(Leader.Style), nameof(Leader.Vertices));
+
+		/// <summary>MLINE: each vertex with its direction and miter, then the parameters of each line of the style.</summary>
+		static readonly DxfMap<MLine> MLineMap = E<MLine>("MLINE").Sub("AcDbMline")
+			.Field(2, (w, o, c) => { if (o.Style != null) w.Write(2, o.Style.Name); }, null)
+			.Ref(340, o => o.Style, (o, v) => o.Style = v)
+			.Dbl(40, o => o.ScaleFactor, (o, v) => o.ScaleFactor = v)
+			.Int(70, o => (long)o.Justification, (o, v) => o.Justification = (MLineJustification)v)
+			.Int(71, o => (long)o.Flags, (o, v) => o.Flags = (MLineFlags)v)
+			.Field(72, (w, o, c) => { w.Write(72, o.Vertices.Count); w.Write(73, o.Vertices.FirstOrDefault()?.Segments.Count ?? 0); }, null)
+			.Pt(10, o => o.StartPoint, (o, v) => o.StartPoint = v)
+			.Pt(210, o => o.Normal, (o, v) => o.Normal = v)
+			.Field(11, (w, o, c) =>
+			{
+				foreach (var v in o.Vertices)
+				{
+					w.Write(11, v.Position); w.Write(12, v.Direction); w.Write(13, v.Miter);
+					foreach (var g in v.Segments)
+					{
+						w.Write(74, g.Parameters.Count); g.Parameters.ForEach(x => w.Write(41, x));
+						w.Write(75, g.AreaFillParameters.Count); g.AreaFillParameters.ForEach(x => w.Write(42, x));
+					}
+				}
+			}, (r, o, c) =>
+			{
+				var v = new MLine.Vertex { Position = r.Point(), Direction = r.TakePoint(12), Miter = r.TakePoint(13) };
+				while (r.Take(74) is DxfPair n)
+				{
+					var g = new MLine.Vertex.Segment();
+					for (int i = n.AsInt; i > 0; i--) g.Parameters.Add(r.Take(41)?.AsDouble ?? 0);
+					for (int i = r.Int(75); i > 0; i--) g.AreaFillParameters.Add(r.Take(42)?.AsDouble ?? 0);
+					v.Segments.Add(g);
+				}
+				o.Vertices.Add(v);
+			})
+			.Covers(nameof(MLine.Vertices));
 
 		static readonly DxfMap<Viewport> ViewportMap = E<Viewport>("VIEWPORT").Sub("AcDbViewport")
 			.Pt(10, o => o.Center, (o, v) => o.Center = v)
