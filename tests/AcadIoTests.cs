@@ -90,7 +90,11 @@ public class AcadIoTests
             new DimensionAligned(XYZ.Zero, new XYZ(3, 4, 0)) { DefinitionPoint = new XYZ(3, 6, 0) },
             new DimensionRadius { DefinitionPoint = new XYZ(5, 5, 0), AngleVertex = new XYZ(8, 5, 0) },
             new DimensionDiameter { DefinitionPoint = new XYZ(2, 5, 0), AngleVertex = new XYZ(8, 5, 0) },
-            new MLine { StartPoint = XYZ.Zero, ScaleFactor = 240, Vertices = { new MLine.Vertex { Position = XYZ.Zero, Direction = XYZ.AxisX } } },
+            new MLine
+            {
+                StartPoint = XYZ.Zero, ScaleFactor = 240,
+                Vertices = { new MLine.Vertex { Position = XYZ.Zero, Direction = XYZ.AxisX, Segments = { new MLine.Vertex.Segment { Parameters = { 0, 5 } } } } },
+            },
             new Tolerance { InsertionPoint = new XYZ(1, 1, 0), Direction = XYZ.AxisX, Text = "{\\Fgdt;j}%%v0.1" },
             new Mesh { Vertices = { XYZ.Zero, XYZ.AxisX, XYZ.AxisY }, Faces = { new[] { 0, 1, 2 } } },
             new Region { AcisData = Encoding.ASCII.GetBytes("region data") },
@@ -101,7 +105,8 @@ public class AcadIoTests
         model[0].ExtendedData.Add("LORLEFEN", new ExtendedData(new ExtendedDataRecord[]
         {
             new ExtendedDataControlString(false), new ExtendedDataString("tường"), new ExtendedDataReal(2.5),
-            new ExtendedDataInteger16(7), new ExtendedDataInteger32(70000), new ExtendedDataCoordinate(new XYZ(1, 2, 3)), new ExtendedDataControlString(true),
+            new ExtendedDataInteger16(7), new ExtendedDataInteger32(70000), new ExtendedDataCoordinate(new XYZ(1, 2, 3)), new ExtendedDataLayer(walls.Handle),
+            new ExtendedDataControlString(true),
         }));
         doc.PaperSpace.Entities.Add(new Viewport { Center = new XYZ(100, 100, 0), Width = 200, Height = 150, ViewHeight = 300, FrozenLayers = { walls } });
         var record = new XRecord("LORLEFEN_DATA");
@@ -166,6 +171,11 @@ public class AcadIoTests
         Assert.Equal("D7", insert.Attributes.Single().Value);
         Assert.Equal(new[] { "Line", "AttributeDefinition" }, insert.Block.Entities.Select(e => e.GetType().Name));
         Assert.Equal(new XYZ(4, 5, 6), ((Polyline3D)ents[7]).Vertices[1].Location);
+        Assert.True(doc.RootDictionary.TryGetEntry("ROOM_DATA", out XRecord room));
+        Assert.Equal(new object[] { "Bếp", 12.5 }, room.Entries.Select(en => en.Value));
+        Assert.True(doc.RootDictionary.TryGetEntry("AcDbVariableDictionary", out CadDictionary vars));
+        Assert.Equal("1:50", vars.GetEntry<DictionaryVariable>("CANNOSCALE").Value);
+        Assert.Empty(notes);
     }
 
     [Fact]

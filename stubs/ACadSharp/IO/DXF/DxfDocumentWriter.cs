@@ -46,8 +46,7 @@ namespace ACadSharp.IO.DXF
 			if (_preview?.RawImage != null) Section("THUMBNAILIMAGE", () =>
 			{
 				_w.Write(90, _preview.RawImage.Length);
-				for (int i = 0; i < _preview.RawImage.Length; i += 127)
-					_w.Write(310, _preview.RawImage.AsSpan(i, Math.Min(127, _preview.RawImage.Length - i)).ToArray());
+				_w.WriteBinary(310, _preview.RawImage);
 			});
 			_w.Write(0, "EOF");
 			_w.Flush();
@@ -164,6 +163,8 @@ namespace ACadSharp.IO.DXF
 					switch (r.RawValue)
 					{
 						case XYZ p: _w.Write((int)r.Code, p); break;
+						// A layer goes by its name.
+						case ulong h when r is ExtendedDataLayer: _w.Write(1003, _doc.GetCadObject<Layer>(h)?.Name ?? ""); break;
 						case ulong h: _w.Write((int)r.Code, h); break;
 						default: _w.Write((int)r.Code, r.RawValue); break;
 					}
