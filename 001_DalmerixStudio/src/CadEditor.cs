@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using ACadSharp;
+using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 

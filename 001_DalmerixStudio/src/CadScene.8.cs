@@ -50,6 +50,8 @@ public sealed partial class CadScene
     private sealed class Chunk
     {
         public ACadEntity E; public Prim[] P; public SnapPt[] S; public bool Dead; public double[] Box; public InsSig Sig; public bool Partial;
+        /// <summary>Bộ nhớ ước lượng (byte): các nét với mảng điểm, và các điểm bắt.</summary>
+        public long Size() => 64 + 24L * S.Length + P.Sum(p => 128 + 8L * (p.Pts?.Length ?? 0) + 4L * (p.Loops?.Length ?? 0));
     }
     internal sealed class InsSig
     {

@@ -153,4 +153,20 @@ public sealed partial class CadScene
         s.LayerLocked = locked; s.LayerHalf = half;
         s.AnyLocked = locked.Any(x => x); s.AnyHalf = half.Any(x => x);
     }
+
+    /// <summary>
+    /// Khép một đoạn hình bắt điểm của trang PDF: đoạn thành một đa tuyến chỉ để bắt điểm (không
+    /// vẽ), mang các điểm bắt đang chờ; đoạn chưa đủ hai điểm thì bỏ cả điểm bắt.
+    /// </summary>
+    void FlushSnapRun(List<double> pts, bool closed, SkiaSharp.SKColor col, string ly)
+    {
+        var p = Scene.Poly(pts, closed, col, 0, false, ly);
+        if (p != null)
+        {
+            p.SnapOnly = true;
+            foreach (var (x, y, k) in pend) Scene.Snap(x, y, k, p);
+        }
+        pend.Clear();
+        pts.Clear();
+    }
 }

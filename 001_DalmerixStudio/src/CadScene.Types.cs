@@ -33,6 +33,8 @@ public sealed partial class CadScene
         public SKColor? Rgb;
         public int VA;
         public MFmt Clone() => (MFmt)MemberwiseClone();
+        public bool Same(MFmt o) => H == o.H && Wf == o.Wf && Obl == o.Obl && Track == o.Track && Font == o.Font && Shx == o.Shx
+            && Bold == o.Bold && Ital == o.Ital && U == o.U && O == o.O && K == o.K && Aci == o.Aci && Rgb == o.Rgb && VA == o.VA;
     }
 
     /// <summary>Một mẩu chữ MTEXT đã định dạng: chữ, khoảng trắng, tab hay phân số xếp chồng.</summary>
