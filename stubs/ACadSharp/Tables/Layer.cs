@@ -50,12 +50,5 @@ namespace ACadSharp.Tables
 		public CadObject PlotStyle { get; set; }
 
 		public Layer(string name) : base(name) { }
-
-		public override CadObject Clone()
-		{
-			var c = (Layer)base.Clone();
-			c.LineType = (LineType)LineType?.Clone();
-			return c;
-		}
 	}
 }
