@@ -1,6 +1,7 @@
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
+using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using CSMath;
 using Xunit;
@@ -103,5 +104,21 @@ public class AcadTablesTests
         var vp = lay.AssociatedBlock.Viewports.Single();
         Assert.Equal(new XYZ(210, 148.5, 0), vp.Center);
         Assert.Null(doc.Layouts.Remove("Model"));
+    }
+
+    [Fact]
+    public void A_blocks_dictionary_makes_it_dynamic_and_sets_its_draw_order()
+    {
+        var doc = new CadDocument();
+        var b = new BlockRecord("DYN");
+        var first = new Line(XYZ.Zero, new XYZ(1, 0, 0));
+        var second = new Line(XYZ.Zero, new XYZ(0, 1, 0));
+        b.Entities.AddRange(new[] { first, second });
+        doc.BlockRecords.Add(b);
+        Assert.False(b.IsDynamic);
+        b.CreateExtendedDictionary().Add("ACAD_ENHANCEDBLOCK", new EvaluationGraph());
+        Assert.True(b.IsDynamic);
+        b.CreateSortEntitiesTable().Add(first, second.Handle + 1);
+        Assert.Equal(new Entity[] { second, first }, b.GetSortedEntities());
     }
 }

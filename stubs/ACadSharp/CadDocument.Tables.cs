@@ -90,7 +90,10 @@ namespace ACadSharp
 			UpdateCollections(true);
 			Layouts.Add(new Layout(Layout.ModelLayoutName) { AssociatedBlock = ModelSpace, TabOrder = 0 });
 			Layouts.Add(new Layout(Layout.PaperLayoutName) { AssociatedBlock = PaperSpace, TabOrder = 1 });
-			MLineStyles.Add(new MLineStyle(MLineStyle.DefaultName));
+			var mls = new MLineStyle(MLineStyle.DefaultName);
+			mls.AddElement(new MLineStyle.Element { Offset = 0.5 });
+			mls.AddElement(new MLineStyle.Element { Offset = -0.5 });
+			MLineStyles.Add(mls);
 			MLeaderStyles.Add(new MultiLeaderStyle(MultiLeaderStyle.DefaultName));
 			TableStyles.Add(new TableStyle(TableStyle.DefaultName));
 			Scales.Add(new Scale("1:1", 1, 1));
