@@ -61,6 +61,7 @@ namespace ACadSharp.Objects
 		/// <summary>How a cell's value looks: text style, height, colour, alignment, format.</summary>
 		public partial class ContentFormat
 		{
+			public bool HasData { get; set; } = true;
 			public CellStylePropertyFlags PropertyOverrideFlags { get; set; }
 			public int PropertyFlags { get; set; }
 			public int ValueDataType { get; set; }
@@ -95,7 +96,6 @@ namespace ACadSharp.Objects
 
 			public string Name { get; set; } = string.Empty;
 			public int Id { get; set; }
-			public bool HasData { get; set; } = true;
 			/// <summary>Where the content sits: 1 top left … 9 bottom right, row by row.</summary>
 			public Entities.AttachmentPointType CellAlignment { get; set; } = Entities.AttachmentPointType.TopLeft;
 			public CellStyleType Type { get; set; } = CellStyleType.Cell;

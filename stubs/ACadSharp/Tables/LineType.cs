@@ -22,7 +22,7 @@ namespace ACadSharp.Tables
 		{
 			public double Length { get; set; }
 
-			public LinetypeShapeFlags Shapeflag { get; set; }
+			public LinetypeShapeFlags Flags { get; set; }
 
 			public short ShapeNumber { get; set; }
 
@@ -55,7 +55,7 @@ namespace ACadSharp.Tables
 
 		public IEnumerable<Segment> Segments => _segments;
 
-		public bool IsComplex => _segments.Any(s => s.Shapeflag != LinetypeShapeFlags.None);
+		public bool IsComplex => _segments.Any(s => s.Flags != LinetypeShapeFlags.None);
 
 		public LineType(string name) : base(name) { }
 
@@ -83,5 +83,6 @@ namespace ACadSharp.Tables
 		RotationIsAbsolute = 1,
 		Text = 2,
 		Shape = 4,
+		UprightText = 8,
 	}
 }

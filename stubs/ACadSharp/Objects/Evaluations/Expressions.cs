@@ -116,6 +116,9 @@ namespace ACadSharp.Objects.Evaluations
 	public abstract partial class Block1PtParameter : BlockParameter
 	{
 		public XYZ Location { get; set; }
+
+		/// <summary>The id of the parameter's grip node.</summary>
+		public int GripId { get; set; }
 	}
 
 	/// <summary>A parameter between two points, with up to four grips.</summary>
@@ -135,7 +138,6 @@ namespace ACadSharp.Objects.Evaluations
 		public string Label { get; set; } = string.Empty;
 		public string Description { get; set; } = string.Empty;
 		public XYZ LabelPosition { get; set; }
-		public int GripId { get; set; }
 		public EvalParameterProperty DisplacementX { get; } = new EvalParameterProperty();
 		public EvalParameterProperty DisplacementY { get; } = new EvalParameterProperty();
 	}
@@ -215,7 +217,6 @@ namespace ACadSharp.Objects.Evaluations
 
 		public string Label { get; set; } = string.Empty;
 		public string Description { get; set; } = string.Empty;
-		public int GripId { get; set; }
 		public bool Value281 { get; set; }
 		public bool Value91 { get; set; }
 
@@ -230,7 +231,6 @@ namespace ACadSharp.Objects.Evaluations
 	{
 		public string Label { get; set; } = string.Empty;
 		public string Description { get; set; } = string.Empty;
-		public int GripId { get; set; }
 		public int ActionId { get; set; }
 	}
 
