@@ -206,7 +206,9 @@ namespace ACadSharp.IO.DXF
 				}
 				else if (r.Name == "ENDBLK")
 				{
-					if (block != null) ReadEntities(inBlock, block);
+					if (block == null) continue;
+					ReadCommon(r, block.BlockEnd, out _);
+					ReadEntities(inBlock, block);
 					block = null;
 				}
 				else inBlock.Add(r);
