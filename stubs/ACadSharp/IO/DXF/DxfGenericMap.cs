@@ -43,6 +43,7 @@ namespace ACadSharp.IO.DXF
 				Subclass = _marker,
 				Write = (w, o, c) => WriteMembers(w, o, _properties, c, 0),
 				Read = (r, o, c) => ReadMember(r, o, c),
+				Has = o => _properties.Any(p => p.Get(o) is not null and not IDictionary),
 			});
 		}
 

@@ -64,6 +64,9 @@ namespace ACadSharp.IO.DXF
 		public Action<DxfStreamWriter, CadObject, DxfContext> Write;
 
 		public Action<DxfRecord, CadObject, DxfContext> Read;
+
+		/// <summary>Whether the field writes anything for an object (null: always); one that does not leaves out its marker too.</summary>
+		public Func<CadObject, bool> Has;
 	}
 
 	/// <summary>
@@ -98,6 +101,7 @@ namespace ACadSharp.IO.DXF
 			string sub = null;
 			foreach (var f in Fields)
 			{
+				if (f.Has != null && !f.Has(o)) continue;
 				if (f.Subclass != sub && f.Subclass != null) w.Write(100, f.Subclass);
 				sub = f.Subclass;
 				f.Write(w, o, ctx);
