@@ -67,6 +67,10 @@ public class AcadIoTests
         cell.Contents.Add(content);
         row.Cells.Add(cell);
         table.Rows.Add(row);
+        var image = new ImageDefinition("plan") { FileName = "plan.png", Size = new XY(640, 480) };
+        doc.ImageDefinitions.Add(image);
+        var pdf = new PdfUnderlayDefinition { Name = "site", File = "site.pdf", Page = "2" };
+        doc.PdfDefinitions.Add(pdf);
         var leader = new MultiLeader();
         leader.ContextData.TextLabel = "Ghi chú";
         leader.ContextData.LeaderRoots.Add(new MultiLeaderObjectContextData.LeaderRoot { ConnectionPoint = new XYZ(1, 1, 0) });
@@ -100,6 +104,8 @@ public class AcadIoTests
             new Region { AcisData = Encoding.ASCII.GetBytes("region data") },
             new Solid3D { AcisData = Encoding.ASCII.GetBytes("solid data") },
             new Wipeout { InsertPoint = new XYZ(3, 3, 0), ClipBoundaryVertices = { new XY(0, 0), new XY(1, 1) } },
+            new RasterImage(image) { InsertPoint = new XYZ(5, 5, 0), UVector = new XYZ(0.1, 0, 0), VVector = new XYZ(0, 0.1, 0), Size = new XY(640, 480) },
+            new PdfUnderlay { Definition = pdf, InsertPoint = new XYZ(0, 0, 0), XScale = 2 },
         };
         foreach (var e in model) doc.Entities.Add(e);
         model[0].ExtendedData.Add("LORLEFEN", new ExtendedData(new ExtendedDataRecord[]
