@@ -8,6 +8,7 @@ using ACadSharp.Entities;
 using ACadSharp.Exceptions;
 using ACadSharp.IO;
 using ACadSharp.Objects;
+using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using CSMath;
@@ -30,6 +31,18 @@ public class AcadIoTests
         var def = new AttributeDefinition { Tag = "MARK", Prompt = "Mark", Value = "D1", Height = 2.5 };
         door.Entities.Add(def);
         doc.BlockRecords.Add(door);
+        // A dynamic block: a visibility state shows the line and refers to the grip of another node.
+        var graph = new EvaluationGraph();
+        door.CreateExtendedDictionary().Add("ACAD_ENHANCEDBLOCK", graph);
+        var visibility = new BlockVisibilityParameter { Label = "Mở" };
+        var grip = new BlockVisibilityGrip { Location = new XYZ(1, 2, 0) };
+        graph.CreateNode().Expression = visibility;
+        graph.CreateNode().Expression = grip;
+        var state = new BlockVisibilityParameter.State { Name = "Open" };
+        state.Entities.Add(door.Entities.First());
+        state.Expressions.Add(grip);
+        ((Dictionary<string, BlockVisibilityParameter.State>)typeof(BlockVisibilityParameter)
+            .GetField("_states", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(visibility))["Open"] = state;
 
         var hatch = new Hatch { IsSolid = false, Pattern = new HatchPattern("ANSI31"), PatternAngle = 0.5, PatternScale = 2 };
         hatch.Pattern.Lines.Add(new HatchPattern.Line { Angle = Math.PI / 4, Offset = new XY(0, 3.175), DashLengths = { 5, -2 } });
@@ -148,6 +161,11 @@ public class AcadIoTests
             Assert.Equal(Dump(doc), Dump(back));
             Assert.Equal(ACadSharp.Types.Units.UnitsType.Meters, back.Header.InsUnits);
             Assert.Equal("Nhà phố", back.SummaryInfo.Title);
+            var door = back.BlockRecords["DOOR"];
+            Assert.True(door.XDictionary.TryGetEntry("ACAD_ENHANCEDBLOCK", out EvaluationGraph graph));
+            var open = ((BlockVisibilityParameter)graph.Nodes[0].Expression).States["OPEN"];
+            Assert.Same(door.Entities.First(), open.Entities.Single());
+            Assert.Same(graph.Nodes[1].Expression, open.Expressions.Single());
         }
         finally { File.Delete(path); }
     }
