@@ -134,6 +134,15 @@ public class TorvoLiaTests
         // Clear length 12000 − 110 − 220 − 220 − 110 = 11340; depth below the slab 400 − 100.
         Assert.Equal(11.34 * 0.22 * 0.30, m.SumOf("BTD"), 6);
         Assert.Equal(2 * 11.34 * 0.30 + 11.34 * 0.22, m.SumOf("VKD"), 6);
+        // The workbook: row 4 heads the concrete section, its one line is row 5.
+        var path = Path.Combine(Path.GetTempPath(), "boq-" + Guid.NewGuid() + ".xlsx");
+        try
+        {
+            Xlsx.Write(path, m);
+            var sh = XOld.Read(path).Sheets["Khối lượng"];
+            Assert.Contains("<f>ROUND(SUM(G5:G5),3)</f><v>0.748</v>", sh.RowsXml);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]

@@ -51,6 +51,44 @@ public static class Xlsx
     public static XC[] Row(params object[] parts) =>
         parts.SelectMany(p => p is XC c ? new[] { c } : p is IEnumerable<XC> cs ? cs : Enumerable.Empty<XC>()).ToArray();
 
+    /// <summary>Bảng khối lượng của mô hình: bê tông, ván khuôn… theo mục (tổng bằng công thức), thống
+    /// kê thép từng nhóm cấu kiện và tổng thép theo đường kính.</summary>
+    public static void Write(string path, QModel m)
+    {
+        var sh = new XSheet { Name = "Khối lượng", Cols = new double[] { 6, 60, 8, 9, 9, 9, 12 }, Freeze = 4 };
+        int r = sh.Add(V("BẢNG TỔNG HỢP KHỐI LƯỢNG" + (string.IsNullOrEmpty(m.Label) ? "" : " — " + m.Label.ToUpperInvariant()), 6));
+        sh.Merges.Add("A" + r + ":G" + r);
+        r = sh.Add(V("Công trình: " + Ctx.GS("name"), 13));
+        sh.Merges.Add("A" + r + ":G" + r);
+        sh.Add(new[] { "STT", "Cấu kiện / diễn giải", "Số CK", "Dài (m)", "Rộng (m)", "Cao (m)", "Khối lượng" }.Select(v => V(v, 2)).ToArray());
+        int stt = 0;
+        foreach (var sc in m.Secs)
+        {
+            int head = sh.Next, f = head + 1, to = head + sc.Lines.Count;
+            sh.Add(V(++stt, 5), V(sc.Title + " (" + sc.Unit + ")", 7), V(null, 7), V(null, 7), V(null, 7), V(null, 7),
+                sc.Lines.Count > 0 ? Fm("ROUND(SUM(G" + f + ":G" + to + "),3)", Math.Round(sc.Sum, 3), 8) : V(0, 8));
+            foreach (var l in sc.Lines)
+            {
+                var d = l.Pt.Dims;
+                object Dim(int i) => d != null && d.Length > i && d[i] != null ? d[i].Value : null;
+                sh.Add(V(null, 1), V("   " + l.Gr.Label + ": " + l.Pt.Name, 1), V(l.N, 5), V(Dim(0), 3), V(Dim(1), 3), V(Dim(2), 3), V(l.T, 3));
+            }
+        }
+        var st = new XSheet { Name = "Thép", Cols = new double[] { 8, 46, 8, 12, 10, 10, 12 }, Freeze = 2 };
+        st.Add(new[] { "Số hiệu", "Thanh", "Ø (mm)", "Dài (mm)", "Số thanh/CK", "Số CK", "Khối lượng (kg)" }.Select(v => V(v, 2)).ToArray());
+        foreach (var g in m.Gs)
+        {
+            int gr = st.Add(V("", 7), V(g.Label + (string.IsNullOrEmpty(g.Where) ? "" : " — " + g.Where), 7), V(null, 7), V(null, 7), V(null, 7), V(null, 7), V(null, 7));
+            st.Merges.Add("B" + gr + ":G" + gr);
+            foreach (var b in g.R.Bars)
+                st.Add(V(b.Mk, 10), V(b.Name, 1), V(b.D, 5), V(b.Len, 5), V(b.N, 5), V(g.N, 5), V(Math.Round(b.KgPer * g.N, 2), 4));
+        }
+        st.Add(Array.Empty<XC>());
+        foreach (var kv in m.ByDia) st.Add(V("", 1), V("Tổng thép Ø" + kv.Key, 1), V(kv.Key, 5), V(null, 1), V(null, 1), V(null, 1), V(Math.Round(kv.Value, 2), 4));
+        st.Add(V("", 11), V("TỔNG CỘNG THÉP", 7), V(null, 7), V(null, 7), V(null, 7), V(null, 7), V(Math.Round(m.Kg, 2), 11));
+        Save(path, new[] { sh, st });
+    }
+
     public static void Save(string path, XSheet sheet) => Save(path, null, sheet);
     public static void Save(string path, XSheet[] sheets) => Save(path, null, sheets);
 
