@@ -194,4 +194,24 @@ public class TorvoLiaTests
         // The outer wall 220 thick trims the clear width of the WC to 2000 − 220 − 220.
         Assert.Equal(1560, fl.Cells.Single(c => c.Kind == "WC").NetW, 6);
     }
+
+    [Fact]
+    public void Basement_wall_from_its_plan_file_counts_both_faces_and_the_corner_bars()
+    {
+        Ctx.Prj = Project.Blank();
+        var src = Path.Combine(Path.GetTempPath(), "vach-" + Guid.NewGuid() + ".txt");
+        File.WriteAllLines(src, new[] { "DOAN 4000 trục 1", "DOAN 3000 trục A" });
+        try
+        {
+            var it = Project.NewItem("vach", "VH1");   // a 20, dv 12 a200, H 3300, starters on, goc 500
+            it.T["nguon"] = src; Calc.SyncSpans(it);
+            var vs = Views.Detail(it, 1, out var r);
+            // Inner face: (3960 / 200 + 1) + (2960 / 200 + 1) = 20 + 15 bars.
+            Assert.Equal(35, r.Bars.Single(b => b.Key == "v").N);
+            // One corner between the two runs, both faces, one L bar per horizontal row.
+            Assert.Equal(2 * Calc.Cnt(3300 - 100, 200), r.Bars.Single(b => b.Key == "g").N);
+            Assert.Equal(new[] { "Mặt cắt vách", "Thống kê thép" }, vs.Select(v => v.Title));
+        }
+        finally { File.Delete(src); }
+    }
 }
