@@ -24,6 +24,13 @@ namespace ACadSharp.Tables
 
 			public LinetypeShapeFlags Flags { get; set; }
 
+			/// <summary>The same value as <see cref="Flags"/> (the DXF reader and writer use this name).</summary>
+			public LinetypeShapeFlags Shapeflag
+			{
+				get => Flags;
+				set => Flags = value;
+			}
+
 			public short ShapeNumber { get; set; }
 
 			public XY Offset { get; set; }
