@@ -214,4 +214,17 @@ public class TorvoLiaTests
         }
         finally { File.Delete(src); }
     }
+
+    [Fact]
+    public void Generated_plan_opens_in_the_free_editor_with_one_linked_stair_per_floor_and_its_openings()
+    {
+        var o = PgOpt.TypicalFor(3, false, 5000, 20000, 0, 0, 220); o.W = 5000; o.D = 20000;
+        var p = PlanGen.Generate(o)[0];
+        var f = PlanGen.FreeFrom(p, o);
+        // The stair's flight and landing cells merge into one box; the boxes of all floors share one link.
+        var stairs = f.Floors.Select(x => Assert.Single(x.Boxes, b => b.IsStair)).ToList();
+        Assert.Single(stairs.Select(b => b.Link).Distinct());
+        Assert.Equal(p.Floors.Select(x => x.Opens.Count), f.Floors.Select(x => x.Opens.Count));
+        Assert.All(PlanGen.FreeBuild(f).Floors, x => Assert.NotNull(x.Stair));
+    }
 }

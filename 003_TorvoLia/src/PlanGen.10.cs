@@ -617,4 +617,48 @@ public static partial class PlanGen
         for (int i = 0; i < Math.Max(1, o0.Levels.Count); i++) o.Floors.Add(new PgFreeFloor());
         return o;
     }
+
+    /// <summary>Bố trí tự do từ một phương án máy: phương án vốn dựng từ hộp thì chép lại; không thì mỗi ô
+    /// một hộp, các ô của một thang thành một hộp thang nối mọi tầng, cửa giữ nguyên chỗ.</summary>
+    public static PgFree FreeFrom(PgPlan p, PgOpt o)
+    {
+        if (p?.Src is PgFree src) return src.Clone();
+        var f = FreeNew(o);
+        var link = new Dictionary<string, int>();
+        for (int k = 0; k < Math.Min(p.Floors.Count, f.Floors.Count); k++)
+        {
+            var fl = p.Floors[k]; var ff = f.Floors[k];
+            // The cells of one stair (flights and landing split in two) become one box around them.
+            var cells = fl.Cells.Where(c => c.Kind != "THANG").ToList();
+            var rest = fl.Cells.Where(c => c.Kind == "THANG").ToList();
+            while (rest.Count > 0)
+            {
+                var g = new List<PgCell> { rest[0] }; rest.RemoveAt(0);
+                for (int i = 0; i < g.Count; i++) foreach (var d in rest.Where(d => Touch(g[i], d)).ToList()) { g.Add(d); rest.Remove(d); }
+                cells.Add(new PgCell("THANG", g.Min(c => c.X0), g.Min(c => c.Y0), g.Max(c => c.X1), g.Max(c => c.Y1)));
+            }
+            foreach (var c in cells)
+            {
+                var b = new PgBox { Id = f.Next++, Kind = c.Kind, X0 = c.X0, Y0 = c.Y0, X1 = c.X1, Y1 = c.Y1, Ext = c.Ext };
+                if (c.Name != VnName(c.Kind)) b.Name = c.Name;
+                if (c.Furn != null) b.Furn = c.Furn.Select(x => x.Clone()).ToList();
+                var st = b.IsStair ? fl.Stairs.Prepend(fl.Stair).FirstOrDefault(s => s != null && s.X0 < c.X1 && s.X1 > c.X0 && s.Y0 < c.Y1 && s.Y1 > c.Y0) : null;
+                if (st != null)
+                {
+                    // PgStair.Dir 0 +x, 1 −x, 2 +y, 3 −y; SRot 0 west, 1 north, 2 east, 3 south.
+                    b.SKind = st.Kind; b.STurn = st.Winders > 0 ? 1 : 0; b.SRot = st.Dir switch { 0 => 2, 1 => 0, 2 => 1, _ => 3 };
+                    if (st.Flight > 0) b.SW = st.Flight;
+                    if (st.Tread > 0) b.SB = st.Tread;
+                    b.SGap = st.Gap; b.SLand = st.Land > 0 ? st.Land : Math.Max(b.SW, 900);
+                }
+                if (FreeLinked(b.Kind)) { if (!link.ContainsKey(b.Kind)) link[b.Kind] = b.Id; b.Link = link[b.Kind]; }
+                ff.Boxes.Add(b);
+            }
+            // Plan openings already carry the free kinds; a room door (no kind) opens into CB.
+            foreach (var q in fl.Opens)
+                ff.Opens.Add(new PgFreeOpen { Kind = q.Kind ?? (q.CB?.Kind is "WC" or "WCR" ? "CUAWC" : "CUA"), X = q.X, Y = q.Y, AlongX = q.AlongX, Width = q.Width,
+                    Leaves = q.Leaves, Model = q.Model, Into = q.Into, Hinge = q.Hinge, Height = q.Height, Sill = q.Kind is "SO" or "SOWC" ? q.Sill : -1 });
+        }
+        return f;
+    }
 }
