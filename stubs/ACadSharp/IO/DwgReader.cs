@@ -32,16 +32,17 @@ namespace ACadSharp.IO
 	public class DwgReader : IDisposable
 	{
 		readonly Stream _stream;
-		readonly bool _ownsStream;
 		readonly string _name;
 
 		public DwgReaderConfiguration Configuration { get; set; } = new DwgReaderConfiguration();
 
 		public event NotificationEventHandler OnNotification;
 
-		public DwgReader(string filename) : this(File.OpenRead(filename)) { _ownsStream = true; _name = filename; }
-
-		public DwgReader(Stream stream) { _stream = stream; _name = "the stream"; }
+		public DwgReader(string filename)
+		{
+			_stream = File.OpenRead(filename);
+			_name = filename;
+		}
 
 		public static CadDocument Read(string filename, DwgReaderConfiguration configuration = null, NotificationEventHandler notification = null)
 		{
@@ -87,9 +88,6 @@ namespace ACadSharp.IO
 			return new DxfDocumentReader(new DxfStreamReader(rest), Configuration, this, (s, e) => OnNotification?.Invoke(s, e));
 		}
 
-		public void Dispose()
-		{
-			if (_ownsStream) _stream.Dispose();
-		}
+		public void Dispose() => _stream.Dispose();
 	}
 }

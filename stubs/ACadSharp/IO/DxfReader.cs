@@ -8,17 +8,12 @@ namespace ACadSharp.IO
 	public class DxfReader : IDisposable
 	{
 		readonly Stream _stream;
-		readonly bool _ownsStream;
 
 		public DxfReaderConfiguration Configuration { get; set; } = new DxfReaderConfiguration();
 
 		public event NotificationEventHandler OnNotification;
 
-		public DxfReader(string filename) : this(File.OpenRead(filename)) { _ownsStream = true; }
-
-		public DxfReader(Stream stream) { _stream = stream; }
-
-		public DxfReader(string filename, NotificationEventHandler notification) : this(filename) { OnNotification += notification; }
+		public DxfReader(string filename) { _stream = File.OpenRead(filename); }
 
 		public CadDocument Read()
 		{
@@ -29,13 +24,11 @@ namespace ACadSharp.IO
 
 		public static CadDocument Read(string filename, NotificationEventHandler notification = null)
 		{
-			using var r = new DxfReader(filename, notification);
+			using var r = new DxfReader(filename);
+			r.OnNotification += notification;
 			return r.Read();
 		}
 
-		public void Dispose()
-		{
-			if (_ownsStream) _stream.Dispose();
-		}
+		public void Dispose() => _stream.Dispose();
 	}
 }
