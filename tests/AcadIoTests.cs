@@ -23,7 +23,11 @@ public class AcadIoTests
     static CadDocument Sample()
     {
         var doc = new CadDocument();
-        var walls = new Layer("WALLS") { Color = new Color((short)3) };
+        var dashed = new LineType("DASHED") { Description = "__ __" };
+        dashed.AddSegment(new LineType.Segment { Length = 12.7 });
+        dashed.AddSegment(new LineType.Segment { Length = -6.35 });
+        doc.LineTypes.Add(dashed);
+        var walls = new Layer("WALLS") { Color = new Color((short)3), LineType = dashed };
         doc.Layers.Add(walls);
         doc.Header.InsUnits = ACadSharp.Types.Units.UnitsType.Meters;
         var door = new BlockRecord("DOOR");
@@ -222,7 +226,9 @@ public class AcadIoTests
     static string Dump(CadDocument doc)
     {
         var sb = new StringBuilder();
-        foreach (var l in doc.Layers.OrderBy(l => l.Name)) sb.Append("layer ").Append(l.Name).Append(' ').Append(l.Color).AppendLine();
+        foreach (var l in doc.Layers.OrderBy(l => l.Name)) sb.Append("layer ").Append(l.Name).Append(' ').Append(l.Color).Append(' ').AppendLine(l.LineType?.Name);
+        foreach (var t in doc.LineTypes.OrderBy(t => t.Name))
+            sb.Append("linetype ").Append(t.Name).Append(' ').Append(t.Description).Append(':').AppendLine(string.Join(",", t.Segments.Select(g => Text(g.Length))));
         foreach (var b in doc.BlockRecords.OrderBy(b => b.Name))
         {
             sb.Append("block ").AppendLine(b.Name);

@@ -45,8 +45,8 @@ namespace ACadSharp.IO.DXF
 				foreach (var s in segments)
 				{
 					w.Write(49, s.Length);
-					w.Write(74, (long)s.Shapeflag);
-					if (s.Shapeflag == LinetypeShapeFlags.None) continue;
+					w.Write(74, (long)s.Flags);
+					if (s.Flags == LinetypeShapeFlags.None) continue;
 					w.Write(75, s.ShapeNumber);
 					if (s.Style != null) w.Write(340, c.HandleOf(s.Style));
 					w.Write(46, s.Scale);
@@ -58,7 +58,7 @@ namespace ACadSharp.IO.DXF
 			}, null)
 			.Field(49, null, (r, o, c) =>
 			{
-				var s = new LineType.Segment { Length = r.Current.AsDouble, Shapeflag = (LinetypeShapeFlags)r.Int(74) };
+				var s = new LineType.Segment { Length = r.Current.AsDouble, Flags = (LinetypeShapeFlags)r.Int(74) };
 				if (r.Take(75) is DxfPair n) s.ShapeNumber = n.AsShort;
 				if (r.Take(340) is DxfPair st) { ulong h = st.AsHandle; c.Later(() => s.Style = c.Lookup(h) as TextStyle); }
 				s.Scale = r.Take(46)?.AsDouble ?? 1;
