@@ -44,7 +44,7 @@ namespace ACadSharp.IO.DXF
 		readonly HashSet<CadObject> _fromFile = new HashSet<CadObject>();
 
 		/// <summary>Notes the handle the file gave an object.</summary>
-		public void Keep(ulong handle, CadObject o)
+		void Keep(ulong handle, CadObject o)
 		{
 			if (handle == 0) return;
 			lock (_read) { _read[handle] = o; _fromFile.Add(o); }
@@ -57,13 +57,21 @@ namespace ACadSharp.IO.DXF
 		public void Claim(ulong handle, CadObject o)
 		{
 			if (handle == 0) return;
-			lock (_read)
+			// The same lock as every other change to the document while records are built in parallel.
+			lock (this)
 			{
 				Keep(handle, o);
 				if (Document.TryGetCadObject(handle, out CadObject x) && x != o && !_fromFile.Contains(x)) Rehandle(x, 0);
 				if (o.Document == Document) Rehandle(o, handle);
 				else if (o.Document == null) o.Handle = handle;
 			}
+		}
+
+		/// <summary>Moves the objects the new document made itself off the file's handles, in handle order, before any record is built.</summary>
+		public void Free(IEnumerable<ulong> handles)
+		{
+			foreach (ulong h in handles.Order())
+				if (Document.TryGetCadObject(h, out CadObject x)) Rehandle(x, 0);
 		}
 
 		void Rehandle(CadObject o, ulong handle)

@@ -20,7 +20,7 @@ namespace ACadSharp.IO.DXF
 		readonly Dictionary<string, List<DxfRecord>> _sections = new Dictionary<string, List<DxfRecord>>();
 		DxfContext _c;
 		CadDocument _doc;
-		ulong _maxHandle;
+		readonly HashSet<ulong> _handles = new HashSet<ulong>();
 
 		public DxfDocumentReader(DxfStreamReader reader, CadReaderConfiguration config, object sender, NotificationEventHandler notification)
 		{
@@ -63,7 +63,7 @@ namespace ACadSharp.IO.DXF
 					else if (variable != null) _header[variable].Add(g);
 					continue;
 				}
-				if ((g.Code == 5 || g.Code == 105) && g.AsHandle > _maxHandle) _maxHandle = g.AsHandle;
+				if (g.Code == 5 || g.Code == 105) _handles.Add(g.AsHandle);
 				if (g.Code == 0) section.Add(record = new DxfRecord(g.Value));
 				else record?.Pairs.Add(g);
 			}
@@ -74,8 +74,12 @@ namespace ACadSharp.IO.DXF
 			_doc = new CadDocument();
 			_c = new DxfContext(_doc, _sender, _notification);
 			DxfHeader.Read(_header, _doc.Header, _c);
-			// New objects of the document take handles above every handle of the file.
-			_doc.Header.HandleSeed = _maxHandle + 1;
+			// New objects of the document take handles above every handle of the file, and the objects
+			// it made itself leave the file's handles (in the same order whether or not records are
+			// then built in parallel).
+			_doc.Header.HandleSeed = _handles.DefaultIfEmpty().Max() + 1;
+			_handles.Remove(0);
+			_c.Free(_handles);
 			ReadTables(Records("TABLES"));
 			ReadBlocks(Records("BLOCKS"));
 			ReadEntities(Records("ENTITIES"), null);
