@@ -26,8 +26,35 @@ namespace ACadSharp.IO.DXF
 			_notification = notification;
 		}
 
-		public void Notify(string message, NotificationType type = NotificationType.None, Exception ex = null) =>
-			_notification?.Invoke(_sender, new NotificationEventArgs(message, type, ex));
+		public void Notify(string message, NotificationType type = NotificationType.None, Exception ex = null)
+		{
+			var e = new NotificationEventArgs(message, type, ex);
+			if (_held != null) lock (_held) _held.Add((_record, e));
+			else _notification?.Invoke(_sender, e);
+		}
+
+		/// <summary>Messages given while records are built in parallel, with the record each came from.</summary>
+		List<(int Record, NotificationEventArgs Message)> _held;
+
+		[ThreadStatic] static int _record;
+
+		/// <summary>Runs the building of each record (in parallel or in turn); its messages come out in record order.</summary>
+		public void Build(int count, bool parallel, Action<int> build)
+		{
+			if (!parallel)
+			{
+				for (int i = 0; i < count; i++) build(i);
+				return;
+			}
+			_held = new List<(int, NotificationEventArgs)>();
+			try { Parallel.For(0, count, i => { _record = i; build(i); }); }
+			finally
+			{
+				var held = _held;
+				_held = null;
+				foreach (var (_, e) in held.OrderBy(h => h.Record)) _notification?.Invoke(_sender, e);
+			}
+		}
 
 		/// <summary>The handle of the record DWGPROPS (the drawing's properties) that the root dictionary names.</summary>
 		public ulong PropsHandle;

@@ -230,8 +230,7 @@ namespace ACadSharp.IO.DXF
 				if (children[i] || r.Name == "SEQEND") return;
 				built[i] = BuildEntity(r, DxfMaps.For(r), block);
 			}
-			if (DalmerixReadOptions.ParallelObjects) Parallel.For(0, records.Count, Build);
-			else for (int i = 0; i < records.Count; i++) Build(i);
+			_c.Build(records.Count, DalmerixReadOptions.ParallelObjects, Build);
 			for (int i = 0; i < records.Count; i++)
 			{
 				DalmerixProgress.Report("build", i + 1, records.Count);
