@@ -175,6 +175,28 @@ public class AcadIoTests
     }
 
     [Fact]
+    public void Reading_in_parallel_gives_the_same_drawing_and_messages_as_reading_in_turn()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "acadio_" + Guid.NewGuid().ToString("N") + ".dxf");
+        var text = new StringBuilder(File.ReadAllText(Path.Combine(Here(), "Data", "usual.dxf")));
+        // Records of a kind no reader knows give one message each, between the known ones.
+        for (int i = 0; i < 50; i++) text.Replace("  0\r\nENDSEC\r\n  0\r\nSECTION\r\n  2\r\nOBJECTS", $"  0\r\nODD{i}\r\n  8\r\n0\r\n  0\r\nENDSEC\r\n  0\r\nSECTION\r\n  2\r\nOBJECTS");
+        File.WriteAllText(path, text.ToString());
+        try
+        {
+            string Read(bool parallel)
+            {
+                DalmerixReadOptions.ParallelObjects = parallel;
+                var notes = new StringBuilder();
+                var doc = DxfReader.Read(path, (s, e) => notes.AppendLine(e.Message));
+                return Dump(doc) + notes;
+            }
+            Assert.Equal(Read(false), Read(true));
+        }
+        finally { DalmerixReadOptions.ParallelObjects = true; File.Delete(path); }
+    }
+
+    [Fact]
     public void A_dxf_written_by_hand_with_the_usual_groups_is_read()
     {
         var notes = new List<string>();
