@@ -107,7 +107,7 @@ public static partial class LispVla
                     // also falls back to ByLayer, so 300 gives ByLayer.
                     case "TRUECOLOR":     { if (val is ACadSharp.Color tc) { fn = x => { ((Entity)x).Color = tc; }; } else { var ci = LispLib.I(val!); fn = x => { ((Entity)x).Color = ci == 256 ? ACadSharp.Color.ByLayer : ci is >= 0 and <= 255 ? new ACadSharp.Color((short)ci) : ACadSharp.Color.ByLayer; }; } break; }
                     case "LINETYPE":      { var n = LispLib.S(val!); fn = x => { if (d!.TryGetLinetype(n, out var lt)) { x.LineType = lt; } }; break; }
-                    case "LINEWEIGHT":    { var lw = LispLib.I(val!); fn = x => { x.LineWeight = (LineweightType)lw; }; break; }
+                    case "LINEWEIGHT":    { var lw = LispLib.I(val!); fn = x => { x.LineWeight = (LineWeightType)lw; }; break; }
                     case "LINETYPESCALE": { var k = LispLib.D(val!); fn = x => { x.LineTypeScale = k; }; break; }
                     // VISIBLE is the inverse of IsInvisible.
                     case "VISIBLE":       { var vis = Truthy(val!); fn = x => { x.IsInvisible = !vis; }; break; }

@@ -170,7 +170,7 @@ public static partial class LispVla
             LispLib.Need(a, 3, 3); var e = EntOf(a[0]);
             // Table entities go through FlushTable before the box is measured; other entities pass
             // null.
-            var bb = (double[]?)h.Ui(() => { FlushTable(h, e as ACadSharp.Tables.TableEntity); return EntBox(h, e); });
+            var bb = (double[]?)h.Ui(() => { FlushTable(h, e as ACadSharp.Entities.TableEntity); return EntBox(h, e); });
             if (bb == null) throw new LispError("Automation Error. Không tính được khung bao");
             // Corners come back through the quoted symbols in arguments 2 and 3, from bb[0..1] and
             // bb[2..3], with Z set to 0. Arguments that are not symbols are ignored.

@@ -147,7 +147,7 @@ public static partial class LispVla {
                 case "BACKGROUNDFILL": { bool b = Truthy(val); return en => ((MText)en).BackgroundFillFlags = b ? BackgroundFillFlags.UseBackgroundFillColor : BackgroundFillFlags.None; }
                 case "WIDTH": { double w = LispLib.D(val); return en => ((MText)en).RectangleWidth = w; }
                 case "LINESPACINGFACTOR": { double k = LispLib.D(val); return en => ((MText)en).LineSpacingFactor = k; }
-                case "LINESPACINGSTYLE": { int k = LispLib.I(val); return en => ((MText)en).LineSpacingStyle = (LineSpacingStyle)k; }
+                case "LINESPACINGSTYLE": { int k = LispLib.I(val); return en => ((MText)en).LineSpacingStyle = (LineSpacingStyleType)k; }
             }
         } else if (e is TextEntity te) {
             switch (p) {
@@ -160,7 +160,7 @@ public static partial class LispVla {
                     int hz = a <= 5 ? a : (a - 6) % 3, vt = a <= 5 ? 0 : 3 - (a - 6) / 3;
                     // For any alignment other than left/baseline, the alignment point is copied
                     // from the insertion point, so the text stays anchored where it already sits.
-                    return en => { var t = (TextEntity)en; t.HorizontalAlignment = (TextHorizontalAlignment)hz; t.VerticalAlignment = (TextVerticalAlignment)vt; if (hz != 0 || vt != 0) t.AlignmentPoint = t.InsertPoint; };
+                    return en => { var t = (TextEntity)en; t.HorizontalAlignment = (TextHorizontalAlignment)hz; t.VerticalAlignment = (TextVerticalAlignmentType)vt; if (hz != 0 || vt != 0) t.AlignmentPoint = t.InsertPoint; };
                 }
                 case "TEXTALIGNMENTPOINT": { var q = ToXYZ(val); return en => ((TextEntity)en).AlignmentPoint = q; }
                 case "OBLIQUEANGLE": { double v = LispLib.D(val); return en => ((TextEntity)en).ObliqueAngle = v; }

@@ -82,7 +82,7 @@ public static partial class LispVla
 
     private sealed class Curve
     {
-        public List<CurveSegment>? Segs;
+        public List<Seg>? Segs;
         public bool Closed;
         public Entity? Source;
         public Func<double, Tuple<int, double>>? FromParam;

@@ -12,7 +12,7 @@ public static partial class LispVla
     private sealed class EntityLinetypeEdit
     {
         public string LinetypeName;
-        public DocumentHolder Context;
+        public AddContext Context;
 
         internal void ApplyLinetype(Entity x)
         {

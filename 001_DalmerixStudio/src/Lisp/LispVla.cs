@@ -113,8 +113,8 @@ public static partial class LispVla
                                         el.Center.Y + ra * Math.Cos(pr) * Math.Sin(ang) + rb * Math.Sin(pr) * Math.Cos(ang));
                 // The ellipse is approximated by 512 chords, so length, nearest point and area
                 // come from chords, and the parameter maps linearly onto them.
-                int n = 512; var s3 = new List<CurveSegment>();
-                for (int i = 0; i < n; i++) { var a = pt(p0 + (p1 - p0) * i / n); var b = pt(p0 + (p1 - p0) * (i + 1) / n); s3.Add(CurveSegment.Line(a.X, a.Y, b.X, b.Y)); }
+                int n = 512; var s3 = new List<Seg>();
+                for (int i = 0; i < n; i++) { var a = pt(p0 + (p1 - p0) * i / n); var b = pt(p0 + (p1 - p0) * (i + 1) / n); s3.Add(Seg.Line(a.X, a.Y, b.X, b.Y)); }
                 var cv3 = new Curve { Segs = s3, Closed = el.IsFullEllipse, Source = e, StartParam = p0, EndParam = p1, Z = el.Center.Z };
                 // k is clamped to 0..n-1, so p equal to p1 gives the last chord with t=1. For a
                 // full ellipse, parameter π gives f=256, so chord 256 with t=0.
@@ -130,13 +130,13 @@ public static partial class LispVla
                 // Fewer than two vertices give no curve, and CurveArg then raises a LispError.
                 if (verts.Count < 2) return null;
                 bool closed = pl2.IsClosed;
-                var s = new List<CurveSegment>();
+                var s = new List<Seg>();
                 // A closed polyline gets one extra segment from the last vertex back to the first,
                 // through the modulo.
                 for (int i = 0; i < (closed ? verts.Count : verts.Count - 1); i++)
                 {
                     var p = verts[i].Location; var q = verts[(i + 1) % verts.Count].Location;
-                    s.Add(CurveSegment.Bulge(p.X, p.Y, q.X, q.Y, verts[i].Bulge));
+                    s.Add(Seg.Bulge(p.X, p.Y, q.X, q.Y, verts[i].Bulge));
                 }
                 return Poly(e, s, closed, pl2.Elevation);
             }
@@ -168,7 +168,7 @@ public static partial class LispVla
     /// <summary>
     /// The parameter is the segment index plus a fraction, so 2.25 means segment 2 at t=0.25.
     /// </summary>
-    static Curve Poly(Entity e, List<CurveSegment> s, bool closed, double z)
+    static Curve Poly(Entity e, List<Seg> s, bool closed, double z)
     {
         int n = s.Count;
         return new Curve { Segs = s, Source = e, Closed = closed, StartParam = 0, EndParam = n, Z = z,
