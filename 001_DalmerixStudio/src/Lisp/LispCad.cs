@@ -94,6 +94,19 @@ public sealed class LispCad
             LispLib.Need(a, 0, 1);
             if (a.Count == 0 || a[0] is null) return null;
             var c = Ctx;
+            if (LispDxf.Pairs(a[0]).FirstOrDefault(p => p.Car is 0)?.Cdr is string type && type.Equals("LAYER", StringComparison.OrdinalIgnoreCase))
+            {
+                string name = LispDxf.Pairs(a[0]).FirstOrDefault(p => p.Car is 2)?.Cdr as string ?? throw new LispError("entmake: LAYER cần tên (mã 2)");
+                var ly = (Layer)Ui(() =>
+                {
+                    if (c.Doc.Layers.TryGetValue(name, out Layer old)) return old;
+                    var nl = new Layer(name);
+                    c.Ed.RunFn("entmake LAYER " + name, () => c.Doc.Layers.Add(nl), () => c.Doc.Layers.Remove(name));
+                    return nl;
+                })!;
+                ModLayer(ly, a[0]);
+                return a[0];
+            }
             return Ui(() =>
             {
                 var e = LispDxf.Make(c.Doc, a[0], out var why);
@@ -185,14 +198,141 @@ public sealed class LispCad
         v.Def("GETVAR", (vv, a) => { LispLib.Need(a, 1, 1); var c = Ctx; string n = LispLib.S(a[0]); return n.Equals("CMDACTIVE", StringComparison.OrdinalIgnoreCase) ? (h.CommandActive ? 1 : 0) : Ui(() => GetVar(c, n, false)); });
         v.Def("SETVAR", (vv, a) => { LispLib.Need(a, 2, 2); var c = Ctx; string n = LispLib.S(a[0]); Ui(() => { SetVar(c, n, a[1]); return null; }); return a[1]; });
         v.Def("COMMAND", (vv, a) => { h.Command(a); return null; });
+        v.Def("ALERT", (vv, a) => { LispLib.Need(a, 1, 1); var c = Ctx; Ui(() => { c.Note(LispLib.S(a[0])); return null; }); return null; });
+        v.Def("INITGET", (vv, a) =>
+        {
+            LispLib.Need(a, 0, 2);
+            initBits = a.Count > 0 && a[0] is int b ? b : 0;
+            initKeys = a.Count > 0 && a[^1] is string k ? k : null;
+            return null;
+        });
         v.Def("GETPOINT", (vv, a) =>
         {
             LispLib.Need(a, 0, 2);
-            object? basePt = a.Count > 0 && a[0] is Cons ? a[0] : null;
-            string prompt = a.Count > 0 && a[^1] is string p ? p : "";
-            XY? from = basePt != null && LispLib.Pt(basePt, out double bx, out double by, out _) ? new XY(bx, by) : null;
-            var r = h.Ask(Ctx.Point(prompt.TrimStart('\n'), from));
-            return r.None ? null : LispLib.Point(r.X, r.Y, double.IsNaN(r.Z) ? 0 : r.Z);
+            var r = Get(a, (c, p, from, keys) => c.Point(p, from, keys), r => false);
+            return r == null ? null : r.Key != null ? Keyword(r.Key) : LispLib.Point(r.X, r.Y, double.IsNaN(r.Z) ? 0 : r.Z);
         });
+        v.Def("GETDIST", (vv, a) => Number(a, (c, p, from, keys) => c.Number(p, null, from, dist: true, keys: keys), false));
+        v.Def("GETREAL", (vv, a) => Number(a, (c, p, from, keys) => c.Number(p, null, null, keys: keys), false));
+        v.Def("GETINT", (vv, a) => Number(a, (c, p, from, keys) => { var q = c.Number(p, null, null, keys: keys); q.Int = true; return q; }, true));
+        v.Def("GETKWORD", (vv, a) =>
+        {
+            LispLib.Need(a, 0, 1);
+            var r = Get(a, (c, p, from, keys) => c.Key(p, keys ?? ""), r => false);
+            return r?.Key == null ? null : Keyword(r.Key);
+        });
+        v.Def("GETSTRING", (vv, a) =>
+        {
+            LispLib.Need(a, 0, 2);
+            bool spaces = a.Count > 1 && a[0] != null;
+            string prompt = a.Count > 0 && a[^1] is string p ? p : "";
+            var r = h.Ask(Ctx.Text(prompt.TrimStart('\n'), null, spaces));
+            return r.None ? "" : r.Text ?? "";
+        });
+        v.Def("ENTSEL", (vv, a) =>
+        {
+            LispLib.Need(a, 0, 1);
+            string prompt = a.Count > 0 && a[0] is string p ? p : "Select object: ";
+            var r = h.Ask(Ctx.Pick(prompt.TrimStart('\n')));
+            return r.None || r.Ent == null ? null : LispLib.List(new Ename(r.Ent), LispLib.Point(r.X, r.Y, 0));
+        });
+
+        v.Def("REGAPP", (vv, a) =>
+        {
+            LispLib.Need(a, 1, 1);
+            string name = LispLib.S(a[0]);
+            var c = Ctx;
+            return Ui(() =>
+            {
+                if (c.Doc.AppIds.Contains(name)) return null;
+                c.Doc.AppIds.Add(new AppId(name));
+                return name;
+            });
+        });
+        v.Def("TBLSEARCH", (vv, a) =>
+        {
+            LispLib.Need(a, 2, 3);
+            string name = LispLib.S(a[1]);
+            var c = Ctx;
+            return Ui(() =>
+            {
+                var rows = Table(c.Doc, LispLib.S(a[0]));
+                int i = rows.FindIndex(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                if (i < 0) return null;
+                if (a.Count > 2 && a[2] != null) cursor[LispLib.S(a[0]).ToUpperInvariant()] = i + 1;
+                return TableRow(rows[i]);
+            });
+        });
+        v.Def("TBLNEXT", (vv, a) =>
+        {
+            LispLib.Need(a, 1, 2);
+            string table = LispLib.S(a[0]).ToUpperInvariant();
+            var c = Ctx;
+            return Ui(() =>
+            {
+                var rows = Table(c.Doc, table);
+                int i = a.Count > 1 && a[1] != null ? 0 : cursor.GetValueOrDefault(table);
+                cursor[table] = i + 1;
+                return i < rows.Count ? TableRow(rows[i]) : null;
+            });
+        });
+    }
+
+    int initBits;
+    string? initKeys, lastKeys;
+    readonly Dictionary<string, int> cursor = new();
+
+    /// <summary>DXF của một bản ghi bảng, không kèm tên thực thể -1 (như tblsearch).</summary>
+    static object? TableRow(TableEntry t) => LispLib.List(LispLib.Iter(LispDxf.EntGet(t, new List<string>())).Where(x => x is not Cons { Car: -1 }));
+
+    static List<TableEntry> Table(CadDocument d, string name) => (name.ToUpperInvariant() switch
+    {
+        "LAYER" => d.Layers.Cast<TableEntry>(),
+        "LTYPE" => d.LineTypes,
+        "STYLE" => d.TextStyles,
+        "BLOCK" => d.BlockRecords,
+        "DIMSTYLE" => d.DimensionStyles,
+        "APPID" => d.AppIds,
+        "UCS" => d.UCSs,
+        "VIEW" => d.Views,
+        "VPORT" => d.VPorts,
+        _ => throw new LispError("bad argument value: table name " + name),
+    }).ToList();
+
+    /// <summary>Từ khoá đúng như initget khai báo, cho câu trả lời (đã viết hoa) của người dùng.</summary>
+    string Keyword(string key) =>
+        (lastKeys ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(k => k.Equals(key, StringComparison.OrdinalIgnoreCase)) ?? key;
+
+    /// <summary>
+    /// Một câu hỏi get…: lời nhắc là đối số chuỗi cuối, điểm gốc là đối số danh sách đầu. Cờ initget:
+    /// 1 không nhận Enter; bad(reply) hỏi lại. Trả null khi người dùng Enter. Cờ initget hết hiệu lực
+    /// sau câu hỏi.
+    /// </summary>
+    Reply? Get(List<object?> a, Func<ScriptCtx, string, XY?, string?, Ask> make, Func<Reply, bool> bad)
+    {
+        string prompt = a.Count > 0 && a[^1] is string p ? p : "";
+        XY? from = a.Count > 0 && a[0] is Cons && LispLib.Pt(a[0], out double bx, out double by, out _) ? new XY(bx, by) : null;
+        int bits = initBits; string? keys = initKeys;
+        try
+        {
+            while (true)
+            {
+                var r = h.Ask(make(Ctx, prompt.TrimStart('\n'), from, keys));
+                if (r.None) { if ((bits & 1) != 0) continue; return null; }
+                if (r.Key == null && bad(r)) continue;
+                return r;
+            }
+        }
+        finally { initBits = 0; initKeys = null; lastKeys = keys; }
+    }
+
+    object? Number(List<object?> a, Func<ScriptCtx, string, XY?, string?, Ask> make, bool integer)
+    {
+        LispLib.Need(a, 0, 2);
+        int bits = initBits;
+        var r = Get(a, make, r => ((bits & 2) != 0 && r.Num == 0) || ((bits & 4) != 0 && r.Num < 0));
+        if (r == null) return null;
+        if (r.Key != null) return Keyword(r.Key);
+        return integer ? (object)(int)r.Num : r.Num;
     }
 }
