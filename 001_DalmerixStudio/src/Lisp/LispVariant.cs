@@ -58,5 +58,8 @@ public sealed class VlaObject
     public override bool Equals(object? o) => o is VlaObject b &&
         (Obj != null ? ReferenceEquals(Obj, b.Obj) : b.Obj == null && Kind == b.Kind && Equals(Tag, b.Tag));
     public override int GetHashCode() => Obj != null ? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(Obj) : (Kind ?? "").GetHashCode();
-    public override string ToString() => "#<VLA-OBJECT " + (Obj != null ? "IAcad" + Obj.GetType().Name : Kind) + ">";
+    /// <summary>Như AutoLISP in: tên giao diện và một định danh riêng của đối tượng (vlax-ldata dùng chuỗi này làm khoá).</summary>
+    public override string ToString() => Obj != null
+        ? "#<VLA-OBJECT IAcad" + Obj.GetType().Name + " " + Obj.Handle.ToString("x8") + ">"
+        : "#<VLA-OBJECT " + Kind + " " + (Tag == null ? 0 : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(Tag)).ToString("x8") + ">";
 }

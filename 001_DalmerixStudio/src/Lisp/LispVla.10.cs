@@ -88,7 +88,7 @@ public static partial class LispVla
                 List<Entity> origins;
                 int planes;
                 int tjunctions;
-                List<List<CurveSegment>> list = RegionOps.Loops(src, out origins, out planes, out tjunctions);
+                List<List<Seg>> list = RegionOps.Loops(src, out origins, out planes, out tjunctions);
                 if (list.Count == 0)
                 {
                     // The self-intersecting note appears only when loop detection counted
@@ -96,13 +96,13 @@ public static partial class LispVla
                     throw new LispError("Automation Error. Không có vòng kín để tạo REGION" + ((tjunctions > 0) ? " (vòng tự cắt)" : ""));
                 }
                 List<Entity> list2 = new List<Entity>();
-                foreach (List<CurveSegment> item3 in list)
+                foreach (List<Seg> item3 in list)
                 {
                     // Each closed loop becomes its own region. Loops that RegionOps.Make rejects
                     // are skipped without an error.
-                    Region region = RegionOps.Make(new List<List<List<CurveSegment>>>
+                    Region region = RegionOps.Make(new List<List<List<Seg>>>
                     {
-                        new List<List<CurveSegment>> { item3 }
+                        new List<List<Seg>> { item3 }
                     });
                     if (region != null)
                     {
@@ -139,13 +139,13 @@ public static partial class LispVla
             Host.Ui(delegate
             {
                 ScriptCtx ctx = Host.Ctx;
-                Func<Region, List<List<List<CurveSegment>>>> func = delegate(Region r)
+                Func<Region, List<List<List<Seg>>>> func = delegate(Region r)
                 {
                     bool ok;
-                    return emptyRegions.Contains(r) ? new List<List<List<CurveSegment>>>() : RegionOps.Of(r, out ok);
+                    return emptyRegions.Contains(r) ? new List<List<List<Seg>>>() : RegionOps.Of(r, out ok);
                 };
-                List<List<List<CurveSegment>>> list = func(region);
-                List<List<List<CurveSegment>>> list2 = func(region2);
+                List<List<List<Seg>>> list = func(region);
+                List<List<List<Seg>>> list2 = func(region2);
                 // A null from RegionOps.Of means the ACIS data could not be read. This is
                 // different from an empty list, which means an empty region.
                 if (list == null || list2 == null)
@@ -160,7 +160,7 @@ public static partial class LispVla
                     1 => RegionOps.Op.Intersect,
                     _ => RegionOps.Op.Subtract,
                 };
-                List<List<List<CurveSegment>>> list3;
+                List<List<List<Seg>>> list3;
                 // An empty operand is handled here rather than by RegionOps.Boolean. With the
                 // first empty, a union takes the second region's loops and an intersect or
                 // subtract is empty. With the second empty, an intersect is empty and a union or
@@ -168,19 +168,19 @@ public static partial class LispVla
                 // loops into A.
                 if (list.Count == 0)
                 {
-                    list3 = ((op == RegionOps.Op.Union) ? list2 : new List<List<List<CurveSegment>>>());
+                    list3 = ((op == RegionOps.Op.Union) ? list2 : new List<List<List<Seg>>>());
                 }
                 else if (list2.Count == 0)
                 {
-                    list3 = ((op == RegionOps.Op.Intersect) ? new List<List<List<CurveSegment>>>() : list);
+                    list3 = ((op == RegionOps.Op.Intersect) ? new List<List<List<Seg>>>() : list);
                 }
                 else if (op == RegionOps.Op.Subtract)
                 {
-                    list3 = RegionOps.Boolean(op, new List<List<List<List<CurveSegment>>>> { list }, new List<List<List<List<CurveSegment>>>> { list2 });
+                    list3 = RegionOps.Boolean(op, new List<List<List<List<Seg>>>> { list }, new List<List<List<List<Seg>>>> { list2 });
                 }
                 else
                 {
-                    list3 = RegionOps.Boolean(op, new List<List<List<List<CurveSegment>>>> { list, list2 }, null);
+                    list3 = RegionOps.Boolean(op, new List<List<List<List<Seg>>>> { list, list2 }, null);
                 }
                 // An empty result never rewrites AcisData. The region keeps its old bytes and is
                 // marked in emptyRegions, so later calls here treat it as having no loops.
@@ -232,7 +232,7 @@ public static partial class LispVla
                 HatchPattern unit = ((type != 0) ? PatternLib.Unit(ctx.Doc, name, HostDir(ctx), out error) : null);
                 if (type == 0)
                 {
-                    PatternLib.Apply(hatch, PatternLib.Unit(null, "LINE", null, out error), 1.0, 0.0, associative: false);
+                    PatternLib.Apply(hatch, PatternLib.Unit(null, "LINE", null, out error), 1.0, 0.0, custom: false);
                 }
                 else
                 {
@@ -263,12 +263,12 @@ public static partial class LispVla
                 List<Entity> origins;
                 int planes;
                 int tjunctions;
-                List<List<CurveSegment>> loops = RegionOps.Loops(src, out origins, out planes, out tjunctions);
+                List<List<Seg>> loops = RegionOps.Loops(src, out origins, out planes, out tjunctions);
                 if (loops.Count == 0)
                 {
                     throw new LispError("Automation Error. Invalid input (biên hatch không kín)");
                 }
-                List<Hatch.BoundaryPath> paths = loops.Select((List<CurveSegment> l) => HatchBoundary.ToPath(l, outer)).ToList();
+                List<Hatch.BoundaryPath> paths = loops.Select((List<Seg> l) => HatchBoundary.ToPath(l, outer)).ToList();
                 // A pending hatch enters the drawing only with its first outer loop. An inner loop
                 // cannot come first, because the hatch would have no outer boundary. Once
                 // committed, the hatch leaves both pending sets, so later loops take the undoable

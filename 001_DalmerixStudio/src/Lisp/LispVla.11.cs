@@ -187,7 +187,7 @@ public static partial class LispVla
                         // Each named application's existing data is replaced, not merged. A group
                         // with no records just deletes that application's data. If a name appears
                         // twice, the later group wins.
-                        XDataRemover.Remove(x, group.Item1);
+                        Kx.Remove(x, group.Item1);
                         if (group.Item2.Count > 0)
                         {
                             x.ExtendedData.Add(group.Item1, new ExtendedData(group.Item2.ToList()));

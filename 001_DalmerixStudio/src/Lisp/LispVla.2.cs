@@ -256,7 +256,7 @@ public static partial class LispVla
             {
               var p = vs[i]; var q = vs[(i + 1) % n];
               // The vertex's third coordinate is passed as the bulge of the edge that leaves it.
-              var sg = CurveSegment.Bulge(p.X, p.Y, q.X, q.Y, p.Z);
+              var sg = Seg.Bulge(p.X, p.Y, q.X, q.Y, p.Z);
               loop += (sg.X0 * sg.Y1 - sg.X1 * sg.Y0) / 2;
               // A bulged edge adds the circular segment between the chord and the arc: R²(θ − sin
               // θ)/2.

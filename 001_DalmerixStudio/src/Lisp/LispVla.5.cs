@@ -162,12 +162,12 @@ public static partial class LispVla
                 switch (p)
                 {
                     case "PROPERTYNAME": r = dr.Name; return true;
-                    case "VALUE": r = h.Ui(() => DynGet(h, dr)); return true;
-                    case "ALLOWEDVALUES": r = h.Ui(() => DynAllowed(h, dr)); return true;
+                    case "VALUE": r = h.Ui(new DynPropReader { Reference = dr }.GetValue); return true;
+                    case "ALLOWEDVALUES": r = h.Ui(new DynPropReader { Reference = dr }.GetAllowed); return true;
                     case "READONLY": r = BoolToVariant(false); return true;
                     case "SHOW": r = BoolToVariant(true); return true;
                     case "DESCRIPTION": r = ""; return true;
-                    case "UNITSTYPE": r = h.Ui(() => DynUnits(h)); return true;
+                    case "UNITSTYPE": r = h.Ui(new DynPropReader { Reference = dr }.GetKindCode); return true;
                 }
                 break;
             case "XDICT":

@@ -19,7 +19,7 @@ public static partial class LispVla {
                 // Regions in emptyRegions skip the ACIS read and are computed from no loops. A
                 // null read from RegionOps.Of raises an automation error.
                 var loops = emptyRegions.Contains(rg)
-                    ? new List<List<List<CurveSegment>>>() : RegionOps.Of(rg, out _);
+                    ? new List<List<List<Seg>>>() : RegionOps.Of(rg, out _);
                 if (loops == null) throw new LispError("Automation Error. REGION không đọc được dữ liệu ACIS");
                 var prop = RegionOps.Compute(loops);
                 switch (p) {

@@ -32,7 +32,7 @@ namespace Dalmerix.Studio.Lisp;
           // applies no edit.
           if (Math.Abs(x - p.Value) < 1e-9) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Linear[p.Id].Set<double>(-1d, -1d, x),
+                                   new LinearPutClosure { Value = x, Target = new DynPropTarget { DynProp = p } }.SetLinearValue,
                                    purpose + dr.Name);
           break;
         case DynBlock.PropKind.Angle:
@@ -43,14 +43,14 @@ namespace Dalmerix.Studio.Lisp;
           ang = p.Snap(ang);
           if (Math.Abs(ang - p.Value) < 1e-12) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Angular[p.Id].Set<float>(-1f, -1f, (float)ang),
+                                   new AnglePutClosure { Value = ang, Target = new DynPropTarget { DynProp = p } }.SetRotationValue,
                                    purpose + dr.Name);
           break;
         case DynBlock.PropKind.Flip:
           bool flp = Truthy(val);
           if (flp == p.Flipped) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Flip[p.Id].Set<bool>(-1d, flp), purpose + dr.Name);
+                                   new FlipPutClosure { Flipped = flp, Target = new DynPropTarget { DynProp = p } }.SetFlip, purpose + dr.Name);
           break;
         case DynBlock.PropKind.Visibility:
           string vst = LispLib.S(val);
@@ -60,7 +60,7 @@ namespace Dalmerix.Studio.Lisp;
                     ?? throw new LispError("Automation Error. Invalid input (không có trạng thái \"" + vst + "\")");
           if (stv == p.State) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Visibility[p.Id].Set<int>(-1d, -1, stv),
+                                   new VisibilityPutClosure { Text = stv, Target = new DynPropTarget { DynProp = p } }.SetVisibilityState,
                                    purpose + dr.Name);
           break;
         case DynBlock.PropKind.Lookup:
@@ -71,7 +71,7 @@ namespace Dalmerix.Studio.Lisp;
           var def = DynDef.Of(DynBlock.Definition(dr.Ins));
           var lk = def.Node[p.Id] as BlockLookupParameter;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Lookup.Put(lk, stl), purpose + dr.Name);
+                                   new LookupPutClosure { Definition = def, LookupParameter = lk, LookupValue = stl }.ApplyLookup, purpose + dr.Name);
           break;
         case DynBlock.PropKind.XY:
           double xv = LispLib.D(val);
@@ -79,7 +79,7 @@ namespace Dalmerix.Studio.Lisp;
           var npx = p.Sub == 0 ? new XY(xv, p.Pt.Y) : new XY(p.Pt.X, xv);
           if (npx.Equals(p.Pt)) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Xy[p.Id].Set<XY>(-1d, -1d, npx),
+                                   new XYValueSetter { Point2D = npx, Target = new DynPropTarget { DynProp = p } }.SetXYValue,
                                    purpose + dr.Name);
           break;
         case DynBlock.PropKind.Point:
@@ -88,7 +88,7 @@ namespace Dalmerix.Studio.Lisp;
           var np = dr.Sub == 1 ? new XY(pv, p.Pt.Y) : new XY(p.Pt.X, pv);
           if (np.Equals(p.Pt)) return;
           why = PropModel.ApplyDyn(ed, dr.Ins,
-                                   dv => dv.Pt[p.Id].Set<XY>(-1d, -1d, np),
+                                   new PointPutClosure { Point2D = np, Target = new DynPropTarget { DynProp = p } }.SetPointValue,
                                    purpose + dr.Name);
           break;
       }
@@ -342,80 +342,82 @@ namespace Dalmerix.Studio.Lisp;
       foreach (var (key, num) in consts)
         vm.Set(key, num);
 
-      vm.Def("VLAX-INVOKE", new LispNative((v, a) => InvokeWithTrue(h, v, a)));
-      vm.Def("VLAX-INVOKE-METHOD", new LispNative((v, a) => InvokeWithFalse(h, v, a)));
-      vm.Def("VLAX-LDATA-LIST", new LispNative(ListDataByPrefix));
-      vm.Def("VLAX-LDATA-TEST", new LispNative(ReturnTrue));
-      vm.Def("VLA-GETINTERFACEOBJECT", new LispNative(CreateAutomationObject));
-      vm.Def("VLA-OPEN", new LispNative((v, a) => OpenDbxDocument(h, v, a)));
-      vm.Def("VLA-CLOSE", new LispNative(CloseDocument));
-      vm.Def("VLA-SETRGB", new LispNative(SetColorRgb));
-      vm.Def("VLA-SETCOLORBOOKCOLOR", new LispNative(DoNothing));
-      vm.Def("VLA-ADD", new LispNative((v, a) => AddObject(h, v, a)));
-      vm.Def("VLA-DELETE", new LispNative((v, a) => Delete(h, v, a)));
-      vm.Def("VLA-ADDREGION", new LispNative((v, a) => AddRegion(h, v, a)));
-      vm.Def("VLA-BOOLEAN", new LispNative((v, a) => Boolean(h, v, a)));
-      vm.Def("VLA-ADDHATCH", new LispNative((v, a) => AddHatch(h, v, a)));
-      vm.Def("VLA-APPENDOUTERLOOP", new LispNative((v, a) => AppendOuterLoop(h, v, a)));
-      vm.Def("VLA-APPENDINNERLOOP", new LispNative((v, a) => AppendInnerLoop(h, v, a)));
-      vm.Def("VLA-EVALUATE", new LispNative(DoNothingAlt));
-      vm.Def("VLA-SETPATTERN", new LispNative((v, a) => SetPattern(h, v, a)));
-      vm.Def("VLA-SETGRADIENT", new LispNative(DoNothingOther));
-      vm.Def("VLA-ADDTABLE", new LispNative((v, a) => AddTable(h, v, a)));
-      vm.Def("VLA-SETTEXT", new LispNative((v, a) => SetCellText(h, v, a)));
-      vm.Def("VLA-GETTEXT", new LispNative((v, a) => GetCellText(h, v, a)));
-      vm.Def("VLA-SETTEXTHEIGHT", new LispNative((v, a) => SetRowHeights(h, v, a)));
-      vm.Def("VLA-SETTEXTSTYLE", new LispNative((v, a) => SetTableStyle(h, v, a)));
-      vm.Def("VLA-SETCOLUMNWIDTH", new LispNative((v, a) => SetColumnWidth(h, v, a)));
-      vm.Def("VLA-SETROWHEIGHT", new LispNative((v, a) => SetRowHeight(h, v, a)));
-      vm.Def("VLA-GETCOLUMNWIDTH", new LispNative((v, a) => GetColumnWidth(h, v, a)));
-      vm.Def("VLA-GETROWHEIGHT", new LispNative((v, a) => GetRowHeight(h, v, a)));
-      vm.Def("VLA-MERGECELLS", new LispNative((v, a) => MergeCells(h, v, a)));
-      vm.Def("VLA-INSERTROWS", new LispNative((v, a) => InsertRows(h, v, a)));
-      vm.Def("VLA-DELETEROWS", new LispNative((v, a) => DeleteRows(h, v, a)));
-      vm.Def("VLA-RECOMPUTETABLEBLOCK", new LispNative((v, a) => FlushTable2(h, v, a)));
-      vm.Def("VLA-GENERATELAYOUT", new LispNative((v, a) => RefreshTable(h, v, a)));
-      vm.Def("VLA-GETDYNAMICBLOCKPROPERTIES", new LispNative((v, a) => GetDynamicProperties(h, v, a)));
-      vm.Def("VLA-RESETBLOCK", new LispNative(DoNothingMore));
-      vm.Def("VLA-CONVERTTOSTATICBLOCK", new LispNative(ConvertToStaticBlockUnsupported));
-      vm.Def("VLA-GETEXTENSIONDICTIONARY", new LispNative(WrapXDict));
-      vm.Def("VLA-GETOBJECT", new LispNative((v, a) => GetDictionaryItem(h, v, a)));
-      vm.Def("VLA-ADDOBJECT", new LispNative((v, a) => AddDictionaryObject(h, v, a)));
-      vm.Def("VLA-ADDXRECORD", new LispNative(AddXrecord));
-      vm.Def("VLA-GETXRECORDDATA", new LispNative((v, a) => GetXRecordEntries(h, v, a)));
-      vm.Def("VLA-SETXRECORDDATA", new LispNative((v, a) => SetXRecordEntries(h, v, a)));
-      vm.Def("VLA-MOVETOBOTTOM", new LispNative((v, a) => BringToFront(h, v, a)));
-      vm.Def("VLA-MOVETOTOP", new LispNative((v, a) => SendToBack(h, v, a)));
-      vm.Def("VLA-MOVEABOVE", new LispNative((v, a) => MoveAboveEntity(h, v, a)));
-      vm.Def("VLA-MOVEBELOW", new LispNative((v, a) => MoveBelowEntity(h, v, a)));
-      vm.Def("VLA-GETXDATA", new LispNative((v, a) => ExecuteAppCall(h, v, a)));
-      vm.Def("VLA-SETXDATA", new LispNative((v, a) => SetXData(h, v, a)));
-      vm.Def("VLA-GETBULGE", new LispNative((v, a) => GetVertexBulge(h, v, a)));
-      vm.Def("VLA-SETBULGE", new LispNative((v, a) => SetVertexBulge(h, v, a)));
-      vm.Def("VLA-GETWIDTH", new LispNative((v, a) => GetVertexWidths(h, v, a)));
-      vm.Def("VLA-SETWIDTH", new LispNative((v, a) => SetVertexWidths(h, v, a)));
-      vm.Def("VLA-ADDVERTEX", new LispNative((v, a) => AddPolylineVertex(h, v, a)));
-      vm.Def("VLA-TRANSFORMBY", new LispNative((v, a) => TransformEntity(h, v, a)));
-      vm.Def("VLA-COPYOBJECTS", new LispNative((v, a) => CopyEntities(h, v, a)));
-      vm.Def("VLA-ZOOMWINDOW", new LispNative((v, a) => ZoomToWindow(h, v, a)));
-      vm.Def("VLA-ZOOMPREVIOUS", new LispNative((v, a) => ZoomPreviousView(h, v, a)));
-      vm.Def("VLA-ZOOMCENTER", new LispNative((v, a) => ZoomToPointRadius(h, v, a)));
-      vm.Def("VLA-ZOOMSCALED", new LispNative((v, a) => ZoomByScale(h, v, a)));
-      vm.Def("VLA-POSTCOMMAND", new LispNative((v, a) => QueuePostTokens(h, v, a)));
-      vm.Def("VLA-ADDDIMROTATED", new LispNative((v, a) => AddLinearDimension(h, v, a)));
-      vm.Def("VLA-ADDDIMALIGNED", new LispNative((v, a) => AddAlignedDimension(h, v, a)));
-      vm.Def("VLA-ADDATTRIBUTE", new LispNative((v, a) => AddAttributeDefinition(h, v, a)));
-      vm.Def("VLA-GETPAPERSIZE", new LispNative((v, a) => GetPaperSize(h, v, a)));
-      vm.Def("VLA-GETCUSTOMSCALE", new LispNative((v, a) => GetPlotScale(h, v, a)));
-      vm.Def("VLA-SETCUSTOMSCALE", new LispNative((v, a) => SetPlotCustomScale(h, v, a)));
-      vm.Def("VLA-COPYFROM", new LispNative((v, a) => CopyPlotSettings(h, v, a)));
-      vm.Def("VLA-REFRESHPLOTDEVICEINFO", new LispNative(DoNothingLast));
-      vm.Def("VLA-ADDPVIEWPORT", new LispNative((v, a) => AddPaperViewport(h, v, a)));
-      vm.Def("VLA-DISPLAY", new LispNative((v, a) => SetViewportDisplay(h, v, a)));
-      vm.Def("VLA-SETLAYOUTSTOPLOT", new LispNative((v, a) => SetPlotLayouts(h, v, a)));
-      vm.Def("VLA-PLOTTOFILE", new LispNative((v, a) => PlotToFile(h, v, a)));
-      vm.Def("VLA-PLOTTODEVICE", new LispNative((v, a) => PlotToDevice(h, v, a)));
-      vm.Def("VLA-DISPLAYPLOTPREVIEW", new LispNative(DoNothingEnd));
+      var ah = new AutomationHandlers { Host = h };
+      ah.invoke = ah.InvokeMethod; ah.loop = ah.AppendLoop; ah.order = ah.MoveDrawOrder; ah.addDim = ah.AddDimensionEntity;
+      vm.Def("VLAX-INVOKE", new LispNative(ah.InvokeWithTrue));
+      vm.Def("VLAX-INVOKE-METHOD", new LispNative(ah.InvokeWithFalse));
+      vm.Def("VLAX-LDATA-LIST", new LispNative(ah.ListDataByPrefix));
+      vm.Def("VLAX-LDATA-TEST", new LispNative(ah.ReturnTrue));
+      vm.Def("VLA-GETINTERFACEOBJECT", new LispNative(ah.CreateAutomationObject));
+      vm.Def("VLA-OPEN", new LispNative(ah.OpenDbxDocument));
+      vm.Def("VLA-CLOSE", new LispNative(ah.CloseDocument));
+      vm.Def("VLA-SETRGB", new LispNative(ah.SetColorRgb));
+      vm.Def("VLA-SETCOLORBOOKCOLOR", new LispNative(ah.DoNothing));
+      vm.Def("VLA-ADD", new LispNative(ah.AddObject));
+      vm.Def("VLA-DELETE", new LispNative(ah.Delete));
+      vm.Def("VLA-ADDREGION", new LispNative(ah.AddRegion));
+      vm.Def("VLA-BOOLEAN", new LispNative(ah.Boolean));
+      vm.Def("VLA-ADDHATCH", new LispNative(ah.AddHatch));
+      vm.Def("VLA-APPENDOUTERLOOP", new LispNative(ah.AppendOuterLoop));
+      vm.Def("VLA-APPENDINNERLOOP", new LispNative(ah.AppendInnerLoop));
+      vm.Def("VLA-EVALUATE", new LispNative(ah.DoNothingAlt));
+      vm.Def("VLA-SETPATTERN", new LispNative(ah.SetPattern));
+      vm.Def("VLA-SETGRADIENT", new LispNative(ah.DoNothingOther));
+      vm.Def("VLA-ADDTABLE", new LispNative(ah.AddTable));
+      vm.Def("VLA-SETTEXT", new LispNative(ah.SetCellText));
+      vm.Def("VLA-GETTEXT", new LispNative(ah.GetCellText));
+      vm.Def("VLA-SETTEXTHEIGHT", new LispNative(ah.SetRowHeights));
+      vm.Def("VLA-SETTEXTSTYLE", new LispNative(ah.SetTableStyle));
+      vm.Def("VLA-SETCOLUMNWIDTH", new LispNative(ah.SetColumnWidth));
+      vm.Def("VLA-SETROWHEIGHT", new LispNative(ah.SetRowHeight));
+      vm.Def("VLA-GETCOLUMNWIDTH", new LispNative(ah.GetColumnWidth));
+      vm.Def("VLA-GETROWHEIGHT", new LispNative(ah.GetRowHeight));
+      vm.Def("VLA-MERGECELLS", new LispNative(ah.MergeCells));
+      vm.Def("VLA-INSERTROWS", new LispNative(ah.InsertRows));
+      vm.Def("VLA-DELETEROWS", new LispNative(ah.DeleteRows));
+      vm.Def("VLA-RECOMPUTETABLEBLOCK", new LispNative(ah.FlushTable2));
+      vm.Def("VLA-GENERATELAYOUT", new LispNative(ah.RefreshTable));
+      vm.Def("VLA-GETDYNAMICBLOCKPROPERTIES", new LispNative(ah.GetDynamicProperties));
+      vm.Def("VLA-RESETBLOCK", new LispNative(ah.DoNothingMore));
+      vm.Def("VLA-CONVERTTOSTATICBLOCK", new LispNative(ah.ConvertToStaticBlockUnsupported));
+      vm.Def("VLA-GETEXTENSIONDICTIONARY", new LispNative(ah.WrapXDict));
+      vm.Def("VLA-GETOBJECT", new LispNative(ah.GetDictionaryItem));
+      vm.Def("VLA-ADDOBJECT", new LispNative(ah.AddDictionaryObject));
+      vm.Def("VLA-ADDXRECORD", new LispNative(ah.AddXrecord));
+      vm.Def("VLA-GETXRECORDDATA", new LispNative(ah.GetXRecordEntries));
+      vm.Def("VLA-SETXRECORDDATA", new LispNative(ah.SetXRecordEntries));
+      vm.Def("VLA-MOVETOBOTTOM", new LispNative(ah.BringToFront));
+      vm.Def("VLA-MOVETOTOP", new LispNative(ah.SendToBack));
+      vm.Def("VLA-MOVEABOVE", new LispNative(ah.MoveAboveEntity));
+      vm.Def("VLA-MOVEBELOW", new LispNative(ah.MoveBelowEntity));
+      vm.Def("VLA-GETXDATA", new LispNative(ah.ExecuteAppCall));
+      vm.Def("VLA-SETXDATA", new LispNative(ah.SetXData));
+      vm.Def("VLA-GETBULGE", new LispNative(ah.GetVertexBulge));
+      vm.Def("VLA-SETBULGE", new LispNative(ah.SetVertexBulge));
+      vm.Def("VLA-GETWIDTH", new LispNative(ah.GetVertexWidths));
+      vm.Def("VLA-SETWIDTH", new LispNative(ah.SetVertexWidths));
+      vm.Def("VLA-ADDVERTEX", new LispNative(ah.AddPolylineVertex));
+      vm.Def("VLA-TRANSFORMBY", new LispNative(ah.TransformEntity));
+      vm.Def("VLA-COPYOBJECTS", new LispNative(ah.CopyEntities));
+      vm.Def("VLA-ZOOMWINDOW", new LispNative(ah.ZoomToWindow));
+      vm.Def("VLA-ZOOMPREVIOUS", new LispNative(ah.ZoomPreviousView));
+      vm.Def("VLA-ZOOMCENTER", new LispNative(ah.ZoomToPointRadius));
+      vm.Def("VLA-ZOOMSCALED", new LispNative(ah.ZoomByScale));
+      vm.Def("VLA-POSTCOMMAND", new LispNative(ah.QueuePostTokens));
+      vm.Def("VLA-ADDDIMROTATED", new LispNative(ah.AddLinearDimension));
+      vm.Def("VLA-ADDDIMALIGNED", new LispNative(ah.AddAlignedDimension));
+      vm.Def("VLA-ADDATTRIBUTE", new LispNative(ah.AddAttributeDefinition));
+      vm.Def("VLA-GETPAPERSIZE", new LispNative(ah.GetPaperSize));
+      vm.Def("VLA-GETCUSTOMSCALE", new LispNative(ah.GetPlotScale));
+      vm.Def("VLA-SETCUSTOMSCALE", new LispNative(ah.SetPlotCustomScale));
+      vm.Def("VLA-COPYFROM", new LispNative(ah.CopyPlotSettings));
+      vm.Def("VLA-REFRESHPLOTDEVICEINFO", new LispNative(ah.DoNothingLast));
+      vm.Def("VLA-ADDPVIEWPORT", new LispNative(ah.AddPaperViewport));
+      vm.Def("VLA-DISPLAY", new LispNative(ah.SetViewportDisplay));
+      vm.Def("VLA-SETLAYOUTSTOPLOT", new LispNative(ah.SetPlotLayouts));
+      vm.Def("VLA-PLOTTOFILE", new LispNative(ah.PlotToFile));
+      vm.Def("VLA-PLOTTODEVICE", new LispNative(ah.PlotToDevice));
+      vm.Def("VLA-DISPLAYPLOTPREVIEW", new LispNative(ah.DoNothingEnd));
     }
 
     static string HostDir(ScriptCtx c)
