@@ -28,7 +28,7 @@ namespace Dalmerix.Studio
             {
                 // Numeric parameters are stored under normalized keys, so a later duplicate name
                 // overwrites an earlier value.
-                if (p.Kind == DynBlock.PropKind.Numeric) d[KtFurn3D.Key(p.Name)] = p.Value;
+                if (p.Kind == DynBlock.PropKind.Linear) d[KtFurn3D.Key(p.Name)] = p.Value;
                 else if (p.Kind == DynBlock.PropKind.Visibility && p.State != null && state.Length == 0) state = p.State;
             }
             return d;

@@ -121,7 +121,7 @@ namespace Dalmerix.Studio
             if (string.IsNullOrEmpty(name) || Math.Abs(d.XScale) <= 1e-9) return 0;
             try
             {
-                var p = DynBlock.Props(d).FirstOrDefault(x => x.Kind == DynBlock.Kind.Distance && x.Name == name);
+                var p = DynBlock.Props(d).FirstOrDefault(x => x.Kind == DynBlock.PropKind.Linear && x.Name == name);
                 // The distance property is in scaled drawing units, so it is divided by |XScale|
                 // to bring it back to block units.
                 return p != null && p.Value > 0 ? p.Value / Math.Abs(d.XScale) : 0;

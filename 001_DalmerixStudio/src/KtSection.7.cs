@@ -354,7 +354,7 @@ public static partial class KtSection
         var props = DynBlock.Props(CadEditor.InsertOf(bc));
         foreach (var kv in vals)
         {
-            var pp = props.FirstOrDefault(x => x.Kind == DynBlock.PropKind.Lin && KtDoors.Norm(x.Name) == kv.Key);
+            var pp = props.FirstOrDefault(x => x.Kind == DynBlock.PropKind.Linear && KtDoors.Norm(x.Name) == kv.Key);
             if (pp == null) continue;
             double s2 = pp.Snap(kv.Value);
             // A length that snaps more than 6 away from the request is refused, so the outline

@@ -87,7 +87,7 @@ public static partial class ScriptCmds
     var props = new List<DynBlock.Prop>();
     try {
       if (def != null) props = DynBlock.Props(d).Where(p =>
-        p.Kind == DynBlock.Kind.Liner && p.Value > 0).ToList();
+        p.Kind == DynBlock.PropKind.Linear && p.Value > 0).ToList();
     } catch {
       // marker cũ / áo Dyn chưa phản chiếu: vẫn cho nhập ô mở thủ công bên dưới
     }
