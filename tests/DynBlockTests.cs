@@ -1,6 +1,7 @@
 using System.Reflection;
 using ACadSharp;
 using ACadSharp.Entities;
+using ACadSharp.IO;
 using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 using CSMath;
@@ -29,10 +30,9 @@ public class DynBlockTests
         return p;
     }
 
-    [Fact]
-    public void Setting_a_linear_distance_stretches_the_points_inside_the_frame()
+    /// <summary>A 100 × 50 rectangle whose right edge stretches with the linear parameter "Width" (node 1).</summary>
+    static BlockRecord Door(CadDocument doc)
     {
-        var doc = new CadDocument();
         var rect = Rect(100, 50);
         var lin = new BlockLinearParameter { FirstPoint = new XYZ(0, 0, 0), SecondPoint = new XYZ(100, 0, 0), Label = "Width",
             ValueSet = new ParameterValueSet { Type = ParameterValueSetType.Increment, Minimum = 50, Maximum = 300, Increment = 10 } };
@@ -40,7 +40,16 @@ public class DynBlockTests
                                           EndYDeltaConnection = new EvalConnection { Id = 1, Name = "EndYDelta" } };
         st.Boundary.Add(new XY(90, -10)); st.Boundary.Add(new XY(110, 60));
         st.Entities.Add(rect);
-        var def = Dyn(doc, "DOOR", new Entity[] { rect }, lin, st);
+        return Dyn(doc, "DOOR", new Entity[] { rect }, lin, st);
+    }
+
+    static List<double> Xs(Insert ins) => ins.Block.Entities.OfType<LwPolyline>().Single().Vertices.Select(q => q.Location.X).ToList();
+
+    [Fact]
+    public void Setting_a_linear_distance_stretches_the_points_inside_the_frame()
+    {
+        var doc = new CadDocument();
+        var def = Door(doc);
         var plain = new Insert(def);
         Assert.Equal(100, DynBlock.Values(plain).Lin[1], 9);
 
@@ -51,15 +60,35 @@ public class DynBlockTests
         Assert.Same(def, DynBlock.Definition(ins));
         Assert.NotSame(def, ins.Block);
         Assert.Equal(150, DynBlock.Values(ins).Lin[1], 9);
-        var got = ins.Block.Entities.OfType<LwPolyline>().Single().Vertices.Select(q => q.Location.X).ToList();
-        Assert.Equal(new[] { 0d, 150, 150, 0 }, got);
-        Assert.Equal(100, rect.Vertices[1].Location.X);   // the definition keeps its geometry
+        Assert.Equal(new[] { 0d, 150, 150, 0 }, Xs(ins));
+        Assert.Equal(100, def.Entities.OfType<LwPolyline>().Single().Vertices[1].Location.X);   // the definition keeps its geometry
         var p = DynBlock.Props(ins).Single();
         Assert.Equal((DynBlock.PropKind.Linear, "Width", 150d), (p.Kind, p.Name, p.Value));
         // The value set: steps of 10 from 50, held within 50 … 300.
         Assert.Equal(160, p.Snap(163));
         Assert.Equal(300, p.Snap(1000));
         Assert.Equal(50, p.Snap(3));
+    }
+
+    [Fact]
+    public void A_dynamic_insert_read_back_from_a_drawing_keeps_its_definition_and_values()
+    {
+        var doc = new CadDocument();
+        var dd = DynDef.Of(Door(doc));
+        var v = dd.Defaults();
+        v.Lin[1] = 150;
+        doc.Entities.Add(DynBlock.NewInsert(doc, dd, v));
+        var path = Path.Combine(Path.GetTempPath(), "dyn-" + Guid.NewGuid().ToString("N") + ".dxf");
+        DxfWriter.Write(path, doc);
+        var back = DxfReader.Read(path);
+        File.Delete(path);
+
+        var ins = back.Entities.OfType<Insert>().Single();
+        Assert.Equal("DOOR", DynBlock.Definition(ins)?.Name);
+        Assert.Equal(150, DynBlock.Values(ins).Lin[1], 9);
+        var w = DynDef.Of(DynBlock.Definition(ins)).Defaults();
+        w.Lin[1] = 220;
+        Assert.Equal(new[] { 0d, 220, 220, 0 }, Xs(DynBlock.NewInsert(back, DynDef.Of(DynBlock.Definition(ins)), w)));
     }
 
     [Fact]
