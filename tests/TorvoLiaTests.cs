@@ -134,6 +134,15 @@ public class TorvoLiaTests
         // Clear length 12000 − 110 − 220 − 220 − 110 = 11340; depth below the slab 400 − 100.
         Assert.Equal(11.34 * 0.22 * 0.30, m.SumOf("BTD"), 6);
         Assert.Equal(2 * 11.34 * 0.30 + 11.34 * 0.22, m.SumOf("VKD"), 6);
+        // The workbook: row 4 heads the concrete section, its one line is row 5.
+        var path = Path.Combine(Path.GetTempPath(), "boq-" + Guid.NewGuid() + ".xlsx");
+        try
+        {
+            Xlsx.Write(path, m);
+            var sh = XOld.Read(path).Sheets["Khối lượng"];
+            Assert.Contains("<f>ROUND(SUM(G5:G5),3)</f><v>0.748</v>", sh.RowsXml);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]
@@ -184,5 +193,38 @@ public class TorvoLiaTests
         Assert.Contains(fl.Walls, w => w.Y0 < 7000 && w.Y1 > 7000 && w.X0 < 1000);
         // The outer wall 220 thick trims the clear width of the WC to 2000 − 220 − 220.
         Assert.Equal(1560, fl.Cells.Single(c => c.Kind == "WC").NetW, 6);
+    }
+
+    [Fact]
+    public void Basement_wall_from_its_plan_file_counts_both_faces_and_the_corner_bars()
+    {
+        Ctx.Prj = Project.Blank();
+        var src = Path.Combine(Path.GetTempPath(), "vach-" + Guid.NewGuid() + ".txt");
+        File.WriteAllLines(src, new[] { "DOAN 4000 trục 1", "DOAN 3000 trục A" });
+        try
+        {
+            var it = Project.NewItem("vach", "VH1");   // a 20, dv 12 a200, H 3300, starters on, goc 500
+            it.T["nguon"] = src; Calc.SyncSpans(it);
+            var vs = Views.Detail(it, 1, out var r);
+            // Inner face: (3960 / 200 + 1) + (2960 / 200 + 1) = 20 + 15 bars.
+            Assert.Equal(35, r.Bars.Single(b => b.Key == "v").N);
+            // One corner between the two runs, both faces, one L bar per horizontal row.
+            Assert.Equal(2 * Calc.Cnt(3300 - 100, 200), r.Bars.Single(b => b.Key == "g").N);
+            Assert.Equal(new[] { "Mặt cắt vách", "Thống kê thép" }, vs.Select(v => v.Title));
+        }
+        finally { File.Delete(src); }
+    }
+
+    [Fact]
+    public void Generated_plan_opens_in_the_free_editor_with_one_linked_stair_per_floor_and_its_openings()
+    {
+        var o = PgOpt.TypicalFor(3, false, 5000, 20000, 0, 0, 220); o.W = 5000; o.D = 20000;
+        var p = PlanGen.Generate(o)[0];
+        var f = PlanGen.FreeFrom(p, o);
+        // The stair's flight and landing cells merge into one box; the boxes of all floors share one link.
+        var stairs = f.Floors.Select(x => Assert.Single(x.Boxes, b => b.IsStair)).ToList();
+        Assert.Single(stairs.Select(b => b.Link).Distinct());
+        Assert.Equal(p.Floors.Select(x => x.Opens.Count), f.Floors.Select(x => x.Opens.Count));
+        Assert.All(PlanGen.FreeBuild(f).Floors, x => Assert.NotNull(x.Stair));
     }
 }
