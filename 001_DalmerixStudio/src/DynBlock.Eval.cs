@@ -27,8 +27,10 @@ public static partial class DynBlock
                 {
                     double a = DynDef.Dist(p.FirstPoint, p.SecondPoint), d = v.Lin.GetValueOrDefault(p.Id, a);
                     var u = Unit(p.FirstPoint, p.SecondPoint);
-                    double k = d - a;
-                    r.Pts[p.Id] = [p.FirstPoint, new XYZ(p.FirstPoint.X + u.X * d, p.FirstPoint.Y + u.Y * d, 0)];
+                    // A middle base keeps the midpoint: each end moves by half the change.
+                    double k = p.BaseLocation == LinearParameterBaseLocation.Middle ? (d - a) / 2 : d - a;
+                    var p0 = p.BaseLocation == LinearParameterBaseLocation.Middle ? new XYZ(p.FirstPoint.X - u.X * k, p.FirstPoint.Y - u.Y * k, 0) : p.FirstPoint;
+                    r.Pts[p.Id] = [p0, new XYZ(p0.X + u.X * d, p0.Y + u.Y * d, 0)];
                     Act(def, p.Id, map, new XY(u.X * k, u.Y * k), a > 1e-12 ? d / a : 1, 0, p.FirstPoint, u, d, r);
                     break;
                 }

@@ -265,9 +265,14 @@ public static partial class DynBlock
     // ==== Block *U ====
 
     /// <summary>Insert mới (chưa vào không gian nào) của block động với các giá trị đã cho.</summary>
-    public static Insert NewInsert(CadDocument doc, DynDef def, DynValues v) => new(Rep(doc, def, v));
+    public static Insert NewInsert(CadDocument doc, DynDef def, DynValues v)
+    {
+        var nb = Rep(doc, def, v);
+        doc.BlockRecords.Add(nb);
+        return new Insert(nb);
+    }
 
-    /// <summary>Block ẩn danh *U mang hình tính theo <paramref name="v"/>, thêm vào bản vẽ.</summary>
+    /// <summary>Block ẩn danh *U (chưa thêm vào bản vẽ) mang hình tính theo <paramref name="v"/>.</summary>
     static BlockRecord Rep(CadDocument doc, DynDef def, DynValues v)
     {
         if (def.Unsupported != null) throw new InvalidOperationException("Block động có phần chưa hỗ trợ: " + def.Unsupported);
@@ -278,7 +283,6 @@ public static partial class DynBlock
         var nb = new BlockRecord("*U" + n) { Units = def.Block.Units, IsExplodable = def.Block.IsExplodable, CanScale = def.Block.CanScale };
         nb.IsAnonymous = true;
         nb.BlockEntity.BasePoint = def.Block.BlockEntity.BasePoint;
-        doc.BlockRecords.Add(nb);
         foreach (var e in r.Ents) nb.Entities.Add(e);
         nb.ExtendedData.Add(BTag, new ExtendedData(new ExtendedDataRecord[] { new ExtendedDataInteger16(1), new ExtendedDataHandle(def.Block.Handle) }));
         var rec = new XRecord(ValuesKey);
