@@ -125,7 +125,7 @@ public class DynBlockTests
     }
 
     [Fact]
-    public void Flip_mirrors_and_move_shifts_only_their_own_entities()
+    public void Flip_mirrors_move_shifts_and_array_repeats_only_their_own_entities()
     {
         var doc = new CadDocument();
         var door = new Line { StartPoint = new XYZ(0, 0, 0), EndPoint = new XYZ(0, 80, 0) };
@@ -136,7 +136,10 @@ public class DynBlockTests
         fa.Entities.Add(door);
         var mv = new BlockMoveAction { XDeltaConnection = new EvalConnection { Id = 2, Name = "EndXDelta" } };
         mv.Entities.Add(tag);
-        var def = Dyn(doc, "LEAF", new Entity[] { door, tag }, flip, lin, fa, mv);
+        var post = new Point { Location = new XYZ(0, -5, 0) };
+        var ar = new BlockArrayAction { EndConnection = new EvalConnection { Id = 2, Name = "End" }, ColumnOffset = 10 };
+        ar.Entities.Add(post);
+        var def = Dyn(doc, "LEAF", new Entity[] { door, tag, post }, flip, lin, fa, mv, ar);
         var dd = DynDef.Of(def);
 
         var v = dd.Defaults();
@@ -147,6 +150,7 @@ public class DynBlockTests
         var l = ents.OfType<Line>().Single();
         Assert.Equal((100d, 100d), (l.StartPoint.X, l.EndPoint.X));
         Assert.Equal(25, ents.OfType<Circle>().Single().Center.X, 9);
+        Assert.Equal(new[] { 0d, 10, 20 }, ents.OfType<Point>().Select(q => q.Location.X).OrderBy(x => x));   // 35 / 10 → 3 columns
         var props = DynBlock.Props(new Insert(def));
         Assert.False(props.First(p => p.Kind == DynBlock.PropKind.Flip).Flipped);
     }

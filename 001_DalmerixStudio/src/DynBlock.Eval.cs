@@ -109,7 +109,7 @@ public static partial class DynBlock
     static void Act(DynDef def, int id, Dictionary<Entity, Entity> map, XY delta, double scale, double turn,
                     XYZ basePt, XY axis, double dist, Result r, XY? xy = null)
     {
-        if (!def.ByParam.TryGetValue(id, out var acts)) return;
+        var acts = def.ByParam.GetValueOrDefault(id, []).Concat(def.Arrays.Where(ar => (ar.EndConnection ?? ar.BaseConnection)?.Id == id));
         IEnumerable<Entity> Sel(BlockAction a) => a.Entities.Where(e => e != null && map.ContainsKey(e)).Select(e => map[e]);
         foreach (var a in acts)
             switch (a)
