@@ -428,6 +428,75 @@ namespace Dalmerix.Studio
       return t;
     }
 
+    /// <summary>Chuyển hình vẽ TorvoLia (toạ độ mm) thành đối tượng bản vẽ dời (ox, oy): đường, đa tuyến,
+    /// tròn, chấm thép, chữ, hatch, kích thước ngang/đứng, ký hiệu thép, mũi tên; gắn XData app + recs khi có app.</summary>
+    public static List<Entity> Emit(CadDocument doc, TorvoLia.Dwg d, double ox, double oy, string app, List<ExtendedDataRecord> recs)
+    {
+      var o = new List<Entity>();
+      var st = TextStyleOf(doc);
+      CSMath.XYZ P(double x, double y) => new CSMath.XYZ(x + ox, y + oy, 0);
+      foreach (var e in d.Es)
+      {
+        var ly = LayerOf(doc, e.Ly ?? "BT");
+        Entity ent = null;
+        switch (e.T)
+        {
+          case 'L': ent = new Line { StartPoint = P(e.X1, e.Y1), EndPoint = P(e.X2, e.Y2) }; break;
+          case 'P':
+            var pl = new LwPolyline { IsClosed = e.Cl };
+            foreach (var q in e.Pts) pl.Vertices.Add(new LwPolyline.Vertex(new CSMath.XY(q[0] + ox, q[1] + oy)));
+            ent = pl; break;
+          case 'C': ent = new Circle { Center = P(e.X1, e.Y1), Radius = e.R }; break;
+          case 'D':
+          {
+            // Chấm thép: hatch đặc trên biên tròn (hai cung nửa vòng, độ phồng 1).
+            var h = new Hatch { Pattern = HatchPattern.Solid, IsSolid = true };
+            var path = new Hatch.BoundaryPath { Flags = BoundaryPathFlags.External | BoundaryPathFlags.Polyline };
+            var b = new Hatch.BoundaryPath.Polyline { IsClosed = true };
+            b.Vertices.Add(new CSMath.XYZ(e.X1 - e.R + ox, e.Y1 + oy, 1)); b.Vertices.Add(new CSMath.XYZ(e.X1 + e.R + ox, e.Y1 + oy, 1));
+            path.Edges.Add(b); h.Paths.Add(path); ent = h; break;
+          }
+          case 'X':
+          {
+            var solid = string.Equals(e.Pat, "SOLID", StringComparison.OrdinalIgnoreCase);
+            var h = new Hatch { Pattern = solid ? HatchPattern.Solid : e.Pat == "ANSI31" ? Ansi31() : new HatchPattern(e.Pat ?? "ANSI31"), IsSolid = solid };
+            if (!solid) { h.PatternScale = e.Sc > 0 ? e.Sc : 1; h.PatternAngle = e.Ang * Math.PI / 180; }
+            var path = new Hatch.BoundaryPath { Flags = BoundaryPathFlags.External | BoundaryPathFlags.Polyline };
+            var b = new Hatch.BoundaryPath.Polyline { IsClosed = true };
+            foreach (var q in e.Pts) b.Vertices.Add(P(q[0], q[1]));
+            path.Edges.Add(b); h.Paths.Add(path); ent = h; break;
+          }
+          case 'S':
+            ent = new Solid { FirstCorner = P(e.Pts[0][0], e.Pts[0][1]), SecondCorner = P(e.Pts[1][0], e.Pts[1][1]),
+              ThirdCorner = P(e.Pts[2][0], e.Pts[2][1]), FourthCorner = P(e.Pts[2][0], e.Pts[2][1]) };
+            break;
+          case 'T': ent = Text(e.S, e.X1 + ox, e.Y1 + oy, e.H, e.Rot, e.Ha, e.Va, ly, st); break;
+          case 'K': ent = KeyInsert(doc, e, ox, oy, ly); break;
+          case 'H':
+          case 'V':
+          {
+            // H: hai điểm trên đường công trình y = Y1, đường kích thước y = Y2; V: x = X1, đường kích thước x = X2.
+            bool hz = e.T == 'H';
+            var dm = new DimensionLinear
+            {
+              FirstPoint = P(e.X1, e.Y1), SecondPoint = hz ? P(e.X2, e.Y1) : P(e.X1, e.Y2),
+              DefinitionPoint = P(e.X2, e.Y2), Rotation = hz ? 0 : Math.PI / 2,
+              Style = KtDims.EnsureStyle(doc, d.S),
+            };
+            // Hệ số đổi chiều dài: số ghi = chiều dài đo × Lf (0 = 1).
+            if (e.Lf != 0 && Math.Abs(e.Lf - 1) > 1e-12) dm.Text = Math.Round(dm.Measurement * e.Lf).ToString(CI);
+            ent = dm; break;
+          }
+        }
+        if (ent == null) continue;
+        ent.Layer = ly;
+        if (e.T is 'L' or 'P' or 'C') Style(ent, doc, e.Lt, d.S);
+        if (app != null) ent.ExtendedData.Add(app, new ExtendedData(recs ?? new List<ExtendedDataRecord>()));
+        o.Add(ent);
+      }
+      return o;
+    }
+
     public static BlockRecord DefineBlock(CadEditor ed, string name, TorvoLia.Dwg d)
     {
       var doc = ed.Doc;
