@@ -703,7 +703,12 @@ public static class KcSolver
                             bs[i] += part * Math.Max(0, Math.Min(hi, (i + 1) * bl) - Math.Max(lo, i * bl)) / (hi - lo);
                     }
                 }
-            if (sum <= 0) continue;
+            if (sum <= 0)
+            {
+                // Ô sàn nhỏ hơn một ô lưới: tải chia đều cho các nút.
+                sum = area; r.SlabFallback += ne;
+                foreach (var n in ns) nodal[n] = nodal.GetValueOrDefault(n) + area / ne;
+            }
             r.SlabFallback += fallback.Count;
             double scale = area / sum;
             for (int c = 0; c < 4; c++)
