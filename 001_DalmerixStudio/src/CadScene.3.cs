@@ -196,7 +196,7 @@ public sealed partial class CadScene
         if (t.IsByBlock) return depth <= 0 ? (byte)255 : trByBlock;   // BYBLOCK is relative to the INSERT
         // The percent is clamped to 0–100. Example: 25% transparency gives round(255 × 75 / 100) =
         // 191.
-        return (byte)Math.Round(255.0 * (100 - Math.Max(0, Math.Min(100, t.Value))) / 100);
+        return (byte)Math.Round(255.0 * (100 - Math.Max(0, Math.Min(100, (int)t.Value))) / 100);
     }
     /// <summary><c>AcCmTransparency</c> from the LAYER's own xdata — 0x02nnnnnn, opacity = the low byte.
     /// Anything else: opaque.</summary>

@@ -18,7 +18,7 @@ using System.Threading.Tasks;
 namespace Dalmerix.Studio;
 
 partial class CadScene {
-    static bool GdtMissing => (gdtMissing ??= DimGen.ShxOf(GdtStyle) == null).Value;
+    static bool GdtMissing => (gdtMissing ??= DimGen.ShxOf(GdtStyle) == null);
     internal static void ResetGdt() => gdtMissing = null;
 
     /// <summary>Chiều cao chữ, kiểu chữ và màu khung/chữ của dung sai: từ DimStyle (mặc định

@@ -1,16 +1,16 @@
 namespace Dalmerix.Studio {
     /// <summary>
-    /// Op selects how many of the points P0..P3 a segment uses.
+    /// K selects how many of the points A..D a segment uses.
     /// </summary>
     public struct PdfSeg {
-        public byte Op;
-        public double P0X;
-        public double P0Y;
-        public double P1X;
-        public double P1Y;
-        public double P2X;
-        public double P2Y;
-        public double P3X;
-        public double P3Y;
+        public byte K;
+        public double Ax;
+        public double Ay;
+        public double Bx;
+        public double By;
+        public double Cx;
+        public double Cy;
+        public double Dx;
+        public double Dy;
     }
 }

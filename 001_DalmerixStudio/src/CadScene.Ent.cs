@@ -1,0 +1,237 @@
+using ACadSharp.Entities;
+using ACadSharp.Tables;
+using System.Text.RegularExpressions;
+using CSMath;
+using SkiaSharp;
+
+namespace Dalmerix.Studio;
+
+public sealed partial class CadScene
+{
+    static CadScene()
+    {
+        NoChain = Array.Empty<int>();
+        Unknown = Array.Empty<double>();
+        RichCode = new(@"\\[LlOoKkHhQqTtFfCcAaSp]", RegexOptions.Compiled);
+        LeadCodes = new(@"^(?:\\[ACFHQTWfcp][^;]*;|\\[LOK])+", RegexOptions.Compiled);
+    }
+
+    /// <summary>
+    /// Dựng một đối tượng thành các nét của cảnh: chọn theo loại, vẽ qua phép biến đổi m, rồi gắn
+    /// chuỗi lớp, màu, nét, độ trong và kiểu in cho mọi nét vừa thêm.
+    /// </summary>
+    private void Ent1(Entity e, Xf m, SKColor byBlock, int depth, int[]? parentChain, SKColor inhLayer, LineType? byBlockLt, LineType? inhLayerLt, byte aci, short ps)
+    {
+        if (depth > MaxDepth) return;
+        var sc = Scene;
+        int n0 = sc.Items.Count;
+        var col = ColorOf(e, byBlock, depth, inhLayer);
+        string ly = (xrefPre ?? "") + (e.Layer?.Name ?? "0");
+        var chain = Chain(parentChain ?? NoChain, LayerIndex(ly));
+        var lt = LtOf(e, depth, byBlockLt, inhLayerLt);
+        float lw = LwOf(e, depth);
+        double[] P(double x, double y) { m.Map(x, y, out var u, out var v); return new[] { u, v }; }
+        double[] Map(IEnumerable<(double X, double Y)> pts)
+        {
+            var o = new List<double>();
+            foreach (var (x, y) in pts) { m.Map(x, y, out var u, out var v); o.Add(u); o.Add(v); }
+            return o.ToArray();
+        }
+        Prim Poly(double[] pts, bool closed) => sc.Poly(pts, closed, col, 0, false, ly);
+        void Verts(XYZ n, List<(double X, double Y, double B)> vs, bool closed)
+        {
+            var om = Ocs(n).Then(m);
+            var p = Poly(MapIn(Bulged(vs, closed).ToArray(), om), closed);
+            foreach (var v in vs) { om.Map(v.X, v.Y, out var x, out var y); sc.Snap(x, y, SnapKind.End, p); }
+        }
+        Count(Read, e.ObjectName);
+        switch (e)
+        {
+            case Line l:
+                {
+                    var a = P(l.StartPoint.X, l.StartPoint.Y); var b = P(l.EndPoint.X, l.EndPoint.Y);
+                    var p = sc.Line(a[0], a[1], b[0], b[1], col, 0, false, ly);
+                    sc.Snap(a[0], a[1], SnapKind.End, p); sc.Snap(b[0], b[1], SnapKind.End, p);
+                    sc.Snap((a[0] + b[0]) / 2, (a[1] + b[1]) / 2, SnapKind.Mid, p);
+                    break;
+                }
+            case Arc a:
+                {
+                    m = Ocs(a.Normal).Then(m);
+                    double a1 = a.EndAngle; while (a1 <= a.StartAngle) a1 += 2 * Math.PI;
+                    var p = Poly(MapIn(Scene.ArcPts(a.Center.X, a.Center.Y, a.Radius, a.StartAngle, a1), m), false);
+                    var c = P(a.Center.X, a.Center.Y); sc.Snap(c[0], c[1], SnapKind.Center, p);
+                    if (p != null) { sc.Snap(p.Pts[0], p.Pts[1], SnapKind.End, p); sc.Snap(p.Pts[^2], p.Pts[^1], SnapKind.End, p); }
+                    break;
+                }
+            case Circle c:
+                {
+                    m = Ocs(c.Normal).Then(m);
+                    var p = Poly(MapIn(Scene.ArcPts(c.Center.X, c.Center.Y, c.Radius, 0, 2 * Math.PI), m), true);
+                    var q = P(c.Center.X, c.Center.Y); sc.Snap(q[0], q[1], SnapKind.Center, p);
+                    for (int k = 0; k < 4; k++) { var s = P(c.Center.X + c.Radius * Math.Cos(k * Math.PI / 2), c.Center.Y + c.Radius * Math.Sin(k * Math.PI / 2)); sc.Snap(s[0], s[1], SnapKind.Quad, p); }
+                    break;
+                }
+            case Ellipse el:
+                {
+                    double mx = el.MajorAxisEndPoint.X, my = el.MajorAxisEndPoint.Y, r = Math.Sqrt(mx * mx + my * my), rot = Math.Atan2(my, mx);
+                    double t0 = el.StartParameter, t1 = el.EndParameter; while (t1 <= t0) t1 += 2 * Math.PI;
+                    var unit = Scene.ArcPts(0, 0, 1, t0, t1);
+                    var ex = Xf.Scale(r, r * el.RadiusRatio).Then(Xf.Rot(rot)).Then(Xf.Move(el.Center.X, el.Center.Y)).Then(m);
+                    var p = Poly(MapIn(unit, ex), Math.Abs(t1 - t0 - 2 * Math.PI) < 1e-9);
+                    var q = P(el.Center.X, el.Center.Y); sc.Snap(q[0], q[1], SnapKind.Center, p);
+                    break;
+                }
+            case LwPolyline lp:
+                Verts(lp.Normal, lp.Vertices.Select(v => (v.Location.X, v.Location.Y, v.Bulge)).ToList(), lp.IsClosed);
+                break;
+            case Polyline2D p2:
+                Verts(p2.Normal, p2.Vertices.Select(v => (v.Location.X, v.Location.Y, v.Bulge)).ToList(), p2.IsClosed);
+                break;
+            case Spline sp:
+                {
+                    var pts = sp.FitPoints.Count >= 2 ? sp.FitPoints : sp.ControlPoints;
+                    var p = Poly(Map(pts.Select(q => (q.X, q.Y))), sp.Flags.HasFlag(SplineFlags.Closed));
+                    if (p != null) { sc.Snap(p.Pts[0], p.Pts[1], SnapKind.End, p); sc.Snap(p.Pts[^2], p.Pts[^1], SnapKind.End, p); }
+                    break;
+                }
+            case Leader ld:
+                {
+                    var p = Poly(Map(ld.Vertices.Select(q => (q.X, q.Y))), false);
+                    foreach (var q in ld.Vertices) { var s = P(q.X, q.Y); sc.Snap(s[0], s[1], SnapKind.End, p); }
+                    break;
+                }
+            case XLine xl:
+                {
+                    var a = P(xl.FirstPoint.X - xl.Direction.X * InfLen, xl.FirstPoint.Y - xl.Direction.Y * InfLen);
+                    var b = P(xl.FirstPoint.X + xl.Direction.X * InfLen, xl.FirstPoint.Y + xl.Direction.Y * InfLen);
+                    sc.InfiniteLine(a[0], a[1], b[0], b[1], col, ly);
+                    break;
+                }
+            case Ray ry:
+                {
+                    var a = P(ry.StartPoint.X, ry.StartPoint.Y);
+                    var b = P(ry.StartPoint.X + ry.Direction.X * InfLen, ry.StartPoint.Y + ry.Direction.Y * InfLen);
+                    sc.InfiniteLine(a[0], a[1], b[0], b[1], col, ly);
+                    break;
+                }
+            case ACadSharp.Entities.Point pt:
+                {
+                    var a = P(pt.Location.X, pt.Location.Y);
+                    var p = sc.Poly(new[] { a[0], a[1], a[0], a[1] }, false, col, 0, false, ly);
+                    sc.Snap(a[0], a[1], SnapKind.Node, p);
+                    break;
+                }
+            case Solid so:
+                {
+                    var q = new[] { so.FirstCorner, so.SecondCorner, so.FourthCorner, so.ThirdCorner };
+                    var o = Map(q.Select(v => (v.X, v.Y)));
+                    sc.Fill(new() { o.ToList() }, col, false, ly);
+                    break;
+                }
+            case Hatch h:
+                {
+                    var loops = new List<List<double>>();
+                    foreach (var path in h.Paths)
+                    {
+                        var l = new List<double>();
+                        foreach (var ed in path.Edges) HatchEdge(ed, m, l);
+                        if (l.Count >= 4) loops.Add(l);
+                    }
+                    if (h.IsSolid) sc.Fill(loops, col, false, ly);
+                    else foreach (var l in loops) { var p = Poly(l.ToArray(), true); if (p != null) p.Pattern = h.Pattern?.Name; }
+                    break;
+                }
+            case TextEntity t:
+                {
+                    bool fitted = t.HorizontalAlignment != TextHorizontalAlignment.Left || t.VerticalAlignment != TextVerticalAlignmentType.Baseline;
+                    var at = fitted && t.HorizontalAlignment is not (TextHorizontalAlignment.Fit or TextHorizontalAlignment.Aligned) ? t.AlignmentPoint : t.InsertPoint;
+                    var a = P(at.X, at.Y);
+                    double hs = m.ScaleY, rot = (t.Rotation + m.Angle) * 180 / Math.PI;
+                    char ha = t.HorizontalAlignment switch { TextHorizontalAlignment.Center or TextHorizontalAlignment.Middle => 'c', TextHorizontalAlignment.Right => 'r', _ => 'l' };
+                    char va = t.VerticalAlignment switch { TextVerticalAlignmentType.Top => 't', TextVerticalAlignmentType.Middle => 'm', TextVerticalAlignmentType.Bottom => 'd', _ => 'b' };
+                    if (t.HorizontalAlignment == TextHorizontalAlignment.Middle) va = 'm';
+                    string s = TextValue(t.Value, out var lines);
+                    var p = sc.Text(DimGen.DisplayText(t.Style, s), a[0], a[1], t.Height * hs, rot, ha, va, col, t.WidthFactor > 0 ? t.WidthFactor : 1, ly);
+                    if (p != null)
+                    {
+                        p.Lines = lines; p.Oblique = t.ObliqueAngle;
+                        if (t.Style != null) { p.Face = DimGen.TextFace(t.Style, out float ck); p.CapK = ck; ApplyShx(p, t.Style); }
+                        sc.Snap(a[0], a[1], SnapKind.Node, p);
+                    }
+                    break;
+                }
+            case MText mt:
+                {
+                    var a = P(mt.InsertPoint.X, mt.InsertPoint.Y);
+                    double rot = (Math.Atan2(mt.AlignmentPoint.Y, mt.AlignmentPoint.X) + m.Angle) * 180 / Math.PI;
+                    RichMText(sc, mt, a[0], a[1], mt.Height * m.ScaleY, m.ScaleY, rot, col, 1, ly);
+                    break;
+                }
+            case Dimension d:
+                {
+                    if (d.Block == null) { Count(Skipped, e.ObjectName); break; }
+                    var b = annoDimK > 0 ? AnnoDimBlock(d, annoDimK) ?? d.Block : d.Block;
+                    foreach (var be in DrawOrder(b)) Ent(be, m, col, depth + 1, chain, col, lt, lt);
+                    break;
+                }
+            case Insert ins:
+                {
+                    if (ins.Block == null) { Count(Skipped, e.ObjectName); break; }
+                    var bp = ins.Block.BlockEntity?.BasePoint ?? XYZ.Zero;
+                    int rows = Math.Max(1, (int)ins.RowCount), cols = Math.Max(1, (int)ins.ColumnCount);
+                    var lwSave = lwByBlock; var lwInh = lwInhLayer; lwByBlock = lw; lwInhLayer = lw;
+                    try
+                    {
+                        for (int r = 0; r < rows; r++)
+                            for (int k = 0; k < cols; k++)
+                            {
+                                var o2w = Xf.Move(-bp.X, -bp.Y).Then(Xf.Scale(ins.XScale, ins.YScale))
+                                    .Then(Xf.Move(k * ins.ColumnSpacing, r * ins.RowSpacing)).Then(Xf.Rot(ins.Rotation))
+                                    .Then(Xf.Move(ins.InsertPoint.X, ins.InsertPoint.Y)).Then(Ocs(ins.Normal)).Then(m);
+                                foreach (var be in DrawOrder(ins.Block))
+                                    if (be is not AttributeDefinition) Ent(be, o2w, col, depth + 1, chain, col, lt, lt);
+                            }
+                    }
+                    finally { lwByBlock = lwSave; lwInhLayer = lwInh; }
+                    foreach (var att in ins.Attributes) Ent(att, m, col, depth + 1, chain, col, lt, lt);
+                    var ip = P(ins.InsertPoint.X, ins.InsertPoint.Y);
+                    sc.Snap(ip[0], ip[1], SnapKind.Node, n0 < sc.Items.Count ? sc.Items[n0] : null);
+                    break;
+                }
+            case Tolerance tol:
+                Tol(tol, m, col, ly);
+                break;
+            default:
+                if (e.ProxyGeometries is { Count: > 0 }) { ProxyDraw(e, m, col, ly); ProxyDrawn++; }
+                else Count(Skipped, e.ObjectName);
+                break;
+        }
+        var pat = lt != null ? LinePattern.Of(lt) : null;
+        double ltk = e.LineTypeScale > 0 ? e.LineTypeScale : 1;
+        for (int i = n0; i < sc.Items.Count; i++)
+        {
+            var p = sc.Items[i];
+            if (p.Lay == null) p.Lay = chain;
+            if (p.Lw < 0) p.Lw = lw;
+            p.Aci = aci; p.Ps = ps; p.TrA = trCur;
+            if (p.Lt == null && pat != null && p.Kind == PrimKind.Poly) { p.Lt = pat; p.LtK = ltk; }
+        }
+    }
+
+    /// <summary>Đỉnh (x, y, bulge) thành dãy điểm, cung bulge được chia nhỏ.</summary>
+    static List<double> Bulged(List<(double X, double Y, double B)> v, bool closed)
+    {
+        var o = new List<double>();
+        if (v.Count == 0) return o;
+        o.Add(v[0].X); o.Add(v[0].Y);
+        int segs = closed ? v.Count : v.Count - 1;
+        for (int i = 0; i < segs; i++)
+        {
+            var a = v[i]; var b = v[(i + 1) % v.Count];
+            Scene.AddBulge(o, a.X, a.Y, b.X, b.Y, a.B);
+        }
+        if (closed && o.Count >= 4) o.RemoveRange(o.Count - 2, 2);
+        return o;
+    }
+}
