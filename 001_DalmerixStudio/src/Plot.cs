@@ -157,11 +157,12 @@ public static class Plot
     public static void AddPages(SKDocument pdf, CadScene cs, IList<PlotPage> pages, PlotOpts o, PdfFaces face)
     {
         o ??= new PlotOpts();
+        var model = pages.Any(p => p.Layout != null) ? ModelOf(cs) : cs;
         foreach (var p in pages)
         {
             float w = (float)(p.PW * PtPerMm), h = (float)(p.PH * PtPerMm);
             var c = pdf.BeginPage(w, h);
-            DrawPage(c, cs, p, o, w, h, face.Map);
+            DrawPage(c, p.Layout != null ? model : cs, p, o, w, h, face.Map);
             pdf.EndPage();
         }
     }
@@ -175,7 +176,7 @@ public static class Plot
         using var c = new SKCanvas(bmp);
         c.Clear(SKColors.White);
         c.Scale((float)(f / PtPerMm));                   // trang vẽ theo điểm PDF
-        DrawPage(c, cs, p, o ?? new PlotOpts(), (float)(p.PW * PtPerMm), (float)(p.PH * PtPerMm), null);
+        DrawPage(c, p.Layout != null ? ModelOf(cs) : cs, p, o ?? new PlotOpts(), (float)(p.PW * PtPerMm), (float)(p.PH * PtPerMm), null);
         return bmp;
     }
 
@@ -188,6 +189,9 @@ public static class Plot
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
         File.WriteAllBytes(path, data.ToArray());
     }
+
+    /// <summary>Cảnh Model cho khung nhìn của Layout: cảnh đã cho nếu là Model, không thì dựng từ bản vẽ.</summary>
+    static CadScene ModelOf(CadScene cs) => cs.Space == null || cs.Space == cs.Doc.ModelSpace ? cs : CadScene.From(cs.Doc, cs.Scene.Title);
 
     /// <summary>Vẽ một trang lên canvas w × h điểm (y xuống): Layout = khung nhìn rồi trang giấy; Model = vùng X0..Y1.</summary>
     static void DrawPage(SKCanvas c, CadScene cs, PlotPage p, PlotOpts o, float w, float h, Func<SKTypeface, SKTypeface> map)
