@@ -78,6 +78,7 @@ public static class DrawOrderOps
         var st = owner.CreateSortEntitiesTable();
         st.Clear();
         foreach (var (e, k) in list) st.Add(e, k);
-        ed.SceneOf(owner).RegenAll();
+        // Cảnh của Model hay Layout dựng lại theo thứ tự mới; block thường thì các chèn của nó được làm mới qua bước hoàn tác.
+        if (owner == ed.Doc.ModelSpace || owner.Layout != null) ed.SceneOf(owner).RegenAll();
     }
 }
