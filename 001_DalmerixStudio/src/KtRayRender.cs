@@ -12,10 +12,12 @@ public static class KtRayRender
     public sealed class Opts
     {
         public int Spp = 4, Seed = 1; public bool Lamps = true;
+        /// <summary>Chữ chất lượng đã chọn (ghi vào ảnh để dựng lại cùng chất lượng).</summary>
+        public string Q = "D";
         /// <summary>Chất lượng theo chữ: N nhanh, D đẹp (mặc định), C cao.</summary>
         public static Opts Of(string q) => (q ?? "").Trim().ToUpperInvariant() switch
         {
-            "N" => new Opts { Spp = 2 }, "T" => new Opts { Spp = 16 }, "C" => new Opts { Spp = 32 }, _ => new Opts { Spp = 8 },
+            "N" => new Opts { Spp = 2, Q = "N" }, "T" => new Opts { Spp = 16, Q = "T" }, "C" => new Opts { Spp = 32, Q = "C" }, _ => new Opts { Spp = 8 },
         };
     }
     public sealed class Stats { public double Exposure, SunAlt, Seconds; public int Tris, Lamps; }
