@@ -279,9 +279,10 @@ public static class KtRayRender
             return new[] { alb[0] * e[0] / Math.PI, alb[1] * e[1] / Math.PI, alb[2] * e[2] / Math.PI };
         }
 
-        // phơi sáng: trung bình độ chói → 0.18, trần để cảnh tối vẫn tối
-        double sumY = 0; for (int i = 0; i < W * H; i++) sumY += 0.2126 * hdr[3 * i] + 0.7152 * hdr[3 * i + 1] + 0.0722 * hdr[3 * i + 2];
-        double meanY = sumY / Math.Max(1, W * H), exposure = 0.18 / Math.Max(meanY, 4.0);
+        // phơi sáng thích nghi một phần (như mắt): cảnh sáng vẫn sáng hơn cảnh tối; dưới 1 cd/m² không kéo sáng thêm
+        // trung bình theo log (mặt đèn nhỏ rất chói không kéo tối cả ảnh)
+        double sumY = 0; for (int i = 0; i < W * H; i++) sumY += Math.Log(1e-3 + 0.2126 * hdr[3 * i] + 0.7152 * hdr[3 * i + 1] + 0.0722 * hdr[3 * i + 2]);
+        double meanY = Math.Exp(sumY / Math.Max(1, W * H)), exposure = 0.18 / (Math.Pow(Math.Max(meanY, 1.0), 0.75) * Math.Pow(100, 0.25));
         var pix = new int[W * H];
         for (int i = 0; i < W * H; i++)
         {
