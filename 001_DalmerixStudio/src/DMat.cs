@@ -185,12 +185,13 @@ public sealed class DMat : ISurface
                 return Shade(Rgb, horiz ? 1.0 : 0.92);
             }
             case 9:
-            {   // lục giác cạnh W/√3: khoảng cách tới tâm gần nhất theo lưới hai hàng
+            {   // lục giác: lưới tam giác bước W (hai lưới chữ nhật lệch nhau), mạch ở biên Voronoi giữa hai tâm gần nhất
                 double hw = w, hh = Math.Sqrt(3) * w;
                 double ax = Mod(u, hw) - hw / 2, ay = Mod(v, hh) - hh / 2;
                 double bx = Mod(u - hw / 2, hw) - hw / 2, by = Mod(v - hh / 2, hh) - hh / 2;
-                double da = HexD(ax, ay, w), db = HexD(bx, by, w);
-                return Math.Abs(da - db) < j ? JointC : Rgb;
+                double da = Math.Sqrt(ax * ax + ay * ay), db = Math.Sqrt(bx * bx + by * by);
+                bool edge = Math.Abs(da - db) < j || (da <= db ? hw / 2 - Math.Abs(ax) : hw / 2 - Math.Abs(bx)) < j / 2;
+                return edge ? JointC : Rgb;
             }
             case 10:
             {   // hạt: mỗi ô W có một hạt màu mạch, bán kính ngẫu nhiên
@@ -235,11 +236,6 @@ public sealed class DMat : ISurface
         }
     }
 
-    static double HexD(double x, double y, double w)
-    {   // khoảng cách "lục giác" tới tâm (lục giác đỉnh nhọn)
-        x = Math.Abs(x); y = Math.Abs(y);
-        return Math.Max(x, x * 0.5 + y * Math.Sqrt(3) / 2) / w;
-    }
     static double Mod(double a, double m) => a - m * Math.Floor(a / m);
     static double Wr(double wrap, double cell) => wrap > 0 ? Math.Max(1, Math.Round(wrap / cell)) : 0;
     static double Cell(double c, double wrap, double w) { double n = Wr(wrap, w); return n > 0 ? Mod(c, n) : c; }
