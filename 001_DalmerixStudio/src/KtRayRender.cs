@@ -94,10 +94,12 @@ public static class KtRayRender
     }
 
     /// <summary>Độ chói tự phát RGB của mặt đèn: lum (cd/m²) nhân màu theo nhiệt độ màu.</summary>
-    public static double[] EmitOf(double lum, double k)
+    public static double[] EmitOf(double lum, double k) => EmitRgb(lum, KtLights.Kelvin(k <= 0 ? 3000 : k));
+
+    /// <summary>Độ chói tự phát RGB theo màu 0xRRGGBB, độ chói (Y) bằng lum.</summary>
+    internal static double[] EmitRgb(double lum, int c)
     {
-        int c = KtLights.Kelvin(k <= 0 ? 3000 : k);
-        double r = (c >> 16 & 255) / 255.0, g = (c >> 8 & 255) / 255.0, b = (c & 255) / 255.0, y = 0.2126 * r + 0.7152 * g + 0.0722 * b;
+        double r = (c >> 16 & 255) / 255.0, g = (c >> 8 & 255) / 255.0, b = (c & 255) / 255.0, y = Math.Max(1e-6, 0.2126 * r + 0.7152 * g + 0.0722 * b);
         return new[] { lum * r / y, lum * g / y, lum * b / y };
     }
 
