@@ -40,14 +40,13 @@ public static class KtModelVis
 
         public ViewState Clone() => Parse(Lines());
 
-        public IEnumerable<string> Lines()
+        public List<string> Lines()
         {
-            yield return "phase=" + Phase; yield return "filter=" + Filter; yield return "edit=" + EditOpt;
-            yield return "ws=" + ActiveWs; yield return "bomon=" + Bomon; yield return "detail=" + Detail.ToString(IC);
-            yield return "wshide=" + string.Join("|", WsHide.OrderBy(x => x, StringComparer.Ordinal));
-            yield return "wsshow=" + string.Join("|", WsShow.OrderBy(x => x, StringComparer.Ordinal));
-            foreach (var kv in Opt.OrderBy(k => k.Key, StringComparer.Ordinal)) yield return "opt:" + kv.Key + "=" + kv.Value;
-            foreach (var kv in Vg.OrderBy(k => k.Key, StringComparer.Ordinal)) yield return "vg:" + kv.Key + "=" + kv.Value;
+            var o = new List<string> { "phase=" + Phase, "filter=" + Filter, "edit=" + EditOpt, "ws=" + ActiveWs, "bomon=" + Bomon, "detail=" + Detail.ToString(IC),
+                "wshide=" + string.Join("|", WsHide.OrderBy(x => x, StringComparer.Ordinal)), "wsshow=" + string.Join("|", WsShow.OrderBy(x => x, StringComparer.Ordinal)) };
+            o.AddRange(Opt.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "opt:" + kv.Key + "=" + kv.Value));
+            o.AddRange(Vg.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "vg:" + kv.Key + "=" + kv.Value));
+            return o;
         }
 
         public static ViewState Parse(IEnumerable<string> lines)
