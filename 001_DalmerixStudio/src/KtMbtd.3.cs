@@ -9,6 +9,7 @@ using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 
 
+using static Dalmerix.Studio.KtMbD;
 namespace Dalmerix.Studio;
 
 /// <summary>Vẽ mặt bằng tự động (MBTD): đọc dữ liệu các tầng và vẽ mặt bằng, mặt cắt, mặt đứng lên bản vẽ hiện tại.</summary>

@@ -11,6 +11,7 @@ using ACadSharp.Entities;
 using ACadSharp.Objects.Evaluations;
 using ACadSharp.Tables;
 
+using static Dalmerix.Studio.KtMbD;
 namespace Dalmerix.Studio
 {
     // Mặt bằng thang: mặt cắt, tờ chú thích ký hiệu, tờ chi tiết và mặt đứng cửa.

@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using AEnt = ACadSharp.Entities;
 using ALine = ACadSharp.Entities.Line;
 
+using static Dalmerix.Studio.KtMbD;
 namespace Dalmerix.Studio;
 
 public static partial class KtMbtd

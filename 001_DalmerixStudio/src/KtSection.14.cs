@@ -12,7 +12,7 @@ namespace Dalmerix.Studio
         /// NaN marks a limit that has not been set yet, so callers can tell "unset" apart from a
         /// real zero.
         /// </summary>
-        class VPlan { public double XlDet = double.NaN, XrDet = double.NaN, XrTot = double.NaN; }
+        partial class VPlan { public double XlDet = double.NaN, XrDet = double.NaN, XrTot = double.NaN; }
 
         /// <summary>
         /// UA and UB stay null unless a bound is set; U0 and U1 are always present.

@@ -290,7 +290,7 @@ public static partial class KtSection
         return doc.TextStyles.TryGetValue("Standard", out st) ? st : null;
     }
 
-    private static void Text(Ctx c, double x, double y, string s, double h, string lay, bool center)
+    private static void Text(Ctx c, double x, double y, string s, double h, string lay, bool center = false)
     {
         var at = new XYZ(x, y, 0);
         var t = new TextEntity { Value = s ?? "", Height = h, InsertPoint = at, AlignmentPoint = at, Layer = c.L(lay) };

@@ -173,17 +173,17 @@ public static partial class KtSection
             M(uc - .5 * D, plint), M(uc - .65 * D, zb + 0.36 * D) });
         TcRect(c, M, uc - .65 * D, zb, uc + .65 * D, zb + 0.22 * D);       // gờ chân vuông
         TcRect(c, M, uc - .58 * D, zb + 0.22 * D, uc + .58 * D, zb + 0.36 * D);
-        AddP(c, new() { M(uc - .5 * D, plint), M(uc + .5 * D, plint), M(uc + .43 * D, neckout), M(uc - .43 * D, neckout) },
+        AddP(c, new List<double[]> { M(uc - .5 * D, plint), M(uc + .5 * D, plint), M(uc + .43 * D, neckout), M(uc - .43 * D, neckout) },
              "KT-CHITIET");                                        // thân cột
         foreach (double f in new[] { -0.3, 0.0, 0.3 })             // rãnh thân
             TcLine(c, M, uc + f * D, plint + 100, uc + f * 0.86 * D, neckout - 100);
         TcRect(c, M, uc - .48 * D, neckout, uc + .48 * D, necktop);        // cổ cột
-        AddP(c, new() { M(uc - .46 * D, necktop), M(uc + .46 * D, necktop), M(uc + .6 * D, shaftin), M(uc - .6 * D, shaftin) },
+        AddP(c, new List<double[]> { M(uc - .46 * D, necktop), M(uc + .46 * D, necktop), M(uc + .6 * D, shaftin), M(uc - .6 * D, shaftin) },
              "KT-CHITIET");                                        // đầu cột
         foreach (double f in new[] { -.34, 0.0, .34 })             // hàng lá dưới
-            AddP(c, new() { M(uc + (f - .15) * D, necktop), M(uc + (f + .15) * D, necktop), M(uc + f * D, necktop + 0.45 * D) }, "KT-CHITIET");
+            AddP(c, new List<double[]> { M(uc + (f - .15) * D, necktop), M(uc + (f + .15) * D, necktop), M(uc + f * D, necktop + 0.45 * D) }, "KT-CHITIET");
         foreach (double f in new[] { -.5, -.17, .17, .5 })         // hàng lá trên
-            AddP(c, new() { M(uc + (f - .13) * D, necktop + .2 * D), M(uc + (f + .13) * D, necktop + .2 * D), M(uc + f * D, necktop + .7 * D) }, "KT-CHITIET");
+            AddP(c, new List<double[]> { M(uc + (f - .13) * D, necktop + .2 * D), M(uc + (f + .13) * D, necktop + .2 * D), M(uc + f * D, necktop + .7 * D) }, "KT-CHITIET");
         TcRect(c, M, uc - .72 * D, shaftin, uc + .72 * D, zt);             // tấm đỉnh
     }
 

@@ -121,7 +121,7 @@ public static partial class KtSection
                     dimU.Add(op.U0);
                     dimU.Add(op.U1);
                 }
-                var far = new Far { U0 = op.U0, U1 = op.U1, F0 = op.U0, F1 = op.U1, Win = op.Win, Sill = op.Sill, H = op.H, E = op.E };
+                var far = new WFar { U0 = op.U0, U1 = op.U1, F0 = op.U0, F1 = op.U1, Win = op.Win, Sill = op.Sill, H = op.H, E = op.E };
                 if (!OpElev(c, far, opBottom, fx, fy, d.Ox, d.Oy, rx, ry))
                 {
                     Rect(c, fx(op.U0), fy(opBottom), fx(op.U1), fy(opTop), "KT-CHITIET");
