@@ -146,4 +146,3 @@ namespace Dalmerix.Studio
 
     public static partial class KtPlanDim { public sealed class Row { } public sealed class LaidRow { } public sealed class Opts { } }
 }
-namespace TorvoLia { public sealed class RoofOpt { } }
