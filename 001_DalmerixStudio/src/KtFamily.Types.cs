@@ -38,6 +38,8 @@ namespace Dalmerix.Studio
         public sealed class Param
         {
             public string Name = "", Kind = "L", Formula = "", Min = "", Max = "", Note = "";
+            /// <summary>The shared parameter it stands for, if any.</summary>
+            public string Guid = "";
             public double Value;
             public bool Instance;
         }
