@@ -7,72 +7,9 @@ namespace Dalmerix.Studio
     /// <summary>Building a family: parameter values and formulas, reference planes and their constraints, then the elements.</summary>
     public static partial class KtFamily
     {
-        public sealed partial class Expr
-        {
-            readonly string src;
-            int i;
-            readonly HashSet<string> refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            readonly Func<Func<string, double>, double> fn;
-
-            /// <summary>Parses the whole text; anything left over is an error.</summary>
-            public Expr(string s)
-            {
-                src = s ?? "";
-                fn = Or();
-                Skip();
-                if (i < src.Length) throw new FormatException("thừa '" + src.Substring(i) + "'");
-            }
-
-            /// <summary>The names the expression reads.</summary>
-            public IReadOnlyCollection<string> Refs => refs;
-
-            public double Run(Func<string, double> look) => fn(look);
-
-            void Skip() { while (i < src.Length && char.IsWhiteSpace(src[i])) i++; }
-
-            bool Eat(string t)
-            {
-                Skip();
-                if (string.CompareOrdinal(src, i, t, 0, t.Length) != 0) return false;
-                i += t.Length;
-                return true;
-            }
-
-            // Logic and comparison give 1 or 0; any non-zero value counts as true.
-            Func<Func<string, double>, double> Or()
-            {
-                var a = And();
-                while (Eat("||")) { var l = a; var r = And(); a = k => l(k) != 0 || r(k) != 0 ? 1 : 0; }
-                return a;
-            }
-            Func<Func<string, double>, double> And()
-            {
-                var a = Cmp();
-                while (Eat("&&")) { var l = a; var r = Cmp(); a = k => l(k) != 0 && r(k) != 0 ? 1 : 0; }
-                return a;
-            }
-            Func<Func<string, double>, double> Cmp()
-            {
-                var a = Add();
-                // Two-character operators are tried first so "<=" is not read as "<".
-                foreach (var op in new[] { "<=", ">=", "<>", "!=", "==", "<", ">", "=" })
-                {
-                    if (!Eat(op)) continue;
-                    var l = a; var r = Add();
-                    Func<double, double, bool> t = op switch
-                    {
-                        "<=" => (x, y) => x <= y + 1e-9,
-                        ">=" => (x, y) => x >= y - 1e-9,
-                        "<" => (x, y) => x < y - 1e-9,
-                        ">" => (x, y) => x > y + 1e-9,
-                        "<>" or "!=" => (x, y) => Math.Abs(x - y) > 1e-9,
-                        _ => (x, y) => Math.Abs(x - y) <= 1e-9,
-                    };
-                    return k => t(l(k), r(k)) ? 1 : 0;
-                }
-                return a;
-            }
-        }
+        static string[] templateNames;
+        /// <summary>Names of the built-in templates, index k being the name of Template(k).</summary>
+        public static string[] TemplateNames => templateNames ??= Enumerable.Range(0, 28).Select(k => Template(k).Name).ToArray();
 
         public static Result Eval(Def d, string type, IDictionary<string, double> inst, IDictionary<string, double> over, List<string> chain)
         {

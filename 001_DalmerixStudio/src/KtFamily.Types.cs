@@ -15,10 +15,6 @@ namespace Dalmerix.Studio
         // The model is plain fields, so the serializer reads and writes fields.
         static readonly JsonSerializerOptions Jo = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
 
-        static string[] templateNames;
-        /// <summary>Names of the built-in templates, index k being the name of Template(k).</summary>
-        public static string[] TemplateNames => templateNames ??= Enumerable.Range(0, 28).Select(k => Template(k).Name).ToArray();
-
         public sealed class Def
         {
             public string Name = "", Category = "NOITHAT", Note = "";
