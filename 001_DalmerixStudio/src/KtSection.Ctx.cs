@@ -144,5 +144,4 @@ namespace Dalmerix.Studio
         }
     }
 
-    public static partial class KtPlanDim { public sealed class Row { } public sealed class LaidRow { } public sealed class Opts { } }
 }
