@@ -111,7 +111,7 @@ namespace Dalmerix.Studio
         sealed class Main { public double U, W; public bool IsCut; }
 
         /// <summary>A stair cut or seen by the section.</summary>
-        sealed class StairCut { public StairOut O; public double? Z, Pit; }
+        sealed class StairCut { public StairOut O; public double? Z, Pit; public double[] Ext; }
 
         /// <summary>What one storey's plan gives along the cut line, in U (along) from Ox, Oy.</summary>
         sealed class Data
