@@ -112,4 +112,46 @@ public static partial class KtSection
             if (o.Count > 0 && b[0] <= o[^1][1]) o[^1][1] = Math.Max(o[^1][1], b[1]); else o.Add(b);
         return o;
     }
+
+    /// <summary>An opening the line passes through: its family cut when it has one, else frame and glass (window) or leaf (door) across the wall.</summary>
+    private static void OpCut(Ctx c, Cut op, double[] w, double z0, Func<double, double> fx, Func<double, double> fy,
+        double ox, double oy, double rx, double ry)
+    {
+        if (FamCut(c, op, z0, fx, fy, ox, oy, rx, ry)) return;
+        double zb = z0 + op.Sill, zt = zb + op.H, m = (w[0] + w[1]) / 2;
+        Rect(c, fx(w[0]), fy(zt - 50), fx(w[1]), fy(zt), "KT-CHITIET");
+        if (op.Win)
+        {
+            Rect(c, fx(w[0]), fy(zb), fx(w[1]), fy(zb + 50), "KT-CHITIET");
+            AddL(c, fx(m - 10), fy(zb + 50), fx(m - 10), fy(zt - 50), "KT-CHITIET");
+            AddL(c, fx(m + 10), fy(zb + 50), fx(m + 10), fy(zt - 50), "KT-CHITIET");
+        }
+        else AddL(c, fx(m), fy(zb), fx(m), fy(zt - 50), "KT-CHITIET");
+    }
+
+    /// <summary>An opening seen ahead, drawn from its family; false leaves the plain outline to the caller.</summary>
+    private static bool OpElev(Ctx c, WFar f, double zb, Func<double, double> fx, Func<double, double> fy,
+        double ox, double oy, double rx, double ry)
+        => f.E != null && FamFront(c, f.E, f.F0, f.F1, zb + f.Sill, fx, fy, rx, ry);
+
+    /// <summary>
+    /// A suspended ceiling from g0 to g1 at zc: 15 boards (what CeilUnder looks for) with hangers to
+    /// the soffit zs every 1200, left open over the spans in skip; cove adds a 300 × 150 light cove at both ends.
+    /// </summary>
+    private static void Ceiling(Ctx c, double g0, double g1, double zc, double zs, Func<double, double> fx, Func<double, double> fy,
+        List<double[]> skip, bool cove)
+    {
+        foreach (var p in Minus(g0, g1, skip))
+        {
+            Rect(c, fx(p[0]), fy(zc), fx(p[1]), fy(zc + 15), "KT-CHITIET");
+            for (double x = p[0] + 600; x < p[1] - 300; x += 1200) AddL(c, fx(x), fy(zc + 15), fx(x), fy(zs), "KT-CHITIET");
+        }
+        if (!cove || g1 - g0 < 900) return;
+        Rect(c, fx(g0), fy(zc + 15), fx(g0 + 300), fy(zc + 165), "KT-CHITIET");
+        Rect(c, fx(g1 - 300), fy(zc + 15), fx(g1), fy(zc + 165), "KT-CHITIET");
+    }
+
+    /// <summary>A stair's section drawing, its base at level z.</summary>
+    private static void StairDraw(Ctx c, StairCut s, double z, Func<double, double> fx, Func<double, double> fy)
+        => c.Out.AddRange(KtStair.Emit(c.Doc, s.O.Sec, c.S, fx(0), fy(z), 0));
 }
