@@ -90,4 +90,29 @@ public static partial class KtSection
         }
         catch { return null; }
     }
+
+    /// <summary>A linear dimension from a to b, its line through loc, turned rot, its text at tpos when given.</summary>
+    static void Dim(Ctx c, double ax, double ay, double bx, double by, double lx, double ly, double rot, double[] tpos)
+        => DimK(c, new[] { ax, ay }, new[] { bx, by }, new[] { lx, ly }, rot, 1, tpos, false);
+
+    /// <summary>
+    /// The wall faces seen from the line looking (vx, vy) as far as depth, as [u0, u1, distance]:
+    /// sampled every 50 along the line, a face ending where the distance jumps by more than 30.
+    /// </summary>
+    static List<double[]> Panels(double ox, double oy, double rx, double ry, double vx, double vy, double len, double depth, List<double[]> ws)
+    {
+        var o = new List<double[]>();
+        double[] cur = null;
+        for (double u = 25; u < len; u += 50)
+        {
+            double? y = First(ws, ox + u * rx - vx, oy + u * ry - vy, vx, vy);
+            if (y is double t && t - 1 <= depth)
+            {
+                if (cur != null && Math.Abs(t - 1 - cur[2]) <= 30 && u - cur[1] <= 50) cur[1] = Math.Min(len, u + 25);
+                else o.Add(cur = new[] { Math.Max(0, u - 25), Math.Min(len, u + 25), t - 1 });
+            }
+            else cur = null;
+        }
+        return o;
+    }
 }
