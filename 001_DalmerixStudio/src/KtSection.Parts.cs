@@ -115,4 +115,19 @@ public static partial class KtSection
         }
         return o;
     }
+
+    /// <summary>The floor finish codes FinCode gives, in legend order: ground floor, upper floors, roof.</summary>
+    static readonly string[] FinCodes = { "N1", "NV", "S1", "S2", "SV", "SB", "SM" };
+
+    /// <summary>
+    /// For each level, whether its mark goes below its line: when the level above is nearer than
+    /// three text heights, unless the level below is as near and its mark already sits above.
+    /// </summary>
+    static List<bool> LevelSides(List<double> lv, double h)
+    {
+        var o = new List<bool>();
+        for (int i = 0; i < lv.Count; i++)
+            o.Add(i + 1 < lv.Count && lv[i + 1] - lv[i] < 3 * h && !(i > 0 && lv[i] - lv[i - 1] < 3 * h && !o[i - 1]));
+        return o;
+    }
 }
