@@ -169,7 +169,7 @@ public static partial class KtMbtd
         double cx = pts.Average(p => p[0]), cy = pts.Average(p => p[1]);
         // The vertex average of a concave room can fall outside it; a 1×1 free-spot search from
         // there gives an inside point.
-        if (!InPoly(cx, cy, pts)) { var lp0 = LabelPt(pts, new[] { cx, cy }, 1, 1, new List<double[]>()); cx = lp0[0]; cy = lp0[1]; }
+        if (!InPoly(cx, cy, pts)) { var lp0 = LabelLoose(pts, new[] { cx, cy }, 1, 1, new List<double[]>()); cx = lp0[0]; cy = lp0[1]; }
         double dx = cx - q[0], dy = cy - q[1], dl = Math.Sqrt(dx * dx + dy * dy);
         // Inset depth is 4S but at most 35% of the room's smaller extent, so in a narrow room the
         // target does not cross toward the far wall.
@@ -177,7 +177,7 @@ public static partial class KtMbtd
         double bx = dl > 1 ? q[0] + dx / dl * Math.Min(off, dl) : cx, by = dl > 1 ? q[1] + dy / dl * Math.Min(off, dl) : cy;
         if (!InPoly(bx, by, pts)) { bx = cx; by = cy; }
         // Tìm chỗ trống cỡ 3S quanh điểm đích; không vướng thì dùng
-        var lp = LabelPt(pts, new[] { bx, by }, 3 * c.S, 3 * c.S, boxes);
+        var lp = LabelLoose(pts, new[] { bx, by }, 3 * c.S, 3 * c.S, boxes);
         // The free-spot result is used only when its reported overlap is exactly zero.
         if (lp[2] == 0) { bx = lp[0]; by = lp[1]; }
         double Len(List<double[]> pl) { double L = 0; for (int i = 0; i + 1 < pl.Count; i++) { L += Math.Sqrt((pl[i + 1][0]-pl[i][0])*(pl[i + 1][0]-pl[i][0]) + (pl[i + 1][1]-pl[i][1])*(pl[i + 1][1]-pl[i][1])); foreach (var b in (c.StairInk ?? new List<double[]>())) if (SegHitsBox(pl[i][0], pl[i][1], pl[i+1][0], pl[i+1][1], b)) L += 20 * c.S; } return L; }
