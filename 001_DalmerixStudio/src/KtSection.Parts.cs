@@ -130,4 +130,15 @@ public static partial class KtSection
             o.Add(i + 1 < lv.Count && lv[i + 1] - lv[i] < 3 * h && !(i > 0 && lv[i] - lv[i - 1] < 3 * h && !o[i - 1]));
         return o;
     }
+
+    /// <summary>Words (lower case) that name a block's front and side view states; the library names them "Mặt đứng" and "Mặt bên".</summary>
+    static readonly string[] FrontKeys = { "front", "font", "elevation", "mặt đứng" };
+    static readonly string[] SideKeys = { "side", "mặt bên" };
+
+    /// <summary>Half a turned baluster from foot to cap: [height fraction, half-width], within the 180 pitch.</summary>
+    static readonly double[][] TcProf =
+    {
+        new[] { 0.0, 55.0 }, new[] { 0.10, 55.0 }, new[] { 0.12, 35.0 }, new[] { 0.18, 45.0 }, new[] { 0.40, 70.0 }, new[] { 0.58, 40.0 },
+        new[] { 0.68, 25.0 }, new[] { 0.80, 35.0 }, new[] { 0.86, 50.0 }, new[] { 0.88, 55.0 }, new[] { 1.0, 55.0 },
+    };
 }
