@@ -83,12 +83,16 @@ public static partial class KtSection
     /// <summary>[x0, y0, x1, y1] of an entity in its own block, or null when it has no extent.</summary>
     static double[] LBox(Entity e)
     {
+        if (batchBox != null && batchBox.TryGetValue(e, out var kept)) return kept;
+        double[] box;
         try
         {
             var b = e.GetBoundingBox();
-            return b.Max.X < b.Min.X ? null : new[] { b.Min.X, b.Min.Y, b.Max.X, b.Max.Y };
+            box = b.Max.X < b.Min.X ? null : new[] { b.Min.X, b.Min.Y, b.Max.X, b.Max.Y };
         }
-        catch { return null; }
+        catch { box = null; }
+        if (batchBox != null) batchBox[e] = box;
+        return box;
     }
 
     /// <summary>A linear dimension from a to b, its line through loc, turned rot, its text at tpos when given.</summary>
@@ -141,4 +145,22 @@ public static partial class KtSection
         new[] { 0.0, 55.0 }, new[] { 0.10, 55.0 }, new[] { 0.12, 35.0 }, new[] { 0.18, 45.0 }, new[] { 0.40, 70.0 }, new[] { 0.58, 40.0 },
         new[] { 0.68, 25.0 }, new[] { 0.80, 35.0 }, new[] { 0.86, 50.0 }, new[] { 0.88, 55.0 }, new[] { 1.0, 55.0 },
     };
+
+    /// <summary>Keeps the boxes of block entities measured until the returned handle is disposed (a run of many details).</summary>
+    internal static IDisposable BoxBatch()
+    {
+        var keep = batchBox;
+        batchBox = new Dictionary<object, double[]>(ReferenceEqualityComparer.Instance);
+        return new BatchEnd(keep);
+    }
+
+    /// <summary>The clear box of the room around (x, y): to the nearest wall face left, right, below and above; null where a side has no wall.</summary>
+    public static double[] WcRoomBox(ACadSharp.CadDocument doc, double x, double y)
+    {
+        var c = new Ctx { Doc = doc };
+        Index(c);
+        var segs = c.WallSrc.Concat(c.WallVis).SelectMany(w => Segs(w.Item2)).ToList();
+        double? l = First(segs, x, y, -1, 0), r = First(segs, x, y, 1, 0), d = First(segs, x, y, 0, -1), u = First(segs, x, y, 0, 1);
+        return l == null || r == null || d == null || u == null ? null : new[] { x - l.Value, y - d.Value, x + r.Value, y + u.Value };
+    }
 }
