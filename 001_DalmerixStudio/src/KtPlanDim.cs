@@ -228,20 +228,19 @@ public static class KtPlanDim
         double From(int i)
         {
             double od = r.Ods.Count > i && r.Ods[i].HasValue ? r.Ods[i].Value : 0;
-            // A fixed extension length stops the line short of a far wall.
-            if (lr.P.Fxl > 0) od = Math.Min(od, Math.Max(0, lr.L - lr.P.Fxl));
+            // A fixed extension length (Fxl from the dimension line) stops the line short of a far wall.
+            if (lr.P.Fxl > 0) od = Math.Min(od, lr.P.Fxl - lr.L);
             return bas - s * od;
         }
         for (int i = 0; i + 1 < r.Vals.Count; i++)
         {
             double a = r.Vals[i], b = r.Vals[i + 1];
             if (b - a < 1e-6) continue;
-            var d = new DimensionLinear
-            {
-                FirstPoint = P(a, From(i)), SecondPoint = P(b, From(i + 1)), DefinitionPoint = P(b, line),
-                Rotation = ang + (dir == 0 ? 0 : Math.PI / 2), TextMiddlePoint = P((a + b) / 2, line),
-            };
-            if (Math.Abs(lf - 1) > 1e-9) d.Text = Math.Round((b - a) * lf).ToString("0", IC);
+            var line0 = P(a, line);
+            var d = KtDims.Linear(P(a, From(i)), P(b, From(i + 1)), line0.X, line0.Y, ang + (dir == 0 ? 0 : Math.PI / 2));
+            d.TextMiddlePoint = P((a + b) / 2, line);
+            // The written length is the drawn one times lf (DIMLFAC), as DimK does.
+            if (Math.Abs(lf - 1) > 1e-9) ScriptCmds.DimSetOverrides(d, new Dictionary<int, object> { [144] = lf });
             var tx = lr.Tx.Count > i ? lr.Tx[i] : null;
             if (tx != null) { d.TextMiddlePoint = P(tx[0], bas + s * tx[1]); d.IsTextUserDefinedLocation = true; }
             o.Add(d);
