@@ -6,7 +6,7 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
-using Block = ACadSharp.Tables.Block;
+using Block = ACadSharp.Blocks.Block;
 using Layer = ACadSharp.Tables.Layer;
 
 namespace Dalmerix.Studio;

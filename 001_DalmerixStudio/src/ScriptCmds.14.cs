@@ -18,7 +18,7 @@ public static partial class ScriptCmds
 
     /// <summary>The TRỢ LÝ button appears once Gallebex has planned the sentence behind an
     /// Assistant dead end; pressing it runs that plan (asking where needed).</summary>
-    public static Def GallebexDef(AssistantGallebex.Reply r)
+    internal static Def GallebexDef(AssistantGallebex.Reply r)
     {
         if (r == null || r.Error != null) return null;
         if (r.Mode == "rule") return new Def { Id = "TROLY", Label = "TRỢ LÝ", Run = ctx => GallebexRule(ctx, r) };
