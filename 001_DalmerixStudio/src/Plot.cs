@@ -158,8 +158,11 @@ public static class Plot
     {
         o ??= new PlotOpts();
         var model = pages.Any(p => p.Layout != null) ? ModelOf(cs) : cs;
-        foreach (var p in pages)
+        for (int i = 0; i < pages.Count; i++)
         {
+            var p = pages[i];
+            Progress.Report(i, pages.Count, p.Name);
+            Progress.Tick();                              // hủy giữa chừng: OperationCanceledException
             float w = (float)(p.PW * PtPerMm), h = (float)(p.PH * PtPerMm);
             var c = pdf.BeginPage(w, h);
             DrawPage(c, p.Layout != null ? model : cs, p, o, w, h, face.Map);
