@@ -1,4 +1,8 @@
 using System.Text;
+using ACadSharp;
+using ACadSharp.Entities;
+using ACadSharp.Tables;
+using CSMath;
 using Xunit;
 
 namespace Dalmerix.Studio.Tests;
@@ -62,5 +66,52 @@ public class KlTests
     {
         Assert.NotNull(AcisOutline.From(Encoding.ASCII.GetBytes("no acis here"), false).Error);
         Assert.NotNull(AcisOutline.From(Encoding.ASCII.GetBytes("ASM BinaryFile4xxxxxxxxxxxxxxxx\u00FF"), true).Error);
+    }
+
+    static LwPolyline Wall(CadDocument doc, double x0, double y0, double x1, double y1, string storey = "T1")
+    {
+        if (!doc.Layers.TryGetValue("KT-TUONG", out var layer)) doc.Layers.Add(layer = new Layer("KT-TUONG"));
+        var w = new LwPolyline { IsClosed = true, Layer = layer };
+        foreach (var (x, y) in new[] { (x0, y0), (x1, y0), (x1, y1), (x0, y1) }) w.Vertices.Add(new LwPolyline.Vertex(new XY(x, y)));
+        doc.Entities.Add(w);
+        Kx.Set(w, "KT_QTY", "W", "T200", storey, "GACH", 3300.0, 200.0);
+        return w;
+    }
+
+    [Fact]
+    public void A_plan_drawn_twice_is_taken_out_of_the_take_off_scope()
+    {
+        var doc = new CadDocument();
+        foreach (double dx in new[] { 0.0, 20000 }) { Wall(doc, dx, 0, dx + 5000, 200); Wall(doc, dx, 0, dx + 200, 4000); }
+        var lone = Wall(doc, 40000, 0, 45000, 200);
+        var kc = new KtKl.Ctx(doc);
+        Assert.Equal(3, KtKl.Plans(kc).Count);
+        kc.Dups = KtKl.DuplicatePlans(kc);
+        var dup = Assert.Single(kc.Dups);
+        Assert.Equal(new double[] { 20000, 0, 25000, 4000 }, dup.Box);
+        Assert.Contains("1 mặt bằng", KtKl.DupsNote(kc.Dups));
+        Assert.True(KtKl.PtInScope(kc, 2500, 100));
+        Assert.False(KtKl.PtInScope(kc, 22500, 100));
+        Assert.True(KtKl.InScope(kc, lone));
+        Assert.False(KtKl.InScope(new KtKl.Ctx(doc) { Box = new double[] { 0, 0, 30000, 5000 } }, lone));
+    }
+
+    [Fact]
+    public void Wall_data_needs_its_kind_a_height_and_a_core_thickness()
+    {
+        Assert.True(KtQty.ValidMeta(new List<object> { "W", "T200", "T1", "GACH", 3300.0, 200.0 }, "W"));
+        Assert.False(KtQty.ValidMeta(new List<object> { "W", "T200", "T1", "GACH", 3300.0, 0.0 }, "W"));
+        Assert.True(KtQty.ValidMeta(new List<object> { "D", "D1", "T1", "CUA", 2200.0, 0.0 }, "D"));
+        Assert.False(KtQty.ValidMeta(new List<object> { "D", "D1", "T1", "CUA", 2200.0, 0.0 }, "W"));
+    }
+
+    [Fact]
+    public void A_wall_piece_whose_source_is_gone_fails_with_a_note()
+    {
+        var doc = new CadDocument();
+        var w = Wall(doc, 0, 0, 5000, 200);
+        Assert.Same(w, KtQty.Source(new KtQty.Ctx(doc), w));
+        Kx.Set(w, "KT_HOSTW", (ulong)0xFFFF);
+        Assert.Throws<KtQty.Fail>(() => KtQty.Source(new KtQty.Ctx(doc), w));
     }
 }

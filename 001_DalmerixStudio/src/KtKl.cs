@@ -1,0 +1,128 @@
+using ACadSharp;
+using ACadSharp.Entities;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace Dalmerix.Studio;
+
+/// <summary>
+/// Bóc khối lượng kiến trúc của một bản vẽ: phạm vi (khung chọn, bỏ mặt bằng vẽ lặp), mặt bằng
+/// (cụm tường), khung bao và số xuất.
+/// </summary>
+public static class KtKl
+{
+    static readonly CultureInfo CI = CultureInfo.InvariantCulture;
+
+    /// <summary>Ngữ cảnh bóc: bản vẽ, đồ thị KT, ngữ cảnh khối lượng; Box = phạm vi chọn
+    /// [x0, y0, x1, y1] (null = cả bản vẽ); Dups = mặt bằng vẽ lặp, không bóc lần hai.</summary>
+    public sealed class Ctx
+    {
+        public readonly CadDocument Doc;
+        public readonly KtModel M;
+        public readonly KtQty.Ctx Q;
+        public double[] Box;
+        public List<Plan> Dups;
+        public Ctx(CadDocument doc) { Doc = doc; Q = new KtQty.Ctx(doc); M = Q.M; }
+    }
+
+    /// <summary>Một mặt bằng: cụm tường KT chạm nhau, khung bao và tầng (tầng ghi nhiều nhất trên tường).</summary>
+    public sealed class Plan
+    {
+        public double[] Box;
+        public string Storey;
+        public List<Entity> Walls = new();
+    }
+
+    public static string Num(double v, int n) => Math.Round(v, n, MidpointRounding.AwayFromZero).ToString("F" + n, CI);
+
+    public static double[] EntBox(Entity e) => KtModel.Box(e);
+
+    /// <summary>Khung bao của các loop x,y phẳng; null khi không có đỉnh.</summary>
+    public static double[] LoopsBox(IEnumerable<double[]> loops)
+    {
+        double x0 = double.MaxValue, y0 = double.MaxValue, x1 = double.MinValue, y1 = double.MinValue;
+        foreach (var l in loops)
+            for (int i = 0; i + 1 < l.Length; i += 2)
+            { x0 = Math.Min(x0, l[i]); x1 = Math.Max(x1, l[i]); y0 = Math.Min(y0, l[i + 1]); y1 = Math.Max(y1, l[i + 1]); }
+        return x0 > x1 ? null : new[] { x0, y0, x1, y1 };
+    }
+
+    public static bool BoxHit(double[] a, double[] b) =>
+        a != null && b != null && a[0] <= b[2] && b[0] <= a[2] && a[1] <= b[3] && b[1] <= a[3];
+
+    static bool In(double[] b, double x, double y) => b[0] <= x && x <= b[2] && b[1] <= y && y <= b[3];
+
+    /// <summary>Điểm thuộc phạm vi: trong khung chọn (nếu có) và ngoài mọi mặt bằng vẽ lặp.</summary>
+    public static bool PtInScope(Ctx c, double x, double y) =>
+        (c.Box == null || In(c.Box, x, y)) && (c.Dups == null || !c.Dups.Any(p => In(p.Box, x, y)));
+
+    /// <summary>Thực thể thuộc phạm vi theo tâm khung bao của nó.</summary>
+    public static bool InScope(Ctx c, Entity e)
+    {
+        var b = EntBox(e);
+        return b != null && PtInScope(c, (b[0] + b[2]) / 2, (b[1] + b[3]) / 2);
+    }
+
+    /// <summary>Mặt bằng: tường KT (không kể hình chiếu) gom thành cụm khi khung bao chạm nhau.</summary>
+    public static List<Plan> Plans(Ctx c)
+    {
+        var walls = c.Doc.Entities.Where(e => KtModel.IsWall(e) && !Kx.Has(e, "VNM_VIEW"))
+            .Select(e => (E: e, B: EntBox(e))).Where(t => t.B != null).OrderBy(t => t.E.Handle).ToList();
+        var plans = new List<Plan>();
+        foreach (var w in walls)
+        {
+            var hit = plans.Where(p => p.Walls.Any(x => BoxHit(EntBox(x), w.B))).ToList();
+            var into = hit.FirstOrDefault() ?? new Plan();
+            if (hit.Count == 0) plans.Add(into);
+            foreach (var other in hit.Skip(1)) { into.Walls.AddRange(other.Walls); plans.Remove(other); }
+            into.Walls.Add(w.E);
+        }
+        foreach (var p in plans)
+        {
+            p.Box = p.Walls.Select(EntBox).Aggregate((a, b) => new[] { Math.Min(a[0], b[0]), Math.Min(a[1], b[1]), Math.Max(a[2], b[2]), Math.Max(a[3], b[3]) });
+            p.Storey = p.Walls.Select(w => KtQty.Meta(w)).Where(m => m.Count > 2 && m[2] is string s && s != "")
+                .GroupBy(m => (string)m[2]).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
+        }
+        return plans;
+    }
+
+    /// <summary>Mặt bằng vẽ lặp: cùng tầng, cùng số tường và mọi khung tường trùng (sai số 1 mm)
+    /// khi dời theo góc khung mặt bằng. Mặt bằng đầu tiên (theo handle) được giữ lại.</summary>
+    public static List<Plan> DuplicatePlans(Ctx c)
+    {
+        var plans = Plans(c); var dups = new List<Plan>();
+        for (int j = 0; j < plans.Count; j++)
+            for (int i = 0; i < j; i++)
+            {
+                Plan a = plans[i], b = plans[j];
+                if (dups.Contains(a) || a.Storey != b.Storey || a.Walls.Count != b.Walls.Count) continue;
+                double dx = b.Box[0] - a.Box[0], dy = b.Box[1] - a.Box[1];
+                var rest = b.Walls.Select(EntBox).ToList();
+                bool same = a.Walls.Select(EntBox).All(wa =>
+                {
+                    int k = rest.FindIndex(wb => Math.Abs(wb[0] - wa[0] - dx) < 1 && Math.Abs(wb[1] - wa[1] - dy) < 1 && Math.Abs(wb[2] - wa[2] - dx) < 1 && Math.Abs(wb[3] - wa[3] - dy) < 1);
+                    if (k >= 0) rest.RemoveAt(k);
+                    return k >= 0;
+                });
+                if (same) { dups.Add(b); break; }
+            }
+        return dups;
+    }
+
+    static string PlanText(Plan p) =>
+        (p.Storey == "" ? "" : "tầng " + p.Storey + " ") + "tại (" + Num(p.Box[0], 0) + ", " + Num(p.Box[1], 0) + ")";
+
+    public static string DupsNote(List<Plan> dups) =>
+        dups == null || dups.Count == 0 ? null
+        : "Bỏ qua " + dups.Count + " mặt bằng vẽ lặp (" + string.Join("; ", dups.Select(PlanText)) + ") — không bóc khối lượng hai lần.";
+
+    /// <summary>Nhắc khi khung chọn chạm một mặt bằng vẽ lặp: trong khung chọn nó vẫn được bóc.</summary>
+    public static string ScopeDupNote(Ctx c, double[] box)
+    {
+        var hit = DuplicatePlans(c).Where(p => BoxHit(p.Box, box)).ToList();
+        return hit.Count == 0 ? null
+            : "Phạm vi chọn chạm " + hit.Count + " mặt bằng vẽ lặp (" + string.Join("; ", hit.Select(PlanText)) + ") — kiểm tra không chọn trùng.";
+    }
+}
