@@ -1,5 +1,9 @@
 using System.Text;
 using ACadSharp;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
 using CSMath;
@@ -113,5 +117,21 @@ public class KlTests
         Assert.Same(w, KtQty.Source(new KtQty.Ctx(doc), w));
         Kx.Set(w, "KT_HOSTW", (ulong)0xFFFF);
         Assert.Throws<KtQty.Fail>(() => KtQty.Source(new KtQty.Ctx(doc), w));
+    }
+
+    [AvaloniaFact]
+    public void Tank_form_sizes_the_septic_tank_from_the_people_it_serves()
+    {
+        var owner = new Window(); owner.Show();
+        using var f = new TankForm(100, 0);
+        var shown = f.ShowDialog<object>(owner);
+        T Named<T>(string n) where T : Control => f.GetLogicalDescendants().OfType<T>().First(c => c.Name == n);
+        Named<TextBox>("People").Text = "20";
+        Named<Button>("ok").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(f.DialogResult);
+        // 20 people x 100 l x 2 days = 4 m3; 4e9 mm3 / (1200 x 1200) = 2778, rounded up to 2800 mm.
+        Assert.Equal(4, f.P.Volume, 9);
+        Assert.Equal(2800, f.P.L);
+        Assert.Equal(new double[] { 1400, 700, 700 }, f.P.Chambers());
     }
 }
