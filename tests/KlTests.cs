@@ -101,6 +101,32 @@ public class KlTests
     }
 
     [Fact]
+    public void Audit_lists_walls_doors_and_rooms_still_missing_quantity_data()
+    {
+        var doc = new CadDocument();
+        Wall(doc, 0, 0, 5000, 200);
+        var bare = Wall(doc, 0, 1000, 5000, 1200);
+        Kx.Remove(bare, "KT_QTY");
+        var door = new Insert(new BlockRecord("D")) { InsertPoint = new XYZ(1000, 100, 0) };
+        doc.Entities.Add(door);
+        Kx.Set(door, "KT_DOOR", "D1", 900.0, 2200.0, "GO", "CUA DI");
+        var room = new LwPolyline { IsClosed = true };
+        foreach (var (x, y) in new[] { (0.0, 0.0), (5000.0, 0.0), (5000.0, 4000.0) }) room.Vertices.Add(new LwPolyline.Vertex(new XY(x, y)));
+        doc.Entities.Add(room);
+        var label = new MText { InsertPoint = new XYZ(3000, 1000, 0) };
+        doc.Entities.Add(label);
+        Kx.Set(label, "KT_ROOM", room.Handle, "P1", "Ngủ", "T1", 0.0, (short)2);
+        var kc = new KtKl.Ctx(doc);
+        var issues = KtKl.Audit(kc);
+        Assert.Equal(new[] { "Tuong", "Cua", "Phong" }, issues.Select(i => i.Group));
+        Assert.Same(bare, Assert.Single(issues[0].Ents));
+        Assert.Same(door, Assert.Single(KtKl.DoorsMissing(kc)));
+        Assert.Equal("1 " + issues[2].Text + ": " + KtQty.H(room), KtKl.IssueLine(issues[2]));
+        Kx.Set(door, "KT_QTY", "D", "D1", "T1", "GO", 2200.0, 0.0);
+        Assert.Equal(2, KtKl.Audit(new KtKl.Ctx(doc)).Count);
+    }
+
+    [Fact]
     public void Wall_data_needs_its_kind_a_height_and_a_core_thickness()
     {
         Assert.True(KtQty.ValidMeta(new List<object> { "W", "T200", "T1", "GACH", 3300.0, 200.0 }, "W"));

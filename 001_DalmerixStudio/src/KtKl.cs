@@ -125,4 +125,57 @@ public static class KtKl
         return hit.Count == 0 ? null
             : "Phạm vi chọn chạm " + hit.Count + " mặt bằng vẽ lặp (" + string.Join("; ", hit.Select(PlanText)) + ") — kiểm tra không chọn trùng.";
     }
+
+    /// <summary>Phòng có nhãn: đường bao (KT_ROOM của nhãn trỏ tới), mã, tên, tầng.</summary>
+    public sealed class Room
+    {
+        public Entity Bound, Label;
+        public string Code, Name, Storey;
+    }
+
+    public static List<Room> Rooms(Ctx c)
+    {
+        var rooms = new List<Room>();
+        foreach (var lbl in c.Doc.Entities.Where(e => Kx.Has(e, "KT_ROOM")).OrderBy(e => e.Handle))
+        {
+            var b = c.M.ByHandle(Kx.Handle(lbl, "KT_ROOM"));
+            if (b == null || rooms.Any(r => r.Bound == b)) continue;
+            var s = Kx.Values(lbl, "KT_ROOM").OfType<string>().ToList();
+            rooms.Add(new Room { Bound = b, Label = lbl, Code = s.Count > 0 ? s[0] : "", Name = s.Count > 1 ? s[1] : "", Storey = s.Count > 2 ? s[2] : "" });
+        }
+        return rooms;
+    }
+
+    /// <summary>Cửa trong phạm vi chưa có chiều cao (KT_QTY loại D): tường chứa chúng không tính được khối xây.</summary>
+    public static List<Insert> DoorsMissing(Ctx c) => c.Doc.Entities.OfType<Insert>()
+        .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && !KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
+        .OrderBy(d => d.Handle).ToList();
+
+    /// <summary>Một mục còn thiếu dữ liệu: nhóm (Tuong / Cua / Phong), lời nhắn, các đối tượng.</summary>
+    public sealed class Issue
+    {
+        public string Group, Text;
+        public List<Entity> Ents = new();
+    }
+
+    /// <summary>Soát dữ liệu khối lượng trong phạm vi: tường chưa có chiều cao / dày hoặc mất nguồn,
+    /// cửa chưa có chiều cao, phòng chưa gán hoàn thiện.</summary>
+    public static List<Issue> Audit(Ctx c)
+    {
+        var walls = new Issue { Group = "Tuong", Text = "tường chưa có chiều cao / chiều dày lõi (GCAO)" };
+        var lost = new Issue { Group = "Tuong", Text = "tường mất nguồn ghép (chạy lại ghép tường)" };
+        foreach (var e in c.Doc.Entities.Where(e => KtModel.IsWall(e) && !Kx.Has(e, "VNM_VIEW") && InScope(c, e)).OrderBy(e => e.Handle))
+        {
+            Entity src;
+            try { src = KtQty.Source(c.Q, e); } catch (KtQty.Fail) { lost.Ents.Add(e); continue; }
+            if (!KtQty.ValidMeta(KtQty.Meta(src), "W")) walls.Ents.Add(e);
+        }
+        var doors = new Issue { Group = "Cua", Text = "cửa chưa có chiều cao (GCAO → Cửa)", Ents = DoorsMissing(c).Cast<Entity>().ToList() };
+        var rooms = new Issue { Group = "Phong", Text = "phòng chưa gán trát / sơn (TSON)",
+            Ents = Rooms(c).Where(r => InScope(c, r.Bound) && !Kx.Has(r.Bound, "KT_ROOMFIN")).Select(r => r.Bound).ToList() };
+        return new[] { walls, lost, doors, rooms }.Where(i => i.Ents.Count > 0).ToList();
+    }
+
+    public static string IssueLine(Issue i) =>
+        i.Ents.Count + " " + i.Text + ": " + string.Join(", ", i.Ents.Take(10).Select(KtQty.H)) + (i.Ents.Count > 10 ? ", …" : "");
 }
