@@ -127,6 +127,40 @@ public class KlTests
     }
 
     [Fact]
+    public void Wall_take_off_deducts_the_openings_and_the_column_inside_it()
+    {
+        var doc = new CadDocument();
+        var wall = Wall(doc, 0, 0, 5000, 200);   // 3300 high in Wall(); set 3000 here
+        Kx.Set(wall, "KT_QTY", "W", "T200", "T1", "GACH", 3000.0, 200.0);
+        Insert Opening(string code, double w, double h, double sill, bool nominal)
+        {
+            var d = new Insert(new BlockRecord(code)) { InsertPoint = new XYZ(2000, 100, 0) };
+            doc.Entities.Add(d);
+            Kx.Set(d, "KT_DOOR", code, nominal ? 1.0 : w, h, "GO", "CUA");
+            if (nominal) Kx.Set(d, "KT_NOMINAL", w);
+            Kx.Set(d, "KT_QTY", "D", code, "T1", "GO", h, sill);
+            Kx.Set(d, "KT_HOST", wall.Handle);
+            return d;
+        }
+        Opening("D1", 900, 2200, 0, false);
+        Opening("S1", 1200, 1400, 2000, true);   // only 1000 of its 1400 lies below the wall top
+        doc.Layers.Add(new Layer("KT-COT"));
+        var col = new LwPolyline { IsClosed = true, Layer = doc.Layers["KT-COT"] };
+        foreach (var (x, y) in new[] { (-100.0, 0.0), (200.0, 0.0), (200.0, 200.0), (-100.0, 200.0) }) col.Vertices.Add(new LwPolyline.Vertex(new XY(x, y)));
+        doc.Entities.Add(col);
+        var q = new KtQty.Ctx(doc);
+        var scope = KtQty.Scope(q, new List<Entity> { wall });
+        Assert.Equal(3, scope.Count);
+        var rows = KtQty.Report(q, scope);
+        // 5 x 0.2 x 3 = 3 m3; openings 0.9 x 2.2 + 1.2 x 1.0 = 3.18 m2, x 0.2 = 0.636 m3;
+        // column 0.2 x 0.2 inside the wall x 3 = 0.12 m3; 3 - 0.636 - 0.12 = 2.244 m3.
+        Assert.Equal(new[] { "1", "3", "1", "0.2", "3.18", "0.636", "0.12", "2.244", "tru cua=2; tru cot=0.12" }, rows[0][5..]);
+        Assert.Equal("1 tường, tổng KHỐI LƯỢNG 2.244 m3; 2 cửa", KtQty.Vi(KtQty.Summary(rows)));
+        doc.Entities.Remove(col);
+        Assert.Equal("2.364", KtQty.Report(q, KtQty.ResolveScope(q, scope))[0][12]);
+    }
+
+    [Fact]
     public void Wall_data_needs_its_kind_a_height_and_a_core_thickness()
     {
         Assert.True(KtQty.ValidMeta(new List<object> { "W", "T200", "T1", "GACH", 3300.0, 200.0 }, "W"));

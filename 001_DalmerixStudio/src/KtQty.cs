@@ -1,10 +1,13 @@
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
+using Clipper2Lib;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace Dalmerix.Studio;
 
@@ -103,5 +106,162 @@ public static class KtQty
         var v = new List<object> { "v1" };
         foreach (var f in faces) v.AddRange(new object[] { f.Kind, f.Material, f.Ax, f.Ay, f.Bx, f.By, f.Height, f.Base, f.Thick });
         Kx.Set(e, "KT_QPLASTER", v.ToArray());
+    }
+
+    // ---- bảng khối lượng tường / cửa (KLT) -------------------------------------------------
+
+    /// <summary>Cột của bảng KLT (chữ không dấu; <see cref="Vi"/> đổi sang tiếng Việt).</summary>
+    public static readonly string[] Headers =
+        ["HANDLE", "LOAI", "MA", "TANG", "VAT LIEU", "SO LUONG", "CAO (m)", "DT MAT BANG (m2)", "DAY (m)",
+         "DT TRU CUA (m2)", "TT TRU CUA (m3)", "TT TRU COT (m3)", "KHOI LUONG (m3)", "GHI CHU"];
+
+    static readonly (string A, string V)[] ViWords =
+    [
+        ("KHOI LUONG", "KHỐI LƯỢNG"), ("DT MAT BANG", "DT MẶT BẰNG"), ("DT TRU CUA", "DT TRỪ CỬA"), ("TT TRU CUA", "TT TRỪ CỬA"),
+        ("TT TRU COT", "TT TRỪ CỘT"), ("VAT LIEU", "VẬT LIỆU"), ("SO LUONG", "SỐ LƯỢNG"), ("GHI CHU", "GHI CHÚ"), ("LOAI", "LOẠI"),
+        ("TANG", "TẦNG"), ("DAY", "DÀY"), ("tru cua", "trừ cửa"), ("tru cot", "trừ cột"), ("tuong", "tường"),
+        ("cua", "cửa"), ("tong", "tổng"),
+    ];
+
+    /// <summary>Chữ không dấu của bảng → tiếng Việt (thay cả cụm, cụm dài trước).</summary>
+    public static string Vi(string s)
+    {
+        if (string.IsNullOrEmpty(s)) return s;
+        foreach (var (a, v) in ViWords) s = s.Replace(a, v, StringComparison.Ordinal);
+        return s;
+    }
+
+    static string F(double v) => Math.Round(v, 3, MidpointRounding.AwayFromZero).ToString("0.###", CI);
+
+    /// <summary>Các loop x,y của một tường (LWPOLYLINE kín hoặc REGION), loop lớn nhất đầu tiên.</summary>
+    static List<double[]> Outline(Entity e)
+    {
+        var loops = new List<double[]>();
+        if (e is LwPolyline pl && pl.Vertices.Count >= 3)
+            loops.Add(pl.Vertices.SelectMany(v => new[] { v.Location.X, v.Location.Y }).ToArray());
+        else if (e is ModelerGeometry mg && mg.AcisData != null)
+        {
+            var o = AcisOutline.From(mg.AcisData, mg.IsBinaryAcisData);
+            if (o.Error != null) throw new Fail("Tường " + H(e) + ": không đọc được đường bao (" + o.Error + ").");
+            loops.AddRange(o.Loops);
+        }
+        if (loops.Count == 0) throw new Fail("Tường " + H(e) + " không có đường bao kín.");
+        return loops.OrderByDescending(l => Math.Abs(Clipper.Area(Path(l)))).ToList();
+    }
+
+    static PathD Path(double[] l)
+    {
+        var p = new PathD();
+        for (int i = 0; i + 1 < l.Length; i += 2) p.Add(new PointD(l[i], l[i + 1]));
+        return p;
+    }
+
+    static double Num(object v) => Convert.ToDouble(v, CI);
+
+    /// <summary>Dòng khối lượng của một nguồn tường: thể tích = diện tích mặt bằng × cao, trừ ô cửa
+    /// (rộng × phần cao nằm trong tường × dày) và cột nằm trong tường (phần giao mặt bằng × cao).</summary>
+    public static List<string[]> WallRows(Ctx c, Entity src)
+    {
+        var m = Meta(src);
+        if (!ValidMeta(m, "W")) throw new Fail("Tường " + H(src) + " chưa có chiều cao / chiều dày (GCAO).");
+        double h = Num(m[4]), t = Num(m[5]);
+        var loops = Outline(src);
+        var wall = new PathsD(loops.Select(Path));
+        double area = Math.Abs(Clipper.Area(wall[0])) - loops.Skip(1).Sum(l => Math.Abs(Clipper.Area(Path(l))));
+        double doorA = 0, doorV = 0; int doors = 0;
+        foreach (var d in c.Doc.Entities.OfType<Insert>().Where(d => Kx.Handle(d, "KT_HOST") == src.Handle))
+        {
+            var dm = DoorMeta(d);
+            if (!ValidMeta(dm, "D")) continue;
+            // Chỉ phần ô cửa nằm trong chiều cao tường được trừ.
+            double ol = Math.Max(0, Math.Min(h, Num(dm[5]) + Num(dm[4])) - Math.Max(0, Num(dm[5])));
+            double a = QuantityWidth(d) * ol / 1e6;
+            doorA += a; doorV += a * t / 1000; doors++;
+        }
+        double colV = 0;
+        foreach (var col in c.Doc.Entities.Where(KtModel.IsColumn))
+        {
+            var cp = col is Circle ci
+                ? Enumerable.Range(0, 64).SelectMany(k => new[] { ci.Center.X + ci.Radius * Math.Cos(k * Math.PI / 32), ci.Center.Y + ci.Radius * Math.Sin(k * Math.PI / 32) }).ToArray()
+                : ((LwPolyline)col).Vertices.SelectMany(v => new[] { v.Location.X, v.Location.Y }).ToArray();
+            colV += Clipper.Intersect(wall, new PathsD { Path(cp) }, FillRule.EvenOdd).Sum(p => Math.Abs(Clipper.Area(p))) / 1e6 * h / 1000;
+        }
+        double vol = area / 1e6 * h / 1000 - doorV - colV;
+        string note = (doors > 0 ? "tru cua=" + doors : "") + (colV > 0 ? (doors > 0 ? "; " : "") + "tru cot=" + F(colV) : "");
+        return [[H(src), "W", (string)m[1], (string)m[2], (string)m[3], "1", F(h / 1000), F(area / 1e6), F(t / 1000),
+                 F(doorA), F(doorV), F(colV), F(vol), note]];
+    }
+
+    static string[] DoorRow(Insert d)
+    {
+        var dm = DoorMeta(d);
+        if (!ValidMeta(dm, "D")) throw new Fail("Cửa " + H(d) + " chưa có chiều cao (GCAO → Cửa).");
+        double w = QuantityWidth(d), h = Num(dm[4]);
+        return [H(d), "D", (string)dm[1], (string)dm[2], (string)dm[3], "1", F(h / 1000), "", "", F(w * h / 1e6), "", "", "",
+                "rong " + F(w / 1000) + " m, de " + F(Num(dm[5]) / 1000) + " m"];
+    }
+
+    /// <summary>Phạm vi bảng: handle các nguồn tường đã chọn (kèm mọi cửa gắn vào chúng) và các cửa đã chọn.</summary>
+    public static List<string> Scope(Ctx c, List<Entity> sel)
+    {
+        var hs = new List<string>();
+        void Add(Entity e) { if (!hs.Contains(H(e))) hs.Add(H(e)); }
+        foreach (var e in sel)
+        {
+            if (WallP(e))
+            {
+                var src = Source(c, e); Add(src);
+                foreach (var d in c.Doc.Entities.OfType<Insert>().Where(d => DoorP(d) && Kx.Handle(d, "KT_HOST") == src.Handle).OrderBy(d => d.Handle)) Add(d);
+            }
+            else if (DoorP(e)) Add(e);
+        }
+        return hs;
+    }
+
+    /// <summary>Phạm vi đã lưu đối chiếu lại với bản vẽ: bỏ handle đã xóa, thêm cửa mới gắn vào tường.</summary>
+    public static List<string> ResolveScope(Ctx c, List<string> scope)
+    {
+        var es = scope.Select(h => ulong.TryParse(h, NumberStyles.HexNumber, CI, out var v) ? c.M.ByHandle(v) : null).Where(e => e != null).ToList();
+        if (es.Count == 0) throw new Fail("Các cấu kiện của bảng không còn trong bản vẽ.");
+        return Scope(c, es);
+    }
+
+    /// <summary>Dòng bảng KLT theo phạm vi: tường rồi cửa, theo thứ tự phạm vi.</summary>
+    public static List<string[]> Report(Ctx c, List<string> scope)
+    {
+        var rows = new List<string[]>();
+        foreach (var h in scope)
+        {
+            var e = ulong.TryParse(h, NumberStyles.HexNumber, CI, out var v) ? c.M.ByHandle(v) : null;
+            if (e == null) throw new Fail("Không còn cấu kiện " + h + " trong bản vẽ — cập nhật bảng (CNKL).");
+            if (e is Insert d && DoorP(d)) rows.Add(DoorRow(d));
+            else rows.AddRange(WallRows(c, e));
+        }
+        return rows.OrderBy(r => r[1] == "W" ? 0 : 1).ToList();
+    }
+
+    /// <summary>Tóm tắt bảng (không dấu): số tường, tổng khối lượng, số cửa.</summary>
+    public static string Summary(List<string[]> rows)
+    {
+        var w = rows.Where(r => r[1] == "W").ToList();
+        double v = w.Sum(r => double.Parse(r[12], CI));
+        return w.Count + " tuong, tong KHOI LUONG " + F(v) + " m3; " + rows.Count(r => r[1] == "D") + " cua";
+    }
+
+    /// <summary>Phạm vi và chiều cao chữ lưu trên bảng KLT ("v1", cao chữ, các handle); null khi không phải bảng KLT.</summary>
+    public static List<string> TableScope(Entity table, out double height)
+    {
+        var v = Kx.Values(table, "KT_QTABLE");
+        height = v.Count > 1 && v[1] is double d ? d : 0;
+        return v.Count > 0 && v[0] as string == "v1" ? v.Skip(2).OfType<string>().ToList() : null;
+    }
+
+    /// <summary>CSV ";" UTF-8 cho Excel: dòng tiêu đề rồi các dòng bảng.</summary>
+    public static void WriteCsv(string path, List<string[]> rows)
+    {
+        var sb = new StringBuilder();
+        foreach (var r in new[] { Headers }.Concat(rows))
+            sb.Append(string.Join(";", r.Select(x => (x ?? "").IndexOfAny([';', '"', '\n', '\r']) >= 0 ? "\"" + x.Replace("\"", "\"\"") + "\"" : x ?? ""))).Append("\r\n");
+        File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
     }
 }
