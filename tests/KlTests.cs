@@ -161,6 +161,19 @@ public class KlTests
     }
 
     [Fact]
+    public void An_l_shaped_wall_splits_into_its_two_faces_at_the_wall_ends()
+    {
+        var l = new double[] { 0, 0, 5000, 0, 5000, 3000, 4800, 3000, 4800, 200, 0, 200 };
+        var g = KtQty.FaceGroups(KtQty.LoopsOf(KtQty.RegionOf(new List<double[]> { l })), 200);
+        Assert.Equal(2, g.Count);
+        Assert.All(g, f => Assert.Equal(2, f.Count));
+        var outer = g.Single(f => f.Any(s => s[1] == 0 && s[3] == 0));
+        Assert.Equal(20, KtQty.Nearest(2500, 20, outer), 9);
+        Assert.Equal(180, KtQty.Nearest(2500, 20, g.Single(f => f != outer)), 9);
+        Assert.Throws<KtQty.Fail>(() => KtQty.FaceGroups(new List<double[]> { l }, 10));
+    }
+
+    [Fact]
     public void Wall_data_needs_its_kind_a_height_and_a_core_thickness()
     {
         Assert.True(KtQty.ValidMeta(new List<object> { "W", "T200", "T1", "GACH", 3300.0, 200.0 }, "W"));

@@ -99,6 +99,46 @@ public static class KtQty
         return best;
     }
 
+    /// <summary>Mặt bằng phẳng của các loop tường (hợp theo chẵn lẻ, lỗ giữ nguyên).</summary>
+    public static PathsD RegionOf(List<double[]> loops)
+    {
+        var r = Clipper.Union(new PathsD(loops.Select(Path)), FillRule.EvenOdd);
+        if (r.Count == 0 || r.All(p => Math.Abs(Clipper.Area(p)) < 1)) throw new Fail("Đường bao tường không kín hoặc không có diện tích.");
+        return r;
+    }
+
+    /// <summary>Các loop x,y của một mặt bằng, loop lớn nhất đầu tiên.</summary>
+    public static List<double[]> LoopsOf(PathsD region) =>
+        region.OrderByDescending(p => Math.Abs(Clipper.Area(p))).Select(p => p.SelectMany(q => new[] { q.x, q.y }).ToArray()).ToList();
+
+    /// <summary>Hai mặt của tường, mỗi mặt là các đoạn [ax, ay, bx, by]: đường bao ngoài bị hai cạnh đầu
+    /// tường (dài không quá chiều dày) cắt thành hai chuỗi; tường khép vòng không có đầu thì hai mặt là
+    /// loop ngoài và loop trong.</summary>
+    public static List<List<double[]>> FaceGroups(List<double[]> loops, double thick)
+    {
+        List<double[]> Segs(double[] l) => Enumerable.Range(0, l.Length / 2)
+            .Select(i => new[] { l[2 * i], l[2 * i + 1], l[(2 * i + 2) % l.Length], l[(2 * i + 3) % l.Length] }).ToList();
+        var segs = Segs(loops[0]);
+        bool Cap(double[] s) => Math.Sqrt((s[2] - s[0]) * (s[2] - s[0]) + (s[3] - s[1]) * (s[3] - s[1])) <= thick + 1;
+        int first = segs.FindIndex(Cap);
+        if (first < 0)
+        {
+            if (loops.Count == 2) return [segs, Segs(loops[1])];
+            throw new Fail("Không tách được hai mặt tường: tường không có đầu tường nào.");
+        }
+        var groups = new List<List<double[]>>();
+        List<double[]> cur = null;
+        for (int k = 1; k <= segs.Count; k++)
+        {
+            var s = segs[(first + k) % segs.Count];
+            if (Cap(s)) { cur = null; continue; }
+            if (cur == null) groups.Add(cur = new List<double[]>());
+            cur.Add(s);
+        }
+        if (groups.Count != 2) throw new Fail("Không tách được hai mặt tường (" + groups.Count + " chuỗi cạnh giữa các đầu tường).");
+        return groups;
+    }
+
     /// <summary>Ghi cấu hình trát lên nguồn tường; null bỏ cấu hình.</summary>
     public static void PutFaces(Entity e, List<Face> faces)
     {
