@@ -70,10 +70,11 @@ public static class KtKl
     {
         var walls = c.Doc.Entities.Where(e => KtModel.IsWall(e) && !Kx.Has(e, "VNM_VIEW"))
             .Select(e => (E: e, B: EntBox(e))).Where(t => t.B != null).OrderBy(t => t.E.Handle).ToList();
+        var box = walls.ToDictionary(t => t.E, t => t.B);
         var plans = new List<Plan>();
         foreach (var w in walls)
         {
-            var hit = plans.Where(p => p.Walls.Any(x => BoxHit(EntBox(x), w.B))).ToList();
+            var hit = plans.Where(p => p.Walls.Any(x => BoxHit(box[x], w.B))).ToList();
             var into = hit.FirstOrDefault() ?? new Plan();
             if (hit.Count == 0) plans.Add(into);
             foreach (var other in hit.Skip(1)) { into.Walls.AddRange(other.Walls); plans.Remove(other); }
@@ -81,7 +82,7 @@ public static class KtKl
         }
         foreach (var p in plans)
         {
-            p.Box = p.Walls.Select(EntBox).Aggregate((a, b) => new[] { Math.Min(a[0], b[0]), Math.Min(a[1], b[1]), Math.Max(a[2], b[2]), Math.Max(a[3], b[3]) });
+            p.Box = p.Walls.Select(w => box[w]).Aggregate((a, b) => new[] { Math.Min(a[0], b[0]), Math.Min(a[1], b[1]), Math.Max(a[2], b[2]), Math.Max(a[3], b[3]) });
             p.Storey = p.Walls.Select(w => KtQty.Meta(w)).Where(m => m.Count > 2 && m[2] is string s && s != "")
                 .GroupBy(m => (string)m[2]).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault() ?? "";
         }
