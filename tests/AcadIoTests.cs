@@ -23,7 +23,11 @@ public class AcadIoTests
     static CadDocument Sample()
     {
         var doc = new CadDocument();
-        var walls = new Layer("WALLS") { Color = new Color((short)3) };
+        var dashed = new LineType("DASHED") { Description = "__ __" };
+        dashed.AddSegment(new LineType.Segment { Length = 12.7 });
+        dashed.AddSegment(new LineType.Segment { Length = -6.35 });
+        doc.LineTypes.Add(dashed);
+        var walls = new Layer("WALLS") { Color = new Color((short)3), LineType = dashed };
         doc.Layers.Add(walls);
         doc.Header.InsUnits = ACadSharp.Types.Units.UnitsType.Meters;
         var door = new BlockRecord("DOOR");
@@ -171,6 +175,28 @@ public class AcadIoTests
     }
 
     [Fact]
+    public void Reading_in_parallel_gives_the_same_drawing_and_messages_as_reading_in_turn()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "acadio_" + Guid.NewGuid().ToString("N") + ".dxf");
+        var text = new StringBuilder(File.ReadAllText(Path.Combine(Here(), "Data", "usual.dxf")));
+        // Records of a kind no reader knows give one message each, between the known ones.
+        for (int i = 0; i < 50; i++) text.Replace("  0\r\nENDSEC\r\n  0\r\nSECTION\r\n  2\r\nOBJECTS", $"  0\r\nODD{i}\r\n  8\r\n0\r\n  0\r\nENDSEC\r\n  0\r\nSECTION\r\n  2\r\nOBJECTS");
+        File.WriteAllText(path, text.ToString());
+        try
+        {
+            string Read(bool parallel)
+            {
+                DalmerixReadOptions.ParallelObjects = parallel;
+                var notes = new StringBuilder();
+                var doc = DxfReader.Read(path, (s, e) => notes.AppendLine(e.Message));
+                return Dump(doc) + notes;
+            }
+            Assert.Equal(Read(false), Read(true));
+        }
+        finally { DalmerixReadOptions.ParallelObjects = true; File.Delete(path); }
+    }
+
+    [Fact]
     public void A_dxf_written_by_hand_with_the_usual_groups_is_read()
     {
         var notes = new List<string>();
@@ -222,7 +248,9 @@ public class AcadIoTests
     static string Dump(CadDocument doc)
     {
         var sb = new StringBuilder();
-        foreach (var l in doc.Layers.OrderBy(l => l.Name)) sb.Append("layer ").Append(l.Name).Append(' ').Append(l.Color).AppendLine();
+        foreach (var l in doc.Layers.OrderBy(l => l.Name)) sb.Append("layer ").Append(l.Name).Append(' ').Append(l.Color).Append(' ').AppendLine(l.LineType?.Name);
+        foreach (var t in doc.LineTypes.OrderBy(t => t.Name))
+            sb.Append("linetype ").Append(t.Name).Append(' ').Append(t.Description).Append(':').AppendLine(string.Join(",", t.Segments.Select(g => Text(g.Length))));
         foreach (var b in doc.BlockRecords.OrderBy(b => b.Name))
         {
             sb.Append("block ").AppendLine(b.Name);
