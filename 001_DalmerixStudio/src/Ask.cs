@@ -105,7 +105,7 @@ public sealed class ScriptCtx
     /// <summary>A message on the command line.</summary>
     public void Note(string m) => C.ScriptNote(m);
     /// <summary>Entities near <paramref name="e"/>, within <paramref name="pad"/>.</summary>
-    public List<ACadSharp.Entities.Entity> Near(ACadSharp.Entities.Entity e, double pad) => C.Near(e, pad);
+    public List<ACadSharp.Entities.Entity> Near(ACadSharp.Entities.Entity e, double pad = 0) => C.Near(e, pad);
     /// <summary>Show a report window.</summary>
     public void Report(string title, string text) => C.ScriptReport(title, text);
     /// <summary>The last value stored under <paramref name="key"/>, or <paramref name="def"/>. Per script: two scripts' same-named values do not meet.</summary>

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using Clipper2Lib;
 using System.Text.Json;
 using TorvoLia;
-using static TorvoLia.Json;
 using CadColor = global::ACadSharp.Color;
 using SkiaSharp;
 

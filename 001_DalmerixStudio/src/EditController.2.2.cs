@@ -97,6 +97,13 @@ public sealed partial class EditController
 	internal List<Entity> ScriptBox(double x0, double y0, double x1, double y1, bool crossing)
 		=> Index.Box(Math.Min(x0, x1), Math.Min(y0, y1), Math.Max(x0, x1), Math.Max(y0, y1), crossing).OfType<Entity>().ToList();
 
+	/// <summary>Entities whose boxes meet the box of <paramref name="e"/> grown by <paramref name="pad"/>, <paramref name="e"/> included.</summary>
+	internal List<Entity> Near(Entity e, double pad)
+	{
+		var b = Ed.Cs.BoxOf(e);
+		return b == null ? new List<Entity>() : ScriptBox(b[0] - pad, b[1] - pad, b[2] + pad, b[3] + pad, true);
+	}
+
 	internal void ScriptZoom(double x0, double y0, double x1, double y1)
 	{
 		if (View == null) return;

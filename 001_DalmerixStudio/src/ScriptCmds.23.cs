@@ -2,7 +2,6 @@ using ACadSharp;
 using ACadSharp.Entities;
 using CSMath;
 using TorvoLia;
-using static TorvoLia.MepCmds;
 
 namespace Dalmerix.Studio;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using TorvoLia;
 using static TorvoLia.DuToanCmds;
-using static TorvoLia.MuongCmds;
 
 namespace Dalmerix.Studio;
 

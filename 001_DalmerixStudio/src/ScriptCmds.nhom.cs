@@ -11,7 +11,6 @@ using ACadSharp.Blocks;
 using ACadSharp.Entities;
 using Dalmerix.Studio;
 using TorvoLia;
-using static TorvoLia.St;
 
 namespace Dalmerix.Studio;
 
@@ -22,6 +21,9 @@ public static partial class ScriptCmds
     /// sequence. Each yield hands a prompt to the caller, and c.R is read only after the caller
     /// resumes.
     /// </summary>
+    /// <summary>Pick filter: null when the entity belongs to a group instance, else why not.</summary>
+    static string NhomName(Entity e) => KtModelGroup.Of(e.Document, e) != null ? null : "không thuộc bản nhóm";
+
     static IEnumerable<Ask> NhomModelLayout(ScriptCtx c, bool dt)
     {
         string cmd = dt ? "NHOMCT" : "NHOMMH", KIND = dt ? "nhóm chi tiết" : "nhóm mô hình";
