@@ -1,0 +1,28 @@
+using TorvoLia;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+public class CmdInfraTests
+{
+    [Fact]
+    public void Shop_sheets_are_numbered_from_the_start_and_the_index_frame_lists_them()
+    {
+        // Two 250×150 boxes don't share an A3 sheet, so the set has two sheets.
+        var boxes = new List<SheetBox> { new() { X1 = 250, Y1 = 150, Title = "DẦM D1" }, new() { X1 = 250, Y1 = 150, Title = "DẦM D2" } };
+        var paper = SheetShop.PaperOf("A3");
+        var sheets = SheetPacker.Pack(boxes, paper, new List<string>());
+        var prj = Project.Blank();
+        var infos = SheetShop.Infos(sheets, paper, prj, "SD-KC-", 7);
+        Assert.Equal(new[] { "SD-KC-07", "SD-KC-08" }, infos.Select(i => i.No));
+        // The layouts are named after the sheets, so the sheets carry the same numbers.
+        Assert.Equal(new[] { "SD-KC-07", "SD-KC-08" }, sheets.Select(s => s.No));
+        var index = SheetShop.IndexInfo(paper, prj, "SD-KC-06", "BỘ A");
+        var texts = SheetShop.Frame(paper, index, prj, infos, "BỘ A").Es.Select(e => e.S).ToList();
+        Assert.Contains("SD-KC-06", texts);
+        Assert.Contains("SD-KC-07", texts);
+        Assert.Contains("SD-KC-08", texts);
+        // A sheet's own frame holds no index table.
+        Assert.DoesNotContain("SD-KC-08", SheetShop.Frame(paper, infos[0], prj, null, "BỘ A").Es.Select(e => e.S));
+    }
+}
