@@ -25,4 +25,21 @@ public class CmdInfraTests
         // A sheet's own frame holds no index table.
         Assert.DoesNotContain("SD-KC-08", SheetShop.Frame(paper, infos[0], prj, null, "BỘ A").Es.Select(e => e.S));
     }
+
+    [Fact]
+    public void Preview_dims_edit_the_lot_fields_only_with_options_and_never_the_tum_height()
+    {
+        var o = PgOpt.Typical(2, true);
+        o.Front = 0; o.Rear = 2000;
+        var p = new PgPlan { W = 5000, D = 20000 };
+        for (int i = 0; i < o.Levels.Count; i++) p.Floors.Add(new PgFloor { Level = i });
+        var dims = PlanPvDims.For(p, o);
+        Assert.Equal(new[] { "w", "d", "rear" }, dims.Select(d => d.Key));
+        var rear = dims[2];
+        Assert.Equal(2000, rear.Mm);
+        Assert.Equal(20000, Math.Max(rear.A, rear.B));
+        // Without options the preview only shows the dimensions.
+        Assert.All(PlanPvDims.For(p, null), d => Assert.Null(d.Key));
+        Assert.Equal(new[] { "h1", "hn", null }, Enumerable.Range(0, 3).Select(i => PlanPvDims.HeightKey(p, i, o)));
+    }
 }
