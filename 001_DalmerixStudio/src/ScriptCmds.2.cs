@@ -513,4 +513,28 @@ public static partial class ScriptCmds
         {
             Reg(id, label, aliases, run);
         }
+
+        /// <summary>Mã lệnh script của tên hoặc gõ tắt <paramref name="t"/>; null khi không có.</summary>
+        public static string? Alias(string t) => alias.TryGetValue((t ?? "").Trim(), out var id) ? id : null;
+
+        /// <summary>Đăng ký lệnh của plugin: tên trùng lệnh có sẵn (của chương trình) bị từ chối, trả về lý do;
+        /// gõ tắt đã có chủ bị bỏ và ghi vào <paramref name="skipped"/>. Thành công: null.</summary>
+        internal static string? Register(string name, string label, string? aliases, Func<ScriptCtx, IEnumerable<Ask>> run, List<string>? skipped = null)
+        {
+            string id = (name ?? "").Trim().ToUpperInvariant();
+            if (id.Length == 0) return "lệnh plugin không có tên";
+            // A plugin may replace its own command, never one of the program's.
+            if (!pluginIds.Contains(id) && (Alias(id) != null || EditController.Alias(id) != null))
+                return "lệnh " + id + " trùng lệnh có sẵn";
+            var keep = new List<string>();
+            foreach (var a in (aliases ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(a => a.ToUpperInvariant()))
+            {
+                bool own = Alias(a) is string to && pluginIds.Contains(to);
+                if (!own && (Alias(a) != null || EditController.Alias(a) != null)) skipped?.Add(a);
+                else keep.Add(a);
+            }
+            Reg(id, label, string.Join(" ", keep), run);
+            pluginIds.Add(id);
+            return null;
+        }
     }
