@@ -516,6 +516,8 @@ public static partial class ScriptCmds
 
         /// <summary>Mã lệnh script của tên hoặc gõ tắt <paramref name="t"/>; null khi không có.</summary>
         public static string? Alias(string t) => alias.TryGetValue((t ?? "").Trim(), out var id) ? id : null;
+        /// <summary>Mọi cặp tên / gõ tắt → mã lệnh script.</summary>
+        public static IEnumerable<KeyValuePair<string, string>> AliasPairs => alias;
 
         /// <summary>Đăng ký lệnh của plugin: tên trùng lệnh có sẵn (của chương trình) bị từ chối, trả về lý do;
         /// gõ tắt đã có chủ bị bỏ và ghi vào <paramref name="skipped"/>. Thành công: null.</summary>
