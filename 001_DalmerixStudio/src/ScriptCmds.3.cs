@@ -326,7 +326,7 @@ public static partial class ScriptCmds
     {
         Reg("CIRCLE", "TRÒN", "CIRCLE C", CircleCmd);
         Reg("ARC", "CUNG", "ARC A", ArcCmd);
-        Reg("RECT", "CHỮ NHẬT", "RECTANG REC RECTANGLE", RectCmd);
+        Reg("RECT", "CHỮ NHẬT", "RECTANG REC RECTANGLE", Rectang);
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ public static partial class ScriptCmds
         Reg("BREAKATPOINT", "CẮT TẠI ĐIỂM", "BRP CATDIEM", BreakAtPoint);
         Reg("JOIN", "NỐI", "J NOI", Join);
         Reg("CHAMFER", "VÁT GÓC", "CHA VATGOC", Chamfer);
-        Reg("LENGTHEN", "ĐỔI CHIỀU DÀI", "LEN DOIDAI", Lengthen);
+        Reg("LENGTHEN", "ĐỔI CHIỀU DÀI", "LEN DOIDAI", CmdLengthen);
         Reg("ALIGN", "CĂN CHỈNH", "AL CANCHINH", Align);
         Reg("PEDIT", "SỬA ĐA TUYẾN", "PE SUADATUYEN", PEdit);
         Reg("SELECTSIMILAR", "CHỌN TƯƠNG TỰ", "SELSIM CHONTUONGTU", SelectSimilar);
@@ -41,8 +41,8 @@ public static partial class ScriptCmds
             (ScriptCtx c) => PasteImpl(c, true));
 
         Reg("BLOCK", "TẠO BLOCK", "B TAOBLOCK BMAKE", BlockCmd);
-        Reg("INSERT", "CHÈN BLOCK", "I CHENBLOCK DDINSERT", InsertCmd);
-        Reg("-INSERT", "CHÈN BLOCK (DÒNG LỆNH)", "-INSERT -I", InsertCli);
+        Reg("INSERT", "CHÈN BLOCK", "I CHENBLOCK DDINSERT", c => InsertCore(c, true));
+        Reg("-INSERT", "CHÈN BLOCK (DÒNG LỆNH)", "-INSERT -I", c => InsertCore(c, false));
     }
 
     // ============ Hiệu chỉnh hình học (BREAK / BREAKATPOINT / JOIN) ============

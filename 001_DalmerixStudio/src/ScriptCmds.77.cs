@@ -84,7 +84,7 @@ namespace Dalmerix.Studio
 
         private static void RegSpell()
         {
-            Reg("-SPELL", "KIỂM CHÍNH TẢ (DÒNG LỆNH)", "-SPELL CHINHTA", SpellCmd);
+            Reg("-SPELL", "KIỂM CHÍNH TẢ (DÒNG LỆNH)", "-SPELL CHINHTA", Spell);
             Reg("DIMINSPECT", "KÍCH THƯỚC KIỂM TRA", "DIMINSPECT", DimInspectCmd);
         }
 

@@ -345,7 +345,7 @@ public static partial class ScriptCmds
 
     private static void RegTeam2()
     {
-        Reg("NHOMLV", "NHÓM LÀM VIỆC", "NHOMLV WORKSETS WORKSET", WorksetCmd);
+        Reg("NHOMLV", "NHÓM LÀM VIỆC", "NHOMLV WORKSETS WORKSET", Workset);
         Reg("TTXINMUON", "XIN MƯỢN ĐỐI TƯỢNG", "TTXINMUON EDITREQUEST", TeamRequestCmd);
         Reg("TTYEUCAU", "YÊU CẦU MƯỢN GỬI TỚI TÔI", "TTYEUCAU EDITREQUESTS", TeamRequestsCmd);
         Reg("TTKHOIPHUC", "BẢN TRUNG TÂM CŨ / KHÔI PHỤC", "TTKHOIPHUC RESTOREBACKUP", TeamRestoreCmd);

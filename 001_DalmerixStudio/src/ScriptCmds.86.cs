@@ -205,14 +205,14 @@ public static partial class ScriptCmds
         Reg("LAYDEL", "XÓA LỚP", "LAYDEL -LAYDEL", LayDelCmd);
         Reg("COPYTOLAYER", "CHÉP SANG LỚP", "COPYTOLAYER", CopyToLayerCmd);
         Reg("SETBYLAYER", "VỀ THEO LỚP", "SETBYLAYER", SetByLayerCmd);
-        Reg("CHPROP", "ĐỔI THUỘC TÍNH", "CHPROP CHANGE -CH", ChPropCmd);
+        Reg("CHPROP", "ĐỔI THUỘC TÍNH", "CHPROP CHANGE -CH", ChProp);
         Reg("BOUNDARY", "TẠO BIÊN", "BO BOUNDARY -BOUNDARY BPOLY", BoundaryCmd);
         Reg("TXT2MTXT", "GỘP CHỮ THÀNH MTEXT", "TXT2MTXT T2M", Txt2MtxtCmd);
         Reg("JUSTIFYTEXT", "ĐỔI CĂN LỀ CHỮ", "JUSTIFYTEXT", JustifyTextCmd);
         Reg("PASTEBLOCK", "DÁN THÀNH BLOCK", "PASTEBLOCK", PasteBlockCmd);
         Reg("DIMTEDIT", "DỜI CHỮ KÍCH THƯỚC", "DIMTEDIT DIMTED", DimTEditCmd);
         Reg("DIMEDIT", "SỬA KÍCH THƯỚC", "DIMEDIT DED", DimEditCmd);
-        Reg("QDIM", "KÍCH THƯỚC NHANH", "QDIM", QDimCmd);
+        Reg("QDIM", "KÍCH THƯỚC NHANH", "QDIM", QDim);
         Reg("DIMSPACE", "GIÃN CÁCH KÍCH THƯỚC", "DIMSPACE", DimSpaceCmd);
         Reg("DIMCENTER", "DẤU TÂM", "DCE DIMCENTER CENTERMARK", DimCenterCmd);
         Reg("VPLAYER", "LỚP THEO KHUNG NHÌN", "VPLAYER", VpLayerCmd);

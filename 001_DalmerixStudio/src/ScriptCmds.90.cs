@@ -282,7 +282,7 @@ public static partial class ScriptCmds
 
     static void RegUtil4()
     {
-        Reg("LAYER", "LỚP", "LA LAYER -LAYER DDLMODES LAYERPALETTE", LayerCmd);
+        Reg("LAYER", "LỚP", "LA LAYER -LAYER DDLMODES LAYERPALETTE", CmdLayer);
         Reg("LAYLCK", "KHÓA LỚP", "LAYLCK", c => LayLock(c, true));
         Reg("LAYULK", "MỞ KHÓA LỚP", "LAYULK", c => LayLock(c, false));
         Reg("LAYERSTATE", "TRẠNG THÁI LỚP", "LAS LAYERSTATE -LAYERSTATE", LayerStateCmd);
