@@ -420,4 +420,15 @@ public static partial class ScriptCmds
             _ => "tầng ngay dưới",
         };
     }
+
+    static void RegDatum()
+    {
+        Reg("QLTRUC", "LƯỚI TRỤC CHUNG", "QLTRUC", DatumGridCmd);
+        Reg("TRUCBONG", "ẨN / HIỆN BÓNG TRỤC", "TRUCBONG", DatumBubbleCmd);
+        Reg("CAODO", "CAO ĐỘ TẦNG", "CAODO", DatumLevelCmd);
+        Reg("MBTANG", "MẶT BẰNG TẦNG", "MBTANG", DatumPlans);
+        Reg("XEMMB", "XEM MẶT BẰNG TẦNG", "XEMMB", DatumOpenPlan);
+        Reg("MBNEN", "TẦNG NỀN CỦA MẶT BẰNG", "MBNEN", DatumUnderlay);
+        Reg("KHOANGNHIN", "KHOẢNG NHÌN", "KHOANGNHIN", DatumViewRange);
+    }
 }

@@ -265,4 +265,39 @@ public static partial class ScriptCmds
     {
         Reg("XUAT3D", "XUẤT 3D CÓ VẬT LIỆU", "XUAT3D EXPORT3D XUATOBJ XUATDAE", Xuat3dCmd);
     }
+
+    static void RegIfcLink()
+    {
+        Reg("LKIFC", "LIÊN KẾT MÔ HÌNH IFC", "LKIFC IFCLINK", IfcLinkCmd);
+        RegClash(); RegRevit2(); RegDiscipline();
+    }
+
+    // ================== LKIFC: gắn / gỡ / bật / tắt mô hình IFC liên kết ==================
+    static IEnumerable<Ask> IfcLinkCmd(ScriptCtx c)
+    {
+        var links = KtIfcLink.Load(c.Doc);
+        yield return c.Key("liên kết mô hình IFC (" + links.Count + ") [Them/Go/Bat/Tat/Danhsach]", "THEM GO BAT TAT DANHSACH", "DANHSACH");
+        if (c.R.None) yield break;
+        string k = c.R.Key ?? "DANHSACH";
+        if (k == "THEM")
+        {
+            yield return c.Text("tệp IFC hoặc tệp lưới", null, true);
+            if (c.R.None || string.IsNullOrWhiteSpace(c.R.Text)) yield break;
+            string f = c.R.Text.Trim().Trim('"');
+            if (!File.Exists(f)) { c.Note("Không có tệp " + f); yield break; }
+            yield return c.Point("điểm đặt gốc mô hình (Enter = 0,0)");
+            links.Add(new IfcLink { Path = XrefCache.StorePath(c.Doc, f), Dx = c.R.None ? 0 : c.R.X, Dy = c.R.None ? 0 : c.R.Y });
+        }
+        else if (k != "DANHSACH")
+        {
+            if (links.Count == 0) { c.Note("Chưa có liên kết IFC."); yield break; }
+            yield return c.Number("thứ tự liên kết (1–" + links.Count + ")", 1);
+            int i = c.R.None ? 0 : (int)Math.Round(c.R.Num) - 1;
+            if (i < 0 || i >= links.Count) { c.Note("Không có liên kết thứ " + (i + 1) + "."); yield break; }
+            if (k == "GO") { KtIfcLink.Forget(KtIfcLink.FullPath(c.Doc, links[i])); links.RemoveAt(i); }
+            else links[i].On = k == "BAT";
+        }
+        if (k != "DANHSACH") KtIfcLink.Save(c.Ed, links);
+        c.Note(links.Count == 0 ? "Chưa có liên kết IFC." : string.Join("; ", links.Select((l, i) => (i + 1) + ". " + l.Path + (l.On ? "" : " (tắt)") + " dời " + F(l.Dx) + ", " + F(l.Dy))));
+    }
 }

@@ -534,4 +534,10 @@ public static partial class ScriptCmds
         double sweep = r > 0 ? inc : Math.PI * 2 - inc;
         return ArcSEA(s, e, sweep);
     }
+
+    private static void RegAcad()
+    {
+        RegAcad2(); RegAcad3(); RegAcad4(); RegAcad5(); RegAcad7(); RegAcad8(); RegAcad9();
+        RegArrayEdit(); RegConstraint(); RegDimAssoc(); RegMarkup(); RegMline(); RegSpell(); RegCmdStats();
+    }
 }

@@ -463,4 +463,12 @@ public static partial class ScriptCmds
             RadiusRatio = 1 / Math.Sqrt(3), StartParameter = 0, EndParameter = 2 * Math.PI, Normal = XYZ.AxisZ
         };
     }
+
+    static void RegInquiry()
+    {
+        Reg("DIST", "KHOẢNG CÁCH", "KCACH", Dist);
+        Reg("ID", "TỌA ĐỘ ĐIỂM", "TOADO", IdPoint);
+        Reg("AREA", "DIỆN TÍCH", "TTDT", Area);
+        Reg("LIST", "LIỆT KÊ ĐỐI TƯỢNG", null, List);
+    }
 }

@@ -249,7 +249,7 @@ public static partial class ScriptCmds {
     Reg("-SUACK", "SỬA THÔNG SỐ CẤU KIỆN", "-SUACK", KcScriptEdit);
     Reg("-XOACK", "XÓA CẤU KIỆN", "-XOACK", KcScriptDelete);
     Reg("-TSC", "THÔNG SỐ CHUNG", "-TSC", KcScriptSettings);
-    Reg("KCTB", "KẾT CẤU THANG BỘ", "KCTB", KcStairFromArch);
+    Reg("KCTB", "KẾT CẤU THANG BỘ", "KCTB", StairFromArch);
   }
 
   /// <summary>ADD: a typed kind keyword (Enter = the default) picks the

@@ -383,7 +383,7 @@ namespace Dalmerix.Studio
         // Slab plan steel (MBTS) and the IFC exports: IFCKC through the dialog, -IFCKC from the command line.
         static void RegKcSlabRun()
         {
-            Reg("MBTS", "THÉP SÀN THEO MẶT BẰNG", "MBTS", KcSlabRunCmd);
+            Reg("MBTS", "THÉP SÀN THEO MẶT BẰNG", "MBTS", SlabPlanRebar);
             Reg("IFCKC", "XUẤT IFC KẾT CẤU + CỐT THÉP", "IFCKC", c => KcIfcCmd(c, false));
             Reg("-IFCKC", "XUẤT IFC KẾT CẤU (DÒNG LỆNH)", "-IFCKC", c => KcIfcCmd(c, true));
         }

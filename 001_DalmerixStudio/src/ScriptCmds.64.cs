@@ -151,6 +151,7 @@ public static partial class ScriptCmds
     // Quantity commands.
     static void RegKtQty()
     {
+        RegQs();
         Reg("GCAO", "GÁN THÔNG TIN KHỐI LƯỢNG", "GCAO", KtQtyAssign);
         Reg("GCAOT", "GÁN KHỐI LƯỢNG THEO BẢNG TƯỜNG", "GCAOT", KtQtyAssignWall);
         Reg("KLT", "BẢNG KHỐI LƯỢNG TƯỜNG / CỬA", "KLT", KtQtyTable);

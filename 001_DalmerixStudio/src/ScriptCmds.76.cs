@@ -463,4 +463,11 @@ public static partial class ScriptCmds
             " (kết quả đa diện)" +
             (why.Count > 0 ? "; lỗi: " + string.Join("; ", why.Distinct()) : ""));
     }
+
+    static void RegSolid3()
+    {
+        Reg("SWEEP", "QUÉT KHỐI 3D", "SWEEP", SweepCmd);
+        Reg("LOFT", "KHỐI QUA TIẾT DIỆN", "LOFT", LoftCmd);
+        Reg("PRESSPULL", "ĐẨY KÉO VÙNG KÍN", "PRESSPULL", PressPullCmd);
+    }
 }

@@ -353,4 +353,12 @@ public static partial class ScriptCmds
         Reg("TKKC", "THIẾT KẾ KẾT CẤU THEO PTKC", "THIETKEKC KCDESIGN", KcDesignCmd);
         Reg("TKMONG", "THIẾT KẾ MÓNG THEO PHẢN LỰC", "TKMONG THIETKEMONG FOOTDESIGN", KcFootCmd);
     }
+
+    static void RegKc()
+    {
+        RegKcBody(); RegKcLine(); RegKcPlan(); RegKcScript(); RegKcNhaPho(); RegKcShop(); RegKcSlabRun();
+        RegKcTongHop(); RegKcView3d(); RegKcDuToan();
+        Reg("KCDINHMUC", "BẢNG MÃ ĐỊNH MỨC", "KCDINHMUC MADM", KcCodes);
+        Reg("KCDUTOAN", "DỰ TOÁN KHỐI LƯỢNG THEO TẦNG", "KCDUTOAN", KcEstimate);
+    }
 }

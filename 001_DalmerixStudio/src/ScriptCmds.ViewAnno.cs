@@ -293,7 +293,7 @@ public static partial class ScriptCmds
         Reg("GHICHUKN", "GHI CHÚ MÃ (KEYNOTE)", "GHICHUKN KEYNOTE KN", KeynoteCmd);
         Reg("BANGKN", "BẢNG GHI CHÚ MÃ", "BANGKN KEYNOTELEGEND", KeynoteTableCmd);
         Reg("THE", "NHÃN THEO THAM SỐ", "THE TAG TG", TagCmd);
-        Reg("CAODIEM", "CAO ĐỘ ĐIỂM", "CAODIEM SPOTELEVATION", SpotCmd);
+        Reg("CAODIEM", "CAO ĐỘ ĐIỂM", "CAODIEM SPOTELEVATION", AnnoSpotZ);
     }
 
     private static double AnnoH(CadDocument doc)

@@ -413,4 +413,11 @@ public static partial class ScriptCmds
         c.Note("Tổng lỗi tìm thấy " + found.Count + ", đã sửa " + (fix ? found.Count : 0)
              + (found.Count > 0 && !fix ? " — chạy lại AUDIT, chọn C để sửa" : ""));
     }
+
+    static void RegPersp3D()
+    {
+        Reg("PCMB", "PHỐI CẢNH MẶT BẰNG", "PCMB", PerspPlanCmd);
+        Reg("PCMC", "PHỐI CẢNH MẶT CẮT", "PCMC", PerspSectionCmd);
+        Reg("PCMD", "PHỐI CẢNH MẶT ĐỨNG", "PCMD", PerspElevCmd);
+    }
 }
