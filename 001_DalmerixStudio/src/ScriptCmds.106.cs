@@ -372,6 +372,12 @@ public static partial class ScriptCmds
     }
 
     // === THAM CHIẾU NGOÀI: XATTACH (gắn chuẩn) / XREF (đầy đủ) / IMAGEATTACH (chèn ảnh) ===
+    /// <summary>Các block tham chiếu ngoài (XREF) của bản vẽ.</summary>
+    public static List<ACadSharp.Tables.BlockRecord> Xrefs(CadDocument doc) => doc.BlockRecords.Where(XrefCache.IsXref).ToList();
+
+    /// <summary>Mọi bản chèn của block <paramref name="b"/>, trong mọi không gian và block.</summary>
+    public static List<Insert> InsertsOf(CadDocument doc, ACadSharp.Tables.BlockRecord b) => InsertsNamed(doc, b.Name);
+
     private static void RegXref()
     {
         Reg("XATTACH", "GẮN THAM CHIẾU NGOÀI", "XA XATTACH", XAttachCmd);
