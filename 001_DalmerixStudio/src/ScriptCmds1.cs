@@ -235,8 +235,8 @@ public static partial class ScriptCmds
         return sets.FirstOrDefault(q => string.Equals(q.Name, s, StringComparison.CurrentCultureIgnoreCase));
     }
 
-    static IEnumerable<Ask> ModelGroupCmd(ScriptCtx c) => GroupCmd(c, false);
-    static IEnumerable<Ask> DetailGroupCmd(ScriptCtx c) => GroupCmd(c, true);
+    static IEnumerable<Ask> ModelGroupCmd(ScriptCtx c) => NhomModelLayout(c, false);
+    static IEnumerable<Ask> DetailGroupCmd(ScriptCtx c) => NhomModelLayout(c, true);
 
     // CHÉP / GIÁM SÁT — chép lưới trục / cao độ tầng từ mô hình Lorlefen liên kết rồi giám sát thay đổi.
     static IEnumerable<Ask> MonitorCmd(ScriptCtx c)
