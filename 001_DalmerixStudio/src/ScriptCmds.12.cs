@@ -210,6 +210,31 @@ public static partial class ScriptCmds
         c.Note(ApplyScales(c.Ed, es, add, del));
     }
 
+    /// <summary>-OBJECTSCALE: thêm / bỏ tỉ lệ chú thích theo tên hoặc giá trị (vd "1:50, 1:100") trên dòng lệnh; ? liệt kê
+    /// số đối tượng mang từng tỉ lệ.</summary>
+    private static IEnumerable<Ask> ObjectScaleLineCmd(ScriptCtx c)
+    {
+        yield return c.Select("chọn đối tượng chú thích (annotative)");
+        if (c.R.None || c.R.Sel == null) yield break;
+        var es = AnnoSel(c.R.Sel);
+        if (es.Count == 0) { c.Note("Không có đối tượng chú thích (annotative) nào trong tập chọn"); yield break; }
+        while (true)
+        {
+            yield return c.Key("tỉ lệ chú thích [Add thêm / Delete bỏ / ? liệt kê]", "A D ?", "A");
+            if (c.R.None) yield break;
+            if (c.R.Is("?")) { c.Note(string.Join(", ", ScaleCounts(c.Doc, es).Select(kv => kv.Key.Name + ": " + kv.Value + " / " + es.Count))); continue; }
+            bool add = !c.R.Is("D");
+            yield return c.Text("tên tỉ lệ, cách nhau dấu phẩy (vd 1:50, 1:100)", null, true);
+            if (c.R.None || string.IsNullOrWhiteSpace(c.R.Text)) yield break;
+            var names = c.R.Text.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+            var found = names.Select(n => FindScale(c.Doc, n)).Where(x => x != null).Select(x => x!).ToList();
+            var miss = names.Where(n => FindScale(c.Doc, n) == null).ToList();
+            if (found.Count > 0) c.Note(ApplyScales(c.Ed, es, add ? found : new(), add ? new() : found) + (miss.Count > 0 ? " — không có tỉ lệ " + string.Join(", ", miss) : ""));
+            else c.Note("Không có tỉ lệ " + string.Join(", ", miss) + " trong danh sách tỉ lệ của bản vẽ");
+            yield break;
+        }
+    }
+
     /// <summary>AIOBJECTSCALEADD/AIOBJECTSCALEREMOVE: thêm / bỏ TỈ LỆ HIỆN
     /// HÀNH (CANNOSCALE) cho các đối tượng chú thích đã chọn.</summary>
     private static IEnumerable<Ask> AnnoCannoCmd(ScriptCtx c, bool add)
