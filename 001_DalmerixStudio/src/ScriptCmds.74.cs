@@ -305,6 +305,19 @@ public static partial class ScriptCmds
         c.Later(() => ctl.StartLike(src, code));
     }
 
+    /// <summary>SELECTSIMILAR: chọn mọi đối tượng trong không gian đang sửa cùng loại và cùng lớp với một đối tượng mẫu
+    /// (block: cùng tên block).</summary>
+    static System.Collections.Generic.IEnumerable<Ask> SelectSimilar(ScriptCtx c)
+    {
+        yield return c.Select("chọn đối tượng mẫu");
+        if (c.R.None || c.R.Sel == null || c.R.Sel.Count == 0) yield break;
+        static string Key(Entity e) => PropModel.TypeName(e) + "|" + (e.Layer != null ? e.Layer.Name : "0") + "|" + (e is Insert i && i.Block != null ? i.Block.Name : "");
+        var keys = c.R.Sel.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var es = c.Ed.Space.Entities.Where(e => keys.Contains(Key(e))).ToList();
+        c.SetSelection(es);
+        c.Note("Đã chọn " + es.Count + " đối tượng tương tự");
+    }
+
     static System.Collections.Generic.IEnumerable<Ask> CountSelCmd(ScriptCtx c)
     {
         yield return c.Select("chọn đối tượng cần đếm");
