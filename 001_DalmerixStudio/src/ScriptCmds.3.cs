@@ -324,7 +324,7 @@ public static partial class ScriptCmds
 
     private static void RegAcad2()
     {
-        Reg("CIRCLE", "TRÒN", "CIRCLE C", CircleCmd);
+        Reg("CIRCLE", "TRÒN", "CIRCLE C", Lisp.LispCommands.Circle);
         Reg("ARC", "CUNG", "ARC A", ArcCmd);
         Reg("RECT", "CHỮ NHẬT", "RECTANG REC RECTANGLE", Rectang);
     }

@@ -359,7 +359,7 @@ public static class LispCommands
 
     static void Add(ScriptCtx c, Entity e, string what) { c.Ed.ApplyCurrent(e); c.Ed.AddEntities(new() { e }, what); }
 
-    static IEnumerable<Ask> Circle(ScriptCtx c)
+    internal static IEnumerable<Ask> Circle(ScriptCtx c)
     {
         yield return c.Point("tâm [3P / 2P]", null, "3P 2P");
         if (c.R.None) yield break;
