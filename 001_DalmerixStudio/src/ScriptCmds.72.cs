@@ -66,6 +66,34 @@ public static partial class ScriptCmds
     private static bool Near(double x0, double y0, double x1, double y1, double tol = JoinTol)
         => Math.Abs(x1 - x0) <= tol && Math.Abs(y1 - y0) <= tol;
 
+    /// <summary>ALIGN: điểm nguồn 1 về điểm đích 1; có cặp điểm thứ hai thì xoay theo hướng hai cặp, và co giãn theo
+    /// tỉ số hai khoảng khi chọn Yes. Enter ở cặp thứ hai chỉ dời.</summary>
+    private static IEnumerable<Ask> Align(ScriptCtx c)
+    {
+        yield return c.Select(L("chọn đối tượng cần căn chỉnh rồi Enter", "Select objects"));
+        if (c.R.None || c.R.Sel == null || c.R.Sel.Count == 0) yield break;
+        var es = c.R.Sel.ToList();
+        yield return c.Point(L("điểm nguồn thứ nhất", "Specify first source point"));
+        if (c.R.None) yield break;
+        var s1 = c.R.P;
+        yield return c.Point(L("điểm đích thứ nhất", "Specify first destination point"), s1);
+        if (c.R.None) yield break;
+        var d1 = c.R.P;
+        yield return c.Point(L("điểm nguồn thứ hai (Enter = chỉ dời)", "Specify second source point"));
+        if (c.R.None) { c.Note(c.Xform(es, Xf2.Move(d1.X - s1.X, d1.Y - s1.Y), "ALIGN")); yield break; }
+        var s2 = c.R.P;
+        yield return c.Point(L("điểm đích thứ hai", "Specify second destination point"), d1);
+        if (c.R.None) yield break;
+        var d2 = c.R.P;
+        double ls = Math.Sqrt((s2.X - s1.X) * (s2.X - s1.X) + (s2.Y - s1.Y) * (s2.Y - s1.Y)), ld = Math.Sqrt((d2.X - d1.X) * (d2.X - d1.X) + (d2.Y - d1.Y) * (d2.Y - d1.Y));
+        if (ls < 1e-9) { c.Note(L("Hai điểm nguồn trùng nhau", "Source points coincide")); yield break; }
+        yield return c.Key(L("co giãn đối tượng theo điểm căn chỉnh? [Yes/No]", "Scale objects based on alignment points? [Yes/No]"), "Y N", "N");
+        double k = c.R.Is("Y") && ld > 1e-9 ? ld / ls : 1;
+        double a = Math.Atan2(d2.Y - d1.Y, d2.X - d1.X) - Math.Atan2(s2.Y - s1.Y, s2.X - s1.X);
+        var t = new Xf2 { Cos = Math.Cos(a), Sin = Math.Sin(a), Ang = a, K = k, Bx = s1.X, By = s1.Y, Dx = d1.X - s1.X, Dy = d1.Y - s1.Y };
+        c.Note(c.Xform(es, t, "ALIGN"));
+    }
+
     private static IEnumerable<Ask> Break(ScriptCtx c)
     {
         yield return c.Pick(L("chọn đối tượng (điểm bấm = điểm cắt thứ nhất)", "Select object"),
