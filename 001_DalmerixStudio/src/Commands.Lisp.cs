@@ -316,7 +316,7 @@ public static partial class ScriptCmds
         if (c.R.None || c.R.Num < 0) yield break;
         double o = c.R.Num;
         c.SetMem("o", o);
-        yield return c.Text("số hiệu đai", NextMark(c.Doc), allowEmpty: true);
+        yield return c.Text("số hiệu đai", NextMark(c.Doc));
         if (c.R.None) yield break;
         bar.Mark = string.IsNullOrWhiteSpace(c.R.Text) ? NextMark(c.Doc) : c.R.Text.Trim();
         // The default length is twice the stirrup height plus 400 mm. For example, a 500 mm height
@@ -376,7 +376,7 @@ public static partial class ScriptCmds
         if (c.R.None) yield break;
         XY el = c.R.P;
         var bar = new Bar { Kind = "B" };
-        yield return c.Text("số hiệu thanh", NextMark(c.Doc), allowEmpty: true);
+        yield return c.Text("số hiệu thanh", NextMark(c.Doc));
         if (c.R.None) yield break;
         bar.Mark = string.IsNullOrWhiteSpace(c.R.Text) ? NextMark(c.Doc) : c.R.Text.Trim();
         // The first entity in the document with the same mark supplies the defaults, so a repeated

@@ -193,7 +193,7 @@ public static partial class ScriptCmds {
     /// <summary>Offset hai bên: chọn 1 đường → offset sang CẢ HAI phía một khoảng cho trước.</summary>
     static IEnumerable<Ask> Offset2Cmd(ScriptCtx c) {
         // Zero, or cancelling, ends the command before anything is picked.
-        yield return c.Number("khoảng offset", c.Mem("d", 100), allowNeg: false); if (c.R.None || c.R.Num <= 0) yield break;
+        yield return c.Number("khoảng offset", c.Mem("d", 100)); if (c.R.None || c.R.Num <= 0) yield break;
         double d = c.R.Num; c.SetMem("d", d);
         int done = 0;
         while (true) {

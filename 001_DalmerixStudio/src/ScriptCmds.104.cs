@@ -20,7 +20,7 @@ public static partial class ScriptCmds
             _ => (210.0, 297.0)
         };
         // kích thước khung tính theo bản vẽ in ở 1:1
-        yield return c.Number("tỉ lệ bản vẽ 1:", c.Mem("k", Sc(c)), allowZero: false);
+        yield return c.Number("tỉ lệ bản vẽ 1:", c.Mem("k", Sc(c)));
         if (c.R.None || c.R.Num <= 0) yield break;
         double k = c.R.Num;
         c.SetMem("k", k);
@@ -186,7 +186,7 @@ public static partial class ScriptCmds
         if (c.R.None) yield break;
         if (c.R.Is("K"))
         {
-            yield return c.Number("cỡ ký hiệu hàn", sz, allowZero: false);
+            yield return c.Number("cỡ ký hiệu hàn", sz);
             if (c.R.None || c.R.Num <= 0) yield break;
             sz = c.R.Num;
             c.SetMem("s", sz);

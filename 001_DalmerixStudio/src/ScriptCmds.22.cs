@@ -106,7 +106,7 @@ public static partial class ScriptCmds
             string nm = "Tầng " + n;
             if (!sts.Any(t => string.Equals(t.Name, nm, StringComparison.OrdinalIgnoreCase))) def = nm;
         }
-        yield return c.Text("tên tầng mới (Enter = " + def + ")", def, allowEmpty: true);
+        yield return c.Text("tên tầng mới (Enter = " + def + ")", def);
         string name = DAns(c, def!);
         string? err = KtDatum.AddLevel(c.Ed, prj, name, z, out var storey);
         if (err != null) { c.Note("CAODO: " + err); yield break; }

@@ -52,7 +52,7 @@ public static partial class ScriptCmds
             if (c.R.None) yield break;
             var circ = c.R.Is("C");
             c.SetMem("c", circ ? 1 : 0);
-            var rAsk = c.Number("bán kính đường tròn", ctr: ce, allowPick: true);
+            var rAsk = c.Number("bán kính đường tròn", from: ce, dist: true);
             rAsk.Rubber = (x, y) =>
             {
                 var r = D(ce.X, ce.Y, x, y);
@@ -189,7 +189,7 @@ public static partial class ScriptCmds
 
         if (Lang.En)
         {
-            yield return c.Number("Enter the number of segments or [Block]", allowPick: false, key: "BLOCK");
+            yield return c.Number("Enter the number of segments or [Block]", keys: "BLOCK");
         }
         else
         {
@@ -229,7 +229,7 @@ public static partial class ScriptCmds
 
         if (Lang.En)
         {
-            yield return c.Number("Specify length of segment or [Block]", allowPick: false, key: "BLOCK");
+            yield return c.Number("Specify length of segment or [Block]", keys: "BLOCK");
         }
         else
         {
@@ -318,7 +318,7 @@ public static partial class ScriptCmds
             if (c.R.None) yield break;
             if (c.R.Is("HEIGHT"))
             {
-                var ha = c.Number("Specify height", ctr: p1, allowPick: true);
+                var ha = c.Number("Specify height", from: p1, dist: true);
                 ha.Default = F(h);
                 yield return ha;
                 if (!c.R.None && c.R.Num > 0)
@@ -329,7 +329,7 @@ public static partial class ScriptCmds
             }
             else if (c.R.Is("WIDTH"))
             {
-                yield return c.Number("Specify width", ctr: p1, allowPick: true);
+                yield return c.Number("Specify width", from: p1, dist: true);
                 if (c.R.None) continue;
                 var ww = Math.Abs(c.R.Num);
                 if (ww < 1e-12) continue;

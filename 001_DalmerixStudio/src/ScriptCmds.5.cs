@@ -249,7 +249,7 @@ public static partial class ScriptCmds
             }
             if (c.R.Is("RADIUS"))
             {
-                yield return c.Number(L("bán kính bo", "Specify fillet radius"), r, allowZero: true);
+                yield return c.Number(L("bán kính bo", "Specify fillet radius"), r);
                 // A negative radius entry is stored as its absolute value; zero is allowed.
                 if (!c.R.None) c.SetMem("r", Math.Abs(c.R.Num));
                 continue;
@@ -267,7 +267,7 @@ public static partial class ScriptCmds
                 yield return c.Pick(L("chọn đa tuyến hoặc [Radius bán kính]", "Select 2D polyline or [Radius]:"),
                     e => e is LwPolyline ? null : L("Chọn đa tuyến", "Object selected is not a 2D polyline."), "RADIUS");
                 if (c.R.None) continue;
-                if (c.R.Is("RADIUS")) { yield return c.Number(L("bán kính bo", "Specify fillet radius"), c.Mem("r", 0), allowZero: true);
+                if (c.R.Is("RADIUS")) { yield return c.Number(L("bán kính bo", "Specify fillet radius"), c.Mem("r", 0));
                     if (!c.R.None) c.SetMem("r", Math.Abs(c.R.Num)); continue; }
                 int pm = c.Ed.OpenActs;
                 // The cast holds because the pick's filter rejects anything that is not an
@@ -294,7 +294,7 @@ public static partial class ScriptCmds
                 // Only a Radius reply repeats the second pick; any other reply, including none,
                 // leaves the loop.
                 if (!c.R.Is("RADIUS")) break;
-                yield return c.Number(L("bán kính bo", "Specify fillet radius"), c.Mem("r", 0), allowZero: true);
+                yield return c.Number(L("bán kính bo", "Specify fillet radius"), c.Mem("r", 0));
                 if (!c.R.None) c.SetMem("r", Math.Abs(c.R.Num));
             }
             if (c.R.None) yield break;

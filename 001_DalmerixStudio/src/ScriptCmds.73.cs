@@ -98,7 +98,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("ROTATE"))  // Rotate — thay cho câu hỏi góc xoay ở dưới
                 {
-                    yield return c.Number("Specify rotation angle", 0, allowNeg: true);
+                    yield return c.Number("Specify rotation angle", 0);
                     if (!c.R.None) preRot = c.R.Num;
                 }
                 else if (c.R.Key != null) c.Note("This option is not available yet in Lorlefen.");
@@ -130,7 +130,7 @@ public static partial class ScriptCmds
             }
             if (preRot == null)
             {
-                var r = c.Number(ac ? "Specify rotation angle" : "góc xoay (độ)", 0, at: ip, allowNeg: true);
+                var r = c.Number(ac ? "Specify rotation angle" : "góc xoay (độ)", 0, ip, angle: true);
                 r.Ghost = ghost;
                 r.GhostXf = (x, y) =>
                 {

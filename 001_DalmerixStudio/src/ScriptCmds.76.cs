@@ -141,7 +141,7 @@ public static partial class ScriptCmds
         if (res == null || res.Outer == null) { c.Note("PRESSPULL: " + (why ?? "không thấy vùng kín")); yield break; }
         // nonneg is false elsewhere when negative input is allowed. Here it is true, so h is
         // probably never negative despite the prompt; the memory stores |h| either way.
-        yield return c.Number("chiều cao (âm = xuống dưới)", c.Mem("pp_h", 1000), nonneg: true);
+        yield return c.Number("chiều cao (âm = xuống dưới)", c.Mem("pp_h", 1000));
         if (c.R.None) yield break;
         double h = c.R.Num;
         if (Math.Abs(h) < 1e-9) { c.Note("Chiều cao bằng 0"); yield break; }
@@ -226,7 +226,7 @@ public static partial class ScriptCmds
         yield return c.Point("điểm đến (mặt bằng)", bp);
         if (c.R.None) yield break;
         double dx = c.R.X - bp.X, dy = c.R.Y - bp.Y;
-        yield return c.Number("dời theo Z (mm) <0>", 0, nonneg: false);
+        yield return c.Number("dời theo Z (mm) <0>", 0);
         double dz = c.R.None ? 0 : c.R.Num;
         string why;
         int n = ApplySolids(c, ss, s =>
@@ -263,10 +263,10 @@ public static partial class ScriptCmds
         double z0 = 0;
         if (ax != "Z")
         {
-            yield return c.Number("cao độ trục (mm) <0>", 0, nonneg: false);
+            yield return c.Number("cao độ trục (mm) <0>", 0);
             z0 = c.R.None ? 0 : c.R.Num;
         }
-        yield return c.Number("góc xoay (độ, ngược kim nhìn từ đầu trục)", 90, nonneg: false);
+        yield return c.Number("góc xoay (độ, ngược kim nhìn từ đầu trục)", 90);
         if (c.R.None) yield break;
         double ang = c.R.Num * Math.PI / 180;
         var M = AcisEdit.RotRow(u, ang);
@@ -306,7 +306,7 @@ public static partial class ScriptCmds
         double z = 0;
         if (k == "XY")
         {
-            yield return c.Number("cao độ mặt phẳng (mm) <0>", 0, nonneg: false);
+            yield return c.Number("cao độ mặt phẳng (mm) <0>", 0);
             z = c.R.None ? 0 : c.R.Num;
         }
         got(new[] { p0.X, p0.Y, z }, k == "XY" ? new double[] { 0, 0, 1 } : k == "YZ" ? new double[] { 1, 0, 0 } : new double[] { 0, 1, 0 },

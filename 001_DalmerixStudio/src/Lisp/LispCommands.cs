@@ -390,7 +390,7 @@ public static class LispCommands
         var cen = c.R.P;
         // The tag marks "D" as a keyword of this number prompt; a picked point gives the distance
         // from the centre.
-        yield return c.Number("bán kính [D đường kính]", null, cen, true, tag: "D");
+        yield return c.Number("bán kính [D đường kính]", null, cen, true, keys: "D");
         if (c.R.None) yield break;
         var r = c.R.Num;
         if (c.R.Is("D"))
@@ -553,7 +553,7 @@ public static class LispCommands
         if (c.R.Sel is not { Count: > 0 } sel) yield break;
         yield return c.Point("điểm gốc"); if (c.R.None) yield break;
         var p = c.R.P;
-        yield return c.Number("góc xoay (độ) [R tham chiếu]", 0, p, angle: true, tag: "R C");
+        yield return c.Number("góc xoay (độ) [R tham chiếu]", 0, p, angle: true, keys: "R C");
         double ang;
         if (c.R.Is("R"))
         {
@@ -573,7 +573,7 @@ public static class LispCommands
         if (c.R.Sel is not { Count: > 0 } sel) yield break;
         yield return c.Point("điểm gốc"); if (c.R.None) yield break;
         var p = c.R.P;
-        yield return c.Number("hệ số tỉ lệ [R tham chiếu]", 1, p, true, tag: "R C");
+        yield return c.Number("hệ số tỉ lệ [R tham chiếu]", 1, p, true, keys: "R C");
         double k;
         if (c.R.Is("R"))
         {
