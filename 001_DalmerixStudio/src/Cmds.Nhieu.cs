@@ -142,7 +142,7 @@ public static partial class ScriptCmds
             + ". Mua bản quyền: gửi mã máy ở trên qua Zalo / điện thoại 0900 000 000"
             + " để nhận mã kích hoạt (một mã dùng cho cả Dalmerix trên AutoCAD và Lorlefen của máy này).");
         yield return c.Text("mã mua LORLEFEN-XXXX-XXXX-XXXX (kích hoạt qua mạng) hoặc mã kích hoạt 112 ký tự (Enter = thôi)",
-            "", cancel: true);
+            "");
         string raw = c.R.None ? "" : (c.R.Text ?? "").Trim();
         if (raw.Length == 0) yield break;
         bool ok; string msg;

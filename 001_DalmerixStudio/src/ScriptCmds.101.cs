@@ -93,7 +93,7 @@ public static partial class ScriptCmds {
     static IEnumerable<Ask> BlockColorCmd(ScriptCtx c) {
         yield return c.Pick("chọn block cần đổi màu", e => e is Insert ? null : "Chọn một block");
         if (c.R.None || c.R.Ent is not Insert ins || ins.Block is not BlockRecord br) yield break;
-        yield return c.Text("màu mới (1–255, ByBlock, ByLayer)", "ByBlock", blankOk: true); if (c.R.None) yield break;
+        yield return c.Text("màu mới (1–255, ByBlock, ByLayer)", "ByBlock"); if (c.R.None) yield break;
         // A blank answer counts as ByBlock, the same as the default.
         if (!PropModel.ParseColor(string.IsNullOrWhiteSpace(c.R.Text) ? "ByBlock" : c.R.Text, out Color col)) {
             c.Note("Màu không hợp lệ"); yield break;

@@ -9,7 +9,7 @@ public static partial class ScriptCmds
     /// <summary>Cao độ điểm trên Mặt bằng Tầng: kích điểm → độ cao sàn / dốc tại đó theo mô hình 3D (hoặc báo không có sàn nếu ngoài vùng tầng), ghi thành ký hiệu cao độ tại điểm. Lặp kích nhiều điểm; Enter để xong. R tính lại mọi ký hiệu.</summary>
     public static IEnumerable<Ask> AnnoSpotZ(ScriptCtx c)
     {
-        yield return c.Point("điểm cần cao độ trên mặt bằng hoặc [R tính lại mọi ký hiệu]", kw: "R");
+        yield return c.Point("điểm cần cao độ trên mặt bằng hoặc [R tính lại mọi ký hiệu]", keys: "R");
         // Refresh (R) recomputes every existing spot mark and places no new one.
         if (c.R.None) yield break;
         if (c.R.Is("R"))

@@ -295,7 +295,7 @@ public static partial class ScriptCmds
     private static IEnumerable<Ask> BoundaryInput(ScriptCtx c, List<LwPolyline> outPl, List<bool> isNew, bool enterEnds = false)
     {
         if (enterEnds) yield return c.Point("điểm đầu biên lỗ hoặc [C chọn đa tuyến kín có sẵn] (Enter = xong)", default, "C");
-        else yield return c.Point("điểm đầu biên hoặc [C chọn đa tuyến kín có sẵn] <C>", default, "C", defaultToken: "C");
+        else yield return c.Point("điểm đầu biên hoặc [C chọn đa tuyến kín có sẵn] <C>", default, "C", def: "C");
         if (c.R.None) yield break;
         if (c.R.Is("C"))
         {

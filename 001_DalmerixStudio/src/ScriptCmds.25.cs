@@ -386,7 +386,7 @@ public static partial class ScriptCmds
         var ghost = new SKColor(140, 200, 255, 220);
         while (lineMode)
         {
-            var ask = c.Text(ac ? "MText:" : "dòng " + (lines.Count + 1) + " (Enter = xuống dòng, dòng trống = xong)", multiline: true);
+            var ask = c.Text(ac ? "MText:" : "dòng " + (lines.Count + 1) + " (Enter = xuống dòng, dòng trống = xong)", raw: true);
             // The preview works from a snapshot taken when the prompt was built, so later
             // additions to lines do not alter it.
             var committed = lines.ToList();

@@ -79,7 +79,7 @@ public static partial class ScriptCmds
                 string mn = c.R.Text.Trim();
                 DMat mc = KtMaterials.Get(c.Doc, mn);
                 yield return c.Text("thuộc tính rgb=RRGGBB|pat=0..7 ("
-                    + string.Join(", ", DMat.PatNames.Select((p, i) => i + " " + p)) + ")|w=|h=|j=|jrgb=|a=|img=|cat=", (mc ?? new DMat()).Encode(), keepEmpty: true);
+                    + string.Join(", ", DMat.PatNames.Select((p, i) => i + " " + p)) + ")|w=|h=|j=|jrgb=|a=|img=|cat=", (mc ?? new DMat()).Encode());
                 if (c.R.None) continue;
                 // A null result means the attribute string could not be read; nothing is saved.
                 var md = DMat.Decode(mn, c.R.Text);

@@ -79,7 +79,7 @@ public static partial class ScriptCmds
             while (true)
             {
                 var ap = c.Point(ac ? "Specify insertion point or [Basepoint/Scale/X/Y/Z/Rotate]:" : "điểm chèn",
-                                 opts: ac ? "BASEPOINT SCALE X Y Z ROTATE" : null);
+                                 keys: ac ? "BASEPOINT SCALE X Y Z ROTATE" : null);
                 ap.Ghost = ghost;
                 // The preview only translates, so the block's base point follows the cursor; scale
                 // and rotation are not applied yet.
@@ -113,7 +113,7 @@ public static partial class ScriptCmds
             if (preScale == null)
             {
                 var sAsk = c.Number(ac ? "Enter X scale factor, specify opposite corner, or [Corner/XYZ]"
-                                       : "tỉ lệ", opts: ac ? "CORNER XYZ" : null);
+                                       : "tỉ lệ", keys: ac ? "CORNER XYZ" : null);
                 sAsk.Default = "1";
                 yield return sAsk;
                 if (c.R.None) yield break;

@@ -407,7 +407,7 @@ public static partial class ScriptCmds
 				}
 				else if( mode == "M" )
 				{
-					yield return c.Number( "khoảng cách bước", L / 2, baseP, rel: true );
+					yield return c.Number( "khoảng cách bước", L / 2, baseP, dist: true );
 					if( c.R.None ) continue;
 					// Zero, negative and NaN steps are ignored.
 					if( !( c.R.Num > 0 ) ) continue;

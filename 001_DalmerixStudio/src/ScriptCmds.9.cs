@@ -89,7 +89,7 @@ public static partial class ScriptCmds
         string? k = c.R.Key; double w = 0;
         // Negative widths are clamped to zero; the value is remembered as the default for the next
         // run.
-        if (k == "W") { yield return c.Number("bề rộng mới cho mọi đoạn", c.Mem("w", 0), btn: false); if (c.R.None) yield break; w = Math.Max(0, c.R.Num); c.SetMem("w", w); }
+        if (k == "W") { yield return c.Number("bề rộng mới cho mọi đoạn", c.Mem("w", 0)); if (c.R.None) yield break; w = Math.Max(0, c.R.Num); c.SetMem("w", w); }
         int n = c.Ed.EditProps(pls.Cast<Entity>().ToList(), e =>
         {
             var p = (LwPolyline)e;
@@ -143,12 +143,12 @@ public static partial class ScriptCmds
         c.Note($"SKETCH: kiểu {(asPl ? "đa tuyến" : "đường")}, bước ghi {F(inc)} — bấm để hạ bút, di chuột vẽ, bấm để nhấc bút, Enter = xong");
         while (true)
         {
-            yield return c.Point("hạ bút: bấm điểm đầu [T kiểu / R bước ghi] (Enter = xong)", optKeys: "T R");
+            yield return c.Point("hạ bút: bấm điểm đầu [T kiểu / R bước ghi] (Enter = xong)", keys: "T R");
             if (c.R.None) break;
             if (c.R.Is("T"))
             { yield return c.Key("kiểu ghi [L đường / P đa tuyến]", "L P", asPl ? "P" : "L"); if (c.R.Key != null) c.SetMem("pl", (asPl = c.R.Is("P")) ? 1 : 0); continue; }
             if (c.R.Is("R"))
-            { yield return c.Number("bước ghi (khoảng tối thiểu giữa hai điểm)", inc, btn: false); if (!c.R.None && c.R.Num > 0) { inc = c.R.Num; c.SetMem("inc", inc); } continue; }
+            { yield return c.Number("bước ghi (khoảng tối thiểu giữa hai điểm)", inc); if (!c.R.None && c.R.Num > 0) { inc = c.R.Num; c.SetMem("inc", inc); } continue; }
             var pts = new List<XY> { c.R.P };
             int n0; XY pk, lq;
             do

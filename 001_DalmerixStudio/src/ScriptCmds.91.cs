@@ -320,11 +320,11 @@ public static partial class ScriptCmds
         int n = 0;
         while (true)
         {
-            yield return c.Point("điểm thứ ba (Enter = xong)", p2, cursor: "");
+            yield return c.Point("điểm thứ ba (Enter = xong)", p2);
             // Any keyword answer ends the loop just as Enter does.
             if (c.R.None || c.R.Key != null) break;
             var p3 = c.R.P;
-            yield return c.Point("điểm thứ tư (Enter = tam giác)", p3, cursor: "");
+            yield return c.Point("điểm thứ tư (Enter = tam giác)", p3);
             // When the fourth point is skipped, it repeats the third, so the four-corner SOLID
             // draws as a triangle.
             var p4 = c.R.None || c.R.Key != null ? p3 : c.R.P;

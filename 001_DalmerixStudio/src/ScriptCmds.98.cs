@@ -114,7 +114,7 @@ public static partial class ScriptCmds
         while (true)
         {
             yield return c.Point("điểm đặt ký hiệu \"" + desc + "\"" + (made > 0 ? " (đã đặt " + made + ")" : "")
-                + " [" + (wall ? "L dài mẫu " + F(len) : "A góc " + F(ang * 180 / Math.PI)) + " / N nhãn " + (label ? "bật" : "tắt") + "] <Enter xong>", allowed: wall ? "L N" : "A N");
+                + " [" + (wall ? "L dài mẫu " + F(len) : "A góc " + F(ang * 180 / Math.PI)) + " / N nhãn " + (label ? "bật" : "tắt") + "] <Enter xong>", keys: wall ? "L N" : "A N");
             if (c.R.None) break;
             if (c.R.Is("N")) label = !label;
             else if (c.R.Is("A")) { yield return c.Number("góc xoay (độ)", ang * 180 / Math.PI); if (!c.R.None) ang = c.R.Num * Math.PI / 180; }

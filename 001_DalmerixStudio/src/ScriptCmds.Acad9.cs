@@ -120,7 +120,7 @@ public static partial class ScriptCmds
         // wraps by 2π.
         if (a1 <= a0) a1 += 2 * Math.PI;
         double mid = arc != null ? (a0 + a1) / 2 : Math.PI / 2;
-        yield return c.Text("nội dung chữ", UiMem.Get("arctext_s") ?? "", select: true);
+        yield return c.Text("nội dung chữ", UiMem.Get("arctext_s") ?? "", raw: true);
         if (c.R.None) yield break;
         string s = c.R.Text ?? "";
         if (s.Trim().Length == 0) { c.Note("Chữ trống"); yield break; }

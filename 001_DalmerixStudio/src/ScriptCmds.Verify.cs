@@ -185,11 +185,11 @@ public static partial class ScriptCmds
     private static IEnumerable<Ask> LimitsCmd(ScriptCtx c)
     {
         var h = c.Doc.Header;
-        yield return c.Point("góc dưới trái [ON / OFF] <" + VarText(h.ModelSpaceLimitsMin) + ">", choices: "ON OFF");
+        yield return c.Point("góc dưới trái [ON / OFF] <" + VarText(h.ModelSpaceLimitsMin) + ">", keys: "ON OFF");
         // The ON and OFF keywords only switch the flag and leave the corners unchanged.
         if (c.R.Key == "ON" || c.R.Key == "OFF") { bool on = c.R.Key == "ON"; var old = h.LimitCheckingOn; c.Ed.RunFn("LIMITS", () => h.LimitCheckingOn = on, () => h.LimitCheckingOn = old, null); c.Note("Kiểm giới hạn: " + (on ? "bật" : "tắt") + " (Lorlefen chỉ ghi biến LIMCHECK)"); yield break; }
         // Pressing Enter keeps the current corner.
-        var p0 = c.R.None ? h.ModelSpaceLimitsMin : new CSMath.XY(c.R.X, c.R.Y); yield return c.Point("góc trên phải <" + VarText(h.ModelSpaceLimitsMax) + ">", base0: p0);
+        var p0 = c.R.None ? h.ModelSpaceLimitsMin : new CSMath.XY(c.R.X, c.R.Y); yield return c.Point("góc trên phải <" + VarText(h.ModelSpaceLimitsMax) + ">", from: p0);
         var p1 = c.R.None ? h.ModelSpaceLimitsMax : new CSMath.XY(c.R.X, c.R.Y);
         var o0 = h.ModelSpaceLimitsMin; var o1 = h.ModelSpaceLimitsMax;
         c.Ed.RunFn("LIMITS", () => { h.ModelSpaceLimitsMin = p0; h.ModelSpaceLimitsMax = p1; }, () => { h.ModelSpaceLimitsMin = o0; h.ModelSpaceLimitsMax = o1; }, null);
