@@ -459,6 +459,35 @@ public static partial class ScriptCmds
         var dy = a.Y - b.Y;
         return Math.Sqrt(dx * dx + dy * dy);
     }
+    // ---- Chuỗi đoạn: chiều dài, diện tích, hộp bao; tham số = số thứ tự đoạn + t trong đoạn ----
+    private static double Length(List<Seg> segs) => segs.Sum(s => s.Length);
+    private static double SignedArea(List<Seg> segs) => RegionOps.SignedArea(segs);
+    private static void LoopBox(List<Seg> l, out double x0, out double y0, out double x1, out double y1)
+    { var b = RegionOps.Bounds(l); x0 = b[0]; y0 = b[1]; x1 = b[2]; y1 = b[3]; }
+    /// <summary>Chiều dài từ đầu chuỗi tới tham số <paramref name="g"/>.</summary>
+    private static double LengthAt(List<Seg> segs, double g)
+    {
+        int i = Math.Clamp((int)Math.Floor(g), 0, segs.Count - 1);
+        return segs.Take(i).Sum(s => s.Length) + segs[i].Length * Math.Clamp(g - i, 0, 1);
+    }
+    /// <summary>Tham số tại chiều dài <paramref name="len"/> tính từ đầu chuỗi.</summary>
+    private static double ParamAt(List<Seg> segs, double len)
+    {
+        double acc = 0;
+        for (int i = 0; i < segs.Count; i++)
+        {
+            double l = segs[i].Length;
+            if (acc + l >= len || i == segs.Count - 1) return i + (l > 0 ? Math.Clamp((len - acc) / l, 0, 1) : 0);
+            acc += l;
+        }
+        return 0;
+    }
+    private static XY PointAt(List<Seg> segs, double g)
+    {
+        int i = Math.Clamp((int)Math.Floor(g), 0, segs.Count - 1);
+        return segs[i].At(Math.Clamp(g - i, 0, 1));
+    }
+
     private static List<Seg> PolySegs(IList<XY> p, bool closed)
     {
         var segs = new List<Seg>();
