@@ -14,4 +14,7 @@ public static partial class ScriptCmds
 
     /// <summary>Lời nhắc / thông báo theo ngôn ngữ giao diện: tiếng Việt hoặc tiếng Anh.</summary>
     static string L(string vi, string en) => Lang.En ? en : vi;
+
+    /// <summary>Trạng thái một tùy chọn trong lời nhắc: "bật" / "tắt".</summary>
+    static string OnOff(bool on) => on ? "bật" : "tắt";
 }
