@@ -18,6 +18,10 @@ namespace Dalmerix.Studio;
 public static partial class ScriptCmds
 {
     // ---------------------------------------------------------------- CHÈN
+    /// <summary>Các block người dùng chèn được: bỏ không gian vẽ, block ẩn danh và XREF; theo tên.</summary>
+    static List<BlockRecord> UserBlocks(CadDocument doc) =>
+        doc.BlockRecords.Where(b => !b.Name.StartsWith("*") && !b.IsAnonymous && !XrefCache.IsXref(b)).OrderBy(b => b.Name, StringComparer.OrdinalIgnoreCase).ToList();
+
     static IEnumerable<Ask> InsertCore(ScriptCtx c, bool dialog)
     {
         BlockRecord br = null;
