@@ -93,7 +93,7 @@ public static partial class ScriptCmds {
     static IEnumerable<Ask> BlockColorCmd(ScriptCtx c) {
         yield return c.Pick("chọn block cần đổi màu", e => e is Insert ? null : "Chọn một block");
         if (c.R.None || c.R.Ent is not Insert ins || ins.Block is not BlockRecord br) yield break;
-        yield return c.Text("màu mới (1–255, ByBlock, ByLayer)", "ByBlock", blankOk: true); if (c.R.None) yield break;
+        yield return c.Text("màu mới (1–255, ByBlock, ByLayer)", "ByBlock"); if (c.R.None) yield break;
         // A blank answer counts as ByBlock, the same as the default.
         if (!PropModel.ParseColor(string.IsNullOrWhiteSpace(c.R.Text) ? "ByBlock" : c.R.Text, out Color col)) {
             c.Note("Màu không hợp lệ"); yield break;
@@ -193,7 +193,7 @@ public static partial class ScriptCmds {
     /// <summary>Offset hai bên: chọn 1 đường → offset sang CẢ HAI phía một khoảng cho trước.</summary>
     static IEnumerable<Ask> Offset2Cmd(ScriptCtx c) {
         // Zero, or cancelling, ends the command before anything is picked.
-        yield return c.Number("khoảng offset", c.Mem("d", 100), allowNeg: false); if (c.R.None || c.R.Num <= 0) yield break;
+        yield return c.Number("khoảng offset", c.Mem("d", 100)); if (c.R.None || c.R.Num <= 0) yield break;
         double d = c.R.Num; c.SetMem("d", d);
         int done = 0;
         while (true) {

@@ -52,7 +52,7 @@ public static partial class ScriptCmds
             if (c.R.None) yield break;
             var circ = c.R.Is("C");
             c.SetMem("c", circ ? 1 : 0);
-            var rAsk = c.Number("bán kính đường tròn", ctr: ce, allowPick: true);
+            var rAsk = c.Number("bán kính đường tròn", from: ce, dist: true);
             rAsk.Rubber = (x, y) =>
             {
                 var r = D(ce.X, ce.Y, x, y);
@@ -189,7 +189,7 @@ public static partial class ScriptCmds
 
         if (Lang.En)
         {
-            yield return c.Number("Enter the number of segments or [Block]", allowPick: false, key: "BLOCK");
+            yield return c.Number("Enter the number of segments or [Block]", keys: "BLOCK");
         }
         else
         {
@@ -229,7 +229,7 @@ public static partial class ScriptCmds
 
         if (Lang.En)
         {
-            yield return c.Number("Specify length of segment or [Block]", allowPick: false, key: "BLOCK");
+            yield return c.Number("Specify length of segment or [Block]", keys: "BLOCK");
         }
         else
         {
@@ -318,7 +318,7 @@ public static partial class ScriptCmds
             if (c.R.None) yield break;
             if (c.R.Is("HEIGHT"))
             {
-                var ha = c.Number("Specify height", ctr: p1, allowPick: true);
+                var ha = c.Number("Specify height", from: p1, dist: true);
                 ha.Default = F(h);
                 yield return ha;
                 if (!c.R.None && c.R.Num > 0)
@@ -329,7 +329,7 @@ public static partial class ScriptCmds
             }
             else if (c.R.Is("WIDTH"))
             {
-                yield return c.Number("Specify width", ctr: p1, allowPick: true);
+                yield return c.Number("Specify width", from: p1, dist: true);
                 if (c.R.None) continue;
                 var ww = Math.Abs(c.R.Num);
                 if (ww < 1e-12) continue;
@@ -386,7 +386,7 @@ public static partial class ScriptCmds
         var ghost = new SKColor(140, 200, 255, 220);
         while (lineMode)
         {
-            var ask = c.Text(ac ? "MText:" : "dòng " + (lines.Count + 1) + " (Enter = xuống dòng, dòng trống = xong)", multiline: true);
+            var ask = c.Text(ac ? "MText:" : "dòng " + (lines.Count + 1) + " (Enter = xuống dòng, dòng trống = xong)", raw: true);
             // The preview works from a snapshot taken when the prompt was built, so later
             // additions to lines do not alter it.
             var committed = lines.ToList();
@@ -459,6 +459,35 @@ public static partial class ScriptCmds
         var dy = a.Y - b.Y;
         return Math.Sqrt(dx * dx + dy * dy);
     }
+    // ---- Chuỗi đoạn: chiều dài, diện tích, hộp bao; tham số = số thứ tự đoạn + t trong đoạn ----
+    private static double Length(List<Seg> segs) => segs.Sum(s => s.Length);
+    private static double SignedArea(List<Seg> segs) => RegionOps.SignedArea(segs);
+    private static void LoopBox(List<Seg> l, out double x0, out double y0, out double x1, out double y1)
+    { var b = RegionOps.Bounds(l); x0 = b[0]; y0 = b[1]; x1 = b[2]; y1 = b[3]; }
+    /// <summary>Chiều dài từ đầu chuỗi tới tham số <paramref name="g"/>.</summary>
+    private static double LengthAt(List<Seg> segs, double g)
+    {
+        int i = Math.Clamp((int)Math.Floor(g), 0, segs.Count - 1);
+        return segs.Take(i).Sum(s => s.Length) + segs[i].Length * Math.Clamp(g - i, 0, 1);
+    }
+    /// <summary>Tham số tại chiều dài <paramref name="len"/> tính từ đầu chuỗi.</summary>
+    private static double ParamAt(List<Seg> segs, double len)
+    {
+        double acc = 0;
+        for (int i = 0; i < segs.Count; i++)
+        {
+            double l = segs[i].Length;
+            if (acc + l >= len || i == segs.Count - 1) return i + (l > 0 ? Math.Clamp((len - acc) / l, 0, 1) : 0);
+            acc += l;
+        }
+        return 0;
+    }
+    private static XY PointAt(List<Seg> segs, double g)
+    {
+        int i = Math.Clamp((int)Math.Floor(g), 0, segs.Count - 1);
+        return segs[i].At(Math.Clamp(g - i, 0, 1));
+    }
+
     private static List<Seg> PolySegs(IList<XY> p, bool closed)
     {
         var segs = new List<Seg>();

@@ -324,9 +324,9 @@ public static partial class ScriptCmds
 
     private static void RegAcad2()
     {
-        Reg("CIRCLE", "TRÒN", "CIRCLE C", CircleCmd);
+        Reg("CIRCLE", "TRÒN", "CIRCLE C", Lisp.LispCommands.Circle);
         Reg("ARC", "CUNG", "ARC A", ArcCmd);
-        Reg("RECT", "CHỮ NHẬT", "RECTANG REC RECTANGLE", RectCmd);
+        Reg("RECT", "CHỮ NHẬT", "RECTANG REC RECTANGLE", Rectang);
     }
 
     /// <summary>
@@ -533,5 +533,11 @@ public static partial class ScriptCmds
         double inc = 2 * Math.Asin(Math.Min(1, chord / (2 * Math.Abs(r)))); // 0..π
         double sweep = r > 0 ? inc : Math.PI * 2 - inc;
         return ArcSEA(s, e, sweep);
+    }
+
+    private static void RegAcad()
+    {
+        RegAcad2(); RegAcad3(); RegAcad4(); RegAcad5(); RegAcad7(); RegAcad8(); RegAcad9();
+        RegArrayEdit(); RegConstraint(); RegDimAssoc(); RegMarkup(); RegMline(); RegSpell(); RegCmdStats();
     }
 }

@@ -18,6 +18,10 @@ namespace Dalmerix.Studio;
 public static partial class ScriptCmds
 {
     // ---------------------------------------------------------------- CHÈN
+    /// <summary>Các block người dùng chèn được: bỏ không gian vẽ, block ẩn danh và XREF; theo tên.</summary>
+    static List<BlockRecord> UserBlocks(CadDocument doc) =>
+        doc.BlockRecords.Where(b => !b.Name.StartsWith("*") && !b.IsAnonymous && !XrefCache.IsXref(b)).OrderBy(b => b.Name, StringComparer.OrdinalIgnoreCase).ToList();
+
     static IEnumerable<Ask> InsertCore(ScriptCtx c, bool dialog)
     {
         BlockRecord br = null;
@@ -79,7 +83,7 @@ public static partial class ScriptCmds
             while (true)
             {
                 var ap = c.Point(ac ? "Specify insertion point or [Basepoint/Scale/X/Y/Z/Rotate]:" : "điểm chèn",
-                                 opts: ac ? "BASEPOINT SCALE X Y Z ROTATE" : null);
+                                 keys: ac ? "BASEPOINT SCALE X Y Z ROTATE" : null);
                 ap.Ghost = ghost;
                 // The preview only translates, so the block's base point follows the cursor; scale
                 // and rotation are not applied yet.
@@ -98,7 +102,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("ROTATE"))  // Rotate — thay cho câu hỏi góc xoay ở dưới
                 {
-                    yield return c.Number("Specify rotation angle", 0, allowNeg: true);
+                    yield return c.Number("Specify rotation angle", 0);
                     if (!c.R.None) preRot = c.R.Num;
                 }
                 else if (c.R.Key != null) c.Note("This option is not available yet in Lorlefen.");
@@ -113,7 +117,7 @@ public static partial class ScriptCmds
             if (preScale == null)
             {
                 var sAsk = c.Number(ac ? "Enter X scale factor, specify opposite corner, or [Corner/XYZ]"
-                                       : "tỉ lệ", opts: ac ? "CORNER XYZ" : null);
+                                       : "tỉ lệ", keys: ac ? "CORNER XYZ" : null);
                 sAsk.Default = "1";
                 yield return sAsk;
                 if (c.R.None) yield break;
@@ -130,7 +134,7 @@ public static partial class ScriptCmds
             }
             if (preRot == null)
             {
-                var r = c.Number(ac ? "Specify rotation angle" : "góc xoay (độ)", 0, at: ip, allowNeg: true);
+                var r = c.Number(ac ? "Specify rotation angle" : "góc xoay (độ)", 0, ip, angle: true);
                 r.Ghost = ghost;
                 r.GhostXf = (x, y) =>
                 {

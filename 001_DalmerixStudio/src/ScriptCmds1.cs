@@ -235,8 +235,8 @@ public static partial class ScriptCmds
         return sets.FirstOrDefault(q => string.Equals(q.Name, s, StringComparison.CurrentCultureIgnoreCase));
     }
 
-    static IEnumerable<Ask> ModelGroupCmd(ScriptCtx c) => GroupCmd(c, false);
-    static IEnumerable<Ask> DetailGroupCmd(ScriptCtx c) => GroupCmd(c, true);
+    static IEnumerable<Ask> ModelGroupCmd(ScriptCtx c) => NhomModelLayout(c, false);
+    static IEnumerable<Ask> DetailGroupCmd(ScriptCtx c) => NhomModelLayout(c, true);
 
     // CHÉP / GIÁM SÁT — chép lưới trục / cao độ tầng từ mô hình Lorlefen liên kết rồi giám sát thay đổi.
     static IEnumerable<Ask> MonitorCmd(ScriptCtx c)
@@ -412,5 +412,12 @@ public static partial class ScriptCmds
         if (found.Count > 0) c.Report("Kiểm lỗi bản vẽ (AUDIT)", rep.ToString());
         c.Note("Tổng lỗi tìm thấy " + found.Count + ", đã sửa " + (fix ? found.Count : 0)
              + (found.Count > 0 && !fix ? " — chạy lại AUDIT, chọn C để sửa" : ""));
+    }
+
+    static void RegPersp3D()
+    {
+        Reg("PCMB", "PHỐI CẢNH MẶT BẰNG", "PCMB", PerspPlanCmd);
+        Reg("PCMC", "PHỐI CẢNH MẶT CẮT", "PCMC", PerspSectionCmd);
+        Reg("PCMD", "PHỐI CẢNH MẶT ĐỨNG", "PCMD", PerspElevCmd);
     }
 }
