@@ -22,7 +22,7 @@ public static partial class ScriptCmds
     /// sequence. Each yield hands a prompt to the caller, and c.R is read only after the caller
     /// resumes.
     /// </summary>
-    static IEnumerable<Ask> NhomModelLayout(ScriptCtx c, bool dt)
+    static IEnumerable<Ask> GroupCmd(ScriptCtx c, bool dt)
     {
         string cmd = dt ? "NHOMCT" : "NHOMMH", KIND = dt ? "nhóm chi tiết" : "nhóm mô hình";
         // Only instances of the current kind count, so model and detail groups never mix in the
