@@ -42,12 +42,15 @@ namespace Dalmerix.Studio
             return doc;
         }
 
-        /// <summary>Đọc trước các tệp thư viện (tên tệp trong thư mục thư viện) ở luồng nền.</summary>
+        /// <summary>Đọc trước các tệp thư viện ("door", "window", "x.dwg" trong thư mục thư viện) vào bộ nhớ đệm; tệp thiếu / hỏng bỏ qua.</summary>
         public static void Prefetch(IEnumerable<string> files)
         {
             var lib = FindLibrary(); if (lib == null) return;
-            var list = files.Where(f => !string.IsNullOrEmpty(f)).Select(f => Path.Combine(lib, f)).Where(File.Exists).Distinct().ToList();
-            Task.Run(() => { foreach (var f in list) try { LibDoc(f); } catch { } });
+            foreach (var f in files.Where(f => !string.IsNullOrEmpty(f)).Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                var p = Path.Combine(lib, Path.HasExtension(f) ? f : f + ".dwg");
+                if (File.Exists(p)) try { LibDoc(p); } catch { }
+            }
         }
 
         /// <summary>Mẫu = mỗi block chèn trong model của tệp thư viện; View = trạng thái hiển thị của block động.</summary>
