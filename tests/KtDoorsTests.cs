@@ -114,4 +114,18 @@ public class KtDoorsTests
         Assert.Equal("-1.250", KtDoors.LevelText(-1250));
         Assert.Equal("±0.000", KtDoors.LevelText(0.2));
     }
+
+    [Fact]
+    public void A_view_template_goes_over_the_current_view_keeping_the_edit_state()
+    {
+        var t = new KtModelVis.ViewState { Phase = "P2", Filter = "MOI" };
+        t.Vg["KT-TUONG"] = "A"; t.WsHide.Add("MEP");
+        var cur = new KtModelVis.ViewState { Phase = "P1", EditOpt = "Bo|A", Detail = 2 };
+        cur.Vg["KT-COT"] = "N"; cur.WsHide.Add("KT");
+        var v = KtAnno5.ApplyTo(t, cur);
+        Assert.Equal(("P2", "MOI", "Bo|A", 2), (v.Phase, v.Filter, v.EditOpt, v.Detail));
+        Assert.Equal(new[] { "vg:KT-COT=N", "vg:KT-TUONG=A" }, v.Lines().Where(l => l.StartsWith("vg:")));
+        Assert.Equal(new[] { "MEP" }, v.WsHide);
+        Assert.Equal(t.Lines(), KtAnno5.ApplyTo(t, null).Lines());
+    }
 }
