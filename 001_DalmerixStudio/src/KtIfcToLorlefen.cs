@@ -58,7 +58,7 @@ public static class KtIfcToLorlefen
         double W = imp.X1 - imp.X0, H = imp.Y1 - imp.Y0;
         var groups = imp.Products.GroupBy(p => p.Storey ?? "IFC")
             .Select(g => (Name: g.Key, Items: g.ToList(), Z: g.Min(p => Zs(p).Z0))).OrderBy(g => g.Z).ToList();
-        var prj = KcCad.Load(doc);
+        var prj = KcCad.Open(ed);
         var storeys = new List<TorvoLia.Storey>();
         var wallLy = KtWalls.EnsureLayer(doc, "KT-TUONG");
         ed.Begin("IFC → Lorlefen");
