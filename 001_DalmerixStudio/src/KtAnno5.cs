@@ -84,7 +84,7 @@ public static class KtAnno5
             double y0 = y - 3 * h - i * 3 * h;
             var box = new[] { x, y0 - 2 * h, x + 6 * h, y0 - 2 * h, x + 6 * h, y0, x, y0 };
             o.Add(Rect(doc, box));
-            var ht = KtWalls.MakeHatch(doc, new[] { box }, WallMat(kinds[i].Mat), KtWalls.DefaultGap(doc) * h / 250, Math.PI / 4);
+            var ht = KtWalls.MakeHatch(doc, new[] { box }, WallMat(kinds[i].Mat), KtWalls.DefaultGap(doc), Math.PI / 4);
             if (ht != null) o.Add(ht);
             o.Add(Text(doc, "TƯỜNG " + kinds[i].Mat + " " + kinds[i].T, x + 7 * h, y0 - h, h));
         }
@@ -240,8 +240,10 @@ public static class KtAnno5
     public static string ElevText(double z)
         => Math.Abs(z) < 0.5 ? "±0.000" : (z >= 0 ? "+" : "") + (z / 1000).ToString("0.000", IC);
 
+    static readonly HashSet<string> NotFloor = new() { "TUONG", "COT", "DAM", "CUA", "TRAN", "MAI", "LANCAN", "NOITHAT" };
+
     /// <summary>Cao độ mặt sàn / dốc dưới điểm mặt bằng (x, y): tầng có vùng chứa điểm, tia đứng từ trên sàn tầng
-    /// (1500) xuống, mặt hướng lên cao nhất mà tia gặp; NaN nếu ngoài mọi tầng hoặc không gặp mặt nào.</summary>
+    /// (1500) xuống, mặt cao nhất mà tia gặp, bỏ qua tường, cột, dầm, cửa, trần, mái, lan can, đồ đạc; NaN nếu ngoài mọi tầng hoặc không gặp mặt nào.</summary>
     public static double SpotZ(KtLive3D m, double x, double y)
     {
         var L = m.Levels.FirstOrDefault(l => l.Box != null && x >= l.Box[0] && x <= l.Box[2] && y >= l.Box[1] && y <= l.Box[3])
@@ -250,7 +252,7 @@ public static class KtAnno5
         double px = x + L.Dx, py = y + L.Dy, top = L.Z0 + 1500, best = double.NaN;
         foreach (var it in m.Model.Items)
         {
-            if (!it.Face || it.P == null) continue;
+            if (!it.Face || it.P == null || NotFloor.Contains(it.Cat ?? "")) continue;
             for (int k = 0; k + 8 < it.P.Length; k += 9)
             {
                 double ax = it.P[k], ay = it.P[k + 1], bx = it.P[k + 3], by = it.P[k + 4], cx = it.P[k + 6], cy = it.P[k + 7];
