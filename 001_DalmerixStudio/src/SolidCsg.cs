@@ -2,7 +2,7 @@ namespace Dalmerix.Studio;
 
 /// <summary>Phép Boole khối 3D (hợp / trừ / giao) trên lưới mặt: mỗi khối ACIS đọc bằng Acis3D thành đa giác hướng ra ngoài,
 /// ghép bằng cây BSP (chia đa giác theo mặt phẳng của khối kia), kết quả thành đa diện AcisWriter.Brep.</summary>
-public static class SolidCsg
+public static partial class SolidCsg
 {
     public enum Op { Union, Subtract, Intersect }
     const double Eps = 1e-5;
