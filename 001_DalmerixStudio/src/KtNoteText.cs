@@ -5,8 +5,8 @@ namespace Dalmerix.Studio;
 /// <summary>Chữ ghi chú trên bản vẽ: chữ in hoa, khối dòng gạch đầu dòng, ngắt dòng theo số ký tự và cấu tạo sàn theo mã (N1 … SM).</summary>
 public static class KtNoteText
 {
-    /// <summary>Chữ in hoa (cả dấu tiếng Việt).</summary>
-    public static string Up(string s) => (s ?? "").ToUpperInvariant();
+    /// <summary>Chữ in hoa theo bảng chữ tiếng Việt (KtRooms.VnUpper).</summary>
+    public static string Up(string s) => KtRooms.VnUpper(s);
 
     /// <summary>Mỗi mục một dòng in hoa, mở đầu "- " (hoặc "1. ", "2. " … khi đánh số).</summary>
     public static List<string> Block(IEnumerable<string> items, bool numbered)
