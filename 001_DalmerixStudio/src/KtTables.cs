@@ -19,6 +19,65 @@ public static class KtTables
     public static readonly string[] CountHeaders = { "STT", "TÊN THIẾT BỊ / BLOCK", "ĐƠN VỊ", "SỐ LƯỢNG" };
     public static readonly double?[] CountWidths = { 6, 40, 8, 10 };
 
+    public static readonly string[] RoomHeaders = { "STT", "MÃ", "TÊN PHÒNG", "TẦNG", "DIỆN TÍCH (m²)" };
+    public static readonly double?[] RoomWidths = { 6, 8, 30, 10, 14 };
+    public static readonly string[] FloorHeaders = { "STT", "VẬT LIỆU LÁT SÀN", "PHÒNG", "DIỆN TÍCH (m²)" };
+    public static readonly double?[] FloorWidths = { 6, 30, 30, 14 };
+    public static readonly string[] FinishHeaders = { "STT", "PHÒNG", "SÀN", "TƯỜNG", "TRẦN" };
+    public static readonly double?[] FinishWidths = { 6, 24, 24, 30, 24 };
+
+    /// <summary>Phòng của nhãn KT_ROOM: biên (handle đầu), mã, tên, vật liệu sàn, tầng; diện tích thông thủy theo biên (m²).</summary>
+    static (Entity Bound, string Code, string Name, string Floor, string Level, double Area) RoomOf(CadDocument doc, MText t)
+    {
+        var v = Kx.Values(t, KtRooms.RoomApp);
+        var sv = v.Skip(1).OfType<string>().ToList();
+        string S(int i) => i < sv.Count ? sv[i] : "";
+        Entity b = v.Count > 0 && v[0] is ulong h && doc.TryGetCadObject<CadObject>(h, out var o) ? o as Entity : null;
+        return (b, S(0), S(1), S(2), S(3), b != null ? KtRooms.Area(b) ?? 0 : 0);
+    }
+
+    static string N2(double v) => v.ToString("0.00", CI);
+
+    /// <summary>Diện tích phòng theo nhãn, xếp theo tầng rồi mã; hàng cuối là tổng.</summary>
+    public static List<string[]> RoomCells(CadDocument doc, List<MText> labels)
+    {
+        var rs = labels.Select(t => RoomOf(doc, t)).OrderBy(r => r.Level, StringComparer.Ordinal).ThenBy(r => r.Code, StringComparer.Ordinal).ToList();
+        var o = rs.Select((r, k) => new[] { (k + 1).ToString(CI), r.Code, r.Name, r.Level, N2(r.Area) }).ToList();
+        o.Add(new[] { "", "", "TỔNG", "", N2(rs.Sum(r => r.Area)) });
+        return o;
+    }
+
+    /// <summary>Diện tích lát sàn gộp theo vật liệu sàn ghi trên nhãn phòng.</summary>
+    public static List<string[]> FloorCells(CadDocument doc)
+        => doc.Entities.OfType<MText>().Where(t => Kx.Has(t, KtRooms.RoomApp)).Select(t => RoomOf(doc, t))
+            .GroupBy(r => MatText(r.Floor)).OrderBy(g => g.Key, StringComparer.Ordinal)
+            .Select((g, k) => new[] { (k + 1).ToString(CI), g.Key, string.Join(", ", g.Select(r => r.Code != "" ? r.Code : r.Name)), N2(g.Sum(r => r.Area)) }).ToList();
+
+    /// <summary>Hoàn thiện từng phòng: sàn (hatch KT_FLOOR của biên, không thì nhãn), tường (ốp / len), trần (KT_CEIL, cao).</summary>
+    public static List<string[]> FinishCells(CadDocument doc)
+    {
+        var o = new List<string[]>();
+        foreach (var r in doc.Entities.OfType<MText>().Where(t => Kx.Has(t, KtRooms.RoomApp)).Select(t => RoomOf(doc, t))
+                     .Where(r => r.Bound != null).OrderBy(r => r.Level, StringComparer.Ordinal).ThenBy(r => r.Code, StringComparer.Ordinal))
+        {
+            string floor = null, ceil = "";
+            foreach (var e in doc.Entities)
+            {
+                if (e is Hatch && Kx.Handle(e, "KT_FLOOR") == r.Bound.Handle) floor = Kx.Values(e, "KT_FLOOR").OfType<string>().FirstOrDefault();
+                if (e is MText && Kx.Handle(e, "KT_CEIL") == r.Bound.Handle)
+                {
+                    var vs = Kx.Values(e, "KT_CEIL"); var hs = vs.OfType<double>().ToList();
+                    ceil = (vs.OfType<string>().FirstOrDefault() ?? "") + (hs.Count > 0 ? " cao " + hs[0].ToString("0", CI) : "");
+                }
+            }
+            var tile = WallFinOf(doc, r.Bound, "KT_WALLTILE"); var skirt = WallFinOf(doc, r.Bound, "KT_SKIRT");
+            string wall = string.Join("; ", new[] { tile != null ? "ốp " + tile.Item1 + " cao " + tile.Item2.ToString("0", CI) : null,
+                skirt != null ? "len " + skirt.Item1 + " cao " + skirt.Item2.ToString("0", CI) : null }.Where(q => q != null));
+            o.Add(new[] { (o.Count + 1).ToString(CI), (r.Code + " " + r.Name).Trim(), MatText(floor ?? r.Floor), wall, ceil.Trim() });
+        }
+        return o;
+    }
+
     /// <summary>
     /// Dựng bảng (chưa thêm vào bản vẽ): góc trái trên tại (x, y), cao chữ h, hàng cao 2h; cột rộng
     /// widths[i] × h (null = theo chữ dài nhất); căn cột theo aligns ("L", "C", "R"; "" = số phải, chữ trái).
