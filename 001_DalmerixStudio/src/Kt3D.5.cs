@@ -1,3 +1,4 @@
+using ACadSharp.Entities;
 using Clipper2Lib;
 
 namespace Dalmerix.Studio;
@@ -70,6 +71,32 @@ public static partial class Kt3D
                 mx += a[0]; my += a[1]; mz += a[2];
             }
             if (nx * (mx / f.Length - cx) + ny * (my / f.Length - cy) + nz * (mz / f.Length - cz) < 0) Array.Reverse(f);
+        }
+    }
+
+    /// <summary>
+    /// Mặt bằng của tường / cột / lan can / biên phòng thành các Item (mỗi mặt một Item, vòng ngoài rồi lỗ):
+    /// Region theo ACIS, polyline kín theo đỉnh và độ phình, đường tròn một cung; H = chiều cao KT_QTY (0 = không ghi).
+    /// </summary>
+    static void Classify(Entity e, List<Item> dst)
+    {
+        List<List<List<Seg>>> faces = null;
+        if (e is Region rg) faces = RegionOps.Of(rg, out _);
+        else if (e is LwPolyline pl && pl.Vertices.Count >= 3)
+        {
+            var v = pl.Vertices;
+            faces = new() { new() { v.Select((a, i) => Seg.Bulge(a.Location.X, a.Location.Y, v[(i + 1) % v.Count].Location.X, v[(i + 1) % v.Count].Location.Y, a.Bulge)).ToList() } };
+        }
+        else if (e is Circle c && c.Radius > 0) faces = new() { new() { new() { Seg.Arc(c.Center.X, c.Center.Y, c.Radius, 0, 2 * Math.PI) } } };
+        if (faces == null) return;
+        var q = Kx.Values(e, "KT_QTY");
+        double h = q.Count > 4 && q[4] is double d ? d : 0;
+        foreach (var f in faces)
+        {
+            var of = RegionOps.OrientFace(f);
+            if (of.Count == 0) continue;
+            var b = RegionOps.Bounds(of[0]);
+            dst.Add(new Item { E = e, Face = of, Cx = (b[0] + b[2]) / 2, Cy = (b[1] + b[3]) / 2, H = h });
         }
     }
 }
