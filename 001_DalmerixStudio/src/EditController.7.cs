@@ -16,7 +16,7 @@ namespace Dalmerix.Studio;
 
 public sealed partial class EditController
 {
-    void DrawCore(SKCanvas c, ViewXf v)
+    public void Draw(SKCanvas c, ViewXf v)
     {
         if (Ed == null) return;
         using SKPaint stroke = SceneRenderer.StrokePaint();

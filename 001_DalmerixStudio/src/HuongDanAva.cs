@@ -114,7 +114,7 @@ internal static class HuongDanAva
     /// <summary>Mã gõ được bộ soạn (EditController), ScriptCmds, lệnh cửa sổ chính hoặc bảng lệnh (mã/chữ gõ) nhận.</summary>
     private static bool KnownTyped(string t, Dictionary<string, Cmd> cmds)
         => EditController.Alias(t) != null
-        || ScriptCmds.Alias(t) != null || Dalmerix.Studio.MainWindow.WinCmdTyped(t)
+        || ScriptCmds.Alias(t) != null || Dalmerix.Studio.MainWindow.RunWinCmdKnown(t)
         || cmds.Values.Any(u => string.Equals(u.Id, t, StringComparison.OrdinalIgnoreCase)
                              || (u.Typed ?? "").Split(new[] { ' ', ',', '/' }, StringSplitOptions.RemoveEmptyEntries).Any(a => string.Equals(a, t, StringComparison.OrdinalIgnoreCase)));
 

@@ -12,6 +12,7 @@ using ACadSharp.Entities;
 using ACadSharp.IO;
 using ACadSharp.Tables;
 using System.IO;
+using Path = System.IO.Path;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
@@ -116,10 +117,10 @@ public sealed partial class MainWindow : Window
         // A typed command is never stacked on top of one still running: after 20 s of not going
         // idle the current command is cancelled. Button clicks skip this so they can answer a
         // command waiting on a dialog.
-        if (!click && !await AiWaitIdle(20)) await OnUi(() => { Ed.CancelCommand(); return 0; }); // không đè lên cái đang chạy
+        if (!click && !await AiWaitIdle(20)) await OnUi(() => { Ctl.Cancel(); return 0; }); // không đè lên cái đang chạy
         var wins0 = await OnUi(() => new HashSet<Window>(AiWindows()));
         string? dialog = null;
-        var before = await OnUi(() => (Sig: AiSig(), Steps: Ed.UndoCount, Msg: Ed.Status));
+        var before = await OnUi(() => (Sig: AiSig(), Steps: Ed.UndoCount, Msg: Ctl.Message, Hist: history.Count));
 
         string? waiting = null;
         if (name == "lorlefen_undo")
@@ -138,7 +139,7 @@ public sealed partial class MainWindow : Window
             // Running Lisp gets a longer idle wait (120 s) than typed input's default 60 s; if the
             // editor is still busy afterwards, the pending prompt or command name is reported
             // rather than cancelled.
-            if (!await AiWaitIdle(120)) waiting = await OnUi(() => Ed.Busy ? "Lụa bản vẽ chờ: " + (Ed.PromptText ?? Ed.Command.Name ?? "") : "");
+            if (!await AiWaitIdle(120)) waiting = await OnUi(() => !Ctl.IsIdle ? "Lụa bản vẽ chờ: " + (PromptText() is { Length: > 0 } pt ? pt : Ctl.ActiveCommand ?? "") : "");
         }
         else
         {
@@ -156,25 +157,25 @@ public sealed partial class MainWindow : Window
                 // Each input is posted to the UI thread, then given a short settle time (60 ms
                 // plus up to 0.3 s idle) so that a parameter dialog the command opens is caught
                 // before the next input is sent.
-                Dispatcher.UIThread.Post(() => Ed.CadInput(t));
+                Dispatcher.UIThread.Post(() => Send(t));
                 await Task.Delay(60);
                 await AiWaitIdle(0.3);
-                dialog = await OnUi(() => Ed.Prompt is ParamDialog dlg ? AiDialog(dlg) : null);
+                dialog = await OnUi(() => AiWindows().FirstOrDefault(w => !wins0.Contains(w)) is { } dw ? AiUiList(dw) : null);
                 // Once a dialog opens, the remaining inputs are not sent; the dialog's JSON is
                 // returned so the assistant can fill it in.
                 if (dialog != null) break;
             }
             if (dialog == null && !await AiWaitIdle(waitSec))
             {
-                waiting = await OnUi(() => "Lệnh " + (Ed.Command.Name ?? "") + " vẫn đang chờ: " + (Ed.PromptText ?? ""));
-                if (B(a, "cancel_if_waiting", true)) await OnUi(() => { Ed.CancelCommand(); return 0; });
+                waiting = await OnUi(() => "Lệnh " + (Ctl.ActiveCommand ?? "") + " vẫn đang chờ: " + PromptText());
+                if (B(a, "cancel_if_waiting", true)) await OnUi(() => { Ctl.Cancel(); return 0; });
             }
         }
 
         // Added and erased counts compare handle signatures taken before and after. "Modified" is
         // only a flag: 1 when undo steps grew but nothing was added or erased, for example a move
         // gives added 0, erased 0, steps 1, modified 1.
-        var after = await OnUi(() => { var sig = AiSig(); return (Added: sig.Count(h => !before.Sig.Contains(h)), Erased: before.Sig.Count(h => !sig.Contains(h)), Steps: Ed.UndoCount - before.Steps, Lines: Ed.ConsoleLines.ToList(), Msg: Ed.Status); });
+        var after = await OnUi(() => { var sig = AiSig(); return (Added: sig.Count(h => !before.Sig.Contains(h)), Erased: before.Sig.Count(h => !sig.Contains(h)), Steps: Ed.UndoCount - before.Steps, Lines: history.Skip(before.Hist).ToList(), Msg: Ctl.Message); });
         var outLines = after.Lines.Where(l => !string.IsNullOrWhiteSpace(l)).TakeLast(40).ToList();
         // When the console produced no text, a changed status message is reported instead, so the
         // reply is not empty.
@@ -184,14 +185,14 @@ public sealed partial class MainWindow : Window
         if (dialog != null) res["dialog"] = JsonNode.Parse(dialog);
         else
         {
-            if (!click && waiting == null && !await OnUi(() => !Ed.Busy))
-                waiting = await OnUi<string?>(() => "Lệnh " + (Ed.Command.Name ?? "") + " vẫn đang chờ: " + (Ed.PromptText ?? "") + " (lorlefen_pick nếu cần chiều kiện/điểm)");
+            if (!click && waiting == null && !await OnUi(() => Ctl.IsIdle))
+                waiting = await OnUi<string?>(() => "Lệnh " + (Ctl.ActiveCommand ?? "") + " vẫn đang chờ: " + PromptText() + " (lorlefen_pick nếu cần chiều kiện/điểm)");
         }
         if (click && waiting == null)
-        { // nút trên hộp thoại: lệnh tương tác chạy ở luồng nền chờ click; lỗi (hiện chat Ed.Error) thì KHÔNG chờ — đúng giống điều khiển, không bao giờ treo
-            // After a click, a prompt is reported only when the editor has not flagged an error,
-            // so a failed command is never waited on.
-            string pr = await OnUi(() => (Ed.Error ? "" : (Ed.PromptText ?? "")));
+        { // nút trên hộp thoại: lệnh tương tác chạy ở luồng nền chờ click; lệnh đã xong thì KHÔNG chờ — đúng giống điều khiển, không bao giờ treo
+            // After a click, a prompt is reported only while a command still waits, so a finished
+            // or failed command is never waited on.
+            string pr = await OnUi(AiPromptIfBusy);
             if (pr.Length > 0) res["prompt"] = pr;
         }
         // The "(đã Esc)" prefix is added only for lorlefen_command, matching the cancel done when the
