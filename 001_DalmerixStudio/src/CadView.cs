@@ -124,6 +124,14 @@ public sealed class CadView : Control
 
     public void TestPan(double dx, double dy) => PanBy(dx, dy);
 
+    /// <summary>Thôi trượt đang kéo dở (sang 3D).</summary>
+    public void EndPan()
+    {
+        if (!PanMode) return;
+        PanMode = false;
+        InvalidateScene();
+    }
+
     /// <summary>Trượt hai ngón (trackpad): dời khung theo (gx, gy) điểm ảnh.</summary>
     public void TrackpadPan(Point at, double gx, double gy) => PanBy(gx, gy);
 
