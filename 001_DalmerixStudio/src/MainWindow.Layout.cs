@@ -30,8 +30,8 @@ public sealed partial class MainWindow : Window
     { "PURGE", "OVERKILL", "AUDIT", "QUIT", "EXIT", "CLOSEALL", "NEW", "OPEN", "SAVEAS", "WBLOCK", "-PURGE" };
     internal static string UiStatePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalmerixStudio", "giaodien.txt");
-    bool themeAuto => ThemeAva.Auto;
-    bool lightUi => ThemeAva.Light;
+    // chủ đề đã chọn (có hiệu lực từ lần mở sau)
+    bool themeAuto = ThemeAva.Auto, lightUi = ThemeAva.Light;
 
     // Bảng bên: thẻ 0 Thuộc tính, 1 Khối, 2 Bộ bản vẽ, 3 Dự án, 4 Trợ lý AI.
     static readonly string[] SideNames = { "Thuộc tính", "Khối", "Bộ bản vẽ", "Dự án", "Trợ lý AI" };
@@ -238,7 +238,21 @@ public sealed partial class MainWindow : Window
         var hit = WinCmds.FirstOrDefault(w => string.Equals(w[0], c, StringComparison.OrdinalIgnoreCase)
             || w[2].Split(' ').Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)));
         string id = hit?[0] ?? c.ToUpperInvariant();
+        if (id == "OPTIONS") { ShowOptions(); return true; }
         return RunLive3DCmd(id) || RunUiCmd(id);
+    }
+
+    /// <summary>Hộp Tùy chọn (OP): cỡ giao diện, thanh menu, chủ đề; lưu vào giaodien.txt.</summary>
+    void ShowOptions()
+    {
+        var d = new OptionsDialog(Ctl, uiScale, menuBarOn, themeAuto ? "hethong" : lightUi ? "sang" : "toi");
+        if ((OptionsProbe != null ? OptionsProbe(d) : Dlg.ShowModal(d, this)) != true) return;
+        if (d.UiScale != uiScale) SetUiScale(d.UiScale);
+        if (d.MenuBar != menuBarOn) SetMenuBar(d.MenuBar);
+        themeAuto = d.Theme == "hethong";
+        if (!themeAuto) lightUi = d.Theme == "sang";
+        if (!NoClosePrompt) SaveUiState();
+        CmdBox.Focus();
     }
 
     // ───── bộ môn (khung nhìn theo bộ môn) ─────

@@ -61,8 +61,8 @@ public sealed partial class MainWindow : Window
     public static double OpenPreviewMinMb = 20;
     const int RegenBgMin = 200000;
     static string AppDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalmerixStudio");
-    static string RecentPath => Path.Combine(AppDir, "ganday.txt");
-    static string RecoverDir => Path.Combine(AppDir, "khoiphuc");
+    static string RecentPath = Path.Combine(AppDir, "ganday.txt");
+    static string RecoverDir = Path.Combine(AppDir, "khoiphuc");
     static string KeyFile => Path.Combine(AppDir, "ai", "gallebex.key");
     static string UxDir => Path.Combine(AppDir, "ux");
     static string SampleCopyDir => Path.Combine(AppDir, "mau");

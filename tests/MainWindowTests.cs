@@ -1,0 +1,37 @@
+using Avalonia.Headless.XUnit;
+using Dalmerix.Studio;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public void WindowOpensAndATypedLineDrawsIntoItsView()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        Assert.NotNull(w.RibbonBarForTest);
+        Assert.NotNull(w.StatusBarForTest);
+        Assert.Same(w.Ed.Cs.Scene, w.View.Scene);
+        int prims = w.View.Scene.Items.Count;
+        foreach (var t in new[] { "LINE", "0,0", "100,0", "" }) w.Send(t);
+        Assert.Single(w.Doc.Entities);
+        Assert.True(w.View.Scene.Items.Count > prims);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void OptionsCommandOpensTheOptionsDialog()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        OptionsDialog shown = null;
+        w.OptionsProbe = d => { shown = d; return false; };
+        w.StartCmd("OPTIONS");
+        Assert.NotNull(shown);
+        w.Close();
+    }
+}
