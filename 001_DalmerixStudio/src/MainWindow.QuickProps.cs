@@ -92,6 +92,20 @@ public sealed partial class MainWindow : Window
         propsPanel.IsVisible = true;
         SideTab = tab;
         if (tab == 0) RefreshProps();
+        else if (tab == BrowserTab) browser.Refresh();
+    }
+
+    /// <summary>Bản vẽ đổi: bảng Dự án dựng lại sau 300 ms yên (khi đang mở).</summary>
+    void BrowserDirty()
+    {
+        if (browser == null) return;
+        if (browserTimer == null)
+        {
+            browserTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+            browserTimer.Tick += (_, _) => { browserTimer.Stop(); if (SideVisible && SideTab == BrowserTab) browser.Refresh(); };
+        }
+        browserTimer.Stop();
+        browserTimer.Start();
     }
 
     /// <summary>Toạ độ con trỏ cho dòng trạng thái.</summary>
