@@ -10,6 +10,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Dalmerix.Studio.Lisp;
 
 namespace Dalmerix.Studio;
 
@@ -239,8 +240,23 @@ public sealed partial class MainWindow : Window
             || w[2].Split(' ').Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)));
         string id = hit?[0] ?? c.ToUpperInvariant();
         if (id == "OPTIONS") { ShowOptions(); return true; }
-        return RunLive3DCmd(id) || RunUiCmd(id);
+        return RunLive3DCmd(id) || RunPanelCmd(id) || RunUiCmd(id);
     }
+
+    /// <summary>Bảng bên theo lệnh: mở thẻ đó, hoặc thu lại nếu thẻ đang mở.</summary>
+    bool RunPanelCmd(string id)
+    {
+        int tab = id switch { "BLOCKSPALETTE" => 1, "SHEETSET" => 2, "PROJECTBROWSER" => BrowserTab, _ => -1 };
+        if (tab < 0) return false;
+        ToggleSide(tab);
+        if (propsPanel.IsVisible) ShowSide(tab);
+        CmdBox.Focus();
+        return true;
+    }
+
+    /// <summary>Chạy mã LISP như một lệnh (nhãn label trong lịch sử hoàn tác).</summary>
+    void RunScript(string code, string label)
+        => Ctl.RunScript(new ScriptCmds.Def { Id = "LISPEXPR", Label = "LISP " + label, Run = ctx => LispRun.RunExpr(ctx, code) });
 
     /// <summary>Hộp Tùy chọn (OP): cỡ giao diện, thanh menu, chủ đề; lưu vào giaodien.txt.</summary>
     void ShowOptions()
