@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
@@ -33,6 +35,9 @@ public sealed partial class MainWindow : Window
             OpenSceneMs = job.FromMs - job.ReadMs;
             HideStartPage();
             Load(job.Doc, name, path, job.Cad);
+            View.EnsureFit();
+            openCx = View.View.Cx; openCy = View.View.Cy; openK = View.View.K;
+            _ = SaveOpenSnapLater(path, job.Cad.Scene);
             if (recent) AddRecent(path);
             OpenTotalMs = job.Watch.Elapsed.TotalMilliseconds;
             HideOpenPreviewWhenDrawn();
@@ -41,5 +46,56 @@ public sealed partial class MainWindow : Window
             return true;
         }
         finally { OpenBusy--; }
+    }
+
+    /// <summary>Ghi khung nhìn mô hình hiện tại vào *Active của bản vẽ (mở lại đúng chỗ này).</summary>
+    void WriteActiveView()
+    {
+        var v = View.View;
+        if (Doc == null || CurLayout != null || View.Paper != null || !(v.K > 0) || !(v.W > 0) || !(v.H > 0)) return;
+        var vp = Doc.VPorts.FirstOrDefault(q => string.Equals(q.Name, "*Active", StringComparison.OrdinalIgnoreCase));
+        if (vp == null) return;
+        vp.Target = new CSMath.XYZ(0, 0, 0);
+        vp.Direction = new CSMath.XYZ(0, 0, 1);
+        vp.TwistAngle = 0;
+        vp.Center = new CSMath.XY(v.Cx, v.Cy);
+        vp.ViewHeight = v.H / v.K;
+        vp.AspectRatio = v.W / v.H;
+    }
+
+    /// <summary>Ảnh khung vẽ hiện tại làm ảnh xem trước lúc mở tệp path (kèm cỡ và giờ sửa của tệp).</summary>
+    async Task WriteSnap(string path)
+    {
+        using var bmp = View.Snapshot(false);
+        if (bmp == null) return;
+        string b = SnapBase(path);
+        var fi = new FileInfo(path);
+        var meta = fi.Length.ToString(CultureInfo.InvariantCulture) + " " + fi.LastWriteTimeUtc.Ticks.ToString(CultureInfo.InvariantCulture);
+        using var img = SkiaSharp.SKImage.FromBitmap(bmp);
+        using var data = img.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90);
+        var bytes = data.ToArray();
+        await Task.Run(() =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(b)!);
+            File.WriteAllBytes(b + ".png", bytes);
+            File.WriteAllText(b + ".txt", meta);
+        });
+    }
+
+    /// <summary>Sau khi lưu: khung đang xem là khung mở lần sau, nên chụp lại ảnh xem trước.</summary>
+    async void SnapAfterSave(string path)
+    {
+        try { if (View.Paper == null && PreviewAllowed(path)) await WriteSnap(path); }
+        catch { }
+    }
+
+    /// <summary>Vẽ ngay các hình liên kết còn hoãn (trước khi lưu, in, mở layout…).</summary>
+    void FlushLinks(string msg)
+    {
+        if (Ed == null || KtLinkAuto.PendingCount(Ed) == 0) return;
+        string? old = statusInfo.Text;
+        statusInfo.Text = Lang.T(msg);
+        try { KtLinkAuto.Flush(Ed, false, int.MaxValue, true); }
+        finally { statusInfo.Text = old; }
     }
 }
