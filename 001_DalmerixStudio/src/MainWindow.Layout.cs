@@ -292,6 +292,21 @@ public sealed partial class MainWindow : Window
         CmdBox.Focus();
     }
 
+    /// <summary>Đổi không gian làm việc như người dùng chọn; khi bật liên kết, khung bộ môn đổi theo
+    /// (Kiến trúc → KT, Kết cấu → KC, Điện nước → DN, còn lại → Tất cả).</summary>
+    void SetWorkspaceUi(string name)
+    {
+        SetWorkspace(name, null);
+        if (DisciplineLink && Ed != null)
+        {
+            int v = name switch { "Kiến trúc" => DisciplineView.MainView("KT"), "Kết cấu" => DisciplineView.MainView("KC"),
+                "Điện nước" => DisciplineView.MainView("DN"), _ => 0 };
+            if (v >= 0 && v != Ed.Discipline) SetDisciplineUi(v);
+        }
+        if (!NoClosePrompt) SaveUiState();
+        CmdBox.Focus();
+    }
+
     void ShowDisciplineMenu()
     {
         var m = new ContextMenu();

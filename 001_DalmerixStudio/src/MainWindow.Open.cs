@@ -98,4 +98,12 @@ public sealed partial class MainWindow : Window
         try { KtLinkAuto.Flush(Ed, false, int.MaxValue, true); }
         finally { statusInfo.Text = old; }
     }
+
+    /// <summary>DXFOUT: lưu bản vẽ dạng DXF (path = null thì hỏi tên tệp).</summary>
+    bool DxfOut(string? path)
+    {
+        if (Doc == null) return false;
+        path ??= AvaUi.PickSave(Path.GetFileNameWithoutExtension(DocName) + ".dxf", "Lưu bản vẽ dạng DXF");
+        return path != null && SaveTo(Path.ChangeExtension(path, ".dxf"));
+    }
 }
