@@ -108,6 +108,18 @@ public sealed partial class MainWindow : Window
         browserTimer.Start();
     }
 
+    /// <summary>Nhãn ô nhập (cột trái của hàng thông số).</summary>
+    static TextBlock FieldLabel(string label)
+        => new() { Text = Lang.T(label), Foreground = MbFg, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+
+    /// <summary>HELPCMDS: danh sách mọi lệnh của danh mục (mã — tên, tên gõ).</summary>
+    void ShowCommandList()
+    {
+        LoadCatalog();
+        AvaUi.Report(Lang.T("Danh sách lệnh"), string.Join("\n", Catalog.Select(c => c.Code + " — " + Lang.T(c.Name)
+            + (string.IsNullOrEmpty(c.Typed) ? "" : "  (" + c.Typed + ")"))));
+    }
+
     /// <summary>Toạ độ con trỏ cho dòng trạng thái.</summary>
     static string Coord(double x, double y)
         => double.IsNaN(x) || double.IsNaN(y) ? "" : x.ToString("0.##", UCI) + ", " + y.ToString("0.##", UCI);
