@@ -110,7 +110,10 @@ public sealed partial class MainWindow : Window
         var center = new DockPanel();
         var docRow = BuildDocTabs();
         DockPanel.SetDock(docRow, Dock.Top); center.Children.Add(docRow);
-        var layRow = BuildLayoutTabs();
+        var layRow = new DockPanel { Background = BarBg };
+        var planBtn = BuildPlanBtn();
+        DockPanel.SetDock(planBtn, Dock.Right); layRow.Children.Add(planBtn);
+        layRow.Children.Add(BuildLayoutTabs());
         DockPanel.SetDock(layRow, Dock.Bottom); center.Children.Add(layRow);
         center.Children.Add(canvasHost);
 
