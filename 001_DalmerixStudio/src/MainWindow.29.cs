@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
                 return res.Text(await OnUi<string>(AiInfo));
 
             case "lorlefen_layers":
-                return res.Text(await OnUi<string>(() => AiLayers(args)));
+                return res.Text(await OnUi<string>(AiLayers));
 
             case "lorlefen_entities":
                 return res.Text(await OnUi<string>(() => AiEntities(args)));
@@ -61,8 +61,8 @@ public sealed partial class MainWindow : Window
                 // The file name carries the process id, so two running instances never write the
                 // same temp file. Each call in one instance overwrites the last image.
                 string f = IoPath.Combine(IoPath.GetTempPath(), "lorlefen_ai_" + Environment.ProcessId.ToString() + ".png");
-                string info = await OnUi<string>(() => AiScreenshot(f, w, win, ext));
-                // The file is read back only after OnUi has completed AiScreenshot, so the image
+                string info = await OnUi<string>(() => AiSnapshot(win, ext, w, f));
+                // The file is read back only after OnUi has completed AiSnapshot, so the image
                 // bytes belong to this call.
                 return res.Image(File.ReadAllBytes(f)).Text(info);
             }
@@ -71,17 +71,17 @@ public sealed partial class MainWindow : Window
                 return res.Text(await OnUi<string>(() => AiZoom(args)));
 
             case "lorlefen_cancel":
-                await OnUi<int>(() => AiCancel(args));
+                await OnUi<int>(AiEscape);
                 return res.Text("Đã Esc.");
 
             case "lorlefen_audit":
-                return res.Text(await OnUi<string>(() => AiAudit(args)));
+                return res.Text(await OnUi<string>(AiAudit));
 
             case "lorlefen_to_sketchup":
                 return res.Text(await AiToSketchup(B(args, "foundation", false), B(args, "open", true)));
 
             case "lorlefen_help":
-                return res.Text(await OnUi<string>(() => AiHelp(args)));
+                return res.Text(await OnUi<string>(() => AiHelp(Str(args, "query"))));
 
             case "lorlefen_memory_add":
             {
@@ -189,8 +189,8 @@ public sealed partial class MainWindow : Window
             {
                 string nm = (Str(args, "name") ?? "").Trim();
                 // An empty name is still passed on; the reply depends only on whether
-                // AiMacroRemove reports a removal count above zero.
-                int n = await OnUi<int>(() => AiMacroRemove(nm));
+                // AiMacroDelete reports a removal count above zero.
+                int n = await OnUi<int>(() => AiMacroDelete(nm));
                 return res.Text(n > 0 ? "Đã xóa nút " + nm : "Không có nút " + nm);
             }
 

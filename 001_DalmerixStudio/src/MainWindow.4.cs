@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
         {
             string code = Str(a, "code") ?? "";
             if (code.Trim().Length == 0) { R.Error = true; return R.Text("Thiếu code."); }
-            await OnUi(() => { RunScript(code, "AI"); return 0; });
+            await OnUi(() => AiLisp(code));
             // Running Lisp gets a longer idle wait (120 s) than typed input's default 60 s; if the
             // editor is still busy afterwards, the pending prompt or command name is reported
             // rather than cancelled.
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
                 Dispatcher.UIThread.Post(() => Send(t));
                 await Task.Delay(60);
                 await AiWaitIdle(0.3);
-                dialog = await OnUi(() => AiWindows().FirstOrDefault(w => !wins0.Contains(w)) is { } dw ? AiUiList(dw) : null);
+                dialog = await OnUi(() => AiNewWindowUi(wins0));
                 // Once a dialog opens, the remaining inputs are not sent; the dialog's JSON is
                 // returned so the assistant can fill it in.
                 if (dialog != null) break;

@@ -226,7 +226,7 @@ public sealed partial class MainWindow
     {
         if (aiServer == null)
         {
-            aiServer = new AiMcpServer(AiToolList, AiCall);
+            aiServer = new AiMcpServer(AiToolList, AiTool);
             aiServer.Log = m => { try { File.AppendAllText(Path.Combine(AiDir, "lorlefen-ai.log"),
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss  ") + m + "\n"); } catch { } };
         }

@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Dalmerix.Studio.Lisp;
 
 namespace Dalmerix.Studio;
 
@@ -256,10 +255,6 @@ public sealed partial class MainWindow : Window
         CmdBox.Focus();
         return true;
     }
-
-    /// <summary>Chạy mã LISP như một lệnh (nhãn label trong lịch sử hoàn tác).</summary>
-    void RunScript(string code, string label)
-        => Ctl.RunScript(new ScriptCmds.Def { Id = "LISPEXPR", Label = "LISP " + label, Run = ctx => LispRun.RunExpr(ctx, code) });
 
     /// <summary>Hộp Tùy chọn (OP): cỡ giao diện, thanh menu, chủ đề; lưu vào giaodien.txt.</summary>
     void ShowOptions()
