@@ -1,4 +1,6 @@
 using System.Globalization;
+using ACadSharp;
+using ACadSharp.Objects;
 using ACadSharp.Entities;
 using ACadSharp.XData;
 using CSMath;
@@ -38,6 +40,58 @@ public static partial class KtWallTypes
     /// <summary>Hatch key (WallOpts.Material) of a core code; an unknown code hatches as brick.</summary>
     public static int HatchOf(string mat) { int i = Array.IndexOf(HatchCodes, mat); return i < 0 ? 1 : i; }
     public static string CoreOfHatch(int hatch) => hatch >= 0 && hatch < HatchCodes.Length ? HatchCodes[hatch] : "GACH";
+
+    // ------------------------------------------------ catalogue: XRecords (name, spec) in the drawing
+    public const string Dict = "KT_WALLTYPES";
+    static CadDictionary? Root(CadDocument doc, bool make)
+    {
+        if (doc.RootDictionary.TryGetEntry(Dict, out CadDictionary d)) return d;
+        if (!make) return null;
+        d = new CadDictionary(Dict);
+        doc.RootDictionary.Add(d);
+        return d;
+    }
+    static string KeyOf(string name) => "T_" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name.ToUpperInvariant())).Replace('/', '_').Replace('+', '-').TrimEnd('=');
+    /// <summary>Writes (spec) or deletes (null) the record of one type.</summary>
+    static void WriteRec(CadDocument doc, string name, string? spec)
+    {
+        var d = Root(doc, true)!;
+        var k = KeyOf(name);
+        if (d.TryGetEntry(k, out XRecord _)) d.Remove(k);
+        if (spec == null) return;
+        var x = new XRecord(k);
+        x.CreateEntry(300, name);
+        x.CreateEntry(300, spec);
+        d.Add(x);
+    }
+
+    /// <summary>The drawing's wall types, in stored order; a record whose spec no longer parses is left out.</summary>
+    public static List<WallType> All(CadDocument doc)
+    {
+        var r = new List<WallType>();
+        var root = doc == null ? null : Root(doc, false);
+        if (root == null) return r;
+        foreach (var it in root)
+            if (it is XRecord xr)
+            {
+                var f = xr.Entries.Where(e => e.Code == 300).Select(e => Convert.ToString(e.Value, CI) ?? "").ToList();
+                if (f.Count >= 2 && WallType.Parse(f[0], f[1], out _) is { } t) r.Add(t);
+            }
+        return r;
+    }
+    public static WallType? Get(CadDocument doc, string? name)
+        => string.IsNullOrWhiteSpace(name) ? null : All(doc).FirstOrDefault(t => string.Equals(t.Name, name.Trim(), StringComparison.OrdinalIgnoreCase));
+    /// <summary>By name, else by its number (1-based) in the list.</summary>
+    public static WallType? Find(CadDocument doc, string text)
+    {
+        var t = Get(doc, text);
+        if (t != null || !int.TryParse((text ?? "").Trim(), NumberStyles.Integer, CI, out int i)) return t;
+        var all = All(doc);
+        return i >= 1 && i <= all.Count ? all[i - 1] : null;
+    }
+    /// <summary>How many walls keep an axis of the named type.</summary>
+    public static int CountUsing(CadDocument doc, string name)
+        => doc.Entities.Count(e => ReadAxes(e).Any(c => string.Equals(c.Type, name, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>One finish band: lateral offsets A &lt; B, Cum = its outer edge's distance from the core face.</summary>
     public sealed class Fin
