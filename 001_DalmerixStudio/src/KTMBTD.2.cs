@@ -119,10 +119,10 @@ namespace Dalmerix.Studio
             }
             Project prj = KcCad.Load(c.Doc);
             List<Storey> cur = Storeys.Get(prj);
-            var ours = MbtdCmds.OwnStoreys(prj);
+            var ours = KcCad.OwnStoreys(prj);
             // Cao tầng đặt tay (NGTANG) hoặc khai báo tầng do mình KHÔNG dựng (cao sàn đo mặt hoàn thiện thật) ⇒
             // không ghi đè: sửa mềm mong manh, nên giữ nguyên và nói
-            if (cur.Any(t => t.HasRegion && !ours.Contains(MbtdCmds.StoreySig(t))))
+            if (cur.Any(t => t.HasRegion && !ours.Contains(KcCad.StoreySig(t))))
             {
                 return "Bản vẽ đã khai báo tầng (TANG) khác — giữ nguyên; MCAT cắt theo khai báo đó (muốn dùng cao tầng của mặt bằng vừa vẽ: sửa bằng TANG).";
             }
@@ -130,7 +130,7 @@ namespace Dalmerix.Studio
             // list.
             Storeys.Set(prj, src.Select(t => t.Clone()).ToList());
             // Ghi dấu vào chính tầng vừa VIẾT — tách MbtdStoreys → chủ (HVAC cũng tự nhảy lên chủ, Ribbon.cs).
-            prj.S["mbtd_tang"] = string.Join("~", src.Where(t => t.HasRegion).Select(MbtdCmds.StoreySig));
+            prj.S["mbtd_tang"] = string.Join("~", src.Where(t => t.HasRegion).Select(KcCad.StoreySig));
             KcCad.Save(c.Ed, prj);
             return "Đã khai báo " + src.Count(t => t.HasRegion) + " tầng (TANG): " + string.Join(", ", src.Select(t => t.Name + " " + Dwg.FmtElev(t.Elev))) + " — MCAT cắt đúng cao từng tầng.";
         }

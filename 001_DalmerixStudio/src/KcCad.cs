@@ -1182,7 +1182,7 @@ namespace Dalmerix.Studio
 
     // ---------------- ĐƯỜNG BAO MÓNG BĂNG / DẦM (đánh dấu bằng app XData để vẽ lại được)
 
-    static bool HasApp(Entity e, string app)
+    internal static bool HasApp(Entity e, string app)
     {
       return e.ExtendedData.Any(kv => kv.Key.Name == app);
     }
@@ -1476,14 +1476,14 @@ namespace Dalmerix.Studio
     }
 
     // ---------------- TẦNG: khung vùng, tên mặt bằng, cột nhiều tầng, sao chép tầng
-    static string StoreySig(TorvoLia.Storey t)
+    internal static string StoreySig(TorvoLia.Storey t)
     {
       // Rounded corners make the signature stable under small numeric noise. It has to match the
       // entries stored in mbtd_tang.
       return t.Name + ";" + Math.Round(t.X0) + ";" + Math.Round(t.Y0) + ";" + Math.Round(t.X1) + ";" + Math.Round(t.Y1);
     }
 
-    static HashSet<string> OwnStoreys(TorvoLia.Project prj)
+    internal static HashSet<string> OwnStoreys(TorvoLia.Project prj)
     {
       string s = null;
       if (prj != null) prj.S.TryGetValue("mbtd_tang", out s);
