@@ -2,11 +2,11 @@ namespace Dalmerix.Studio;
 
 /// <summary>Thiết kế móng (TKMONG): áp lực đáy móng nông và lực cọc của đài theo phản lực chân cột.
 /// Lực kN, mômen kNm, kích thước mm, độ sâu chôn móng m, áp lực kPa.</summary>
-public static class KcFootDesign
+public static partial class KcFootDesign
 {
     /// <summary>Thông số loại móng đơn, đài cọc, móng băng mà TKMONG ghi lại.</summary>
     public static readonly string[] Keys = { "A", "B", "h", "d1", "s1", "d2", "s2" };
-    public static readonly string[] CapKeys = { "A", "B", "H", "nx", "ny", "pat", "sx", "sy", "d1", "s1", "d2", "s2" };
+    public static readonly string[] CapKeys = { "A", "B", "H", "nx", "ny", "pat", "sx", "sy" };
     public static readonly string[] StripKeys = { "B", "h2", "bs", "H", "d1", "s1", "n3", "d3" };
 
     /// <summary>Một tổ hợp phản lực chân cột: N nén (kN); Mx, Qx làm đáy lệch theo phương A (X), My, Qy theo phương B (Y).</summary>
