@@ -40,10 +40,13 @@ public static partial class KcFootDesign
         var r = KcSolver.Analyze(model, null, lat);
         if (r.Error != null) { plan.Error = "phân tích lỗi: " + r.Error; return plan; }
         var mat = KcDesign.MatOf(model);
-        var feet = KcMembers.All(doc, KcMembers.ProjectOf(doc)).Where(k => k.It.Type == "don" || k.It.Type == "coc").ToList();
+        var feet = KcMembers.All(doc, KcMembers.ProjectOf(doc)).Where(k => k.It.Type == "don" || k.It.Type == "coc" || k.It.Type == "bang").ToList();
         plan.Footings = feet.Count;
-        if (feet.Count == 0) { plan.Error = "bản vẽ chưa có móng đơn / đài cọc."; return plan; }
+        if (feet.Count == 0) { plan.Error = "bản vẽ chưa có móng đơn / băng / đài cọc."; return plan; }
         var byType = new Dictionary<string, FootRes>();
+        // A strip carries all its columns at once: per strip and combination, one resultant about the strip's centre.
+        var strips = new Dictionary<KcMembers.Inst, Dictionary<string, Load>>();
+        var stripCols = new Dictionary<KcMembers.Inst, List<double>>();
         foreach (var e in r.Elems.Where(e => e.Kind == "C" && (r.Nodes[e.Ni].Fixed || r.Nodes[e.Nj].Fixed)))
         {
             plan.Columns++;
@@ -54,26 +57,40 @@ public static partial class KcFootDesign
             var k = feet.FirstOrDefault(f =>
             {
                 double dx = px - f.X, dy = py - f.Y, u = dx * f.Ux + dy * f.Uy, v = -dx * f.Uy + dy * f.Ux;
-                return Math.Abs(u) <= f.It.P["A"] / 2 + 1e-6 && Math.Abs(v) <= f.It.P["B"] / 2 + 1e-6;
+                return Math.Abs(u) <= (f.It.Type == "bang" ? f.L : f.It.P["A"]) / 2 + 1e-6 && Math.Abs(v) <= f.It.P["B"] / 2 + 1e-6;
             });
             if (k == null) continue;
             plan.Matched++;
             if (!byType.TryGetValue(k.It.Id, out var t))
                 byType[k.It.Id] = t = new FootRes { Id = k.It.Id, Name = k.It.Name, Kind = k.It.Type, Old = new Dictionary<string, double>(k.It.P),
-                    Df = Math.Max(0, k.It.P["cotDat"] - k.It.P["cotDay"]), Bc = k.It.P["bc"], Hc = k.It.P["hc"], Rbt = mat.Rbt };
+                    Df = Math.Max(0, k.It.P["cotDat"] - k.It.P["cotDay"]), Bc = k.It.P.GetValueOrDefault("bc"), Hc = k.It.P.GetValueOrDefault("hc"), Rbt = mat.Rbt };
             t.Cols++;
             foreach (var c in r.All)
             {
                 // End forces at the foot: N is tension-positive in the member, so the foot carries −N.
                 var f = KcSolver.Forces(e, c.F, atI ? 0 : e.L);
                 var l = new Load { Name = c.Name, N = -f[0], Mx = f[4], My = f[5], Qx = f[2], Qy = f[1] };
-                (c.Name == "TC" ? t.Service : t.Ultimate).Add(l);
+                if (k.It.Type != "bang") { (c.Name == "TC" ? t.Service : t.Ultimate).Add(l); continue; }
+                double uc = (px - k.X) * k.Ux + (py - k.Y) * k.Uy;
+                if (!strips.TryGetValue(k, out var sl)) strips[k] = sl = new();
+                if (!sl.TryGetValue(c.Name, out var sum)) sl[c.Name] = sum = new Load { Name = c.Name };
+                sum.N += l.N; sum.Mx += l.Mx + l.N * uc / 1000; sum.My += l.My; sum.Qx += l.Qx; sum.Qy += l.Qy;
             }
+            if (k.It.Type == "bang") { if (!stripCols.TryGetValue(k, out var us)) stripCols[k] = us = new(); us.Add((px - k.X) * k.Ux + (py - k.Y) * k.Uy); }
+        }
+        foreach (var (k, sl) in strips)
+        {
+            var t = byType[k.It.Id];
+            foreach (var l in sl.Values) (l.Name == "TC" ? t.Service : t.Ultimate).Add(l);
+            // Strip length and the longest span between columns or overhang past the end columns, mm.
+            var us = stripCols[k].OrderBy(u => u).ToList();
+            double span = us.Zip(us.Skip(1), (a, b) => b - a).DefaultIfEmpty().Max(), over = k.L / 2 - Math.Max(-us[0], us[^1]);
+            t.Bc = t.Bc > 0 ? Math.Min(t.Bc, k.L) : k.L; t.Hc = Math.Max(t.Hc, Math.Max(span, 2 * over));
         }
         foreach (var t in byType.Values)
         {
             t.New = new Dictionary<string, double>();
-            if (t.Kind == "coc") Cap(t, o); else Pad(t, o, mat.Rs);
+            if (t.Kind == "coc") Cap(t, o); else if (t.Kind == "bang") Strip(t, o, mat.Rs); else Pad(t, o, mat.Rs);
             foreach (var key in t.New.Keys.ToList()) if (t.Old.TryGetValue(key, out var ov) && Math.Abs(ov - t.New[key]) > 1e-9) t.Why.Add(key + " " + ov + " → " + t.New[key]);
             if (t.Note.Length > 0) plan.Fail.Add(t.Name + ": " + t.Note);
             plan.Types.Add(t);
@@ -122,6 +139,43 @@ public static partial class KcFootDesign
         t.AsY = qu * A / 1000 * Math.Pow((B - t.Hc) / 2000, 2) / 2 * 1e6 / (0.9 * rs * h0s);
         var (d1, s1) = Mesh(t.AsX, B); var (d2, s2) = Mesh(t.AsY, A);
         t.New = new Dictionary<string, double> { ["A"] = A, ["B"] = B, ["h"] = H, ["d1"] = d1, ["s1"] = s1, ["d2"] = d2, ["s2"] = s2 };
+    }
+
+    /// <summary>Móng băng (chiều dài ở Bc, nhịp lớn nhất giữa cột hoặc hai lần đoạn chìa ở Hc): bề rộng B nhỏ nhất (bước 100,
+    /// ≥ max(600, bs + 400)) đạt áp lực nền; bản cánh h2 (bước 50) chịu cắt tại mép sườn 0,5·Rbt·h0 và thép ngang theo mômen
+    /// công xôn; thép sườn dưới theo mômen dầm liên tục q·l²/10 trên nhịp lớn nhất.</summary>
+    static void Strip(FootRes t, Opts o, double rs)
+    {
+        double L = t.Bc, bs = t.Old["bs"], Hr = t.Old["H"], B = t.Old["B"], bMin = Math.Max(600, bs + 400);
+        bool Ok(double b) => t.Service.All(l => { var p = Pressure(l, L, b, t.Df, 20); return p[0] <= o.R + 1e-6 && p[1] <= 1.2 * o.R + 1e-6 && p[2] >= -1e-6; });
+        if (o.Redo || !Ok(B))
+        {
+            B = Math.Ceiling(bMin / 100 - 1e-9) * 100;
+            while (!Ok(B) && B < 10000) B += 100;
+            if (!Ok(B)) t.Note = "không đạt áp lực nền R " + o.R + " kPa";
+        }
+        double qu = t.Ultimate.Select(l => Pressure(l, L, B, 0, 0)[1]).DefaultIfEmpty().Max(), tra = Math.Max(0, (B - Math.Max(bs, 300)) / 2) / 1000;
+        double h2 = o.Redo ? 250 : t.Old["h2"];
+        while (qu * tra > 0.5 * t.Rbt * (h2 - 50) + 1e-6 && h2 < Hr) h2 += 50;
+        t.AsX = qu * tra * tra / 2 * 1e6 / (0.9 * rs * (h2 - 50));
+        double d1 = 25, s1 = 100;
+        foreach (var d in new double[] { 10, 12, 14, 16, 18, 20, 22, 25 })
+        {
+            double s = Math.Floor(Math.Min(200, Math.PI * d * d / 4 * 1000 / Math.Max(t.AsX, 1e-9)) / 10) * 10;
+            if (s >= 100) { d1 = d; s1 = s; break; }
+        }
+        double qLin = t.Ultimate.Select(l => l.N).DefaultIfEmpty().Max() / (L / 1000), lm = t.Hc / 1000;
+        t.AsY = qLin * lm * lm / 10 * 1e6 / (0.9 * rs * (Hr - 50));
+        double d3 = 25, n3 = Math.Max(2, Math.Ceiling(t.AsY / (Math.PI * 25 * 25 / 4) - 1e-9));
+        foreach (var d in new double[] { 16, 18, 20, 22, 25 })
+        {
+            double n = Math.Max(2, Math.Ceiling(t.AsY / (Math.PI * d * d / 4) - 1e-9));
+            if (n <= 6) { d3 = d; n3 = n; break; }
+        }
+        var ps = t.Service.Select(l => Pressure(l, L, B, t.Df, 20)).ToList();
+        t.PTb = ps.Select(p => p[0]).DefaultIfEmpty().Max(); t.PMax = ps.Select(p => p[1]).DefaultIfEmpty().Max(); t.PMin = ps.Select(p => p[2]).DefaultIfEmpty().Min();
+        t.Ntc = t.Service.Select(l => l.N).DefaultIfEmpty().Max();
+        t.New = new Dictionary<string, double> { ["B"] = B, ["h2"] = h2, ["bs"] = bs, ["H"] = Hr, ["d1"] = d1, ["s1"] = s1, ["n3"] = n3, ["d3"] = d3 };
     }
 
     /// <summary>Lưới thép đáy đủ As trên bề rộng <paramref name="w"/> (lớp bảo vệ 50 hai đầu): Ø nhỏ nhất với bước lớn nhất 100…200 (bội 10).</summary>
