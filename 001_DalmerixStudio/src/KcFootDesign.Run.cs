@@ -40,7 +40,7 @@ public static partial class KcFootDesign
         var r = KcSolver.Analyze(model, null, lat);
         if (r.Error != null) { plan.Error = "phân tích lỗi: " + r.Error; return plan; }
         var mat = KcDesign.MatOf(model);
-        var feet = KcMembers.All(doc, KcMembers.ProjectOf(doc)).Where(k => k.It.Type == "don" || k.It.Type == "coc" || k.It.Type == "bang").ToList();
+        var feet = KcMembers.All(doc, KcMembers.ProjectOf(doc)).Where(k => k.It != null && (k.It.Type == "don" || k.It.Type == "coc" || k.It.Type == "bang")).ToList();
         plan.Footings = feet.Count;
         if (feet.Count == 0) { plan.Error = "bản vẽ chưa có móng đơn / băng / đài cọc."; return plan; }
         var byType = new Dictionary<string, FootRes>();
