@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using ACadSharp;
+using ACadSharp.Entities;
+using CSMath;
+using TorvoLia;
+
+namespace Dalmerix.Studio
+{
+    /// <summary>Mốc kiến trúc: lưới trục chung cho mọi tầng (vẽ tại gốc từng tầng TANG, nhãn DALMERIX_GRID:
+    /// 0 tầng, 1 vai AX / BUB / TXT, 2 hướng X / Y / E, 3 tên trục, 4 đầu) và cao độ tầng.</summary>
+    public static class KtDatum
+    {
+        static readonly CultureInfo IC = CultureInfo.InvariantCulture;
+        public const string App = "DALMERIX_GRID";
+
+        /// <summary>Không gian làm việc kiến trúc (cửa sổ chính đặt theo thẻ đang mở).</summary>
+        public static Func<bool> ArchWorkspace = () => true;
+        /// <summary>Tạo cao độ thì tạo luôn mặt bằng tầng.</summary>
+        public static bool AutoPlans = true;
+
+        /// <summary>Trục lẻ (xiên) của lưới chung, tọa độ theo gốc tầng; Both = có bóng cả đầu cuối.</summary>
+        public sealed class Extra { public string Name = ""; public double X1, Y1, X2, Y2; public bool Both; }
+
+        /// <summary>Lưới chung: vị trí trục (từ trục đầu), tên trục, bóng ẩn ("tên:đầu"), độ dài riêng từng tầng
+        /// ("tầng|hướng|tên" → nới đầu thấp, đầu cao), trục lẻ.</summary>
+        public sealed class Grid
+        {
+            public List<double> X = new(), Y = new();
+            public List<string> NX = new(), NY = new();
+            public HashSet<string> Hide = new();
+            public Dictionary<string, double[]> Ext = new();
+            public List<Extra> E = new();
+        }
+
+        /// <summary>Đường trục đã chọn trên một tầng.</summary>
+        public sealed class AxisRef { public Line L; public Grid G; public Storey St; public string Dir, Name; public int I; }
+
+        /// <summary>Trục lẻ đã chọn: hướng U dọc trục, pháp tuyến N, các trục lẻ song song (khoảng theo N, tên) xếp tăng dần.</summary>
+        public sealed class SkewRef { public Line L; public Storey St; public string Name; public double Ux, Uy, Nx, Ny; public List<(double, string)> Par = new(); }
+
+        static List<double> Pos(string sp)
+        {
+            var o = new List<double> { 0 };
+            foreach (var d in Views.ParseSp(sp)) o.Add(o[^1] + d);
+            return o;
+        }
+
+        static string Sp(List<double> p) => string.Join(" ", p.Skip(1).Select((v, i) => (v - p[i]).ToString("0.###", IC)));
+
+        static List<string> Names(string s, int n, bool letters)
+        {
+            var o = (s ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
+            for (int i = o.Count; i < n; i++) o.Add(letters ? (i < 26 ? ((char)('A' + i)).ToString() : "A" + (i - 25)) : (i + 1).ToString(IC));
+            return o.Take(n).ToList();
+        }
+
+        public static Grid LoadGrid(Project prj)
+        {
+            var g = new Grid { X = Pos(prj.GridX), Y = Pos(prj.GridY) };
+            string S(string k) => prj.S.TryGetValue(k, out var v) ? v : "";
+            g.NX = Names(S("gridNX"), g.X.Count, false);
+            g.NY = Names(S("gridNY"), g.Y.Count, true);
+            foreach (var h in S("gridHide").Split(' ', StringSplitOptions.RemoveEmptyEntries)) g.Hide.Add(h);
+            foreach (var r in S("gridExt").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var f = r.Split('=');
+                var v = f.Length == 2 ? f[1].Split(' ') : null;
+                if (v?.Length == 2 && double.TryParse(v[0], NumberStyles.Float, IC, out var a) && double.TryParse(v[1], NumberStyles.Float, IC, out var b))
+                    g.Ext[f[0]] = new[] { a, b };
+            }
+            foreach (var r in S("gridE").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var f = r.Split(' ');
+                var d = f.Skip(1).Take(4).Select(t => double.TryParse(t, NumberStyles.Float, IC, out var x) ? x : double.NaN).ToArray();
+                if (f.Length >= 6 && d.All(x => !double.IsNaN(x)))
+                    g.E.Add(new Extra { Name = Uri.UnescapeDataString(f[0]), X1 = d[0], Y1 = d[1], X2 = d[2], Y2 = d[3], Both = f[5] == "1" });
+            }
+            return g;
+        }
+
+        /// <summary>Ghi lưới vào dự án; trả lỗi (không ghi gì) khi tên trục trùng hoặc trống, hay trục không tăng dần.</summary>
+        public static string StoreGrid(Project prj, Grid g)
+        {
+            if (g.X.Count != g.NX.Count || g.Y.Count != g.NY.Count) return "số tên trục khác số trục";
+            var all = g.NX.Concat(g.NY).Concat(g.E.Select(e => e.Name)).ToList();
+            if (all.Any(n => string.IsNullOrWhiteSpace(n) || n.Contains(',') || n.Contains(':'))) return "tên trục trống hoặc có dấu , :";
+            var dup = all.GroupBy(n => n, StringComparer.OrdinalIgnoreCase).FirstOrDefault(x => x.Count() > 1);
+            if (dup != null) return "tên trục " + dup.Key + " trùng";
+            foreach (var p in new[] { g.X, g.Y })
+                for (int i = 1; i < p.Count; i++) if (!(p[i] > p[i - 1])) return "trục phải xếp tăng dần, cách nhau > 0";
+            if (g.X.Count < 1 || g.Y.Count < 1 || g.X[0] != 0 || g.Y[0] != 0) return "lưới cần trục đầu tại gốc";
+            prj.GridX = Sp(g.X); prj.GridY = Sp(g.Y);
+            prj.S["gridNX"] = string.Join(", ", g.NX); prj.S["gridNY"] = string.Join(", ", g.NY);
+            prj.S["gridHide"] = string.Join(" ", g.Hide.OrderBy(h => h, StringComparer.Ordinal));
+            prj.S["gridExt"] = string.Join(";", g.Ext.Select(kv => kv.Key + "=" + kv.Value[0].ToString("R", IC) + " " + kv.Value[1].ToString("R", IC)));
+            prj.S["gridE"] = string.Join(";", g.E.Select(e => Uri.EscapeDataString(e.Name) + " " + string.Join(" ", new[] { e.X1, e.Y1, e.X2, e.Y2 }.Select(v => v.ToString("R", IC))) + " " + (e.Both ? "1" : "0")));
+            return null;
+        }
+
+        static List<string> Tag(Entity e) => Kx.Values(e, App).Select(o => Convert.ToString(o, IC) ?? "").ToList();
+
+        /// <summary>Các tầng đang có lưới chung vẽ trên bản vẽ.</summary>
+        public static HashSet<string> GridStoreys(CadDocument doc)
+            => new(doc.Entities.Where(e => Kx.Has(e, App)).Select(e => Tag(e).ElementAtOrDefault(0)).Where(s => !string.IsNullOrEmpty(s)));
+
+        /// <summary>Đường trục của lưới chung trên một tầng theo hướng và tên.</summary>
+        public static Line FindAxis(CadDocument doc, string storey, string dir, string name)
+            => doc.Entities.OfType<Line>().FirstOrDefault(l =>
+            {
+                if (!Kx.Has(l, App)) return false;
+                var v = Tag(l);
+                return v.ElementAtOrDefault(0) == storey && v.ElementAtOrDefault(1) == "AX" && v.ElementAtOrDefault(2) == dir && v.ElementAtOrDefault(3) == name;
+            });
+
+        static Storey StoreyOf(CadDocument doc, string name)
+            => Storeys.Get(KcCad.Load(doc, null)).FirstOrDefault(t => t.HasRegion && t.Name == name);
+
+        /// <summary>Trục X / Y của lưới chung mà thực thể là đường trục; null với thứ khác.</summary>
+        public static AxisRef AxisOf(CadDocument doc, Entity e)
+        {
+            if (e is not Line l || !Kx.Has(l, App)) return null;
+            var v = Tag(l);
+            if (v.ElementAtOrDefault(1) != "AX" || v.ElementAtOrDefault(2) is not ("X" or "Y")) return null;
+            var st = StoreyOf(doc, v[0]); if (st == null) return null;
+            var g = LoadGrid(KcCad.Load(doc, null));
+            int i = (v[2] == "X" ? g.NX : g.NY).IndexOf(v.ElementAtOrDefault(3));
+            return i < 0 ? null : new AxisRef { L = l, G = g, St = st, Dir = v[2], Name = v[3], I = i };
+        }
+
+        /// <summary>Trục lẻ mà thực thể là đường trục, kèm các trục lẻ song song với nó.</summary>
+        public static SkewRef SkewOf(CadDocument doc, Entity e)
+        {
+            if (e is not Line l || !Kx.Has(l, App)) return null;
+            var v = Tag(l);
+            if (v.ElementAtOrDefault(1) != "AX" || v.ElementAtOrDefault(2) != "E") return null;
+            var st = StoreyOf(doc, v[0]); if (st == null) return null;
+            var g = LoadGrid(KcCad.Load(doc, null));
+            var me = g.E.FirstOrDefault(q => q.Name == v.ElementAtOrDefault(3)); if (me == null) return null;
+            double dx = me.X2 - me.X1, dy = me.Y2 - me.Y1, len = Math.Sqrt(dx * dx + dy * dy);
+            if (len < 1e-9) return null;
+            var r = new SkewRef { L = l, St = st, Name = me.Name, Ux = dx / len, Uy = dy / len, Nx = -dy / len, Ny = dx / len };
+            foreach (var q in g.E)
+            {
+                double qx = q.X2 - q.X1, qy = q.Y2 - q.Y1, ql = Math.Sqrt(qx * qx + qy * qy);
+                // song song: tích chéo của hai hướng đơn vị gần 0
+                if (ql < 1e-9 || Math.Abs(r.Ux * qy / ql - r.Uy * qx / ql) > 1e-6) continue;
+                r.Par.Add(((q.X1 - me.X1) * r.Nx + (q.Y1 - me.Y1) * r.Ny, q.Name));
+            }
+            r.Par.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+            return r;
+        }
+
+        /// <summary>Cao độ gõ vào (m): "+3.600", "3,6", "±0.000"; NaN khi không đọc được.</summary>
+        public static double ParseElev(string s)
+        {
+            var t = (s ?? "").Trim().Replace("±", "").Replace(" ", "").Replace(',', '.');
+            return double.TryParse(t, NumberStyles.Float, IC, out var z) ? z : double.NaN;
+        }
+
+        /// <summary>Đổi cao độ tầng <paramref name="name"/> thành <paramref name="mm"/> (mm); trả lỗi khi không có tầng
+        /// hoặc trùng cao độ tầng khác.</summary>
+        public static string SetLevel(Project prj, string name, double mm)
+        {
+            if (double.IsNaN(mm) || double.IsInfinity(mm)) return "cao độ không hợp lệ";
+            var sts = Storeys.Get(prj);
+            var t = sts.FirstOrDefault(q => string.Equals(q.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (t == null) return "không có tầng " + name;
+            double z = Math.Round(mm) / 1000;
+            if (sts.Any(q => q != t && Math.Abs(q.Elev - z) < 0.0005)) return "cao độ " + Dwg.FmtElev(z) + " trùng tầng khác";
+            t.Elev = z;
+            Storeys.Set(prj, sts.OrderBy(q => q.Elev));
+            return null;
+        }
+
+        /// <summary>Tung độ của đường mốc cao độ mà thực thể của ký hiệu cao độ nằm trên (đường, đỉnh tam giác, chữ theo chiều cao chữ).</summary>
+        public static double RefY(Entity e) => e switch
+        {
+            Line l => l.StartPoint.Y,
+            LwPolyline p when p.Vertices.Count > 0 => p.Vertices[0].Location.Y,
+            TextEntity t => t.InsertPoint.Y - 1.2 * t.Height,
+            _ => KtModel.Box(e) is { } b ? b[1] : 0,
+        };
+    }
+}
