@@ -153,6 +153,91 @@ namespace Dalmerix.Studio
             return r;
         }
 
+        static Entity Tagged(Entity e, string st, string role, string dir, string name, string end)
+        { Kx.Set(e, App, st, role, dir, name, end); return e; }
+
+        /// <summary>Đường trục, bóng và chữ của một trục: từ (x1, y1) tới (x2, y2); bóng ở đầu nào không ẩn
+        /// (<paramref name="e1"/> ở đầu 1, <paramref name="e2"/> ở đầu 2, null = không có bóng).</summary>
+        static void Axis(List<Entity> o, CadDocument doc, string st, string dir, string name, double x1, double y1, double x2, double y2, string e1, string e2, double r)
+        {
+            var ax = KtWalls.EnsureLayer(doc, "KT-TRUC"); var lb = KtWalls.EnsureLayer(doc, "KT-TENTRUC");
+            o.Add(Tagged(new Line { StartPoint = new XYZ(x1, y1, 0), EndPoint = new XYZ(x2, y2, 0), Layer = ax }, st, "AX", dir, name, ""));
+            double len = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1)), ux = (x2 - x1) / len, uy = (y2 - y1) / len;
+            foreach (var (end, px, py, s) in new[] { (e1, x1, y1, -1.0), (e2, x2, y2, 1.0) })
+            {
+                if (end == null) continue;
+                var c = new XYZ(px + s * ux * r, py + s * uy * r, 0);
+                o.Add(Tagged(new Circle { Center = c, Radius = r, Layer = lb }, st, "BUB", dir, name, end));
+                o.Add(Tagged(new TextEntity { Value = name, Height = r, InsertPoint = c, AlignmentPoint = c, Layer = lb,
+                    HorizontalAlignment = TextHorizontalAlignment.Center, VerticalAlignment = TextVerticalAlignmentType.Middle }, st, "TXT", dir, name, end));
+            }
+        }
+
+        /// <summary>Vẽ lại lưới chung trên các tầng <paramref name="storeys"/> (tại gốc từng tầng) trong một bước hoàn tác,
+        /// xóa lưới chung cũ của các tầng đó cùng <paramref name="replace"/>; trả số tầng đã vẽ.</summary>
+        public static int RegenGrid(CadEditor ed, Project prj, Grid g, HashSet<string> storeys,
+            IEnumerable<Entity> replace = null, string title = null, double? bubble = null)
+        {
+            var doc = ed.Doc;
+            var sts = Storeys.Get(prj).Where(t => t.HasRegion && storeys.Contains(t.Name)).ToList();
+            // bán kính bóng 4 mm giấy, trục vượt ra ngoài trục biên 8 mm giấy
+            double S = KtDims.Scale(doc), r = bubble ?? 4 * S, over = 8 * S;
+            var old = doc.Entities.Where(e => Kx.Has(e, App) && storeys.Contains(Tag(e).ElementAtOrDefault(0))).Concat(replace ?? Enumerable.Empty<Entity>()).Distinct().ToList();
+            var o = new List<Entity>();
+            foreach (var st in sts)
+            {
+                double[] X(string dir, string n) => g.Ext.TryGetValue(st.Name + "|" + dir + "|" + n, out var v) ? v : new double[2];
+                string End(string n, string e) => g.Hide.Contains(n + ":" + e) ? null : e;
+                for (int i = 0; i < g.X.Count; i++)
+                {
+                    var x = X("X", g.NX[i]); double px = st.Ox + g.X[i];
+                    Axis(o, doc, st.Name, "X", g.NX[i], px, st.Oy + g.Y[0] - over - x[0], px, st.Oy + g.Y[^1] + over + x[1], End(g.NX[i], "B"), End(g.NX[i], "T"), r);
+                }
+                for (int i = 0; i < g.Y.Count; i++)
+                {
+                    var x = X("Y", g.NY[i]); double py = st.Oy + g.Y[i];
+                    Axis(o, doc, st.Name, "Y", g.NY[i], st.Ox + g.X[0] - over - x[0], py, st.Ox + g.X[^1] + over + x[1], py, End(g.NY[i], "L"), End(g.NY[i], "R"), r);
+                }
+                foreach (var e in g.E)
+                    Axis(o, doc, st.Name, "E", e.Name, st.Ox + e.X1, st.Oy + e.Y1, st.Ox + e.X2, st.Oy + e.Y2, End(e.Name, "A"), e.Both ? End(e.Name, "B") : null, r);
+            }
+            ed.Begin(title ?? "Lưới trục chung");
+            try { if (old.Count > 0) ed.Delete(old); if (o.Count > 0) ed.AddEntities(o, title ?? "Lưới trục chung"); }
+            finally { ed.End(); }
+            return sts.Count;
+        }
+
+        /// <summary>Lưới trục vẽ trong vùng tầng thành lưới chung của mọi tầng có vùng; false khi dự án chưa có tầng có vùng
+        /// (lưới vẽ như nét thường).</summary>
+        public static bool PlaceGrid(CadEditor ed, Project prj, double[] xs, double[] ys, double x, double y)
+        {
+            var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
+            if (!sts.Any(t => t.Contains(x, y))) return false;
+            var g = LoadGrid(prj);
+            g.X = new List<double> { 0 }; foreach (var d in xs) g.X.Add(g.X[^1] + d);
+            g.Y = new List<double> { 0 }; foreach (var d in ys) g.Y.Add(g.Y[^1] + d);
+            g.NX = Names(string.Join(",", g.NX), g.X.Count, false); g.NY = Names(string.Join(",", g.NY), g.Y.Count, true);
+            if (StoreGrid(prj, g) != null) return false;
+            KcCad.Save(ed, prj);
+            RegenGrid(ed, prj, g, new HashSet<string>(sts.Select(t => t.Name)));
+            return true;
+        }
+
+        /// <summary>Trục lẻ từ (x1, y1) tới (x2, y2) trong vùng một tầng thành trục lẻ của lưới chung, vẽ trên mọi tầng đang có lưới chung;
+        /// false khi điểm đầu không nằm trong vùng tầng nào, chưa có lưới chung hoặc tên đã dùng.</summary>
+        public static bool AddExtra(CadEditor ed, Project prj, double x1, double y1, double x2, double y2, string name, bool both = false)
+        {
+            var st = Storeys.Get(prj).FirstOrDefault(t => t.HasRegion && t.Contains(x1, y1));
+            var gs = GridStoreys(ed.Doc);
+            if (st == null || gs.Count == 0) return false;
+            var g = LoadGrid(prj);
+            g.E.Add(new Extra { Name = name, X1 = x1 - st.Ox, Y1 = y1 - st.Oy, X2 = x2 - st.Ox, Y2 = y2 - st.Oy, Both = both });
+            if (StoreGrid(prj, g) != null) return false;
+            KcCad.Save(ed, prj);
+            RegenGrid(ed, prj, g, gs, null, "Trục " + name);
+            return true;
+        }
+
         /// <summary>Cao độ gõ vào (m): "+3.600", "3,6", "±0.000"; NaN khi không đọc được.</summary>
         public static double ParseElev(string s)
         {
