@@ -238,6 +238,127 @@ namespace Dalmerix.Studio
             return true;
         }
 
+        /// <summary>Khung bao nội dung hình học của bản vẽ (null khi trống).</summary>
+        public static double[] Content(CadEditor ed)
+        {
+            var bs = ed.Doc.Entities.Select(KtModel.Box).Where(b => b != null).ToList();
+            return bs.Count == 0 ? null : new[] { bs.Min(b => b[0]), bs.Min(b => b[1]), bs.Max(b => b[2]), bs.Max(b => b[3]) };
+        }
+
+        /// <summary>Vùng mặt bằng cho các tầng <paramref name="names"/>: cùng cỡ và cùng vị trí gốc như vùng tầng đã có
+        /// (không có thì 20 x 17 m, gốc cách góc dưới trái 4 m), xếp hàng ngang bên phải vùng tầng và nội dung đã có, cách 10 m.</summary>
+        public static void AssignPlans(List<Storey> list, List<string> names, double[] content, bool arch)
+        {
+            const double Gap = 10000;
+            var had = list.FirstOrDefault(t => t.HasRegion);
+            double w = had != null ? had.X1 - had.X0 : 20000, h = had != null ? had.Y1 - had.Y0 : 17000;
+            double ox = had != null ? had.Ox - had.X0 : 4000, oy = had != null ? had.Oy - had.Y0 : 4000;
+            double y0 = had?.Y0 ?? content?[1] ?? 0;
+            double x = list.Where(t => t.HasRegion).Select(t => t.X1).Concat(content == null ? new double[0] : new[] { content[2] }).DefaultIfEmpty(-Gap).Max() + Gap;
+            foreach (var t in list.Where(t => !t.HasRegion && names.Contains(t.Name)))
+            {
+                t.X0 = x; t.X1 = x + w; t.Y0 = y0; t.Y1 = y0 + h; t.Ox = x + ox; t.Oy = y0 + oy;
+                t.HasRegion = true; t.Arch = arch;
+                x += w + Gap;
+            }
+        }
+
+        /// <summary>Tạo mặt bằng cho các cao độ <paramref name="names"/> (null = mọi cao độ chưa có).</summary>
+        public static string CreatePlans(CadEditor ed, Project prj, List<string> names, bool arch, out int n)
+        {
+            var before = Storeys.Get(prj);
+            var list = Storeys.Get(prj);
+            names ??= list.Where(t => !t.HasRegion).Select(t => t.Name).ToList();
+            AssignPlans(list, names, Content(ed), arch);
+            var made = list.Where(t => t.HasRegion && before.Any(b => b.Name == t.Name && !b.HasRegion)).Select(t => t.Name).ToList();
+            n = made.Count;
+            if (n == 0) return "Không có cao độ nào cần tạo mặt bằng.";
+            Storeys.Set(prj, list);
+            KcCad.Save(ed, prj);
+            KcCad.StoreyRefresh(ed, prj);
+            var more = AfterStoreys(ed, prj, before);
+            return "Đã tạo mặt bằng tầng cho " + n + " cao độ: " + string.Join(", ", made) + "." + (more.Length > 0 ? " " + more : "");
+        }
+
+        /// <summary>Sau khi đổi danh sách tầng: lưới chung vẽ lại trên mọi tầng có vùng (tầng mới có vùng nhận lưới,
+        /// tầng bị xóa mất lưới); đổi cao độ thì vẽ lại mặt cắt / mặt đứng khi liên kết tự động bật.</summary>
+        public static string AfterStoreys(CadEditor ed, Project prj, List<Storey> before)
+        {
+            var now = Storeys.Get(prj);
+            var msg = new List<string>();
+            var gs = GridStoreys(ed.Doc);
+            if (gs.Count > 0)
+            {
+                var want = new HashSet<string>(now.Where(t => t.HasRegion).Select(t => t.Name));
+                var gone = ed.Doc.Entities.Where(e => Kx.Has(e, App) && !want.Contains(Tag(e).ElementAtOrDefault(0))).ToList();
+                bool moved = now.Where(t => t.HasRegion).Any(t => !before.Any(b => b.Name == t.Name && b.HasRegion && b.Ox == t.Ox && b.Oy == t.Oy));
+                if (moved || gone.Count > 0)
+                    msg.Add("lưới trục chung vẽ trên " + RegenGrid(ed, prj, LoadGrid(prj), want, gone) + " tầng");
+            }
+            bool elev = now.Count != before.Count || now.Any(t => !before.Any(b => b.Name == t.Name && Math.Abs(b.Elev - t.Elev) < 1e-9));
+            if (elev && KtLinkAuto.On)
+            {
+                var warn = new List<string>();
+                int n = RebuildViews(ed, warn);
+                if (n > 0 || warn.Count > 0) msg.Add("vẽ lại " + n + " mặt cắt / mặt đứng" + (warn.Count > 0 ? " (" + string.Join("; ", warn) + ")" : ""));
+            }
+            return msg.Count == 0 ? "" : string.Join("; ", msg) + ".";
+        }
+
+        /// <summary>Vẽ lại mọi mặt cắt / mặt đứng theo cao độ hiện tại; lỗi ghi vào <paramref name="warn"/>; trả số hình đã vẽ lại.</summary>
+        public static int RebuildViews(CadEditor ed, List<string> warn)
+        {
+            int n = 0;
+            foreach (var v in KtStair.All(ed.Doc).Where(v => v.Kind == "MCAT").ToList())
+            {
+                var r = ScriptCmds.KtSectionRebuild(ed, v);
+                if (r.EndsWith(" — giữ hình cũ") || r.EndsWith(": không đọc được đầu vào")) warn.Add(r); else n++;
+            }
+            return n;
+        }
+
+        /// <summary>Thêm cao độ <paramref name="name"/> tại <paramref name="mm"/> (mm); tạo mặt bằng khi tự tạo bật.</summary>
+        public static string AddLevel(CadEditor ed, Project prj, string name, double mm, out Storey storey)
+        {
+            storey = null;
+            name = (name ?? "").Trim();
+            var before = Storeys.Get(prj);
+            var list = Storeys.Get(prj);
+            if (name.Length == 0) return "tên tầng trống";
+            if (list.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase))) return "đã có tầng " + name;
+            double z = Math.Round(mm) / 1000;
+            if (double.IsNaN(z) || list.Any(t => Math.Abs(t.Elev - z) < 0.0005)) return "cao độ " + Dwg.FmtElev(z) + " đã có tầng khác";
+            storey = new Storey { Name = name, Elev = z };
+            list.Add(storey);
+            if (AutoPlans) AssignPlans(list, new List<string> { name }, Content(ed), ArchWorkspace());
+            Storeys.Set(prj, list.OrderBy(t => t.Elev));
+            KcCad.Save(ed, prj);
+            if (storey.HasRegion) KcCad.StoreyRefresh(ed, prj);
+            AfterStoreys(ed, prj, before);
+            return null;
+        }
+
+        /// <summary>Cao độ (mm) của điểm bấm trên một mặt cắt / mặt đứng, theo ký hiệu cao độ tầng gần nhất của hình đó;
+        /// NaN khi điểm không nằm trên hình nào.</summary>
+        public static double ElevAt(CadDocument doc, double x, double y, out string view)
+        {
+            view = null;
+            foreach (var v in KtStair.All(doc))
+            {
+                var hs = new HashSet<ulong>(v.Handles);
+                var es = doc.Entities.Where(e => hs.Contains(e.Handle)).ToList();
+                var bs = es.Select(e => KtModel.Box(e) ?? ScriptCmds.EntBoxOf(e)).Where(b => b != null).ToList();
+                if (bs.Count == 0 || x < bs.Min(b => b[0]) || x > bs.Max(b => b[2]) || y < bs.Min(b => b[1]) || y > bs.Max(b => b[3])) continue;
+                var mark = es.Where(e => Kx.Has(e, "DALMERIX_LEVEL")).Select(e => Kx.Values(e, "DALMERIX_LEVEL"))
+                    .Where(q => q.Count >= 3).Select(q => (z: Convert.ToDouble(q[1], IC), ry: Convert.ToDouble(q[2], IC)))
+                    .OrderBy(q => Math.Abs(q.ry - y)).FirstOrDefault();
+                if (mark == default) continue;
+                view = v.Id;
+                return mark.z + (y - mark.ry);
+            }
+            return double.NaN;
+        }
+
         /// <summary>Cao độ gõ vào (m): "+3.600", "3,6", "±0.000"; NaN khi không đọc được.</summary>
         public static double ParseElev(string s)
         {
