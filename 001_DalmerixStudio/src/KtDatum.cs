@@ -359,6 +359,95 @@ namespace Dalmerix.Studio
             return double.NaN;
         }
 
+        /// <summary>Cầu thang cao đúng một tầng (theo cao độ cũ <paramref name="before"/>) theo chiều cao tầng mới, giữ chiều cao bậc
+        /// gần như cũ; cầu thang cao khác (tam cấp…) giữ nguyên. Trả thông báo (rỗng khi không có thang nào đổi).</summary>
+        public static string StairsFollow(CadEditor ed, Project prj, List<Storey> before)
+        {
+            var now = Storeys.Get(prj);
+            double? Height(List<Storey> sts, string name)
+            {
+                var o = sts.OrderBy(t => t.Elev).ToList();
+                int i = o.FindIndex(t => t.Name == name);
+                return i < 0 || i + 1 >= o.Count ? null : (o[i + 1].Elev - o[i].Elev) * 1000;
+            }
+            int n = 0; var err = new List<string>();
+            foreach (var v in KtStair.All(ed.Doc).Where(v => v.Kind == "THANG").ToList())
+            {
+                if (!KtStair.ParseInput(v.Input, out var spec, out var bx, out var by, out var ang, out var sx, out var sy)) continue;
+                var st = before.FirstOrDefault(t => t.HasRegion && t.Contains(bx, by)); if (st == null) continue;
+                double? h0 = Height(before, st.Name), h1 = Height(now, st.Name);
+                StairP p;
+                try { p = StairShopCmds.ParseSpec(spec); } catch { continue; }
+                if (h0 == null || h1 == null || Math.Abs(p.H - h0.Value) > 0.5 || Math.Abs(h1.Value - h0.Value) < 0.5) continue;
+                double riser = p.H / Math.Max(1, p.N);
+                p.H = h1.Value; p.N = Math.Max(1, (int)Math.Round(p.H / riser));
+                double? spx = sx, spy = sy;
+                List<Entity> ents;
+                try { ents = KtStair.Build(ed.Doc, p, v.Scale, bx, by, ang, ref spx, ref spy, out _); }
+                catch (Exception ex) { err.Add(v.Id + ": " + ex.Message); continue; }
+                var hs = new HashSet<ulong>(v.Handles);
+                var old = ed.Doc.Entities.Where(e => hs.Contains(e.Handle)).ToList();
+                if (old.Count > 0) ed.Delete(old);
+                KtStair.Tag(ents, v.Id);
+                ed.AddEntities(ents, "Cầu thang theo cao độ");
+                KtStair.Put(ed, v.Id, "THANG", KtStair.Input(p, bx, by, ang, spx ?? bx, spy ?? by), v.Scale, ents, bx, by);
+                n++;
+            }
+            return (n > 0 ? n + " cầu thang theo chiều cao tầng mới." : "") + (err.Count > 0 ? " Cầu thang: " + string.Join("; ", err) : "");
+        }
+
+        /// <summary>Lưới trục cũ vẽ trước khi có lưới chung: đường trên lớp tên có "TRUC", dài từ 3 m, giữa nằm trong vùng tầng,
+        /// chưa là lưới chung hay hình chiếu. Trả lưới theo tầng có nhiều đường trục cũ nhất (null khi không có cả trục đứng lẫn ngang);
+        /// <paramref name="old"/> = đường trục, bóng và chữ cũ cần thay, <paramref name="named"/> ("hướng:tên" → tên lấy từ chữ đã vẽ).</summary>
+        public static Grid DetectOldGrid(CadDocument doc, Project prj, out List<Entity> old, out Dictionary<string, bool> named, out string note)
+        {
+            old = new List<Entity>(); named = new Dictionary<string, bool>(); note = null;
+            var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
+            bool Lay(Entity e, string k) => e.Layer != null && e.Layer.Name.ToUpperInvariant().Contains(k);
+            var lines = doc.Entities.OfType<Line>().Where(l => Lay(l, "TRUC") && !Kx.Has(l, App) && !Kx.Has(l, "VNM_VIEW")
+                && Math.Sqrt(Math.Pow(l.EndPoint.X - l.StartPoint.X, 2) + Math.Pow(l.EndPoint.Y - l.StartPoint.Y, 2)) >= 3000)
+                .Select(l => (l, st: sts.FirstOrDefault(t => t.Contains((l.StartPoint.X + l.EndPoint.X) / 2, (l.StartPoint.Y + l.EndPoint.Y) / 2))))
+                .Where(q => q.st != null).ToList();
+            var best = lines.GroupBy(q => q.st).OrderByDescending(x => x.Count()).ThenBy(x => x.Key.Elev).FirstOrDefault();
+            if (best == null) return null;
+            var st = best.Key;
+            var texts = doc.Entities.OfType<TextEntity>().Where(t => (Lay(t, "TEN") || Lay(t, "TRUC")) && !Kx.Has(t, App) && !string.IsNullOrWhiteSpace(t.Value)).ToList();
+            var g = new Grid();
+            var loc = named;
+            foreach (var dir in new[] { "X", "Y" })
+            {
+                bool vx = dir == "X";
+                var ax = best.Select(q => q.l).Where(l => vx ? Math.Abs(l.EndPoint.X - l.StartPoint.X) < 1 : Math.Abs(l.EndPoint.Y - l.StartPoint.Y) < 1)
+                    .GroupBy(l => Math.Round(vx ? l.StartPoint.X : l.StartPoint.Y)).OrderBy(x => x.Key).ToList();
+                if (ax.Count == 0) return null;
+                var pos = vx ? g.X : g.Y; var nm = vx ? g.NX : g.NY;
+                foreach (var a in ax)
+                {
+                    var l = a.First();
+                    // tên: chữ gần một đầu trục nhất, trong 1,5 m
+                    var t = texts.Select(q => (q, d: new[] { l.StartPoint, l.EndPoint }.Min(p => Math.Sqrt(Math.Pow(q.InsertPoint.X - p.X, 2) + Math.Pow(q.InsertPoint.Y - p.Y, 2)))))
+                        .Where(q => q.d < 1500).OrderBy(q => q.d).Select(q => q.q).FirstOrDefault();
+                    pos.Add(a.Key - (vx ? st.Ox : st.Oy));
+                    nm.Add(t?.Value.Trim());
+                    if (t != null) old.Add(t);
+                }
+                var gen = Names("", pos.Count, !vx);
+                for (int i = 0; i < nm.Count; i++) { loc[dir + ":" + (nm[i] ?? gen[i])] = nm[i] != null; nm[i] ??= gen[i]; }
+                double p0 = pos[0];
+                for (int i = 0; i < pos.Count; i++) pos[i] -= p0;
+                if (p0 != 0) note = "Lưới cũ: trục đầu cách gốc tầng " + Math.Round(p0) + " — lưới chung lấy trục đầu làm gốc.";
+            }
+            foreach (var (l, _) in lines)
+            {
+                old.Add(l);
+                foreach (var c in doc.Entities.OfType<Circle>().Where(c => (Lay(c, "TEN") || Lay(c, "TRUC")) && !Kx.Has(c, App)))
+                    if (new[] { l.StartPoint, l.EndPoint }.Any(p => Math.Sqrt(Math.Pow(c.Center.X - p.X, 2) + Math.Pow(c.Center.Y - p.Y, 2)) < 2 * c.Radius + 1)) old.Add(c);
+            }
+            old = old.Distinct().ToList();
+            note = "Nhận lưới trục cũ của " + st.Name + ": " + g.X.Count + " × " + g.Y.Count + " trục." + (note != null ? " " + note : "");
+            return g;
+        }
+
         /// <summary>Cao độ gõ vào (m): "+3.600", "3,6", "±0.000"; NaN khi không đọc được.</summary>
         public static double ParseElev(string s)
         {
