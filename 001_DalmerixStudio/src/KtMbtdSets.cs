@@ -97,5 +97,56 @@ namespace Dalmerix.Studio
             }
             return lo;
         }
+        /// <summary>Thông số mặt cắt đã nhớ trong giao diện («mcat_*»): sàn dày, cốt sân, có vẽ trần và cao trần mặc định (mm).</summary>
+        public sealed class Mcv { public double Slab = 120, Ground = -450, CeilH = 2700; public bool Ceil = true; }
+
+        public static Mcv ReadMcv()
+        {
+            var m = new Mcv();
+            double N(string k, double d)
+            {
+                string v = null;
+                try { v = TorvoLia.UiMem.Get("mcat_" + k); } catch { }
+                return double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var x) ? x : d;
+            }
+            m.Slab = N("slab", m.Slab); m.Ground = N("ground", m.Ground); m.CeilH = N("ceilh", m.CeilH); m.Ceil = N("ceil", 1) != 0;
+            return m;
+        }
+
+        /// <summary>Hoàn thiện theo phòng: cao trần riêng (KT_CEIL) và vật liệu lát sàn (KT_FLOOR), theo handle biên phòng.</summary>
+        public sealed class RoomFin
+        {
+            public Dictionary<ulong, double> Ceil = new();
+            public Dictionary<ulong, string> Floor = new();
+
+            public static RoomFin Read(CadDocument doc)
+            {
+                var f = new RoomFin();
+                foreach (var e in doc.Entities)
+                {
+                    if (Kx.Has(e, "KT_CEIL"))
+                    {
+                        ulong rh = Kx.Handle(e, "KT_CEIL");
+                        var v = Kx.Values(e, "KT_CEIL").OfType<double>().ToList();
+                        if (rh != 0 && v.Count > 0) f.Ceil[rh] = v[0];
+                    }
+                    if (e is Hatch && Kx.Has(e, "KT_FLOOR"))
+                    {
+                        ulong rh = Kx.Handle(e, "KT_FLOOR");
+                        var v = Kx.Values(e, "KT_FLOOR").OfType<string>().ToList();
+                        if (rh != 0 && v.Count > 0 && !f.Floor.ContainsKey(rh)) f.Floor[rh] = v[0];
+                    }
+                }
+                return f;
+            }
+        }
+
+        /// <summary>Cao trần của phòng: trần riêng của phòng, không có thì cao trần mặc định khi vẽ trần, không cao quá đáy sàn trên
+        /// (chiều cao tầng <paramref name="floorH"/> trừ sàn dày); null khi không có trần.</summary>
+        public static double? CeilZ(Entity room, RoomFin fin, double floorH, Mcv m)
+        {
+            double? z = room != null && fin.Ceil.TryGetValue(room.Handle, out var own) ? own : m.Ceil && m.CeilH > 0 ? m.CeilH : null;
+            return z != null && floorH > m.Slab ? Math.Min(z.Value, floorH - m.Slab) : z;
+        }
     }
 }
