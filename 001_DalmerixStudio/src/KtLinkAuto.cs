@@ -7,51 +7,27 @@ using ACadSharp.Entities;
 namespace Dalmerix.Studio;
 
 // Liên kết tự động: sau mỗi bước sửa (CadEditor.AfterStep), vẽ lại các hình liên kết với đối tượng
-// vừa đổi bằng các hàm Follow sẵn có. Khi bị hoãn, các đối tượng đổi được gom lại theo từng editor
-// và vẽ lại khi Flush.
+// vừa đổi: mặt cắt / mặt đứng có vùng nguồn chạm đối tượng đó, và các hình do các hàm Follow sẵn có
+// quản lý. Mặt cắt mà cửa sổ cho hoãn (Defer) được hẹn lại theo từng editor và vẽ khi Flush.
 public static class KtLinkAuto
 {
     public static bool On = true;
 
-    // Đối tượng đã đổi nhưng chưa vẽ lại hình liên kết, theo từng editor.
-    static readonly ConditionalWeakTable<CadEditor, HashSet<Entity>> pending = new();
+    /// <summary>Cửa sổ trả true để hoãn vẽ lại một hình liên kết (ví dụ khi hình nằm ngoài màn hình).</summary>
+    public static Func<CadEditor, KtStair.ViewRec, bool> Defer;
 
-    /// <summary>Hoãn vẽ lại cho editor này (cửa sổ bật khi hình liên kết nằm ngoài màn hình).</summary>
-    public static Func<CadEditor, bool> Defer;
+    // Id các hình liên kết còn chờ vẽ lại, theo từng editor.
+    static readonly ConditionalWeakTable<CadEditor, HashSet<string>> pending = new();
 
-    /// <summary>Handler AfterStep: vẽ lại ngay, hoặc hẹn lại khi đang hoãn.</summary>
+    /// <summary>Handler AfterStep.</summary>
     public static void Run(CadEditor ed, HashSet<Entity> touched)
     {
         if (!On || ed == null || touched == null || touched.Count == 0) return;
-        if (Defer != null && Defer(ed))
+        foreach (var v in Affected(ed, touched))
         {
-            pending.GetOrCreateValue(ed).UnionWith(touched);
-            return;
+            if (Defer != null && Defer(ed, v)) pending.GetOrCreateValue(ed).Add(v.Id);
+            else Rebuild(ed, v);
         }
-        Follow(ed, touched);
-    }
-
-    /// <summary>Số đối tượng đã đổi còn chờ vẽ lại hình liên kết.</summary>
-    public static int PendingCount(CadEditor ed)
-        => ed != null && pending.TryGetValue(ed, out var p) ? p.Count : 0;
-
-    /// <summary>Vẽ lại các hình đang hoãn, tối đa max đối tượng; ownStep gom các lần vẽ lại vào một
-    /// bước hoàn tác riêng; force chạy cả khi liên kết tự động đang tắt.</summary>
-    public static int Flush(CadEditor ed, bool ownStep, int max, bool force)
-    {
-        if (ed == null || !pending.TryGetValue(ed, out var p) || p.Count == 0) return 0;
-        if (!On && !force) return 0;
-        var batch = new HashSet<Entity>(p.Take(Math.Max(0, max)));
-        p.ExceptWith(batch);
-        // Đối tượng đã rời bản vẽ vẫn đưa vào: các Follow dọn hình mồ côi của chúng.
-        if (!ownStep) { Follow(ed, batch); return batch.Count; }
-        ed.Begin("Vẽ lại hình liên kết");
-        try { Follow(ed, batch); } finally { ed.End(); }
-        return batch.Count;
-    }
-
-    static void Follow(CadEditor ed, HashSet<Entity> touched)
-    {
         KtArch2.Follow(ed, touched);
         KtCurtainEmbed.Follow(ed, touched);
         KtRoofJoin.Follow(ed, touched);
@@ -63,4 +39,47 @@ public static class KtLinkAuto
         KtRevisions.Follow(ed, touched);
         KtPerspAuto.Follow(ed, touched);
     }
+
+    /// <summary>Số hình liên kết còn chờ vẽ lại.</summary>
+    public static int PendingCount(CadEditor ed)
+        => ed != null && pending.TryGetValue(ed, out var p) ? p.Count : 0;
+
+    /// <summary>Vẽ lại tối đa max hình đang hoãn; ownStep gom chúng vào một bước hoàn tác riêng;
+    /// force vẽ cả khi liên kết tự động đang tắt. Trả số hình đã vẽ lại.</summary>
+    public static int Flush(CadEditor ed, bool ownStep, int max, bool force)
+    {
+        if (ed == null || !pending.TryGetValue(ed, out var p) || p.Count == 0 || (!On && !force)) return 0;
+        var ids = p.Take(Math.Max(0, max)).ToList();
+        p.ExceptWith(ids);
+        var views = KtStair.All(ed.Doc).Where(v => ids.Contains(v.Id)).ToList();
+        if (ownStep) ed.Begin("Vẽ lại hình liên kết");
+        try { foreach (var v in views) Rebuild(ed, v); }
+        finally { if (ownStep) ed.End(); }
+        return views.Count;
+    }
+
+    // Hình liên kết có đối tượng nguồn bị đổi, hoặc có vùng nguồn chạm khung của đối tượng đã đổi.
+    // Đối tượng của chính hình liên kết không tính, để vẽ lại không tự kích hoạt lại.
+    static IEnumerable<KtStair.ViewRec> Affected(CadEditor ed, HashSet<Entity> touched)
+    {
+        var views = KtStair.All(ed.Doc).Where(v => v.Boxes.Count > 0 || v.Srcs.Count > 0).ToList();
+        if (views.Count == 0) yield break;
+        var own = new HashSet<ulong>(views.SelectMany(v => v.Handles));
+        var boxes = new List<double[]>();
+        var hs = new HashSet<ulong>();
+        foreach (var e in touched)
+        {
+            if (own.Contains(e.Handle)) continue;
+            hs.Add(e.Handle);
+            double[] b; try { b = ScriptCmds.EntBoxOf(e); } catch { b = null; }
+            if (b != null) boxes.Add(b);
+        }
+        foreach (var v in views)
+            if (v.Srcs.Any(hs.Contains)
+                || v.Boxes.Any(s => boxes.Any(b => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])))
+                yield return v;
+    }
+
+    // Vẽ lại từ đầu vào đã lưu; hình không dựng được thì giữ hình cũ.
+    static void Rebuild(CadEditor ed, KtStair.ViewRec v) => ScriptCmds.KtSectionRebuild(ed, v);
 }
