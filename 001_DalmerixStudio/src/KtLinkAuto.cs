@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using ACadSharp.Entities;
+
+namespace Dalmerix.Studio;
+
+// Liên kết tự động: sau mỗi bước sửa (CadEditor.AfterStep), vẽ lại các hình liên kết với đối tượng
+// vừa đổi: mặt cắt / mặt đứng có vùng nguồn chạm đối tượng đó, và các hình do các hàm Follow sẵn có
+// quản lý. Mặt cắt mà cửa sổ cho hoãn (Defer) được hẹn lại theo từng editor và vẽ khi Flush.
+public static class KtLinkAuto
+{
+    public static bool On = true;
+
+    /// <summary>Cửa sổ trả true để hoãn vẽ lại một hình liên kết (ví dụ khi hình nằm ngoài màn hình).</summary>
+    public static Func<CadEditor, KtStair.ViewRec, bool> Defer;
+
+    // Id các hình liên kết còn chờ vẽ lại, theo từng editor.
+    static readonly ConditionalWeakTable<CadEditor, HashSet<string>> pending = new();
+
+    /// <summary>Handler AfterStep.</summary>
+    public static void Run(CadEditor ed, HashSet<Entity> touched)
+    {
+        if (!On || ed == null || touched == null || touched.Count == 0) return;
+        foreach (var v in Affected(ed, touched))
+        {
+            if (Defer != null && Defer(ed, v)) pending.GetOrCreateValue(ed).Add(v.Id);
+            else Rebuild(ed, v);
+        }
+        KtArch2.Follow(ed, touched);
+        KtCurtainEmbed.Follow(ed, touched);
+        KtRoofJoin.Follow(ed, touched);
+        KtDormer.Follow(ed, touched);
+        KcMembers.Follow(ed, touched);
+        CenterAssoc.Follow(ed, touched);
+        KtSchedules.Follow(ed, touched);
+        KtSchedDef.Follow(ed, touched);
+        KtRevisions.Follow(ed, touched);
+        KtPerspAuto.Follow(ed, touched);
+    }
+
+    /// <summary>Số hình liên kết còn chờ vẽ lại.</summary>
+    public static int PendingCount(CadEditor ed)
+        => ed != null && pending.TryGetValue(ed, out var p) ? p.Count : 0;
+
+    /// <summary>Vẽ lại tối đa max hình đang hoãn; ownStep gom chúng vào một bước hoàn tác riêng;
+    /// force vẽ cả khi liên kết tự động đang tắt. Trả số hình đã vẽ lại.</summary>
+    public static int Flush(CadEditor ed, bool ownStep, int max, bool force)
+    {
+        if (ed == null || !pending.TryGetValue(ed, out var p) || p.Count == 0 || (!On && !force)) return 0;
+        var ids = p.Take(Math.Max(0, max)).ToList();
+        p.ExceptWith(ids);
+        var views = KtStair.All(ed.Doc).Where(v => ids.Contains(v.Id)).ToList();
+        if (ownStep) ed.Begin("Vẽ lại hình liên kết");
+        try { foreach (var v in views) Rebuild(ed, v); }
+        finally { if (ownStep) ed.End(); }
+        return views.Count;
+    }
+
+    // Hình liên kết có đối tượng nguồn bị đổi, hoặc có vùng nguồn chạm khung của đối tượng đã đổi.
+    // Đối tượng của chính hình liên kết không tính, để vẽ lại không tự kích hoạt lại.
+    static IEnumerable<KtStair.ViewRec> Affected(CadEditor ed, HashSet<Entity> touched)
+    {
+        var views = KtStair.All(ed.Doc).Where(v => v.Boxes.Count > 0 || v.Srcs.Count > 0).ToList();
+        if (views.Count == 0) yield break;
+        var own = new HashSet<ulong>(views.SelectMany(v => v.Handles));
+        var boxes = new List<double[]>();
+        var hs = new HashSet<ulong>();
+        foreach (var e in touched)
+        {
+            if (own.Contains(e.Handle)) continue;
+            hs.Add(e.Handle);
+            double[] b; try { b = ScriptCmds.EntBoxOf(e); } catch { b = null; }
+            if (b != null) boxes.Add(b);
+        }
+        foreach (var v in views)
+            if (v.Srcs.Any(hs.Contains)
+                || v.Boxes.Any(s => boxes.Any(b => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])))
+                yield return v;
+    }
+
+    // Vẽ lại từ đầu vào đã lưu; hình không dựng được thì giữ hình cũ.
+    static void Rebuild(CadEditor ed, KtStair.ViewRec v) => ScriptCmds.KtSectionRebuild(ed, v);
+}
