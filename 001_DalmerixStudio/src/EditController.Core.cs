@@ -1,5 +1,6 @@
 using ACadSharp.Entities;
 using CSMath;
+using SkiaSharp;
 
 namespace Dalmerix.Studio;
 
@@ -59,10 +60,62 @@ public sealed partial class EditController
     private Entity hover;
     private SceneIndex index;
     private string liveText = "";
-    private readonly List<Entity> cmdSel = new();
+    private List<Entity> cmdSel = new();
     private readonly List<XY> plPts = new(), wallPts = new(), lassoPts = new();
     private int? osOverride;
     private double? angleLock;
+
+    // Thiết lập lệnh vẽ (giữ giữa các lần gọi).
+    public WallOpts Wall = new();
+    public ColumnOpts Column = new();
+
+    /// <summary>Cách chọn đang chờ điểm trong lời nhắc chọn đối tượng.</summary>
+    private enum SelOp { None, W, C, Fence, WP, CP }
+    private SelOp selOp = SelOp.None;
+    private bool selRemove;
+    private readonly List<XY> selPts = new();
+    private readonly List<List<Entity>> selUndo = new();
+
+    // Lệnh đang chạy: điểm gốc, điểm đã bấm, lựa chọn phụ.
+    private string lastCmd, txtAsk, txtJust = "L", dimAsk, dimText, dimKind, gripSpecial;
+    private double baseX, baseY, gbx, gby, refX, refY, refLen, txtX, txtY, txtX2, txtY2, txtH, txtRot, lastTxtH;
+    private double cirX, cirY, arcX1, arcY1, arcX2, arcY2, mirX1, mirY1, mirX2, mirY2, furnX, furnY;
+    private double winX0, winY0, kwX0, kwY0, kwX1, kwY1, firstX, firstY, arCx, arCy, bx, by, radR;
+    private float bsx, bsy, cycleSx, cycleSy;
+    private bool txtHasP2, cirDiam, groupOpen, lassoOn, gripCopy, gripBasePick, scUsedSel, scFirst, startDash;
+    private bool polarHit, dwellDone, ang3, posting, likeArmed, finishCancel;
+    private int gripMode, gripCopies, segs, copies, recDepth, hovJob, hovVer = -1;
+    private double? dimRot, trackH, trackV;
+    private XY? dwellPt;
+    private DateTime dwellT;
+    private double polarAng;
+    private XYZ dimA, dimB, angV, angP1, angP2, dimBaseP1;
+    private Entity maSrc, offEnt, filEnt, pendingPick, tdimPickEnt, lastDoor, dimLast, angE1, angE2, tdimFor;
+    private object cycleHover;
+    private List<Entity> gripSel, prevSel;
+    private readonly List<XY> trackPts = new();
+    private readonly List<(XY, double)> trackLines = new();
+    private readonly List<Entity> dimSeries = new();
+    private readonly List<Line> lineSegs = new();
+    private List<Seg> furnSegs;
+    private List<Grip> grips;
+    private readonly List<SKRect> tdimBoxes = new(), lockBoxes = new(), eqBoxes = new(), pinBoxes = new();
+    private readonly List<Entity> lockHits = new(), eqHits = new(), pinHits = new();
+    private readonly List<TempDim> tdimHits = new();
+    private List<TempDim> tdims;
+    private readonly List<double[]> groupBoxes = new();
+
+    // Kịch bản đang chạy.
+    private ScriptCmds.Def scDef;
+    private ScriptCtx scCtx;
+    private IEnumerator<Ask> scIt;
+    private Action scLater;
+    private readonly Dictionary<string, double> scMem = new();
+    /// <summary>Ghi lại các dòng nhập (macro) khi khác null.</summary>
+    public List<string> Recording;
+    public string LastReport;
+    public Func<string, bool> ParamDialog;
+    public event Action<Entity> PropertiesRequested;
 
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }
