@@ -57,7 +57,7 @@ public sealed partial class EditController
 
     private bool gripsDirty = true, cursorIn, boxOn, boxPress, snapped;
     private Grip hotGrip, hoverGrip;
-    private Entity hover;
+    private object hover;
     private SceneIndex index;
     private string liveText = "";
     private List<Entity> cmdSel = new();
@@ -70,14 +70,16 @@ public sealed partial class EditController
     public ColumnOpts Column = new();
 
     /// <summary>Cách chọn đang chờ điểm trong lời nhắc chọn đối tượng.</summary>
-    private enum SelOp { None, W, C, Fence, WP, CP }
+    private enum SelOp { None, W, C, W1, W2, C1, C2, Fence, WP, CP }
     private SelOp selOp = SelOp.None;
     private bool selRemove;
     private readonly List<XY> selPts = new();
     private readonly List<List<Entity>> selUndo = new();
 
     // Lệnh đang chạy: điểm gốc, điểm đã bấm, lựa chọn phụ.
-    private string lastCmd, txtAsk, txtJust = "L", dimAsk, dimText, dimKind, gripSpecial;
+    private static string txtJust = "L";
+    private static readonly string[] JustKeys = ["L", "C", "R", "A", "M", "F", "TL", "TC", "TR", "ML", "MC", "MR", "BL", "BC", "BR"];
+    private string lastCmd, txtAsk, dimAsk, dimText, dimKind, gripSpecial;
     private double baseX, baseY, gbx, gby, refX, refY, refLen, txtX, txtY, txtX2, txtY2, txtH, txtRot, lastTxtH;
     private double cirX, cirY, arcX1, arcY1, arcX2, arcY2, mirX1, mirY1, mirX2, mirY2, furnX, furnY;
     private double winX0, winY0, kwX0, kwY0, kwX1, kwY1, firstX, firstY, arCx, arCy, bx, by, radR;
@@ -85,22 +87,25 @@ public sealed partial class EditController
     private bool txtHasP2, cirDiam, groupOpen, lassoOn, gripCopy, gripBasePick, scUsedSel, scFirst, startDash;
     private bool polarHit, dwellDone, ang3, posting, likeArmed, finishCancel;
     private int gripMode, gripCopies, segs, copies, recDepth, hovJob, hovVer = -1;
-    private double? dimRot, trackH, trackV;
+    private double? dimRot;
+    private XY? trackH, trackV;
     private XY? dwellPt;
     private DateTime dwellT;
     private double polarAng;
     private XYZ dimA, dimB, angV, angP1, angP2, dimBaseP1;
-    private Entity maSrc, offEnt, filEnt, pendingPick, tdimPickEnt, lastDoor, dimLast, angE1, angE2, tdimFor;
+    private Entity maSrc, offEnt, filEnt, pendingPick, tdimPickEnt, dimLast, angE1, angE2, tdimFor;
     private object cycleHover;
+    private Insert lastDoor;
     private List<Entity> gripSel, prevSel;
     private readonly List<XY> trackPts = new();
-    private readonly List<(XY, double)> trackLines = new();
+    private readonly List<Tuple<XY, double>> trackLines = new();
     private readonly List<Entity> dimSeries = new();
     private readonly List<Line> lineSegs = new();
     private List<Seg> furnSegs;
     private List<Grip> grips;
     private readonly List<SKRect> tdimBoxes = new(), lockBoxes = new(), eqBoxes = new(), pinBoxes = new();
-    private readonly List<Entity> lockHits = new(), eqHits = new(), pinHits = new();
+    private readonly List<AlignLock> lockHits = new();
+    private readonly List<Entity> eqHits = new(), pinHits = new();
     private readonly List<TempDim> tdimHits = new();
     private List<TempDim> tdims;
     private readonly List<double[]> groupBoxes = new();
@@ -116,6 +121,51 @@ public sealed partial class EditController
     public string LastReport;
     public Func<string, bool> ParamDialog;
     public event Action<Entity> PropertiesRequested;
+
+    // Tuỳ chọn chọn đối tượng và nút nắm (biến hệ thống).
+    public static int SelPreview = 3, PickAuto = 7, PickDrag = 2, PickAdd = 2, PreviewFilter = 1, GripsMode = 1, GripObjLimit = 100;
+    public static int GripColor = 150, GripHotColor = 1, GripHoverColor = 3, GripContour = 251;
+    public static bool PickFirst = true, GripBlock;
+    public bool GripTips, GroupPick = true;
+    public int GripMulti, GroupDisplay = 1, CursorSize = 5;
+    /// <summary>Khung chọn tô màu: mã màu ACI cửa sổ/cắt ngang và độ đục (%).</summary>
+    public static bool SelArea = true;
+    public static int WindowAreaColor = 150, CrossingAreaColor = 100, SelAreaOpacity = 25;
+    /// <summary>Tên tắt của người dùng (tên → lệnh) và móc đổi tên tắt sang lệnh giao diện.</summary>
+    public static readonly Dictionary<string, string> UserAliases = new(StringComparer.OrdinalIgnoreCase);
+    public static Func<string, string> UiAliasHook;
+
+    // Trợ giúp vẽ: lưới bắt, góc cực, truy bắt.
+    public double SnapUnit = 10, PolarInc = 90;
+    public bool SnapGridOn, OTrackPolar = true, UnderlayLock, PaperMode, LightBg, SingleLineText, NoAssistant;
+    private double isoSavedInc = -1;
+    private bool isoSavedOtp;
+    /// <summary>Khung cắt (x0, y0, x1, y1) và các đối tượng bị ẩn theo khung.</summary>
+    public double[] Crop;
+    public HashSet<object> CropHide;
+    /// <summary>Ba điểm của mặt làm việc 3D khi khác null.</summary>
+    public double[] Rect3D;
+    public double Last3DX, Last3DY;
+    private double click3DZ = double.NaN;
+    public double ScreenTwist, ScreenPivotX, ScreenPivotY;
+    /// <summary>Tỉ lệ vẽ màn hình (điểm ảnh thật / điểm ảnh logic).</summary>
+    private float drawS = 1;
+    private string dynText = "";
+    public bool DynTipShown;
+    public float DynTipX, DynTipY;
+
+    // Thiết lập các lệnh vẽ.
+    public string HatchStd;
+    public double HatchScale = 1, HatchAngle, HatchGap, OffsetDist = 10, FilletR, JoinGap, JoinAngle = Math.PI / 4;
+    public int HatchMat = 1, JoinMat;
+    public bool HatchAnno, ArAssoc = true, ArRot = true;
+    public int ArRows = 3, ArCols = 3, ArN = 6;
+    public double ArDH = 1000, ArDC = 1000, ArFill = 360;
+
+    private static readonly SKColor GhostCol = new(160, 160, 160, 180), LockCol = new(230, 140, 30), TdCol = new(90, 170, 255),
+        SnapCol = new(255, 220, 0), PinCol = new(220, 60, 60), EqCol = new(60, 140, 255), CrossCol = new(255, 255, 255, 200);
+    /// <summary>Màu nét nổi trên nền: đen trên nền sáng, trắng trên nền tối.</summary>
+    private SKColor Ink(int a) => LightBg ? new SKColor(0, 0, 0, (byte)a) : new SKColor(255, 255, 255, (byte)a);
 
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }

@@ -189,7 +189,7 @@ namespace Dalmerix.Studio
             // setters cut the fraction with (int), so 2.7 becomes 2 once it is inside the range.
             Var("OSMODE", e => e.OsMode, (e, v) => e.OsMode = (int)v, 0, 17407);
             Var("CURSORSIZE", e => e.CursorSize, (e, v) => e.CursorSize = (int)v, 1, 100);
-            Var("SAVETIME", e => e.SaveSec, (e, v) => e.SaveSec = (int)v, 0, 600);
+            Var("SAVETIME", e => e.SaveTime, (e, v) => e.SaveTime = (int)v, 0, 600);
             Var("ORTHOMODE", e => e.Ortho ? 1 : 0, (e, v) => e.Ortho = v != 0, 0, 1);
             Var("GRIDMODE", e => e.ViewC.Grid ? 1 : 0, (e, v) => e.ViewC.Grid = v != 0, 0, 1);
             Var("SNAPMODE", e => e.ViewC.Snap ? 1 : 0, (e, v) => e.ViewC.Snap = v != 0, 0, 1);
@@ -204,9 +204,9 @@ namespace Dalmerix.Studio
             Var("PDFOSNAP", e => e.PdfOsnap ? 1 : 0, (e, v) => e.PdfOsnap = v != 0, 0, 1);
             Var("PDFIMPORTLAYERS", e => e.PdfLayers, (e, v) => e.PdfLayers = (int)v, 0, 2);
             Var("LINESMOOTHING", e => e.Smooth, (e, v) => e.Smooth = (int)v, 0, 1);
-            Var("PICKBOX", e => e.PickBox, (e, v) => e.PickBox = (int)v, 1, 50);
-            Var("APERTURE", e => e.Aperture, (e, v) => e.Aperture = (int)v, 1, 50);
-            Var("GRIPSIZE", e => e.GripSize, (e, v) => e.GripSize = (int)v, 1, 50);
+            Var("PICKBOX", e => EditController.PickPx, (e, v) => EditController.PickPx = (int)v, 1, 50);
+            Var("APERTURE", e => EditController.SnapPx, (e, v) => EditController.SnapPx = (int)v, 1, 50);
+            Var("GRIPSIZE", e => EditController.GripPx, (e, v) => EditController.GripPx = (int)v, 1, 50);
             Var("SELECTIONPREVIEW", e => e.SelPreview, (e, v) => e.SelPreview = (int)v, 0, 3);
             Var("PREVIEWFILTER", e => e.PreviewFilter, (e, v) => e.PreviewFilter = (int)v, 0, 63);
             Var("COMMANDPREVIEW", e => e.CmdPreview ? 1 : 0, (e, v) => e.CmdPreview = (int)v != 0, 0, 1);

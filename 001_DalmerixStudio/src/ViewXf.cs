@@ -9,8 +9,8 @@ public sealed class ViewXf
     public double Cx, Cy, K = 1, W, H;
     readonly Stack<double[]> back = new();
 
-    public double Sx(double x) => W / 2 + (x - Cx) * K;
-    public double Sy(double y) => H / 2 - (y - Cy) * K;
+    public float Sx(double x) => (float)(W / 2 + (x - Cx) * K);
+    public float Sy(double y) => (float)(H / 2 - (y - Cy) * K);
     public double Wx(double sx) => Cx + (sx - W / 2) / K;
     public double Wy(double sy) => Cy - (sy - H / 2) / K;
 
