@@ -83,7 +83,7 @@ public sealed partial class EditController
     private double baseX, baseY, gbx, gby, refX, refY, refLen, txtX, txtY, txtX2, txtY2, txtH, txtRot, lastTxtH;
     private double cirX, cirY, arcX1, arcY1, arcX2, arcY2, mirX1, mirY1, mirX2, mirY2, furnX, furnY;
     private double winX0, winY0, kwX0, kwY0, kwX1, kwY1, firstX, firstY, arCx, arCy, bx, by, radR;
-    private float bsx, bsy, cycleSx, cycleSy;
+    private double bsx, bsy, cycleSx, cycleSy;
     private bool txtHasP2, cirDiam, groupOpen, lassoOn, gripCopy, gripBasePick, scUsedSel, scFirst, startDash;
     private bool polarHit, dwellDone, ang3, posting, likeArmed, finishCancel;
     private int gripMode, gripCopies, segs, copies, recDepth, hovJob, hovVer = -1;
@@ -105,7 +105,8 @@ public sealed partial class EditController
     private List<Grip> grips;
     private readonly List<SKRect> tdimBoxes = new(), lockBoxes = new(), eqBoxes = new(), pinBoxes = new();
     private readonly List<AlignLock> lockHits = new();
-    private readonly List<Entity> eqHits = new(), pinHits = new();
+    private readonly List<AlignEq> eqHits = new();
+    private readonly List<Entity> pinHits = new();
     private readonly List<TempDim> tdimHits = new();
     private List<TempDim> tdims;
     private readonly List<double[]> groupBoxes = new();
@@ -166,6 +167,36 @@ public sealed partial class EditController
         SnapCol = new(255, 220, 0), PinCol = new(220, 60, 60), EqCol = new(60, 140, 255), CrossCol = new(255, 255, 255, 200);
     /// <summary>Màu nét nổi trên nền: đen trên nền sáng, trắng trên nền tối.</summary>
     private SKColor Ink(int a) => LightBg ? new SKColor(0, 0, 0, (byte)a) : new SKColor(255, 255, 255, (byte)a);
+
+    /// <summary>Điểm bắt được dưới con trỏ (hợp lệ khi snapped).</summary>
+    private SnapPt snap;
+    /// <summary>Mã màu ACI tô đối tượng đang chọn; 0 = mặc nhiên.</summary>
+    private static int selEffect;
+    // Nhớ đệm dấu khoá căn, ràng buộc bằng và ghim, theo dấu bản vẽ.
+    private int lockVer = -1, pinnedVer = -1, tdimVer = -1;
+    private string lockSelKey;
+    private List<Tuple<AlignLock, AlignFace>> lockCache;
+    private List<Tuple<AlignEq, List<AlignFace>>> eqCache;
+    private List<Entity> pinCache;
+    private HashSet<Entity> pinnedAll;
+    private ACadSharp.CadDocument pinnedDoc;
+    private double? tdimPickX, tdimPickY;
+    private int gripsVer = -1;
+    private double hovLastCx, hovLastCy, hovLastK;
+    private object hovOwner, hovLayers, hovReq;
+    private SKPathEffect rubDash;
+    /// <summary>Tối thiểu số nét của đối tượng để vẽ nổi bật từ bản nhớ đệm.</summary>
+    private const int HoverCacheMin = 2000;
+    private static readonly string[] GripModeName = ["KÉO GIÃN", "DI CHUYỂN", "XOAY", "TỈ LỆ", "ĐỐI XỨNG"];
+
+    // Kích thước, khung cửa sổ, mảng.
+    private ACadSharp.Tables.DimensionStyle dimStyle;
+    private ACadSharp.Tables.Layer dimLayer;
+    private XYZ radC;
+    private XYZ[] angL1, angL2;
+    private string winTitle, arPreset;
+    private Action<double, double, double, double> winDone;
+    private object arExt;
 
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }
