@@ -198,6 +198,20 @@ public sealed partial class EditController
     private Action<double, double, double, double> winDone;
     private object arExt;
 
+    /// <summary>Đang ở lời nhắc chọn đối tượng: của lệnh, hoặc của kịch bản hỏi chọn.</summary>
+    private bool InSelectPrompt => mode == Mode.Select || mode == Mode.Script && ask != null && ask.Kind == AskKind.Select;
+    /// <summary>Các lệnh dùng vùng chọn sẵn có (bỏ đi khi tắt PICKFIRST).</summary>
+    private static readonly HashSet<string> PreSelCmds = new(StringComparer.OrdinalIgnoreCase)
+        { "ERASE", "MOVE", "COPY", "ROTATE", "SCALE", "MIRROR", "TTCOT", "NTUONG", "EXPLODE", "ARRAY", "ARRAYRECT", "ARRAYPOLAR", "MATCHPROP" };
+    /// <summary>Kịch bản nhận một đối tượng chọn sẵn làm câu trả lời cho lần bấm chọn đầu.</summary>
+    internal static readonly HashSet<string> PickFirstCmds = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Dấu vẽ cạnh đối tượng cho từng kiểu ràng buộc hình học.</summary>
+    private static readonly Dictionary<string, string> ConsGlyph = new()
+    {
+        ["C"] = "o", ["COL"] = "--", ["CON"] = "(o)", ["EQ"] = "=", ["F"] = "F", ["H"] = "H",
+        ["PA"] = "//", ["PE"] = "_|", ["SY"] = "<>", ["T"] = "T", ["V"] = "V",
+    };
+
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }
     public void OnRightClick() => OnRight();

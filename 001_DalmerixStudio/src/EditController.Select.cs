@@ -256,7 +256,7 @@ public sealed partial class EditController
                 if (hotGrip is { K: GripKind.GroupMove }) { GripApplyXf(Xf2.Move(x - gbx, y - gby), gripCopy ? "Chép" : "Dời"); break; }
                 if (hotGrip is { } hg && hg.E.Document == Ed.Doc)
                 {
-                    if (gripCopy && hg.K == GripKind.Whole) { GripApplyXf(Xf2.Move(x - hg.X, y - hg.Y), "Chép"); break; }
+                    if (gripCopy && hg.K == GripKind.Move) { GripApplyXf(Xf2.Move(x - hg.X, y - hg.Y), "Chép"); break; }
                     double sxn = hg.X, syn = hg.Y;
                     hg.X = gbx; hg.Y = gby;                    // điểm bắt = gốc (AutoCAD: kéo về từ nắm)
                     Grips.Apply(Ed, hg, x - gbx + sxn, y - gby + syn);
