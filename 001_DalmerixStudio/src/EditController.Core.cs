@@ -212,6 +212,11 @@ public sealed partial class EditController
         ["PA"] = "//", ["PE"] = "_|", ["SY"] = "<>", ["T"] = "T", ["V"] = "V",
     };
 
+    // HATCH: các vùng đã bấm (vòng biên), điểm bấm của từng vùng, và bản xem trước tô.
+    private readonly List<List<XY>> hatchRegions = new();
+    private readonly List<XY> hatchSeeds = new();
+    private Prim hatchPreview;
+
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }
     public void OnRightClick() => OnRight();
