@@ -220,6 +220,23 @@ public sealed partial class EditController
     /// <summary>Bấm một lần (nhấn rồi nhả) tại điểm màn hình.</summary>
     public void OnClick(double x, double y) { OnLeftDown(x, y, false); OnLeftUp(x, y, false); }
     public void OnRightClick() => OnRight();
-    /// <summary>Huỷ lệnh đang chạy.</summary>
-    public void Cancel() { while (!IsIdle && mode != Mode.Select) { var m = mode; Escape(); if (mode == m) break; } }
+    /// <summary>Huỷ lệnh đang chạy: Esc bóc từng lớp (khung, lựa chọn, nắm, lệnh) cho tới khi rảnh.</summary>
+    public void Cancel() { for (int i = 0; i < 8 && !IsIdle; i++) Escape(); }
+
+    /// <summary>Dòng nhập xếp hàng (lệnh và câu trả lời), chạy khi lệnh đang chạy kết thúc.</summary>
+    private readonly Queue<string> posted = new();
+    public void PostInput(IEnumerable<string> input)
+    {
+        foreach (var t in input) posted.Enqueue(t);
+        if (IsIdle) DrainPosted();
+    }
+    private void DrainPosted()
+    {
+        if (posting) return;
+        posting = true;
+        try { while (posted.Count > 0) Submit(posted.Dequeue()); }
+        finally { posting = false; }
+    }
+    /// <summary>Các nút trợ giúp vẽ (SNAP, POLAR, ISO…) đổi: thanh trạng thái vẽ lại.</summary>
+    private void RaiseAidsChanged() => StateChanged?.Invoke();
 }
