@@ -239,4 +239,31 @@ public sealed partial class EditController
     }
     /// <summary>Các nút trợ giúp vẽ (SNAP, POLAR, ISO…) đổi: thanh trạng thái vẽ lại.</summary>
     private void RaiseAidsChanged() => StateChanged?.Invoke();
+
+    // Xoá, xoay, co, phá khối vùng chọn của lệnh (như DoMove: cửa kéo theo dựng lại tường chủ).
+    void DoErase(List<Entity> es)
+    {
+        int n = 0;
+        var note = WithDoors(es, "Xóa " + es.Count + " đối tượng", () => n = Ed.Delete(es));
+        Note("Xóa " + n + " đối tượng" + note);
+        gripsDirty = true;
+    }
+    void DoRotate(double a)
+    {
+        var note = WithDoors(cmdSel, "Xoay " + cmdSel.Count + " đối tượng", () => Ed.Rotate(cmdSel, baseX, baseY, a));
+        Note(Ed.LastNote + note);
+        Finish();
+    }
+    void DoScale(double k)
+    {
+        var note = WithDoors(cmdSel, "Tỉ lệ " + cmdSel.Count + " đối tượng", () => Ed.Scale(cmdSel, baseX, baseY, k));
+        Note(Ed.LastNote + note);
+        Finish();
+    }
+    void DoExplode(List<Entity> es)
+    {
+        Note(ModifyOps.Explode(Ed, es));
+        gripsDirty = true;
+        if (!IsIdle) Finish();
+    }
 }
