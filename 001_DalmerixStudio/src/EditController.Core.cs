@@ -266,4 +266,13 @@ public sealed partial class EditController
         gripsDirty = true;
         if (!IsIdle) Finish();
     }
+
+    /// <summary>Thêm (hoặc bớt khi <paramref name="remove"/>) các đối tượng vào vùng chọn; trả số đối tượng đổi.</summary>
+    private int SelApply(IEnumerable<Entity> es, bool remove)
+    {
+        int n = 0;
+        foreach (var e in es) if (remove ? Ed.Selection.Remove(e) : Ed.Selection.Add(e)) n++;
+        if (n > 0) SelChanged();
+        return n;
+    }
 }
