@@ -275,4 +275,18 @@ public sealed partial class EditController
         if (n > 0) SelChanged();
         return n;
     }
+
+    /// <summary>Vẽ các đoạn thẳng/cung (tọa độ bản vẽ) lên màn hình; y màn hình hướng xuống nên góc cung đổi dấu.</summary>
+    private static void DrawSegs(SKCanvas c, ViewXf v, SKPaint st, IEnumerable<Seg> segs)
+    {
+        if (segs == null) return;
+        foreach (var s in segs)
+        {
+            if (!s.IsArc) { c.DrawLine(v.Sx(s.X0), v.Sy(s.Y0), v.Sx(s.X1), v.Sy(s.Y1), st); continue; }
+            float cx = v.Sx(s.Cx), cy = v.Sy(s.Cy), r = (float)(s.R * v.K);
+            using var path = new SKPath();
+            path.AddArc(new SKRect(cx - r, cy - r, cx + r, cy + r), (float)(-s.A0 * 180 / Math.PI), (float)(-s.Sw * 180 / Math.PI));
+            c.DrawPath(path, st);
+        }
+    }
 }
