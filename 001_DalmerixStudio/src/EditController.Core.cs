@@ -289,4 +289,31 @@ public sealed partial class EditController
             c.DrawPath(path, st);
         }
     }
+
+    /// <summary>
+    /// Đọc điểm gõ tay (tọa độ UCS): "x,y[,z]", "@dx,dy" tương đối điểm trước, "d&lt;góc" / "@d&lt;góc" cực (độ);
+    /// "#" tuyệt đối, "*" theo WCS. Sai thì <paramref name="err"/> giữ lời báo.
+    /// </summary>
+    private bool ParsePoint(string text, out double x, out double y, out string err)
+    {
+        x = y = 0; err = null;
+        string t = (text ?? "").Trim().Replace(" ", "");
+        var ucs = Ucs;
+        if (t.StartsWith('#')) t = t.Substring(1);
+        if (t.StartsWith('*')) { t = t.Substring(1); ucs = UcsFrame.World; }
+        bool rel = t.StartsWith('@');
+        if (rel) t = t.Substring(1);
+        var ci = System.Globalization.CultureInfo.InvariantCulture;
+        const System.Globalization.NumberStyles ns = System.Globalization.NumberStyles.Float;
+        double a, b;
+        string[] polar = t.Split('<'), parts = t.Split(',');
+        if (polar.Length == 2 && double.TryParse(polar[0], ns, ci, out double d) && double.TryParse(polar[1], ns, ci, out double deg))
+        { a = d * Math.Cos(deg * Math.PI / 180); b = d * Math.Sin(deg * Math.PI / 180); }
+        else if ((parts.Length == 2 || parts.Length == 3) && double.TryParse(parts[0], ns, ci, out a) && double.TryParse(parts[1], ns, ci, out b)
+                 && (parts.Length == 2 || double.TryParse(parts[2], ns, ci, out _))) { }
+        else { err = "Điểm không hợp lệ: " + text + " (x,y · @dx,dy · d<góc)"; return false; }
+        XY w = rel ? ucs.Dir(a, b) : ucs.ToW(a, b);
+        x = rel ? rbX + w.X : w.X; y = rel ? rbY + w.Y : w.Y;
+        return true;
+    }
 }
