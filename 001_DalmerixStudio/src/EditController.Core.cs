@@ -316,4 +316,21 @@ public sealed partial class EditController
         x = rel ? rbX + w.X : w.X; y = rel ? rbY + w.Y : w.Y;
         return true;
     }
+
+    /// <summary>Các lựa chọn trong ngoặc vuông của lời nhắc: (phím gõ, nhãn), vd. "[C khép kín / U hoàn tác]".</summary>
+    public List<KeyValuePair<string, string>> PromptOptions()
+    {
+        var list = new List<KeyValuePair<string, string>>();
+        string p = Prompt ?? "";
+        int i = p.IndexOf('['), j = i < 0 ? -1 : p.IndexOf(']', i);
+        if (j < 0) return list;
+        foreach (var item in p.Substring(i + 1, j - i - 1).Split('/'))
+        {
+            string label = item.Trim();
+            int n = 0;
+            while (n < label.Length && (char.IsLetterOrDigit(label[n]) || label[n] == '_')) n++;
+            if (n > 0) list.Add(new KeyValuePair<string, string>(label.Substring(0, n), label));
+        }
+        return list;
+    }
 }
