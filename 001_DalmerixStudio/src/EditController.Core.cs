@@ -238,7 +238,7 @@ public sealed partial class EditController
         finally { posting = false; }
     }
     /// <summary>Các nút trợ giúp vẽ (SNAP, POLAR, ISO…) đổi: thanh trạng thái vẽ lại.</summary>
-    private void RaiseAidsChanged() => StateChanged?.Invoke();
+    internal void RaiseAidsChanged() => StateChanged?.Invoke();
 
     // Xoá, xoay, co, phá khối vùng chọn của lệnh (như DoMove: cửa kéo theo dựng lại tường chủ).
     void DoErase(List<Entity> es)

@@ -190,13 +190,13 @@ namespace Dalmerix.Studio
             Var("OSMODE", e => e.OsMode, (e, v) => e.OsMode = (int)v, 0, 17407);
             Var("CURSORSIZE", e => e.CursorSize, (e, v) => e.CursorSize = (int)v, 1, 100);
             Var("SAVETIME", e => e.SaveTime, (e, v) => e.SaveTime = (int)v, 0, 600);
-            Var("ORTHOMODE", e => e.Ortho ? 1 : 0, (e, v) => e.Ortho = v != 0, 0, 1);
+            Var("ORTHOMODE", e => e.OrthoOn ? 1 : 0, (e, v) => e.OrthoOn = v != 0, 0, 1);
             Var("GRIDMODE", e => e.ViewC.Grid ? 1 : 0, (e, v) => e.ViewC.Grid = v != 0, 0, 1);
             Var("SNAPMODE", e => e.ViewC.Snap ? 1 : 0, (e, v) => e.ViewC.Snap = v != 0, 0, 1);
             Var("SNAPUNIT", e => e.ViewC.SnapUnit, (e, v) => e.ViewC.SnapUnit = v, 1e-6, 1e9);
             Var("GRIDUNIT", e => e.ViewC.GridUnit, (e, v) => e.ViewC.GridUnit = v, 1e-6, 1e9);
             Var("GRIDMAJOR", e => e.ViewC.GridMajor, (e, v) => e.ViewC.GridMajor = (int)v, 1, 100);
-            Var("POLARANG", e => e.PolarAng, (e, v) => e.PolarAng = v, 0.01, 360);
+            Var("POLARANG", e => e.PolarInc, (e, v) => e.PolarInc = v, 0.01, 360);
             Var("POLARMODE", e => e.PolarMode, (e, v) => e.PolarMode = (int)v, 0, 1);
             Var("AUTOSNAP", e => e.Snap, (e, v) => e.Snap = (int)v, 0, 63);
             Var("DYNMODE", e => e.DynMode, (e, v) => e.DynMode = (int)v, -3, 3);
@@ -207,35 +207,35 @@ namespace Dalmerix.Studio
             Var("PICKBOX", e => EditController.PickPx, (e, v) => EditController.PickPx = (int)v, 1, 50);
             Var("APERTURE", e => EditController.SnapPx, (e, v) => EditController.SnapPx = (int)v, 1, 50);
             Var("GRIPSIZE", e => EditController.GripPx, (e, v) => EditController.GripPx = (int)v, 1, 50);
-            Var("SELECTIONPREVIEW", e => e.SelPreview, (e, v) => e.SelPreview = (int)v, 0, 3);
-            Var("PREVIEWFILTER", e => e.PreviewFilter, (e, v) => e.PreviewFilter = (int)v, 0, 63);
+            Var("SELECTIONPREVIEW", e => EditController.SelPreview, (e, v) => EditController.SelPreview = (int)v, 0, 3);
+            Var("PREVIEWFILTER", e => EditController.PreviewFilter, (e, v) => EditController.PreviewFilter = (int)v, 0, 63);
             Var("COMMANDPREVIEW", e => e.CmdPreview ? 1 : 0, (e, v) => e.CmdPreview = (int)v != 0, 0, 1);
             // Nhóm màu vùng chọn
-            Var("SELECTIONAREA", e => e.SelArea ? 1 : 0, (e, v) => e.SelArea = (int)v != 0, 0, 1);
-            Var("SELECTIONAREAOPACITY", e => e.SelAreaOpa, (e, v) => e.SelAreaOpa = (int)v, 0, 100);
-            Var("WINDOWAREACOLOR", e => e.WinColor, (e, v) => e.WinColor = (int)v, 1, 255);
-            Var("CROSSINGAREACOLOR", e => e.CrossColor, (e, v) => e.CrossColor = (int)v, 1, 255);
+            Var("SELECTIONAREA", e => EditController.SelArea ? 1 : 0, (e, v) => EditController.SelArea = (int)v != 0, 0, 1);
+            Var("SELECTIONAREAOPACITY", e => EditController.SelAreaOpacity, (e, v) => EditController.SelAreaOpacity = (int)v, 0, 100);
+            Var("WINDOWAREACOLOR", e => EditController.WindowAreaColor, (e, v) => EditController.WindowAreaColor = (int)v, 1, 255);
+            Var("CROSSINGAREACOLOR", e => EditController.CrossingAreaColor, (e, v) => EditController.CrossingAreaColor = (int)v, 1, 255);
             // Nhóm ngữ nghĩa chọn
-            Var("PICKFIRST", e => e.PickFirst ? 1 : 0, (e, v) => e.PickFirst = (int)v != 0, 0, 1);
-            Var("PICKADD", e => e.PickAdd, (e, v) => e.PickAdd = (int)v, 0, 2);
-            Var("PICKAUTO", e => e.PickAuto, (e, v) => e.PickAuto = (int)v, 0, 7);
-            Var("PICKDRAG", e => e.PickDrag, (e, v) => e.PickDrag = (int)v, 0, 2);
+            Var("PICKFIRST", e => EditController.PickFirst ? 1 : 0, (e, v) => EditController.PickFirst = (int)v != 0, 0, 1);
+            Var("PICKADD", e => EditController.PickAdd, (e, v) => EditController.PickAdd = (int)v, 0, 2);
+            Var("PICKAUTO", e => EditController.PickAuto, (e, v) => EditController.PickAuto = (int)v, 0, 7);
+            Var("PICKDRAG", e => EditController.PickDrag, (e, v) => EditController.PickDrag = (int)v, 0, 2);
             Var("PICKSTYLE", e => e.PickStyle, (e, v) => e.PickStyle = (int)v, 0, 3);
             Var("PROPOBJLIMIT", e => e.PropObjLimit, (e, v) => e.PropObjLimit = (int)v, 0, 1048544);
             // Nhóm hiệu ứng chọn & grip
-            Var("SELECTIONEFFECTCOLOR", e => e.SelColor, (e, v) => e.SelColor = (int)v, 0, 255);
-            Var("GRIPS", e => e.Grips, (e, v) => e.Grips = (int)v, 0, 2);
+            Var("SELECTIONEFFECTCOLOR", e => EditController.SelEffectColor, (e, v) => EditController.SelEffectColor = (int)v, 0, 255);
+            Var("GRIPS", e => EditController.GripsMode, (e, v) => EditController.GripsMode = (int)v, 0, 2);
             Var("GRIPBLOCK", e => e.GripBlock, (e, v) => e.GripBlock = (int)v, 0, 1);
             Var("GRIPTIPS", e => e.GripTips ? 1 : 0, (e, v) => e.GripTips = (int)v != 0, 0, 1);
             Var("THUMBSAVE", e => e.ThumbSave ? 1 : 0, (e, v) => e.ThumbSave = (int)v != 0, 0, 1);
             Var("PDFSHX", e => e.PdfShx ? 1 : 0, (e, v) => e.PdfShx = (int)v != 0, 0, 1);
             Var("GRIPMULTIFUNCTIONAL", e => e.GripMulti, (e, v) => e.GripMulti = (int)v, 0, 3);
-            Var("GROUPDISPLAYMODE", e => e.GroupDisp, (e, v) => e.GroupDisp = (int)v, 0, 2);
-            Var("GRIPOBJLIMIT", e => e.GripLimit, (e, v) => e.GripLimit = (int)v, 1, 32767);
-            Var("GRIPCOLOR", e => e.GripColor, (e, v) => e.GripColor = (int)v, 1, 255);
-            Var("GRIPHOVER", e => e.GripHover, (e, v) => e.GripHover = (int)v, 1, 255);
-            Var("GRIPHOT", e => e.GripHot, (e, v) => e.GripHot = (int)v, 1, 255);
-            Var("GRIPCONTOUR", e => e.GripContour, (e, v) => e.GripContour = (int)v, 1, 255);
+            Var("GROUPDISPLAYMODE", e => e.GroupDisplay, (e, v) => e.GroupDisplay = (int)v, 0, 2);
+            Var("GRIPOBJLIMIT", e => EditController.GripObjLimit, (e, v) => EditController.GripObjLimit = (int)v, 1, 32767);
+            Var("GRIPCOLOR", e => EditController.GripColor, (e, v) => EditController.GripColor = (int)v, 1, 255);
+            Var("GRIPHOVER", e => EditController.GripHoverColor, (e, v) => EditController.GripHoverColor = (int)v, 1, 255);
+            Var("GRIPHOT", e => EditController.GripHotColor, (e, v) => EditController.GripHotColor = (int)v, 1, 255);
+            Var("GRIPCONTOUR", e => EditController.GripContour, (e, v) => EditController.GripContour = (int)v, 1, 255);
             // The getter returns 0 or 1 as a double, and any non-zero input turns the setting on.
             Var("LWDISPLAY", e => e.LineWeight ? 1d : 0d, (e, v) => e.LineWeight = v != 0, 0, 1);
         }
