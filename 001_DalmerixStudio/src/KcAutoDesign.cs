@@ -16,4 +16,46 @@ public static class KcAutoDesign
         return col ? ColShape.BarCount(p) + "Ø" + I(p["dM"])
             : "trên " + I(p["nTop"]) + "Ø" + I(p["dTop"]) + ", dưới " + I(p["nBot"]) + "Ø" + I(p["dBot"]);
     }
+
+    /// <summary>Lựa chọn một lần chạy TKKC.</summary>
+    public sealed class Opts { }
+
+    /// <summary>Kết quả một loại cột / dầm: thông số cũ / mới, thép yêu cầu và đặt, loại mới khi tách theo tầng.</summary>
+    public sealed class TypeRes
+    {
+        public string Id, Name, Skip, NewName, Levels = "";
+        public bool Col, SecChanged;
+        public Dictionary<string, double> Old, New;
+        public double ReqTop, ProvTop;
+    }
+
+    /// <summary>Kết quả một loại ô sàn: thép yêu cầu bốn vị trí, thông số cũ / mới.</summary>
+    public sealed class SlabRes
+    {
+        public string Id, Name, Skip, Note = "";
+        public bool Cant, Changed;
+        public int Cuts;
+        public double T;
+        public double[] Req = new double[4];
+        public Dictionary<string, double> Old, New;
+    }
+
+    public sealed class Plan
+    {
+        public string Error;
+        public List<TypeRes> Types = new();
+        public List<SlabRes> Slabs = new();
+        public List<string> Fail = new(), Log = new(), LogDown = new();
+        public double Vol0, Vol, G0X, G0Y, GX, GY, Ms;
+        public int Analyses, Iter;
+        public bool SlabExtra;
+        /// <summary>Kết quả phân tích của vòng lặp cuối.</summary>
+        public KcSolver.Result Last;
+        /// <summary>Thông số mới của các loại có khác thông số cũ.</summary>
+        public Dictionary<string, Dictionary<string, double>> Changes() => Types
+            .Where(t => t.Skip == null && t.New.Any(kv => !t.Old.TryGetValue(kv.Key, out var o) || Math.Abs(o - kv.Value) > 1e-9))
+            .ToDictionary(t => t.Id, t => new Dictionary<string, double>(t.New));
+        /// <summary>Các loại tách ra theo nhóm tầng.</summary>
+        public List<TypeRes> Splits() => Types.Where(t => t.Skip == null && t.NewName != null).ToList();
+    }
 }

@@ -152,6 +152,35 @@ public static class KtKl
         .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && !KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
         .OrderBy(d => d.Handle).ToList();
 
+    /// <summary>Ô cửa đã có chiều cao: khối chèn, mã, tâm chèn, rộng tính khối lượng, cao, cao độ đáy;
+    /// IsDoor = ô chạm sàn (đáy ≤ 0), cắt qua chân tường.</summary>
+    public sealed class Door
+    {
+        public Insert Ins;
+        public string Code;
+        public double X, Y, W, H, Sill;
+        public bool IsDoor;
+    }
+
+    /// <summary>Ô cửa trừ vào một mặt: mã, rộng, phần cao nằm trong mặt.</summary>
+    public sealed class Used
+    {
+        public string Code;
+        public double W, H;
+        public bool IsDoor;
+    }
+
+    /// <summary>Các ô cửa trong phạm vi có KT_QTY loại D hợp lệ (bỏ hình chiếu trong bảng).</summary>
+    public static List<Door> DoorList(Ctx c) => c.Doc.Entities.OfType<Insert>()
+        .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
+        .OrderBy(d => d.Handle).Select(d =>
+        {
+            var m = KtQty.DoorMeta(d);
+            double sill = Convert.ToDouble(m[5], CI);
+            return new Door { Ins = d, Code = (string)m[1], X = d.InsertPoint.X, Y = d.InsertPoint.Y,
+                W = KtQty.QuantityWidth(d), H = Convert.ToDouble(m[4], CI), Sill = sill, IsDoor = sill <= 0 };
+        }).ToList();
+
     /// <summary>Một mục còn thiếu dữ liệu: nhóm (Tuong / Cua / Phong), lời nhắn, các đối tượng.</summary>
     public sealed class Issue
     {

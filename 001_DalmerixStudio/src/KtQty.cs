@@ -37,6 +37,13 @@ public static class KtQty
         public string Kind, Material;
     }
 
+    /// <summary>Khung một đoạn tường [X0, Y0]–[X1, Y1]; Xien = đoạn xiên, Deg = góc của nó (độ).</summary>
+    public sealed class Rect
+    {
+        public double X0, Y0, X1, Y1, Deg;
+        public bool Xien;
+    }
+
     public static bool Locked(Entity e) => e?.Layer != null && (e.Layer.Flags & LayerFlags.Locked) != 0;
 
     public static List<object> Meta(Entity e) => Kx.Values(e, "KT_QTY");
