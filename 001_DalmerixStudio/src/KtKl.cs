@@ -152,13 +152,13 @@ public static class KtKl
         .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && !KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
         .OrderBy(d => d.Handle).ToList();
 
-    /// <summary>Ô cửa đã có chiều cao: khối chèn, mã, tâm chèn, rộng tính khối lượng, cao, cao độ đáy;
-    /// IsDoor = ô chạm sàn (đáy ≤ 0), cắt qua chân tường.</summary>
+    /// <summary>Ô cửa: khối chèn, mã, tâm chèn, rộng tính khối lượng, cao và cao độ đáy (NaN = chưa gán
+    /// GCAO, lấy mặc định của phòng), dày tường chứa nó; IsDoor = cửa đi (KT_DOOR không phải "CUA SO").</summary>
     public sealed class Door
     {
         public Insert Ins;
         public string Code;
-        public double X, Y, W, H, Sill;
+        public double X, Y, W, H, Sill, T;
         public bool IsDoor;
     }
 
@@ -170,16 +170,60 @@ public static class KtKl
         public bool IsDoor;
     }
 
-    /// <summary>Các ô cửa trong phạm vi có KT_QTY loại D hợp lệ (bỏ hình chiếu trong bảng).</summary>
+    /// <summary>Mặt trát của một phòng (mm, mm²): chu vi, diện tích cả mặt, phần ô cửa trừ, má cửa cộng, các ô cửa đã trừ.</summary>
+    public sealed class FaceRes
+    {
+        public double Len, Gross, Cut, Reveal;
+        public List<Used> Used = new();
+    }
+
+    /// <summary>Các ô cửa trong phạm vi (bỏ hình chiếu trong bảng).</summary>
     public static List<Door> DoorList(Ctx c) => c.Doc.Entities.OfType<Insert>()
-        .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
+        .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d))
         .OrderBy(d => d.Handle).Select(d =>
         {
             var m = KtQty.DoorMeta(d);
-            double sill = Convert.ToDouble(m[5], CI);
-            return new Door { Ins = d, Code = (string)m[1], X = d.InsertPoint.X, Y = d.InsertPoint.Y,
-                W = KtQty.QuantityWidth(d), H = Convert.ToDouble(m[4], CI), Sill = sill, IsDoor = sill <= 0 };
+            bool ok = KtQty.ValidMeta(m, "D");
+            var kd = Kx.Values(d, "KT_DOOR");
+            var host = c.M.ByHandle(Kx.Handle(d, "KT_HOST"));
+            var hm = host != null ? KtQty.Meta(host) : null;
+            return new Door { Ins = d, Code = ok ? (string)m[1] : kd.Count > 0 ? Convert.ToString(kd[0], CI) : "",
+                X = d.InsertPoint.X, Y = d.InsertPoint.Y, W = KtQty.QuantityWidth(d),
+                H = ok ? Convert.ToDouble(m[4], CI) : double.NaN, Sill = ok ? Convert.ToDouble(m[5], CI) : double.NaN,
+                T = KtQty.ValidMeta(hm, "W") ? Convert.ToDouble(hm[5], CI) : 0,
+                IsDoor = kd.Count >= 5 && Convert.ToString(kd[4], CI) != "CUA SO" };
         }).ToList();
+
+    /// <summary>Các cạnh [ax, ay, bx, by] của những vòng kín [x0, y0, x1, y1, …].</summary>
+    public static List<double[]> Segments(IEnumerable<double[]> loops)
+    {
+        var segs = new List<double[]>();
+        foreach (var l in loops)
+            for (int i = 0, n = l.Length / 2; i < n; i++)
+                segs.Add(new[] { l[2 * i], l[2 * i + 1], l[2 * ((i + 1) % n)], l[2 * ((i + 1) % n) + 1] });
+        return segs;
+    }
+
+    /// <summary>Mặt trát dải cao [z0, top] quanh các cạnh: trừ mỗi ô cửa có tâm trong một bề dày tường
+    /// của một cạnh (phần cao nằm trong dải), cộng má cửa = 1/2 dày tường × chu vi ô trong dải. Ô chưa
+    /// gán GCAO lấy mặc định: cửa đi từ sàn cao dh, cửa sổ từ sill cao wh.</summary>
+    public static FaceRes Faces(List<double[]> segs, List<Door> doors, double z0, double top, double dh, double sill, double wh)
+    {
+        var r = new FaceRes { Len = segs.Sum(s => Math.Sqrt((s[2] - s[0]) * (s[2] - s[0]) + (s[3] - s[1]) * (s[3] - s[1]))) };
+        r.Gross = r.Len * Math.Max(0, top - z0);
+        foreach (var d in doors)
+        {
+            if (segs.Count == 0 || KtQty.Nearest(d.X, d.Y, segs) > Math.Max(d.T, 1)) continue;
+            double b = !double.IsNaN(d.Sill) ? d.Sill : d.IsDoor ? 0 : sill;
+            double t = b + (!double.IsNaN(d.H) ? d.H : d.IsDoor ? dh : wh);
+            double lo = Math.Max(z0, b), hi = Math.Min(top, t), h = Math.Max(0, hi - lo);
+            if (h <= 0) continue;
+            r.Cut += d.W * h;
+            r.Reveal += (2 * h + (t <= top ? d.W : 0) + (b > z0 ? d.W : 0)) * d.T / 2;
+            r.Used.Add(new Used { Code = d.Code, W = d.W, H = h, IsDoor = d.IsDoor });
+        }
+        return r;
+    }
 
     /// <summary>Một mục còn thiếu dữ liệu: nhóm (Tuong / Cua / Phong), lời nhắn, các đối tượng.</summary>
     public sealed class Issue
