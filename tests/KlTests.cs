@@ -189,4 +189,27 @@ public class KlTests
         Assert.Equal(2800, f.P.L);
         Assert.Equal(new double[] { 1400, 700, 700 }, f.P.Chambers());
     }
+
+    [Fact]
+    public void Room_faces_take_off_openings_in_their_band_and_add_half_wall_reveals()
+    {
+        // A 4 × 3 m room, 3 m high; a 900 door (no GCAO: 0 → 2200) and a 1200 window (no GCAO: 900 → 2300)
+        // in 200 walls, and a door in another room 2 m away that must not count.
+        var segs = KtKl.Segments(new[] { new double[] { 0, 0, 4000, 0, 4000, 3000, 0, 3000 } });
+        var doors = new List<KtKl.Door>
+        {
+            new() { Code = "D1", X = 1000, Y = -100, W = 900, H = double.NaN, Sill = double.NaN, T = 200, IsDoor = true },
+            new() { Code = "S1", X = 4100, Y = 1500, W = 1200, H = double.NaN, Sill = double.NaN, T = 200 },
+            new() { Code = "D2", X = 2000, Y = -2000, W = 900, H = 2100, Sill = 0, T = 200, IsDoor = true },
+        };
+        var f = KtKl.Faces(segs, doors, 0, 3000, 2200, 900, 1400);
+        Assert.Equal(14000, f.Len, 9);
+        Assert.Equal(14000 * 3000, f.Gross, 9);
+        Assert.Equal(900 * 2200 + 1200 * 1400, f.Cut, 9);
+        Assert.Equal((2 * 2200 + 900) * 100 + (2 * 1400 + 2 * 1200) * 100, f.Reveal, 9);
+        Assert.Equal(new[] { "D1", "S1" }, f.Used.Select(u => u.Code));
+        // A 1 m band keeps only the door's lower metre and the window's lowest 100 mm.
+        var low = KtKl.Faces(segs, doors, 0, 1000, 2200, 900, 1400);
+        Assert.Equal(900 * 1000 + 1200 * 100, low.Cut, 9);
+    }
 }
