@@ -225,6 +225,24 @@ public static class KtKl
         return r;
     }
 
+    /// <summary>Hoàn thiện gán cho một phòng: mã, tên, tầng; len chân tường và ốp tường (vật liệu, cao,
+    /// [dài m, diện tích m²]); trần (vật liệu); diện tích trần (m²).</summary>
+    public sealed class Finish
+    {
+        public string Code, Name, Storey;
+        public Tuple<string, double, double[]> Skirt, Tile;
+        public string[] Ceil;
+        public double? Area;
+    }
+
+    /// <summary>Một mục tổng hợp khối lượng: tầng, thứ tự mục, tên mục, quy cách, đơn vị, khối lượng, diện tích
+    /// phụ (mục tính theo bộ) và lời ghi của nó ("%s" = chỗ số).</summary>
+    public sealed class Acc
+    {
+        public string Storey, Item, Spec, Unit, AuxText;
+        public double Order, Qty, Aux;
+    }
+
     /// <summary>Một mục còn thiếu dữ liệu: nhóm (Tuong / Cua / Phong), lời nhắn, các đối tượng.</summary>
     public sealed class Issue
     {
