@@ -152,6 +152,97 @@ public static class KtKl
         .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d) && !KtQty.ValidMeta(KtQty.DoorMeta(d), "D"))
         .OrderBy(d => d.Handle).ToList();
 
+    /// <summary>Ô cửa: khối chèn, mã, tâm chèn, rộng tính khối lượng, cao và cao độ đáy (NaN = chưa gán
+    /// GCAO, lấy mặc định của phòng), dày tường chứa nó; IsDoor = cửa đi (KT_DOOR không phải "CUA SO").</summary>
+    public sealed class Door
+    {
+        public Insert Ins;
+        public string Code;
+        public double X, Y, W, H, Sill, T;
+        public bool IsDoor;
+    }
+
+    /// <summary>Ô cửa trừ vào một mặt: mã, rộng, phần cao nằm trong mặt.</summary>
+    public sealed class Used
+    {
+        public string Code;
+        public double W, H;
+        public bool IsDoor;
+    }
+
+    /// <summary>Mặt trát của một phòng (mm, mm²): chu vi, diện tích cả mặt, phần ô cửa trừ, má cửa cộng, các ô cửa đã trừ.</summary>
+    public sealed class FaceRes
+    {
+        public double Len, Gross, Cut, Reveal;
+        public List<Used> Used = new();
+    }
+
+    /// <summary>Các ô cửa trong phạm vi (bỏ hình chiếu trong bảng).</summary>
+    public static List<Door> DoorList(Ctx c) => c.Doc.Entities.OfType<Insert>()
+        .Where(d => KtQty.DoorP(d) && !Kx.Has(d, "KT_VIEW") && InScope(c, d))
+        .OrderBy(d => d.Handle).Select(d =>
+        {
+            var m = KtQty.DoorMeta(d);
+            bool ok = KtQty.ValidMeta(m, "D");
+            var kd = Kx.Values(d, "KT_DOOR");
+            var host = c.M.ByHandle(Kx.Handle(d, "KT_HOST"));
+            var hm = host != null ? KtQty.Meta(host) : null;
+            return new Door { Ins = d, Code = ok ? (string)m[1] : kd.Count > 0 ? Convert.ToString(kd[0], CI) : "",
+                X = d.InsertPoint.X, Y = d.InsertPoint.Y, W = KtQty.QuantityWidth(d),
+                H = ok ? Convert.ToDouble(m[4], CI) : double.NaN, Sill = ok ? Convert.ToDouble(m[5], CI) : double.NaN,
+                T = KtQty.ValidMeta(hm, "W") ? Convert.ToDouble(hm[5], CI) : 0,
+                IsDoor = kd.Count >= 5 && Convert.ToString(kd[4], CI) != "CUA SO" };
+        }).ToList();
+
+    /// <summary>Các cạnh [ax, ay, bx, by] của những vòng kín [x0, y0, x1, y1, …].</summary>
+    public static List<double[]> Segments(IEnumerable<double[]> loops)
+    {
+        var segs = new List<double[]>();
+        foreach (var l in loops)
+            for (int i = 0, n = l.Length / 2; i < n; i++)
+                segs.Add(new[] { l[2 * i], l[2 * i + 1], l[2 * ((i + 1) % n)], l[2 * ((i + 1) % n) + 1] });
+        return segs;
+    }
+
+    /// <summary>Mặt trát dải cao [z0, top] quanh các cạnh: trừ mỗi ô cửa có tâm trong một bề dày tường
+    /// của một cạnh (phần cao nằm trong dải), cộng má cửa = 1/2 dày tường × chu vi ô trong dải. Ô chưa
+    /// gán GCAO lấy mặc định: cửa đi từ sàn cao dh, cửa sổ từ sill cao wh.</summary>
+    public static FaceRes Faces(List<double[]> segs, List<Door> doors, double z0, double top, double dh, double sill, double wh)
+    {
+        var r = new FaceRes { Len = segs.Sum(s => Math.Sqrt((s[2] - s[0]) * (s[2] - s[0]) + (s[3] - s[1]) * (s[3] - s[1]))) };
+        r.Gross = r.Len * Math.Max(0, top - z0);
+        foreach (var d in doors)
+        {
+            if (segs.Count == 0 || KtQty.Nearest(d.X, d.Y, segs) > Math.Max(d.T, 1)) continue;
+            double b = !double.IsNaN(d.Sill) ? d.Sill : d.IsDoor ? 0 : sill;
+            double t = b + (!double.IsNaN(d.H) ? d.H : d.IsDoor ? dh : wh);
+            double lo = Math.Max(z0, b), hi = Math.Min(top, t), h = Math.Max(0, hi - lo);
+            if (h <= 0) continue;
+            r.Cut += d.W * h;
+            r.Reveal += (2 * h + (t <= top ? d.W : 0) + (b > z0 ? d.W : 0)) * d.T / 2;
+            r.Used.Add(new Used { Code = d.Code, W = d.W, H = h, IsDoor = d.IsDoor });
+        }
+        return r;
+    }
+
+    /// <summary>Hoàn thiện gán cho một phòng: mã, tên, tầng; len chân tường và ốp tường (vật liệu, cao,
+    /// [dài m, diện tích m²]); trần (vật liệu); diện tích trần (m²).</summary>
+    public sealed class Finish
+    {
+        public string Code, Name, Storey;
+        public Tuple<string, double, double[]> Skirt, Tile;
+        public string[] Ceil;
+        public double? Area;
+    }
+
+    /// <summary>Một mục tổng hợp khối lượng: tầng, thứ tự mục, tên mục, quy cách, đơn vị, khối lượng, diện tích
+    /// phụ (mục tính theo bộ) và lời ghi của nó ("%s" = chỗ số).</summary>
+    public sealed class Acc
+    {
+        public string Storey, Item, Spec, Unit, AuxText;
+        public double Order, Qty, Aux;
+    }
+
     /// <summary>Một mục còn thiếu dữ liệu: nhóm (Tuong / Cua / Phong), lời nhắn, các đối tượng.</summary>
     public sealed class Issue
     {
