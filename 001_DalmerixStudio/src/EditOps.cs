@@ -15,7 +15,8 @@ namespace Dalmerix.Studio
 
         public void Build() { P = PlanGen.FreeBuild(E); }
         public static string M2(double mm) => (mm / 1000).ToString("0.##", CultureInfo.InvariantCulture);
-        public static double OpenWidth(string code) => code == "CUA_S" ? 1200 : 900;
+        static string[] OpenModule(string code) => PlanGen.FreeOpenModules.FirstOrDefault(q => q[0] == code);
+        public static double OpenWidth(string code) => double.Parse(OpenModule(code)[3], CultureInfo.InvariantCulture);
 
         // ô trong của phòng (đã trừ tường)
         public void Room(int k, PgBox b, out double x0, out double y0, out double x1, out double y1) => PlanGen.FreeInner(b, E.O, out x0, out y0, out x1, out y1);
@@ -81,8 +82,7 @@ namespace Dalmerix.Studio
         // cửa tự do có tâm trùng cửa đã dựng q; gắn vào q.Tag
         internal PgFreeOpen Tagged(int k, PgOpen q)
         {
-            var f = E.Floors[k].Opens.FirstOrDefault(o => o.AlongX == q.AlongX
-                && Math.Abs(o.X + (o.AlongX ? o.Width / 2 : 0) - q.X) < 1 && Math.Abs(o.Y + (o.AlongX ? 0 : o.Width / 2) - q.Y) < 1);
+            var f = E.Floors[k].Opens.FirstOrDefault(o => o.AlongX == q.AlongX && Math.Abs(o.X - q.X) < 1 && Math.Abs(o.Y - q.Y) < 1);
             q.Tag = f;
             return f;
         }
@@ -91,14 +91,16 @@ namespace Dalmerix.Studio
             if (P == null || k < 0 || k >= P.Floors.Count) return false;
             var wl = PlanGen.FreeWallAt(P.Floors[k], x, y, tol, out cx, out cy);
             if (wl == null) return false;
-            ax = Math.Abs(wl.Y1 - wl.Y0) < 1; w = OpenWidth(code); t = wl.T;
+            ax = wl.AlongX; w = OpenWidth(code); t = wl.T;
             return true;
         }
         public PgFreeOpen AddOpen(int k, double x, double y, string code, double tol)
         {
             double cx = 0, cy = 0, w = 0, t = 0; bool ax = false;
             if (!OpenGhost(k, x, y, code, tol, ref cx, ref cy, ref ax, ref w, ref t)) { Note = "Bấm lên tường để đặt " + PlanGen.FreeName(code) + "."; return null; }
-            var o = new PgFreeOpen { Kind = code, AlongX = ax, Width = w, Leaves = w > 1000 ? 2 : 1, X = ax ? cx - w / 2 : cx, Y = ax ? cy : cy - w / 2 };
+            var o = new PgFreeOpen { Kind = OpenModule(code)[2], AlongX = ax, Width = w, Leaves = PlanGen.OpenModuleLeaves(code), X = cx, Y = cy };
+            string model = PlanGen.OpenModuleModel(code);
+            if (!string.IsNullOrEmpty(model)) o.Model = model;
             E.Floors[k].Opens.Add(o);
             PlanGen.FreeOpenFit(P.Floors[k], o);
             Build(); Note = "Đã đặt " + PlanGen.FreeName(code) + ".";
@@ -107,12 +109,12 @@ namespace Dalmerix.Studio
         public PgFreeOpen MoveOpen(int k, PgOpen q, int k2, double x, double y, double tol)
         {
             if (q.Tag is not PgFreeOpen o) { Note = "Chỉ dời được cửa tự đặt."; return null; }
-            string code = o.Kind;
-            E.Floors[k].Opens.Remove(o);
-            Build();
-            var n = AddOpen(k2, x, y, code, tol);
-            if (n == null) { E.Floors[k].Opens.Add(o); Build(); return null; }
-            n.Width = o.Width; n.Height = o.Height; n.Leaves = o.Leaves; n.Model = o.Model; n.Into = o.Into; n.Hinge = o.Hinge; n.Sill = o.Sill;
+            double cx = x, cy = y;
+            var wl = PlanGen.FreeWallAt(P.Floors[k2], x, y, tol, out cx, out cy);
+            if (wl == null) { Note = "Thả cửa lên tường."; return null; }
+            var n = o.Clone(); n.X = cx; n.Y = cy; n.AlongX = wl.AlongX;
+            E.Floors[k].Opens.Remove(o); E.Floors[k2].Opens.Add(n);
+            PlanGen.FreeOpenFit(P.Floors[k2], n);
             Build(); Note = "Đã dời cửa.";
             return n;
         }

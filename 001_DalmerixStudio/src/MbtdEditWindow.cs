@@ -26,7 +26,6 @@ namespace Dalmerix.Studio
         readonly ComboBox floor = new ComboBox { MinWidth = 90 };
         readonly TextBlock msg = DlgUi.Note("");
         string flash;
-        static readonly string[] Codes = { "PK", "PN", "BEP", "WC", "T1", "CUA_D", "CUA_S" };
 
         public MbtdEditWindow(PgFree e, string autoPath, Action onView)
         {
@@ -34,14 +33,14 @@ namespace Dalmerix.Studio
             Ops = new EditOps(e);
             Title = Lang.T("Tự bố trí (kéo thả)");
             view = new MbtdEditView(this);
-            var add = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-            foreach (var c in Codes)
+            // thêm: phòng / thang / cửa mở chọn từ danh mục của bộ dựng; bấm lên khung vẽ để đặt
+            var codes = PlanGen.FreeModules.Concat(PlanGen.FreeOpenModules).ToList();
+            var add = new ComboBox { MinWidth = 180, PlaceholderText = Lang.T("Thêm…"), ItemsSource = codes.Select(q => Lang.T(q[1])).ToList() };
+            add.SelectionChanged += (s, a) =>
             {
-                string code = c;
-                var b = DlgUi.Btn(Lang.T(PlanGen.FreeName(code)));
-                b.Click += (s, a) => { Pend = code; FurnPend = null; view.Focus(); After(); };
-                add.Children.Add(b);
-            }
+                if (add.SelectedIndex < 0) return;
+                Pend = codes[add.SelectedIndex][0]; FurnPend = null; add.SelectedIndex = -1; view.Focus(); After();
+            };
             floor.SelectionChanged += (s, a) => { if (floor.SelectedIndex >= 0 && floor.SelectedIndex != K) { K = floor.SelectedIndex; Sel = null; OpenU = null; FurnSel = null; After(); } };
             var ve = DlgUi.Btn(Lang.T("Vẽ ra bản vẽ"), true);
             ve.Click += (s, a) => onView?.Invoke();
@@ -61,7 +60,7 @@ namespace Dalmerix.Studio
             Publish();
         }
 
-        public static bool IsOpenCode(string code) => code != null && code.StartsWith("CUA", StringComparison.Ordinal);
+        public static bool IsOpenCode(string code) => PlanGen.FreeOpenModules.Any(q => q[0] == code);
         /// <summary>Cửa mở trên mặt bằng đã dựng ứng với cửa tự do đang chọn.</summary>
         public PgOpen Open => OpenU == null || Ops.P == null || K >= Ops.P.Floors.Count ? null
             : Ops.P.Floors[K].Opens.FirstOrDefault(o => Ops.Tagged(K, o) == OpenU);
