@@ -9,6 +9,10 @@ public static class Annot
     /// <summary>K của tỉ lệ 1:K (đơn vị bản vẽ trên đơn vị giấy); 0 khi không có tỉ lệ dùng được.</summary>
     public static double K(Scale s) => s == null || !(s.PaperUnits > 0) || !(s.DrawingUnits > 0) ? 0 : s.DrawingUnits / s.PaperUnits;
 
+    /// <summary>Nhãn tỉ lệ của K: 100 ⇒ "1:100", 0,5 ⇒ "2:1"; K không dương ⇒ "1:1".</summary>
+    public static string Label(double k) => !(k > 0) ? "1:1" : k >= 1 ? "1:" + k.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
+        : (1 / k).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ":1";
+
     /// <summary>Các tỉ lệ mà đối tượng tự co mang và tỉ lệ đang hiện; null khi đối tượng không tự co.</summary>
     public static AnnoTag TagOf(Entity e, double cur)
     {

@@ -161,6 +161,6 @@ public static partial class DimGen
         return ds > 0 ? ds : 1;
     }
 
-    /// <summary>Kích thước có thể dựng lại từ các điểm định nghĩa của nó (chưa có bộ dựng: không).</summary>
-    public static bool CanRebuild(Dimension d) => false;
+    /// <summary>Kích thước có thể dựng lại từ các điểm định nghĩa của nó.</summary>
+    public static bool CanRebuild(Dimension d) => Unsupported(d) == null;
 }
