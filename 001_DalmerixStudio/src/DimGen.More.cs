@@ -113,7 +113,7 @@ public static partial class DimGen
     }
 
     /// <summary>Lý do loại kích thước này chưa dựng lại hình được; null khi dựng được.</summary>
-    public static string Unsupported(Dimension d) => d switch
+    public static string Unsupported(Dimension d, CadDocument doc = null) => d switch
     {
         DimensionAligned or DimensionRadius or DimensionDiameter or DimensionAngular2Line or DimensionAngular3Pt => null,
         DimensionOrdinate => "tọa độ",
