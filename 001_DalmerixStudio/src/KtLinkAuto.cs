@@ -23,6 +23,7 @@ public static class KtLinkAuto
     public static void Run(CadEditor ed, HashSet<Entity> touched)
     {
         if (!On || ed == null || touched == null || touched.Count == 0) return;
+        KtAlign.Follow(ed, touched);
         foreach (var v in Affected(ed, touched))
         {
             if (Defer != null && Defer(ed, v)) pending.GetOrCreateValue(ed).Add(v.Id);
