@@ -120,10 +120,11 @@ public static class KtAlign
         BoxFaces(o, e, what.Replace("cạnh ", ""), 0, 0, ux, uy, u0, u1, v0, v1, false);
     }
 
-    /// <summary>Các mặt thẳng của cấu kiện e (Dup = trùng một mặt đã có, vd. mặt hoàn thiện khi tường không trát).</summary>
+    /// <summary>Các mặt thẳng của cấu kiện chủ của e (Dup = trùng một mặt đã có, vd. mặt hoàn thiện khi tường không trát).</summary>
     public static List<AlignFace> Faces(CadDocument doc, KtModel m, Entity e)
     {
         var o = new List<AlignFace>();
+        e = Owner(doc, e);
         if (e == null) return o;
         doc ??= e.Document;
         if (e is Line ln)
@@ -202,7 +203,6 @@ public static class KtAlign
     /// <summary>Mặt của (chủ của) e gần điểm bấm nhất; song song với r nếu có r; center = nhận cả trục tâm.</summary>
     public static AlignFace Nearest(CadDocument doc, KtModel m, Entity e, double x, double y, AlignFace r, bool center)
     {
-        e = Owner(doc, e);
         AlignFace best = null; double bd = double.MaxValue;
         foreach (var f in Faces(doc, m, e))
         {
@@ -287,12 +287,14 @@ public static class KtAlign
 
     // ═══════════════════════════ khóa ═══════════════════════════
 
-    public static List<AlignLock> Load(CadDocument doc)
+    public static List<AlignLock> Load(CadDocument doc) => Locks(KcCad.Load(doc));
+
+    static List<AlignLock> Locks(TorvoLia.Project prj)
     {
         var l = new List<AlignLock>();
         try
         {
-            if (!KcCad.Load(doc).S.TryGetValue(Key, out var v) || string.IsNullOrEmpty(v)) return l;
+            if (!prj.S.TryGetValue(Key, out var v) || string.IsNullOrEmpty(v)) return l;
             foreach (var p in v.Split('~'))
             {
                 var f = p.Split(';');
@@ -327,7 +329,7 @@ public static class KtAlign
     }
 
     public static Entity RefEntity(CadDocument doc, AlignLock k)
-        => KtAlignZ.IsZDesc(k.RefDesc) && k.RefDesc.StartsWith("L,", StringComparison.Ordinal) ? null
+        => k.RefDesc.StartsWith("L,", StringComparison.Ordinal) ? null
          : IsG(k.RefDesc) ? FindGrid(doc, k.RefDesc) : ByHandle(doc, k.RefH);
 
     public static Entity TgtEntity(CadDocument doc, AlignLock k) => IsG(k.TgtDesc) ? FindGrid(doc, k.TgtDesc) : ByHandle(doc, k.TgtH);
@@ -377,12 +379,14 @@ public static class KtAlign
 
     // ═══════════════════════════ cách đều ═══════════════════════════
 
-    public static List<AlignEq> LoadEq(CadDocument doc)
+    public static List<AlignEq> LoadEq(CadDocument doc) => Eqs(KcCad.Load(doc));
+
+    static List<AlignEq> Eqs(TorvoLia.Project prj)
     {
         var l = new List<AlignEq>();
         try
         {
-            if (!KcCad.Load(doc).S.TryGetValue(EqKey, out var v) || string.IsNullOrEmpty(v)) return l;
+            if (!prj.S.TryGetValue(EqKey, out var v) || string.IsNullOrEmpty(v)) return l;
             foreach (var p in v.Split('~'))
             {
                 var f = p.Split(';');
@@ -441,14 +445,19 @@ public static class KtAlign
         string err = null;
         int n = fs.Count;
         double total = Offset(fs[0], fs[n - 1]);
+        var went = new List<int>();
         for (int i = 1; i < n - 1; i++)
         {
-            double want = total * i / (n - 1);
-            if (Math.Abs(Offset(fs[0], fs[i]) - want) <= Tol) continue;
-            var e = Align(ed, fs[0], fs[i], want);
-            if (e != null) err ??= e; else moved?.Add(fs[i].E);
+            if (Math.Abs(Offset(fs[0], fs[i]) - total * i / (n - 1)) <= Tol) continue;
+            var e = Align(ed, fs[0], fs[i], total * i / (n - 1));
+            err ??= e;
+            went.Add(i);
         }
         fs = EqFaces(doc, KtModel.Build(doc), eq) ?? fs;
+        // Chỉ mặt đã thật sự tới chỗ mới kéo tiếp các khóa nối sau nó.
+        foreach (int i in went)
+            if (Math.Abs(Offset(fs[0], fs[i]) - total * i / (n - 1)) <= Tol) moved?.Add(fs[i].E);
+            else err ??= fs[i].What + " không tới được chỗ cách đều";
         foreach (var d in eq.Dims)
         {
             var p = d.Split(':');
@@ -525,8 +534,9 @@ public static class KtAlign
     {
         if (ed == null || touched == null || touched.Count == 0) return;
         var doc = ed.Doc;
-        var locks = Load(doc);
-        var eqs = LoadEq(doc);
+        var prj = KcCad.Load(doc);
+        var locks = Locks(prj);
+        var eqs = Eqs(prj);
         if (locks.Count == 0 && eqs.Count == 0) return;
         var hot = Keys(doc, touched);
         var drop = new HashSet<AlignLock>();
@@ -556,8 +566,11 @@ public static class KtAlign
                 if (Math.Abs(Offset(rf, tf) - k.Off) > Tol)
                 {
                     var err = Align(ed, rf, tf, k.Off);
-                    if (err != null) errs.Add(err);
-                    else { moved.Add(te); pulled++; m = KtModel.Build(doc); tf = FaceOf(doc, m, te, k.TgtDesc) ?? tf; }
+                    m = KtModel.Build(doc);
+                    tf = FaceOf(doc, m, te, k.TgtDesc) ?? tf;
+                    // Chỉ kéo tiếp các khóa nối sau khi mặt đã thật sự tới chỗ.
+                    if (err == null && Math.Abs(Offset(rf, tf) - k.Off) <= Tol) { moved.Add(te); pulled++; }
+                    else errs.Add(err ?? tf.What + " không tới được khoảng khóa");
                 }
                 if (dim != null) SyncDim(ed, dim, rf, tf);
             }

@@ -11,7 +11,7 @@ namespace Dalmerix.Studio
         /// theo sàn một tầng (L) hoặc theo số tuyệt đối (S); K khóa lần căn vừa rồi (KtAlignZ).</summary>
         static IEnumerable<Ask> KtAlignZCmd(ScriptCtx c)
         {
-            Func<Entity, string> zOk = e => KtAlignZ.Supports(c.Doc, e) ? null : "chỉ căn được tường, cửa, cửa sổ, lỗ mở";
+            Func<Entity, string> zOk = e => KtAlignZ.Supports(c.Doc, KtAlign.Owner(c.Doc, e)) ? null : "chỉ căn được tường, cửa, cửa sổ, lỗ mở";
             yield return c.Pick("CĂN CAO ĐỘ: chọn cấu kiện tham chiếu (tường, cửa, lỗ mở) [S cao độ tuyệt đối / L sàn tầng]", zOk, "S L");
             if (c.R.None && c.R.Key == null) yield break;
             var lv = KtAlignZ.Levels(c.Doc);
@@ -34,7 +34,7 @@ namespace Dalmerix.Studio
             }
             else
             {
-                refE = c.R.Ent;
+                refE = KtAlign.Owner(c.Doc, c.R.Ent);
                 if (refE == null) yield break;
                 yield return c.Key("mặt tham chiếu [T đỉnh / B đáy]", "T B", "T");
                 rk = c.R.Is("B") ? 0 : 1;
@@ -56,7 +56,7 @@ namespace Dalmerix.Studio
                     lastE = null;
                     continue;
                 }
-                var tgt = c.R.Ent;
+                var tgt = KtAlign.Owner(c.Doc, c.R.Ent);
                 if (tgt == null || ReferenceEquals(tgt, refE)) continue;
                 yield return c.Key("mặt cần căn của " + KtAlignZ.FaceName(tgt, 1).Replace("đỉnh ", "") + " [T đỉnh / B đáy]", "T B", "T");
                 int tk = c.R.Is("B") ? 0 : 1;
