@@ -130,9 +130,9 @@ public sealed partial class CadEditor
         var s = open;
         open = null;
         if (s.Acts.Count == 0) return;
-        // An edit another team member holds is put back as before the step.
-        string why = null;
-        TeamCheck(s.Touched, ref why);
+        // An edit of a pinned element, or one another team member holds, is put back as before the step.
+        string why = KtPin.Violation(Doc, s.Touched);
+        if (why == null) TeamCheck(s.Touched, ref why);
         if (why != null)
         {
             for (int i = s.Acts.Count - 1; i >= 0; i--) s.Acts[i].Undo();
