@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.Tables;
+using ACadSharp.XData;
 using CSMath;
 
 namespace Dalmerix.Studio;
@@ -412,7 +413,9 @@ public sealed partial class CadEditor
     public static void Translate(Entity e, double dx, double dy) => XformDetached(e, Xf2.Move(dx, dy));
 
     /// <summary>Biến đổi e theo t tại chỗ, không ghi bước; trả lý do khi loại đối tượng này không biến đổi được.</summary>
-    public static string XformDetached(Entity e, Xf2 t)
+    public static string XformDetached(Entity e, Xf2 t) => XformShape(e, t) ?? XformWorld(e, t);
+
+    static string XformShape(Entity e, Xf2 t)
     {
         switch (e)
         {
@@ -447,7 +450,61 @@ public sealed partial class CadEditor
                 for (int k = 0; k < sp.FitPoints.Count; k++) sp.FitPoints[k] = t.P(sp.FitPoints[k]);
                 return null;
             case MultiLeader ml: MLeaderOps.Xform(ml, t); return null;
+            case Hatch h:
+                foreach (var path in h.Paths)
+                    foreach (var ed in path.Edges) XformEdge(ed, t);
+                if (!h.IsSolid) { h.PatternAngle += t.Ang; h.PatternScale *= t.K; }
+                return null;
+            case Dimension d:
+                // Every point of the dimension is a world point; its normal is not.
+                foreach (var pi in d.GetType().GetProperties())
+                    if (pi.PropertyType == typeof(XYZ) && pi.CanWrite && pi.Name != nameof(Dimension.Normal))
+                        pi.SetValue(d, t.P((XYZ)pi.GetValue(d)));
+                if (d is DimensionLinear dl) dl.Rotation += t.Ang;
+                return null;
+            case Region r:
+                // A region's outline is read, moved and written back as ACIS data.
+                var faces = RegionOps.Of(r, out _);
+                var data = faces == null ? null : AcisWriter.RegionSegs(faces.Select(f => f.Select(l => l.Select(g => XformSeg(g, t)).ToList()).ToList()).ToList());
+                if (data == null) return "không biến đổi được " + e.ObjectName;
+                r.AcisData = data; r.IsBinaryAcisData = false;
+                return null;
             default: return "không biến đổi được " + e.ObjectName;
+        }
+    }
+
+    /// <summary>World points kept in XData (group 1011, e.g. a wall's KT_WALLAX axes) follow the entity.</summary>
+    static string XformWorld(Entity e, Xf2 t)
+    {
+        foreach (var x in e.ExtendedData)
+            for (int i = 0; i < x.Value.Records.Count; i++)
+                if (x.Value.Records[i] is ExtendedDataWorldCoordinate w) x.Value.Records[i] = new ExtendedDataWorldCoordinate(t.P(w.Value));
+        return null;
+    }
+
+    static Seg XformSeg(Seg g, Xf2 t)
+    {
+        if (!g.IsArc) { var a = t.P(new XY(g.X0, g.Y0)); var b = t.P(new XY(g.X1, g.Y1)); return Seg.Line(a.X, a.Y, b.X, b.Y); }
+        var c = t.P(new XY(g.Cx, g.Cy));
+        return Seg.Arc(c.X, c.Y, g.R * t.K, g.A0 + t.Ang, g.Sw);
+    }
+
+    static void XformEdge(Hatch.BoundaryPath.Edge ed, Xf2 t)
+    {
+        switch (ed)
+        {
+            case Hatch.BoundaryPath.Line l: l.Start = t.P(l.Start); l.End = t.P(l.End); break;
+            case Hatch.BoundaryPath.Arc a: a.Center = t.P(a.Center); a.Radius *= t.K; a.StartAngle += t.Ang; a.EndAngle += t.Ang; break;
+            case Hatch.BoundaryPath.Ellipse el:
+                el.Center = t.P(el.Center);
+                var v = t.V(new XYZ(el.MajorAxisEndPoint.X, el.MajorAxisEndPoint.Y, 0)); el.MajorAxisEndPoint = new XY(v.X, v.Y); break;
+            case Hatch.BoundaryPath.Polyline pl:
+                for (int k = 0; k < pl.Vertices.Count; k++) { var q = t.P(new XY(pl.Vertices[k].X, pl.Vertices[k].Y)); pl.Vertices[k] = new XYZ(q.X, q.Y, pl.Vertices[k].Z); }
+                break;
+            case Hatch.BoundaryPath.Spline sp:
+                for (int k = 0; k < sp.ControlPoints.Count; k++) { var q = t.P(new XY(sp.ControlPoints[k].X, sp.ControlPoints[k].Y)); sp.ControlPoints[k] = new XYZ(q.X, q.Y, sp.ControlPoints[k].Z); }
+                for (int k = 0; k < sp.FitPoints.Count; k++) sp.FitPoints[k] = t.P(sp.FitPoints[k]);
+                break;
         }
     }
 }
