@@ -83,7 +83,7 @@ internal static class AvaTestLinkDefer {
             // Tường liên kết: trong vùng một mặt cắt nguồn. Dời nó thì hình liên
             // kết vẽ lại.
             Entity target=null; double[] tb=null;
-            foreach (var e in doc.Entities.Where(e=>KtModel.IsWall(e) && !e.Has("VNM_VIEW"))) {
+            foreach (var e in doc.Entities.Where(e=>KtModel.IsWall(e) && !Kx.Has(e,"VNM_VIEW"))) {
                 double[] b=ScriptCmds.EntBoxOf(e);
                 // Boxes are [minX,minY,maxX,maxY]. This keeps the smallest-area wall whose box
                 // touches any source box of a section view. Walls carrying VNM_VIEW are skipped.

@@ -44,7 +44,7 @@ public sealed class ColorDialog : AvaDialog
         var panel = new StackPanel { Margin = new Avalonia.Thickness(12) };
 
         // Bảng màu Index: lưới 24 cột × 10 hàng (10..249).
-        var grid = new UniformGrid { Columns = 24, Rows = 10 };
+        var grid = new Avalonia.Controls.Primitives.UniformGrid { Columns = 24, Rows = 10 };
         for (int row = 0; row < 10; row++)
             for (int col = 0; col < 24; col++)
             {

@@ -6,6 +6,7 @@ using ACadSharp;
 using ACadSharp.Tables;
 using CSMath;
 using ACadSharp.Entities;
+using Color = Avalonia.Media.Color;
 
 namespace Dalmerix.Studio;
 

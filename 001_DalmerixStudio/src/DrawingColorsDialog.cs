@@ -413,7 +413,7 @@ public sealed class DrawingColorsDialog : AvaDialog
 
         EditController.CrossModel = Read("model_cross");
         EditController.CrossLayout = Read("layout_cross");
-        SceneRenderer.GridMajorColor = Read("model_gridmaj");
-        SceneRenderer.GridMinorColor = Read("model_gridmin");
+        SceneRenderer.GridMajorColor = Read("model_gridmaj") ?? Default("model_gridmaj");
+        SceneRenderer.GridMinorColor = Read("model_gridmin") ?? Default("model_gridmin");
     }
 }

@@ -147,7 +147,7 @@ public sealed class HatchDialog : AvaDialog
                 this.gapBox.Text = IsStd ? "1" : (gap0 > 0 ? gap0.ToString("0.###", CI) : "");
                 // For a material the angle resets to its own default, computed as if moving from
                 // material 1.
-                this.angBox.Text = IsStd ? "0" : (KtPatterns.DefaultAngle(1, m) * 180 / Math.PI).ToString("0.###", CI);
+                this.angBox.Text = IsStd ? "0" : (KtPatterns.DefaultAngle(1, m, Math.PI / 4) * 180 / Math.PI).ToString("0.###", CI);
             }
             else if (!IsStd && PropModel.Num(this.angBox.Text, out double a))
             {
@@ -242,7 +242,7 @@ public sealed class HatchDialog : AvaDialog
             var doc = new ACadSharp.CadDocument();
             var h = new Hatch { IsAssociative = false };
             if (this.Std != null)
-                PatternLib.Apply(h, PatternLib.Unit(null, this.Std, null, out _), this.Scale, this.Angle);
+                PatternLib.Apply(h, PatternLib.Unit(null, this.Std, null, out _), this.Scale, this.Angle, false);
             else
                 KtPatterns.Apply(h, this.Mat, gap, this.Angle, new CSMath.XY(0, 0));
             // A single closed external square in a throwaway document is enough to render the

@@ -73,7 +73,7 @@ public sealed class LevelForm : AvaDialog
 		Add("Xóa cao độ", "delete", DeleteSel);
 		bSample = Add("Tạo mẫu (Móng, Tầng 1…3, Mái)", "sample", () =>
 		{
-			foreach (var t in Storeys.Sample())
+			foreach (var t in Storeys.Sample(3, 3.6, 3.3))
 				if (!List.Any(x => string.Equals(x.Name, t.Name, StringComparison.OrdinalIgnoreCase)) && !List.Any(x => Math.Abs(x.Elev - t.Elev) < MinGap))
 					List.Add(t);
 			Changed = true; Fill();
@@ -409,7 +409,7 @@ public sealed class LevelForm : AvaDialog
 			// Tags "z#i" and "h#i" use list indices, which must match Params and ApplyParam; the
 			// list must be sorted identically when both are built.
 			PvParam.Tag(d, from, "z#" + i.ToString(IC));
-			d.T(2 * hpt, y + 0.8 * hpt, t.Name, 3, 'l', 'b', 0, s ? "THEP" : "TEXT", bold: s);
+			d.T(2 * hpt, y + 0.8 * hpt, t.Name, 3, 'l', 'b', 0, s ? "THEP" : "TEXT", b: s);
 		}
 		for (int i = 0; i + 1 < l.Count; i++)
 		{

@@ -92,7 +92,7 @@ public sealed class MTextEditor : AvaDialog
         try { fonts.AddRange(SKFontManager.Default.FontFamilies.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)); } catch { }
         if (fonts.Count < 2) fonts.AddRange(new[] { "Arial", "Courier New", "Tahoma", "Times New Roman" });
         font.ItemsSource = fonts;
-        font.PlaceholderText = Lang.T("Phông…");
+        font.Watermark = Lang.T("Phông…");
         ToolTip.SetTip(font, L("Phông cho phần chọn: gõ vài chữ để lọc rồi chọn trong danh sách, hoặc gõ tên rồi Enter (tên tệp .shx = phông SHX). Chữ mờ = phông đang dùng tại con trỏ.",
                                "Font for the selection: type a few letters to filter and pick from the list, or type a name and press Enter (a .shx file name = SHX font). The dimmed text = font in use at the caret."));
         ToolTip.SetTip(height, L("Cao chữ (đơn vị bản vẽ) cho phần chọn — Enter = áp dụng",
@@ -441,7 +441,7 @@ public sealed class MTextEditor : AvaDialog
                 heightShown = hs;
             }
             string fn = string.IsNullOrEmpty(f.Font) ? Lang.T("Phông…") : f.Font;
-            if (font.PlaceholderText != fn) font.PlaceholderText = fn;
+            if (font.Watermark != fn) font.Watermark = fn;
             bB.IsChecked = f.Bold;
             bI.IsChecked = f.Ital;
             bU.IsChecked = f.U;

@@ -82,7 +82,7 @@ internal static class MacWheelProbe
         double up = Notch(false, 3.7, out inv1), down = (inv1 ? -1 : 1);   // lăn XUỐNG
         double fine = Notch(false, -0.1), smooth = Notch(true, 2.5);       // lăn rất nhẹ vẫn ra nấc; cuộn mịn giữ nguyên lượng
         bool scrollFeel = up == down && fine == -down && smooth == 2.5;
-        double k2 = xf.K; w.View.Wheel(mid.X, mid.Y, Notch(false, down * 4.2));
+        double k2 = xf.K; w.View.Wheel(mid.X, mid.Y, Math.Sign(Notch(false, down * 4.2)));
         // A fast wheel turn must zoom by 1.25, allowing ±0.001 of the previous scale.
         bool pivot = xf.K > k2 * 1.249 && xf.K < k2 * 1.251;
         return Task.FromResult(Tuple.Create(

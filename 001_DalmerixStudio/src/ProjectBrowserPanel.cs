@@ -14,6 +14,7 @@ using Avalonia.Media;
 using ACadSharp;
 using ACadSharp.Entities;
 using TorvoLia;
+using Color = Avalonia.Media.Color;
 
 namespace Dalmerix.Studio;
 

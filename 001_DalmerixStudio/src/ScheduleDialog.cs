@@ -548,7 +548,7 @@ public sealed class ScheduleDialog : AvaDialog
             fmtHead, fmtAlign, fmtDec, fmtUnit, fmtSum, fmtSym, fmtHide
         }) c.IsEnabled = has;
         fmtHead.Text = m.Head ?? "";
-        fmtHead.PlaceholderText = fld != null ? Lang.X(fld.Label) : "";
+        fmtHead.Watermark = fld != null ? Lang.X(fld.Label) : "";
         fmtAlign.SelectedIndex = m.Align == "L" ? 1 : m.Align == "C" ? 2 : m.Align == "R" ? 3 : 0;
         // Combo index 0 means field default (Dec < 0); indexes 1..7 map to 0..6 decimals, so
         // larger values clamp to 6.

@@ -113,7 +113,7 @@ internal static class SkewAxisTest
             // ===== Móng M1 tại (6000, 4500) — TRÊN TRỤC XIÊN S1.
             run("DM móng M1 trên S1 (6000, 4500)", new[] { "DM", "M1", P(6000, 4500), "" });
             var proj0 = KcMembers.ProjectOf(doc);
-            var fDm = KcMembers.All(doc, proj0).FirstOrDefault(k => k.S == KcMembers.Shape.Dm
+            var fDm = KcMembers.All(doc, proj0).FirstOrDefault(k => k.S == KcMembers.Shape.Point
                 && Math.Abs(k.X - 6000) < 1 && Math.Abs(k.Y - 4500) < 1);
             ok(fDm != null, "móng M1 trên trục xiên");
 

@@ -116,7 +116,7 @@ internal static class SpellTest
               $"SpellCheck (hộp SPELL): ngôn ngữ {sp?.Language ?? "-"}, {ketqua?.Count ?? 0} từ sai, gợi ý {string.Join(", ", sp?.Suggest("Tuờng") ?? [])}");
 
             var dimA = KtDims.Aligned(new CSMath.XYZ(0, -2000, 0), new CSMath.XYZ(3000, -2000, 0), 1500, -2500);
-            KtDims.Add(ed, new() { dimA }, "dim");
+            KtDims.Add(ed, new List<ACadSharp.Entities.Dimension> { dimA }, "dim");
             int Cung() => dimA.Block == null ? -1 : dimA.Block.Entities.OfType<ACadSharp.Entities.Arc>().Count();
             List<string> Nhan() => dimA.Block != null
                 ? dimA.Block.Entities.OfType<ACadSharp.Entities.MText>().Select(x => x.Value).ToList()
