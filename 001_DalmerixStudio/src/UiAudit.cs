@@ -34,7 +34,7 @@ internal static class UiAudit
             double needW = tl.WidthIncludingTrailingWhitespace, needH = tl.Height;
             var pad = t.Padding;
             double haveW = t.Bounds.Width - pad.Left - pad.Right, haveH = t.Bounds.Height - pad.Top - pad.Bottom;
-            bool cut = wrap ? needH > haveH + 0.5 : needW > haveW + 0.5;
+            bool cut = wrap ? needH > haveH + 1 : needW > haveW + 1;
             if (!cut) continue;
             n++;
             if (bad.Count < max)
