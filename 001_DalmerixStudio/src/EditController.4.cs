@@ -337,7 +337,7 @@ public sealed partial class EditController
                     // Continue and baseline chain from the last usable dimension when there is
                     // one, using its first point as the base. Without one, the user picks a base
                     // dimension.
-                    if (DimUsable(dimLast)) { dimBaseP1 = ((DimensionAligned)dimLast).FirstPoint; dimSrcBase = Ed.DimLinks?.SrcOf(dimLast, '3'); mode = Mode.DimNext; break; }
+                    if (DimUsable(dimLast)) { dimBaseP1 = ((DimensionAligned)dimLast).FirstPoint; dimSrcBase = Ed.DimLinks?.SrcOf((Dimension)dimLast, '3'); mode = Mode.DimNext; break; }
                     mode = Mode.DimSelBase; break;
                 case "HATCH":
                     // A gap of zero or less is replaced with the document default before picking

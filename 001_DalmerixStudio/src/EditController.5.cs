@@ -829,7 +829,7 @@ public sealed partial class EditController
                     doan,
                     [
                         dimKind == "CONT"
-                            ? Ed.DimLinks?.SrcOf(dimLast, '4')
+                            ? Ed.DimLinks?.SrcOf(dimLast as Dimension, '4')
                             : dimSrcBase,
                         SrcHere(x, y)
                     ]);

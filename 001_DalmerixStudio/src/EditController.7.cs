@@ -537,7 +537,7 @@ public sealed partial class EditController
             Marker(c, stroke, font, fill, v.Sx(snap.X), v.Sy(snap.Y), snap.K, (float)sx, (float)sy);
         if (cursorIn && sx >= 0)
         {   // 十字准星 + 拾取框
-            stroke.Color = CrossCol; stroke.StrokeWidth = 1; stroke.PathEffect = null;
+            stroke.Color = (PaperMode ? CrossLayout : CrossModel) ?? CrossCol; stroke.StrokeWidth = 1; stroke.PathEffect = null;
             // Rounding and adding 0.5 centres the 1 px lines on pixel rows and columns.
             float cx = (float)Math.Round(sx) + 0.5f, cy = (float)Math.Round(sy) + 0.5f;
             // The pick-box half-size is PickPx clamped to 1–50. In point mode it is 0, so the

@@ -47,6 +47,7 @@ namespace Dalmerix.Studio {
         KcPt = 27,
         HatchVertex = 28,
         HatchEdge = 29,
+        MlConnection = 30,
     }
 
     public enum PrimKind {

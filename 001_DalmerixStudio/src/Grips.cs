@@ -598,7 +598,7 @@ public static class Grips
                 : p.Kind == DynBlock.PropKind.Flip ? GripKind.DynFlip
                 : p.Kind == DynBlock.PropKind.Point ? GripKind.DynPoint
                 : p.Kind == DynBlock.PropKind.Angle ? GripKind.DynRotate
-                : GripKind.DynState, w.X, w.Y, p.Id));
+                : GripKind.DynVis, w.X, w.Y, p.Id));
         }
     }
 
@@ -846,7 +846,7 @@ public static class Grips
             StringComparison.OrdinalIgnoreCase)) return false;
         KcMembers.Inst? ki = null;
         try { ki = KcMembers.Of(KcMembers.ProjectOf(ins.Document), ins); } catch { }
-        if (ki == null || ki.S == KcMembers.Shape.None || ki.S == KcMembers.Shape.Ref)
+        if (ki == null || ki.S == KcMembers.Shape.Point || ki.S == KcMembers.Shape.Ref)
             return false;
         var pts = KcMembers.GripPts(ki);
         if (pts.Count == 0) return false;

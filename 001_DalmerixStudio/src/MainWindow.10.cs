@@ -16,6 +16,7 @@ using ACadSharp.Entities;
 using ACadSharp.Tables;
 using ACadSharp.Tables.Collections;
 using ACadSharp.Objects;
+using Color = Avalonia.Media.Color;
 
 namespace Dalmerix.Studio
 {

@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
         Ctl.PlotDialogRequested += () => Later(() => ShowPlotDialog());
         Ctl.PdfPagesRequested += (pages, name) => Later(() => ShowPlotDialog(pages));
         Ctl.DoorDialogRequested += k => Later(() => ShowLibrary(false, k));
-        Ctl.FurnDialogRequested += () => Later(() => ShowLibrary(true));
+        Ctl.FurnDialogRequested += () => Later(() => ShowLibrary(true, 0));
         ScriptCmds.MTextEditorHook = (v, h, st) => MTextEditorFor(v, h, st);
         // the .vnlsp translator's browse dialog. Without a UI the literal is returned; cancel = null.
         ScriptCmds.VnLispDialogHook = g =>

@@ -37,7 +37,7 @@ partial class MainWindow
             it.ToolTip = Lang.T(u.Tip);
         if (u != null && u.Check)
         {
-            it.ToggleType = MenuItemToggleType.CheckBox;
+            it.ToggleType = NativeMenuItemToggleType.CheckBox;
             it.IsChecked = IsCheckedCmd(id) == true;
         }
         // An explicit gesture wins over the MacGestures table; a string that fails to parse leaves
@@ -67,7 +67,7 @@ partial class MainWindow
         foreach (var x in m.Items)
             if (x is NativeMenuItem ni)
             {
-                if (ni.ToggleType == MenuItemToggleType.CheckBox && ni.CommandParameter is string cm)
+                if (ni.ToggleType == NativeMenuItemToggleType.CheckBox && ni.CommandParameter is string cm)
                     ni.IsChecked = IsCheckedCmd(cm) == true;
                 // The recent-files submenu has no toggle items and is rebuilt by FillMacRecent, so
                 // it is skipped.
@@ -127,8 +127,9 @@ partial class MainWindow
 
     private void InitMbtd()
     {
-        // PlanState posts its callbacks onto the UI thread through this hook.
+        // PlanState and the controller's callers post onto the UI thread through these hooks.
         PlanState.Post = a => Dispatcher.UIThread.Post(a);
+        EditController.UiPost = a => Dispatcher.UIThread.Post(a);
         ScriptCmds.MbtdUiHook = () => Dispatcher.UIThread.Post(() =>
         {
             try

@@ -12,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Dalmerix.Studio.Plugins;
+using Color = Avalonia.Media.Color;
 
 namespace Dalmerix.Studio;
 
@@ -347,16 +348,18 @@ public sealed partial class MainWindow : Window
             cts = new System.Threading.CancellationTokenSource(); bar.IsVisible = true; get.IsEnabled = false;
             try
             {
-                setupDir = await Updater.Download(info, cts.Token, p => Dispatcher.UIThread.Post(() =>
+                string? err = null;
+                setupDir = await Task.Run(() => Updater.Download(info, (done, total) => Dispatcher.UIThread.Post(() =>
                 {
                     // Progress p runs from 0 to 1; the bar's range is 0 to 1000, so for example p
                     // = 0.42 gives 420 and "42%".
+                    double p = total > 0 ? (double)done / total : 0;
                     bar.Value = p * 1000;
                     state.Text = Lang.T("Đang tải ") + (p * 100).ToString("0") + "%";
-                }));
-                // A null result means the download did not verify; nothing is queued, and the
-                // button is enabled again so the user can retry.
-                if (setupDir == null) { state.Text = Lang.T("Tải hỏng (checksum sai) — không cài. Thử lại sau."); bar.IsVisible = false; get.IsEnabled = true; return; }
+                }), cts.Token, out err));
+                // A null result means the download failed or did not verify; nothing is queued,
+                // and the button is enabled again so the user can retry.
+                if (setupDir == null) { state.Text = Lang.T("Lỗi tải: ") + err; bar.IsVisible = false; get.IsEnabled = true; return; }
                 dlg.Close();
                 QueueInstall(setupDir);
             }

@@ -275,7 +275,7 @@ public sealed partial class MainWindow : Window
             {
                 var ex = Ed.Selection.First();
                 if (ex is ACadSharp.Entities.Insert bi && bi.Block != null &&
-                    (bi.Block.Flags & (ACadSharp.Tables.BlockTypeFlags.XRef | ACadSharp.Tables.BlockTypeFlags.XRefOverlay)) != 0)
+                    (bi.Block.Flags & (ACadSharp.Blocks.BlockTypeFlags.XRef | ACadSharp.Blocks.BlockTypeFlags.XRefOverlay)) != 0)
                     want = UiLayout.CtxXref;
                 else if (ex is ACadSharp.Entities.RasterImage) want = UiLayout.CtxImage;
                 else if (ex is ACadSharp.Entities.PdfUnderlay) want = UiLayout.CtxPdf;
@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
             // An Insert with no block or with an external reference block gives no kind, so it
             // never shows the block tab.
             return ins.Block == null ||
-                (ins.Block.Flags & (ACadSharp.Tables.BlockTypeFlags.XRef | ACadSharp.Tables.BlockTypeFlags.XRefOverlay)) != 0
+                (ins.Block.Flags & (ACadSharp.Blocks.BlockTypeFlags.XRef | ACadSharp.Blocks.BlockTypeFlags.XRefOverlay)) != 0
                 ? null : "block";
         }
         if (e is ACadSharp.Entities.Dimension) return "dim";

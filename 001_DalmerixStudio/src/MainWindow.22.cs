@@ -28,6 +28,7 @@ using ACadSharp.IO;
 using ACadSharp.Tables;
 using ACadSharp.Types;
 using ACadSharp.Types.Units;
+using Path = System.IO.Path;
 
 namespace Dalmerix.Studio;
 

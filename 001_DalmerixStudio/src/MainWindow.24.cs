@@ -17,6 +17,7 @@ using ACadSharp.Tables;
 using ACadSharp.Attributes;
 using ACadSharp.Objects;
 using ACadSharp.IO;
+using Point = Avalonia.Point;
 // ReSharper disable AccessToModifiedClosure
 // ReSharper disable PossiblyMistakenUseOfParamsMethod
 

@@ -321,8 +321,9 @@ public sealed partial class MainWindow : Window
                 // 0.8 orbits by 0.3 and then 0.5 of dx.
                 await StudioAnimate(studioSeg, t =>
                 {
-                    pane.Orbit((t - done) * x, (t - done) * y);
+                    pane.Cam.Orbit((t - done) * x, (t - done) * y);
                     done = t;
+                    pane.Invalidate();
                 });
                 return null;
             }

@@ -11,6 +11,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Color = Avalonia.Media.Color;
 
 namespace Dalmerix.Studio
 {

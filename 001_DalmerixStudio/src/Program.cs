@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
             Activate(tab);
             var ans = AvaUi.Ask(Lang.T("Lưu thay đổi của ") + "\"" + tab.Name + "\"?", "Lorlefen");
             if (ans == null) return false;
-            if (ans == true && !Save()) return false;
+            if (ans == true && !Save(false)) return false;
         }
         int i = Tabs.IndexOf(tab);
         Tabs.RemoveAt(i);
@@ -393,7 +393,7 @@ public sealed partial class MainWindow : Window
             Activate(t);
             var ans = AvaUi.Ask(Lang.T("Lưu thay đổi của ") + "\"" + t.Name + "\"?", "Lorlefen");
             if (ans == null) return false;
-            if (ans == true && !Save()) return false;
+            if (ans == true && !Save(false)) return false;
         }
         return true;
     }

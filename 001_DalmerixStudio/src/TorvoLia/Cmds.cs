@@ -47,6 +47,21 @@ namespace TorvoLia
             return h.ToString("x16");
         }
 
+        /// <summary>Dấu thông số của mọi cấu kiện theo Id, chụp trước khi sửa.</summary>
+        public static Dictionary<string, string> Snapshot(Project prj) => prj.Items.ToDictionary(i => i.Id, i => Stamp(prj, i));
+
+        /// <summary>Thông số chung của dự án (số và chữ) thành một chuỗi để so trước / sau khi sửa.</summary>
+        public static string SnapSettings(Project prj) =>
+            string.Join("|", prj.N.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value.ToString("R", IC))
+                .Concat(prj.S.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => kv.Key + "=" + kv.Value)));
+
+        /// <summary>Id các cấu kiện mới hay có dấu đổi so với lúc chụp; thông số chung đổi thì mọi cấu kiện.</summary>
+        public static HashSet<string> Changed(Project prj, Dictionary<string, string> snap, string snapSet)
+        {
+            bool all = SnapSettings(prj) != snapSet;
+            return new HashSet<string>(prj.Items.Where(i => all || !snap.TryGetValue(i.Id, out var st) || st != Stamp(prj, i)).Select(i => i.Id));
+        }
+
         static List<StripInst> Placed(Mong it, List<StripInst> strips) =>
             strips.Where(s => s.Spans == null && !s.Panel && string.Equals(s.Name, it.Name, StringComparison.OrdinalIgnoreCase)).ToList();
 
