@@ -5,7 +5,7 @@ using CSMath;
 namespace Dalmerix.Studio;
 
 /// <summary>Dữ liệu theo tỉ lệ chú thích của đối tượng, cất trong từ điển mở rộng của nó.</summary>
-public static class AnnoScale
+public static partial class AnnoScale
 {
     const string Manager = "AcDbContextDataManager", Scales = "ACDB_ANNOTATIONSCALES";
 

@@ -109,7 +109,7 @@ public sealed class ScriptCtx
     /// <summary>Show a report window.</summary>
     public void Report(string title, string text) => C.ScriptReport(title, text);
     /// <summary>The last value stored under <paramref name="key"/>, or <paramref name="def"/>. Per script: two scripts' same-named values do not meet.</summary>
-    public double Mem(string key, double def) => C.ScriptMem(Id + "." + key, def);
+    public double Mem(string key, double def = 0) => C.ScriptMem(Id + "." + key, def);
     /// <summary>Remember a value under <paramref name="key"/>.</summary>
     public void SetMem(string key, double v) => C.ScriptSetMem(Id + "." + key, v);
     public List<ACadSharp.Entities.Entity> Group(IEnumerable<ACadSharp.Entities.Entity> sel) => C.ScriptGroup(sel);

@@ -14,7 +14,7 @@ namespace Dalmerix.Studio;
 /// <summary>
 /// Chèn đối tượng vào bản vẽ — block sẵn có hoặc một bản vẽ CAD làm block.
 /// </summary>
-public sealed class InsertDialog : AvaDialog
+public sealed partial class InsertDialog : AvaDialog
 {
     private static readonly CultureInfo CI = CultureInfo.InvariantCulture;
     private readonly ACadSharp.CadDocument doc;

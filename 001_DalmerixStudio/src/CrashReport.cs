@@ -2,6 +2,7 @@ namespace Dalmerix.Studio;
 
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using System.IO.Compression;
 
 /// <summary>Bắt lỗi chưa xử lý: tự lưu bản vẽ, ghi tệp báo lỗi và báo cho người dùng.</summary>
 public static class CrashReport

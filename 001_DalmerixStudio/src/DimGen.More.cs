@@ -115,8 +115,7 @@ public static partial class DimGen
     /// <summary>Lý do loại kích thước này chưa dựng lại hình được; null khi dựng được.</summary>
     public static string Unsupported(Dimension d, CadDocument doc = null) => d switch
     {
-        DimensionAligned or DimensionRadius or DimensionDiameter or DimensionAngular2Line or DimensionAngular3Pt => null,
-        DimensionOrdinate => "tọa độ",
+        DimensionAligned or DimensionRadius or DimensionDiameter or DimensionAngular2Line or DimensionAngular3Pt or DimensionOrdinate => null,
         _ => d?.GetType().Name ?? "không có",
     };
 
@@ -162,6 +161,21 @@ public static partial class DimGen
                 rot = 0;
                 break;
             }
+            case DimensionOrdinate od:
+            {
+                // Đường dẫn từ điểm ghi (lùi Exo) theo phương của tọa độ tới 2/3 quãng, gập tới điểm cuối; chữ tiếp sau điểm cuối.
+                XYZ f = od.FeatureLocation, e = od.LeaderEndpoint;
+                bool isX = (od.Flags & DimensionType.OrdinateTypeX) != 0;
+                double sg = Math.Sign(isX ? e.Y - f.Y : e.X - f.X);
+                if (sg == 0) sg = 1;
+                XYZ ax = isX ? new XYZ(0, sg, 0) : new XYZ(sg, 0, 0);
+                XYZ knee = isX ? new XYZ(f.X, f.Y + (e.Y - f.Y) * 2 / 3, 0) : new XYZ(f.X + (e.X - f.X) * 2 / 3, f.Y, 0);
+                L(f + ax * (v.Exo * k), knee); L(knee, e);
+                text = TextOf(d, od.Measurement, v);
+                tp = d.IsTextUserDefinedLocation ? d.TextMiddlePoint : e + ax * (v.Gap * k + txt * text.Length * 0.35);
+                rot = isX ? Math.PI / 2 : 0;
+                break;
+            }
             default:
             {
                 AngularGeom(d, out XYZ c, out double rad, out double sw, out double a0, out XYZ[] e1, out XYZ[] e2);
@@ -179,6 +193,7 @@ public static partial class DimGen
         if (Math.Cos(rot) < -1e-9) rot += Math.PI;
         r.Ents.Add(new MText { Value = text, InsertPoint = tp, Height = txt, AttachmentPoint = AttachmentPointType.MiddleCenter, Rotation = rot, Style = d.Style?.Style });
         if (!d.IsTextUserDefinedLocation) d.TextMiddlePoint = tp;
+        Marks(d, doc, r, txt, text, tp, rot);
         return r;
     }
 

@@ -127,9 +127,9 @@ public static partial class DimGen
     }
 
     /// <summary>Các ghi đè kiểu kích thước trong XData "ACAD" (DSTYLE { mã, giá trị … }) của đối tượng.</summary>
-    public static IEnumerable<KeyValuePair<int, object>> Overrides(Entity e)
+    public static Dictionary<int, object> Overrides(Entity e)
     {
-        var o = new List<KeyValuePair<int, object>>();
+        var o = new Dictionary<int, object>();
         foreach (var kv in e.ExtendedData)
         {
             if (kv.Key.Name != "ACAD") continue;
@@ -142,7 +142,7 @@ public static partial class DimGen
                 object v = rs[i + 1].RawValue;
                 // A handle value names a table record, such as the text style of code 340.
                 if (rs[i + 1] is ExtendedDataHandle hd && e.Document != null && e.Document.TryGetCadObject(hd.Value, out CadObject co)) v = co;
-                o.Add(new(code.Value, v));
+                o[code.Value] = v;
             }
         }
         return o;

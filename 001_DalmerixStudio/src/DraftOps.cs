@@ -20,7 +20,7 @@ public static class DraftOps
     }
 
     /// <summary>Ghi đoạn vào hình (giữ layer/màu/kiểu của đối tượng).</summary>
-    internal static bool SetGeom(Entity e, List<Seg> segs, bool closed)
+    internal static bool SetGeom(Entity e, List<Seg> segs, bool closed = false)
     {
         switch (e)
         {
@@ -62,7 +62,7 @@ public static class DraftOps
     }
 
     /// <summary>Dựng một đối tượng mới (phần bị tách) từ đoạn, cùng kiểu/thuộc tính nguồn.</summary>
-    internal static Entity Build(Entity proto, List<Seg> segs, bool closed)
+    internal static Entity Build(Entity proto, List<Seg> segs, bool closed = false)
     {
         Entity e;
         if (proto is Circle && proto is not Arc && closed && segs.Count == 1 && segs[0].IsArc)

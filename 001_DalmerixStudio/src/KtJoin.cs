@@ -189,7 +189,7 @@ public static class KtJoin
     }
 
     /// <summary>Nối tường đã chọn thành một; <paramref name="mat"/> = chỉ số vật liệu hatch trong WallOpts</summary>
-    public static string Run(CadEditor ed, IEnumerable<Entity> sel, int mat, double gap, double ang)
+    public static string Run(CadEditor ed, IEnumerable<Entity> sel, int mat, double gap = 0, double ang = Math.PI / 4)
     {
         var doc = ed.Doc;
         var walls = sel.Where(e => e.Document == doc && (e is LwPolyline || e is Region)

@@ -222,7 +222,7 @@ namespace Dalmerix.Studio
         }
 
         /// <summary>Mo rong chi khi doc co AppId KT_*; nguoc lai tra danh sach nguyen.</summary>
-        public static List<Entity> ExpandIfKt(CadDocument doc, IEnumerable<Entity> sel, bool forDelete)
+        public static List<Entity> ExpandIfKt(CadDocument doc, IEnumerable<Entity> sel, bool forDelete = false)
         {
             var list = sel.ToList();
             // Documents with no KT_ app ids cannot hold these links, so the index is skipped and

@@ -59,7 +59,7 @@ public static class LayerTools
     }
 
     // Áp đổi lên các lớp rồi ghi 1 bước undo (before/after)
-    public static void Edit(CadEditor ed, IList<Layer> ls, Action<Layer> apply, string name, bool regen)
+    public static void Edit(CadEditor ed, IList<Layer> ls, Action<Layer> apply, string name, bool regen = false)
     {
         if (ls == null || ls.Count == 0) return;
         LorlefenLic.Check(name);

@@ -406,7 +406,7 @@ public static partial class ScriptCmds
         foreach (var p in prims)
         {
             // ACI values outside 1–255 fall back to 7.
-            int aci = p.Aci is > 0 and < 256 ? p.Aci : 7;
+            int aci = (int)p.Aci is > 0 and < 256 ? p.Aci : 7;
             // The colour record (ACI byte followed by 0xFF) is written only when the colour
             // changes, so consecutive primitives of one colour share a single record.
             if (aci != prevAci) { bw.Write((byte)aci); bw.Write((byte)0xFF); prevAci = aci; }

@@ -102,7 +102,7 @@ namespace Dalmerix.Studio
                 var tabStyle = TableGen.EnsureStyle(c.Doc, st, th, align);
                 var tbl = TableGen.Create(c.Doc, tabStyle, new XYZ(at.X, at.Y, 0),
                     grid, colWk.Select(w => w * th).ToArray(), th,
-                    th * 4.0 / 3 + 2 * th / 3, merge: true, repeatHead: true, textStyle: st);
+                    th * 4.0 / 3 + 2 * th / 3, title: true, header: true, ts: st);
                 if (minH != null)            // hàng dữ liệu cao tối thiểu theo minH
                 {
                     bool grew = false;
@@ -199,7 +199,7 @@ namespace Dalmerix.Studio
         {
             yield return c.Select("chọn các thanh thép cần thống kê (Enter = cả bản vẽ)");
             // An empty or cancelled selection falls back to every entity in the current space.
-            var ss = (c.R.None || c.R.Sel == null || c.R.Sel.Count <= 0) ? c.Ed.Space.Entities : c.R.Sel;
+            var ss = (c.R.None || c.R.Sel == null || c.R.Sel.Count <= 0) ? c.Ed.Space.Entities.ToList() : c.R.Sel;
             if (!ss.Any(e => BarOf(e) != null))
             {
                 c.Note("Không có thanh thép Lorlefen (LORLEFEN_THEP) — vẽ bằng CTS / CTM / TS / RCD / GCD hoặc gán bằng GCS");

@@ -48,7 +48,7 @@ public static partial class ScriptCmds
             if (c.R.None || string.IsNullOrEmpty(c.R.Key)) yield break;
             string sub = c.R.Key;
             if (sub == "?") { c.Report("Lớp", string.Join("\n", doc.Layers.OrderBy(l => l.Name).Select(l =>
-                $"{l.Name,-20} {(l.IsOn ? "bật" : "tắt")}{(l.IsFrozen ? ", đóng băng" : "")}{(l.IsLocked ? ", khóa" : "")}, màu {ColorName(l.Color)}, kiểu {l.LineType?.Name ?? "-"}, nét {LwName(l.LineWeight)}"))); continue; }
+                $"{l.Name,-20} {(l.IsOn ? "bật" : "tắt")}{(l.IsFrozen ? ", đóng băng" : "")}{(l.IsLocked ? ", khóa" : "")}, màu {ColorName(l.Color)}, kiểu {l.LineType?.Name ?? "-"}, nét {PropModel.WeightText(l.LineWeight)}"))); continue; }
             if (sub == "A") { foreach (var a in LayerStateCmd(c)) yield return a; continue; }
 
             if (sub is "M" or "S" or "N")           // layer NAME
@@ -111,12 +111,11 @@ public static partial class ScriptCmds
                 case "T": LayerTools.SetFlag(c.Ed, layers, LayerFlags.Frozen, false, "Tan lớp"); break;
                 case "LO": LayerTools.SetFlag(c.Ed, layers, LayerFlags.Locked, true, "Khóa lớp"); break;
                 case "U": LayerTools.SetFlag(c.Ed, layers, LayerFlags.Locked, false, "Mở khóa lớp"); break;
-                // Property changes pass allowCurrent so the current layer is included; the on/off
-                // and plot edits do not.
-                case "C": { var col = (ACadSharp.Color)val!; LayerTools.Edit(c.Ed, layers, l => l.Color = col, "Màu lớp", allowCurrent: true); break; }
-                case "LT": { var lt = (LineType)val!; LayerTools.Edit(c.Ed, layers, l => l.LineType = lt, "Kiểu đường lớp", allowCurrent: true); break; }
-                case "LW": { var w = (LineWeightType)val!; LayerTools.Edit(c.Ed, layers, l => l.LineWeight = w, "Nét lớp", allowCurrent: true); break; }
-                case "TR": { int p = (int)val!; LayerTools.Edit(c.Ed, layers, l => l.Transparency = p, "Trong suốt lớp", allowCurrent: true); break; }
+                // Property changes redraw at once (regen); the on/off and plot edits do not.
+                case "C": { var col = (ACadSharp.Color)val!; LayerTools.Edit(c.Ed, layers, l => l.Color = col, "Màu lớp", regen: true); break; }
+                case "LT": { var lt = (LineType)val!; LayerTools.Edit(c.Ed, layers, l => l.LineType = lt, "Kiểu đường lớp", regen: true); break; }
+                case "LW": { var w = (LineWeightType)val!; LayerTools.Edit(c.Ed, layers, l => l.LineWeight = w, "Nét lớp", regen: true); break; }
+                case "TR": { int p = (int)val!; LayerTools.Edit(c.Ed, layers, l => LayerTools.SetTransparency(l, p), "Trong suốt lớp", regen: true); break; }
                 case "P": { bool p = (bool)val!; LayerTools.Edit(c.Ed, layers, l => l.IsPlottable = p, "In lớp"); break; }
             }
             c.Note($"{sub}: {string.Join(", ", layers.Select(l => l.Name))}");
@@ -250,7 +249,7 @@ public static partial class ScriptCmds
             int mark = c.Ed.OpenActs;
             // The edit runs inside EditProps so it becomes one undoable step; ok is false when the
             // entity cannot be rebuilt from the new segments.
-            c.Ed.EditProps(new[] { ent }, e => ok = Curves.Apply(e, ns), "Đổi chiều dài (LENGTHEN)");
+            c.Ed.EditProps(new[] { ent }, e => ok = DraftOps.SetGeom(e, ns), "Đổi chiều dài (LENGTHEN)");
             if (ok)
             {
                 count++;

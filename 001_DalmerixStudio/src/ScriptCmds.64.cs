@@ -348,7 +348,7 @@ public static partial class ScriptCmds
             c.Ed.AddEntities(new List<Entity> { ins }, "Bảng khối lượng");
             // The replacement is added before the old table is deleted, and both steps happen
             // inside one Begin/End block.
-            c.Ed.Delete(old);
+            c.Ed.Delete(new[] { old });
         }
         finally { c.Ed.End(); }
         c.Note("Đã tính lại và cập nhật bảng. " + KtQty.Vi(KtQty.Summary(rows)));

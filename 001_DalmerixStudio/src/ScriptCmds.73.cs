@@ -9,6 +9,7 @@ using ACadSharp.Attributes;
 using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
+using ACadSharp.Types.Units;
 using CSMath;
 using SkiaSharp;
 

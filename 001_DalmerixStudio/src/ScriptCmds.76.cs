@@ -13,6 +13,9 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
+using Line = ACadSharp.Entities.Line;
+using Arc = ACadSharp.Entities.Arc;
+using Ellipse = ACadSharp.Entities.Ellipse;
 
 namespace Dalmerix.Studio;
 

@@ -225,7 +225,7 @@ namespace Dalmerix.Studio
             // Nhóm hiệu ứng chọn & grip
             Var("SELECTIONEFFECTCOLOR", e => EditController.SelEffectColor, (e, v) => EditController.SelEffectColor = (int)v, 0, 255);
             Var("GRIPS", e => EditController.GripsMode, (e, v) => EditController.GripsMode = (int)v, 0, 2);
-            Var("GRIPBLOCK", e => e.GripBlock, (e, v) => e.GripBlock = (int)v, 0, 1);
+            Var("GRIPBLOCK", e => EditController.GripBlock ? 1 : 0, (e, v) => EditController.GripBlock = (int)v != 0, 0, 1);
             Var("GRIPTIPS", e => e.GripTips ? 1 : 0, (e, v) => e.GripTips = (int)v != 0, 0, 1);
             Var("THUMBSAVE", e => e.ThumbSave ? 1 : 0, (e, v) => e.ThumbSave = (int)v != 0, 0, 1);
             Var("PDFSHX", e => e.PdfShx ? 1 : 0, (e, v) => e.PdfShx = (int)v != 0, 0, 1);

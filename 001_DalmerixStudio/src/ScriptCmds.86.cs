@@ -5,6 +5,7 @@ using ACadSharp.Entities;
 using ACadSharp.Objects;
 using ACadSharp.Tables;
 using CSMath;
+using Group = ACadSharp.Objects.Group;
 
 namespace Dalmerix.Studio;
 

@@ -11,6 +11,7 @@ using ACadSharp.Tables.Collections;
 using ACadSharp.XData;
 using CSMath;
 using TorvoLia;
+using View = ACadSharp.Tables.View;
 
 namespace Dalmerix.Studio;
 

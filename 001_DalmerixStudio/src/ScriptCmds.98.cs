@@ -12,7 +12,7 @@ public static partial class ScriptCmds
 {
     static string DescribeVg(string spec)
         => string.Join(", ", spec.Split(',').Where(t => t.Length > 0).Select(t => t == "A" ? "ẨN" : t == "N" ? "nửa tông"
-            : t.StartsWith("M") ? "màu " + t[1..] : t.StartsWith("W") && int.TryParse(t[1..], out var lw) ? "bề dày " + (lw / 100.0).ToString("0.00", Inv) + " mm" : t));
+            : t.StartsWith("M") ? "màu " + t[1..] : t.StartsWith("W") && int.TryParse(t[1..], out var lw) ? "bề dày " + (lw / 100.0).ToString("0.00", IC) + " mm" : t));
 
     /// <summary>MAUKN — mẫu khung nhìn: L lưu từ Mô hình, A áp cho Mô hình, K áp cho khung nhìn Layout,
     /// X xóa, ? danh sách; mẫu gắn bộ môn thì áp luôn bộ môn.</summary>
@@ -158,7 +158,7 @@ public static partial class ScriptCmds
         c.Ed.AddEntities(tag, "Ghi chú mã");
         // The key is written back only when it differs, so re-tagging with the same key adds no
         // undo step.
-        if (Convert.ToString(Kx.Values(e, "LORLEFEN_KEYNOTE").FirstOrDefault(), Inv) != kn.Key)     // nhớ mã trên cấu kiện
+        if (Convert.ToString(Kx.Values(e, "LORLEFEN_KEYNOTE").FirstOrDefault(), IC) != kn.Key)     // nhớ mã trên cấu kiện
             c.Ed.EditProps([e], x => Kx.Set(x, "LORLEFEN_KEYNOTE", kn.Key), "Mã ghi chú của cấu kiện");
         c.Note("Ghi chú mã " + kn.Key + ": " + kn.Text);
     }
@@ -185,7 +185,7 @@ public static partial class ScriptCmds
         yield return c.Pick("chọn cấu kiện cần nhãn");
         if (c.R.None || c.R.Ent == null) yield break;
         var e = c.R.Ent;
-        var opts = string.Join(" ", Enumerable.Range(1, KtAnno5.TagFields.Length).Select(i => i.ToString(Inv)));
+        var opts = string.Join(" ", Enumerable.Range(1, KtAnno5.TagFields.Length).Select(i => i.ToString(IC)));
         yield return c.Key("trường [" + string.Join(" / ", KtAnno5.TagFieldNames.Select((n, i) => (i + 1) + " " + n)) + "] <1>", opts, "1");
         // A non-numeric answer falls back to field 1; the next line clamps the value into
         // 1..TagFields.Length and then makes it 0-based, so 9 with five fields gives index 4.
@@ -279,7 +279,7 @@ public static partial class ScriptCmds
     }
 
     /// <summary>Camera phối cảnh từ góc nhìn 3D; named = false thì bỏ tên camera.</summary>
-    internal static KtRender3D.RenderCam? PerspCamOf(View3DState? s, bool named)
+    internal static KtRender3D.RenderCam? PerspCamOf(View3DState? s, bool named = false)
     {
         if (s == null) return null;
         var cm = KtViews3D.RenderCamOf(s);

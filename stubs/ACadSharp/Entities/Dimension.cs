@@ -73,6 +73,9 @@ namespace ACadSharp.Entities
 
 		public XYZ SecondPoint { get; set; }
 
+		/// <summary>The oblique angle of the extension lines, radians; 0 = square to the dimension line.</summary>
+		public double ExtLineRotation { get; set; }
+
 		public DimensionAligned() : base(DimensionType.Aligned) { }
 
 		public DimensionAligned(XYZ firstPoint, XYZ secondPoint) : this()

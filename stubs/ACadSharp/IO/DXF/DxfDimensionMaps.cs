@@ -27,13 +27,15 @@ namespace ACadSharp.IO.DXF
 
 		static readonly DxfMap<DimensionAligned> DimAlignedMap = Dim<DimensionAligned>("AcDbAlignedDimension")
 			.Pt(13, o => o.FirstPoint, (o, v) => o.FirstPoint = v)
-			.Pt(14, o => o.SecondPoint, (o, v) => o.SecondPoint = v);
+			.Pt(14, o => o.SecondPoint, (o, v) => o.SecondPoint = v)
+			.Deg(52, o => o.ExtLineRotation, (o, v) => o.ExtLineRotation = v);
 
 		static readonly DxfMap<DimensionLinear> DimLinearMap = Dim<DimensionLinear>("AcDbAlignedDimension")
 			.Pt(13, o => o.FirstPoint, (o, v) => o.FirstPoint = v)
 			.Pt(14, o => o.SecondPoint, (o, v) => o.SecondPoint = v)
 			.Sub("AcDbRotatedDimension")
-			.Deg(50, o => o.Rotation, (o, v) => o.Rotation = v);
+			.Deg(50, o => o.Rotation, (o, v) => o.Rotation = v)
+			.Deg(52, o => o.ExtLineRotation, (o, v) => o.ExtLineRotation = v);
 
 		static readonly DxfMap<DimensionRadius> DimRadiusMap = Dim<DimensionRadius>("AcDbRadialDimension")
 			.Pt(15, o => o.AngleVertex, (o, v) => o.AngleVertex = v);
