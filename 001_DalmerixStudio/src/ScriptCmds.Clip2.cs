@@ -58,17 +58,7 @@ public static partial class ScriptCmds
         }
         var made = PasteData(c, cd, dx, dy, out int lost);
         c.SetSelection(made);
-        c.Note(c.Ed.LastNote);
-    }
-
-    /// <summary>Dán các bản clone của bộ nhớ tạm vào không gian đang vẽ, dời (dx, dy); block động dựng lại theo
-    /// định nghĩa cùng tên của bản vẽ này. lost = số đối tượng không dán được.</summary>
-    static List<Entity> PasteData(ScriptCtx c, ClipData cd, double dx, double dy, out int lost)
-    {
-        var made = c.Ed.Paste(cd.Ents, cd.Handles, dx, dy, i => DynPaste(c.Doc, cd, i, dx, dy), true);
-        lost = cd.Ents.Count - made.Count;
-        c.Ed.LastNote = "Đã dán " + made.Count + " đối tượng" + (lost > 0 ? ", " + lost + " không dán được" : "");
-        return made;
+        c.Note("Đã dán " + made.Count + " đối tượng" + (lost > 0 ? ", " + lost + " không dán được" : ""));
     }
 
     /// <summary>BLOCK: các đối tượng chọn thành block mới (điểm gốc hỏi), thay bằng một bản chèn tại chỗ.</summary>
