@@ -123,8 +123,8 @@ public static partial class ScriptCmds
         c.Note($"EXTRUDE: {solids.Count} khối cao {F(h)}, thể tích {F(vol / 1e9)} m³" + (skipped > 0 ? $"; bỏ qua {skipped} đối tượng hở" : ""));
     }
 
-    /// <summary>MH3D: dựng mô hình 3D từ mặt bằng các tầng (khối trên lớp KT-3D-…); chạy lại thay mô hình cũ.
-    /// Enter = đặt trùng gốc tầng đầu.</summary>
+    /// <summary>MH3D: dựng mô hình 3D từ mặt bằng các tầng (khối trên lớp KT-3D-…, lớp mới lấy màu theo Mh3dColor);
+    /// chạy lại thay mô hình cũ. Enter = đặt trùng gốc tầng đầu.</summary>
     static IEnumerable<Ask> Mh3dCmd(ScriptCtx c)
     {
         yield return c.Point("điểm đặt mô hình 3D (Enter = trùng mặt bằng tầng đầu)", null, null, "");
@@ -133,15 +133,26 @@ public static partial class ScriptCmds
         else { o.Px = c.R.X; o.Py = c.R.Y; }
         var doc = c.Doc;
         var res = Kt3D.Build(doc, o);
-        if (res.Levels.Count == 0) { c.Note("MH3D: chưa khai báo tầng (TANG — vùng mặt bằng + gốc trục từng tầng)"); yield break; }
+        if (res.Levels.Count == 0)
+        {
+            // Chưa khai báo tầng: một tầng theo khung mặt bằng chọn bằng hai góc.
+            yield return c.Point("chưa khai báo tầng (TANG) — góc thứ nhất của khung mặt bằng");
+            if (c.R.None) yield break;
+            var p1 = c.R.P;
+            yield return c.Point("góc đối diện", p1);
+            if (c.R.None) yield break;
+            o.Win = new[] { Math.Min(p1.X, c.R.X), Math.Min(p1.Y, c.R.Y), Math.Max(p1.X, c.R.X), Math.Max(p1.Y, c.R.Y) };
+            res = Kt3D.Build(doc, o);
+        }
         var made = new List<Entity>();
         foreach (var p in res.Parts)
         {
             if (p.B == null) continue;
             var sd = NewSolid(c, p.B);
             if (sd == null) continue;
+            bool had = doc.Layers.Contains(p.Layer);
             sd.Layer = KtWalls.EnsureLayer(doc, p.Layer);
-            if (Mh3dColor.TryGetValue(p.Layer, out short aci)) sd.Layer.Color = new Color(aci);
+            if (!had && Mh3dColor.TryGetValue(p.Layer, out short aci)) sd.Layer.Color = new Color(aci);
             Kx.Set(sd, "DALMERIX_MH3D", new XYZ(res.Px, res.Py, 0), p.Storey ?? "", p.What ?? "");
             made.Add(sd);
         }
