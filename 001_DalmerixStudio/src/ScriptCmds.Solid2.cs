@@ -15,7 +15,11 @@ public static partial class ScriptCmds
         var open = new List<Entity>();
         foreach (var e in sel)
         {
-            var ls = RegionOps.Loops(new[] { e }, out _, out _, out _);
+            // REGION: các vòng của đường bao ACIS (vòng đầu là viền ngoài, sau là lỗ).
+            var ls = e is Region r && r.AcisData != null
+                ? AcisOutline.From(r.AcisData, r.IsBinaryAcisData).Loops.Select(l => PolySegs(
+                    Enumerable.Range(0, l.Length / 2).Select(i => new XY(l[2 * i], l[2 * i + 1])).ToList(), true)).ToList()
+                : RegionOps.Loops(new[] { e }, out _, out _, out _);
             if (ls.Count == 0) open.Add(e);
             foreach (var l in ls) o.Add((l, e));
         }
@@ -46,21 +50,35 @@ public static partial class ScriptCmds
         return o;
     }
 
-    /// <summary>PYRAMID: khối chóp đáy đa giác đều (tâm, bán kính đỉnh đáy), đỉnh nhọn hoặc cụt (T = bán kính đỉnh).</summary>
+    /// <summary>PYRAMID: khối chóp đáy đa giác đều (S = số cạnh, mặc định 4), bán kính ngoại tiếp (C, mặc định:
+    /// trung điểm cạnh cách tâm R) hoặc nội tiếp (I: đỉnh cách tâm R); đỉnh nhọn hoặc cụt (T = bán kính đỉnh).</summary>
     static IEnumerable<Ask> PyramidCmd(ScriptCtx c)
     {
-        yield return c.Number("số cạnh đáy (3 … 32)", c.Mem("pyr_n", 4));
-        if (c.R.None) yield break;
-        int n = (int)Math.Round(c.R.Num);
-        if (n < 3 || n > 32) { c.Note("Số cạnh 3 … 32"); yield break; }
-        c.SetMem("pyr_n", n);
-        yield return c.Point("tâm đáy");
-        if (c.R.None) yield break;
+        int n = (int)c.Mem("pyr_n", 4);
+        if (n < 3 || n > 32) n = 4;
+        while (true)
+        {
+            yield return c.Point("tâm đáy hoặc [S số cạnh (" + n + ")]", null, "S");
+            if (c.R.None) yield break;
+            if (!c.R.Is("S")) break;
+            yield return c.Number("số cạnh (3 … 32)", n);
+            if (c.R.None) yield break;
+            int k = (int)Math.Round(c.R.Num);
+            if (k < 3 || k > 32) { c.Note("Số cạnh 3 … 32"); continue; }
+            n = k; c.SetMem("pyr_n", n);
+        }
         var ce = c.R.P;
-        foreach (var a in AskRadius(c, "bán kính đáy (tới đỉnh đa giác)", "pyr_r", ce, 500)) yield return a;
-        if (c.R.None) yield break;
-        double r0 = c.R.Num, r1 = 0;
+        bool inscribed = c.Mem("pyr_i", 0) > 0;
+        while (true)
+        {
+            yield return c.Number("bán kính đáy hoặc [I nội tiếp / C ngoại tiếp] (" + (inscribed ? "nội tiếp" : "ngoại tiếp") + ")", c.Mem("pyr_r", 500), ce, true, false, "I C");
+            if (c.R.None) yield break;
+            if (c.R.Is("I") || c.R.Is("C")) { inscribed = c.R.Is("I"); c.SetMem("pyr_i", inscribed ? 1 : 0); continue; }
+            break;
+        }
+        double r0 = Math.Abs(c.R.Num), r1 = 0;
         if (r0 < 1e-9) { c.Note("Bán kính bằng 0"); yield break; }
+        c.SetMem("pyr_r", r0);
         yield return c.Number("chiều cao (âm = xuống) hoặc [T = bán kính đỉnh]", c.Mem("pyr_h", 1000), ce, true, false, "T");
         if (c.R.None) yield break;
         if (c.R.Is("T"))
@@ -74,12 +92,15 @@ public static partial class ScriptCmds
         double h = c.R.Num;
         if (Math.Abs(h) < 1e-9) { c.Note("Chiều cao bằng 0"); yield break; }
         c.SetMem("pyr_h", Math.Abs(h));
+        // Nội tiếp: đỉnh đầu ở góc 0; ngoại tiếp: trung điểm cạnh đầu ở góc 0, đỉnh cách tâm R / cos(π/n).
+        double a0 = inscribed ? 0 : Math.PI / n, kr = inscribed ? 1 : 1 / Math.Cos(Math.PI / n);
         var pts = new List<double[]>();
-        for (int i = 0; i < n; i++) { double t = 2 * Math.PI * i / n + Math.PI / 2; pts.Add(new[] { ce.X + r0 * Math.Cos(t), ce.Y + r0 * Math.Sin(t), 0 }); }
+        void Ring(double r, double z) { for (int i = 0; i < n; i++) { double t = a0 + 2 * Math.PI * i / n; pts.Add(new[] { ce.X + r * kr * Math.Cos(t), ce.Y + r * kr * Math.Sin(t), z }); } }
+        Ring(r0, 0);
         var faces = new List<int[]> { Enumerable.Range(0, n).Reverse().ToArray() };
         if (r1 > 1e-9)
         {
-            for (int i = 0; i < n; i++) { double t = 2 * Math.PI * i / n + Math.PI / 2; pts.Add(new[] { ce.X + r1 * Math.Cos(t), ce.Y + r1 * Math.Sin(t), h }); }
+            Ring(r1, h);
             faces.Add(Enumerable.Range(n, n).ToArray());
             for (int i = 0; i < n; i++) { int j = (i + 1) % n; faces.Add(new[] { i, j, n + j, n + i }); }
         }
@@ -88,11 +109,11 @@ public static partial class ScriptCmds
             pts.Add(new[] { ce.X, ce.Y, h });
             for (int i = 0; i < n; i++) faces.Add(new[] { i, (i + 1) % n, n });
         }
-        // Diện tích đáy đa giác đều n·r²·sin(2π/n)/2; thể tích chóp cụt h(A0 + √(A0·A1) + A1)/3.
-        double A0 = n * r0 * r0 * Math.Sin(2 * Math.PI / n) / 2, A1 = n * r1 * r1 * Math.Sin(2 * Math.PI / n) / 2;
-        double vol = Math.Abs(h) * (A0 + Math.Sqrt(A0 * A1) + A1) / 3;
+        // Diện tích đa giác đều n·R²·sin(2π/n)/2 (R tới đỉnh); thể tích chóp cụt |h|(A0 + √(A0·A1) + A1)/3.
+        double A(double r) => n * r * r * kr * kr * Math.Sin(2 * Math.PI / n) / 2;
+        double vol = Math.Abs(h) * (A(r0) + Math.Sqrt(A(r0) * A(r1)) + A(r1)) / 3;
         AddSolid(c, AcisWriter.Polyhedron(pts, faces, true), r1 > 0 ? "khối chóp cụt" : "khối chóp",
-            n + " cạnh, R" + F(r0) + (r1 > 0 ? " / R" + F(r1) : "") + " cao " + F(h) + ", thể tích " + F(vol / 1e9) + " m³");
+            n + " cạnh " + (inscribed ? "nội tiếp" : "ngoại tiếp") + " R" + F(r0) + (r1 > 0 ? " / R" + F(r1) : "") + " cao " + F(h) + ", thể tích " + F(vol / 1e9) + " m³");
     }
 
     /// <summary>EXTRUDE: đùn các vòng kín đã chọn lên chiều cao; tiết diện gốc bị thay bằng khối.</summary>
@@ -108,13 +129,18 @@ public static partial class ScriptCmds
         if (Math.Abs(h) < 1e-9) { c.Note("Chiều cao bằng 0"); yield break; }
         c.SetMem("ext_h", Math.Abs(h));
         var solids = new List<Entity>(); var used = new List<Entity>(); double vol = 0;
-        foreach (var (b, owner) in loops)
+        // Các vòng của một REGION thành một khối (vòng lớn nhất là viền ngoài, còn lại là lỗ); vòng khác mỗi vòng một khối.
+        var groups = loops.Where(x => x.Owner is Region).GroupBy(x => x.Owner)
+            .Select(g => (Loops: g.Select(x => x.Boundary).OrderByDescending(l => Math.Abs(RegionOps.SignedArea(l))).ToList(), Owner: g.Key))
+            .Concat(loops.Where(x => x.Owner is not Region).Select(x => (Loops: new List<List<Seg>> { x.Boundary }, x.Owner)));
+        foreach (var (ls, owner) in groups)
         {
             double z = owner is LwPolyline lw ? lw.Elevation : owner is Circle ci ? ci.Center.Z : 0;
-            var sd = NewSolid(c, AcisWriter.Extrusion(new List<List<Seg>> { b }, z, h));
+            var sd = NewSolid(c, AcisWriter.Extrusion(ls, z, h));
             if (sd == null) continue;
             if (owner != null) { CopyLook(owner, sd); used.Add(owner); }
-            solids.Add(sd); vol += Math.Abs(RegionOps.SignedArea(b) * h);
+            solids.Add(sd);
+            vol += Math.Abs(h) * (Math.Abs(RegionOps.SignedArea(ls[0])) - ls.Skip(1).Sum(l => Math.Abs(RegionOps.SignedArea(l))));
         }
         if (solids.Count == 0) { c.Note("EXTRUDE: không dựng được khối"); yield break; }
         c.Ed.Begin("EXTRUDE");
