@@ -210,9 +210,16 @@ public static partial class DimGen
             r.Ents.RemoveAll(e => e is Line l && l.StartPoint.Equals(d.DefinitionPoint) && l.EndPoint.Equals(p));
             L(p, jog); L(jog, o);
         }
-        if (JogPosition(d) is XYZ j && d is DimensionAligned)
+        if (JogPosition(d) is XYZ j && d is DimensionAligned al)
         {
-            var dl = r.Ents.OfType<Line>().FirstOrDefault(l => Seg.Line(l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y).Dist(j.X, j.Y) < 1e-6 * Math.Max(1, txt));
+            // Đường kích thước: qua điểm gãy, song song phương đo.
+            XYZ ud = al is DimensionLinear lr ? new XYZ(Math.Cos(lr.Rotation), Math.Sin(lr.Rotation), 0) : (al.SecondPoint - al.FirstPoint).Normalize();
+            var dl = r.Ents.OfType<Line>().FirstOrDefault(l =>
+            {
+                var w = (l.EndPoint - l.StartPoint).Normalize();
+                return Math.Abs(w.X * ud.Y - w.Y * ud.X) < 1e-6
+                    && Seg.Line(l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y).Dist(j.X, j.Y) < 1e-6 * Math.Max(1, txt);
+            });
             if (dl != null)
             {
                 var u = (dl.EndPoint - dl.StartPoint).Normalize(); var n = new XYZ(-u.Y, u.X, 0);
