@@ -13,6 +13,14 @@ public static class Annot
     public static string Label(double k) => !(k > 0) ? "1:1" : k >= 1 ? "1:" + k.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
         : (1 / k).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ":1";
 
+    /// <summary>ANNOALLVISIBLE của bản vẽ: true (mặc định) = hiện cả đối tượng chú thích không hỗ trợ tỉ lệ đang xem.</summary>
+    public static bool AllVisible(ACadSharp.CadDocument doc)
+    {
+        string v = null;
+        try { v = doc.DictionaryVariables.GetValue("ANNOALLVISIBLE"); } catch { }
+        return v != "0";
+    }
+
     /// <summary>Các tỉ lệ mà đối tượng tự co mang và tỉ lệ đang hiện; null khi đối tượng không tự co.</summary>
     public static AnnoTag TagOf(Entity e, double cur)
     {

@@ -977,7 +977,7 @@ public static class HeadlessTrinhDien
             else if (e is TextEntity t && !string.IsNullOrEmpty(t.Value))
             {  // chữ thường, trừ nhãn cửa
                 if (Kx.Has(t, "KT_DOOR_LABEL")) continue;
-                bool ali = t.HorizontalAlignment != TextHorizontalAlignment.Left || t.VerticalAlignment != TextVerticalAlignment.Baseline;
+                bool ali = t.HorizontalAlignment != TextHorizontalAlignment.Left || t.VerticalAlignment != TextVerticalAlignmentType.Baseline;
                 var ap = ali ? t.AlignmentPoint : t.InsertPoint;
                 // The angle is passed directly to Math.Cos and Math.Sin, so it is taken in
                 // radians.

@@ -50,7 +50,7 @@ namespace Dalmerix.Studio
 
         static string Sp(List<double> p) => string.Join(" ", p.Skip(1).Select((v, i) => (v - p[i]).ToString("0.###", IC)));
 
-        static List<string> Names(string s, int n, bool letters)
+        internal static List<string> Names(string s, int n, bool letters)
         {
             var o = (s ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
             for (int i = o.Count; i < n; i++) o.Add(letters ? (i < 26 ? ((char)('A' + i)).ToString() : "A" + (i - 25)) : (i + 1).ToString(IC));

@@ -25,7 +25,7 @@ public static partial class ScriptCmds
 		var a = new StringBuilder();
 		a.Append(e.GetType().Name).Append('|').Append(e.Layer?.Name).Append('|').Append(e.Color.ToString()).Append('|').Append(e.LineType?.Name).Append('|');
 		double[] bx = null;
-		try { bx = CadScene.QuickBox(e, memo); } catch { }
+		try { bx = CadScene.QuickBox(e, memo, 0); } catch { }
 		if (bx != null) a.Append(Fx(bx[0])).Append(',').Append(Fx(bx[1])).Append(',').Append(Fx(bx[2])).Append(',').Append(Fx(bx[3]));
 		switch (e)
 		{
@@ -132,7 +132,7 @@ public static partial class ScriptCmds
 					// measured. Objects with no box still use up the 5 000 limit.
 					if (++cap2 > 5000) return;				// giới hạn 5 000 khung, tính trước khi lấy hộp bao
 					double[] b = null;
-					try { b = CadScene.QuickBox(e, memo); } catch { }
+					try { b = CadScene.QuickBox(e, memo, 0); } catch { }
 					if (b == null) continue;
 					// The margin is 5 % of the larger box side and never less than 1 unit. A
 					// 100×40 box gets a margin of 5, and a point-sized box gets a margin of 1.

@@ -282,7 +282,7 @@ public static partial class ScriptCmds
             foreach (var kv in plan.Heads)
             {
                 double cx = X(kv.Key[0]), cy = Y(kv.Key[1]), rad = kv.Key[2] * unitPerPx;
-                hs.AddRange(AxisHead(doc, cx, cy, kv.Value.Text, rad, kv.Value.H * unitPerPx, 0.12 * rad));
+                hs.AddRange(AxisHead(doc, cx, cy, kv.Value.Text, rad, kv.Value.H * unitPerPx, 0.12 * rad, 0));
                 headN++;
             }
             if (hs.Count > 0) c.Ed.AddEntities(hs, "Đầu trục");

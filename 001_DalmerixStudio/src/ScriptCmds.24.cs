@@ -174,7 +174,7 @@ public static partial class ScriptCmds
 		if (c.R.None) yield break;
 		List<Entity> ents;
 		// Offsetting by X0 and Y1 puts the drawing's top-left corner on the picked point.
-		try { ents = KcCad.Emit(c.Doc, dwg, c.R.X - b.X0, c.R.Y - b.Y1); }
+		try { ents = KcCad.Emit(c.Doc, dwg, c.R.X - b.X0, c.R.Y - b.Y1, null, null); }
 		catch (System.Exception x) { c.Note("Lỗi vẽ chi tiết: " + x.Message); yield break; }
 		c.Ed.Begin("Chi tiết hố ga, cống");
 		// End runs even if adding fails, so the undo group is always closed.

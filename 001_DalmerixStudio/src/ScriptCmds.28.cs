@@ -244,7 +244,7 @@ namespace Dalmerix.Studio
                     // Only XY parameters ask for a second spacing, for rows. Otherwise the row
                     // spacing stays 0.
                     if (pi.Kind == "XY") { yield return c.Number("khoảng cách hàng", Math.Round(Math.Max(pitchY, 1), 4)); if (c.R.None) yield break; sp2 = c.R.Num; }
-                    string? mNote = DynAuthor.AddAction(c.Ed, m, "Array", hold[0], asel, new XY(sp, sp2));
+                    string? mNote = DynAuthor.AddAction(c.Ed, m, "Array", hold[0], asel, new XY(sp, sp2), new XY());
                     c.Note(mNote ?? $"Đã gắn action mảng cho {asel.Count} đối tượng (số bản sao = khoảng tham số ÷ bước)");
                 }
                 yield break;

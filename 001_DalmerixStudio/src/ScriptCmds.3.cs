@@ -90,12 +90,12 @@ public static partial class ScriptCmds
                 else if (c.R.Is("WIDTH") || c.R.Is("HALFWIDTH"))
                 {
                     bool half = c.R.Is("HALFWIDTH"); double k = half ? 0.5 : 1;
-                    yield return c.Number(half ? L("nửa bề rộng đầu", "Specify starting half-width") : L("bề rộng đầu", "Specify starting width"), w0 * k, from, keyOk: true);
+                    yield return c.Number(half ? L("nửa bề rộng đầu", "Specify starting half-width") : L("bề rộng đầu", "Specify starting width"), w0 * k, from, dist: true);
                     if (c.R.None) continue;
                     // Half-width input is divided by k = 0.5, so entering 1.5 stores a full width
                     // of 3; the default shown is multiplied back by k.
                     double s0 = c.R.Num / k;
-                    yield return c.Number(half ? L("nửa bề rộng cuối", "Specify ending half-width") : L("bề rộng cuối", "Specify ending width"), s0 * k, from, keyOk: true);
+                    yield return c.Number(half ? L("nửa bề rộng cuối", "Specify ending half-width") : L("bề rộng cuối", "Specify ending width"), s0 * k, from, dist: true);
                     // If the ending width is skipped, it equals the starting width, giving a
                     // constant-width segment.
                     double ew = c.R.None ? s0 : c.R.Num / k;
@@ -105,7 +105,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("LENGTH"))
                 {
-                    yield return c.Number(L("chiều dài đoạn", "Specify length of line:"), null, from, keyOk: true);
+                    yield return c.Number(L("chiều dài đoạn", "Specify length of line:"), null, from, dist: true);
                     if (c.R.None) continue;
                     // đoạn mới theo hướng tiếp tuyến cuối (nếu không có → sang phải)
                     double a = double.IsNaN(tan) ? 0 : tan, L2 = c.R.Num;
@@ -164,12 +164,12 @@ public static partial class ScriptCmds
                     double sweep;
                     if (c.R.Is("ANGLE"))
                     {
-                        yield return c.Number(L("góc chắn", "Specify included angle:"), null, new XY(cx, cy), keyOk: false, relative: true);
+                        yield return c.Number(L("góc chắn", "Specify included angle:"), null, new XY(cx, cy), angle: true);
                         if (c.R.None) continue; sweep = c.R.Num * Math.PI / 180;
                     }
                     else if (c.R.Is("LENGTH"))
                     {
-                        yield return c.Number(L("chiều dài dây cung", "Specify length of chord:"), null, from, keyOk: true);
+                        yield return c.Number(L("chiều dài dây cung", "Specify length of chord:"), null, from, dist: true);
                         // The ratio is clamped to [−1, 1] so a chord longer than the diameter
                         // gives a half circle instead of NaN.
                         if (c.R.None) continue; sweep = 2 * Math.Asin(Math.Max(-1, Math.Min(1, c.R.Num / (2 * rr))));
@@ -183,7 +183,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("ANGLE"))
                 {
-                    yield return c.Number(L("góc chắn", "Specify included angle:"), null, from, keyOk: false, relative: true);
+                    yield return c.Number(L("góc chắn", "Specify included angle:"), null, from, angle: true);
                     if (c.R.None) continue;
                     double sweep = c.R.Num * Math.PI / 180;
                     var ask2 = c.Point(L("điểm cuối cung hoặc [CEnter tâm / Radius bán kính]", "Specify endpoint of arc (hold Ctrl to switch direction) or [CEnter/Radius]:"), from,
@@ -207,9 +207,9 @@ public static partial class ScriptCmds
                     }
                     else if (c.R.Is("RADIUS"))
                     {
-                        yield return c.Number(L("bán kính cung", "Specify radius of arc:"), null, from, keyOk: true);
+                        yield return c.Number(L("bán kính cung", "Specify radius of arc:"), null, from, dist: true);
                         if (c.R.None) continue; double R = c.R.Num;
-                        yield return c.Number(L("hướng dây cung", "Specify direction of chord for arc:"), null, from, keyOk: false, relative: true);
+                        yield return c.Number(L("hướng dây cung", "Specify direction of chord for arc:"), null, from, angle: true);
                         if (c.R.None) continue;
                         // Chord length from radius and included angle: d = 2R·sin(|θ|/2); R = 5
                         // and θ = 60° give d = 5.
@@ -223,7 +223,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("RADIUS"))
                 {
-                    yield return c.Number(L("bán kính cung", "Specify radius of arc:"), null, from, keyOk: true);
+                    yield return c.Number(L("bán kính cung", "Specify radius of arc:"), null, from, dist: true);
                     // The sign of the typed radius is discarded, so BulgeRadius always yields a
                     // minor arc with non-negative bulge.
                     if (c.R.None) continue; double R = Math.Abs(c.R.Num);
@@ -239,9 +239,9 @@ public static partial class ScriptCmds
                     double epx, epy, newb;
                     if (c.R.Is("ANGLE"))
                     {
-                        yield return c.Number(L("góc chắn", "Specify included angle:"), null, from, keyOk: false, relative: true);
+                        yield return c.Number(L("góc chắn", "Specify included angle:"), null, from, angle: true);
                         if (c.R.None) continue; double sweep = c.R.Num * Math.PI / 180;
-                        yield return c.Number(L("hướng dây cung", "Specify direction of chord for arc:"), null, from, keyOk: false, relative: true);
+                        yield return c.Number(L("hướng dây cung", "Specify direction of chord for arc:"), null, from, angle: true);
                         if (c.R.None) continue;
                         double d = 2 * R * Math.Sin(Math.Abs(sweep) / 2), h = c.R.Num * Math.PI / 180;
                         epx = last.X + d * Math.Cos(h); epy = last.Y + d * Math.Sin(h);
@@ -253,7 +253,7 @@ public static partial class ScriptCmds
                 }
                 else if (c.R.Is("DIRECTION"))
                 {
-                    yield return c.Number(L("hướng tiếp tuyến tại điểm đầu cung", "Specify the tangent direction for the start point of arc:"), null, from, keyOk: false, relative: true);
+                    yield return c.Number(L("hướng tiếp tuyến tại điểm đầu cung", "Specify the tangent direction for the start point of arc:"), null, from, angle: true);
                     if (c.R.None) continue;
                     double dir = c.R.Num * Math.PI / 180;
                     var ask2 = c.Point(L("điểm cuối cung", "Specify endpoint of the arc:"), from);

@@ -73,7 +73,7 @@ public static partial class ScriptCmds
                 // side as the moment's sign, so it does not sit on the line.
                 double xx = pk[0] / L * len, mm = pk[1] * peak + (pk[1] >= 0 ? 1 : -1) * th * 0.8;
                 var txt = new ACadSharp.Entities.MText { InsertPoint = new XYZ(p0x + nx * xx + px * mm, p0y + ny * xx + py * mm, 0), Height = th,
-                    Value = pk[1].ToString("0.0", c), Layer = lay, Color = new ACadSharp.Color(pk[1] < 0 ? 1 : 5), AttachmentPoint = ACadSharp.Entities.AttachmentPointType.MiddleCenter };
+                    Value = pk[1].ToString("0.0", c), Layer = lay, Color = new ACadSharp.Color((short)(pk[1] < 0 ? 1 : 5)), AttachmentPoint = ACadSharp.Entities.AttachmentPointType.MiddleCenter };
                 Kx.Set(txt, ForceApp, fr.Label); made.Add(txt);
             }
         }

@@ -74,7 +74,7 @@ public static partial class ScriptCmds
 		if (it == null) yield break;
 		BlockRecord blk;
 		using (Ctx.BodyMode(true))
-			blk = KcCad.DefineBlock(c.Ed, Acad.BlockName(it), Views.Footprint(it));
+			blk = KcCad.DefineBlock(c.Ed, Acad.BlockName(it), Views.Footprint(it, 0));
 
 		var ghost = BlockGhost(c, blk);
 		double rot = 0;
@@ -358,7 +358,7 @@ public static partial class ScriptCmds
 				string name = Acad.PanelBlockName(it, ww, hh);
 				if (!cache.TryGetValue(name, out var br))
 					cache[name] = br = KcCad.DefineBlock(c.Ed, name,
-						Views.Footprint(Acad.WithPanel(it, ww, hh)));
+						Views.Footprint(Acad.WithPanel(it, ww, hh), 0));
 				ents.Add(KcCad.NewInsert(c.Doc, br, cl[0], cl[1], cl[4]));
 				// Each new centre is added at once, so duplicate cells in one batch are placed
 				// only once.

@@ -120,11 +120,11 @@ public static partial class ScriptCmds
             // are appended, so repeated runs do not duplicate quantities. Lines from other
             // drawings or parts are kept in their order.
             var keep = File.Exists(file)
-                ? File.ReadAllLines(file, Encoding.UTF8).Where(l => l.Split('\t')[0] != F(src)).ToList()
+                ? File.ReadAllLines(file, Encoding.UTF8).Where(l => l.Split('\t')[0] != DuToanCmds.F(src)).ToList()
                 : new List<string>();
             Func<double?, string> nf = v => v.HasValue ? v.Value.ToString("R", KIC) : "";
-            keep.AddRange(recs.Select(r => string.Join("\t", new[] { F(r.Src), F(r.Part), r.Elev.ToString("R", KIC), F(r.Key),
-                F(r.Det.Name), nf(r.Det.N), nf(r.Det.D), nf(r.Det.R), nf(r.Det.C), r.Det.Q.ToString("R", KIC) })));
+            keep.AddRange(recs.Select(r => string.Join("\t", new[] { DuToanCmds.F(r.Src), DuToanCmds.F(r.Part), r.Elev.ToString("R", KIC), DuToanCmds.F(r.Key),
+                DuToanCmds.F(r.Det.Name), nf(r.Det.N), nf(r.Det.D), nf(r.Det.R), nf(r.Det.C), r.Det.Q.ToString("R", KIC) })));
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
             File.WriteAllLines(file, keep, new UTF8Encoding(false));
         }
@@ -172,7 +172,7 @@ public static partial class ScriptCmds
             .OrderBy(x => x.E).ThenBy(x => x.I).Select(x => x.P).ToList();
         foreach (var p in parts)
             foreach (var u in recs.Where(x => x.Part == p))
-                Add(rows, cat, p, u.Key, PelroroMuc.Tier(cat, u.Elev), unknown, u.Det);
+                DuToanCmds.Add(rows, cat, p, u.Key, PelroroMuc.Tier(cat, u.Elev), unknown, u.Det);
         try { Directory.CreateDirectory(Path.GetDirectoryName(dst)!); Write(dst, rows, prjName); }
         catch (Exception ex) { c.Note("Không ghi được file: " + ex.Message + ". File có đang mở trong Excel không?"); yield break; }
         c.Note($"Đã xuất {rows.Count} công việc, {parts.Count} phần, {recs.Count} dòng diễn giải: {dst}"

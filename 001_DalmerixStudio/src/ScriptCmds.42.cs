@@ -88,10 +88,10 @@ public static partial class ScriptCmds
                 // The block suffix carries the span, panel size or length of the old insert after
                 // a 2-character prefix. The new footprint is built with those same dimensions, so
                 // the plan geometry keeps its size.
-                if (IsBeam(newMong.Type)) srcDwg = Views.Footprint(Acad.WithSpans(newMong, Acad.ParseBeamSpans(suffix.Substring(2))));
-                else if (IsPanel(newMong.Type)) { Acad.ParsePanel(suffix.Substring(2), out var lx2, out var ly2); srcDwg = Views.Footprint(Acad.WithPanel(newMong, lx2, ly2)); }
+                if (IsBeam(newMong.Type)) srcDwg = Views.Footprint(Acad.WithSpans(newMong, Acad.ParseBeamSpans(suffix.Substring(2))), 0);
+                else if (IsPanel(newMong.Type)) { Acad.ParsePanel(suffix.Substring(2), out var lx2, out var ly2); srcDwg = Views.Footprint(Acad.WithPanel(newMong, lx2, ly2), 0); }
                 else if (IsLinear(newMong.Type)) { double.TryParse(suffix.Substring(2), System.Globalization.NumberStyles.Float, KIC, out var hh); srcDwg = Views.Footprint(newMong, hh); }
-                else srcDwg = Views.Footprint(newMong);
+                else srcDwg = Views.Footprint(newMong, 0);
                 var blk = KcCad.DefineBlock(c.Ed, blockName, srcDwg);
                 var ins = entry.Item1;
                 var oldBlock = ins.Block;
@@ -283,8 +283,8 @@ public static partial class ScriptCmds
             var ents = new List<Entity>();
             using (Ctx.Mode(false))
             {
-                var bm = KcCad.DefineBlock(c.Ed, Acad.BlockName(mo), Views.Footprint(mo));
-                var bc = KcCad.DefineBlock(c.Ed, Acad.BlockName(co), Views.Footprint(co));
+                var bm = KcCad.DefineBlock(c.Ed, Acad.BlockName(mo), Views.Footprint(mo, 0));
+                var bc = KcCad.DefineBlock(c.Ed, Acad.BlockName(co), Views.Footprint(co, 0));
                 for (int i = 0; i < 4; i++) { ents.Add(KcCad.NewInsert(c.Doc, bm, X[i], Y[0], 0)); ents.Add(KcCad.NewInsert(c.Doc, bm, X[i], Y[2], 0)); }
                 ents.Add(KcCad.NewInsert(c.Doc, bc, X[1], Y[1], 0));
                 ents.Add(KcCad.NewInsert(c.Doc, bc, X[2], Y[1], 0));

@@ -158,13 +158,13 @@ namespace Dalmerix.Studio
         }
 
         // Project setting lookups with defaults.
-        static string Sx(TorvoLia.Project prj, string k, string def)
+        static string Sx(TorvoLia.Project prj, string k, string def = "")
         {
             string v;
             // A key whose value is missing or blank falls back to def.
             return prj.S.TryGetValue(k, out v) && !string.IsNullOrWhiteSpace(v) ? v : def;
         }
-        static double Dx(TorvoLia.Project prj, string k, double def)
+        static double Dx(TorvoLia.Project prj, string k, double def = 0)
         {
             double v;
             // A value that is missing or does not parse as an invariant-culture number gives def.

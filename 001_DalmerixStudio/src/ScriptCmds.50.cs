@@ -294,7 +294,7 @@ namespace Dalmerix.Studio
             // Reference equality dedupes owners, so an element hit by several of its parts is
             // measured once.
             var seen = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
-            foreach (var e in c.InBox(x - pick, y - pick, x + pick, y + pick, entire: true))
+            foreach (var e in c.InBox(x - pick, y - pick, x + pick, y + pick, crossing: false))
             {
                 var gp = KtAlign.Owner(doc, e);
                 // The reference's own element is skipped so a face can't be aligned to itself.
@@ -317,7 +317,7 @@ namespace Dalmerix.Studio
             AlignFace best = null;
             double bd = double.MaxValue;
             var seen = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
-            foreach (var e in c.InBox(p.X - band, p.Y - band, p.X + band, p.Y + band, entire: true))
+            foreach (var e in c.InBox(p.X - band, p.Y - band, p.X + band, p.Y + band, crossing: false))
             {
                 if (ReferenceEquals(e, dim) || e is Dimension) continue;
                 var gp = KtAlign.Owner(doc, e);
@@ -338,7 +338,7 @@ namespace Dalmerix.Studio
             { // fallback: centre axes of blocks, columns and column regions in a wider box
                 // The wider 1500 box only collects candidates. A centre axis still has to lie
                 // within the band, so distant elements never win.
-                foreach (var e in c.InBox(p.X - 1500, p.Y - 1500, p.X + 1500, p.Y + 1500, entire: true))
+                foreach (var e in c.InBox(p.X - 1500, p.Y - 1500, p.X + 1500, p.Y + 1500, crossing: false))
                 {
                     if (e is Dimension) continue;
                     var gp = KtAlign.Owner(doc, e);

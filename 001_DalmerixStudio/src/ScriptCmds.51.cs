@@ -300,7 +300,7 @@ public static partial class ScriptCmds
     {
         // Starts from the overrides already on the dimension, so values not in the set are carried
         // over. Keys in the set replace existing ones.
-        var ov = DimGen.Overrides(d);
+        var ov = DimGen.Overrides(d).ToDictionary(x => x.Key, x => x.Value);
         foreach (var kv in set) ov[kv.Key] = kv.Value;
         var frag = new List<ExtendedDataRecord> { new ExtendedDataString("DSTYLE"), new ExtendedDataControlString(false) };
         // Codes are written in ascending order, each as a 16-bit integer code record followed by

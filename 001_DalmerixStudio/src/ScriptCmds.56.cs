@@ -17,7 +17,7 @@ public static partial class ScriptCmds
         // sizes, so it is skipped with a note rather than failing.
         if (d.Src is null || !(d.K > 0)) { notes.Add("Hình chi tiết " + d.Name + " không có vùng nguồn — bỏ qua."); yield break; }
         double S = KtDims.Scale(c.Doc), k = d.K, llx = d.Src[0], lly = d.Src[1], ix = d.Ins.InsertPoint.X, iy = d.Ins.InsertPoint.Y;
-        var ents = c.InBox(d.Src[0], d.Src[1], d.Src[2], d.Src[3]).Where(PlanDimType).ToList();
+        var ents = c.InBox(d.Src[0], d.Src[1], d.Src[2], d.Src[3], true).Where(PlanDimType).ToList();
         var geo = KtPlanDim.Collect(c.Doc, ents, false, 0d, 0.1, d.Src);
         // Maps each collected point from the source area into the enlarged view: the source's
         // lower-left corner lands on the insert point and offsets grow by k. With k = 2, a point

@@ -9,8 +9,8 @@ public static partial class ScriptCmds
         public Func<ScriptCtx, IEnumerable<Ask>> Run;
     }
 
-    /// <summary>Số trong thông báo lệnh: cùng dạng người dùng gõ lại được (<see cref="Ask.F"/>).</summary>
-    static string F(double v) => Ask.F(v);
+    /// <summary>Số trong thông báo lệnh: cùng dạng người dùng gõ lại được (<see cref="ScriptCtx.F"/>).</summary>
+    static string F(double v) => ScriptCtx.F(v);
 
     /// <summary>Lời nhắc / thông báo theo ngôn ngữ giao diện: tiếng Việt hoặc tiếng Anh.</summary>
     static string L(string vi, string en) => Lang.En ? en : vi;

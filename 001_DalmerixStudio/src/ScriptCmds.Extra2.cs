@@ -382,14 +382,14 @@ public static partial class ScriptCmds
         // The direction is stored normalized to unit length.
         return new XLine { FirstPoint = new XYZ(p.X, p.Y, 0), Direction = new XYZ(dx / l, dy / l, 0) };
     }
-    static List<Seg> LongSeg(XY p, double dx, double dy, bool both)
+    static List<Seg> LongSeg(XY p, double dx, double dy, bool infiniteBack = true)
     {
         var l = Math.Sqrt(dx * dx + dy * dy);
         if (l < 1e-12) return new List<Seg>();
         // The preview extends to a distance of 1e6 from p whatever the length of (dx,dy). With
-        // both set, it also extends backward, for an xline rather than a ray.
+        // infiniteBack set, it also extends backward, for an xline rather than a ray.
         double t = 1e6 / l;                          // kéo dài đủ xa để xem trước
         return new List<Seg> {
-            Seg.Line(both ? p.X - dx * t : p.X, both ? p.Y - dy * t : p.Y, p.X + dx * t, p.Y + dy * t) };
+            Seg.Line(infiniteBack ? p.X - dx * t : p.X, infiniteBack ? p.Y - dy * t : p.Y, p.X + dx * t, p.Y + dy * t) };
     }
 }

@@ -143,7 +143,7 @@ public static partial class ScriptCmds
             ask = c.Point("điểm cuối trục " + name, a);
             // The name is copied so the rubber-band preview keeps the name shown at this prompt.
             string nm = name;
-            ask.Rubber = (x, y) => KcAxisDwg(a, new XY(x, y), nm);
+            ask.Rubber = (x, y) => KcCad.Emit(c.Doc, KcAxisDwg(a, new XY(x, y), nm), a.X, a.Y, null, null).SelectMany(e => Curves.Of(e, out _) ?? new List<Seg>()).ToList();
             yield return ask;
             if (c.R.None) yield break;
             XY b = c.R.P;

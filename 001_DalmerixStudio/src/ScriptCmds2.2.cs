@@ -46,7 +46,7 @@ public static partial class ScriptCmds
         // The direction is chosen again from the cursor against the bounding box of the measured
         // points, so the preview follows the cursor side.
         bool horiz = QDimHoriz(cx, cy, x0, y0, x1, y1);
-        return QDimBuild(pts, horiz, cx, cy, bl, gap);
+        return c.PrimsOf(QDimBuild(pts, horiz, cx, cy, bl, gap));
       };
       yield return ask;
       if (c.R.None) yield break;

@@ -31,12 +31,12 @@ public static class SheetExtras
         if (!pg.Legend) Cover(d, p, o);
         else
         {
-            TorvoLia.SheetCmds.TitleBlock(d, p, pg.Title, pg.No, "", o);
+            TorvoLia.SheetCmds.TitleBlock(d, p, pg.Title, pg.No, "", o, 0);
             Legend(doc, d, p, o, ex);
         }
         // Hatches and real-layer lines made in Legend bypass Dwg and are appended after the
         // emitted entities.
-        var es = KcCad.Emit(doc, d); es.AddRange(ex);
+        var es = KcCad.Emit(doc, d, 0, 0, null, null); es.AddRange(ex);
         return es;
     }
     static string PS(string k, string def) => TorvoLia.SheetCmds.PS(k, def);

@@ -195,7 +195,7 @@ public static class UcsOps
         try { vp.NamedUcs = u; } catch { }
     }
 
-    public static string Describe(UcsFrame f, string name)
+    public static string Describe(UcsFrame f, string name = null)
     {
         if (f.IsWorld) return "WCS (thế giới)";
         string s = $"gốc ({ScriptCtx.F(Math.Round(f.X, 4))}, {ScriptCtx.F(Math.Round(f.Y, 4))}), trục X {ScriptCtx.F(Math.Round(f.Ang * 180 / Math.PI, 4))}°";

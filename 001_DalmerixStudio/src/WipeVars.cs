@@ -53,7 +53,7 @@ public static class WipeVars {
 		try { if (doc.DictionaryVariables != null) oldVar = doc.DictionaryVariables.GetValue("WIPEOUTFRAME"); } catch { }
 		// After changing the setting, every entity is passed to Cs.Update, so the frames redraw in
 		// the new state.
-		Action redo = () => { Set(doc, v); ed.Cs.Update(doc.Entities.ToList(), null); };
+		Action redo = () => { Set(doc, v); ed.Cs.Update(doc.Entities.ToList()); };
 		Action undo = () => {
 			WipeoutVariables o2; bool has2 = doc.RootDictionary.TryGetEntry<WipeoutVariables>(Key, out o2);
 			// If the object did not exist before, undo removes it rather than just switching it
@@ -62,7 +62,7 @@ public static class WipeVars {
 			else if (has2) o2.DisplayImageFrame = oldObj;
 			// A variable that was absent before is removed, not written back as a value.
 			try { var dv = doc.DictionaryVariables; if (dv != null) { if (oldVar == null) dv.Remove("WIPEOUTFRAME"); else dv.AddOrUpdateVariable("WIPEOUTFRAME", oldVar); } } catch { }
-			ed.Cs.Update(doc.Entities.ToList(), null); };
+			ed.Cs.Update(doc.Entities.ToList()); };
 		ed.RunFn("WIPEOUTFRAME " + v, redo, undo, null);
 	}
 	/// <summary>Block có chứa WIPEOUT thì tắt khung wipeout của bản vẽ.</summary>
