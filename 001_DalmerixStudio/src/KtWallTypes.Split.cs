@@ -66,7 +66,7 @@ public static partial class KtWallTypes
         var q0 = Kx.Values(src, "KT_QTY");
         var o = new WallOpts
         {
-            Type = Get(doc, comp.Type) ?? comp.Layers, Just = comp.Just,
+            Type = comp.Layers, Just = comp.Just,
             Floor = q0.Count > 2 ? Convert.ToString(q0[2], CI) ?? "T1" : "T1",
             Height = q0.Count > 4 && q0[4] is double h ? h : 3000,
         };
