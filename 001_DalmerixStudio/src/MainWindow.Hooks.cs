@@ -106,6 +106,19 @@ public sealed partial class MainWindow : Window
     bool Gfx3DFromCmd(string what)
     {
         if (!Quiet3D) try { TorvoLia.UiMem.Set("gfx3d", Gfx3D.Save()); } catch { }
+        // "VS:i" sets visual style i; "DIALOG" opens the graphics options, which apply as they change.
+        if (what.StartsWith("VS:") && int.TryParse(what[3..], out int vs)) { UiDo(() => SetLiveStyle((VisualStyle3D)vs)); return Live3DOn; }
+        if (what == "DIALOG")
+        {
+            if (!Live3DOn) return false;
+            UiDo(() =>
+            {
+                var d = new GfxDialog(Cur3DStyle());
+                d.Applied += () => { SetLiveStyle(d.Style); if (d.DetailChanged) liveDirty = true; LiveNow(); };
+                d.Show(this);
+            });
+            return true;
+        }
         UiDo(() =>
         {
             if (string.Equals(what, "detail", StringComparison.OrdinalIgnoreCase)) liveDirty = true;
