@@ -55,7 +55,7 @@ namespace Dalmerix.Studio
             // tắc mũi tên ⇒ cùng met như KtSection
             var u = new KtSection.In()
             {
-                V = McV(name, fsteps),
+                V = KtSection.ElevV(name, fsteps),
                 P1 = p1,
                 P2 = p2,
                 VV = vv,
@@ -315,7 +315,7 @@ namespace Dalmerix.Studio
                 {
                     c.Ed.Delete(old);
                 }
-                outs.AddRange(kv.Value.Select(job => DrawRoof(c, job)));
+                outs.AddRange(kv.Value.Select(job => DrawRoof(c, job, src[kv.Key])));
             }
 
             return string.Join("\n  ", outs);

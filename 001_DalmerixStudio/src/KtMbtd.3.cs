@@ -327,7 +327,7 @@ public static partial class KtMbtd
                 foreach (var ev2 in L(KtSection.ReadSexp(eT)) ?? new List<object>())
                 {
                     var ec = L(ev2); string ename = At(ec, 0) as string ?? "MẶT ĐỨNG";
-                    var eV = McV(ename, g.FSteps);
+                    var eV = KtSection.ElevV(ename, g.FSteps);
                     int dIx = eV.FindIndex(kv => kv.Key == "depth");
                     eV[dIx] = new KeyValuePair<string, string>("depth", D(At(ec, 5)).ToString("0", IC));
                     eV.Insert(0, new KeyValuePair<string, string>("kind", "elev"));

@@ -9,7 +9,7 @@ public static partial class KtSection
 {
     /// <summary>Tham số mặc định cho mặt đứng; giá trị đã nhớ trong giao diện
     /// («mcat_*») ghi đè, trừ mode/dir/conc.</summary>
-    static List<KeyValuePair<string, string>> ElevV(string name, string fsteps)
+    internal static List<KeyValuePair<string, string>> ElevV(string name, string fsteps)
     {
         var vs = new[]{"mode","0","dir","0","floors","3300 3300","zero","0","ground","-450",
             "slab","120","beam","400","beamb","220","lintel","150","conc","0","parapet","900",

@@ -28,50 +28,51 @@ public sealed partial class MainWindow : Window
         // controls.
         form.Children.Clear(); mbtdCtl.Clear();
         var ci = MbCI;
-        MbtdSec("Khu đất");
+        var b = new bga { uib = this, o = o, form = form, ci = ci, levelsBox = new StackPanel() };
+        MbtdSection(form, "Khu đất");
         if (PlanState.HasLot)
             form.Children.Add(new TextBlock { Text = Lang.T(PlanState.LotInfo ?? ""), Foreground = DlgUi.Dim,
                 TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Avalonia.Thickness(0, 0, 0, 4) });
-        MbtdNum(form, "w", "Rộng mặt tiền (m)", () => o.W, v => o.W = v, true, false);
-        MbtdNum(form, "d", "Chiều sâu lô (m)", () => o.D, v => o.D = v, true, false);
-        MbtdNum(form, "front", "Lùi trước — sân trước (m)", () => o.Setback, v => o.Setback = v, true, true);
-        MbtdNum(form, "rear", "Lùi sau — sân sau (m)", () => o.Rear, v => o.Rear = v, true, true);
-        MbtdCb(form, "house", "Loại nhà", new[] { "Nhà phố (nhà ống)", "Biệt thự" },
-               () => o.House, v => o.House = v, true);
+        MbtdField(form, ci, "w", "Rộng mặt tiền (m)", b.GetWidth, b.SetWidth, true, false);
+        MbtdField(form, ci, "d", "Chiều sâu lô (m)", b.GetDepth, b.SetDepth, true, false);
+        MbtdField(form, ci, "front", "Lùi trước — sân trước (m)", b.GetFront, b.SetFront, true, true);
+        MbtdField(form, ci, "rear", "Lùi sau — sân sau (m)", b.GetRear, b.SetRear, true, true);
+        b.AddCombo(form, "house", "Loại nhà", new[] { "Nhà phố (nhà ống)", "Biệt thự" },
+               b.GetHouse, b.SetHouse, true);
         ToolTip.SetTip(mbtdCtl["house"], Lang.T(
             "Biệt thự: phần xây giữa lô (lùi trước / sau / hai bên), khối nhô phía trước một bên (mái trán tam giác), sảnh cột tròn + tam cấp bên cạnh, ban công các tầng trên sảnh, thang chữ U giữa nhà (vế theo bề ngang), phòng trước / sau mở ra sảnh giữa. Chọn biệt thự: chương trình mặc định biệt thự, mái Thái, mặt đứng tân cổ điển (sửa lại được)."));
-        MbtdNum(form, "side", "Lùi hai bên — biệt thự (m)", () => o.Side, v => o.Side = v, true, true);
+        MbtdField(form, ci, "side", "Lùi hai bên — biệt thự (m)", b.GetSide, b.SetSide, true, true);
         ((InputElement)mbtdCtl["side"]).IsEnabled = o.House == 1;             // side setback is villa-only
-        var f3 = MbtdGrid(form);
-        MbtdChkIn(f3, "party", "Hai bên sát nhà bên", () => o.Party, v => o.Party = v);
-        MbtdChkIn(f3, "feng", "Phong thủy cơ bản", () => o.Feng, v => o.Feng = v);
+        var f3 = kfq(form);
+        b.AddCheck(f3, "party", "Hai bên sát nhà bên", b.GetParty, b.SetParty);
+        b.AddCheck(f3, "feng", "Phong thủy cơ bản", b.GetFeng, b.SetFeng);
 
-        MbtdSec("Công trình");
-        var levelsBox = new StackPanel();
+        MbtdSection(form, "Công trình");
+        var levelsBox = b.levelsBox;
         // The level rows are resized on every change to the floor count, so they keep matching
-        // o.Floors.
-        MbtdCb(form, "floors", "Số tầng (không kể tum)", MbtdRge(1, 8), () => o.Floors, v => { o.Floors = v; MbtdResizeLevels(); }, false);
-        var f1 = MbtdGrid(form);
-        MbtdChkIn(f1, "tum", "Có tum (tầng mái)", () => o.Tum, v => o.Tum = v);
-        MbtdChkIn(f1, "stair", "Thang bộ", () => o.Stair, v => o.Stair = v);
-        MbtdChkIn(f1, "lift", "Thang máy", () => o.Lift, v => o.Lift = v);
-        MbtdChkIn(f1, "style", "Mặt đứng tân cổ điển", () => o.Style, v => o.Style = v);
-        MbtdNum(form, "h1", "Cao tầng 1 (m)", () => o.H1, v => o.H1 = v, true, false);
-        MbtdNum(form, "hn", "Cao tầng lầu (m)", () => o.Hn, v => o.Hn = v, true, false);
-        MbtdNum(form, "to", "Tường bao (mm)", () => o.TOut, v => o.TOut = v, false, false);
-        MbtdNum(form, "ti", "Tường ngăn (mm)", () => o.TIn, v => o.TIn = v, false, false);
-        MbtdCb(form, "stairkind", "Kiểu thang", new[] { "Tự chọn", "Chữ U", "Thẳng dọc tường", "Chữ U quay ngang nhà" },
-               () => o.StairKind, v => o.StairKind = v, true);
-        MbtdCb(form, "well", "Giếng trời", new[] { "Tự chọn", "Có", "Không" }, () => o.Well, v => o.Well = v, true);
-        MbtdCb(form, "roof", "Mái tầng trên cùng", new[] { "Mái bằng", "Mái Nhật", "Mái Thái", "Mansard" },
-               () => o.Roof, v => o.Roof = v, true);
+        // the floor count.
+        b.AddCombo(form, "floors", "Số tầng (không kể tum)", b.Range(1, 8), b.GetFloorIndex, b.SetFloorIndex, false);
+        var f1 = kfq(form);
+        b.AddCheck(f1, "tum", "Có tum (tầng mái)", b.HasTum, b.SetTum);
+        b.AddCheck(f1, "stair", "Thang bộ", b.GetStair, b.SetStair);
+        b.AddCheck(f1, "lift", "Thang máy", b.GetLift, b.SetLift);
+        b.AddCheck(f1, "style", "Mặt đứng tân cổ điển", b.GetStyle, b.SetStyle);
+        MbtdField(form, ci, "h1", "Cao tầng 1 (m)", b.GetH1, b.SetH1, true, false);
+        MbtdField(form, ci, "hn", "Cao tầng lầu (m)", b.GetHn, b.SetHn, true, false);
+        MbtdField(form, ci, "to", "Tường bao (mm)", b.GetTo, b.SetTo, false, false);
+        MbtdField(form, ci, "ti", "Tường ngăn (mm)", b.GetTi, b.SetTi, false, false);
+        b.AddCombo(form, "stairkind", "Kiểu thang", new[] { "Tự chọn", "Chữ U", "Thẳng dọc tường", "Chữ U quay ngang nhà" },
+               b.GetStairKind, b.SetStairKind, true);
+        b.AddCombo(form, "well", "Giếng trời", new[] { "Tự chọn", "Có", "Không" }, b.GetWell, b.SetWell, true);
+        b.AddCombo(form, "roof", "Mái tầng trên cùng", new[] { "Mái bằng", "Mái Nhật", "Mái Thái", "Mansard" },
+               b.GetRoof, b.SetRoof, true);
 
-        MbtdSec("Công năng từng tầng");
+        MbtdSection(form, "Công năng từng tầng");
         form.Children.Add(levelsBox);
-        MbtdCatRebuild();
+        b.BuildLevels();
 
-        MbtdSec("Vẽ ra bản vẽ");
-        var fr = MbtdGrid(form);
+        MbtdSection(form, "Vẽ ra bản vẽ");
+        var fr = kfq(form);
         foreach (var (key, label) in MbtdFlags)
         {
             var cb = new CheckBox { Content = Lang.T(label), IsChecked = PlanState.Flag(key),
@@ -92,7 +93,7 @@ public sealed partial class MainWindow : Window
         mb.Name = "mdmb";
         mb.Margin = new Avalonia.Thickness(0, 0, 6, 4);
         ToolTip.SetTip(mb, Lang.T("Mặt đứng / mặt tiền vẽ theo mặt bằng (mặt bằng MBTD đã vẽ hoặc tự vẽ): bấm đường nhìn NGOÀI nhà song song mặt nhà, một điểm về phía nhà, tên, điểm đặt — lệnh MDMB"));
-        mb.Click += (_, __) => MbtdCommand("MDMB");
+        mb.Click += b.OnDrawClick;
         bp.Children.Add(mb);
         // The reload button appears only when the MBTDNAP command is available.
         if (MbtdHasCmd("MBTDNAP"))
@@ -101,7 +102,7 @@ public sealed partial class MainWindow : Window
             nap.Name = "nap";
             nap.Margin = new Avalonia.Thickness(0, 0, 6, 4);
             ToolTip.SetTip(nap, Lang.T("Vẽ lại mặt bằng theo file bố trí .mbtd đã liên kết với bản vẽ — lệnh MBTDNAP"));
-            nap.Click += (_, __) => MbtdCommand("MBTDNAP");
+            nap.Click += b.OnDrawNapClick;
             bp.Children.Add(nap);
         }
         form.Children.Add(bp);

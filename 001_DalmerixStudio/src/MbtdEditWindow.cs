@@ -11,7 +11,7 @@ namespace Dalmerix.Studio
 {
     /// <summary>Cửa sổ sửa bố trí kéo thả: chọn tầng, chọn phòng / cửa mở để đặt, khung vẽ MbtdEditView
     /// và dòng báo. Mỗi lần sửa xong bố trí được đưa về PlanState và tự lưu.</summary>
-    public sealed class MbtdEditWindow : Window
+    public sealed partial class MbtdEditWindow : Window
     {
         public readonly EditOps Ops;
         public int K;
@@ -79,6 +79,7 @@ namespace Dalmerix.Studio
         void Publish()
         {
             PlanState.Editing = true; PlanState.Edit = Ops.E; PlanState.EditPlan = Ops.P;
+            Remember();
             PlanState.Fire();
             try { if (autoPath != null) File.WriteAllText(autoPath, PlanStore.Save(Ops.E, null), System.Text.Encoding.UTF8); }
             catch (Exception ex) { RibbonUi.Log("MBTD tu luu: " + ex.Message); }

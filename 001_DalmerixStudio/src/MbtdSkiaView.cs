@@ -15,7 +15,7 @@ public abstract class MbtdSkiaView : Avalonia.Controls.Control
 
     protected MbtdSkiaView() => ClipToBounds = true;
 
-    protected float RenderK => (float)(TopLevel.GetTopLevel(this) is { } t ? t.RenderScaling : 1);
+    protected float RenderK => (float)(Avalonia.Controls.TopLevel.GetTopLevel(this) is { } t ? t.RenderScaling : 1);
     protected int PxW => (int)Math.Round(Bounds.Width * RenderK);
     protected int PxH => (int)Math.Round(Bounds.Height * RenderK);
 

@@ -5,7 +5,7 @@ using SkiaSharp;
 
 namespace TorvoLia
 {
-    public static class MbtdThumbArt
+    public static partial class MbtdThumbArt
     {
         static readonly SKColor Fg = new SKColor(230, 235, 240), Bg = new SKColor(30, 36, 43), Acc = new SKColor(227, 164, 67);
         static readonly CultureInfo CI = CultureInfo.InvariantCulture;
