@@ -278,7 +278,9 @@ public static partial class KtMbtd
             double len = across ? W : Dp;
             double line0 = side == 0 ? -rc[0] - step : side == 1 ? W + rc[1] + step : side == 2 ? Dp + rc[2] + step : -rc[3] - step;
             double sgn = side == 0 || side == 3 ? -1 : 1;
-            var ticks = faces.Select(p => Math.Round(across ? p[0] : p[1])).Where(v => v > 1 && v < len - 1).Append(0).Append(len).Distinct().OrderBy(v => v).ToList();
+            // the faces of the walls that stand along this side
+            var near = faces.Where(p => side == 0 ? p[1] < 1500 : side == 1 ? p[0] > W - 1500 : side == 2 ? p[1] > Dp - 1500 : p[0] < 1500);
+            var ticks = near.Select(p => Math.Round(across ? p[0] : p[1])).Where(v => v > 1 && v < len - 1).Append(0).Append(len).Distinct().OrderBy(v => v).ToList();
             ticks = ticks.Where((v, i) => i == 0 || v - ticks[i - 1] >= 50).ToList();
             double outer = ticks.Count > 2 ? line0 + sgn * step : line0;
             if (ticks.Count > 2)
@@ -294,7 +296,7 @@ public static partial class KtMbtd
         var p = across ? WorldOf(fr, a, 0) : WorldOf(fr, 0, a);
         var q = across ? WorldOf(fr, b, 0) : WorldOf(fr, 0, b);
         var l = across ? WorldOf(fr, a, line) : WorldOf(fr, line, a);
-        double rot = Math.Atan2(fr[3], fr[2]) + (across ? 0 : Math.PI / 2);
+        double rot = ang * Math.PI / 180 + (across ? 0 : Math.PI / 2);
         return KtDims.Linear(new XYZ(p[0], p[1], 0), new XYZ(q[0], q[1], 0), l[0], l[1], rot);
     }
 
@@ -330,7 +332,7 @@ public static partial class KtMbtd
         double dv = LocOf(fr, df.TitlePt[0], df.TitlePt[1])[1] - below;
         if (dv <= 0) return;
         double mx = dv * fr[3], my = -dv * fr[2];
-        c.Ed.EditProps(nameEnts, e => CadEditor.XformDetached(e, Xf2.Move(mx, my)), "Tên tầng");
+        c.Ed.Move(nameEnts, mx, my);
         df.TitlePt = new[] { df.TitlePt[0] + mx, df.TitlePt[1] + my };
     }
 
@@ -391,13 +393,13 @@ public static partial class KtMbtd
     /// <summary>Door labels of the floor that overlap one another are moved off, a label height at a time.</summary>
     static void TidyTags(Ctx c, double[] box, List<List<double[]>> rooms)
         => Spread(c, c.Doc.Entities.OfType<TextEntity>().Where(t => Kx.Has(t, "KT_DOOR_LABEL") && New(c, t, box)).Cast<Entity>().ToList(),
-            KtDoors.EntBox, e => ((TextEntity)e).Height, e => ((TextEntity)e).Rotation, "Dọn nhãn cửa");
+            KtDoors.EntBox, e => ((TextEntity)e).Height, e => ((TextEntity)e).Rotation);
 
     /// <summary>Room labels of the floor that overlap one another are moved off, a line at a time.</summary>
     static void TidyRooms(Ctx c, double[] box, List<List<double[]>> rooms)
         => Spread(c, c.Doc.Entities.OfType<MText>().Where(t => t.Layer?.Name == "KT-GHICHU" && New(c, t, box) && t.Value.Contains("m²")).Cast<Entity>().ToList(),
             e => { var t = (MText)e; double ht = 2.2 * t.Height + c.S; return new[] { t.InsertPoint.X - t.RectangleWidth / 2, t.InsertPoint.Y - ht, t.InsertPoint.X + t.RectangleWidth / 2, t.InsertPoint.Y }; },
-            e => ((MText)e).Height, e => 0, "Dọn nhãn phòng");
+            e => ((MText)e).Height, e => 0);
 
     static bool New(Ctx c, Entity e, double[] box)
     {
@@ -406,7 +408,7 @@ public static partial class KtMbtd
         return b != null && b[0] < box[2] && b[2] > box[0] && b[1] < box[3] && b[3] > box[1];
     }
 
-    static void Spread(Ctx c, List<Entity> ents, Func<Entity, double[]> boxOf, Func<Entity, double> hOf, Func<Entity, double> rotOf, string what)
+    static void Spread(Ctx c, List<Entity> ents, Func<Entity, double[]> boxOf, Func<Entity, double> hOf, Func<Entity, double> rotOf)
     {
         var kept = new List<double[]>();
         foreach (var e in ents)
@@ -414,7 +416,7 @@ public static partial class KtMbtd
             var b = boxOf(e); double d = 1.5 * hOf(e), nx = -Math.Sin(rotOf(e)), ny = Math.Cos(rotOf(e));
             double mv = 0;
             for (int k = 1; k <= 4 && Ovl(Shift(b, nx * mv, ny * mv), kept) > 0; k++) mv = (k % 2 == 1 ? 1 : -1) * ((k + 1) / 2) * d;
-            if (mv != 0) c.Ed.EditProps(new[] { e }, x => CadEditor.XformDetached(x, Xf2.Move(nx * mv, ny * mv)), what);
+            if (mv != 0) c.Ed.Move(new[] { e }, nx * mv, ny * mv);
             kept.Add(Shift(b, nx * mv, ny * mv));
         }
     }
@@ -438,7 +440,8 @@ public static partial class KtMbtd
         {
             var list = grp.ToList();
             var pos = list.Select(q => { var a = P(At(q.w, 1)); var b = P(At(q.w, 2)); double th = Math.Atan2(b[1] - a[1], b[0] - a[0]); return -a[0] * Math.Sin(th) + a[1] * Math.Cos(th); }).ToList();
-            var r = KtSection.AxStagger(pos, list.Select(q => At(q.w, 0) as string).ToList(), c.S);
+            double p0 = pos.Min();
+            var r = KtSection.AxStagger(pos.Select(v => v - p0).ToList(), list.Select(q => At(q.w, 0) as string).ToList(), c.S);
             for (int k = 0; k < list.Count; k++) st[list[k].i] = r[k];
         }
         return st;

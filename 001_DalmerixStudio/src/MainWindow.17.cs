@@ -84,6 +84,7 @@ public sealed partial class MainWindow : Window
             Cell2(fr, cb);
             if (key == "sets") ToolTip.SetTip(cb, Lang.T(
                 "Sau khi vẽ: mỗi tầng thêm mặt bằng TƯỜNG XÂY (kích thước lọt lòng phòng), ĐỊNH VỊ CỬA (ký hiệu cửa), LÁT SÀN (gạch / gỗ theo phòng), TRẦN THẠCH CAO (giật cấp, cao trần) và BỐ TRÍ ĐÈN — như bộ hồ sơ thiết kế mẫu; bản sao nền không tính khối lượng."));
+            cb.IsCheckedChanged += new MbtdFlagBinding { cb = cb, key = key, ctx = b }.OnChanged;   // stores the flag
             // Each toggle writes the form back first, then refreshes the header and status, so
             // both see the new flag.
             cb.IsCheckedChanged += (_, __) => { MbtdFlush(); MbtdHead(); MbtdSetStatus(); };

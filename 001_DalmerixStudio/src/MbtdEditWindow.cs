@@ -35,7 +35,7 @@ namespace Dalmerix.Studio
             view = new MbtdEditView(this);
             // thêm: phòng / thang / cửa mở chọn từ danh mục của bộ dựng; bấm lên khung vẽ để đặt
             var codes = PlanGen.FreeModules.Concat(PlanGen.FreeOpenModules).ToList();
-            var add = new ComboBox { MinWidth = 180, PlaceholderText = Lang.T("Thêm…"), ItemsSource = codes.Select(q => Lang.T(q[1])).ToList() };
+            var add = new ComboBox { MinWidth = 180, PlaceholderText = Lang.T("Thêm…"), ItemsSource = codes.Select(CatalogItem).ToList() };
             add.SelectionChanged += (s, a) =>
             {
                 if (add.SelectedIndex < 0) return;
@@ -50,6 +50,7 @@ namespace Dalmerix.Studio
             top.Children.Add(DlgUi.Label(Lang.T("Tầng")));
             top.Children.Add(floor);
             top.Children.Add(add);
+            top.Children.Add(FurnPicker());
             var body = new DockPanel();
             DockPanel.SetDock(top, Dock.Top); DockPanel.SetDock(msg, Dock.Bottom);
             body.Children.Add(top); body.Children.Add(msg); body.Children.Add(view);

@@ -1,15 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using SkiaSharp;
 using TorvoLia;
 
 namespace Dalmerix.Studio
 {
-    // The editor's drawing view, its message line, one-step undo of the layout, and the test hooks
-    // that place, ghost, thicken walls and pick furniture like the designer does.
+    // The editor's drawing view and message line, the catalogue rows with their pictures, the
+    // furniture picker, undo of the layout, and the test hooks that place, ghost, thicken walls and
+    // pick furniture like the designer does.
     public sealed partial class MbtdEditWindow
     {
         readonly List<PgFree> undo = new List<PgFree>();
@@ -22,6 +26,39 @@ namespace Dalmerix.Studio
         public string FlashText => msg.Text;
         /// <summary>Draws the layout being edited onto the drawing, as the "Vẽ ra bản vẽ" button does.</summary>
         public void DrawNow() => onView?.Invoke();
+
+        // a catalogue entry: its picture (room to size, stair, opening) and its name
+        static Control CatalogItem(string[] q)
+        {
+            var bm = IsOpenCode(q[0]) ? MbtdThumbs.Opening(q[0]) : q[2] == "0" ? MbtdThumbs.Stair(q[0])
+                : MbtdThumbs.Room(q[0], double.Parse(q[2], CultureInfo.InvariantCulture), double.Parse(q[3], CultureInfo.InvariantCulture));
+            return Row(MbtdThumbs.ImageOf(bm, 40, 30), q[1]);
+        }
+
+        static Control Row(Image img, string text)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+            if (img != null) row.Children.Add(img);
+            row.Children.Add(new TextBlock { Text = Lang.T(text ?? ""), VerticalAlignment = VerticalAlignment.Center });
+            return row;
+        }
+
+        // the furniture of the catalogue; the piece picked is placed with the next click in a room
+        ComboBox FurnPicker()
+        {
+            var box = new ComboBox { MinWidth = 160, PlaceholderText = Lang.T("Nội thất…") };
+            box.DropDownOpened += (s, a) =>
+            {
+                furnList = FurnCatalog.Items(Sel?.Kind);
+                box.ItemsSource = furnList.Select(it => Row(MbtdThumbs.ImageOf(MbtdThumbs.Furn(it, Sel?.Kind), 34, 26), it.Label ?? it.Type)).ToList();
+            };
+            box.SelectionChanged += (s, a) =>
+            {
+                if (box.SelectedIndex < 0 || furnList == null || box.SelectedIndex >= furnList.Count) return;
+                FurnPend = furnList[box.SelectedIndex]; Pend = null; box.SelectedIndex = -1; view.Focus(); After();
+            };
+            return box;
+        }
 
         // each changed layout is kept, so an edit can be taken back
         void Remember()
@@ -81,10 +118,8 @@ namespace Dalmerix.Studio
         internal string TestThumbs()
         {
             var bad = new List<string>();
-            foreach (var m in PlanGen.FreeModules)
-                if ((m[2] == "0" ? MbtdThumbs.Stair(m[0]) : MbtdThumbs.Room(m[0], double.Parse(m[2]), double.Parse(m[3]))) == null) bad.Add(m[0]);
-            foreach (var m in PlanGen.FreeOpenModules)
-                if (MbtdThumbs.Opening(m[0]) == null) bad.Add(m[0]);
+            foreach (var m in PlanGen.FreeModules.Concat(PlanGen.FreeOpenModules))
+                if (CatalogItem(m) is Panel row && !row.Children.OfType<Image>().Any()) bad.Add(m[0]);
             int total = PlanGen.FreeModules.Length + PlanGen.FreeOpenModules.Length;
             return (total - bad.Count) + "/" + total + (bad.Count > 0 ? " " + string.Join(",", bad) : "");
         }
