@@ -4,6 +4,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 // PlanState keeps the MBTD state in statics and UiMem, so its checks run one after another in one test.
+[Collection("MBTD state")]
 public class CmdInfraPlanStateTests
 {
     [Fact]
