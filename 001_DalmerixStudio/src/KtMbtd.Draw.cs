@@ -126,7 +126,7 @@ public static partial class KtMbtd
         var wall = KtDoors.WallAt(c.Doc, cand, x, y, Math.Max(D(At(d, 11)), 100));
         if (wall == null) { c.NoWall++; return false; }
         var o = DoorOpts.For(win ? 2 : 1);
-        o.Width = D(At(d, 4)); o.Floor = "T" + (c.Fi + 1);
+        o.Width = D(At(d, 4)); o.Floor = "P" + (c.Fi + 1);   // the floor code the walls carry
         if (D(At(d, 10)) > 0) o.Height = D(At(d, 10));
         if (win) o.Sill = D(At(d, 9));
         string err = KtDoors.Place(c.Ed, s, o, wall, x, y, out _);
@@ -281,20 +281,21 @@ public static partial class KtMbtd
             // the faces of the walls that stand along this side
             var near = faces.Where(p => side == 0 ? p[1] < 1500 : side == 1 ? p[0] > W - 1500 : side == 2 ? p[1] > Dp - 1500 : p[0] < 1500);
             var ticks = near.Select(p => Math.Round(across ? p[0] : p[1])).Where(v => v > 1 && v < len - 1).Append(0).Append(len).Distinct().OrderBy(v => v).ToList();
-            ticks = ticks.Where((v, i) => i == 0 || v - ticks[i - 1] >= 50).ToList();
+            ticks = ticks.Where((v, i) => i == 0 || i == ticks.Count - 1 || v - ticks[i - 1] >= 50).ToList();
             double outer = ticks.Count > 2 ? line0 + sgn * step : line0;
+            double edge = side == 0 || side == 3 ? 0 : across ? Dp : W;   // the points sit on the lot edge of this side
             if (ticks.Count > 2)
-                for (int i = 0; i + 1 < ticks.Count; i++) dims.Add(DimAt(fr, across, ticks[i], ticks[i + 1], line0, ang));
-            dims.Add(DimAt(fr, across, 0, len, outer, ang));
+                for (int i = 0; i + 1 < ticks.Count; i++) dims.Add(DimAt(fr, across, edge, ticks[i], ticks[i + 1], line0, ang));
+            dims.Add(DimAt(fr, across, edge, 0, len, outer, ang));
             dimIn[side] = line0; dimEx[side] = outer;
         }
         string err = KtDims.Add(c.Ed, dims, "Kích thước");
         if (err != null) c.Notes.Add("kích thước: " + err);
     }
-    static Dimension DimAt(double[] fr, bool across, double a, double b, double line, double ang)
+    static Dimension DimAt(double[] fr, bool across, double edge, double a, double b, double line, double ang)
     {
-        var p = across ? WorldOf(fr, a, 0) : WorldOf(fr, 0, a);
-        var q = across ? WorldOf(fr, b, 0) : WorldOf(fr, 0, b);
+        var p = across ? WorldOf(fr, a, edge) : WorldOf(fr, edge, a);
+        var q = across ? WorldOf(fr, b, edge) : WorldOf(fr, edge, b);
         var l = across ? WorldOf(fr, a, line) : WorldOf(fr, line, a);
         double rot = ang * Math.PI / 180 + (across ? 0 : Math.PI / 2);
         return KtDims.Linear(new XYZ(p[0], p[1], 0), new XYZ(q[0], q[1], 0), l[0], l[1], rot);
