@@ -11,7 +11,7 @@ namespace Dalmerix.Studio
 {
     /// <summary>Cửa sổ sửa bố trí kéo thả: chọn tầng, chọn phòng / cửa mở để đặt, khung vẽ MbtdEditView
     /// và dòng báo. Mỗi lần sửa xong bố trí được đưa về PlanState và tự lưu.</summary>
-    public sealed class MbtdEditWindow : Window
+    public sealed partial class MbtdEditWindow : Window
     {
         public readonly EditOps Ops;
         public int K;
@@ -35,7 +35,7 @@ namespace Dalmerix.Studio
             view = new MbtdEditView(this);
             // thêm: phòng / thang / cửa mở chọn từ danh mục của bộ dựng; bấm lên khung vẽ để đặt
             var codes = PlanGen.FreeModules.Concat(PlanGen.FreeOpenModules).ToList();
-            var add = new ComboBox { MinWidth = 180, PlaceholderText = Lang.T("Thêm…"), ItemsSource = codes.Select(q => Lang.T(q[1])).ToList() };
+            var add = new ComboBox { MinWidth = 180, PlaceholderText = Lang.T("Thêm…"), ItemsSource = codes.Select(CatalogItem).ToList() };
             add.SelectionChanged += (s, a) =>
             {
                 if (add.SelectedIndex < 0) return;
@@ -50,6 +50,7 @@ namespace Dalmerix.Studio
             top.Children.Add(DlgUi.Label(Lang.T("Tầng")));
             top.Children.Add(floor);
             top.Children.Add(add);
+            top.Children.Add(FurnPicker());
             var body = new DockPanel();
             DockPanel.SetDock(top, Dock.Top); DockPanel.SetDock(msg, Dock.Bottom);
             body.Children.Add(top); body.Children.Add(msg); body.Children.Add(view);
@@ -79,6 +80,7 @@ namespace Dalmerix.Studio
         void Publish()
         {
             PlanState.Editing = true; PlanState.Edit = Ops.E; PlanState.EditPlan = Ops.P;
+            Remember();
             PlanState.Fire();
             try { if (autoPath != null) File.WriteAllText(autoPath, PlanStore.Save(Ops.E, null), System.Text.Encoding.UTF8); }
             catch (Exception ex) { RibbonUi.Log("MBTD tu luu: " + ex.Message); }
