@@ -220,7 +220,7 @@ public static class KcAnalytic
             m.WallMesh = wmv;
 
         var sts = Storeys.Get(prj).Where(t => t.HasRegion).OrderBy(t => t.Elev).ToList();
-        var solids = Kt3D.KcSolids(doc, roofSandwich: false);
+        var solids = Kt3D.KcSolids(doc, false);
         if (solids.Count == 0) { m.Notes.Add("Không có cấu kiện kết cấu nào dựng được 3D."); return m; }
 
         // ---- Mức: cao độ các tầng; thêm đỉnh cột cao nhất nếu vượt tầng trên cùng quá 500 mm.

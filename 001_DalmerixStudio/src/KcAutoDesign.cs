@@ -3,7 +3,7 @@ using TorvoLia;
 namespace Dalmerix.Studio;
 
 /// <summary>Thiết kế tự động kết cấu (TKKC): tiết diện và thép một bộ cho mỗi loại cột / dầm.</summary>
-public static class KcAutoDesign
+public static partial class KcAutoDesign
 {
     /// <summary>Thông số loại cột và loại dầm mà TKKC ghi lại.</summary>
     public static readonly string[] ColKeys = { "b", "h", "nB", "nH", "dM" };
@@ -21,7 +21,7 @@ public static class KcAutoDesign
     public sealed class Opts { }
 
     /// <summary>Kết quả một loại cột / dầm: thông số cũ / mới, thép yêu cầu và đặt, loại mới khi tách theo tầng.</summary>
-    public sealed class TypeRes
+    public sealed partial class TypeRes
     {
         public string Id, Name, Skip, NewName, Levels = "";
         public bool Col, SecChanged;

@@ -430,7 +430,7 @@ namespace Dalmerix.Studio
 
     /// <summary>Chuyển hình vẽ TorvoLia (toạ độ mm) thành đối tượng bản vẽ dời (ox, oy): đường, đa tuyến,
     /// tròn, chấm thép, chữ, hatch, kích thước ngang/đứng, ký hiệu thép, mũi tên; gắn XData app + recs khi có app.</summary>
-    public static List<Entity> Emit(CadDocument doc, TorvoLia.Dwg d, double ox, double oy, string app, List<ExtendedDataRecord> recs)
+    public static List<Entity> Emit(CadDocument doc, TorvoLia.Dwg d, double ox = 0, double oy = 0, string app = null, List<ExtendedDataRecord> recs = null)
     {
       var o = new List<Entity>();
       var st = TextStyleOf(doc);

@@ -58,7 +58,7 @@ public static class KcShop {
 
   /// <summary>Ghi chú tỉ lệ của một hộp trang Xưởng.</summary>
   static Dwg ScaleNote(double x, double y, double scale) {
-    var b = new Dwg();
+    var b = new Dwg(1);
     b.T(x, y, "TỈ LỆ 1:" + scale.ToString(IC), 2.5, 'r', 't');
     return b;
   }

@@ -282,10 +282,10 @@ namespace Dalmerix.Studio
             Reg("RECTROT", "CHỮ NHẬT NGHIÊNG", "RECTROT", RectRotCmd);
             Reg("AREATEXT", "GHI DIỆN TÍCH MIỀN KÍN", "AREATEXT", AreaTextCmd);
             Reg("AREAOBJ", "GHI DIỆN TÍCH ĐỐI TƯỢNG", "AREAOBJ", AreaObjCmd);
-            Reg("STEELL", "TRỌNG LƯỢNG THÉP GÓC L", "STEELL", c => SteelCmd(c, 'L'));
-            Reg("STEELBOX", "TRỌNG LƯỢNG THÉP HỘP", "STEELBOX", c => SteelCmd(c, 'H'));
-            Reg("STEELU", "TRỌNG LƯỢNG THÉP U", "STEELU", c => SteelCmd(c, 'U'));
-            Reg("STEELPIPE", "TRỌNG LƯỢNG THÉP ỐNG", "STEELPIPE", c => SteelCmd(c, 'O'));
+            Reg("STEELL", "TRỌNG LƯỢNG THÉP GÓC L", "STEELL", c => SteelWeight(c, 'L'));
+            Reg("STEELBOX", "TRỌNG LƯỢNG THÉP HỘP", "STEELBOX", c => SteelWeight(c, 'H'));
+            Reg("STEELU", "TRỌNG LƯỢNG THÉP U", "STEELU", c => SteelWeight(c, 'U'));
+            Reg("STEELPIPE", "TRỌNG LƯỢNG THÉP ỐNG", "STEELPIPE", c => SteelWeight(c, 'O'));
             for (int i = 1; i <= 4; i++)
             {
                 // The loop variable is copied so each lambda captures its own weld type.

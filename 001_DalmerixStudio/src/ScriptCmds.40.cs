@@ -63,7 +63,7 @@ public static partial class ScriptCmds
 							string grp = BodyCalc.SteelGroup(g.It.Type);
 							// Bars are grouped per storey and steel key, so each storey gets its
 							// own steel line; bars with zero count or zero length are dropped.
-							foreach (IGrouping<string, Bar> sg in g.R.Bars.Where(b => b.N > 0 && b.Len > 0).GroupBy(b => b.Tang + "|" + PelroroMuc.SteelKey(grp, b.D)))
+							foreach (IGrouping<string, TorvoLia.Bar> sg in g.R.Bars.Where(b => b.N > 0 && b.Len > 0).GroupBy(b => b.Tang + "|" + PelroroMuc.SteelKey(grp, b.D)))
 							{
 								string? t2 = sg.First().Tang;
 								emitCol(t2, PelroroMuc.SteelKey(grp, sg.First().D), new DtDet {

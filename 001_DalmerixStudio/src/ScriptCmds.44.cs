@@ -187,23 +187,7 @@ public static partial class ScriptCmds {
       // `sel` reopens the form on the storey being picked. A cancelled pick just reopens the form
       // without changing anything.
       var t = form.PickFor; sel = list.IndexOf(t);
-      yield return c.Point("góc thứ nhất vùng mặt bằng " + t.Name);
-      if (c.R.None) continue;
-      var p1 = c.R.P;
-      var ask = c.Point("góc đối diện", p1);
-      ask.Rubber = (x, y) => RectSegs(new[] { p1, new CSMath.XY(x, p1.Y), new CSMath.XY(x, y), new CSMath.XY(p1.X, y) });
-      yield return ask;
-      if (c.R.None) continue;
-      var p2 = c.R.P;
-      // The two corners are normalised so X0 is at most X1 and Y0 at most Y1, whichever way the
-      // box was dragged.
-      t.X0 = Math.Min(p1.X, p2.X); t.X1 = Math.Max(p1.X, p2.X);
-      t.Y0 = Math.Min(p1.Y, p2.Y); t.Y1 = Math.Max(p1.Y, p2.Y);
-      t.HasRegion = true;
-      yield return c.Point("điểm gốc để đối chiếu giữa các tầng (giao trục 1-A) (Enter = góc dưới trái)");
-      if (!c.R.None) { t.Ox = c.R.X; t.Oy = c.R.Y; }
-      else { t.Ox = t.X0; t.Oy = t.Y0; }
-      changed = true;
+      foreach (var a in KcStoreyRegion(c, t, () => changed = true)) yield return a;
     }
     if (KtDatum.AutoPlans) {
       // When no storey had a region before, every storey without a region gets a plan; otherwise

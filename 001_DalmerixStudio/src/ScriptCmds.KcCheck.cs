@@ -135,7 +135,7 @@ public static partial class ScriptCmds
     if (csvPath != null) o.Add("Bảng thiết kế: " + csvPath);
     o.Add($"Kiểm thép: {rows.Count(x => x.Ok)} đủ / {rows.Count(x => x.Result == "THIẾU")} THIẾU.");
     foreach (var x in rows.Where(x => x.Result == "THIẾU"))
-      o.Add(string.Create(IC, $"  THIẾU {x.Label}: As {x.ProvTop:0}/{x.ReqTop:0}" + (x.Kind == "Dầm" ? $" · {x.ProvBot:0}/{x.ReqBot:0}" : "")));
+      o.Add(string.Create(IC, $"  THIẾU {x.Label}: As {x.ProvTop:0}/{x.ReqTop:0}") + (x.Kind == "Dầm" ? string.Create(IC, $" · {x.ProvBot:0}/{x.ReqBot:0}") : ""));
     o.AddRange(notes);
     if (r.Lat != null) o.AddRange(LateralReport(r));
     return string.Join("\n", o);
