@@ -63,7 +63,7 @@ public class KcModel
 }
 
 /// <summary>Hình học thanh thép cho IFC: các đường tim (mm) theo dạng thanh.</summary>
-public static class KcIfc
+public static partial class KcIfc
 {
     const double C45 = 0.70710678118654757;
     public static double[] P(double x, double y, double z) => new[] { x, y, z };
