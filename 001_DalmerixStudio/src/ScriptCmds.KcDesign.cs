@@ -1,0 +1,218 @@
+using System.Globalization;
+using ACadSharp;
+using ACadSharp.Entities;
+using TorvoLia;
+
+namespace Dalmerix.Studio;
+
+// TKKC: thiết kế kết cấu theo PTKC — thép một bộ cho mỗi loại cột / dầm, tăng tiết diện khi cần.
+public static partial class ScriptCmds
+{
+    /// <summary>Giới hạn θ (P-Δ, TCVN 9386 4.4.2.2): vượt 0,2 thì tăng độ cứng ngang.</summary>
+    const double ThetaMax = 0.2;
+    static readonly int[] ColDias = { 16, 18, 20, 22, 25, 28 }, BeamDias = { 14, 16, 18, 20, 22, 25 };
+
+    /// <summary>TKKC — Enter: tự thiết kế (thép theo bảng thiết kế PTKC, tăng tiết diện khi thép không đặt vừa,
+    /// tăng cột khi θ vượt giới hạn, phân tích lại đến khi đạt); G: giữ tiết diện, chỉ đổi thép;
+    /// X: xem trước, không ghi. Mọi thay đổi ghi vào loại cấu kiện trong một bước hoàn tác.</summary>
+    static IEnumerable<Ask> KcDesignCmd(ScriptCtx c)
+    {
+        yield return c.Key("THIẾT KẾ KẾT CẤU [Enter = tự thiết kế / G giữ tiết diện, chỉ đổi thép / X xem trước]", "G X", "");
+        bool hold = c.R.Is("G"), preview = c.R.Is("X");
+        var prj0 = KcCad.Load(c.Doc, null);
+        var lat = KcSolver.Lateral.Load(prj0.S.TryGetValue(LatKey, out var ls) ? ls : null);
+        var plan = new KcAutoDesign.Plan();
+        LastKcPlan = plan;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var cur = prj0.Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id, i => new Dictionary<string, double>(i.P));
+        var orig = cur.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value));
+        var why = cur.Keys.ToDictionary(k => k, k => new List<string>());
+        bool began = false;
+        try
+        {
+            for (plan.Iter = 1; ; plan.Iter++)
+            {
+                var r = RunAnalysis(c, lat, null, null, "TKKC");
+                plan.Analyses++;
+                if (r == null) { plan.Error = "không phân tích được mô hình"; break; }
+                plan.Last = r;
+                double vol = r.Elems.Where(e => e.Kind == "B" || e.Kind == "C").Sum(e => e.L * e.B * e.H);
+                if (plan.Iter == 1) { plan.Vol0 = vol; plan.G0X = r.ThetaX / ThetaMax; plan.G0Y = r.ThetaY / ThetaMax; }
+                plan.Vol = vol; plan.GX = r.ThetaX / ThetaMax; plan.GY = r.ThetaY / ThetaMax;
+                var prj = KcCad.Load(c.Doc, null);
+                bool grow = KcPlanTypes(c.Doc, prj, plan, cur, orig, why, LastDesign, hold);
+                // Độ cứng ngang: θ vượt giới hạn thì mọi loại cột tăng 50 mm mỗi cạnh.
+                if (!hold && (plan.GX > 1 || plan.GY > 1))
+                    foreach (var t in plan.Types.Where(t => t.Col && t.Skip == null))
+                    {
+                        t.New["b"] += 50; t.New["h"] += 50;
+                        t.Why.Add("θ / giới hạn X " + (plan.GX * 100).ToString("0", CultureInfo.InvariantCulture) + " %, Y " + (plan.GY * 100).ToString("0", CultureInfo.InvariantCulture) + " %: tăng cột");
+                        grow = true;
+                    }
+                foreach (var t in plan.Types.Where(t => t.Skip == null))
+                {
+                    cur[t.Id] = new Dictionary<string, double>(t.New);
+                    t.SecChanged = Math.Abs(t.New["b"] - t.Old["b"]) > 1e-9 || Math.Abs(t.New["h"] - t.Old["h"]) > 1e-9;
+                }
+                if (preview) break;
+                var ch = plan.Changes();
+                if (ch.Count > 0)
+                {
+                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
+                    KcMembers.ApplyTypes(c.Ed, ch);
+                }
+                if (!grow || plan.Iter >= 6) { if (grow) plan.Fail.Add("sau " + plan.Iter + " vòng vẫn cần tăng tiết diện"); break; }
+                plan.Log.Add("vòng " + plan.Iter + ": tăng tiết diện " + string.Join(", ", plan.Types.Where(t => t.SecChanged).Select(t => t.Name)) + ", phân tích lại");
+            }
+        }
+        finally { if (began) c.Ed.End(); }
+        // Thép đã ghi: kiểm lại theo bảng thiết kế của lần phân tích cuối (không phân tích thêm).
+        if (!preview && plan.Error == null && LastDesign != null)
+            LastCheck = RebarCheck(c.Doc, LastDesign.ToDictionary(x => x.Label, x => new[] { x.AsTop, x.AsBot }, StringComparer.OrdinalIgnoreCase), new List<string>());
+        plan.Ms = sw.Elapsed.TotalMilliseconds;
+        LastKcDesignReport = KcDesignReport(plan, preview, hold);
+        c.Note("TKKC: " + (plan.Error ?? plan.Types.Count + " loại cột / dầm, " + plan.Changes().Count + (preview ? " sẽ sửa (xem trước)" : " đã sửa")
+            + ", " + plan.Analyses + " lần phân tích, bê tông " + plan.Vol0.ToString("0.00", CultureInfo.InvariantCulture) + " → " + plan.Vol.ToString("0.00", CultureInfo.InvariantCulture) + " m³"
+            + (plan.Fail.Count > 0 ? " — " + string.Join(" | ", plan.Fail) : "")));
+        if (Dlg.HasUi) c.Report("Thiết kế kết cấu", LastKcDesignReport);
+    }
+
+    /// <summary>Kế hoạch từng loại cột / dầm theo bảng thiết kế: thép yêu cầu lớn nhất qua mọi cấu kiện của loại,
+    /// bộ thép nhỏ nhất đặt vừa, đai theo lực cắt. Trả true khi có loại phải tăng tiết diện.</summary>
+    static bool KcPlanTypes(CadDocument doc, Project prj, KcAutoDesign.Plan plan, Dictionary<string, Dictionary<string, double>> cur,
+        Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, List<KcDesign.Row> des, bool hold)
+    {
+        // nhãn → loại, qua bảng nhãn PTKC lưu trong bản vẽ (nhãn|C/B|handle|…)
+        var byLabel = new Dictionary<string, Mong>(StringComparer.OrdinalIgnoreCase);
+        foreach (var line in KtTeam.XGet(doc, CsiMapKey) ?? new List<string>())
+        {
+            var p = line.Split('|');
+            if (p.Length >= 3 && ulong.TryParse(p[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)
+                && doc.TryGetCadObject<CadObject>(h, out var o) && o is Insert ins && KcMembers.Of(prj, ins) is { } k) byLabel[p[0]] = k.It;
+        }
+        plan.Types.Clear();
+        bool grow = false;
+        foreach (var it in prj.Items.Where(i => cur.ContainsKey(i.Id)))
+        {
+            bool col = it.Type == "cot";
+            var rows = des.Where(x => x.Kind == (col ? "C" : "B") && byLabel.TryGetValue(x.Label, out var m) && m.Id == it.Id).ToList();
+            var P = new Dictionary<string, double>(cur[it.Id]);
+            var t = new KcAutoDesign.TypeRes { Id = it.Id, Name = it.Name, Col = col, Old = orig[it.Id], New = P, Why = why[it.Id] };
+            plan.Types.Add(t);
+            if (rows.Count == 0) { t.Skip = "không có trong mô hình phân tích"; continue; }
+            if (col && !ColShape.IsRect(P)) { t.Skip = "cột không chữ nhật: giữ thép"; continue; }
+            t.ReqTop = rows.Max(x => x.AsTop); t.ReqBot = col ? 0 : rows.Max(x => x.AsBot); t.V = rows.Max(x => x.Vmax);
+            for (int step = 0; ; step++)
+            {
+                bool ok = col ? KcColBars(P, t.ReqTop) : KcBeamBars(P, t.ReqTop, t.ReqBot);
+                if (ok) break;
+                if (hold || step >= 10) { plan.Fail.Add(it.Name + ": thép yêu cầu không đặt vừa tiết diện " + P["b"] + "×" + P["h"]); break; }
+                // Không đặt vừa: cột tăng cạnh nhỏ, dầm tăng bề rộng.
+                if (col && P["b"] > P["h"]) P["h"] += 50; else P["b"] += 50;
+                grow = true;
+                t.Why.Add("thép " + Math.Round(Math.Max(t.ReqTop, t.ReqBot)) + " mm² không đặt vừa → " + P["b"] + "×" + P["h"]);
+            }
+            if (!col && !hold && rows.Any(x => x.Note.Contains("tăng tiết diện")))
+            {
+                P["h"] += 50; grow = true;
+                t.Why.Add("αm > αR: tăng chiều cao → " + P["h"]);
+            }
+            if (col) KcColTies(P); else KcBeamTies(P, t.V);
+            t.ProvTop = col ? ColShape.BarCount(P) * Ab(P["dM"]) : P["nTop"] * Ab(P["dTop"]) + V0(P, "nG1") * Ab(V0(P, "dG1"));
+            t.ProvBot = col ? 0 : P["nBot"] * Ab(P["dBot"]) + V0(P, "nN1") * Ab(V0(P, "dN1"));
+            if (P["b"] != t.Old["b"] || P["h"] != t.Old["h"]) t.Note = "tiết diện " + t.Old["b"] + "×" + t.Old["h"] + " → " + P["b"] + "×" + P["h"];
+        }
+        return grow;
+    }
+
+    static double V0(Dictionary<string, double> p, string k) => p.TryGetValue(k, out var v) && !double.IsNaN(v) ? v : 0;
+
+    /// <summary>Cột: dM và số thanh mỗi mặt (nB theo b, nH theo h, kể thanh góc) nhỏ nhất đủ As, khe hở giữa
+    /// thanh trong khoảng max(dM, 50) … 400 mm. False khi không bộ nào đặt vừa.</summary>
+    static bool KcColBars(Dictionary<string, double> P, double req)
+    {
+        double dd = Math.Max(6, V0(P, "dd")), best = double.MaxValue;
+        int[] pick = null;
+        foreach (var d in ColDias)
+            for (int nb = 2; nb <= 12; nb++)
+                for (int nh = 2; nh <= 12; nh++)
+                {
+                    double area = (2 * nb + 2 * (nh - 2)) * Ab(d);
+                    if (area < req || area >= best) continue;
+                    bool fit = new[] { (P["b"], nb), (P["h"], nh) }.All(f =>
+                    {
+                        double s = (f.Item1 - 2 * (25 + dd) - d) / (f.Item2 - 1);
+                        return s <= 400 && s - d >= Math.Max(d, 50);
+                    });
+                    if (fit) { best = area; pick = new[] { d, nb, nh }; }
+                }
+        if (pick == null) return false;
+        P["dM"] = pick[0]; P["nB"] = pick[1]; P["nH"] = pick[2];
+        return true;
+    }
+
+    /// <summary>Dầm: lớp trên / dưới (kể thép lớp hai đã có) nhỏ nhất đủ As, đặt vừa bề rộng với khe hở
+    /// max(Ø, 30) trên và max(Ø, 25) dưới.</summary>
+    static bool KcBeamBars(Dictionary<string, double> P, double top, double bot)
+    {
+        double room = P["b"] - 2 * (25 + Math.Max(6, V0(P, "dd")));
+        bool Layer(string n, string d, string n2, string d2, double req, double gap)
+        {
+            double n1 = V0(P, n2), d1 = V0(P, d2), extra = n1 * Ab(d1), best = double.MaxValue;
+            int bn = 0, bd = 0;
+            foreach (var dia in BeamDias)
+                for (int k = 2; k <= 10; k++)
+                {
+                    double area = k * Ab(dia) + extra, nAll = k + (n1 > 0 ? n1 : 0), dm = Math.Max(dia, n1 > 0 ? d1 : 0);
+                    if (area < req || area >= best) continue;
+                    if (k * dia + n1 * d1 + (nAll - 1) * Math.Max(dm, gap) > room + 1e-6) continue;
+                    best = area; bn = k; bd = dia;
+                }
+            if (bn == 0) return false;
+            P[n] = bn; P[d] = bd;
+            return true;
+        }
+        return Layer("nTop", "dTop", "nG1", "dG1", top, 30) & Layer("nBot", "dBot", "nN1", "dN1", bot, 25);
+    }
+
+    /// <summary>Đai cột: Ø ≥ dM/4, bước vùng nút ≤ 175, bước giữa ≤ 15 dM (bội số 25).</summary>
+    static void KcColTies(Dictionary<string, double> P)
+    {
+        double dM = P["dM"];
+        P["dd"] = new[] { 6.0, 8, 10, 12 }.First(d => d >= Math.Max(V0(P, "dd"), dM / 4) - 1e-9 || d == 12);
+        P["s1"] = Math.Min(V0(P, "s1") > 0 ? P["s1"] : 100, 175);
+        P["s2"] = Math.Max(P["s1"], Math.Min(V0(P, "s2") > 0 ? P["s2"] : 200, Math.Floor(15 * dM / 25) * 25));
+    }
+
+    /// <summary>Đai dầm hai nhánh theo lực cắt V (kN): q cần = 0 khi V ≤ 0,5·0,9·b·hd, còn lại
+    /// max((V − 0,75·0,9·b·hd) / 1,5hd, 0,25·0,9·b) N/mm; q đai = 170·2·As / s1; s1 ≤ min(h/4, 225), s2 ≥ s1.</summary>
+    static void KcBeamTies(Dictionary<string, double> P, double V)
+    {
+        double b = P["b"], h = P["h"], hd = h - 50, q = 0.9;
+        double need = V * 1000 <= 0.5 * q * b * hd ? 0 : Math.Max((V * 1000 - 0.75 * q * b * hd) / (1.5 * hd), 0.25 * q * b);
+        double smax = Math.Floor(Math.Min(h / 4, 225) / 25) * 25;
+        foreach (var d in new[] { 6.0, 8, 10, 12 })
+        {
+            if (d < V0(P, "dd") - 1e-9 && d < 12) continue;
+            double s = Math.Min(smax, Math.Floor(170.0 * 2 * Ab(d) / Math.Max(need, 1e-9) / 25) * 25);
+            if (s >= 50 || d == 12) { P["dd"] = d; P["s1"] = Math.Max(50, s); break; }
+        }
+        P["s2"] = Math.Max(P["s1"], V0(P, "s2") > 0 ? P["s2"] : 200);
+    }
+
+    static string KcDesignReport(KcAutoDesign.Plan p, bool preview, bool hold)
+    {
+        var ic = CultureInfo.InvariantCulture;
+        var o = new List<string> { "THIẾT KẾ KẾT CẤU (" + (preview ? "xem trước" : hold ? "giữ tiết diện" : "tự thiết kế") + ")" };
+        if (p.Error != null) { o.Add(p.Error); return string.Join("\n", o); }
+        o.Add(string.Format(ic, "{0} lần phân tích, θ / giới hạn X {1:0} → {2:0} %, Y {3:0} → {4:0} %, bê tông {5:0.00} → {6:0.00} m³",
+            p.Analyses, p.G0X * 100, p.GX * 100, p.G0Y * 100, p.GY * 100, p.Vol0, p.Vol));
+        o.Add("Loại\tTiết diện\tThép\tAs yêu cầu trên / dưới\tAs đặt trên / dưới\tGhi chú");
+        foreach (var t in p.Types)
+            o.Add(t.Skip != null ? t.Name + "\t" + t.Skip
+                : string.Format(ic, "{0}\t{1}×{2}\t{3}\t{4:0} / {5:0}\t{6:0} / {7:0}\t{8}", t.Name, t.New["b"], t.New["h"],
+                    KcAutoDesign.RebarText(t.Col, t.New), t.ReqTop, t.ReqBot, t.ProvTop, t.ProvBot, string.Join("; ", t.Why.Append(t.Note).Where(x => x.Length > 0))));
+        o.AddRange(p.Log); o.AddRange(p.Fail.Select(x => "KHÔNG ĐẠT: " + x));
+        return string.Join("\n", o);
+    }
+}
