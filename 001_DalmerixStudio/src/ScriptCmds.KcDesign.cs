@@ -13,12 +13,14 @@ public static partial class ScriptCmds
     static readonly int[] ColDias = { 16, 18, 20, 22, 25, 28 }, BeamDias = { 14, 16, 18, 20, 22, 25 };
 
     /// <summary>TKKC — Enter: tự thiết kế (thép theo bảng thiết kế PTKC, tăng tiết diện khi thép không đặt vừa,
-    /// tăng cột khi θ vượt giới hạn, phân tích lại đến khi đạt); G: giữ tiết diện, chỉ đổi thép;
-    /// X: xem trước, không ghi. Mọi thay đổi ghi vào loại cấu kiện trong một bước hoàn tác.</summary>
+    /// tăng cột khi θ vượt giới hạn, phân tích lại đến khi đạt); G: giữ tiết diện, chỉ đổi thép; R: giảm tiết
+    /// diện từng bước 50 mm khi thép vẫn đặt vừa (cột ≥ 200, dầm cao ≥ 250 và ≥ bề rộng), loại nào phải tăng
+    /// lại thì thôi giảm; X / XR: xem trước, không ghi. Mọi thay đổi ghi vào loại cấu kiện trong một bước hoàn tác.</summary>
     static IEnumerable<Ask> KcDesignCmd(ScriptCtx c)
     {
-        yield return c.Key("THIẾT KẾ KẾT CẤU [Enter = tự thiết kế / G giữ tiết diện, chỉ đổi thép / X xem trước]", "G X", "");
-        bool hold = c.R.Is("G"), preview = c.R.Is("X");
+        yield return c.Key("THIẾT KẾ KẾT CẤU [Enter = tự thiết kế / G giữ tiết diện, chỉ đổi thép / R giảm tiết diện / X xem trước / XR xem trước giảm]", "G R X XR", "");
+        bool hold = c.R.Is("G"), preview = c.R.Is("X") || c.R.Is("XR"), reduce = c.R.Is("R") || c.R.Is("XR");
+        var locked = new HashSet<string>();
         var prj0 = KcCad.Load(c.Doc, null);
         var lat = KcSolver.Lateral.Load(prj0.S.TryGetValue(LatKey, out var ls) ? ls : null);
         var plan = new KcAutoDesign.Plan();
@@ -36,11 +38,12 @@ public static partial class ScriptCmds
                 plan.Analyses++;
                 if (r == null) { plan.Error = "không phân tích được mô hình"; break; }
                 plan.Last = r;
-                double vol = r.Elems.Where(e => e.Kind == "B" || e.Kind == "C").Sum(e => e.L * e.B * e.H);
-                if (plan.Iter == 1) { plan.Vol0 = vol; plan.G0X = r.ThetaX / ThetaMax; plan.G0Y = r.ThetaY / ThetaMax; }
-                plan.Vol = vol; plan.GX = r.ThetaX / ThetaMax; plan.GY = r.ThetaY / ThetaMax;
+                var frames = r.Elems.Where(e => e.Kind == "B" || e.Kind == "C").ToList();
+                if (plan.Iter == 1) { plan.Vol0 = frames.Sum(e => e.L * e.B * e.H); plan.G0X = r.ThetaX / ThetaMax; plan.G0Y = r.ThetaY / ThetaMax; }
+                plan.GX = r.ThetaX / ThetaMax; plan.GY = r.ThetaY / ThetaMax;
                 var prj = KcCad.Load(c.Doc, null);
-                bool grow = KcPlanTypes(c.Doc, prj, plan, cur, orig, why, LastDesign, hold);
+                var size0 = cur.ToDictionary(kv => kv.Key, kv => kv.Value["b"] * kv.Value["h"]);
+                bool grow = KcPlanTypes(c.Doc, prj, plan, cur, orig, why, LastDesign, hold, out var byLabel);
                 // Độ cứng ngang: θ vượt giới hạn thì mọi loại cột tăng 50 mm mỗi cạnh.
                 if (!hold && (plan.GX > 1 || plan.GY > 1))
                     foreach (var t in plan.Types.Where(t => t.Col && t.Skip == null))
@@ -49,6 +52,25 @@ public static partial class ScriptCmds
                         t.Why.Add("θ / giới hạn X " + (plan.GX * 100).ToString("0", CultureInfo.InvariantCulture) + " %, Y " + (plan.GY * 100).ToString("0", CultureInfo.InvariantCulture) + " %: tăng cột");
                         grow = true;
                     }
+                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa.
+                locked.UnionWith(plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Id));
+                bool down = false;
+                if (reduce && !grow)
+                    foreach (var t in plan.Types.Where(t => t.Skip == null && !locked.Contains(t.Id)))
+                    {
+                        var q = new Dictionary<string, double>(t.New);
+                        if (t.Col && (plan.GX > 0.8 || plan.GY > 0.8)) continue;
+                        if (!t.Col) q["h"] -= 50; else if (q["b"] >= q["h"]) q["b"] -= 50; else q["h"] -= 50;
+                        if (t.Col ? Math.Min(q["b"], q["h"]) < 200 : q["h"] < 250 || q["h"] < q["b"]) continue;
+                        if (!(t.Col ? KcColBars(q, t.ReqTop * 1.1) : KcBeamBars(q, t.ReqTop * 1.1, t.ReqBot * 1.1))) continue;
+                        if (t.Col) KcColTies(q); else KcBeamTies(q, t.V);
+                        foreach (var kv in q) t.New[kv.Key] = kv.Value;
+                        plan.LogDown.Add("vòng " + plan.Iter + ": " + t.Name + " giảm → " + q["b"] + "×" + q["h"]);
+                        down = true;
+                    }
+                // Bê tông dầm / cột theo tiết diện mới của loại mỗi thanh (thanh không thuộc loại nào giữ nguyên).
+                plan.Vol = frames.Sum(e => e.L * (byLabel.TryGetValue(e.Label, out var m) && plan.Types.FirstOrDefault(t => t.Id == m.Id && t.Skip == null) is { } tt
+                    ? tt.New["b"] * tt.New["h"] / 1e6 : e.B * e.H));
                 foreach (var t in plan.Types.Where(t => t.Skip == null))
                 {
                     cur[t.Id] = new Dictionary<string, double>(t.New);
@@ -61,8 +83,8 @@ public static partial class ScriptCmds
                     if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
                     KcMembers.ApplyTypes(c.Ed, ch);
                 }
-                if (!grow || plan.Iter >= 6) { if (grow) plan.Fail.Add("sau " + plan.Iter + " vòng vẫn cần tăng tiết diện"); break; }
-                plan.Log.Add("vòng " + plan.Iter + ": tăng tiết diện " + string.Join(", ", plan.Types.Where(t => t.SecChanged).Select(t => t.Name)) + ", phân tích lại");
+                if (!grow && !down || plan.Iter >= 8) { if (grow) plan.Fail.Add("sau " + plan.Iter + " vòng vẫn cần tăng tiết diện"); break; }
+                if (grow) plan.Log.Add("vòng " + plan.Iter + ": tăng tiết diện " + string.Join(", ", plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Name)) + ", phân tích lại");
             }
         }
         finally { if (began) c.Ed.End(); }
@@ -80,10 +102,11 @@ public static partial class ScriptCmds
     /// <summary>Kế hoạch từng loại cột / dầm theo bảng thiết kế: thép yêu cầu lớn nhất qua mọi cấu kiện của loại,
     /// bộ thép nhỏ nhất đặt vừa, đai theo lực cắt. Trả true khi có loại phải tăng tiết diện.</summary>
     static bool KcPlanTypes(CadDocument doc, Project prj, KcAutoDesign.Plan plan, Dictionary<string, Dictionary<string, double>> cur,
-        Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, List<KcDesign.Row> des, bool hold)
+        Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, List<KcDesign.Row> des, bool hold,
+        out Dictionary<string, Mong> byLabel)
     {
         // nhãn → loại, qua bảng nhãn PTKC lưu trong bản vẽ (nhãn|C/B|handle|…)
-        var byLabel = new Dictionary<string, Mong>(StringComparer.OrdinalIgnoreCase);
+        byLabel = new Dictionary<string, Mong>(StringComparer.OrdinalIgnoreCase);
         foreach (var line in KtTeam.XGet(doc, CsiMapKey) ?? new List<string>())
         {
             var p = line.Split('|');
@@ -95,7 +118,8 @@ public static partial class ScriptCmds
         foreach (var it in prj.Items.Where(i => cur.ContainsKey(i.Id)))
         {
             bool col = it.Type == "cot";
-            var rows = des.Where(x => x.Kind == (col ? "C" : "B") && byLabel.TryGetValue(x.Label, out var m) && m.Id == it.Id).ToList();
+            var map = byLabel;
+            var rows = des.Where(x => x.Kind == (col ? "C" : "B") && map.TryGetValue(x.Label, out var m) && m.Id == it.Id).ToList();
             var P = new Dictionary<string, double>(cur[it.Id]);
             var t = new KcAutoDesign.TypeRes { Id = it.Id, Name = it.Name, Col = col, Old = orig[it.Id], New = P, Why = why[it.Id] };
             plan.Types.Add(t);
@@ -204,6 +228,7 @@ public static partial class ScriptCmds
     {
         var ic = CultureInfo.InvariantCulture;
         var o = new List<string> { "THIẾT KẾ KẾT CẤU (" + (preview ? "xem trước" : hold ? "giữ tiết diện" : "tự thiết kế") + ")" };
+        o.AddRange(p.LogDown);
         if (p.Error != null) { o.Add(p.Error); return string.Join("\n", o); }
         o.Add(string.Format(ic, "{0} lần phân tích, θ / giới hạn X {1:0} → {2:0} %, Y {3:0} → {4:0} %, bê tông {5:0.00} → {6:0.00} m³",
             p.Analyses, p.G0X * 100, p.GX * 100, p.G0Y * 100, p.GY * 100, p.Vol0, p.Vol));
