@@ -15,11 +15,14 @@ public static partial class ScriptCmds
     /// <summary>TKKC — Enter: tự thiết kế (thép theo bảng thiết kế PTKC, tăng tiết diện khi thép không đặt vừa,
     /// tăng cột khi θ vượt giới hạn, phân tích lại đến khi đạt); G: giữ tiết diện, chỉ đổi thép; R: giảm tiết
     /// diện từng bước 50 mm khi thép vẫn đặt vừa (cột ≥ 200, dầm cao ≥ 250 và ≥ bề rộng), loại nào phải tăng
-    /// lại thì thôi giảm; X / XR: xem trước, không ghi. Mọi thay đổi ghi vào loại cấu kiện trong một bước hoàn tác.</summary>
+    /// lại thì thôi giảm; N: như R, thêm tách mỗi loại cột theo nhóm tầng liền nhau cùng tiết diện (nhóm dưới cùng
+    /// giữ loại cũ, nhóm trên thành loại mới); X / XR: xem trước, không ghi. Mọi thay đổi ghi vào loại cấu kiện
+    /// trong một bước hoàn tác.</summary>
     static IEnumerable<Ask> KcDesignCmd(ScriptCtx c)
     {
-        yield return c.Key("THIẾT KẾ KẾT CẤU [Enter = tự thiết kế / G giữ tiết diện, chỉ đổi thép / R giảm tiết diện / X xem trước / XR xem trước giảm]", "G R X XR", "");
-        bool hold = c.R.Is("G"), preview = c.R.Is("X") || c.R.Is("XR"), reduce = c.R.Is("R") || c.R.Is("XR");
+        yield return c.Key("THIẾT KẾ KẾT CẤU [Enter = tự thiết kế / G giữ tiết diện, chỉ đổi thép / R giảm tiết diện / N giảm + tách loại cột theo nhóm tầng / X xem trước / XR xem trước giảm]", "G R N X XR", "");
+        bool hold = c.R.Is("G"), preview = c.R.Is("X") || c.R.Is("XR"), split = c.R.Is("N"), reduce = split || c.R.Is("R") || c.R.Is("XR");
+        var groups = new Dictionary<string, (string Root, int Lv, string Levels)>();
         var locked = new HashSet<string>();
         var prj0 = KcCad.Load(c.Doc, null);
         var lat = KcSolver.Lateral.Load(prj0.S.TryGetValue(LatKey, out var ls) ? ls : null);
@@ -52,6 +55,12 @@ public static partial class ScriptCmds
                         t.Why.Add("θ / giới hạn X " + (plan.GX * 100).ToString("0", CultureInfo.InvariantCulture) + " %, Y " + (plan.GY * 100).ToString("0", CultureInfo.InvariantCulture) + " %: tăng cột");
                         grow = true;
                     }
+                if (split && plan.Iter == 1)
+                {
+                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
+                    if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
+                    foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
+                }
                 // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa.
                 locked.UnionWith(plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Id));
                 bool down = false;
@@ -92,8 +101,22 @@ public static partial class ScriptCmds
         if (!preview && plan.Error == null && LastDesign != null)
             LastCheck = RebarCheck(c.Doc, LastDesign.ToDictionary(x => x.Label, x => new[] { x.AsTop, x.AsBot }, StringComparer.OrdinalIgnoreCase), new List<string>());
         plan.Ms = sw.Elapsed.TotalMilliseconds;
+        int nCh = plan.Changes().Count;
+        if (groups.Count > 0)
+        {
+            // Báo theo loại gốc: nhóm tầng dưới trước; loại tách ra mang tên mới, mã loại gốc.
+            var all = KcMembers.All(c.Doc, KcCad.Load(c.Doc, null));
+            foreach (var t in plan.Types.Where(t => groups.ContainsKey(t.Id)).ToList())
+            {
+                var g = groups[t.Id];
+                t.Levels = g.Levels;
+                t.Inserts = all.Where(k => k.It.Id == t.Id && k.S != KcMembers.Shape.Ref).Select(k => k.E).ToList();
+                if (g.Root != t.Id) { t.NewType = true; t.NewName = t.Name; t.Name = plan.Types.First(x => x.Id == g.Root).Name; t.Id = g.Root; }
+            }
+            plan.Types = plan.Types.OrderBy(t => plan.Types.FindIndex(x => x.Id == t.Id)).ThenBy(t => groups.Values.FirstOrDefault(g => g.Root == t.Id && g.Levels == t.Levels).Lv).ToList();
+        }
         LastKcDesignReport = KcDesignReport(plan, preview, hold);
-        c.Note("TKKC: " + (plan.Error ?? plan.Types.Count + " loại cột / dầm, " + plan.Changes().Count + (preview ? " sẽ sửa (xem trước)" : " đã sửa")
+        c.Note("TKKC: " + (plan.Error ?? plan.Types.Count + " loại cột / dầm, " + nCh + (preview ? " sẽ sửa (xem trước)" : " đã sửa")
             + ", " + plan.Analyses + " lần phân tích, bê tông " + plan.Vol0.ToString("0.00", CultureInfo.InvariantCulture) + " → " + plan.Vol.ToString("0.00", CultureInfo.InvariantCulture) + " m³"
             + (plan.Fail.Count > 0 ? " — " + string.Join(" | ", plan.Fail) : "")));
         if (Dlg.HasUi) c.Report("Thiết kế kết cấu", LastKcDesignReport);
@@ -147,6 +170,71 @@ public static partial class ScriptCmds
             if (P["b"] != t.Old["b"] || P["h"] != t.Old["h"]) t.Note = "tiết diện " + t.Old["b"] + "×" + t.Old["h"] + " → " + P["b"] + "×" + P["h"];
         }
         return grow;
+    }
+
+    /// <summary>Tách loại cột theo nhóm tầng: mỗi tầng lấy tiết diện nhỏ nhất (bước 50 mm, cạnh ≥ 200, không lớn
+    /// hơn tầng dưới) mà thép yêu cầu của tầng (dự trữ 10 %) còn đặt vừa; các tầng liền nhau cùng tiết diện là
+    /// một nhóm; nhóm dưới cùng giữ loại cũ, mỗi nhóm trên thành loại mới chỉ vẽ các cột của nhóm đó.
+    /// groups ghi loại gốc, thứ tự nhóm và tên các tầng. Trả số loại mới.</summary>
+    static int KcSplitLevels(CadEditor ed, Project prj, List<KcDesign.Row> des, Dictionary<string, Dictionary<string, double>> cur,
+        Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, Dictionary<string, (string Root, int Lv, string Levels)> groups)
+    {
+        var lvs = Storeys.Get(prj).OrderBy(t => t.Elev).Select(t => t.Name).ToList();
+        var req = des.Where(x => x.Kind == "C").GroupBy(x => x.Label, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Max(x => x.AsTop), StringComparer.OrdinalIgnoreCase);
+        // loại cột → tầng → (các bản chèn, thép yêu cầu lớn nhất)
+        var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, double Req)>>();
+        foreach (var line in KtTeam.XGet(ed.Doc, CsiMapKey) ?? new List<string>())
+        {
+            var p = line.Split('|');
+            if (p.Length < 5 || p[1] != "C" || !ulong.TryParse(p[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)) continue;
+            int lv = lvs.IndexOf(p[4]);
+            if (lv < 0 || !ed.Doc.TryGetCadObject<CadObject>(h, out var o) || o is not Insert ins || KcMembers.Of(prj, ins) is not { } k
+                || !cur.ContainsKey(k.It.Id) || !ColShape.IsRect(cur[k.It.Id])) continue;
+            if (!per.TryGetValue(k.It.Id, out var byLv)) per[k.It.Id] = byLv = new();
+            if (per[k.It.Id].Values.Any(v => v.H.Contains(h))) continue;
+            var (hs, rq) = byLv.TryGetValue(lv, out var x) ? x : (new HashSet<ulong>(), 0.0);
+            hs.Add(h);
+            byLv[lv] = (hs, Math.Max(rq, req.TryGetValue(p[0], out var a) ? a : 0));
+        }
+        int made = 0;
+        foreach (var (id, byLv) in per.Where(kv => kv.Value.Count >= 2).Select(kv => (kv.Key, kv.Value)))
+        {
+            var secs = new List<(double B, double H)>();
+            foreach (var (lv, v) in byLv)
+            {
+                var q = new Dictionary<string, double>(cur[id]);
+                if (secs.Count > 0) { q["b"] = Math.Min(q["b"], secs[^1].B); q["h"] = Math.Min(q["h"], secs[^1].H); }
+                while (true)
+                {
+                    var t = new Dictionary<string, double>(q);
+                    if (t["b"] >= t["h"]) t["b"] -= 50; else t["h"] -= 50;
+                    if (Math.Min(t["b"], t["h"]) < 200 || !KcColBars(t, v.Req * 1.1)) break;
+                    q = t;
+                }
+                secs.Add((q["b"], q["h"]));
+            }
+            var lvList = byLv.Keys.ToList();
+            int g0 = 0, gi = 0;
+            for (int i = 1; i <= secs.Count; i++)
+            {
+                if (i < secs.Count && secs[i] == secs[g0]) continue;
+                string names = string.Join(", ", lvList.Skip(g0).Take(i - g0).Select(l => lvs[l]));
+                string tid = id;
+                if (g0 > 0)
+                {
+                    var nw = KcMembers.SplitType(ed, id, lvList.Skip(g0).Take(i - g0).SelectMany(l => byLv[l].H), new Dictionary<string, double> { ["b"] = secs[g0].B, ["h"] = secs[g0].H });
+                    if (nw == null) break;
+                    tid = nw.Id; made++;
+                    cur[tid] = new Dictionary<string, double>(cur[id]) { ["b"] = secs[g0].B, ["h"] = secs[g0].H };
+                    orig[tid] = orig[id]; why[tid] = new List<string> { "tách theo nhóm tầng " + names };
+                }
+                groups[tid] = (id, gi++, names);
+                g0 = i;
+            }
+            if (gi > 1) { cur[id]["b"] = secs[0].B; cur[id]["h"] = secs[0].H; }
+            else groups.Remove(id);
+        }
+        return made;
     }
 
     static double V0(Dictionary<string, double> p, string k) => p.TryGetValue(k, out var v) && !double.IsNaN(v) ? v : 0;
