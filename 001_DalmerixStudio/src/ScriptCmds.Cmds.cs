@@ -39,7 +39,7 @@ public static partial class ScriptCmds {
         var ko = new KcAuto.Opts();
         var kcOn = full && !KcAuto.HasStructure(c.Doc);            // đã có kết cấu → không hỏi (tránh đụng móng vẽ tay)
         if (kcOn) {
-            if (prj.N.TryGetValue(FootPcKey, out var Pc0) && Pc0 > 0) ko.Pc = Pc0;
+            if (prj.S.TryGetValue(FootPcKey, out var pcs) && double.TryParse(pcs, NumberStyles.Float, CultureInfo.InvariantCulture, out var Pc0) && Pc0 > 0) ko.Pc = Pc0;
             yield return c.Number("kết cấu móng CỌC — sức chịu tải tính toán một cọc Pc (kN, theo khảo sát địa chất; 0 = không vẽ kết cấu)", ko.Pc);
             if (!c.R.None) { if (c.R.Num <= 0) kcOn = false; else ko.Pc = Math.Max(50, c.R.Num); }
             try { ko.Party = PlanState.Opt == null || PlanState.Opt.Party; } catch { }
