@@ -97,6 +97,12 @@ public static partial class ScriptCmds
             }
         }
         finally { if (began) c.Ed.End(); }
+        // Thép sàn theo ô của lần phân tích cuối (hệ số ô bản): mỗi loại ô sàn một bộ thép.
+        if (plan.Error == null && plan.Last != null)
+        {
+            var sch = KcSlabPlan(c.Doc, plan, hold);
+            if (!preview && sch.Count > 0) { c.Ed.Begin("Thiết kế thép sàn"); try { KcMembers.ApplyTypes(c.Ed, sch); } finally { c.Ed.End(); } }
+        }
         // Thép đã ghi: kiểm lại theo bảng thiết kế của lần phân tích cuối (không phân tích thêm).
         if (!preview && plan.Error == null && LastDesign != null)
             LastCheck = RebarCheck(c.Doc, LastDesign.ToDictionary(x => x.Label, x => new[] { x.AsTop, x.AsBot }, StringComparer.OrdinalIgnoreCase), new List<string>());
@@ -237,6 +243,53 @@ public static partial class ScriptCmds
         return made;
     }
 
+    /// <summary>Thép các loại ô sàn: As yêu cầu (mm²/m) lớn nhất qua các ô của loại ở bốn vị trí — sàn thường
+    /// dưới X (d1/s1), gối (dm/sm), dưới Y (d2/s2), gối; công xôn trên (dp/sp), dưới Y (d2/s2), trên, dưới X
+    /// (d1/s1) — chọn Ø 8 … 12 và bước bội số 10 từ 100 đến bước lớn nhất (200 khi dày ≤ 150, không thì
+    /// min(1,5t, 400)); không đủ thì (trừ khi giữ tiết diện) dày thêm 20 mm. Trả thông số mới của loại đổi.</summary>
+    static Dictionary<string, Dictionary<string, double>> KcSlabPlan(CadDocument doc, KcAutoDesign.Plan plan, bool hold)
+    {
+        var prj = KcMembers.ProjectOf(doc);
+        var srcs = new List<ulong>();
+        var rows = KcDesign.SlabDesign(plan.Last, KcDesign.MatOf(plan.Last.M), h => { srcs.Add(h); return null; });
+        var byType = new Dictionary<Mong, List<KcDesign.SlabRow>>();
+        for (int i = 0; i < rows.Count && i < srcs.Count; i++)
+            if (prj != null && doc.TryGetCadObject<CadObject>(srcs[i], out var o) && o is Insert ins && KcMembers.Of(prj, ins) is { It.Type: "san" } k)
+                (byType.TryGetValue(k.It, out var l) ? l : byType[k.It] = new()).Add(rows[i]);
+        plan.Slabs.Clear();
+        var ch = new Dictionary<string, Dictionary<string, double>>();
+        foreach (var (it, rs) in byType.Select(kv => (kv.Key, kv.Value)))
+        {
+            var P = new Dictionary<string, double>(it.P);
+            bool cant = V0(P, "kieu") == 2;
+            double ax = rs.Max(r => r.AsX), axs = rs.Max(r => r.AsXS), ay = rs.Max(r => r.AsY), ays = rs.Max(r => r.AsYS), sup = Math.Max(axs, ays);
+            var w = new KcAutoDesign.SlabRes { Id = it.Id, Name = it.Name, Cant = cant, Cuts = rs.Count, Old = new Dictionary<string, double>(it.P), New = P,
+                Req = cant ? new[] { sup, ay, sup, ax } : new[] { ax, sup, ay, sup } };
+            plan.Slabs.Add(w);
+            var keys = cant ? new[] { ("dp", "sp"), ("d2", "s2"), ("d1", "s1") } : new[] { ("d1", "s1"), ("dm", "sm"), ("d2", "s2") };
+            var need = cant ? new[] { sup, ay, ax } : new[] { ax, sup, ay };
+            for (int step = 0; ; step++)
+            {
+                w.T = P["t"];
+                double smax = w.T <= 150 ? 200 : Math.Min(1.5 * w.T, 400);
+                bool ok = true;
+                for (int j = 0; j < 3; j++)
+                {
+                    var pick = new[] { 8.0, 10, 12 }.SelectMany(d => Enumerable.Range(0, (int)(smax - 100) / 10 + 1).Select(i => (D: d, S: smax - 10 * i)))
+                        .Where(x => Ab(x.D) * 1000 / x.S >= need[j] - 1e-6).OrderBy(x => Ab(x.D) / x.S).FirstOrDefault();
+                    if (pick.D == 0) { ok = false; break; }
+                    P[keys[j].Item1] = pick.D; P[keys[j].Item2] = pick.S;
+                }
+                if (ok) break;
+                if (hold || step >= 5) { w.Note = "thép yêu cầu vượt Ø12 a100 với sàn dày " + w.T; plan.Fail.Add(it.Name + ": " + w.Note); break; }
+                P["t"] += 20; w.Note = "tăng dày " + P["t"];
+            }
+            w.Changed = P.Any(kv => !w.Old.TryGetValue(kv.Key, out var v) || Math.Abs(v - kv.Value) > 1e-9);
+            if (w.Changed) ch[it.Id] = new Dictionary<string, double>(P);
+        }
+        return ch;
+    }
+
     static double V0(Dictionary<string, double> p, string k) => p.TryGetValue(k, out var v) && !double.IsNaN(v) ? v : 0;
 
     /// <summary>Cột: dM và số thanh mỗi mặt (nB theo b, nH theo h, kể thanh góc) nhỏ nhất đủ As, khe hở giữa
@@ -325,6 +378,12 @@ public static partial class ScriptCmds
             o.Add(t.Skip != null ? t.Name + "\t" + t.Skip
                 : string.Format(ic, "{0}\t{1}×{2}\t{3}\t{4:0} / {5:0}\t{6:0} / {7:0}\t{8}", t.Name, t.New["b"], t.New["h"],
                     KcAutoDesign.RebarText(t.Col, t.New), t.ReqTop, t.ReqBot, t.ProvTop, t.ProvBot, string.Join("; ", t.Why.Append(t.Note).Where(x => x.Length > 0))));
+        if (p.Slabs.Count > 0)
+        {
+            o.Add("Loại ô sàn\tSố ô\tDày\tAs yêu cầu (mm²/m)\tGhi chú");
+            foreach (var w in p.Slabs)
+                o.Add(string.Format(ic, "{0}\t{1}\t{2}\t{3}\t{4}", w.Name, w.Cuts, w.T, string.Join(" / ", w.Req.Select(x => Math.Round(x))), (w.Changed ? "đổi thép" : "giữ") + (w.Note.Length > 0 ? "; " + w.Note : "")));
+        }
         o.AddRange(p.Log); o.AddRange(p.Fail.Select(x => "KHÔNG ĐẠT: " + x));
         return string.Join("\n", o);
     }
