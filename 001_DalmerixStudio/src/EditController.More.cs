@@ -257,6 +257,49 @@ public partial class EditController
         var e = ScriptEntityAt(x, y);
         if (e == null) { Note("Không có đối tượng ở điểm bấm"); return; }
         NotePick(e, x, y);
+        if (ScriptPickMode) { ScriptPick(e, x, y); return; }
+        switch (mode)
+        {
+            case Mode.OffPick: offEnt = e; mode = Mode.OffSide; break;
+            case Mode.TrimPick: if (DraftOps.Trim(Ed, e, x, y, Near(e, 0)) is string te) Note(te); gripsDirty = true; break;
+            case Mode.ExtPick: if (DraftOps.Extend(Ed, e, x, y, Ed.Space.Entities) is string xe) Note(xe); gripsDirty = true; break;
+            case Mode.FilFirst:
+                if (e is not Line) { Note("BO GÓC: chọn đường thẳng (LINE)"); return; }
+                filEnt = e; rbX = x; rbY = y; mode = Mode.FilSecond; break;
+            case Mode.FilSecond:
+            {
+                if (e is not Line l2 || e == filEnt) { Note("BO GÓC: chọn đường thẳng khác (LINE)"); return; }
+                string fe = DraftOps.Fillet(Ed, (Line)filEnt, rbX, rbY, l2, x, y, FilletR);
+                if (fe != null) { Note(fe); return; }
+                gripsDirty = true;
+                Finish();
+                Note("Đã bo góc R = " + F(FilletR));
+                return;
+            }
+            case Mode.MaSrc: maSrc = e; mode = Mode.MaDest; break;
+            case Mode.MaDest: ApplyMatch(new[] { e }); break;
+            case Mode.DimPick:
+                if (PickSeg(e, x, y) is not { } sg) { Note("Chọn đoạn thẳng / đoạn đa tuyến / cung"); return; }
+                dimA = sg[0]; dimB = sg[1];
+                dimSrcA = DimLinks.At(e, dimA.X, dimA.Y, SnapKind.End); dimSrcB = DimLinks.At(e, dimB.X, dimB.Y, SnapKind.End);
+                mode = Mode.DimLoc; break;
+            case Mode.DimSelBase:
+                if (!DimUsable(e)) { Note("Chọn kích thước thẳng / nghiêng"); return; }
+                dimLast = e; dimBaseP1 = ((DimensionAligned)e).FirstPoint; dimSrcBase = Ed.DimLinks?.SrcOf((Dimension)e, '3');
+                mode = Mode.DimNext; break;
+            case Mode.DimArcPick:
+                if (!ArcOf(e, x, y, out radC, out radR)) { Note("Chọn đường tròn / cung"); return; }
+                mode = Mode.DimRadLoc; break;
+            case Mode.DimAngPick1:
+                if (LineSegOf(e, x, y) is { } l1) { angL1 = l1; angE1 = e; mode = Mode.DimAngPick2; }
+                else if (ArcEnds(e, x, y, out angV, out angP1, out angP2)) { ang3 = true; mode = Mode.DimAngLoc; }
+                else { Note("Chọn đường thẳng hoặc cung"); return; }
+                break;
+            case Mode.DimAngPick2:
+                if (LineSegOf(e, x, y) is not { } l3) { Note("Chọn đường thẳng"); return; }
+                angL2 = l3; angE2 = e; mode = Mode.DimAngLoc; break;
+        }
+        UpdatePrompt(); Refresh();
     }
 
     /// <summary>Đối tượng trong đa giác poly (cửa sổ: cả khung bao nằm trong; cắt: khung bao chạm);
