@@ -1239,14 +1239,14 @@ public static class DnSheet
         // When RowsOut is set, the rows (without the header) go to the caller and nothing is drawn
         // or erased. Begin is not called and the document is not flushed.
         if (RowsOut != null) { RowsOut.AddRange(rows.Skip(1)); return (rows.Count - 1) + " dòng"; }
-        var g = Begin(dnx, "THONGKE", at, S);
-        var chunks = g.Chunks(0, 0, "BẢNG THỐNG KÊ VẬT TƯ ĐIỆN NƯỚC",
+        var pen = Begin(dnx, "THONGKE", at, S);
+        var chunks = pen.Chunks(0, 0, "BẢNG THỐNG KÊ VẬT TƯ ĐIỆN NƯỚC",
             [9, 56, 40, 10, 16, 44], rows, 6, [1, 0, 0, 1, 2, 0],
             new HashSet<int>(rows.Select((r, i) => new { r, i })
                 .Where(x => x.r[0] == "" && x.i > 0).Select(x => x.i)),
             198, 60, 8);
         var ll = chunks[^1];
-        g.T("Khối lượng đo trên bản vẽ (mặt bằng × hệ số hao hụt + đoạn đứng) — chỉ để tham khảo, "
+        pen.T("Khối lượng đo trên bản vẽ (mặt bằng × hệ số hao hụt + đoạn đứng) — chỉ để tham khảo, "
             + "kiểm tra lại khi lập dự toán.", ll[0], ll[3] - 5, 2);
         dnx.Flush();
         return (rows.Count - 1) + " dòng";

@@ -361,19 +361,19 @@ public static class KtDuctNet
             {
                 int n = order[qi];
                 var nn = net.Nodes[n];
-                double q = nn.Terms.Select(TermOf).Where(t => t != null).Sum(t => t!.Q);
+                double flow = nn.Terms.Select(TermOf).Where(t => t != null).Sum(t => t!.Q);
                 foreach (var si in nn.Segs)
                 {
                     var s = net.Segs[si];
                     if (s.Up != n || s.Loop) continue;  // con = đoạn rời khỏi nút
                     int o = s.A == n ? s.B : s.A;
-                    q += sub.TryGetValue(o, out var cq) ? cq : 0;
+                    flow += sub.TryGetValue(o, out var cq) ? cq : 0;
                 }
-                sub[n] = q;
+                sub[n] = flow;
                 // A segment's flow is the total of everything downstream of its lower node.
                 // Example: two 300 m³/h terminals beyond a node give the segment above that node
                 // 600.
-                if (nn.Parent >= 0) net.Segs[nn.Parent].Q = q;  // lưu lượng = con + cửa
+                if (nn.Parent >= 0) net.Segs[nn.Parent].Q = flow;  // lưu lượng = con + cửa
             }
             sys.Q = sub[root];
             sys.Terms = nodes.Sum(v => net.Nodes[v].Terms.Count);

@@ -118,7 +118,7 @@ internal static class HeadlessGridEdit
             var all0 = KcMembers.All(doc, p0);
             // The isolated footing is matched by its position at 2/A (4000, 0) within 1 unit; the
             // beam and strip footing are the only ones of their shape.
-            var mong = all0.FirstOrDefault(k => k.S == KcMembers.Shape.Isolated && Math.Abs(k.X - 4000) < 1 && Math.Abs(k.Y) < 1);
+            var mong = all0.FirstOrDefault(k => k.S == KcMembers.Shape.Point && Math.Abs(k.X - 4000) < 1 && Math.Abs(k.Y) < 1);
             var dam = all0.FirstOrDefault(k => k.S == KcMembers.Shape.Beam);
             var mba = all0.FirstOrDefault(k => k.S == KcMembers.Shape.Strip);
             Func<KcMembers.Inst, string> Grips = k => k == null ? "-" : string.Join(" ", KcMembers.GripPts(KcMembers.Of(KcMembers.ProjectOf(doc), k.E)).Select(q => $"({F(Math.Round(q.X))},{F(Math.Round(q.Y))})"));

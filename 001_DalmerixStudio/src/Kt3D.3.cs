@@ -7,6 +7,7 @@ using ACadSharp.Entities;
 using Clipper2Lib;
 using TorvoLia;
 using static Dalmerix.Studio.KtModel;
+using XY = CSMath.XY;
 
 namespace Dalmerix.Studio {
     public static partial class Kt3D {

@@ -147,12 +147,11 @@ namespace Dalmerix.Studio
             var shaftCut = new Dictionary<int, Clipper2Lib.PathsD>();
             foreach (var sh in shafts)
             {
-                // lo is the first storey whose top is above the shaft's bottom. hi is the first
-                // storey whose top reaches the shaft's top. If the top lies above every storey, hi
-                // stays -1 and is raised to lo.
-                int lo = lv.FindIndex(l => sh.Item2.Z0 < l.Z1);
-                int hi = lv.FindIndex(l => sh.Item2.Z1 <= l.Z1);
-                // A shaft that begins above the top of every storey cuts nothing.
+                // lo is the shaft's base storey and hi its top storey, found by name. An unknown
+                // top stays -1 and is raised to lo.
+                int lo = lv.FindIndex(l => string.Equals(l.Name, sh.Item2.Base, StringComparison.OrdinalIgnoreCase));
+                int hi = lv.FindIndex(l => string.Equals(l.Name, sh.Item2.Top, StringComparison.OrdinalIgnoreCase));
+                // A shaft whose base storey is not found cuts nothing.
                 if (lo < 0) continue;
                 if (hi < lo) hi = lo;
                 var pts = KtArch2.Pts(sh.Item1);
@@ -230,7 +229,7 @@ namespace Dalmerix.Studio
             // returns a list in the same order as its input.
             if (pmRoof.Count > 1) {
                 var joined = KtRoofJoin.TrimAll(
-                    pmRoof.Select(t => new KtRoofJoin.Nb { G = t.Item1, Op = t.Item2, L = t.Item3, Src = t.Item4 }).ToList());
+                    pmRoof.Select(t => new KtRoofJoin.Nb { R = t.Item1, O = t.Item2, Src = t.Item4 as LwPolyline, H = t.Item4.Handle }).ToList());
                 for (int k = 0; k < pmRoof.Count; k++) {
                     // An entry that comes back as a different object than the one passed in was
                     // trimmed by a neighbouring roof. roofCutSet marks these so their faces are
@@ -695,7 +694,7 @@ namespace Dalmerix.Studio
                     foreach (var pp in fc.Parts)
                     {
                         if (pp.Count < 3) continue;
-                        var q3 = pp.Select(q => new[] { q.X + dx, q.Y + dy, fc.Pl.Z(q.X, q.Y) }).ToList();
+                        var q3 = pp.Select(q => new[] { q.X + dx, q.Y + dy, fc.Pl.Z(q) }).ToList();
                         res.Parts.Add(new Part { B = Slanted(q3, 120), Layer = "KT-3D-MAI", Storey = L.Name, What = "mặt mái", Src = pr.Item4, Level = pr.Item3 });
                     }
                 }

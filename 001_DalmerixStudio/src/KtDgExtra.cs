@@ -396,7 +396,7 @@ namespace Dalmerix.Studio
             foreach (var srec in KtStair.All(c.Doc))
             {
                 string sinput; double sx, sy, fH, nth, sth, srw;
-                if (srec.Kind != "THANG" || !KtStair.ParseInput(srec.Input, out sinput, out sx, out sy, out fH, out nth, out sth, out srw)) continue;
+                if (srec.Kind != "THANG" || !KtStair.ParseInput(srec.Input, out sinput, out sx, out sy, out fH, out nth, out sth)) continue;
                 // Stairs whose input contains "Draw=1;" are skipped.
                 if (sinput.Contains("Draw=1;")) continue;
                 var so = KtStair.AnchorShift(c.Doc, srec);
@@ -410,11 +410,11 @@ namespace Dalmerix.Studio
                 // Repeated records at the same spot are skipped.
                 if (!shopped.Add(key(fstK) + "|" + Math.Round(sx / 100.0) + "|" + Math.Round(sy / 100.0))) continue;
                 double risePx; List<TorvoLia.StairTread> ts;
-                try { ts = TorvoLia.StairGen.Treads(sp, 100, out risePx); } catch { continue; }
+                try { ts = TorvoLia.StairGen.Treads(sp, 100, out risePx, null); } catch { continue; }
                 if (ts.Count == 0) continue;
                 // Type 2 treads are landings. They are tiled as landing area and are excluded from
                 // the riser and railing counts.
-                var body = ts.Where(t => t.Type != 2).ToList(), landings = ts.Where(t => t.Type == 2).ToList();
+                var body = ts.Where(t => t.Type != 2).ToList(); var landings = ts.Where(t => t.Type == 2).ToList();
                 double area = body.Sum(t => PolyArea(t.Poly)) / 1.0e6, landArea = landings.Sum(t => PolyArea(t.Poly)) / 1.0e6;
                 // There is one more riser than treads. Example: 17 treads give 18 risers.
                 int nrise = body.Count + 1;

@@ -36,6 +36,8 @@ namespace Dalmerix.Studio
             public string Name = "", Kind = "L", Formula = "", Min = "", Max = "", Note = "";
             /// <summary>The shared parameter it stands for, if any.</summary>
             public string Guid = "";
+            /// <summary>A shared parameter: its value goes to the matching column of the schedules.</summary>
+            public bool Shared;
             public double Value;
             public bool Instance;
         }

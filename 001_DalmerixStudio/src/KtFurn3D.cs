@@ -240,13 +240,13 @@ public static class KtFurn3D
                 double maxX = -1e300;
                 foreach (GlbMesh.Part part in glb.Parts)
                 {
-                    for (int i = 0; i + 2 < part.P.Length; i += 3)
+                    for (int i = 0; i + 2 < part.Positions.Length; i += 3)
                     {
-                        double x = part.P[i];
+                        double x = part.Positions[i];
                         // The glTF Y-up axis becomes the drawing's Z-up axis: (x, y, z) maps to
                         // (x, -z, y). The sign on Y keeps the frame right-handed.
-                        double y = -part.P[i + 2];
-                        double z = part.P[i + 1];
+                        double y = -part.Positions[i + 2];
+                        double z = part.Positions[i + 1];
                         minX = Math.Min(minX, x);
                         maxX = Math.Max(maxX, x);
                         minY = Math.Min(minY, y);
@@ -264,20 +264,20 @@ public static class KtFurn3D
                     mdl = new Mdl();
                     foreach (GlbMesh.Part part in glb.Parts)
                     {
-                        var pts = new float[part.P.Length];
-                        for (int i = 0; i + 2 < part.P.Length; i += 3)
+                        var pts = new float[part.Positions.Length];
+                        for (int i = 0; i + 2 < part.Positions.Length; i += 3)
                         {
                             // The minimum corner is moved onto (Box[0], Box[1], Box[2]). Only the
                             // width is fitted, so Box[4] and Box[5] are not enforced.
-                            pts[i] = (float)(r.Box[0] + (part.P[i] - minX) * scale);
-                            pts[i + 1] = (float)(r.Box[1] + (-part.P[i + 2] - minY) * scale);
-                            pts[i + 2] = (float)(r.Box[2] + (part.P[i + 1] - minZ) * scale);
+                            pts[i] = (float)(r.Box[0] + (part.Positions[i] - minX) * scale);
+                            pts[i + 1] = (float)(r.Box[1] + (-part.Positions[i + 2] - minY) * scale);
+                            pts[i + 2] = (float)(r.Box[2] + (part.Positions[i + 1] - minZ) * scale);
                         }
                         // Glass parts are moved 60% of the way toward a pale blue, so they read as
                         // glass whatever their stored colour.
-                        SKColor col = part.Glass ? Blend(part.C, new SKColor(196, 222, 236), 0.6) : part.C;
-                        mdl.Parts.Add(new Mdl.Part { C = col, Glass = part.Glass, P = pts, I = part.I });
-                        mdl.Tris += part.I.Length / 3;
+                        SKColor col = part.Glass ? Blend(part.Color, new SKColor(196, 222, 236), 0.6) : part.Color;
+                        mdl.Parts.Add(new Mdl.Part { C = col, Glass = part.Glass, P = pts, I = part.Indices });
+                        mdl.Tris += part.Indices.Length / 3;
                     }
                     mdl.Edges = FeatureEdges(mdl);
                 }

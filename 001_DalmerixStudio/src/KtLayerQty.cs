@@ -674,7 +674,7 @@ namespace Dalmerix.Studio
                     bool conv;
                     var segs = Curves.Of(e, out conv);
                     if (segs == null || segs.Count < 2) return double.NaN;
-                    return Math.Abs(ScriptCmds.SignedArea(segs));
+                    return Math.Abs(RegionOps.SignedArea(segs));
                 case Polyline3D p3:
                     var vs = p3.Vertices.ToList();
                     if (vs.Count < 3) return double.NaN;

@@ -64,7 +64,7 @@ public static class KtPlan3D
         KtProject3D.Result pr;
         // The plane passes through (x0, Z0 + Cut) with width x1 - x0 and looks Depth downward;
         // with the defaults it cuts at +1200 and sees down to 100 below the level.
-        try { pr = KtProject3D.Run(model, x0, planeW, 1, 0, 0, -1, x1 - x0, sp.Depth); }
+        try { pr = KtProject3D.Run(model, x0, planeW, 1, 0, 0, -1, x1 - x0, sp.Depth, true); }
         catch (Exception ex) { res.Error = "Lỗi chiếu: " + ex.Message; return res; }
 
         // Projection output is relative to x0 and the level offset; this maps it back to drawing

@@ -45,7 +45,7 @@ public static class KtRebar3D
             }
             // hệ trục của cấu kiện: U theo cạnh dài của đa giác
             int e = 0; double best = 0;
-            for (int k = 0; k < q.Count; k++) { var a = q[k]; var b = q[(k + 1) % q.Count]; double l = Math.Hypot(b[0] - a[0], b[1] - a[1]); if (l > best) { best = l; e = k; } }
+            for (int k = 0; k < q.Count; k++) { var a = q[k]; var b = q[(k + 1) % q.Count]; double l = double.Hypot(b[0] - a[0], b[1] - a[1]); if (l > best) { best = l; e = k; } }
             double ux = (q[(e + 1) % q.Count][0] - q[e][0]) / best, uy = (q[(e + 1) % q.Count][1] - q[e][1]) / best, vx = -uy, vy = ux;
             double u0 = q.Min(p => p[0] * ux + p[1] * uy), u1 = q.Max(p => p[0] * ux + p[1] * uy), v0 = q.Min(p => p[0] * vx + p[1] * vy), v1 = q.Max(p => p[0] * vx + p[1] * vy);
             double[] P(double u, double v, double z) => new[] { u * ux + v * vx, u * uy + v * vy, z };

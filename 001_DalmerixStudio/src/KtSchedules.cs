@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Storey = TorvoLia.Storey;
 
 namespace Dalmerix.Studio;
 

@@ -37,7 +37,7 @@ public static partial class KtSection {
                     var exclSec = new HashSet<string>(KtLive3D.Hidden);
                     foreach (var e3 in KtDn3D.Cats) exclSec.Add(e3);
                     exclSec.Add("IFC");
-                    nDwg = KtDwgLink.AddTo(b3.Model, c.Doc, exclSec);
+                    nDwg = KtDwgLink.AddTo(b3.Model, c.Doc, exclSec, null, null);
                 }
             } catch { }
         }

@@ -323,7 +323,7 @@ public static class KtTempDims
     /// <summary>Temp dims for whatever is selected: a hosted door, a grid axis, a wall (a picked
     /// finish hatch resolves to its owner first), a column (circle or rectangle) or a piece of
     /// furniture; null for anything else.</summary>
-    public static List<TempDim>? OfAny(CadDocument doc, Entity sel, double? pickX, double? pickY)
+    public static List<TempDim>? OfAny(CadDocument doc, Entity sel, double? pickX = null, double? pickY = null)
     {
         // A hosted door is handled before the furniture check further down, which would also
         // accept it as an Insert.

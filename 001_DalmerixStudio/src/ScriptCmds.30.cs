@@ -339,7 +339,7 @@ namespace Dalmerix.Studio
                 // A height below 1 mm is rejected and not remembered.
                 if (h < 1) { c.Note("MODELTAICHO: chiều cao phải > 0."); yield break; }
                 c.SetMem("h", h);
-                d = KtFamily.InPlaceExtrude(name, pts, ox, oy, z, h);
+                d = KtFamily.InPlaceExtrude(name, pts, ox, oy, z, h, null);
                 what = "khối đùn " + pts.Count + " đỉnh, đáy " + Fn(z) + ", cao " + Fn(h);
             }
             else
@@ -378,7 +378,7 @@ namespace Dalmerix.Studio
                 double zq = c.R.None ? c.Mem("zq", 0) : c.R.Num; c.SetMem("zq", zq);
                 var path = new List<double[]>(pts);
                 if (closed) path.Add(new[] { pts[0][0], pts[0][1] }); // quét: vòng kín cần điểm đầu lặp
-                d = KtFamily.InPlaceSweep(name, path, prof, ox, oy, zq);
+                d = KtFamily.InPlaceSweep(name, path, prof, ox, oy, zq, null);
                 // The segment count excludes the repeated closing point, so it is path.Count - 1.
                 what = "khối quét dọc " + (path.Count - 1) + " đoạn" + (closed ? " (khép kín)" : "") + ", đáy " + Fn(zq);
             }

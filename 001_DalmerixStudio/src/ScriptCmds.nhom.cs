@@ -44,7 +44,7 @@ public static partial class ScriptCmds
                 // A type with exactly one instance reports its own origin, angle and source path.
                 // Types with several instances report a count instead.
                 var one = all.Count(i => i.Type == k) == 1 ? all.First(i => i.Type == k) : null;
-                if (one != null) return "Kiểu nhóm \"" + k + "\" — " + one.Members.Count + " đối tượng, tại (" + F(one.Def.Ox) + ", " + F(one.Def.Oy) + ") xoay " + F(one.Def.A * 180 / Math.PI) + "°, vẽ lại từ " + one.Path;
+                if (one != null) return "Kiểu nhóm \"" + k + "\" — " + one.Members.Count + " đối tượng, tại (" + F(one.X) + ", " + F(one.Y) + ") xoay " + F(one.A * 180 / Math.PI) + "°, vẽ lại từ " + one.GroupName;
                 int dem = all.Count(i => i.Type == k);
                 // The grade drops 20 points per extra instance: 1 gives 100%, 3 gives 60%, and 6
                 // or more goes to 0% or below.

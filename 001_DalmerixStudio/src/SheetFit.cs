@@ -28,7 +28,7 @@ public static class SheetFit
         {
             var r = new List<double> { 1 };
             // ô có Whole/Flow/Head/Parts: không phóng
-            if (System.Linq.Enumerable.Any(sh.Boxes, b => b.Whole != null || b.Flow != null || b.Head != null || b.Parts != null)) return r;
+            if (System.Linq.Enumerable.Any(sh.Boxes, b => b.Whole != null || b.Flow != null || b.Heads != null || b.Parts != null)) return r;
             var f0 = sh.Boxes[0];
             foreach (var s in Std)
             {

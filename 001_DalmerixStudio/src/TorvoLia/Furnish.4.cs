@@ -38,7 +38,7 @@ namespace TorvoLia
                 // Skip walls where the bed plus the clearance at its foot does not fit across the
                 // room.
                 if (bed.D + DoorClear > r.Across(w)) continue;
-                var freeWall = Free(r, w);
+                var freeWall = Free(r, w, false);
                 foreach (var f in freeWall)
                 {
                     var cands = new List<double> { (f[0] + f[1]) / 2,
