@@ -25,7 +25,7 @@ public static partial class HeadlessDyn
         // 20000.
         double ox = doc.Entities.Select(KtModel.Box).Where(b => b != null).Select(b => b[2]).DefaultIfEmpty(0).Max() + 20000;
         double oy = 0;
-        Func<double, double, double, double, Entity> s = (a, b, c, d) => Kx.Wall(ox + a, oy + b, ox + c, oy + d);
+        Func<double, double, double, double, Entity> s = (a, b, c, d) => { KtWalls.Make(ed, new[] { new CSMath.XY(ox + a, oy + b), new CSMath.XY(ox + c, oy + d) }, false, new WallOpts(), out var m); return m[0]; };
 
         // ===== NTUONG chữ L =====
         var w1 = s(0, 0, 3000, 0); var w2 = s(0, 0, 0, 3000);

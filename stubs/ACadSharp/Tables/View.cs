@@ -21,6 +21,21 @@ namespace ACadSharp.Tables
 
 		public double TwistAngle { get; set; }
 
+		/// <summary>Perspective and clipping flags of the view.</summary>
+		public ViewModeType ViewMode { get; set; }
+
 		public View(string name) : base(name) { }
+	}
+
+	/// <summary>The view mode flags (DXF group 71 of a VIEW).</summary>
+	[System.Flags]
+	public enum ViewModeType
+	{
+		Off = 0,
+		PerspectiveView = 1,
+		FrontClipping = 2,
+		BackClipping = 4,
+		Follow = 8,
+		FrontClippingFromZ = 16,
 	}
 }

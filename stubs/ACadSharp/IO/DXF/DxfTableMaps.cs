@@ -104,7 +104,8 @@ namespace ACadSharp.IO.DXF
 			.Dbl(41, o => o.Width, (o, v) => o.Width = v)
 			.Pt(11, o => o.Direction, (o, v) => o.Direction = v)
 			.Pt(12, o => o.Target, (o, v) => o.Target = v)
-			.Dbl(42, o => o.LensLength, (o, v) => o.LensLength = v);
+			.Dbl(42, o => o.LensLength, (o, v) => o.LensLength = v)
+			.Int(71, o => (long)o.ViewMode, (o, v) => o.ViewMode = (ViewModeType)v);
 
 		static readonly DxfMap<UCS> UcsMap = T<UCS>("UCS", "AcDbUCSTableRecord")
 			.Pt(10, o => o.Origin, (o, v) => o.Origin = v)
