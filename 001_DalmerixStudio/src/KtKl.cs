@@ -11,7 +11,7 @@ namespace Dalmerix.Studio;
 /// Bóc khối lượng kiến trúc của một bản vẽ: phạm vi (khung chọn, bỏ mặt bằng vẽ lặp), mặt bằng
 /// (cụm tường), khung bao và số xuất.
 /// </summary>
-public static class KtKl
+public static partial class KtKl
 {
     static readonly CultureInfo CI = CultureInfo.InvariantCulture;
 
@@ -142,7 +142,7 @@ public static class KtKl
             var b = c.M.ByHandle(Kx.Handle(lbl, "KT_ROOM"));
             if (b == null || rooms.Any(r => r.Bound == b)) continue;
             var s = Kx.Values(lbl, "KT_ROOM").OfType<string>().ToList();
-            rooms.Add(new Room { Bound = b, Label = lbl, Code = s.Count > 0 ? s[0] : "", Name = s.Count > 1 ? s[1] : "", Storey = s.Count > 2 ? s[2] : "" });
+            rooms.Add(new Room { Bound = b, Label = lbl, Code = s.Count > 0 ? s[0] : "", Name = s.Count > 1 ? s[1] : "", Storey = s.Count > 3 ? s[3] : "" });
         }
         return rooms;
     }

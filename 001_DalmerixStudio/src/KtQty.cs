@@ -15,7 +15,7 @@ namespace Dalmerix.Studio;
 /// Thông tin khối lượng của tường / cửa KT: dữ liệu KT_QTY = loại ("W" tường, "D" cửa), mã, tầng,
 /// vật liệu, chiều cao, chiều dày lõi (tường) hoặc cao độ đáy ô mở (cửa); mặt trát trong KT_QPLASTER.
 /// </summary>
-public static class KtQty
+public static partial class KtQty
 {
     static readonly CultureInfo CI = CultureInfo.InvariantCulture;
 
