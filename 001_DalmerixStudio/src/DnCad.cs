@@ -9,7 +9,7 @@ namespace Dalmerix.Studio;
 
 /// <summary>Phần tử Điện nước trong bản vẽ: dữ liệu gắn app VNM_DN (nhóm, hệ, tầng, …), các bản sao mặt bằng nền
 /// theo hệ (NEN) và các hàm vẽ nét, đa tuyến, chữ trên lớp của công cụ.</summary>
-public static class DnCad
+public static partial class DnCad
 {
     public const string App = "VNM_DN";
     static readonly CultureInfo IC = CultureInfo.InvariantCulture;

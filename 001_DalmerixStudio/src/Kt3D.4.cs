@@ -179,7 +179,7 @@ public static partial class Kt3D
             if (!Kx.Has(ins, "KT_OPENING")) continue;
             var f6 = KtEdit.Footprint(ins, 0, out _);
             if (f6 == null) continue;
-            bool win = Ly(ins) == "KT-CUA-SO";
+            bool win = KtModel.Ly(ins) == "KT-CUA-SO";
             var q13 = Kx.Values(ins, "KT_QTY").OfType<double>().ToList();
             // The second KT_QTY value is the sill height. For a window it is used only when
             // positive and otherwise falls back to WinSill; for a door it is used as given, and if

@@ -95,7 +95,7 @@ namespace Dalmerix.Studio
             var ex = new Extra();
             foreach (var ent in doc.Entities)
             {
-                var ly = Ly(ent);
+                var ly = KtModel.Ly(ent);
                 // Entities that belong to stairs are skipped before classification and before any
                 // opening handling.
                 if (skipH.Contains(((ACadSharp.CadObject)ent).Handle)) continue;

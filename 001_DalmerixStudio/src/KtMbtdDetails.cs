@@ -286,7 +286,7 @@ public static class KtMbtdDetails
         // Overrides the sample's copied visibility value with the state chosen from the step
         // count.
         vals.Vis[((EvaluationExpression)dd.Vis[0]).Id] = st;
-        KtSection.SetPropsOf(dd, vals, props);
+        KtSection.SetProps(dd, vals, props);
         var ins = DynBlock.NewInsert(doc, dd, vals);
         // The block is scaled and placed at the origin first, so InsBox measures its true drawn
         // extent before it is moved.

@@ -119,7 +119,7 @@ namespace Dalmerix.Studio
         /// Layer names are upper-cased so the layer checks below ignore case; a missing layer gives
         /// "" and matches no rule.
         /// </summary>
-        static string Ly(Entity e) => e.Layer == null ? "" : e.Layer.Name.ToUpperInvariant();
+        internal static string Ly(Entity e) => e.Layer == null ? "" : e.Layer.Name.ToUpperInvariant();
         /// <summary>
         /// A source must not itself carry KT_HOSTW, so a wall body linked to a source is never
         /// taken for a source.

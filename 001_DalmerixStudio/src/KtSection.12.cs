@@ -257,7 +257,7 @@ public static partial class KtSection
     }
 
     // Linear dimension with optional text factor, text fill and user text position.
-    private static void DimK(Ctx c, double[] a, double[] b, double[] loc, double rot, double lf, double[] tpos, bool fill)
+    private static void DimK(Ctx c, double[] a, double[] b, double[] loc, double rot, double lf, double[] tpos, bool fill = false)
     {
         DimensionLinear d = KtDims.Linear(new XYZ(a[0], a[1], 0), new XYZ(b[0], b[1], 0), loc[0], loc[1], rot);
         d.Style = KtDims.Current(c.Doc); d.Layer = c.L("KT-DIM"); d.AttachmentPoint = AttachmentPointType.MiddleCenter;
