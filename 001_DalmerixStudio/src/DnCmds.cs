@@ -5,7 +5,7 @@ namespace Dalmerix.Studio;
 
 /// <summary>Lệnh Điện nước trên bản vẽ: tùy chọn, tỉ lệ, trục ống giữ chỗ và đi ống cấp / thoát nước
 /// theo động cơ DnPlumb, vẽ lên các bản sao mặt bằng nền của hệ (hoặc tại chỗ khi chưa có).</summary>
-public static class DnCmds
+public static partial class DnCmds
 {
     /// <summary>Tùy chọn Điện nước nhớ trong UiMem "dn_opt".</summary>
     public static DnOpt Opt => DnOpt.Parse(UiMem.Get("dn_opt"));

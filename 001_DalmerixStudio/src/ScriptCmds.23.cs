@@ -162,9 +162,9 @@ public static partial class ScriptCmds
             if (fl == null)
             {
                 var cp = copies.FirstOrDefault(q => pt.X >= q.X0 + q.Dx && pt.X <= q.X1 + q.Dx && pt.Y >= q.Y0 + q.Dy && pt.Y <= q.Y1 + q.Dy);
-                // A copy counts as its source floor, matched by name, so clicking a copied plan
+                // A copy counts as its source floor, matched by floor code, so clicking a copied plan
                 // picks the real floor.
-                if (cp != null) fl = floors.FirstOrDefault(q => q.Name == cp.Floor);
+                if (cp != null) fl = floors.FirstOrDefault(q => q.Code == cp.Floor);
             }
             if (fl == null) { c.Note("Không thuộc tầng nào."); continue; }
             // A HashSet, so clicking the same floor twice adds it only once.
