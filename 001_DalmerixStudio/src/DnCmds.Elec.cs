@@ -88,7 +88,7 @@ public static partial class DnCmds
 
     /// <summary>Bố trí điện các tầng chọn (pick null = mọi tầng): thay thiết bị tự đặt cũ (giữ thiết bị thêm tay), rồi chia lộ và đi dây.
     /// full false: bản vẽ đã có bố trí thì giữ nguyên.</summary>
-    public static string DoElec(DnCtx x, Func<DnFloor, bool> pick, bool full)
+    public static string DoElec(DnCtx x, Func<DnFloor, bool> pick = null, bool full = true)
     {
         if (!full) return "Giữ nguyên bố trí điện.";
         var floors = DnCad.ReadFloors(x, out var msg);
