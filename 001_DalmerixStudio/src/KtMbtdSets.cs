@@ -9,7 +9,7 @@ using CSMath;
 namespace Dalmerix.Studio
 {
     /// <summary>Bộ bản vẽ triển khai kèm mặt bằng tự động (MBTD): các nét dựng chung cho tờ chi tiết, chú thích và ghi chú.</summary>
-    public static class KtMbtdSets
+    public static partial class KtMbtdSets
     {
         /// <summary>Khung bảng ghi chú vừa vẽ [x0, y0, x1, y1] (null khi chưa vẽ); tờ chú thích đặt cạnh phải nó.</summary>
         public static double[] LastNotesBox;
