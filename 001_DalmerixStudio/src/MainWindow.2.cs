@@ -185,7 +185,7 @@ namespace Dalmerix.Studio
                         // ask for.
                         if (!ReferenceEquals(L, TorvoLia.PlanState.Plans[idx])) return "!Phương án #" + (idx + 1) + " đã bị phương án khác thay thế — xem lại lorlefen_mbtd_layout_tool action=current.";
                     }
-                    return System.Text.Json.JsonSerializer.Serialize(TorvoLia.AiJson.FromObj(L.Layout), new System.Text.Json.JsonSerializerOptions { WriteIndented = false });
+                    return System.Text.Json.JsonSerializer.Serialize(TorvoLia.AiJson.FromObj(TorvoLia.AiMbtdLayout.LayoutPublic(TorvoLia.PlanGen.FreeFrom(L, TorvoLia.PlanState.Opt), TorvoLia.PlanState.Opt)), new System.Text.Json.JsonSerializerOptions { WriteIndented = false });
                 });
                 if (txt.StartsWith("!")) { R.Error = true; return R.Text(txt[1..]); }
                 return R.Text(txt);
@@ -193,22 +193,10 @@ namespace Dalmerix.Studio
             var layout = a["layout"] as System.Text.Json.Nodes.JsonObject;
             if (layout == null) { R.Error = true; return R.Text("Thiếu layout (đối tượng JSON dạng đầu vào — xem propose)."); }
             var sp = TorvoLia.AiJson.Obj(TorvoLia.AiJson.Parse(layout.ToJsonString()));
-            // The "accept_rules" flag is copied onto the parsed layout so Check can see it.
+            // The "accept_rules" flag is copied onto the parsed layout so the rules report can see it.
             if (B(a, "accept_rules", false)) sp["accept_rules"] = true;
-            string r = await OnUi(() => {
-                var cur = TorvoLia.PlanState.Current;
-                if (cur == null) return "!" + TorvoLia.PlanState.Why;
-                var o = TorvoLia.PlanState.Opt;
-                var res = TorvoLia.PgLayoutX.Check(sp, cur.FW, cur.FD, o.Front, o.BayL, o.Bays, o.Floors);
-                if (!res.Ok) return "Chưa dùng được mặt bằng này:" + res.Why;
-                // A layout is registered only after Check accepts it. Warnings still allow
-                // registration and are appended to the reply.
-                TorvoLia.PlanState.Layouts.Add(sp);
-                return "Đã đăng ký mặt bằng AI (" + x_P1() + "). Vẽ ra bản vẽ: lorlefen_mbtd action=draw (các mặt bằng AI xuất hiện ở mục 'AI — tương tác' trong danh sách 'Phương án' của hộp thoại phần mềm cùng thông số, trường thẳng)." + (res.Warn ? "\n" + res.Why : "");
-                // Rooms are counted as "PHONG" cells that are neither WC nor dining. Fewer than 4
-                // is reported as the straight type, for example "3P1 — trường THẲNG, 62.5m²".
-                string x_P1() { var pa = res.Act.Count(p => p.Kind == "PHONG" && !p.Wc && !p.Dining); return (pa < 4 ? pa + "P1 — trường THẲNG" : "đủ tiện nghi (" + pa + "P1)") + ", " + res.Mt.Area.ToString("0.0") + "m²"; }
-            });
+            // check reports the layout against the rules; load also puts an accepted layout into the drag-and-drop editor.
+            string r = await OnUi(() => new MbtdLoadScope { act = act, spec = sp, owner = this }.Apply());
             if (r.StartsWith("!")) { R.Error = true; return R.Text(r[1..]); }
             return R.Text(r);
         }

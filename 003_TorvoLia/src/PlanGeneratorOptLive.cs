@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace TorvoLia
 {
-    public class PgOpt
+    public partial class PgOpt
     {
         public double W = 5000, D = 20000, Front, Rear, H1 = 3600, Hn = 3400;
         public bool Stair = true, Lift, Party = true, Feng = true;
