@@ -61,8 +61,17 @@ public static partial class DalmerixCad
         string full = Path.GetFullPath(path);
         var doc = IsDxf(full) ? DxfReader.Read(full, OnNote)
             : DwgReader.Read(full, new DwgReaderConfiguration { KeepUnknownEntities = true, KeepUnknownNonGraphicalObjects = true }, OnNote);
+        Signed(doc);
         SetPath(doc, full);
         return doc;
+    }
+
+    /// <summary>After the raw read: each table is marked with the format it was read in, so a save in that
+    /// format keeps it as read (<see cref="RawKept"/>) and one from an older format is converted (<see cref="SaveCompat"/>).</summary>
+    public static void Signed(CadDocument doc)
+    {
+        foreach (var t in doc.Entities.OfType<TableEntity>().Concat(doc.BlockRecords.SelectMany(b => b.Entities).OfType<TableEntity>()).Distinct())
+            t.DalmerixRawVersion = doc.Header.Version;
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public static class HeadlessCups
             $"LOG='{log2}'\nDIR='{dir}'\n" +
             "if [ -f \"$DIR/lp_fail\" ]; then echo 'lp: The printer or class does not exist.' >&2; exit 1; fi\n" +
             "n=$(grep -c '^---' \"$LOG\" 2>/dev/null || echo 0)\nlast=''\n" +
-            "for a in \"$@\"; do echo \"$a\" >> \"$LOG\"; last=\"$a\"; done\n" +
+            "for a in \"$@\"; do printf '%s\\n' \"$a\" >> \"$LOG\"; last=\"$a\"; done\n" +
             "echo '---' >> \"$LOG\"\ncp \"$last\" \"$DIR/nhan_$n.pdf\"\n" +
             "echo \"request id is HP_LaserJet_A4-$((n+7)) (1 file(s))\"\nexit 0\n");
         // The previous value is kept so the finally block can restore it even when a check throws.
