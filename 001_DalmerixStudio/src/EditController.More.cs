@@ -195,7 +195,7 @@ public partial class EditController
         Finish();
     }
 
-    /// <summary>Từ khóa khi chọn đối tượng: ALL, W/C (khung), WP/CP (đa giác), F (hàng rào), R (bớt), A (thêm), P (lần trước).</summary>
+    /// <summary>Từ khóa khi chọn đối tượng: ALL, W/C (khung), WP/CP (đa giác), F (hàng rào), R (bớt), A (thêm), P (lần trước), L (cuối), điểm gõ x,y.</summary>
     private bool SelectKeyword(string text)
     {
         string k = (text ?? "").Trim().ToUpperInvariant();
@@ -210,7 +210,14 @@ public partial class EditController
             case "R": selRemove = true; break;
             case "A": selRemove = false; break;
             case "P": if (prevSel != null) UserSelect(prevSel.Where(e => e.Document == Ed.Doc), false); break;
-            default: return false;
+            case "L": if ((Ed.Space ?? Ed.Doc.ModelSpace).Entities.LastOrDefault() is Entity last) UserSelect(new[] { last }, false); break;
+            default:
+                // a typed point is a click: a corner of the open box / polygon / fence, else the object under it
+                if (!ParsePoint(text.Trim(), out double x, out double y, out _)) return false;
+                if (selOp != SelOp.None) { SelOpPoint(x, y); return true; }
+                if (ScriptEntityAt(x, y) is Entity hit) UserSelect(new[] { hit }, false);
+                else Note("Không có đối tượng tại điểm đó");
+                break;
         }
         UpdatePrompt(); OverlayChanged?.Invoke();
         return true;
