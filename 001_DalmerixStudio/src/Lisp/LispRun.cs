@@ -9,6 +9,9 @@ public static class LispRun
     static LispVm? vm;
     static LispHost? host;
     static readonly List<string> loaded = new();
+    // The controller whose command started last: a "(…)" answer to its prompt reads that drawing.
+    static EditController? asking;
+    static LispRun() => EditController.CommandStarted += (c, _) => asking = c;
 
     public static LispVm Vm { get { Init(); return vm!; } }
 
@@ -66,7 +69,7 @@ public static class LispRun
     public static IEnumerable<Ask> RunCommand(ScriptCtx c, string name) =>
         Run(c, () => Vm.Apply(Vm.Get("C:" + name) ?? throw new LispError("no function definition: C:" + name), new List<object?>()), false);
 
-    /// <summary>Nạp các tệp .lsp lần lượt; quiet: không báo từng tệp.</summary>
+    /// <summary>Nạp các tệp .lsp lần lượt rồi chạy S::STARTUP; quiet: không báo từng tệp.</summary>
     public static IEnumerable<Ask> Load(ScriptCtx c, IEnumerable<string> files, bool quiet = false)
     {
         foreach (var f in files.ToList())
@@ -74,6 +77,9 @@ public static class LispRun
             foreach (var a in Run(c, () => Vm.Apply(Vm.Get("LOAD"), new List<object?> { f.Replace('\\', '/') }), false)) yield return a;
             if (host!.Error == null && !quiet) c.Note("Đã nạp " + Path.GetFileName(f));
         }
+        // S::STARTUP, when the files define it, runs once they are loaded.
+        if (Vm.Get("S::STARTUP") is Lambda or Builtin)
+            foreach (var a in Run(c, () => Vm.Apply(Vm.Get("S::STARTUP"), new List<object?>()), false)) yield return a;
     }
 
     static IEnumerable<Ask> Run(ScriptCtx c, Func<object?> body, bool echo)
@@ -93,7 +99,11 @@ public static class LispRun
         miss = null;
         try
         {
-            var r = Vm.RunGuarded(() => Vm.EvalString(t.StartsWith('!') ? t[1..] : t));
+            Init();
+            object? r = null;
+            Func<object?> body = () => r = Vm.RunGuarded(() => Vm.EvalString(t.StartsWith('!') ? t[1..] : t));
+            if (asking == null || host!.Busy) body();
+            else if (host.RunSync(new ScriptCtx(asking, "LISPEXPR", "LISP"), body) is string err) { miss = "; lỗi: " + err; return null; }
             if (r is Cons && LispLib.Iter(r).All(LispLib.IsNum))
                 return string.Join(",", LispLib.Iter(r).Select(x => LispFmt.Str(x, false)));
             return r is null ? "" : LispFmt.Str(r, false);
