@@ -42,4 +42,13 @@ public class CmdInfraTests
         Assert.All(PlanPvDims.For(p, null), d => Assert.Null(d.Key));
         Assert.Equal(new[] { "h1", "hn", null }, Enumerable.Range(0, 3).Select(i => PlanPvDims.HeightKey(p, i, o)));
     }
+
+    [Fact]
+    public void The_console_start_registers_netload_for_plugins()
+    {
+        string dir = Directory.CreateTempSubdirectory("netload").FullName, dll = Path.Combine(dir, "none.dll");
+        var o = new StringWriter();
+        CoreConsole.Execute(new[] { "/new", Path.Combine(dir, "a.dwg"), "/c", "NETLOAD " + dll }, o, new LorlefenLicUnix(dir));
+        Assert.Contains("Không thấy tệp " + dll, o.ToString());
+    }
 }

@@ -490,6 +490,7 @@ public static partial class ScriptCmds
             RegDuct();
             RegWalk();
             RegEnergy();
+            Plugins.PluginLoader.Init();
         }
 
         static void Reg(string id, string label, string? aliases, Func<ScriptCtx, IEnumerable<Ask>> run)
