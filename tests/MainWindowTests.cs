@@ -12,6 +12,10 @@ public class MainWindowTests
         var w = new MainWindow { NoClosePrompt = true };
         w.Show();
         w.Startup(Array.Empty<string>());
+        // The first frame fits the drawing to the view, which may not invalidate it during the render pass.
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Assert.True(w.View.Frames > 0);
         Assert.NotNull(w.RibbonBarForTest);
         Assert.NotNull(w.StatusBarForTest);
         Assert.Same(w.Ed.Cs.Scene, w.View.Scene);

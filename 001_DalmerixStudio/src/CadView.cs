@@ -223,7 +223,8 @@ public sealed class CadView : Control
     {
         var sw = Stopwatch.StartNew();
         SyncSize();
-        if (fitPending && View.W > 0) ZoomExtents();
+        // A fit invalidates the view, which the render pass doesn't allow: it runs after this frame.
+        if (fitPending && View.W > 0) Avalonia.Threading.Dispatcher.UIThread.Post(EnsureFit);
         double scale = RenderScalingPublic;
         int pw = Math.Max(1, (int)(View.W * scale)), ph = Math.Max(1, (int)(View.H * scale));
         if (View.W <= 0 || View.H <= 0) return;
