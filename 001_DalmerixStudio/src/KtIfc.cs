@@ -338,7 +338,7 @@ public static class KtIfc
                 Add("L", "Length", len);
                 Add("L", "Width", th);
                 Add("L", "Height", lz);
-                if (closed && th > 0) Add("A", "NetSideArea", vol * 1e6 / th);
+                if (closed && th > 0) Add("A", "NetSideArea", vol * 1e9 / th / 1e6);
                 Vol();
                 return Tuple.Create("Qto_WallBaseQuantities", list);
             }

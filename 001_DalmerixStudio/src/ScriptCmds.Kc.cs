@@ -358,6 +358,10 @@ public static partial class ScriptCmds
     {
         RegKcBody(); RegKcLine(); RegKcPlan(); RegKcScript(); RegKcNhaPho(); RegKcShop(); RegKcSlabRun();
         RegKcTongHop(); RegKcView3d(); RegKcDuToan();
+        Reg("LUOI", "LƯỚI TRỤC", "LUOI", c => KcGrid(c, null));
+        Reg("DM", "ĐẶT MÓNG", "DM", c => KcPlace(c, null));
+        Reg("GM", "GIẰNG MÓNG", "GM", c => KcLinear(c, "giang", "giằng móng", null));
+        Reg("DD", "ĐẶT DẦM", "DD", c => KcBeam(c, null));
         Reg("KCDINHMUC", "BẢNG MÃ ĐỊNH MỨC", "KCDINHMUC MADM", KcCodes);
         Reg("KCDUTOAN", "DỰ TOÁN KHỐI LƯỢNG THEO TẦNG", "KCDUTOAN", KcEstimate);
     }

@@ -1,0 +1,71 @@
+using System.Globalization;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+// Architecture, structure, take-off and 3D export jobs run from the console start, each on a drawing
+// the same run makes; the licence is a fresh trial in a folder of the test's own.
+public class ConsoleJobTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("consolejob").FullName;
+    static readonly CultureInfo IC = CultureInfo.InvariantCulture;
+    const string Wall = "WALL 0,0 6000,0 6000,4000 0,4000 C";
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    string Core(params string[] args)
+    {
+        var log = new StringWriter();
+        int rc = CoreConsole.Execute(args, log, new LorlefenLicUnix(Path.Combine(dir, "lic")));
+        Assert.True(rc == 0, log.ToString());
+        return log.ToString();
+    }
+
+    [Fact]
+    public void A_closed_wall_is_taken_off_as_its_ring_area_times_its_height()
+    {
+        // Centre line 6000 × 4000, 200 thick: ring 6200 × 4200 − 5800 × 3800 = 4 m², 3 m high.
+        string kl = Path.Combine(dir, "kl.csv");
+        Core("/new", Path.Combine(dir, "a.dwg"), "/c", Wall, "/kl", kl);
+        var row = File.ReadAllLines(kl).Single(l => l.Contains("Xây tường")).Split(';');
+        Assert.Equal(12, double.Parse(row[7], IC), 6);
+    }
+
+    [Fact]
+    public void Ifc_wall_carries_its_axis_length_and_side_area_in_square_metres()
+    {
+        string ifc = Path.Combine(dir, "a.ifc");
+        Core("/new", Path.Combine(dir, "a.dwg"), "/c", Wall, "/c", "IFCOUT " + ifc + " 4");
+        var text = File.ReadAllText(ifc);
+        Assert.Single(text.Split('\n'), l => l.Contains("=IFCWALL("));
+        // Axis 2 × (6000 + 4000) mm; the wall rises to the slab above, 3300 − 120 = 3180 mm: 20 m × 3.18 m.
+        Assert.Contains("IFCQUANTITYLENGTH('Length',$,$,20000.,$)", text);
+        Assert.Contains("IFCQUANTITYAREA('NetSideArea',$,$,63.6,$)", text);
+    }
+
+    [Fact]
+    public void Beam_placed_with_dd_gets_the_steel_of_the_code_formula_and_tkkc_bars_cover_it()
+    {
+        string scr = Path.Combine(dir, "kc.scr"), dwg = Path.Combine(dir, "kc.dwg");
+        File.WriteAllLines(scr, new[]
+        {
+            "-TANG THEM MONG -1.5 THEM T1 0 THEM MAI 3.6 VUNG MONG -3000,-3000 11000,7000 0,0 VUNG T1 27000,-3000 41000,7000 30000,0 VUNG MAI 57000,-3000 71000,7000 60000,0 ",
+            "-QLTH Cot C1 b=300 h=300 nt=1 H1=3600 H=3600 hd=450 cotChan=-0.05 ",
+            "-QLTH San S1 t=120 bd=220 hdam=450 ",
+            "-QLD D1 b=220 h=450 hs=120 cotPelroro=3.6 spans=8000 \"truc=1 2\" ",
+            "DCOT C1 30000,0 38000,0 30000,4000 38000,4000 ",
+            "DD D1 60000,0 68000,0  60000,4000 68000,4000  ",
+            "DSAN S1 60000,0 68000,4000 ",
+        });
+        Core("/new", dwg, "/s", scr, "/c", "TKKC ", "/save");
+        var b1 = File.ReadAllLines(Path.Combine(dir, "kc_Lorlefen_thietke.csv")).Single(l => l.Contains(",B1,")).Split(',');
+        double asBot = double.Parse(b1[5], IC), mPos = double.Parse(b1[8], IC);
+        // B20 Rb 11.5, CB400V Rs 350 MPa, b 220, h0 450 − 50: αm = M / (Rb b h0²), ξ = 1 − √(1 − 2αm), As = ξ Rb b h0 / Rs.
+        double am = mPos * 1e6 / (11.5 * 220 * 400 * 400), xi = 1 - Math.Sqrt(1 - 2 * am);
+        Assert.True(mPos > 10, string.Join(",", b1));
+        Assert.Equal(xi * 11.5 * 220 * 400 / 350, asBot, 0);
+        var p = KcCad.Load(DalmerixCad.Open(dwg)).Find("D1").P;
+        double Ab(double d) => Math.PI * d * d / 4;
+        Assert.InRange(p["nBot"] * Ab(p["dBot"]) + p["nN1"] * Ab(p["dN1"]) - asBot, 0, Ab(p["dBot"]));
+    }
+}
