@@ -202,6 +202,24 @@ public sealed partial class CadScene
             case Tolerance tol:
                 Tol(tol, m, col, ly);
                 break;
+            case Region rg:
+                {
+                    // A region (a wall's body, a room …) is drawn as the outline of its faces, read from its ACIS data.
+                    var faces = RegionOps.Of(rg, out bool inexact);
+                    if (faces == null) { RegionFail++; Count(Skipped, e.ObjectName); break; }
+                    RegionCount++; if (inexact) RegionApprox++;
+                    RegionArea += RegionOps.Compute(faces).Area;
+                    foreach (var loop in faces.SelectMany(f => f))
+                    {
+                        var pts = new List<double>();
+                        foreach (var g in loop)
+                            if (g.IsArc) pts.AddRange(Scene.ArcPts(g.Cx, g.Cy, g.R, Math.Min(g.A0, g.A0 + g.Sw), Math.Max(g.A0, g.A0 + g.Sw)) is var a && g.Sw < 0 ? Rev(a) : a);
+                            else { pts.Add(g.X0); pts.Add(g.Y0); }
+                        var p = Poly(MapIn(pts.ToArray(), m), true);
+                        foreach (var g in loop) { var q = P(g.X0, g.Y0); sc.Snap(q[0], q[1], SnapKind.End, p); }
+                    }
+                    break;
+                }
             default:
                 if (e.ProxyGeometries is { Count: > 0 }) { ProxyDraw(e, m, col, ly); ProxyDrawn++; }
                 else Count(Skipped, e.ObjectName);
@@ -217,6 +235,14 @@ public sealed partial class CadScene
             p.Aci = aci; p.Ps = ps; p.TrA = trCur;
             if (p.Lt == null && pat != null && p.Kind == PrimKind.Poly) { p.Lt = pat; p.LtK = ltk; }
         }
+    }
+
+    /// <summary>Points x0, y0, x1, y1 … in the reverse order.</summary>
+    static double[] Rev(double[] a)
+    {
+        var o = new double[a.Length];
+        for (int i = 0; i < a.Length; i += 2) { o[a.Length - 2 - i] = a[i]; o[a.Length - 1 - i] = a[i + 1]; }
+        return o;
     }
 
     /// <summary>Đỉnh (x, y, bulge) thành dãy điểm, cung bulge được chia nhỏ.</summary>
