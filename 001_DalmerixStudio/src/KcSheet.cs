@@ -79,7 +79,7 @@ public static class KcSheet {
       double s = TorvoLia.Ctx.G("sLay") > 0 ? TorvoLia.Ctx.G("sLay") : 100;
       foreach (var t in Storeys.Get(prj).Where(x => x.HasRegion && !x.Arch && kc.Contains(KcCad.StoreySig(x))).OrderBy(x => x.Elev))
         r.Add(new SheetBox { X0 = t.X0, Y0 = t.Y0, X1 = t.X1, Y1 = t.Y1, Scale = s, Plan = true,
-          Group = "MB", Title = Storeys.Title(t), Tag = t });
+          Title = Storeys.Title(t), Tag = t });
     }
     if (o.Details) {
       double s = TorvoLia.Ctx.G("sDet") > 0 ? TorvoLia.Ctx.G("sDet") : 25;
@@ -94,12 +94,12 @@ public static class KcSheet {
         if (b == null) continue;
         // Một hình = cùng cấu kiện, cùng gốc chi tiết, cùng số thứ tự hình.
         string key = string.Join("|", v.Take(5).Select(x => Convert.ToString(x, IC)));
-        if (!det.TryGetValue(key, out var q)) { det[key] = (double[])b.Clone(); order.Add(key); names[key] = Convert.ToString(v[1], IC); continue; }
+        if (!det.TryGetValue(key, out var q)) { det[key] = (double[])b.Clone(); order.Add(key); names[key] = Convert.ToString(v[0], IC) + "|" + Convert.ToString(v[1], IC); continue; }
         q[0] = Math.Min(q[0], b[0]); q[1] = Math.Min(q[1], b[1]); q[2] = Math.Max(q[2], b[2]); q[3] = Math.Max(q[3], b[3]);
       }
       foreach (var key in order) {
         var q = det[key];
-        r.Add(new SheetBox { X0 = q[0], Y0 = q[1], X1 = q[2], Y1 = q[3], Scale = s, Group = names[key], Title = "CHI TIẾT " + names[key] });
+        r.Add(new SheetBox { X0 = q[0], Y0 = q[1], X1 = q[2], Y1 = q[3], Scale = s, Group = names[key], Title = "CHI TIẾT " + names[key].Split('|')[1] });
       }
     }
     for (var i = 0; i < r.Count; i++) r[i].Order = i;

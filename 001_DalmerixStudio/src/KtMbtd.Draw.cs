@@ -106,7 +106,7 @@ public static partial class KtMbtd
     static Entity AreaText(Ctx c, double x, double y, object area, string level)
     {
         double a = D(area);
-        return a > 0 ? TextAt(c, x, y, "DIỆN TÍCH SÀN " + level + ": " + a.ToString("0.0", IC) + " m²", 2.5 * c.S, "KT-GHICHU", true) : null;
+        return a > 0 ? TextAt(c, x, y - 2.5 * c.S, "DIỆN TÍCH SÀN " + level + ": " + a.ToString("0.0", IC) + " m²", 2.5 * c.S, "KT-GHICHU", true) : null;
     }
 
     /// <summary>A door or window from the library "By Category", set into the wall it stands on:
@@ -448,15 +448,15 @@ public static partial class KtMbtd
         return st;
     }
 
-    /// <summary>Where along the cut line (from a, direction (b, d)) floor i of the house lies, offset by o
-    /// from the first floor: {start, end}; null when the line misses the house.</summary>
+    /// <summary>Where along the cut line (from a, direction (b, d)) the house lies: {start, end}; the caller adds
+    /// floor i's offset o from the first floor; null when the line misses the house.</summary>
     static double[] MarkRange(Ctx c, int i, double[] p1, double[] p2, double[] a, double b, double d, double[] o)
     {
         var pl = MbtdCmds.dPlan;
         if (pl == null) return null;
         double ux = MbtdCmds.dUx, uy = MbtdCmds.dUy;
         var cs = new[] { new[] { 0.0, 0 }, new[] { pl.W, 0 }, new[] { pl.W, pl.D }, new[] { 0, pl.D } }
-            .Select(q => new[] { MbtdCmds.dOx + ux * q[0] - uy * q[1] + o[0], MbtdCmds.dOy + uy * q[0] + ux * q[1] + o[1] }).ToList();
+            .Select(q => new[] { MbtdCmds.dOx + ux * q[0] - uy * q[1], MbtdCmds.dOy + uy * q[0] + ux * q[1] }).ToList();
         var along = cs.Select(q => (q[0] - a[0]) * b + (q[1] - a[1]) * d).ToList();
         var side = cs.Select(q => (q[0] - a[0]) * -d + (q[1] - a[1]) * b).ToList();
         if (side.Min() > 0 || side.Max() < 0) return null;

@@ -35,7 +35,7 @@ namespace TorvoLia
             else if (PlanState.HasLot) { ox = PlanState.Ox; oy = PlanState.Oy; ux = PlanState.Ux; uy = PlanState.Uy; }
             else return "NOLOT";
             double ul = Math.Sqrt(ux * ux + uy * uy); if (ul > 0) { ux /= ul; uy /= ul; } else { ux = 1; uy = 0; }
-            dPlan = p; dOx = ox; dOy = oy; dUx = ux; dUy = uy; dStep = p.W + Gap;
+            dPlan = p; dOx = ox; dOy = oy; dUx = ux; dUy = uy; dStep = p.W + Gap; rowX = 0;
             dStoreys = new List<Storey>();
             var sb = new StringBuilder("(");
             double z = 0;
@@ -48,6 +48,7 @@ namespace TorvoLia
                 string Poly(IList<double[]> pts) => "(" + string.Join(" ", pts.Select(q => { var w = W(q[0], q[1]); return N(w[0]) + " " + N(w[1]); })) + ")";
                 string Box(double x0, double y0, double x1, double y1) => Poly(new[] { new[] { x0, y0 }, new[] { x1, y0 }, new[] { x1, y1 }, new[] { x0, y1 } });
                 string title = string.IsNullOrEmpty(f.Title) ? "TẦNG " + (k + 1) : f.Title.ToUpper(CultureInfo.CurrentCulture);
+                if (title.StartsWith("MẶT BẰNG ", StringComparison.Ordinal)) title = title.Substring("MẶT BẰNG ".Length);
                 sb.Append("(").Append(Q("MẶT BẰNG " + title)).Append(' ').Append(Pt(p.W / 2, -3000)).Append(' ').Append(k)
                   .Append(' ').Append(Pt(0, 0)).Append(" (").Append(N(p.W)).Append(' ').Append(N(p.D)).Append(") (");
                 // Tường: (đa giác dày T cờ): cờ 0 tường ngoài (viền sàn), 1 tường trong, 2 tường thấp.
@@ -132,22 +133,30 @@ namespace TorvoLia
             return "((" + n + " " + Pt(x0, y0) + " " + Pt(x1, y0) + " " + Pt(x1, y1) + " " + Pt(x0, y1) + "))";
         }
 
-        /// <summary>Đường cắt của phương án trên khung tầng 1: ((nhãn đầu cuối hướng-nhìn gốc (cao các tầng))).</summary>
+        /// <summary>Đường cắt của phương án trên khung tầng 1: ((nhãn đầu cuối hướng-nhìn gốc (độ dời khung các tầng trên))),
+        /// gốc (trái, cốt ±0.000) xếp thành hàng dưới các khung tầng.</summary>
         public static string CutsStr()
         {
             if (dPlan == null) return null;
             var p = dPlan;
-            var stops = "(" + string.Join(" ", (dStoreys ?? new List<Storey>()).Select(t => N(t.Elev * 1000))) + ")";
+            var stops = "(" + string.Join(" ", Enumerable.Range(1, Math.Max(0, p.Floors.Count - 1)).Select(k => "(" + N(dUx * k * dStep) + " " + N(dUy * k * dStep) + ")")) + ")";
             var sb = new StringBuilder("(");
+            double x = 0;
             foreach (var c in PlanState.CutsFor(p))
             {
                 double[] a = c.AlongY ? new[] { c.Pos, -2000.0 } : new[] { -2000.0, c.Pos }, b = c.AlongY ? new[] { c.Pos, p.D + 2000 } : new[] { p.W + 2000, c.Pos };
                 double[] v = c.AlongY ? new[] { (double)c.Look, 0 } : new[] { 0, (double)c.Look };
                 sb.Append('(').Append(Q(c.Name)).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(WPt(b[0], b[1])).Append(' ')
-                  .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(stops).Append(')');
+                  .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(x, RowY(p))).Append(' ').Append(stops).Append(')');
+                x += (c.AlongY ? p.D : p.W) + 4000 + Gap;
             }
+            rowX = x;
             return sb.Append(')').ToString();
         }
+
+        /// <summary>Hàng mặt cắt / mặt đứng: cốt ±0.000 dưới khung tầng, cách tên tầng đủ chiều cao nhà.</summary>
+        static double RowY(PgPlan p) => -12000 - p.Floors.Sum(f => f.Height);
+        static double rowX;
 
         /// <summary>Mặt đứng (PlanState.ElevN mặt, bắt đầu từ mặt tiền, quay ngược chiều kim đồng hồ):
         /// ((tên đầu cuối hướng-nhìn gốc sâu)).</summary>
@@ -163,9 +172,13 @@ namespace TorvoLia
                 ("MẶT ĐỨNG BÊN TRÁI", new[] { -3000.0, d }, new[] { -3000.0, 0 }, new[] { 1.0, 0 }, w),
             };
             var sb = new StringBuilder("(");
+            double x = rowX;
             foreach (var (name, a, b, v, depth) in all.Take(Math.Max(0, Math.Min(4, PlanState.ElevN))))
+            {
                 sb.Append('(').Append(Q(name)).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(WPt(b[0], b[1])).Append(' ')
-                  .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(N(depth + 6000)).Append(')');
+                  .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(x, RowY(dPlan))).Append(' ').Append(N(depth + 6000)).Append(')');
+                x += (v[0] == 0 ? w : d) + Gap;
+            }
             return sb.Append(')').ToString();
         }
 
