@@ -31,3 +31,90 @@ public class MbtdTests
         Assert.Contains(doc.Entities, e => e is Region && e.Layer.Name == "KT-TUONG" && Kx.Has(e, "KT_QTY"));
     }
 }
+
+// The building engine's commands typed as a user would: a lot (MBTDLO), its plan (MBTDVE),
+// the whole town house (NHAPHO: structure, sheets, estimate) and a structural sample (MAU).
+[Collection("MBTD state")]
+public class TorvoLiaCmdTests
+{
+    static (CadDocument, EditController) Open()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1000, H = 800, K = 4, Cx = 50, Cy = 50 });
+        return (doc, ctl);
+    }
+
+    static List<(string V, double Y)> Texts(CadDocument doc) => doc.Entities
+        .Select(e => e is MText m ? (m.Value, m.InsertPoint.Y) : e is TextEntity t ? (t.Value, t.InsertPoint.Y) : (null, 0)).Where(t => t.Item1 != null).ToList();
+
+    static void Type(EditController ctl, string cmd, params string[] answers)
+    {
+        ctl.Start(cmd);
+        foreach (var a in answers) ctl.Submit(a);
+    }
+
+    // A 5 × 20 m lot picked by its two corners, the short lower edge as frontage.
+    static (CadDocument, EditController) Lot(params string[] flags)
+    {
+        UiMem.Dir = null;
+        UiMem.Reload();
+        PlanState.Opt = PgOpt.Typical(2, false);
+        PlanState.Editing = false; PlanState.Edit = null; PlanState.HasLot = false; PlanState.Index = 0;
+        foreach (var fl in new[] { "furn", "dim", "axes", "cut", "elev", "steps", "sets" }) PlanState.SetFlag(fl, flags.Contains(fl));
+        PlanState.SetFlag("label", true);
+        var (doc, ctl) = Open();
+        Type(ctl, "MBTDLO", "", "0,0", "5000,20000", "");
+        Assert.NotNull(PlanState.Current);
+        return (doc, ctl);
+    }
+
+    [Fact]
+    public void A_plan_drawn_on_a_lot_keeps_every_room_in_its_storey_frame_and_the_sections_below_the_storeys()
+    {
+        var (doc, ctl) = Lot("cut", "elev");
+        Type(ctl, "MBTDVE");
+        var p = PlanState.Current;
+        double step = p.W + 6000;
+        var rooms = doc.Entities.OfType<MText>().Where(t => t.Value.Contains("m²")).ToList();
+        Assert.Equal(p.Floors.Sum(f => f.Cells.Count), rooms.Count);
+        Assert.All(rooms, t =>
+        {
+            double x = t.InsertPoint.X % step;
+            Assert.InRange(x, 0, 5000);
+            Assert.InRange(t.InsertPoint.Y, 0, 20000);
+        });
+        Assert.Contains(doc.Entities.OfType<MText>(), t => t.Value == "\\LMẶT BẰNG TẦNG 1\\l");
+        var figs = Texts(doc).Where(t => t.V.Contains("MẶT CẮT") || t.V.Contains("MẶT ĐỨNG")).ToList();
+        Assert.True(figs.Count >= 2);
+        Assert.All(figs, t => Assert.True(t.Y < -6000, t.V + " at " + t.Y));
+    }
+
+    [Fact]
+    public void The_town_house_package_packs_its_structural_sheets_and_writes_the_estimate()
+    {
+        string dir = Directory.CreateTempSubdirectory("nhapho").FullName;
+        Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", dir);
+        try
+        {
+            var (doc, ctl) = Lot();
+            Type(ctl, "NHAPHO", "A", "B", "C", "", "", "", "", "T", "300");
+            var kc = Plot.ModelSheets(doc).Where(s => s.Name.StartsWith("KC-")).ToList();
+            Assert.NotEmpty(kc);
+            Assert.Single(Directory.GetFiles(dir, "*_DuToanCongTrinh.xlsx"));
+        }
+        finally { Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", null); }
+    }
+
+    [Fact]
+    public void The_structural_sample_counts_the_tie_beam_stirrups_segment_by_segment()
+    {
+        var (doc, ctl) = Open();
+        Type(ctl, "MAU");
+        // GM1 runs 3300, 3900, 3300 mm on two rows; Ø6 a100 in L/4 at each end, a200 between:
+        // 3300 → 2 × 8 + 7 = 23, 3900 → 2 × 10 + 8 = 28, so 2 × (23 + 28 + 23) = 148.
+        Assert.Contains(Texts(doc), t => t.V == "THỐNG KÊ CỐT THÉP GIẰNG MÓNG GM1 (TỔNG L = 21.00 m)");
+        Assert.Contains(Texts(doc), t => t.V == "148");
+    }
+}
