@@ -71,7 +71,7 @@ public class TorvoLiaCmdTests
     }
 
     [Fact]
-    public void A_plan_drawn_on_a_lot_keeps_every_room_in_its_storey_frame_and_the_sections_below_the_storeys()
+    public void A_plan_drawn_on_a_lot_keeps_every_room_outlined_in_its_storey_frame_and_the_sections_below_the_storeys()
     {
         var (doc, ctl) = Lot("cut", "elev");
         Type(ctl, "MBTDVE");
@@ -84,6 +84,7 @@ public class TorvoLiaCmdTests
             double x = t.InsertPoint.X % step;
             Assert.InRange(x, 0, 5000);
             Assert.InRange(t.InsertPoint.Y, 0, 20000);
+            Assert.True(doc.TryGetCadObject<LwPolyline>(Kx.Handle(t, KtRooms.RoomApp), out var b) && b.Layer.Name == "KT-BIEN-PHONG");
         });
         Assert.Contains(doc.Entities.OfType<MText>(), t => t.Value == "\\LMẶT BẰNG TẦNG 1\\l");
         var figs = Texts(doc).Where(t => t.V.Contains("MẶT CẮT") || t.V.Contains("MẶT ĐỨNG")).ToList();

@@ -363,7 +363,7 @@ public static partial class KtMbtd
                 if (InPoly(x + g / 2, y + g / 2, wp)) AddBox(new[] { x, y, Math.Min(x + g, b[2]), Math.Min(y + g, b[3]) }, t, box, o);
     }
 
-    /// <summary>Room name and area in the room, clear of furniture, columns and other labels. The first
+    /// <summary>Room outline, and its name and area in the room, clear of furniture, columns and other labels. The first
     /// pass takes only a free spot (false: try again later); the second places the label outside with
     /// a leader, or where it overlaps least. The main room also gets its floor level.</summary>
     static bool Room(Ctx c, List<object> rm, string level, List<double[]> ins, double[] box, bool first)
@@ -382,6 +382,10 @@ public static partial class KtMbtd
             if (lo != null) { x = lo[0]; y = lo[1]; outside = true; }
         }
         var t = MTextAt(c, x, y + ht / 2, w, name + "\\P" + area, h);
+        // The room's outline on KT-BIEN-PHONG, its label linked to it as a room (KT_ROOM: code, name, finish, level).
+        var bound = PolyOf(c, pts, "KT-BIEN-PHONG");
+        c.Ed.AddEntities(new List<Entity> { bound }, "Biên phòng");
+        Kx.Set(t, KtRooms.RoomApp, bound.Handle, "", At(rm, 1) as string ?? "", "", level, (short)1);
         c.Ed.AddEntities(new List<Entity> { t }, "Tên phòng");
         var lb = new[] { x - w / 2, y - ht / 2, x + w / 2, y + ht / 2 };
         c.Placed.Add(lb); c.Rooms++;
