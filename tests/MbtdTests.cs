@@ -109,6 +109,29 @@ public class TorvoLiaCmdTests
     }
 
     [Fact]
+    public void Shop_page_frames_go_one_to_a_sheet_when_two_do_not_fit_an_A2_and_take_their_member_names()
+    {
+        var (doc, ctl) = Open();
+        var lay = KtWalls.EnsureLayer(doc, "VNM_TRANG");
+        var ents = new List<Entity>();
+        // At 1:25 a 10 × 6 m frame is 400 × 240 mm: two side by side (800) or stacked (480) overflow
+        // the A2 area inside the frame and above the title block (562 × 344 mm).
+        foreach (var (x, tag) in new[] { (0.0, "1|25||DẦM|D1"), (20000.0, "2|25||DẦM|D2") })
+        {
+            var p = new LwPolyline { IsClosed = true, Layer = lay };
+            foreach (var (vx, vy) in new[] { (x, 0.0), (x + 10000, 0.0), (x + 10000, 6000.0), (x, 6000.0) }) p.Vertices.Add(new LwPolyline.Vertex(new CSMath.XY(vx, vy)));
+            ents.Add(p);
+            ents.Add(new TextEntity { Value = tag, InsertPoint = new CSMath.XYZ(x + 100, 100, 0), Height = 100, Layer = lay });
+            ents.Add(new Line { StartPoint = new CSMath.XYZ(x + 1000, 1000, 0), EndPoint = new CSMath.XYZ(x + 9000, 5000, 0) });
+        }
+        ctl.Ed.AddEntities(ents, "khung trang");
+        Type(ctl, "DTRKM", "A2", "", "", "");
+        var sheets = Plot.ModelSheets(doc).OrderBy(s => s.Name).ToList();
+        Assert.Equal(new[] { "SD-KC-00", "SD-KC-01", "SD-KC-02" }, sheets.Select(s => s.Name));
+        Assert.Contains(doc.Entities.OfType<Insert>(), i => Kx.Values(i, SheetCmds.SetApp).Skip(1).Take(2).SequenceEqual(new object[] { "SD-KC-02", "CHI TIẾT DẦM D2" }));
+    }
+
+    [Fact]
     public void The_structural_sample_counts_the_tie_beam_stirrups_segment_by_segment()
     {
         var (doc, ctl) = Open();

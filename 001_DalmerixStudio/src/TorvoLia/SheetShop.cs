@@ -19,14 +19,15 @@ public static class SheetShop
 
     public static Paper PaperOf(string name) => Paper.Of(name);
 
-    /// <summary>Đánh số các tờ liền nhau từ <paramref name="start"/> sau tiền tố (SD-KC-01, SD-KC-02 …); tên tờ theo các hình trên tờ.</summary>
+    /// <summary>Đánh số các tờ liền nhau từ <paramref name="start"/> sau tiền tố (SD-KC-01, SD-KC-02 …); tên tờ theo các hình trên tờ
+    /// (nhóm của khung trang là loại cấu kiện, tên khung là tên cấu kiện: CHI TIẾT DẦM D1, D2).</summary>
     public static List<Info> Infos(List<Sheet> sheets, Paper p, Project prj, string prefix, int start)
     {
         var o = new List<Info>();
         for (int i = 0; i < sheets.Count; i++)
         {
             var s = sheets[i];
-            s.Paper = p; s.No = prefix + (start + i).ToString("00"); s.Title = SheetPacker.TitleOf(s);
+            s.Paper = p; s.No = prefix + (start + i).ToString("00"); s.Title = SheetPacker.TitleOf(new Sheet { Boxes = s.Boxes.Select(b => new SheetBox { Title = b.Title, Plan = b.Plan, Group = b.Group == "" ? "" : b.Group + "|" + b.Title }).ToList() });
             o.Add(new Info { No = s.No, Title = s.Title, Scale = SheetCmds.ScaleText(s), S = s });
         }
         return o;
