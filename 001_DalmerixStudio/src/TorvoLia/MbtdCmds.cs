@@ -148,7 +148,7 @@ namespace TorvoLia
                 double[] v = c.AlongY ? new[] { (double)c.Look, 0 } : new[] { 0, (double)c.Look };
                 sb.Append('(').Append(Q(c.Name)).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(WPt(b[0], b[1])).Append(' ')
                   .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(x, RowY(p))).Append(' ').Append(stops).Append(')');
-                x += (c.AlongY ? p.D : p.W) + 4000 + Gap;
+                x += (c.AlongY ? p.D : p.W) + 4000 + 2 * Gap;     // the next figure's floor notes stand on its left
             }
             rowX = x;
             return sb.Append(')').ToString();
