@@ -76,7 +76,7 @@ public class TorvoLiaCmdTests
         var (doc, ctl) = Lot("cut", "elev");
         Type(ctl, "MBTDVE");
         var p = PlanState.Current;
-        double step = p.W + 6000;
+        double step = MbtdCmds.dStep;
         var rooms = doc.Entities.OfType<MText>().Where(t => t.Value.Contains("m²")).ToList();
         Assert.Equal(p.Floors.Sum(f => f.Cells.Count), rooms.Count);
         Assert.All(rooms, t =>

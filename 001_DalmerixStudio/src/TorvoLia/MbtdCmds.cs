@@ -14,8 +14,9 @@ namespace TorvoLia
     public static class MbtdCmds
     {
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
-        /// <summary>Khe giữa các khung tầng (mm).</summary>
-        const double Gap = 6000;
+        /// <summary>Khe giữa các khung tầng (mm): đủ cho cột chữ chỉ dẫn chi tiết WC đặt cách mép phải lô 4200–5800
+        /// mà không chạm kích thước của tầng kế.</summary>
+        const double Gap = 12000;
 
         public static PgPlan dPlan;
         public static double dOx, dOy, dUx = 1, dUy, dStep;
@@ -148,7 +149,7 @@ namespace TorvoLia
                 double[] v = c.AlongY ? new[] { (double)c.Look, 0 } : new[] { 0, (double)c.Look };
                 sb.Append('(').Append(Q(c.Name)).Append(' ').Append(WPt(a[0], a[1])).Append(' ').Append(WPt(b[0], b[1])).Append(' ')
                   .Append(WDir(v[0], v[1])).Append(' ').Append(WPt(x, RowY(p))).Append(' ').Append(stops).Append(')');
-                x += (c.AlongY ? p.D : p.W) + 4000 + 2 * Gap;     // the next figure's floor notes stand on its left
+                x += (c.AlongY ? p.D : p.W) + 4000 + Gap;     // the next figure's floor notes stand on its left
             }
             rowX = x;
             return sb.Append(')').ToString();
