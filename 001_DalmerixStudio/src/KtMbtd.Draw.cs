@@ -106,7 +106,7 @@ public static partial class KtMbtd
     static Entity AreaText(Ctx c, double x, double y, object area, string level)
     {
         double a = D(area);
-        return a > 0 ? TextAt(c, x, y, "DIỆN TÍCH SÀN " + level + ": " + a.ToString("0.0", IC) + " m²", 2.5 * c.S, "KT-GHICHU", true) : null;
+        return a > 0 ? TextAt(c, x, y - 2.5 * c.S, "DIỆN TÍCH SÀN " + level + ": " + a.ToString("0.0", IC) + " m²", 2.5 * c.S, "KT-GHICHU", true) : null;
     }
 
     /// <summary>A door or window from the library "By Category", set into the wall it stands on:
@@ -363,7 +363,7 @@ public static partial class KtMbtd
                 if (InPoly(x + g / 2, y + g / 2, wp)) AddBox(new[] { x, y, Math.Min(x + g, b[2]), Math.Min(y + g, b[3]) }, t, box, o);
     }
 
-    /// <summary>Room name and area in the room, clear of furniture, columns and other labels. The first
+    /// <summary>Room outline, and its name and area in the room, clear of furniture, columns and other labels. The first
     /// pass takes only a free spot (false: try again later); the second places the label outside with
     /// a leader, or where it overlaps least. The main room also gets its floor level.</summary>
     static bool Room(Ctx c, List<object> rm, string level, List<double[]> ins, double[] box, bool first)
@@ -382,6 +382,10 @@ public static partial class KtMbtd
             if (lo != null) { x = lo[0]; y = lo[1]; outside = true; }
         }
         var t = MTextAt(c, x, y + ht / 2, w, name + "\\P" + area, h);
+        // The room's outline on KT-BIEN-PHONG, its label linked to it as a room (KT_ROOM: code, name, finish, level).
+        var bound = PolyOf(c, pts, "KT-BIEN-PHONG");
+        c.Ed.AddEntities(new List<Entity> { bound }, "Biên phòng");
+        Kx.Set(t, KtRooms.RoomApp, bound.Handle, "", At(rm, 1) as string ?? "", "", level, (short)1);
         c.Ed.AddEntities(new List<Entity> { t }, "Tên phòng");
         var lb = new[] { x - w / 2, y - ht / 2, x + w / 2, y + ht / 2 };
         c.Placed.Add(lb); c.Rooms++;
@@ -448,15 +452,15 @@ public static partial class KtMbtd
         return st;
     }
 
-    /// <summary>Where along the cut line (from a, direction (b, d)) floor i of the house lies, offset by o
-    /// from the first floor: {start, end}; null when the line misses the house.</summary>
+    /// <summary>Where along the cut line (from a, direction (b, d)) the house lies: {start, end}; the caller adds
+    /// floor i's offset o from the first floor; null when the line misses the house.</summary>
     static double[] MarkRange(Ctx c, int i, double[] p1, double[] p2, double[] a, double b, double d, double[] o)
     {
         var pl = MbtdCmds.dPlan;
         if (pl == null) return null;
         double ux = MbtdCmds.dUx, uy = MbtdCmds.dUy;
         var cs = new[] { new[] { 0.0, 0 }, new[] { pl.W, 0 }, new[] { pl.W, pl.D }, new[] { 0, pl.D } }
-            .Select(q => new[] { MbtdCmds.dOx + ux * q[0] - uy * q[1] + o[0], MbtdCmds.dOy + uy * q[0] + ux * q[1] + o[1] }).ToList();
+            .Select(q => new[] { MbtdCmds.dOx + ux * q[0] - uy * q[1], MbtdCmds.dOy + uy * q[0] + ux * q[1] }).ToList();
         var along = cs.Select(q => (q[0] - a[0]) * b + (q[1] - a[1]) * d).ToList();
         var side = cs.Select(q => (q[0] - a[0]) * -d + (q[1] - a[1]) * b).ToList();
         if (side.Min() > 0 || side.Max() < 0) return null;
