@@ -242,6 +242,7 @@ public static partial class ScriptCmds
         Reg("-MBM", "MẶT BẰNG MÓNG (DÒNG LỆNH)", "-MBM", KcQuickPlanLine);
         Reg("-MBD", "MẶT BẰNG DẦM (DÒNG LỆNH)", "-MBD", KcBeamPlanLine);
         Reg("-TANG", "QUẢN LÝ TẦNG (DÒNG LỆNH)", "-TANG", KcStoreysLine);
+        Reg("-XKL", "DỮ LIỆU KHỐI LƯỢNG (DÒNG LỆNH)", "-XKL", KcEstimateData);
         Reg("TRUC", "TRỤC ĐƠN", "TRUC", KcAxis);
         Reg("MAU", "BẢN VẼ MẪU KẾT CẤU", "MAU", KcSample);
     }

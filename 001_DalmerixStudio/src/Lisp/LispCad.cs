@@ -32,7 +32,7 @@ public sealed class LispCad
             case "CLAYER": return c.Ed.CurrentLayer?.Name ?? "0";
             case "OSMODE": return c.C.OsMode;
             case "LTSCALE": return c.Doc.Header.LineTypeScale;
-            case "DWGNAME" when !vars.ContainsKey("DWGNAME"): return "Drawing1.dwg";
+            case "DWGNAME" when !vars.ContainsKey("DWGNAME"): return XrefCache.FileNameOf(XrefCache.HostPath(c.Doc) ?? "Drawing1.dwg");
             case "CMDACTIVE": return 0;
             case "LUNITS" or "LUPREC" or "AUNITS" or "AUPREC": return LispLib.UnitVar(name.ToUpperInvariant());
         }
@@ -151,7 +151,7 @@ public sealed class LispCad
             object? filter = a.Count > 0 && a[^1] is Cons f && f.Car is Cons ? f : null;
             List<Entity> got;
             if (mode == "X")
-                got = (List<Entity>)Ui(() => c.Doc.ModelSpace.Entities.ToList())!;
+                got = (List<Entity>)Ui(() => c.Doc.ModelSpace.Entities.Concat(c.Doc.BlockRecords.Where(b => b.Layout != null && b != c.Doc.ModelSpace).SelectMany(b => b.Entities)).ToList())!;   // mọi Layout, như AutoCAD
             else if (mode is "W" or "C" && a.Count > 2)
             {
                 LispLib.Pt(a[1], out double x0, out double y0); LispLib.Pt(a[2], out double x1, out double y1);
