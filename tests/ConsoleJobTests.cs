@@ -68,4 +68,33 @@ public class ConsoleJobTests : IDisposable
         double Ab(double d) => Math.PI * d * d / 4;
         Assert.InRange(p["nBot"] * Ab(p["dBot"]) + p["nN1"] * Ab(p["dN1"]) - asBot, 0, Ab(p["dBot"]));
     }
+    [Fact]
+    public void The_bundled_town_house_template_runs_by_name_and_its_structure_is_taken_off_by_XKL()
+    {
+        string dwg = Path.Combine(dir, "nha.dwg"), tsv = Path.Combine(dir, "x.tsv");
+        Core("/new", dwg, "/s", "nha_pho_ntang", "/d", "SOTANG=1");
+        Assert.True(File.Exists(Path.ChangeExtension(dwg, ".pdf")));
+        Core("/i", dwg, "/c", "-XKL", "/c", tsv, "/c", "\"\"", "/c", "0", "/c", "T", "/c", "\"\"");
+        Assert.Contains(File.ReadAllLines(tsv), l => l.Split('\t')[3] == "BTS");
+    }
+
+    [Fact]
+    public void A_door_from_the_shipped_library_is_set_into_the_wall_with_its_code_and_floor()
+    {
+        string dwg = Path.Combine(dir, "cua.dwg");
+        Core("/new", dwg, "/c", "TU D220 FT2 0,0 5000,0 5000,4000 0,4000 C", "/c", "-CUA D 1 2500,110 ", "/save");
+        var door = DalmerixCad.Open(dwg).Entities.OfType<ACadSharp.Entities.Insert>().Single(i => Kx.Has(i, "KT_DOOR"));
+        Assert.Equal("D1", Kx.Values(door, "KT_DOOR")[0]);
+        Assert.Equal("T2", Kx.Values(door, "KT_QTY")[2]);
+    }
+
+    [Fact]
+    public void Lisp_sees_the_open_drawing_by_name_and_ssget_X_takes_paper_space_too()
+    {
+        string dwg = Path.Combine(dir, "ten.dwg");
+        Core("/new", dwg, "/c", "PSPACE", "/c", "LINE 0,0 10,0 ", "/c", "MSPACE", "/c", "LINE 0,0 0,10 ", "/save");
+        string log = Core("/i", dwg, "/c", "(getvar \"DWGNAME\")", "/c", "(sslength (ssget \"X\"))");
+        Assert.Contains("\"ten.dwg\"", log);
+        Assert.Contains("(sslength (ssget \"X\"))\n2\n", log.Replace("\r", ""));
+    }
 }
