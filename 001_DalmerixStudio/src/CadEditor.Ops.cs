@@ -141,7 +141,16 @@ public sealed partial class CadEditor
     /// Đặt lại trạng thái của e theo ảnh chụp s (e giữ danh tính, handle, chủ). Tham chiếu tới
     /// đối tượng của bản vẽ (lớp, kiểu, block) lấy nguyên; phần còn lại lấy từ một bản sao mới.
     /// </summary>
-    static void Put(Entity e, Shot s) => Restore(e, s.Flat, s.Deep.Clone());
+    static void Put(Entity e, Shot s)
+    {
+        var fresh = (Entity)s.Deep.Clone();
+        Restore(e, s.Flat, fresh);
+        // The extension dictionary keeps its identity; its entries (scales, breaks, clips …) are put back from the copy.
+        if (e.XDictionary == null && fresh.XDictionary == null) return;
+        var xd = e.XDictionary ?? e.CreateExtendedDictionary();
+        foreach (var n in xd.EntryNames.ToList()) xd.Remove(n);
+        foreach (var o in fresh.XDictionary?.ToList() ?? new()) xd.Add(o.Name, fresh.XDictionary.Remove(o.Name));
+    }
 
     static readonly string[] Identity = { "handle", "owner", "document", "xdictionary", "reactors" };
 
@@ -331,6 +340,7 @@ public sealed partial class CadEditor
             ph?.Add(h);
         }
         AddEntities(made, "Dán " + made.Count + " đối tượng");
+        LastNote = "Đã dán " + made.Count + " đối tượng";
         return made;
     }
 

@@ -123,6 +123,13 @@ public sealed partial class CadEditor
         AutoNote = null;
     }
 
+    /// <summary>Mở lại bước vừa ghi: mọi thay đổi tới End ghép vào bước đó (không có bước nào: như Begin).</summary>
+    public void BeginJoin(string name)
+    {
+        if (depth > 0 || undo.Count == 0) { Begin(name); return; }
+        depth = 1; open = undo[^1]; undo.RemoveAt(undo.Count - 1); AutoNote = null;
+    }
+
     /// <summary>Đóng nhóm; nhóm ngoài cùng có thay đổi thì thành một bước hoàn tác.</summary>
     public void End()
     {

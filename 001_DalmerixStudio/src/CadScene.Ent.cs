@@ -179,6 +179,7 @@ public sealed partial class CadScene
                 {
                     if (ins.Block == null) { Count(Skipped, e.ObjectName); break; }
                     var bp = ins.Block.BlockEntity?.BasePoint ?? XYZ.Zero;
+                    int s0 = sc.Snaps.Count;
                     int rows = Math.Max(1, (int)ins.RowCount), cols = Math.Max(1, (int)ins.ColumnCount);
                     var lwSave = lwByBlock; var lwInh = lwInhLayer; lwByBlock = lw; lwInhLayer = lw;
                     try
@@ -195,6 +196,14 @@ public sealed partial class CadScene
                     }
                     finally { lwByBlock = lwSave; lwInhLayer = lwInh; }
                     foreach (var att in ins.Attributes) Ent(att, m, col, depth + 1, chain, col, lt, lt);
+                    // An XCLIP boundary (block coordinates) that is on (XCLIP ON / OFF) clips what the insert drew.
+                    if (XClip.FilterOf(ins) is { DisplayBoundary: true } xf && XClip.DefPolygon(xf, ins.Block) is double[] wp)
+                    {
+                        var b2w = Xf.Move(-bp.X, -bp.Y).Then(Xf.Scale(ins.XScale, ins.YScale)).Then(Xf.Rot(ins.Rotation))
+                            .Then(Xf.Move(ins.InsertPoint.X, ins.InsertPoint.Y)).Then(Ocs(ins.Normal)).Then(m);
+                        var w2b = b2w.Inverse();
+                        if (w2b.Finite) ClipRange(n0, s0, wp, b2w, w2b);
+                    }
                     var ip = P(ins.InsertPoint.X, ins.InsertPoint.Y);
                     sc.Snap(ip[0], ip[1], SnapKind.Node, n0 < sc.Items.Count ? sc.Items[n0] : null);
                     break;

@@ -54,6 +54,7 @@ public sealed partial class EditController
         // The list is materialised once because the picks are enumerated several times below, and
         // a lazy sequence could yield different objects on each pass.
         var es = es0 as IList<Entity> ?? es0.ToList();
+        if (mode == Mode.Select || ScriptSelectMode) selUndo.Add(Ed.Selection.ToList());   // U at the prompt takes this pick back
         if (PickAdd != 0 || selRemove)
             return SelApply(es, shift ^ selRemove);   // additive picking or remove mode: shift flips add/remove
         var set = GroupPick ? GroupOps.Expand(Ed.Doc, es).ToList() : es.ToList();

@@ -195,7 +195,7 @@ public partial class EditController
         Finish();
     }
 
-    /// <summary>Từ khóa khi chọn đối tượng: ALL, W/C (khung), WP/CP (đa giác), F (hàng rào), R (bớt), A (thêm), P (lần trước), L (cuối), điểm gõ x,y.</summary>
+    /// <summary>Từ khóa khi chọn đối tượng: ALL, W/C (khung), WP/CP (đa giác), F (hàng rào), R (bớt), A (thêm), P (lần trước), L (cuối), U (bỏ lần chọn cuối), điểm gõ x,y.</summary>
     private bool SelectKeyword(string text)
     {
         string k = (text ?? "").Trim().ToUpperInvariant();
@@ -210,6 +210,9 @@ public partial class EditController
             case "R": selRemove = true; break;
             case "A": selRemove = false; break;
             case "P": if (prevSel != null) UserSelect(prevSel.Where(e => e.Document == Ed.Doc), false); break;
+            case "U":
+                if (selUndo.Count == 0) { Note("Không còn lần chọn để hoàn tác"); break; }
+                Ed.Selection.Clear(); Ed.Selection.UnionWith(selUndo[^1]); selUndo.RemoveAt(selUndo.Count - 1); SelChanged(); break;
             case "L": if ((Ed.Space ?? Ed.Doc.ModelSpace).Entities.LastOrDefault() is Entity last) UserSelect(new[] { last }, false); break;
             default:
                 // a typed point is a click: a corner of the open box / polygon / fence, else the object under it

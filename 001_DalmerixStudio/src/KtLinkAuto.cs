@@ -45,7 +45,7 @@ public static class KtLinkAuto
     public static int PendingCount(CadEditor ed)
         => ed != null && pending.TryGetValue(ed, out var p) ? p.Count : 0;
 
-    /// <summary>Vẽ lại tối đa max hình đang hoãn; ownStep gom chúng vào một bước hoàn tác riêng;
+    /// <summary>Vẽ lại tối đa max hình đang hoãn; ownStep ghép chúng vào bước hoàn tác vừa ghi;
     /// force vẽ cả khi liên kết tự động đang tắt. Trả số hình đã vẽ lại.</summary>
     public static int Flush(CadEditor ed, bool ownStep, int max, bool force)
     {
@@ -53,7 +53,7 @@ public static class KtLinkAuto
         var ids = p.Take(Math.Max(0, max)).ToList();
         p.ExceptWith(ids);
         var views = KtStair.All(ed.Doc).Where(v => ids.Contains(v.Id)).ToList();
-        if (ownStep) ed.Begin("Vẽ lại hình liên kết");
+        if (ownStep) ed.BeginJoin("Vẽ lại hình liên kết");
         try { foreach (var v in views) Rebuild(ed, v); }
         finally { if (ownStep) ed.End(); }
         return views.Count;

@@ -32,7 +32,7 @@ public sealed class LispCad
             case "CLAYER": return c.Ed.CurrentLayer?.Name ?? "0";
             case "OSMODE": return c.C.OsMode;
             case "LTSCALE": return c.Doc.Header.LineTypeScale;
-            case "DWGNAME" when !vars.ContainsKey("DWGNAME"): return "Drawing1.dwg";
+            case "DWGNAME" when !vars.ContainsKey("DWGNAME"): return Path.GetFileName(DalmerixCad.PathOf(c.Doc)) ?? "Drawing1.dwg";
             case "CMDACTIVE": return 0;
             case "LUNITS" or "LUPREC" or "AUNITS" or "AUPREC": return LispLib.UnitVar(name.ToUpperInvariant());
         }
