@@ -48,4 +48,18 @@ public class CadEditorTests
         Assert.Equal(0, ed.UndoCount);
         Assert.False(ed.Modified);
     }
+
+    [Fact]
+    public void Undo_of_an_annotative_scale_edit_takes_the_scale_data_off_and_redo_puts_it_back()
+    {
+        var doc = new CadDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var t = new MText { Value = "a", Height = 2.5 };
+        ed.AddEntities(new List<Entity> { t }, "t");
+        Assert.Equal(1, ed.AnnoEdit(new[] { t }, e => AnnoScale.Annotate(e, doc.Scales.First()), "anno", out _));
+        Assert.True(ed.Undo());
+        Assert.False(AnnoScale.IsAnnotative(t));
+        Assert.True(ed.Redo());
+        Assert.True(AnnoScale.IsAnnotative(t));
+    }
 }

@@ -64,4 +64,14 @@ public class CoreConsoleTests : IDisposable
         Assert.Equal(new[] { "CIRCLE 0,0", "CIRCLE 50,50" }, Shapes(a));
         Assert.Null(LorlefenLic.Platform);
     }
+
+    [Fact]
+    public void U_at_a_select_prompt_takes_back_the_last_pick_and_DWGNAME_is_the_drawing_file()
+    {
+        string a = Path.Combine(dir, "a.dwg");
+        Assert.Equal(0, Run(null, out string text, "/new", a, "/c", "LINE 0,0 100,0 ", "/c", "LINE 0,50 100,50 ",
+            "/c", "ERASE L ALL U ", "/c", "(princ (getvar \"DWGNAME\"))", "/save"));
+        Assert.Equal(new[] { "LINE 0,0" }, Shapes(a));
+        Assert.Contains("\"a.dwg\"", text);
+    }
 }

@@ -28,6 +28,26 @@ public partial class StudioCoreTests
     }
 
     [Fact]
+    public void An_insert_with_an_XCLIP_boundary_is_drawn_inside_it_and_in_full_once_the_clip_is_off()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var b = new ACadSharp.Tables.BlockRecord("B");
+        b.Entities.Add(new Line(new XYZ(-200, 0, 0), new XYZ(200, 0, 0)));
+        doc.BlockRecords.Add(b);
+        var ins = new Insert(b) { InsertPoint = new XYZ(1000, 0, 0) };
+        doc.Entities.Add(ins);
+        XClip.SetRect(ins, 950, -50, 1100, 100);
+        double Span()
+        {
+            var xs = CadScene.From(doc, "t").Scene.Items.Where(p => p.Pts != null).SelectMany(p => p.Pts.Where((_, i) => i % 2 == 0)).ToList();
+            return xs.Max() - xs.Min();
+        }
+        double clipped = Span();
+        XClip.FilterOf(ins).DisplayBoundary = false;
+        Assert.Equal(150.0 / 400, clipped / Span(), 6);
+    }
+
+    [Fact]
     public void A_drawing_saved_and_opened_again_keeps_its_entities_and_path()
     {
         string dir = Directory.CreateTempSubdirectory("studio").FullName;
