@@ -50,15 +50,27 @@ public class CadEditorTests
     }
 
     [Fact]
-    public void Undo_of_an_annotative_scale_edit_takes_the_scale_data_off_and_redo_puts_it_back()
+    public void Undo_takes_off_what_an_edit_wrote_in_the_extension_dictionary_and_the_dimension_block_and_redo_puts_it_back()
     {
-        var doc = new CadDocument();
+        var doc = DalmerixCad.NewDocument();
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));
         var t = new MText { Value = "a", Height = 2.5 };
-        ed.AddEntities(new List<Entity> { t }, "t");
+        var d = new DimensionAligned(XYZ.Zero, new XYZ(100, 0, 0)) { DefinitionPoint = new XYZ(100, 20, 0) };
+        Assert.Null(DimGen.Prepare(d, doc));
+        ed.AddEntities(new List<Entity> { t, d }, "t");
         Assert.Equal(1, ed.AnnoEdit(new[] { t }, e => AnnoScale.Annotate(e, doc.Scales.First()), "anno", out _));
+        int lines = d.Block.Entities.Count;
+        ed.EditEntity(d, () =>
+        {
+            DimGen.BreakDataOf(d, true).PointRefs = new() { new() { BreakType = 2, Point1 = new XYZ(45, 20, 0), Point2 = new XYZ(55, 20, 0) } };
+            DimGen.Rebuild(d);
+        }, "DIMBREAK");
+        Assert.NotEqual(lines, d.Block.Entities.Count);
+        Assert.True(ed.Undo());
         Assert.True(ed.Undo());
         Assert.False(AnnoScale.IsAnnotative(t));
+        Assert.Empty(DimGen.BreakDataOf(d, false)?.PointRefs ?? new());
+        Assert.Equal(lines, d.Block.Entities.Count);
         Assert.True(ed.Redo());
         Assert.True(AnnoScale.IsAnnotative(t));
     }

@@ -131,11 +131,12 @@ public sealed partial class CadEditor
 
     // ───── sửa thuộc tính: chụp trước / sau, hoàn tác đặt lại ─────
 
-    sealed class Shot { public Entity Deep; public object Flat; }
+    sealed class Shot { public Entity Deep; public object Flat; public List<Entity> DimBlock; }
 
     static readonly MethodInfo Mwc = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-    static Shot Take(Entity e) => new() { Deep = (Entity)e.Clone(), Flat = Mwc.Invoke(e, null) };
+    static Shot Take(Entity e) => new() { Deep = (Entity)e.Clone(), Flat = Mwc.Invoke(e, null),
+        DimBlock = e is Dimension { Block: { } b } ? b.Entities.Select(x => (Entity)x.Clone()).ToList() : null };
 
     /// <summary>
     /// Đặt lại trạng thái của e theo ảnh chụp s (e giữ danh tính, handle, chủ). Tham chiếu tới
@@ -145,6 +146,8 @@ public sealed partial class CadEditor
     {
         var fresh = (Entity)s.Deep.Clone();
         Restore(e, s.Flat, fresh);
+        // A dimension's picture is its block, rebuilt in place by edits: its entities are put back too.
+        if (s.DimBlock != null && e is Dimension { Block: { } db }) { db.Entities.Clear(); db.Entities.AddRange(s.DimBlock.Select(x => (Entity)x.Clone())); }
         // The extension dictionary keeps its identity; its entries (scales, breaks, clips …) are put back from the copy.
         if (e.XDictionary == null && fresh.XDictionary == null) return;
         var xd = e.XDictionary ?? e.CreateExtendedDictionary();
