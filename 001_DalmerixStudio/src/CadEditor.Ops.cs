@@ -131,17 +131,29 @@ public sealed partial class CadEditor
 
     // ───── sửa thuộc tính: chụp trước / sau, hoàn tác đặt lại ─────
 
-    sealed class Shot { public Entity Deep; public object Flat; }
+    sealed class Shot { public Entity Deep; public object Flat; public List<Entity> DimBlock; }
 
     static readonly MethodInfo Mwc = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-    static Shot Take(Entity e) => new() { Deep = (Entity)e.Clone(), Flat = Mwc.Invoke(e, null) };
+    static Shot Take(Entity e) => new() { Deep = (Entity)e.Clone(), Flat = Mwc.Invoke(e, null),
+        DimBlock = e is Dimension { Block: { } b } ? b.Entities.Select(x => (Entity)x.Clone()).ToList() : null };
 
     /// <summary>
     /// Đặt lại trạng thái của e theo ảnh chụp s (e giữ danh tính, handle, chủ). Tham chiếu tới
     /// đối tượng của bản vẽ (lớp, kiểu, block) lấy nguyên; phần còn lại lấy từ một bản sao mới.
     /// </summary>
-    static void Put(Entity e, Shot s) => Restore(e, s.Flat, s.Deep.Clone());
+    static void Put(Entity e, Shot s)
+    {
+        var fresh = (Entity)s.Deep.Clone();
+        Restore(e, s.Flat, fresh);
+        // A dimension's picture is its block, rebuilt in place by edits: its entities are put back too.
+        if (s.DimBlock != null && e is Dimension { Block: { } db }) { db.Entities.Clear(); db.Entities.AddRange(s.DimBlock.Select(x => (Entity)x.Clone())); }
+        // The extension dictionary keeps its identity; its entries (scales, breaks, clips …) are put back from the copy.
+        if (e.XDictionary == null && fresh.XDictionary == null) return;
+        var xd = e.XDictionary ?? e.CreateExtendedDictionary();
+        foreach (var n in xd.EntryNames.ToList()) xd.Remove(n);
+        foreach (var o in fresh.XDictionary?.ToList() ?? new()) xd.Add(o.Name, fresh.XDictionary.Remove(o.Name));
+    }
 
     static readonly string[] Identity = { "handle", "owner", "document", "xdictionary", "reactors" };
 
@@ -331,6 +343,7 @@ public sealed partial class CadEditor
             ph?.Add(h);
         }
         AddEntities(made, "Dán " + made.Count + " đối tượng");
+        LastNote = "Đã dán " + made.Count + " đối tượng";
         return made;
     }
 
