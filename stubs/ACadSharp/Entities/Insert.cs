@@ -37,7 +37,12 @@ namespace ACadSharp.Entities
 
 		public Insert() { }
 
-		public Insert(BlockRecord block) { Block = block; }
+		/// <summary>An insert of the block, with one attribute for each of its attribute definitions.</summary>
+		public Insert(BlockRecord block)
+		{
+			Block = block;
+			foreach (var d in block.AttributeDefinitions) Attributes.Add(new AttributeEntity(d));
+		}
 
 		public override string ObjectName => "INSERT";
 
