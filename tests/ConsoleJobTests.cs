@@ -68,4 +68,15 @@ public class ConsoleJobTests : IDisposable
         double Ab(double d) => Math.PI * d * d / 4;
         Assert.InRange(p["nBot"] * Ab(p["dBot"]) + p["nN1"] * Ab(p["dN1"]) - asBot, 0, Ab(p["dBot"]));
     }
+
+    [Fact]
+    public void A_strip_footing_drawn_with_mba_runs_past_both_picked_ends_and_tkm_tables_its_steel()
+    {
+        string dwg = Path.Combine(dir, "mb.dwg");
+        Core("/new", dwg, "/c", "MBA MB1 0,0 6000,0 ", "/c", "TKM T 0,-20000", "/save");
+        var doc = DalmerixCad.Open(dwg);
+        var strip = Assert.Single(KcMembers.All(doc, KcCad.Load(doc)), k => k.S == KcMembers.Shape.Strip);
+        Assert.Equal(6000 + 2 * strip.It.P["ext"], strip.L);
+        Assert.Contains(doc.Entities, e => e is ACadSharp.Entities.TextEntity t && t.Value.Contains("THỐNG KÊ CỐT THÉP MÓNG"));
+    }
 }

@@ -401,6 +401,7 @@ public static partial class ScriptCmds
             RegLayer();
             RegView();
             RegView3D();
+            Reg3D();
             RegSolid();
             RegSolid3();
             RegSolid4();

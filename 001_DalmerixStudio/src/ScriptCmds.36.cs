@@ -17,6 +17,8 @@ public static partial class ScriptCmds
     static void RegKcDuToan()
     {
         Reg("DUTOAN", "DỰ TOÁN TOÀN CÔNG TRÌNH", "DUTOAN DTCT", DuToanAll);
+        Reg("-XKL", "GHI DỮ LIỆU KHỐI LƯỢNG", "-XKL", KcEstimateData);
+        Reg("KLDTN", "DỰ TOÁN TỪ NHIỀU TỆP KHỐI LƯỢNG", "KLDTN", KcEstimateMany);
     }
 
     /// <summary>Khoá khối lượng = phần + mã công việc + tên + đơn vị.</summary>

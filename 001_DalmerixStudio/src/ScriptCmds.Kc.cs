@@ -362,7 +362,23 @@ public static partial class ScriptCmds
         Reg("DM", "ĐẶT MÓNG", "DM", c => KcPlace(c, null));
         Reg("GM", "GIẰNG MÓNG", "GM", c => KcLinear(c, "giang", "giằng móng", null));
         Reg("DD", "ĐẶT DẦM", "DD", c => KcBeam(c, null));
+        Reg("MBA", "MÓNG BĂNG", "MBA", c => KcLinear(c, "bang", "móng băng", null));
+        Reg("LUOIKT", "LƯỚI TRỤC KIẾN TRÚC", "LUOIKT", c => KcGrid(c, "KT"));
+        Reg("KLM", "KHỐI LƯỢNG MÓNG", "KLM", c => KcQty(c, 0));
+        Reg("KLD", "KHỐI LƯỢNG DẦM", "KLD", c => KcQty(c, 1));
+        Reg("KLTH", "KHỐI LƯỢNG PHẦN THÂN", "KLTH", c => KcQty(c, 2));
+        Reg("TKM", "THỐNG KÊ THÉP MÓNG", "TKM", c => KcSteel(c, 0));
+        Reg("TKD", "THỐNG KÊ THÉP DẦM", "TKD", c => KcSteel(c, 1));
+        Reg("TKTH", "THỐNG KÊ THÉP PHẦN THÂN", "TKTH", c => KcSteel(c, 2));
+        Reg("CN", "CẬP NHẬT THEO THÔNG SỐ", "CN", KcUpdate);
+        Reg("TEN", "ĐỔI TÊN CẤU KIỆN", "TEN", KcRename);
+        Reg("TTHS", "THÔNG TIN KHUNG TÊN HỒ SƠ", "TTHS", KcTitleInfo);
+        Reg("RALOI", "RÀ LỖI HỒ SƠ", "RALOI", c => KcAuditCmd(c, false));
+        Reg("-RALOI", "RÀ LỖI HỒ SƠ (DÒNG LỆNH)", "-RALOI", c => KcAuditCmd(c, true));
+        Reg("CATTHEP", "BẢNG CẮT UỐN THÉP", "CATTHEP", KcCut);
+        Reg("CATTHEPN", "BẢNG CẮT UỐN THÉP TỔNG HỢP", "CATTHEPN", KcCutMany);
+        Reg("-XTHEP", "GHI DỮ LIỆU THÉP", "-XTHEP", KcSteelData);
         Reg("KCDINHMUC", "BẢNG MÃ ĐỊNH MỨC", "KCDINHMUC MADM", KcCodes);
-        Reg("KCDUTOAN", "DỰ TOÁN KHỐI LƯỢNG THEO TẦNG", "KCDUTOAN", KcEstimate);
+        Reg("KCDUTOAN", "DỰ TOÁN KHỐI LƯỢNG THEO TẦNG", "KCDUTOAN KLDT", KcEstimate);
     }
 }
