@@ -79,4 +79,14 @@ public class ConsoleJobTests : IDisposable
         Assert.Equal(6000 + 2 * strip.It.P["ext"], strip.L);
         Assert.Contains(doc.Entities, e => e is ACadSharp.Entities.TextEntity t && t.Value.Contains("THỐNG KÊ CỐT THÉP MÓNG"));
     }
+
+    [Fact]
+    public void Klm_writes_its_workbook_into_documents_even_before_that_folder_exists()
+    {
+        string home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", dir);
+        try { Core("/new", Path.Combine(dir, "m.dwg"), "/c", "DM M1 0,0 ", "/c", "KLM T E"); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        Assert.True(File.Exists(Path.Combine(dir, "Documents", "m.dwg_KhoiLuongMong.xlsx")));
+    }
 }

@@ -150,7 +150,7 @@ public static partial class ScriptCmds
         // variable, then My Documents; a folder that does not exist is skipped.
         if (string.IsNullOrWhiteSpace(d)) prj.S.TryGetValue("xlDir", out d);
         if (string.IsNullOrWhiteSpace(d) || !Directory.Exists(d)) d = Environment.GetEnvironmentVariable("DALMERIX_OUTDIR");
-        if (string.IsNullOrWhiteSpace(d) || !Directory.Exists(d)) d = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        if (string.IsNullOrWhiteSpace(d) || !Directory.Exists(d)) d = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
         var path = Path.Combine(d, fileName);
         // Without a UI the default path is returned unasked; with a UI a cancelled dialog returns
         // null.

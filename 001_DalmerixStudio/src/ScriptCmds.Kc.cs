@@ -286,7 +286,7 @@ public static partial class ScriptCmds
     {
         prj.S.TryGetValue("xlDir", out var dir);
         if (string.IsNullOrWhiteSpace(dir) || !Directory.Exists(dir))
-            dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            dir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
         var path = Path.Combine(dir, Cmds.SafeFile(Ctx.GS("name")) + "_KhoiLuong" + kind + ".xlsx");
         // Lần trước chọn file riêng cho kiểu này thì dùng luôn file đó
         if (prj.S.TryGetValue("xlFile" + kind, out var f) && !string.IsNullOrWhiteSpace(f) && Directory.Exists(Path.GetDirectoryName(f) ?? "")) path = f;
