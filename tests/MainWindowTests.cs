@@ -36,6 +36,22 @@ public class MainWindowTests
         w.OptionsProbe = d => { shown = d; return false; };
         w.StartCmd("OPTIONS");
         Assert.NotNull(shown);
+        // Typed, OP reaches the window as DSETTINGS5.
+        shown = null;
+        w.Send("OP");
+        Assert.NotNull(shown);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_structure_quick_guide_from_the_help_menu_starts_its_tour()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        w.StartCmd("HDNHANH_KC");
+        Assert.True(w.TourActive);
+        Assert.Equal("kc", w.TourKind);
         w.Close();
     }
 }
