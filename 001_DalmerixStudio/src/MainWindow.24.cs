@@ -202,6 +202,8 @@ public sealed partial class MainWindow : Window
             case "PREVIEW": PlotPreview(); return true;
             case "PASTESPEC": PasteSpecial(); return true;
             case "DRAWINGRECOVERY": RecoveryList(); return true;
+            case "CLEANSCREENON": CleanScreen(null); return Done();
+            case "CLEANSCREENOFF": CleanScreen(false); return Done();
             case "RECOVER_UI": RecoverUi(); return true;
             case "DSETTINGS5": ShowOptions(); return true;
             case "IMPORTACAD": ImportFromAcad(); return Done();
