@@ -97,4 +97,25 @@ public class ConsoleJobTests : IDisposable
         Assert.Contains("\"ten.dwg\"", log);
         Assert.Contains("(sslength (ssget \"X\"))\n2\n", log.Replace("\r", ""));
     }
+
+    [Fact]
+    public void A_strip_footing_drawn_with_mba_runs_past_both_picked_ends_and_tkm_tables_its_steel()
+    {
+        string dwg = Path.Combine(dir, "mb.dwg");
+        Core("/new", dwg, "/c", "MBA MB1 0,0 6000,0 ", "/c", "TKM T 0,-20000", "/save");
+        var doc = DalmerixCad.Open(dwg);
+        var strip = Assert.Single(KcMembers.All(doc, KcCad.Load(doc)), k => k.S == KcMembers.Shape.Strip);
+        Assert.Equal(6000 + 2 * strip.It.P["ext"], strip.L);
+        Assert.Contains(doc.Entities, e => e is ACadSharp.Entities.TextEntity t && t.Value.Contains("THỐNG KÊ CỐT THÉP MÓNG"));
+    }
+
+    [Fact]
+    public void Klm_writes_its_workbook_into_documents_even_before_that_folder_exists()
+    {
+        string home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", dir);
+        try { Core("/new", Path.Combine(dir, "m.dwg"), "/c", "DM M1 0,0 ", "/c", "KLM T E"); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        Assert.True(File.Exists(Path.Combine(dir, "Documents", "m.dwg_KhoiLuongMong.xlsx")));
+    }
 }
