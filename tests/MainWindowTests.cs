@@ -23,14 +23,16 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void OptionsCommandOpensTheOptionsDialog()
+    public void TypedOptionsCommandOpensTheOptionsDialog()
     {
         var w = new MainWindow { NoClosePrompt = true };
         w.Show();
         w.Startup(Array.Empty<string>());
         OptionsDialog shown = null;
         w.OptionsProbe = d => { shown = d; return false; };
-        w.StartCmd("OPTIONS");
+        // typed in full and Enter, as a user does: the suggestion list must not swap it for a longer command
+        w.CmdBox.Text = "OPTIONS";
+        w.StudioKey(Avalonia.Input.Key.Enter);
         Assert.NotNull(shown);
         w.Close();
     }

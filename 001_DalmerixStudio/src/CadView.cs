@@ -223,7 +223,7 @@ public sealed class CadView : Control
     {
         var sw = Stopwatch.StartNew();
         SyncSize();
-        if (fitPending && View.W > 0) ZoomExtents();
+        if (fitPending && View.W > 0) Avalonia.Threading.Dispatcher.UIThread.Post(EnsureFit);
         double scale = RenderScalingPublic;
         int pw = Math.Max(1, (int)(View.W * scale)), ph = Math.Max(1, (int)(View.H * scale));
         if (View.W <= 0 || View.H <= 0) return;

@@ -199,6 +199,16 @@ public sealed partial class MainWindow : Window
             case "SELALL": Ctl.SelectAll(); return Done();
             case "STRETCH": RunCmd(() => { if (!Ctl.IsIdle) Ctl.Escape(); Ctl.Start("KEOTUONG"); }); return Done();
             case "PLOT": ShowPlotDialog(); return true;
+            case "SPELL": if (Ed != null) Dlg.ShowModal(new SpellDialog(Ed, Ctl), this); return Done();
+            case "PUBLISH": // các tờ của mọi bản vẽ đang mở → một PDF, tên theo bản vẽ hiện hành
+            {
+                var pd = new PublishDialog(PublishDialog.Collect(Tabs), Path.Combine(Path.GetDirectoryName(DocPath ?? "") is { Length: > 0 } dir ? dir : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), PlotJobName() + ".pdf"));
+                if (Dlg.ShowModal(pd, this) != true) return Done();
+                string err = PublishDialog.Run(pd.Chosen, pd.PdfPath, pd.Mono);
+                AddHistory(err ?? Lang.T("Đã xuất bản ") + pd.PdfPath);
+                if (err == null && pd.OpenAfter) Dlg.Open(pd.PdfPath);
+                return Done();
+            }
             case "PREVIEW": PlotPreview(); return true;
             case "PASTESPEC": PasteSpecial(); return true;
             case "DRAWINGRECOVERY": RecoveryList(); return true;

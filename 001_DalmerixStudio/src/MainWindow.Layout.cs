@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
         {
             case Key.Enter:
             case Key.Space when !Ctl.WantsRawText:
-                if (AcOpen && SelectedAc() is { } it) { RunSuggestion(it); return true; }
+                if (AcEnter()) return true;
                 Submit();
                 return true;
             case Key.Escape:
@@ -230,6 +230,8 @@ public sealed partial class MainWindow : Window
         LoadCatalog();
         WinCmds = UiCmds.Values.Where(u => !u.Id.Contains(':') && !ScriptCmds.All.ContainsKey(u.Id))
             .Select(u => new[] { u.Id, u.Label, u.Typed ?? "" }).ToArray();
+        // chữ gõ là tên lệnh cửa sổ (SPELL, MENUBAR …) → UI:tên, chạy qua OnUiCommand; móc 3D và Studio nối sau móc này
+        EditController.UiAliasHook = t => RunWinCmdKnown(t) ? "UI:" + t : null;
     }
 
     /// <summary>Chạy lệnh cửa sổ theo mã hay tên gõ; false nếu không phải lệnh cửa sổ.</summary>
@@ -241,7 +243,7 @@ public sealed partial class MainWindow : Window
         var hit = WinCmds.FirstOrDefault(w => string.Equals(w[0], c, StringComparison.OrdinalIgnoreCase)
             || w[2].Split(' ').Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)));
         string id = hit?[0] ?? c.ToUpperInvariant();
-        if (id == "OPTIONS") { ShowOptions(); return true; }
+        if (id == "DSETTINGS5") { ShowOptions(); return true; }
         return RunLive3DCmd(id) || RunPanelCmd(id) || RunUiCmd(id);
     }
 
