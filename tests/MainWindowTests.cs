@@ -1,3 +1,4 @@
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Dalmerix.Studio;
 using Xunit;
@@ -34,6 +35,20 @@ public class MainWindowTests
         w.CmdBox.Text = "OPTIONS";
         w.StudioKey(Avalonia.Input.Key.Enter);
         Assert.NotNull(shown);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void BlocksPanelListsTheDrawingsBlocksAndTypedWindowCommandsReachTheWindow()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        w.Doc.BlockRecords.Add(new ACadSharp.Tables.BlockRecord("DOOR_900"));
+        w.StartCmd("BLOCKSPALETTE");
+        var list = w.GetVisualDescendants().OfType<Avalonia.Controls.ListBox>().Single(l => l.Name == "bp_list");
+        Assert.Contains("DOOR_900", list.ItemsSource!.Cast<string>());
+        Assert.Equal("UI:SPELL", EditController.Alias("SPELL"));
         w.Close();
     }
 }

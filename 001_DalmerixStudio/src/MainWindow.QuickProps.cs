@@ -92,6 +92,8 @@ public sealed partial class MainWindow : Window
         propsPanel.IsVisible = true;
         SideTab = tab;
         if (tab == 0) RefreshProps();
+        else if (tab == 1) blockPal.Refresh();
+        else if (tab == 2) sheetPanel.Refresh();
         else if (tab == BrowserTab) browser.Refresh();
     }
 

@@ -78,10 +78,16 @@ public sealed class View3DPane : Control
 
     public void FitAll()
     {
+        FitCam();
+        InvalidateVisual();
+    }
+
+    // Khớp camera mà không xin vẽ lại: Render gọi thẳng (xin vẽ lại trong lượt vẽ là lỗi).
+    void FitCam()
+    {
         var m = Source?.Invoke();
         var b = FitBox ?? (m != null && m.Items.Count > 0 ? new[] { m.X0, m.Y0, m.Z0, m.X1, m.Y1, m.Z1 } : null);
         if (b != null) Cam.Fit(b[0], b[1], b[2], b[3], b[4], b[5]);
-        InvalidateVisual();
     }
 
     public View3DState CurrentView()
@@ -163,7 +169,7 @@ public sealed class View3DPane : Control
         var m = Source?.Invoke();
         Cam.W = Math.Max(1, Bounds.Width); Cam.H = Math.Max(1, Bounds.Height - BottomInset);
         if (m == null || m.Items.Count == 0) { Caption(g); return; }
-        if (!fitted) { fitted = true; FitAll(); }
+        if (!fitted) { fitted = true; FitCam(); }
         Cam.Update();
         var sel = new Pen(new SolidColorBrush(Color.FromRgb(0xE3, 0xA4, 0x43)), 2);
         foreach (var it in m.Items)
