@@ -1,3 +1,4 @@
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Dalmerix.Studio;
 using Xunit;
@@ -27,14 +28,16 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void OptionsCommandOpensTheOptionsDialog()
+    public void TypedOptionsCommandOpensTheOptionsDialog()
     {
         var w = new MainWindow { NoClosePrompt = true };
         w.Show();
         w.Startup(Array.Empty<string>());
         OptionsDialog shown = null;
         w.OptionsProbe = d => { shown = d; return false; };
-        w.StartCmd("OPTIONS");
+        // typed in full and Enter, as a user does: the suggestion list must not swap it for a longer command
+        w.CmdBox.Text = "OPTIONS";
+        w.StudioKey(Avalonia.Input.Key.Enter);
         Assert.NotNull(shown);
         // Typed, OP reaches the window as DSETTINGS5.
         shown = null;
@@ -52,6 +55,20 @@ public class MainWindowTests
         w.StartCmd("HDNHANH_KC");
         Assert.True(w.TourActive);
         Assert.Equal("kc", w.TourKind);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void BlocksPanelListsTheDrawingsBlocksAndTypedWindowCommandsReachTheWindow()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        w.Doc.BlockRecords.Add(new ACadSharp.Tables.BlockRecord("DOOR_900"));
+        w.StartCmd("BLOCKSPALETTE");
+        var list = w.GetVisualDescendants().OfType<Avalonia.Controls.ListBox>().Single(l => l.Name == "bp_list");
+        Assert.Contains("DOOR_900", list.ItemsSource!.Cast<string>());
+        Assert.Equal("UI:SPELL", EditController.Alias("SPELL"));
         w.Close();
     }
 }
