@@ -243,7 +243,6 @@ public sealed partial class MainWindow : Window
         var hit = WinCmds.FirstOrDefault(w => string.Equals(w[0], c, StringComparison.OrdinalIgnoreCase)
             || w[2].Split(' ').Any(a => string.Equals(a, c, StringComparison.OrdinalIgnoreCase)));
         string id = hit?[0] ?? c.ToUpperInvariant();
-        if (id == "DSETTINGS5") { ShowOptions(); return true; }
         return RunLive3DCmd(id) || RunPanelCmd(id) || RunUiCmd(id);
     }
 
