@@ -208,6 +208,18 @@ public sealed partial class CadScene
                     sc.Snap(ip[0], ip[1], SnapKind.Node, n0 < sc.Items.Count ? sc.Items[n0] : null);
                     break;
                 }
+            case MLine ml:
+                // Each element of each segment is drawn as its visible pieces, as MLEDIT leaves them.
+                for (int s = 0; s < ScriptCmds.MlSegCount(ml); s++)
+                    for (int k = 0; k < ScriptCmds.MlElemCount(ml); k++)
+                        if (ScriptCmds.MlElem(ml, s, k) is { } me)
+                            foreach (var pc in ScriptCmds.MlPieces(ml, me))
+                            {
+                                var a = P(me.Ox + me.Dx * pc[0], me.Oy + me.Dy * pc[0]); var b = P(me.Ox + me.Dx * pc[1], me.Oy + me.Dy * pc[1]);
+                                var p = sc.Line(a[0], a[1], b[0], b[1], col, 0, false, ly);
+                                sc.Snap(a[0], a[1], SnapKind.End, p); sc.Snap(b[0], b[1], SnapKind.End, p);
+                            }
+                break;
             case Tolerance tol:
                 Tol(tol, m, col, ly);
                 break;

@@ -187,8 +187,8 @@ public static partial class ScriptCmds
     }
 
     // một đoạn (segment) của MLINE như đường thẳng
-    class MlEl { public double Ox, Oy, Dx, Dy, L, D; public int K, S; }
-    static MlEl MlElem(MLine ml, int s, int k)
+    internal class MlEl { public double Ox, Oy, Dx, Dy, L, D; public int K, S; }
+    internal static MlEl MlElem(MLine ml, int s, int k)
     {
         var vs = ml.Vertices; int n = vs.Count;
         // The modulo wraps the last segment of a closed MLINE back to vertex 0.
@@ -214,13 +214,13 @@ public static partial class ScriptCmds
     /// An open MLINE has one segment fewer than its vertices. A closed one also joins the last
     /// vertex to the first.
     /// </summary>
-    static int MlSegCount(MLine ml) => (ml.Flags & MLineFlags.Closed) == 0 ? ml.Vertices.Count - 1 : ml.Vertices.Count;
+    internal static int MlSegCount(MLine ml) => (ml.Flags & MLineFlags.Closed) == 0 ? ml.Vertices.Count - 1 : ml.Vertices.Count;
     /// <summary>
     /// Vertices may carry different element counts, so the largest is used. Missing ones are
     /// skipped by MlElem.
     /// </summary>
-    static int MlElemCount(MLine ml) => ml.Vertices.Count == 0 ? 0 : ml.Vertices.Max(v => v.Segments.Count);
-    static List<double[]> MlPieces(MLine ml, MlEl e)
+    internal static int MlElemCount(MLine ml) => ml.Vertices.Count == 0 ? 0 : ml.Vertices.Max(v => v.Segments.Count);
+    internal static List<double[]> MlPieces(MLine ml, MlEl e)
     {
         // Parameters hold the element's start offset first, then alternating start/end distances
         // of its drawn pieces along the segment. A list of two or fewer values means one piece

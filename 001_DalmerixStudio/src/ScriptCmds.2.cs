@@ -405,6 +405,7 @@ public static partial class ScriptCmds
             RegSolid3();
             RegSolid4();
             RegPersp3D();
+            Reg3D();
             RegDatum();
             RegKc();
             RegKt();
