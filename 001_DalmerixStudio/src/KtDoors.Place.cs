@@ -68,7 +68,7 @@ namespace Dalmerix.Studio
             {
                 var w = e == null ? null : WallOf(doc, e);
                 if (w == null || !seen.Add(w)) continue;
-                var loops = KtEdit.Loops(w);
+                var loops = KtEdit.Loops(SourceOf(doc, w) ?? w);   // an opening's gap is still inside its wall
                 double d = InLoops(loops, x, y) ? 0 : double.MaxValue;
                 if (d > 0)
                     foreach (var l in loops)

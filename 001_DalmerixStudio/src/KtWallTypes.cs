@@ -22,7 +22,12 @@ public static partial class KtWallTypes
 
     /// <summary>Name of the wall type the next wall is drawn with; "" = free options.</summary>
     public static string Current = "";
-    public static bool AutoJoinOn = true;
+    /// <summary>Auto-join of a new wall with the walls it touches, kept in the setting wall_autojoin (on unless "0").</summary>
+    public static bool AutoJoinOn
+    {
+        get => TorvoLia.UiMem.Get("wall_autojoin") != "0";
+        set => TorvoLia.UiMem.Set("wall_autojoin", value ? "1" : "0");
+    }
     /// <summary>The entity and point of the last wall click (priority hint for the click read).</summary>
     public static Entity? PickEnt;
     public static double PickX, PickY;
