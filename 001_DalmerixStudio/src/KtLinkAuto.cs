@@ -39,6 +39,7 @@ public static class KtLinkAuto
         KtSchedDef.Follow(ed, touched);
         KtRevisions.Follow(ed, touched);
         KtPerspAuto.Follow(ed, touched);
+        ScriptCmds.ViewFollow(ed, touched);
     }
 
     /// <summary>Số hình liên kết còn chờ vẽ lại.</summary>
