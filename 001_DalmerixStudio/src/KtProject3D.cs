@@ -133,7 +133,7 @@ public static class KtProject3D
             if (seam) { r.Seams++; continue; }
             var (a, i, it, _) = g[0];
             int oid = OwnerId(it.Owner);
-            bool wantHid = hid != null && it.Cat != null && hid.Contains(it.Cat);
+            bool wantHid = hid != null && (hid.Count == 0 || it.Cat != null && hid.Contains(it.Cat));   // an empty list = every kind
             var s = new List<double[]> { Map(a, i), Map(a, i + 3) };
             foreach (var f in lims) s = ClipSeg(s, f);
             if (s.Count < 2) continue;
