@@ -236,6 +236,7 @@ public sealed partial class CadEditor
             open.Acts.Add(new Act { Redo = doIt, Undo = undoIt, Touched = t });
             open.Touched.UnionWith(t);
             Refresh(t);
+            if (!inHatchFollow) FollowHatches(t);
             if (AfterStep != null && !inAfterStep)
             {
                 inAfterStep = true;
@@ -244,6 +245,22 @@ public sealed partial class CadEditor
             }
         }
         finally { if (single) End(); }
+    }
+
+    bool inHatchFollow;
+    /// <summary>Associative hatches whose boundary objects this change touched take their new boundary, in the same step.</summary>
+    void FollowHatches(List<Entity> touched)
+    {
+        HatchFollow.Find(touched, Doc, out var follow, out _);
+        if (follow.Count == 0) return;
+        inHatchFollow = true;
+        try
+        {
+            foreach (var h in follow)
+                if (HatchFollow.Rebuild(h, Doc, out _) is { } paths && !HatchFollow.Same(h, paths, out _))
+                    EditProps(new[] { h }, _ => HatchFollow.Apply(h, paths), "Hatch theo biên");
+        }
+        finally { inHatchFollow = false; }
     }
 
     /// <summary>Chặn sửa ở chế độ xem của bản quyền; lần bị chặn đánh dấu bản vẽ không lưu được.</summary>
