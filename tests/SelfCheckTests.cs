@@ -1,3 +1,4 @@
+using ACadSharp;
 using ACadSharp.Entities;
 using Xunit;
 
@@ -27,5 +28,26 @@ public class SelfCheckTests
         var ml = Assert.Single(doc.Entities.OfType<MLine>());
         Assert.Same(ml, ctl.ScriptEntityAt(200, 120));
         Assert.Null(ctl.ScriptEntityAt(200, 100));
+    }
+
+    [Fact]
+    public void An_associative_hatch_follows_its_moved_circle_and_undo_takes_both_back()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1000, H = 800, K = 0.2, Cx = 0, Cy = 0 });
+        var circle = new Circle { Center = new CSMath.XYZ(0, 0, 0), Radius = 800 };
+        var hatch = new Hatch { Pattern = HatchPattern.Solid, IsSolid = true };
+        var path = new Hatch.BoundaryPath { Flags = BoundaryPathFlags.External | BoundaryPathFlags.Polyline };
+        var edge = new Hatch.BoundaryPath.Polyline { IsClosed = true };
+        foreach (var v in new[] { new CSMath.XYZ(-1000, 1500, 0), new CSMath.XYZ(1000, 1500, 0), new CSMath.XYZ(1000, 2500, 0) }) edge.Vertices.Add(v);
+        path.Edges.Add(edge); hatch.Paths.Add(path);
+        ed.AddEntities(new List<Entity> { hatch, circle }, "t");
+        foreach (var t in new[] { "HATCHSETBOUNDARY", "1000,2000", "800,0", "" }) ctl.Submit(t);
+        ed.Begin("move"); try { ed.Move(new List<Entity> { circle }, 500, 0); } finally { ed.End(); }
+        Assert.Equal(500, Assert.IsType<Hatch.BoundaryPath.Arc>(Assert.Single(hatch.Paths).Edges[0]).Center.X, 6);
+        ed.Undo();
+        Assert.Equal(0, Assert.IsType<Hatch.BoundaryPath.Arc>(Assert.Single(hatch.Paths).Edges[0]).Center.X, 6);
     }
 }
