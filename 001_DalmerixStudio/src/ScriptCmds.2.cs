@@ -406,7 +406,6 @@ public static partial class ScriptCmds
             RegSolid3();
             RegSolid4();
             RegPersp3D();
-            Reg3D();
             RegDatum();
             RegKc();
             RegKt();
