@@ -9,6 +9,15 @@ public class SelfCheckTests
 {
     static string Scratch() => Directory.CreateTempSubdirectory("selfcheck").FullName;
 
+    static (CadDocument, CadEditor, EditController) Open(ViewXf view)
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, view);
+        return (doc, ed, ctl);
+    }
+
     [Fact]
     public void The_3D_view_check_passes_flatshot_sections_views_that_follow_edits_and_hidden_lines()
         => Assert.Equal(0, Acad3DTest.Run(Scratch()));
@@ -20,10 +29,7 @@ public class SelfCheckTests
     [Fact]
     public void An_mline_is_drawn_so_a_click_on_one_of_its_elements_picks_it()
     {
-        var doc = DalmerixCad.NewDocument();
-        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
-        var ctl = new EditController();
-        ctl.Attach(ed, new ViewXf { W = 1000, H = 800, K = 1, Cx = 200, Cy = 100 });
+        var (doc, _, ctl) = Open(new ViewXf { W = 1000, H = 800, K = 1, Cx = 200, Cy = 100 });
         foreach (var t in new[] { "MLINE", "J", "Z", "S", "40", "0,100", "400,100", "" }) ctl.Submit(t);
         var ml = Assert.Single(doc.Entities.OfType<MLine>());
         Assert.Same(ml, ctl.ScriptEntityAt(200, 120));
@@ -33,10 +39,7 @@ public class SelfCheckTests
     [Fact]
     public void An_associative_hatch_follows_its_moved_circle_and_undo_takes_both_back()
     {
-        var doc = DalmerixCad.NewDocument();
-        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
-        var ctl = new EditController();
-        ctl.Attach(ed, new ViewXf { W = 1000, H = 800, K = 0.2, Cx = 0, Cy = 0 });
+        var (_, ed, ctl) = Open(new ViewXf { W = 1000, H = 800, K = 0.2, Cx = 0, Cy = 0 });
         var circle = new Circle { Center = new CSMath.XYZ(0, 0, 0), Radius = 800 };
         var hatch = new Hatch { Pattern = HatchPattern.Solid, IsSolid = true };
         var path = new Hatch.BoundaryPath { Flags = BoundaryPathFlags.External | BoundaryPathFlags.Polyline };
