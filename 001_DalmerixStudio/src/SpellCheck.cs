@@ -12,7 +12,7 @@ public sealed class SpellOptions
 
 /// <summary>
 /// Bộ kiểm chính tả của hộp SPELL: từ điển vi-Lorlefen (âm tiết tiếng Việt của FendafenSpell)
-/// cộng từ điển riêng của người dùng (khóa spell_dict trong UiMem, chung với lệnh -SPELL).
+/// cộng từ điển riêng của hộp (khóa spell_box_dict trong UiMem; lệnh -SPELL giữ từ điển spell_dict của nó).
 /// </summary>
 public sealed class SpellCheck : IDisposable
 {
@@ -24,14 +24,14 @@ public sealed class SpellCheck : IDisposable
     private SpellCheck(string lang)
     {
         Language = lang;
-        custom = new HashSet<string>((TorvoLia.UiMem.Get("spell_dict") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
+        custom = new HashSet<string>((TorvoLia.UiMem.Get("spell_box_dict") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
     }
 
     /// <summary>Các từ điển có trên máy.</summary>
     public static List<string> Languages() => new() { Vi };
 
-    /// <summary>Nơi lưu từ điển riêng (tệp bộ nhớ giao diện, khóa spell_dict).</summary>
-    public static string CustomPath => Path.Combine(TorvoLia.UiMem.Dir ?? "", "uimem.txt") + " (spell_dict)";
+    /// <summary>Nơi lưu từ điển riêng (tệp bộ nhớ giao diện, khóa spell_box_dict).</summary>
+    public static string CustomPath => Path.Combine(TorvoLia.UiMem.Dir ?? "", "uimem.txt") + " (spell_box_dict)";
 
     /// <summary>Mở từ điển lang (null = vi-Lorlefen); null và err khi không có.</summary>
     public static SpellCheck Open(string lang, out string err)
@@ -77,7 +77,7 @@ public sealed class SpellCheck : IDisposable
     /// <summary>Thêm từ vào từ điển riêng.</summary>
     public void Add(string w)
     {
-        if (custom.Add(w.ToLowerInvariant())) TorvoLia.UiMem.Set("spell_dict", string.Join(" ", custom.OrderBy(x => x)));
+        if (custom.Add(w.ToLowerInvariant())) TorvoLia.UiMem.Set("spell_box_dict", string.Join(" ", custom.OrderBy(x => x)));
     }
 
     public void Dispose() { }
