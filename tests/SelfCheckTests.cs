@@ -27,6 +27,10 @@ public class SelfCheckTests
         => Assert.Equal(0, WallExtendTest.Run(Scratch()));
 
     [Fact]
+    public void The_wall_split_check_passes_with_a_door_wall_split_into_two_sources()
+        => Assert.Equal(0, WallSplitTest.Run(Scratch()));
+
+    [Fact]
     public void An_mline_is_drawn_so_a_click_on_one_of_its_elements_picks_it()
     {
         var (doc, _, ctl) = Open(new ViewXf { W = 1000, H = 800, K = 1, Cx = 200, Cy = 100 });

@@ -74,14 +74,51 @@ public static partial class KtWallTypes
         try
         {
             int k = 0;
+            bool linked = src != wall;
+            if (linked)
+            {
+                // A wall with doors is shown from its source: the shown wall, its hatch and finishes and the finish bases go,
+                // a plain copy of the source is rebuilt as the first half, and each half becomes a source again below.
+                var m = KtModel.Build(doc);
+                var shown = m.RefsTo(src, "KT_HOSTW").ToList();
+                ed.Delete(shown.Concat(shown.SelectMany(w => m.RefsTo(w, "KT_OWNER").Concat(m.RefsTo(w, "KT_FINISH_OWNER"))))
+                    .Concat(m.RefsTo(src, "KT_FINISH_BASE")).Distinct().ToList());
+                wall = new Region { AcisData = ((Region)src).AcisData, Layer = KtWalls.EnsureLayer(doc, "KT-TUONG") };
+                DynBlock.CopyXData(src, wall); Kx.Remove(wall, "KT_SOURCE");
+                ed.AddEntities(new List<Entity> { wall }, "Tách tường");
+            }
+            var hv = Kx.Values(src, "KT_SOURCE").Select(v => Convert.ToDouble(v, CI)).ToArray();
             string err = Regen(ed, wall, c => k++ == ci, c => { c.Pts = first; return c; }, "Tách tường");
             if (err != null) return err;
+            var kept = LastWall;
             err = KtWalls.Make(ed, second, false, o, out var made);
             if (err != null) return err;
             added = made[0];
-            ulong nh = added.Handle;
+            ulong nh = added.Handle, oh = src.Handle;
+            if (linked)
+            {
+                var sa = KtDoors.Source(ed, kept, out err, hv); var sb = KtDoors.Source(ed, added, out err, hv);
+                if (sa == null || sb == null) return err;
+                nh = sb.Handle;
+                // The first half keeps the old source, so the doors on it stay: it takes the new source's outline and data,
+                // and what points at the new source points at it.
+                var mb = KtModel.Build(doc);
+                var links = mb.RefsTo(sa, "KT_HOSTW").Concat(mb.RefsTo(sa, "KT_FINISH_BASE")).ToList();
+                ed.EditEntity(src, delegate
+                {
+                    ((Region)src).AcisData = ((Region)sa).AcisData;
+                    foreach (var x in sa.ExtendedData.ToList()) Kx.Remove(src, x.Key.Name);
+                    DynBlock.CopyXData(sa, src);
+                }, "Nguồn nửa đầu");
+                ed.EditProps(links, e =>
+                {
+                    foreach (var app in new[] { "KT_HOSTW", "KT_FINISH_BASE" })
+                        if (Kx.Has(e, app)) Kx.Set(e, app, Kx.Values(e, app).Select(v => v is ulong ? oh : v).ToArray());
+                }, "Nguồn nửa đầu");
+                ed.Delete(new List<Entity> { sa });
+            }
             if (moveDoors.Count > 0) ed.EditProps(moveDoors, e => Kx.Set(e, "KT_HOST", nh), "Cửa theo tường mới");
-            KtEdit.RebuildHosts(ed, new[] { src.Handle, nh });
+            KtEdit.RebuildHosts(ed, new[] { oh, nh });
         }
         finally { ed.End(); }
         return null;
