@@ -35,7 +35,22 @@ public static partial class ScriptCmds
         UiMem.Set("qltruc_sx", GridSp(g.X)); UiMem.Set("qltruc_nx", string.Join(", ", g.NX));
         UiMem.Set("qltruc_sy", GridSp(g.Y)); UiMem.Set("qltruc_ny", string.Join(", ", g.NY));
         UiMem.Set("qltruc_hide", HideText(g));
-        var v = SimpleForm.Ask("Quản lý lưới trục (QLTRUC)", "qltruc",
+        SimpleForm.Values v;
+        if (CliOnly)
+        {
+            // -QLTRUC: the form's fields asked on the command line (Enter = as now); lengths per storey are kept.
+            v = new SimpleForm.Values();
+            foreach (var (k, ask, def) in new[] { ("sx", "khoảng cách trục số 1, 2, 3… (mm, vd 5000 3x3600)", GridSp(g.X)),
+                ("nx", "tên trục số (cách nhau dấu phẩy)", string.Join(", ", g.NX)), ("sy", "khoảng cách trục chữ A, B, C… (mm)", GridSp(g.Y)),
+                ("ny", "tên trục chữ (cách nhau dấu phẩy)", string.Join(", ", g.NY)), ("hide", "ẩn bóng đầu trục (vd 1:B 4:B A:R)", HideText(g)) })
+            {
+                yield return c.Text(ask + " <" + def + ">", def, true);
+                v.V[k] = DAns(c, def);
+            }
+            yield return c.Key("vẽ trên [M mọi tầng có vùng mặt bằng / C chỉ các tầng đã có lưới chung]", "M C", "M");
+            v.V["scope"] = c.R.Is("C") ? "1" : "0";
+        }
+        else v = SimpleForm.Ask("Quản lý lưới trục (QLTRUC)", "qltruc",
             new[]
             {
                 SimpleForm.Field.Text("sx", "Khoảng cách trục số 1, 2, 3… (mm, vd 5000 3x3600)", GridSp(g.X)),
@@ -52,7 +67,7 @@ public static partial class ScriptCmds
         // Only on a first-time grid with nothing adopted is the user asked to pick stray old grid
         // lines; an immediate Enter leaves the drawing untouched. Viewports are filtered out so a
         // pick can never delete a layout viewport.
-        if (KtDatum.GridStoreys(c.Doc).Count == 0 && adoptOld == null)
+        if (KtDatum.GridStoreys(c.Doc).Count == 0 && adoptOld == null && !CliOnly)
         {
             yield return c.Select("chọn lưới trục cũ (vẽ trước khi có lưới chung) để thay rồi Enter — Enter ngay = giữ");
             var stale = (c.R.Sel ?? []).Where(e => e is not Viewport).ToList();
@@ -204,7 +219,7 @@ public static partial class ScriptCmds
     static IEnumerable<Ask> DatumLevelCmd(ScriptCtx c)
     {
         // With a dialog hook and a UI, the dialog path replaces the command-line path completely.
-        if (LevelDialogHook != null && Dlg.HasUi)
+        if (LevelDialogHook != null && Dlg.HasUi && !CliOnly)
         {
             foreach (var a in DatumLevelDialog(c)) yield return a;
             yield break;
@@ -426,6 +441,8 @@ public static partial class ScriptCmds
         Reg("QLTRUC", "LƯỚI TRỤC CHUNG", "QLTRUC", DatumGridCmd);
         Reg("TRUCBONG", "ẨN / HIỆN BÓNG TRỤC", "TRUCBONG", DatumBubbleCmd);
         Reg("CAODO", "CAO ĐỘ TẦNG", "CAODO", DatumLevelCmd);
+        Reg("-QLTRUC", "LƯỚI TRỤC CHUNG (DÒNG LỆNH)", "-QLTRUC", DatumGridCmd);
+        Reg("-CAODO", "CAO ĐỘ TẦNG (DÒNG LỆNH)", "-CAODO", DatumLevelCmd);
         Reg("MBTANG", "MẶT BẰNG TẦNG", "MBTANG", DatumPlans);
         Reg("XEMMB", "XEM MẶT BẰNG TẦNG", "XEMMB", DatumOpenPlan);
         Reg("MBNEN", "TẦNG NỀN CỦA MẶT BẰNG", "MBNEN", DatumUnderlay);
