@@ -31,6 +31,17 @@ public class SelfCheckTests
         => Assert.Equal(0, WallSplitTest.Run(Scratch()));
 
     [Fact]
+    public void The_dash_grid_manager_asks_on_the_command_line_and_draws_the_grid_on_every_storey()
+    {
+        var (doc, _, ctl) = Open(new ViewXf { W = 1600, H = 1000 });
+        foreach (var t in new[] { "-TANG", "THEM", "Tầng 1", "0", "THEM", "Tầng 2", "3.6", "VUNG", "Tầng 1", "-4000,-4000", "16000,13000", "0,0",
+                                  "VUNG", "Tầng 2", "26000,-4000", "46000,13000", "30000,0", "",
+                                  "-QLTRUC", "4000 4000 4000", "", "5000 4000", "", "", "M" }) ctl.Submit(t);
+        Assert.True(ctl.IsIdle);
+        Assert.Equal(42000, Assert.IsType<Line>(KtDatum.FindAxis(doc, "Tầng 2", "X", "4")).StartPoint.X, 6);
+    }
+
+    [Fact]
     public void An_mline_is_drawn_so_a_click_on_one_of_its_elements_picks_it()
     {
         var (doc, _, ctl) = Open(new ViewXf { W = 1000, H = 800, K = 1, Cx = 200, Cy = 100 });
