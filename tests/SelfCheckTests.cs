@@ -23,6 +23,10 @@ public class SelfCheckTests
         => Assert.Equal(0, Acad3DTest.Run(Scratch()));
 
     [Fact]
+    public void The_text_and_table_check_passes_text_exploded_into_outlines_and_its_undo()
+        => Assert.Equal(0, Acad7Test.Run(Scratch()));
+
+    [Fact]
     public void The_wall_extend_check_passes_with_auto_join_off_as_the_setting_says()
         => Assert.Equal(0, WallExtendTest.Run(Scratch()));
 

@@ -69,7 +69,7 @@ public static class SceneRenderer
         switch (p.Kind)
         {
             case PrimKind.Text:
-                DrawText(c, p, v, fill, font, col, dx, dy);
+                DrawText(c, p, v, fill, font, col, dx, dy, style.Xps);
                 return;
             case PrimKind.Fill:
                 if (p.Pts == null || p.Pts.Length < 6) return;
@@ -154,7 +154,7 @@ public static class SceneRenderer
         return new[] { x - ux * far, y - uy * far, x + ux * far, y + uy * far };
     }
 
-    static void DrawText(SKCanvas c, Prim p, ViewXf v, SKPaint fill, SKFont font, SKColor col, double dx, double dy)
+    static void DrawText(SKCanvas c, Prim p, ViewXf v, SKPaint fill, SKFont font, SKColor col, double dx, double dy, bool asPaths = false)
     {
         if (string.IsNullOrEmpty(p.Text) || !(p.Height > 0)) return;
         float px = (float)(p.Height / 0.716 * v.K);
@@ -169,7 +169,9 @@ public static class SceneRenderer
         c.Translate((float)v.Sx(q[0] + dx), (float)v.Sy(q[1] + dy));
         c.RotateDegrees((float)-p.RotDeg);
         if (p.Mirror) c.Scale(1, -1);
-        c.DrawText(p.Text, 0, 0, font, fill);
+        // XPS/SVG output takes the glyphs as outlines, already in device coordinates.
+        if (asPaths) { using var path = font.GetTextPath(p.Text, new SKPoint(0, 0)); path.Transform(c.TotalMatrix); c.ResetMatrix(); c.DrawPath(path, fill); }
+        else c.DrawText(p.Text, 0, 0, font, fill);
         c.Restore();
         font.ScaleX = 1; font.SkewX = 0;
     }
