@@ -74,6 +74,8 @@ public static partial class PdfVector
             foreach (var p in q.Points) { pts.Add(p.X); pts.Add(p.Y); }
             o.Paths.Add(pts.ToArray());
         }
+        // A square note's shape is its box, closed back to the first corner.
+        if (a.Type == AnnotationType.Square) o.Paths.Add(new[] { r.Left, r.Bottom, r.Right, r.Bottom, r.Right, r.Top, r.Left, r.Top, r.Left, r.Bottom });
         if (string.IsNullOrEmpty(o.Id)) o.Id = o.Type + ":" + string.Join(",", o.Rect.Select(x => Math.Round(x, 2)));
         return o;
     }

@@ -10,7 +10,7 @@ public static partial class PdfVector
     /// <summary>Trang thứ page (đếm từ 0) của tệp PDF: đường nét (đoạn thẳng và cong bậc ba, theo điểm PDF), chữ, khung ảnh.</summary>
     public static PdfVecPage Read(string path, int page)
     {
-        var vp = new PdfVecPage { VpUnits = 1 };
+        var vp = new PdfVecPage();
         try
         {
             using var doc = PdfDocument.Open(path);

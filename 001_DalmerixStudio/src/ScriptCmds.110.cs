@@ -57,7 +57,7 @@ public static partial class ScriptCmds
             }
             else if (K == "S")
             {
-                yield return c.Pick("chọn đánh dấu", e => Kx.Values(e, MarkupApp)[1]?.ToString(), null, null);
+                yield return c.Pick("chọn đánh dấu", e => Kx.Has(e, MarkupApp) ? null : "không phải đánh dấu", null, null);
                 if (c.R.None || c.R.Ent == null) yield break;
                 string id = Convert.ToString(Kx.Values(c.R.Ent, MarkupApp)[1]);
                 // The list is reread here rather than using ms0, so a markup added during this run
