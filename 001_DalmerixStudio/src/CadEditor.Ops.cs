@@ -454,6 +454,10 @@ public sealed partial class CadEditor
                 i.XScale *= t.K; i.YScale *= t.K; i.ZScale *= t.K;
                 foreach (var a in i.Attributes) XformDetached(a, t);
                 return null;
+            case PdfUnderlay u:
+                u.InsertPoint = t.P(u.InsertPoint); u.Rotation += t.Ang;
+                u.XScale *= t.K; u.YScale *= t.K; u.ZScale *= t.K;
+                return null;
             case Solid s:
                 s.FirstCorner = t.P(s.FirstCorner); s.SecondCorner = t.P(s.SecondCorner);
                 s.ThirdCorner = t.P(s.ThirdCorner); s.FourthCorner = t.P(s.FourthCorner);
