@@ -134,11 +134,12 @@ public sealed partial class CadEditor
     public void End()
     {
         if (depth == 0 || --depth > 0) return;
+        string cons = open.Acts.Count > 0 ? FollowConstraints(open.Touched) : null;
         var s = open;
         open = null;
         if (s.Acts.Count == 0) return;
         // An edit of a pinned element, or one another team member holds, is put back as before the step.
-        string why = KtPin.Violation(Doc, s.Touched);
+        string why = cons ?? KtPin.Violation(Doc, s.Touched);
         if (why == null) TeamCheck(s.Touched, ref why);
         if (why != null)
         {
@@ -245,6 +246,27 @@ public sealed partial class CadEditor
             }
         }
         finally { if (single) End(); }
+    }
+
+    bool inConsFollow;
+
+    /// <summary>Shapes tied by constraints to the edited ones follow them inside the open step; the edited
+    /// shapes, each constraint's first (held) part and a symmetry axis stay. The reason when the edit breaks a constraint.</summary>
+    string FollowConstraints(HashSet<Entity> touched)
+    {
+        if (inConsFollow || !Constraints.Any(Doc)) return null;
+        var all = Constraints.Load(Doc);
+        var moved = touched.Select(e => e.Handle).ToHashSet();
+        var hit = all.Where(k => k.Refs.Any(r => moved.Contains(r.H))).ToList();
+        if (hit.Count == 0) return null;
+        var comp = Constraints.Component(all, hit);
+        var held = moved.Concat(comp.Select(k => k.Refs[0].H)).Concat(comp.Where(k => k.Type == "SY").Select(k => k.Refs[2].H)).ToHashSet();
+        var res = Constraints.Solve(Doc, comp, (e, i) => held.Contains(e.Handle));
+        if (!res.Ok || res.Vals.Keys.Any(moved.Contains)) return "Ràng buộc: " + (res.Why ?? "đối tượng bị ràng buộc không dời được");
+        inConsFollow = true;
+        try { Constraints.Apply(this, res, "Hình theo ràng buộc"); }
+        finally { inConsFollow = false; }
+        return null;
     }
 
     bool inHatchFollow;

@@ -394,7 +394,7 @@ public static class Constraints
     }
 
     /// <summary>Giải nhóm ràng buộc: bước Gauss–Newton chuẩn nhỏ nhất trên các biến không "nặng"
-    /// (heavy(e, i) = giữ biến i của hình e). Ok khi mọi phần dư dưới 1e-7 lần cỡ hình.</summary>
+    /// (heavy(e, i) = giữ biến i của hình e, khi còn giải được). Ok khi mọi phần dư dưới 1e-7 lần cỡ hình.</summary>
     public static Result Solve(CadDocument doc, List<Cons> comp, Func<Entity, int, bool> heavy)
     {
         var res = new Result();
@@ -456,6 +456,8 @@ public static class Constraints
                 step /= 2;
             }
         }
+        // Held shapes are only a preference: when holding them leaves no solution, all may move.
+        if (r0.Count > 0 && r0.Max(Math.Abs) > 1e-7 * scale && heavy != null) return Solve(doc, comp, null);
         if (r0.Count > 0 && r0.Max(Math.Abs) > 1e-7 * scale)
         { res.Why = "ràng buộc mâu thuẫn hoặc thiếu bậc tự do (hình giữ nguyên)"; return res; }
         res.Ok = true;
