@@ -27,6 +27,20 @@ public class SelfCheckTests
         => Assert.Equal(0, Acad7Test.Run(Scratch()));
 
     [Fact]
+    public void The_constraint_check_passes_shapes_following_a_move_a_fixed_part_refusing_it_and_parameters()
+        => Assert.Equal(0, ConstraintTest.Run(Scratch()));
+
+    [Fact]
+    public void Markup_S_takes_the_markup_it_picks_and_sets_its_state()
+    {
+        var (doc, _, ctl) = Open(new ViewXf { W = 1600, H = 1000, K = 3, Cx = 550, Cy = 325 });
+        foreach (var t in new[] { "MARKUP", "A", "500,300", "600,350", "Thêm lan can" }) ctl.Submit(t);
+        var at = ScriptCmds.Markups(doc).Single().Ents.OfType<LwPolyline>().First().Vertices[0].Location;
+        foreach (var t in new[] { "MARKUP", "S", FormattableString.Invariant($"{at.X},{at.Y}"), "Q" }) ctl.Submit(t);
+        Assert.Equal(1, ScriptCmds.Markups(doc).Single().State);
+    }
+
+    [Fact]
     public void The_wall_extend_check_passes_with_auto_join_off_as_the_setting_says()
         => Assert.Equal(0, WallExtendTest.Run(Scratch()));
 
