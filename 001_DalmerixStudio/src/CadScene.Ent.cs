@@ -232,11 +232,7 @@ public sealed partial class CadScene
                     RegionArea += RegionOps.Compute(faces).Area;
                     foreach (var loop in faces.SelectMany(f => f))
                     {
-                        var pts = new List<double>();
-                        foreach (var g in loop)
-                            if (g.IsArc) pts.AddRange(Scene.ArcPts(g.Cx, g.Cy, g.R, Math.Min(g.A0, g.A0 + g.Sw), Math.Max(g.A0, g.A0 + g.Sw)) is var a && g.Sw < 0 ? Rev(a) : a);
-                            else { pts.Add(g.X0); pts.Add(g.Y0); }
-                        var p = Poly(MapIn(pts.ToArray(), m), true);
+                        var p = Poly(Map(AcisWriter.LoopPoints(loop).Select(q => (q.X, q.Y))), true);
                         foreach (var g in loop) { var q = P(g.X0, g.Y0); sc.Snap(q[0], q[1], SnapKind.End, p); }
                     }
                     break;
@@ -256,14 +252,6 @@ public sealed partial class CadScene
             p.Aci = aci; p.Ps = ps; p.TrA = trCur;
             if (p.Lt == null && pat != null && p.Kind == PrimKind.Poly) { p.Lt = pat; p.LtK = ltk; }
         }
-    }
-
-    /// <summary>Points x0, y0, x1, y1 … in the reverse order.</summary>
-    static double[] Rev(double[] a)
-    {
-        var o = new double[a.Length];
-        for (int i = 0; i < a.Length; i += 2) { o[a.Length - 2 - i] = a[i]; o[a.Length - 1 - i] = a[i + 1]; }
-        return o;
     }
 
     /// <summary>Đỉnh (x, y, bulge) thành dãy điểm, cung bulge được chia nhỏ.</summary>
