@@ -270,7 +270,7 @@ public sealed class Acis3D
     public static List<PointD[]> Triangulate(PathsD paths)
     {
         var o = new List<PointD[]>();
-        var polys = Clipper.Union(paths, FillRule.EvenOdd);
+        var polys = Clipper.Union(paths, null, FillRule.EvenOdd, 8);
         var outers = polys.Where(p => Clipper.Area(p) > 0).ToList(); var holes = polys.Where(p => Clipper.Area(p) < 0).ToList();
         foreach (var outer in outers)
         {

@@ -29,7 +29,8 @@ public static class KtIfcToLorlefen
             for (int k = 0; k + 8 < it.P.Length; k += 9)
             {
                 var t = new PathD { new PointD(it.P[k], it.P[k + 1]), new PointD(it.P[k + 3], it.P[k + 4]), new PointD(it.P[k + 6], it.P[k + 7]) };
-                if (Math.Abs(Clipper.Area(t)) > 1) tris.Add(t);
+                if (Clipper.Area(t) < 0) t.Reverse();    // mặt trên và mặt dưới ngược chiều: cùng chiều dương để không triệt nhau
+                if (Clipper.Area(t) > 1) tris.Add(t);
             }
         return Clipper.Union(tris, FillRule.NonZero);
     }
@@ -80,9 +81,9 @@ public static class KtIfcToLorlefen
                     {
                         foreach (var l in outer)
                         {
-                            double area = Clipper.Area(l), per = 0;
-                            for (int i = 0; i < l.Count; i++) { var a = l[i]; var b = l[(i + 1) % l.Count]; per += Math.Sqrt((b.x - a.x) * (b.x - a.x) + (b.y - a.y) * (b.y - a.y)); }
-                            double t = Math.Round(2 * area / Math.Max(1, per));    // dày ≈ 2·diện tích / chu vi (L·t / (L + t))
+                            // dày = cạnh ngắn của vết: bề rộng nhỏ nhất đo vuông góc với một cạnh của vết
+                            double t = Math.Round(Enumerable.Range(0, l.Count).Min(i => { var a = l[i]; var b = l[(i + 1) % l.Count]; double len = Math.Sqrt((b.x - a.x) * (b.x - a.x) + (b.y - a.y) * (b.y - a.y));
+                                return len < 1 ? double.MaxValue : l.Max(q => Math.Abs((b.x - a.x) * (q.y - a.y) - (b.y - a.y) * (q.x - a.x)) / len); }));
                             var f = new AcisWriter.Face(); f.Loops.Add(Flat(l, dx, dy));
                             var data = AcisWriter.Region(new[] { f });
                             if (data == null) continue;

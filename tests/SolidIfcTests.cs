@@ -1,0 +1,49 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+// 3D solids, IFC import and the render's ground, run from the console start on a drawing the same run makes.
+public class SolidIfcTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("solidifc").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    string Core(params string[] args)
+    {
+        var log = new StringWriter();
+        int rc = CoreConsole.Execute(args, log, new LorlefenLicUnix(Path.Combine(dir, "lic")));
+        Assert.True(rc == 0, log.ToString());
+        return log.ToString();
+    }
+
+    static string Root()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "Dalmerix.slnx"))) d = d.Parent;
+        return d.FullName;
+    }
+
+    [Fact]
+    public void A_through_cylinder_subtracted_from_a_cube_leaves_the_cube_less_the_cylinder()
+    {
+        // 1 m³ less π · 0.2² · 1 = 0.874 m³ (the cylinder faceted at 7.5°: 0.8747).
+        string log = Core("/new", Path.Combine(dir, "a.dwg"), "/c", "BOX 6000,0 7000,1000 1000", "/c", "(setq a (entlast))",
+            "/c", "CYLINDER 6500,500 200 1500", "/c", "(setq b (entlast))", "/c", "(command \"SUBTRACT\" a \"\" b \"\")");
+        var m = Regex.Match(log, @"SUBTRACT: .*thể tích ([0-9.]+) m³");
+        Assert.True(m.Success, log);
+        Assert.Equal(0.8747, double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), 3);
+    }
+
+    [Fact]
+    public void Ifc_walls_import_as_walls_with_their_thickness_and_the_column_as_a_column()
+    {
+        string log = Core("/new", Path.Combine(dir, "a.dwg"), "/c", "IFCDCAD " + Path.Combine(Root(), "tests", "Revit", "house.ifc") + " 0,0",
+            "/c", "(setq s (ssget \"X\" (list (cons 0 \"REGION\"))))",
+            "/c", "(list (assoc -3 (entget (ssname s 0) (list \"KT_QTY\"))) (assoc -3 (entget (ssname s 1) (list \"KT_QTY\"))))");
+        Assert.Contains("2 tường, 1 cột", log);
+        Assert.Equal(2, Regex.Matches(log, @"\(1000 \. ""T200""\)").Count);
+    }
+}
