@@ -46,4 +46,24 @@ public class SolidIfcTests : IDisposable
         Assert.Contains("2 tường, 1 cột", log);
         Assert.Equal(2, Regex.Matches(log, @"\(1000 \. ""T200""\)").Count);
     }
+
+    [Fact]
+    public void The_render_lays_the_ground_at_the_house_and_not_at_the_pile_tips()
+    {
+        // Footings, tie beams and piles of the sample (MAU) under a walled storey at 0; the ground floor slab's
+        // underside is at -120 and the piles reach -13.7 m. Seen from 1 m up, a ray hits the ground 800 south of
+        // the axis, inside the model's bounds (bare earth); a ground at the pile tips would be met beyond them (grass).
+        string dwg = Path.Combine(dir, "h.dwg"), scr = Path.Combine(dir, "h.scr");
+        File.WriteAllLines(scr, new[]
+        {
+            "-TANG THEM MONG -1.5 THEM T1 0 VUNG MONG -3000,-3000 20000,12000 0,0 VUNG T1 27000,-3000 50000,12000 30000,0 ",
+            "MAU", "WALL 30000,0 44700,0 44700,9000 30000,9000 C",
+        });
+        Core("/new", dwg, "/s", scr, "/save");
+        var doc = DalmerixCad.Open(dwg);
+        var cam = new KtRender3D.RenderCam { Eye = new[] { 5700.0, -500, 1000 }, Target = new[] { 5700.0, -800, -120 } };
+        KtRender3D.Perspective(new CadEditor(doc, CadScene.From(doc, "t")), Path.Combine(dir, "h.png"), 0, -20000, 100, cam);
+        int px = KtRayRender.LastPixels[150 * 450 + 225], r = px >> 16 & 255, g = px >> 8 & 255;
+        Assert.True(g < 1.1 * r, r + " " + g);
+    }
 }
