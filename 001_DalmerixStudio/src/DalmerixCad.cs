@@ -37,7 +37,13 @@ public static partial class DalmerixCad
         _ => v.ToString(),
     };
 
-    public static CadDocument NewDocument() => new CadDocument();
+    /// <summary>Bản vẽ trống: kiểu chữ DALMERIX có sẵn và hiện hành.</summary>
+    public static CadDocument NewDocument()
+    {
+        var doc = new CadDocument();
+        doc.Header.CurrentTextStyleName = KcCad.TextStyleOf(doc).Name;
+        return doc;
+    }
 
     /// <summary>Tệp của bản vẽ (mở từ hoặc lưu tới); null khi chưa có.</summary>
     public static string PathOf(CadDocument doc) => doc != null && paths.TryGetValue(doc, out var p) ? p : null;

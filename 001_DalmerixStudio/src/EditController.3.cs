@@ -492,6 +492,8 @@ public sealed partial class EditController
                 break;
         }
 
+        // A point typed at an object prompt picks there as a click does.
+        if (PickMode && ParsePoint(text, out double kx, out double ky, out _)) { PickAt(kx, ky); return; }
         if (PointMode)
         {
             // A command is waiting for a point.

@@ -62,6 +62,7 @@ public partial class EditController
     private Hatch HatchFromRegions()
     {
         var h = new Hatch { IsAssociative = false };
+        Ed.ApplyCurrent(h);
         double k = HatchAnno ? DimGen.CannoScale(Ed.Doc) : 1;
         if (HatchStd != null) PatternLib.Apply(h, PatternLib.Unit(Ed.Doc, HatchStd, null, out _), HatchScale * k, HatchAngle, false);
         else KtPatterns.Apply(h, HatchMat, HatchGap * k, HatchAngle, new XY(0, 0));

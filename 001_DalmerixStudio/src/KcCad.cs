@@ -239,7 +239,7 @@ namespace Dalmerix.Studio
       return EnsureLayer(doc, n, 7, Weight(grp, 0), null, true);
     }
 
-    static TextStyle TextStyleOf(CadDocument doc)
+    internal static TextStyle TextStyleOf(CadDocument doc)
     {
       TextStyle st;
       if (doc.TextStyles.TryGetValue("DALMERIX", out st)) return st;

@@ -114,6 +114,25 @@ public sealed partial class MainWindow : Window
         DoPlot(dlg.Pages, dlg);
     }
 
+    /// <summary>PAGESETUP: thiết lập trang các Layout; Sửa… mở hộp thoại in trên tờ của Layout đó,
+    /// Đồng ý ghi khổ giấy và bảng kiểu in đã chọn vào Layout (một bước hoàn tác).</summary>
+    private void ShowPageSetup()
+    {
+        if (Ed == null || Doc == null) return;
+        string? dir = !string.IsNullOrEmpty(DocPath) ? Path.GetDirectoryName(DocPath) : null;
+        Dlg.ShowModal(new PageSetupManager(Doc, CurLayout, l =>
+        {
+            double[] sheet = { 0, 0, l.PaperWidth, l.PaperHeight };
+            var dlg = new PlotDialog(this, null, null, sheet, sheet, Path.Combine(dir ?? "", l.Name + ".pdf"), 1, false, Doc, dir)
+                { Title = Lang.T("Thiết lập trang — ") + l.Name };
+            if (Dlg.ShowModal(dlg, this) != true || dlg.PickPaper is not { } p) return false;
+            string n = p.Item1.TrimEnd('D');          // A4D = A4 đứng
+            LayoutOps.PageSetup(Ed, l, new TorvoLia.Paper { Name = n, W = p.Item2, H = p.Item3,
+                Media = FormattableString.Invariant($"ISO_full_bleed_{n}_({p.Item2:0.00}_x_{p.Item3:0.00}_MM)") }, dlg.StyleSheet);
+            return true;
+        }, SetLayout), this);
+    }
+
     /// <summary>Tên công việc in: chính tên bản vẽ (không đuôi) — in ra khay/PDF lấy nó làm tên tệp (như AutoCAD).</summary>
     private string PlotJobName()
     {

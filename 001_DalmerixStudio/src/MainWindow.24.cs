@@ -199,6 +199,7 @@ public sealed partial class MainWindow : Window
             case "SELALL": Ctl.SelectAll(); return Done();
             case "STRETCH": RunCmd(() => { if (!Ctl.IsIdle) Ctl.Escape(); Ctl.Start("KEOTUONG"); }); return Done();
             case "PLOT": ShowPlotDialog(); return true;
+            case "PAGESETUP": ShowPageSetup(); return Done();
             case "SPELL": if (Ed != null) Dlg.ShowModal(new SpellDialog(Ed, Ctl), this); return Done();
             case "PUBLISH": // các tờ của mọi bản vẽ đang mở → một PDF, tên theo bản vẽ hiện hành
             {

@@ -38,6 +38,16 @@ public static class Plot
 
     static bool Near(double a, double b) => Math.Abs(a - b) <= 1;
 
+    /// <summary>Rộng, cao (mm) của tên khổ giấy: "…_(297.00_x_210.00_MM)", "…_(8.50_x_11.00_Inches)" hay tên trong Papers (A4, A3 …); null khi không biết.</summary>
+    public static double[] MediaSize(string media)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(media ?? "", @"\(([\d.]+)_x_([\d.]+)_(MM|Inches)\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        double f = m.Groups[3].Value.Equals("Inches", StringComparison.OrdinalIgnoreCase) ? 25.4 : 1;
+        if (m.Success) return new[] { double.Parse(m.Groups[1].Value, CI) * f, double.Parse(m.Groups[2].Value, CI) * f };
+        var p = Papers.FirstOrDefault(q => q.Item1.Equals((media ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
+        return p == null ? null : new[] { p.Item2, p.Item3 };
+    }
+
     /// <summary>Trang của một Layout giấy (giấy từ 0,0 theo đơn vị trang giấy); null với Model hay Layout không có block.</summary>
     public static PlotPage LayoutPage(Layout l)
     {

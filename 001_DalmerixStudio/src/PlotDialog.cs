@@ -640,11 +640,12 @@ Lang.En ? $"Layouts ({layouts.Count})"
             // to the settings store.
             if (lastStamp != (stampBox.IsChecked == true)) { lastStamp = stampBox.IsChecked == true; if (StampProbe == null) TorvoLia.UiMem.Set("plotstamp_on", lastStamp ? "1" : "0"); }  // nhớ — lần sau mở sẵn
             lastTable = tkey;
+            StyleSheet = tkey.StartsWith("-") ? null : tkey;
             PdfPath = pdf;
             OpenAfter = openBox.IsChecked == true;
             // Math.Max guards against a cleared paper selection (-1) by taking the first paper
             // instead.
-            var paper = Oriented(Plot.Papers[Math.Max(0, paperBox.SelectedIndex)]);
+            var paper = PickPaper = Oriented(Plot.Papers[Math.Max(0, paperBox.SelectedIndex)]);
             Pages = new List<PlotPage>();
             switch (s)
             {
@@ -672,7 +673,7 @@ Lang.En ? $"Layouts ({layouts.Count})"
                     // Window returns success with no pages. The caller picks two points and builds
                     // the page with MakeWindowPage, using the paper and scale stored here.
                     PickWindow = true;                 // quay về lấy hai điểm trên bản vẽ
-                    PickPaper = paper; PickK = scale;
+                    PickK = scale;
                     break;
             }
             // A Window pick also counts as success here, so its choices are remembered before any
@@ -700,7 +701,11 @@ Lang.En ? $"Layouts ({layouts.Count})"
         }
 
 
-        Tuple<string, double, double> PickPaper; double PickK;
+        /// <summary>Khổ giấy đã chọn (tên, rộng, cao mm): cho vùng «Chọn khung» và Thiết lập trang.</summary>
+        public Tuple<string, double, double> PickPaper { get; private set; }
+        /// <summary>Bảng kiểu in đã chọn theo tên (.ctb/.stb); null khi theo bản vẽ hay không dùng bảng.</summary>
+        public string StyleSheet { get; private set; }
+        double PickK;
 
         void Preview()
         {

@@ -173,7 +173,7 @@ public static partial class ScriptCmds
     }
     private static string CurveFilter(Entity e)
     {
-        return Curves.Of(e, out _) == null ? null : "Chọn đường, cung, tròn hoặc đa tuyến";
+        return Curves.Of(e, out _) != null ? null : "Chọn đường, cung, tròn hoặc đa tuyến";
     }
     private static void AddPoints(ScriptCtx c, IEnumerable<XY> ps, string name)
     {

@@ -294,7 +294,8 @@ public static partial class LispVla
                 case "PAPERUNITS": { int u = LispLib.I(val); set = x => x.PaperUnits = (PlotPaperUnits)u; break; }
                 case "STYLESHEET": { string s = LispLib.S(val); set = x => x.StyleSheet = s; break; }
                 case "CONFIGNAME": { string s = LispLib.S(val); set = x => x.SystemPrinterName = s; break; }
-                case "CANONICALMEDIANAME": { string s = LispLib.S(val); set = x => x.PaperSize = s; break; }
+                // The named paper's size goes with it, so the layout plots on that sheet.
+                case "CANONICALMEDIANAME": { string s = LispLib.S(val); var wh = Plot.MediaSize(s); set = x => { x.PaperSize = s; if (wh != null) { x.PaperWidth = wh[0]; x.PaperHeight = wh[1]; } }; break; }
                 case "PLOTORIGIN": { var pt = ToXYZ(val); set = x => { x.PlotOriginX = pt.X; x.PlotOriginY = pt.Y; }; break; }
                 // Renaming goes through LayoutOps instead of the snapshot path. A non-null result
                 // is an error message and is raised as an Automation Error.

@@ -23,6 +23,9 @@ namespace ACadSharp.Entities
 
 		public double TextWidth { get; set; }
 
+		/// <summary>The text, tolerance or block the leader points out (group 340).</summary>
+		public Entity AssociatedAnnotation { get; internal set; }
+
 		public XYZ HorizontalDirection { get; set; } = XYZ.AxisX;
 
 		public XYZ Normal { get; set; } = XYZ.AxisZ;

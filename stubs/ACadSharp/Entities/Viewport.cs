@@ -16,8 +16,15 @@ namespace ACadSharp.Entities
 
 		public double Height { get; set; }
 
-		/// <summary>The number of the viewport on its layout (1 for the sheet itself).</summary>
-		public short Id { get; set; }
+		short _id;
+
+		/// <summary>The number of the viewport on its layout: its place among the viewports of its block
+		/// (1 for the sheet itself); the number set, while no block holds it.</summary>
+		public short Id
+		{
+			get => Owner is BlockRecord b ? (short)(b.Viewports.TakeWhile(v => v != this).Count() + 1) : _id;
+			set => _id = value;
+		}
 
 		public ViewportStatusFlags Status { get; set; }
 

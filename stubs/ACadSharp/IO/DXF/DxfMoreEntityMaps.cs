@@ -19,6 +19,7 @@ namespace ACadSharp.IO.DXF
 			.Dbl(41, o => o.TextWidth, (o, v) => o.TextWidth = v)
 			.Field(76, (w, o, c) => { w.Write(76, o.Vertices.Count); o.Vertices.ForEach(p => w.Write(10, p)); }, null)
 			.Field(10, null, (r, o, c) => o.Vertices.Add(r.Point()))
+			.Ref(340, o => o.AssociatedAnnotation, (o, v) => o.AssociatedAnnotation = v)
 			.Pt(210, o => o.Normal, (o, v) => o.Normal = v)
 			.Pt(211, o => o.HorizontalDirection, (o, v) => o.HorizontalDirection = v)
 			.Covers(nameof(Leader.Style), nameof(Leader.Vertices));
