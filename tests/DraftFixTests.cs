@@ -1,0 +1,72 @@
+using ACadSharp.Entities;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+// Drafting and layout jobs run from the console start on a new drawing, the saved file read back.
+public class DraftFixTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("draftfix").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    string Core(params string[] args)
+    {
+        var log = new StringWriter();
+        int rc = CoreConsole.Execute(args, log, new LorlefenLicUnix(Path.Combine(dir, "lic")));
+        Assert.True(rc == 0, log.ToString());
+        return log.ToString();
+    }
+
+    ACadSharp.CadDocument Drawn(params string[] commands)
+    {
+        string a = Path.Combine(dir, "a.dwg");
+        Core(new[] { "/new", a }.Concat(commands.SelectMany(c => new[] { "/c", c })).Append("/save").ToArray());
+        return DalmerixCad.Open(a);
+    }
+
+    [Fact]
+    public void Break_cuts_a_line_and_divide_puts_points_along_another()
+    {
+        var doc = Drawn("LINE 0,0 100,0 ", "BREAK 30,0 60,0", "LINE 0,50 100,50 ", "DIVIDE 50,50 4");
+        Assert.Equal(new[] { "0-100", "0-30", "60-100" },
+            doc.Entities.OfType<Line>().Select(l => l.StartPoint.X + "-" + l.EndPoint.X).OrderBy(s => s));
+        Assert.Equal(new[] { 25.0, 50, 75 }, doc.Entities.OfType<Point>().Select(p => p.Location.X).OrderBy(x => x));
+    }
+
+    [Fact]
+    public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
+    {
+        var doc = Drawn("LEADER 0,0 50,50  Ghi ");
+        var ld = doc.Entities.OfType<Leader>().Single();
+        Assert.Same(doc.Entities.OfType<MText>().Single(), ld.AssociatedAnnotation);
+        Assert.Contains(ld, ld.AssociatedAnnotation.Reactors);
+    }
+
+    [Fact]
+    public void A_point_typed_at_the_object_prompt_of_dimradius_picks_the_circle()
+    {
+        var doc = Drawn("CIRCLE 0,0 50", "DIMRADIUS 50,0 80,30");
+        Assert.Equal(50, doc.Entities.OfType<DimensionRadius>().Single().Measurement, 6);
+    }
+
+    [Fact]
+    public void A_layout_given_a4_through_lisp_lists_its_viewport_and_plots_on_a4()
+    {
+        string pdf = Path.Combine(dir, "a.pdf");
+        string log = Core("/new", Path.Combine(dir, "a.dwg"), "/c", "CIRCLE 0,0 50", "/c", "LAYOUT N L1",
+            "/c", "(vla-put-CanonicalMediaName (vla-item (vla-get-layouts (vla-get-activedocument (vlax-get-acad-object))) \"L1\") \"A4\")",
+            "/c", "LAYOUT ?", "/c", "EXPORTPDF L " + pdf);
+        Assert.Contains("L1   A4   1 khung nhìn", log);
+        // A4 landscape, 297 × 210 mm, in points
+        Assert.Contains("/MediaBox [0 0 842 595]", File.ReadAllText(pdf));
+    }
+
+    [Fact]
+    public void Hatch_and_text_of_a_new_drawing_take_the_current_layer_and_the_dalmerix_style()
+    {
+        var doc = Drawn("RECTANG 0,0 100,100", "-LAYER M A ", "HATCH 50,50 ", "TEXT 0,200 5 0 abc ");
+        Assert.Equal("A", doc.Entities.OfType<Hatch>().Single().Layer.Name);
+        Assert.Equal("DALMERIX", doc.Entities.OfType<TextEntity>().Single().Style.Name);
+    }
+}
