@@ -1,4 +1,8 @@
 using ACadSharp.Entities;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Xunit;
 
 namespace Dalmerix.Studio.Tests;
@@ -68,5 +72,26 @@ public class DraftFixTests : IDisposable
         var doc = Drawn("RECTANG 0,0 100,100", "-LAYER M A ", "HATCH 50,50 ", "TEXT 0,200 5 0 abc ");
         Assert.Equal("A", doc.Entities.OfType<Hatch>().Single().Layer.Name);
         Assert.Equal("DALMERIX", doc.Entities.OfType<TextEntity>().Single().Style.Name);
+    }
+
+    [AvaloniaFact]
+    public void Pagesetup_in_the_window_puts_the_paper_chosen_in_the_plot_dialog_on_the_layout()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        foreach (var t in new[] { "CIRCLE", "0,0", "50", "LAYOUT", "N", "L1" }) w.Send(t);
+        AvaUi.DialogShown = async d =>
+        {
+            await Task.Yield();
+            if (d is PageSetupManager m) { m.TestSelect(1); m.TestModify(); m.Close(); return; }
+            d.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "paper").SelectedIndex = 0;   // A4 ngang
+            d.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "ok").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        };
+        try { w.Send("PAGESETUP"); }
+        finally { AvaUi.DialogShown = null; }
+        var l1 = LayoutOps.ByName(w.Doc, "L1");
+        Assert.Equal((297.0, 210.0), (l1.PaperWidth, l1.PaperHeight));
+        w.Close();
     }
 }
