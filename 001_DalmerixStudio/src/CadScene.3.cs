@@ -156,7 +156,7 @@ public sealed partial class CadScene
             s = Regex.Replace(s, "%%([cdpCDP%])", m => char.ToLowerInvariant(m.Groups[1].Value[0]) switch { 'c' => "Ø", 'd' => "°", 'p' => "±", _ => "%" });
         }
         if (s.IndexOf("\\U+", StringComparison.OrdinalIgnoreCase) >= 0)   // MTEXT unicode escape
-            s = UniEsc.Replace(s, m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
+            s = UniEsc.Replace(s, m => ((char)Convert.ToInt32(m.Groups[2].Value, 16)).ToString());
         return s;
     }
 

@@ -237,6 +237,14 @@ public sealed partial class CadScene
                     }
                     break;
                 }
+            case Solid3D so3 when so3.AcisData is { Length: > 0 }:
+                // A 3D solid is drawn in plan as its edges (Acis3D.Wire) seen from above, so it can be seen and picked.
+                foreach (var w in Acis3D.From(so3.AcisData, so3.IsBinaryAcisData).Wire)
+                {
+                    var p = Poly(Map(Enumerable.Range(0, w.Length / 3).Select(i => ((double)w[3 * i], (double)w[3 * i + 1]))), false);
+                    if (p != null) { sc.Snap(p.Pts[0], p.Pts[1], SnapKind.End, p); sc.Snap(p.Pts[^2], p.Pts[^1], SnapKind.End, p); }
+                }
+                break;
             default:
                 if (e.ProxyGeometries is { Count: > 0 }) { ProxyDraw(e, m, col, ly); ProxyDrawn++; }
                 else Count(Skipped, e.ObjectName);

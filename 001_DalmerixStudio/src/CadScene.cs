@@ -62,8 +62,8 @@ public sealed partial class CadScene {
     public int NonFinite;
     public string? BuildError;
 
-    /// <summary><c>{\U+xxxx}</c> trong chữ dim.</summary>
-    static readonly Regex UniEsc = new(@"\{\\U\+([0-9A-Fa-f]{4})\}", RegexOptions.Compiled);
+    /// <summary><c>{\U+xxxx}</c> hoặc <c>\U+xxxx</c> trong chữ dim.</summary>
+    static readonly Regex UniEsc = new(@"(\{)?\\U\+([0-9A-Fa-f]{4})(?(1)\})", RegexOptions.Compiled);
 
     [ThreadStatic] static SkiaSharp.SKFont? drawFont;
     short psByBlock;

@@ -355,6 +355,12 @@ public sealed partial class MainWindow : Window
 
     public bool SaveTo(string path)
     {
+        // In view mode a drawing that was edited, or touched by a refused step, is not saved (as in the console).
+        if (LorlefenLic.ViewOnly && (Ed.RealEdits || Ed.ViewOnlyTainted))
+        {
+            AddHistory("Không lưu " + path + ": Lorlefen đang ở CHẾ ĐỘ XEM (" + LorlefenLic.Status(false).Text + ") — kích hoạt bản quyền để lưu bản vẽ đã sửa");
+            return false;
+        }
         // Linked geometry is redrawn before writing, so the file holds current link results.
         FlushLinks("Đang vẽ lại hình liên kết trước khi lưu…");
         try

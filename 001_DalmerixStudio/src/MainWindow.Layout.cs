@@ -185,7 +185,8 @@ public sealed partial class MainWindow : Window
     protected override void OnKeyDown(KeyEventArgs e)
     {
         if (FindKey(e) || StartPageKey(e) || Live3DKey(e)) return;
-        if (StudioKey(e.Key, e.Source == CmdBox)) e.Handled = true;
+        // A key typed into another text box (the AI chat, a panel's field) stays in that box.
+        if (!(e.Source is TextBox box && box != CmdBox) && StudioKey(e.Key, e.Source == CmdBox)) e.Handled = true;
         base.OnKeyDown(e);
     }
 
@@ -195,7 +196,7 @@ public sealed partial class MainWindow : Window
         switch (k)
         {
             case Key.Enter:
-            case Key.Space when !Ctl.WantsRawText:
+            case Key.Space when !Ctl.WantsRawText && !LispOpen(CmdBox.Text):
                 if (AcEnter()) return true;
                 Submit();
                 return true;
@@ -216,6 +217,24 @@ public sealed partial class MainWindow : Window
         }
         if (!inBox && !CmdBox.IsFocused) CmdBox.Focus();
         return false;
+    }
+
+    /// <summary>True while a typed Lisp expression ("(" first) still has a parenthesis or a quote open.</summary>
+    static bool LispOpen(string t)
+    {
+        t = (t ?? "").TrimStart();
+        if (!t.StartsWith('(')) return false;
+        int depth = 0;
+        bool quoted = false;
+        for (int i = 0; i < t.Length; i++)
+        {
+            char c = t[i];
+            if (quoted) { if (c == '\\') i++; else if (c == '"') quoted = false; }
+            else if (c == '"') quoted = true;
+            else if (c == '(') depth++;
+            else if (c == ')') depth--;
+        }
+        return quoted || depth > 0;
     }
 
     public bool Live3DOn => pane3DHost != null && pane3DHost.IsVisible;

@@ -95,8 +95,8 @@ public sealed partial class MainWindow
         return null;
     }
 
-    /// <summary>Tạo khung 3D inline nếu chưa có (trong canvasHost, ngay sau View
-    /// 2D; chỉ hiện khi đang xem 3D).</summary>
+    /// <summary>Tạo khung 3D inline nếu chưa có (cùng khung với View 2D, ngay sau View;
+    /// chỉ hiện khi đang xem 3D).</summary>
     private void EnsureMain3D()
     {
         if (main3D != null) return;
@@ -104,8 +104,8 @@ public sealed partial class MainWindow
         main3D.MenuAt += p => ShowMenu3D(p);
         // The pane is inserted right after View, so it is drawn above the 2D canvas but below
         // later children such as the test card.
-        int idx = canvasHost.Children.IndexOf(View);
-        canvasHost.Children.Insert(idx + 1, main3D);
+        var host = (Panel)View.Parent!;
+        host.Children.Insert(host.Children.IndexOf(View) + 1, main3D);
     }
 
     private string Go3D(double x, double y, double z, bool fit = true)

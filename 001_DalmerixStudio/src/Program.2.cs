@@ -252,6 +252,13 @@ static class Program
             return 0;
         // Cửa sổ chạy dưới bản quyền như chạy ngầm (lệnh BQ, chế độ xem).
         LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
+        // The window keeps what UiMem holds (plug-ins loaded at start, language …) in the folder of its giaodien.txt.
+        try
+        {
+            TorvoLia.UiMem.Dir = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "DalmerixStudio")).FullName;
+        }
+        catch { }
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(Args);
     }
 

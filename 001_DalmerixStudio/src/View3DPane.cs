@@ -78,13 +78,15 @@ public sealed class View3DPane : Control
 
     public void FitAll()
     {
-        FitCam();
+        // Before the pane has a size the fit waits for the first render that has one.
+        if (Bounds.Width > 0 && Bounds.Height > BottomInset) FitCam(); else fitted = false;
         InvalidateVisual();
     }
 
     // Khớp camera mà không xin vẽ lại: Render gọi thẳng (xin vẽ lại trong lượt vẽ là lỗi).
     void FitCam()
     {
+        Cam.W = Math.Max(1, Bounds.Width); Cam.H = Math.Max(1, Bounds.Height - BottomInset);
         var m = Source?.Invoke();
         var b = FitBox ?? (m != null && m.Items.Count > 0 ? new[] { m.X0, m.Y0, m.Z0, m.X1, m.Y1, m.Z1 } : null);
         if (b != null) Cam.Fit(b[0], b[1], b[2], b[3], b[4], b[5]);
@@ -169,7 +171,7 @@ public sealed class View3DPane : Control
         var m = Source?.Invoke();
         Cam.W = Math.Max(1, Bounds.Width); Cam.H = Math.Max(1, Bounds.Height - BottomInset);
         if (m == null || m.Items.Count == 0) { Caption(g); return; }
-        if (!fitted) { fitted = true; FitCam(); }
+        if (!fitted && Bounds.Width > 0 && Bounds.Height > BottomInset) { fitted = true; FitCam(); }
         Cam.Update();
         var sel = new Pen(new SolidColorBrush(Color.FromRgb(0xE3, 0xA4, 0x43)), 2);
         foreach (var it in m.Items)

@@ -49,7 +49,13 @@ public sealed class LispCad
                 if (!c.Doc.Layers.TryGetValue(LispLib.S(v), out Layer l)) throw new LispError("setvar: không có lớp " + LispLib.P(v));
                 c.Ed.CurrentLayer = l; break;
             case "OSMODE": c.C.OsMode = LispLib.I(v); break;
-            case "LTSCALE": c.Doc.Header.LineTypeScale = LispLib.D(v); break;
+            case "LTSCALE":
+                {
+                    // A header change, so it goes through the editor: refused in view mode and undone by UNDO.
+                    double was = c.Doc.Header.LineTypeScale, now = LispLib.D(v);
+                    c.Ed.RunFn("LTSCALE", () => c.Doc.Header.LineTypeScale = now, () => c.Doc.Header.LineTypeScale = was);
+                    break;
+                }
             default: vars[name] = v; break;
         }
         VarChanged?.Invoke(c, name.ToUpperInvariant());

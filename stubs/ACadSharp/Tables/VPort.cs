@@ -35,7 +35,8 @@ namespace ACadSharp.Tables
 
 		public XYZ Target { get; set; } = XYZ.Zero;
 
-		public double ViewHeight { get; set; } = 1.0;
+		/// <summary>Height of the view; a new view starts at 10 about the origin, the view taken as never set.</summary>
+		public double ViewHeight { get; set; } = 10.0;
 
 		/// <summary>Width over height of the view.</summary>
 		public double AspectRatio { get; set; } = 1.0;
