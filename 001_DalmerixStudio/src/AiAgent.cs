@@ -320,8 +320,8 @@ internal sealed class AiAgent : IDisposable
     private static string Short(string n)   // tên hiển thị: bỏ tiền tố mcp__lorlefen__
     {
         n = n ?? "";
-        // 11 is the length of "mcp__lorlefen__". Example: "mcp__lorlefen__line" becomes "line".
-        return n.StartsWith("mcp__lorlefen__") ? n.Substring(11) : n;
+        // Example: "mcp__lorlefen__line" becomes "line".
+        return n.StartsWith("mcp__lorlefen__") ? n.Substring("mcp__lorlefen__".Length) : n;
     }
     #endregion
 

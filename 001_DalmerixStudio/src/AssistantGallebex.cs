@@ -22,7 +22,8 @@ static class AssistantGallebex
     public static Func<string> LoadKey;
     public static Action<string> SaveKey;
     // đường dẫn tuyệt đối gallebex.exe; null = tự dò; chuỗi rỗng = tắt hẳn (chỉ dùng khóa API)
-    public static string CliOverride;
+    // Set at start from GALLEBEX_CODE_EXE, the one way to the agent program off Windows.
+    public static string CliOverride = Environment.GetEnvironmentVariable("GALLEBEX_CODE_EXE");
     static string cliFound; static bool cliLooked;
     public static string Key()
     {
