@@ -46,6 +46,9 @@ public class WindowFixTests
             if (ch != ' ' || !w.StudioKey(Key.Space)) w.CmdBox.Text += ch;
         w.StudioKey(Key.Enter);
         Assert.Single(w.Doc.Entities.OfType<Circle>());
+        // A "?" sentence for the assistant takes its spaces too.
+        w.CmdBox.Text = "?CIRCLE";
+        Assert.False(w.StudioKey(Key.Space));
         // Outside an expression Space still ends the typed command.
         w.CmdBox.Text = "LINE";
         Assert.True(w.StudioKey(Key.Space));

@@ -190,13 +190,13 @@ public sealed partial class MainWindow : Window
         base.OnKeyDown(e);
     }
 
-    /// <summary>Phím của cửa sổ như người dùng bấm: Enter / Space gửi dòng lệnh, Esc huỷ lệnh, ↑ ↓ gọi lại lệnh đã gõ.</summary>
+    /// <summary>Phím của cửa sổ như người dùng bấm: Enter / Space gửi dòng lệnh (Space gõ dấu cách trong biểu thức Lisp đang mở và câu hỏi "?…"), Esc huỷ lệnh, ↑ ↓ gọi lại lệnh đã gõ.</summary>
     internal bool StudioKey(Key k, bool inBox = true)
     {
         switch (k)
         {
             case Key.Enter:
-            case Key.Space when !Ctl.WantsRawText && !LispOpen(CmdBox.Text):
+            case Key.Space when !Ctl.WantsRawText && !LispOpen(CmdBox.Text) && !(Ctl.IsIdle && CmdBox.Text?.StartsWith('?') == true):
                 if (AcEnter()) return true;
                 Submit();
                 return true;
