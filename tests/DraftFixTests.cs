@@ -55,6 +55,18 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Dimangular_by_two_lines_measures_the_angle_its_arc_point_lies_in()
+    {
+        var doc = Drawn("LINE 200,0 300,0 ", "LINE 200,0 250,80 ", "DIMANGULAR 280,0 225,40 300,30", "DIMANGULAR 280,0 225,40 230,120");
+        var swept = doc.Entities.OfType<DimensionAngular2Line>().Select(d =>
+        {
+            DimGen.AngularGeom(d, out _, out _, out double sweep, out _, out _, out _);
+            return Math.Round(sweep * 180 / Math.PI);
+        });
+        Assert.Equal(new double[] { 58, 122 }, swept);
+    }
+
+    [Fact]
     public void A_layout_given_a4_through_lisp_lists_its_viewport_and_plots_on_a4()
     {
         string pdf = Path.Combine(dir, "a.pdf");

@@ -102,11 +102,28 @@ public static partial class DimGen
             arc = g.DimensionArc;
         }
         r = (arc - c).GetLength();
-        a0 = Math.Atan2(p1.Y - c.Y, p1.X - c.X);
-        sweep = Math.Atan2(p2.Y - c.Y, p2.X - c.X) - a0;
-        while (sweep < 0) sweep += 2 * Math.PI;
-        while (sweep >= 2 * Math.PI) sweep -= 2 * Math.PI;
         XYZ cc = c; double rr = r;
+        double Ang(XYZ p) => Math.Atan2(p.Y - cc.Y, p.X - cc.X);
+        double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
+        double aa = Ang(arc);
+        a0 = Ang(p1);
+        sweep = Norm(Ang(p2) - a0);
+        // The angle measured is the one the arc point lies in: for two lines, one of the four
+        // wedges between them (a side past the vertex starts there); for three points, the angle
+        // or the rest of the turn.
+        if (d is DimensionAngular2Line)
+        {
+            // Each side: a point giving its direction from the vertex and where its extension line starts.
+            var sides = new[] { (p1, p1), (cc + (cc - p1), cc), (p2, p2), (cc + (cc - p2), cc) };
+            foreach (var (s, e) in new[] { (0, 2), (0, 3), (1, 2), (1, 3), (2, 0), (3, 0), (2, 1), (3, 1) })
+            {
+                double sw = Norm(Ang(sides[e].Item1) - Ang(sides[s].Item1));
+                if (sw > Math.PI || Norm(aa - Ang(sides[s].Item1)) > sw) continue;
+                a0 = Ang(sides[s].Item1); sweep = sw; p1 = sides[s].Item2; p2 = sides[e].Item2;
+                break;
+            }
+        }
+        else if (Norm(aa - a0) > sweep) { a0 = Ang(p2); sweep = 2 * Math.PI - sweep; (p1, p2) = (p2, p1); }
         XYZ On(double a) => new(cc.X + rr * Math.Cos(a), cc.Y + rr * Math.Sin(a), 0);
         ext1 = new[] { p1, On(a0) };
         ext2 = new[] { p2, On(a0 + sweep) };
