@@ -55,12 +55,13 @@ public static partial class DnCad
             }
             foreach (var ins in model.OfType<Insert>().Where(e => e.Block != null && !KtQty.DoorP(e)))
             {
-                var row = cat.FirstOrDefault(r => string.Equals(r.Block, ins.Block.Name, StringComparison.OrdinalIgnoreCase));
-                string type = DnText.ItemType(ins.Block.Name, row?.Type);
+                string bn = (DynBlock.Definition(ins) ?? ins.Block).Name;
+                var row = cat.FirstOrDefault(r => string.Equals(r.Block, bn, StringComparison.OrdinalIgnoreCase));
+                string type = DnText.ItemType(bn, Kx.Has(ins, Furnish.App) ? Convert.ToString(Kx.Values(ins, Furnish.App)[0], IC) : row?.Type);
                 if (type == "") continue;
                 var it = ItemOf(ins, row?.Back ?? 2);
                 if (it == null || !st.Contains(it.C.X, it.C.Y)) continue;
-                it.Type = type; it.Name = ins.Block.Name;
+                it.Type = type; it.Name = bn;
                 f.Items.Add(it);
             }
             f.DropOverlaps();
