@@ -81,7 +81,7 @@ public static partial class DnCmds
     {
         var s = DnSym.Of(d.Code);
         string sys = SysOf(s);
-        var e = DnCad.Sym(x, d.Code, d.P, d.Rot, S, s.Grp == 'L' || s.Grp == 'K' ? "DN-D-THIETBI" : sys == "A" ? "DN-DH-ONG" : "DN-D-THIETBI");
+        var e = DnCad.Sym(x, d.Code, d.P + Shift(x, sys, f), d.Rot, S, s.Grp == 'L' || s.Grp == 'K' ? "DN-D-THIETBI" : sys == "A" ? "DN-DH-ONG" : "DN-D-THIETBI");
         DnCad.Put(e, "DEV", sys, f.Name, d.Code, circuit ?? "", panel ?? "", F(d.Pw), F(d.H), d.RoomName ?? "", d.Auto ? "1" : "0", d.Note ?? "", d.Dedicated ? "1" : "0");
         return e;
     }
@@ -120,7 +120,6 @@ public static partial class DnCmds
             var main = f.Doors.FirstOrDefault(d => d.Main);
             var pp = main != null ? main.A + main.Nw * ((f.RoomAt(main.Mid + main.Nw * (main.T / 2 + 150)) >= 0 ? 1 : -1) * (main.T / 2 + 100))
                 : new DnPt((f.X0 + f.X1) / 2, (f.Y0 + f.Y1) / 2);
-            DnCad.Put(DnCad.Sym(x, f == floors[0] ? "TDT" : "TD", pp, 0, S, "DN-D-THIETBI"), "TU", "D", f.Name, pcode, f == floors[0] ? "1" : "0");
             var groups = new List<(string Code, string Sys, List<Tuple<Entity, string[]>> Devs)>();
             void Split(string prefix, string sys, List<Tuple<Entity, string[]>> ds, int max)
             {
@@ -129,9 +128,11 @@ public static partial class DnCmds
             Split("L", "L", devs.Where(t => t.Item2[1] == "L").ToList(), Math.Max(1, o.MaxLight));
             Split("S", "O", devs.Where(t => t.Item2[1] == "O" && t.Item2.ElementAtOrDefault(11) != "1").ToList(), Math.Max(1, o.MaxSocket));
             foreach (var t in devs.Where(t => t.Item2.ElementAtOrDefault(11) == "1")) Split("R", t.Item2[1], new() { t }, 1);
+            foreach (var sys in groups.Select(g => g.Sys).DefaultIfEmpty("O").Distinct())
+                DnCad.Put(DnCad.Sym(x, f == floors[0] ? "TDT" : "TD", pp + Shift(x, sys, f), 0, S, "DN-D-THIETBI"), "TU", "D", f.Name, pcode, f == floors[0] ? "1" : "0");
             foreach (var g in groups)
             {
-                var pts = new List<DnPt> { pp };
+                var pts = new List<DnPt> { pp + Shift(x, g.Sys, f) };
                 var rest = g.Devs.ToList();
                 while (rest.Count > 0)
                 {
@@ -161,6 +162,7 @@ public static partial class DnCmds
         {
             var cp = DnCad.Copies(x).FirstOrDefault(q => p.X >= q.X0 + q.Dx && p.X <= q.X1 + q.Dx && p.Y >= q.Y0 + q.Dy && p.Y <= q.Y1 + q.Dy);
             f = cp == null ? null : floors.FirstOrDefault(q => q.Code == cp.Floor);
+            if (cp != null) at = new DnPt(p.X - cp.Dx, p.Y - cp.Dy);
         }
         if (f == null) return "Điểm không thuộc mặt bằng tầng nào.";
         int ri = f.RoomAt(at);
