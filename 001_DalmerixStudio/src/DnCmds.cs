@@ -29,7 +29,7 @@ public static partial class DnCmds
         var keep = new Dictionary<string, DnPt>();
         foreach (var t in DnCad.Tagged(x).Where(t => t.Item2[0] == "TRUC" && t.Item2.Length > 3 && t.Item1 is Insert))
         {
-            var f = floors.FirstOrDefault(k => k.Code == t.Item2[2]);
+            var f = floors.FirstOrDefault(k => k.Name == t.Item2[2]);
             if (f == null || keep.ContainsKey(t.Item2[3])) continue;
             var d = Shift(x, t.Item2[1], f);
             var p = ((Insert)t.Item1).InsertPoint;
@@ -44,7 +44,7 @@ public static partial class DnCmds
     {
         var floors = DnCad.ReadFloors(x, out var msg);
         if (floors.Count == 0) return msg;
-        bool Mine(string[] d) => d.Length > 1 && d[1] == sys && (d[0] == "ONG" || d[0] == "TRUC" || d[0] == "TB");
+        bool Mine(string[] d) => d.Length > 1 && d[1] == sys && (d[0] == "ONG" || d[0] == "TRUC" || d[0] == "MARK");
         if (DnCad.Tagged(x).Any(t => Mine(t.Item2)))
         {
             if (!full) return "Giữ nguyên bản vẽ " + DnCad.SysTitle(sys).ToLowerInvariant() + ".";
@@ -59,22 +59,22 @@ public static partial class DnCmds
         {
             var f = floors[p.Floor];
             var ly = DnCad.PipeLayer(p.Sys);
-            DnCad.Put(DnCad.Poly(x, p.Pts.Select(q => W(f, q)).ToList(), null, ly, false, 0), "ONG", sys, f.Code, p.Sys);
-            if (p.Label.Length > 0) DnCad.Put(DnCad.Text(x, p.Label, W(f, p.LabelAt), th, p.LabelRot, ly, 1), "ONG", sys, f.Code, p.Sys);
+            DnCad.Put(DnCad.Poly(x, p.Pts.Select(q => W(f, q)).ToList(), null, ly, false, 0), "ONG", sys, f.Name, p.Sys, F(p.D));
+            if (p.Label.Length > 0) DnCad.Put(DnCad.Text(x, p.Label, W(f, p.LabelAt), th, p.LabelRot, ly, 1), "ONG", sys, f.Name, p.Sys);
             nPipe++;
         }
         foreach (var m in R.Marks.Where(m => Supply(m.Sys.ToString()) == (sys == "C")))
         {
             var f = floors[m.Floor];
-            DnCad.Put(DnCad.Sym(x, m.Code, W(f, m.P), m.Rot, S, DnCad.PipeLayer(m.Sys.ToString())), "TB", sys, f.Code, m.Code);
+            DnCad.Put(DnCad.Sym(x, m.Code, W(f, m.P), m.Rot, S, DnCad.PipeLayer(m.Sys.ToString())), "MARK", sys, f.Name, m.Code);
         }
         var stacks = R.Stacks.Where(s => Supply(s.Sys) == (sys == "C")).ToList();
         foreach (var s in stacks)
             for (int z = Math.Max(0, s.Z0); z <= s.Z1 && z < floors.Count; z++)
             {
                 var f = floors[z];
-                DnCad.Put(DnCad.Sym(x, "TRUC", W(f, s.L), 0, S, DnCad.PipeLayer(s.Sys)), "TRUC", sys, f.Code, s.Code);
-                DnCad.Put(DnCad.Text(x, s.Code, W(f, new DnPt(s.L.X + 2 * th, s.L.Y + 2 * th)), th, 0, "DN-CHU", 0), "TRUC", sys, f.Code, s.Code);
+                DnCad.Put(DnCad.Sym(x, "TRUC", W(f, s.L), 0, S, DnCad.PipeLayer(s.Sys)), "TRUC", sys, f.Name, s.Code, s.Sys, F(s.D.TryGetValue(z, out var dz) ? dz : s.Dmax));
+                DnCad.Put(DnCad.Text(x, s.Code, W(f, new DnPt(s.L.X + 2 * th, s.L.Y + 2 * th)), th, 0, "DN-CHU", 0), "TRUC", sys, f.Name, s.Code);
             }
         return DnCad.SysTitle(sys) + ": " + nPipe + " đoạn ống, " + stacks.Count + " trục"
             + (R.Notes.Count > 0 ? "\n" + string.Join("\n", R.Notes) : "");
