@@ -13,7 +13,8 @@ namespace Dalmerix.Studio
     {
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
         // The model is plain fields, so the serializer reads and writes fields.
-        static readonly JsonSerializerOptions Jo = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
+        static readonly JsonSerializerOptions Jo = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
         public sealed class Def
         {
