@@ -43,6 +43,10 @@ public class MepFurnishTests
     static List<Tuple<Entity, string[]>> Tags(EditController ctl, string kind) =>
         DnCad.Tagged(new DnCtx(ctl.Ed)).Where(t => t.Item2[0] == kind).ToList();
 
+    /// <summary>Whether a point lies on a plan copy of the system (and of the floor, when given).</summary>
+    static bool On(EditController ctl, string sys, double x, double y, string floor = null) => DnCad.Copies(new DnCtx(ctl.Ed)).Any(c =>
+        c.Sys == sys && (floor == null || c.Floor == DnText.FloorCode(floor)) && x >= c.X0 + c.Dx && x <= c.X1 + c.Dx && y >= c.Y0 + c.Dy && y <= c.Y1 + c.Dy);
+
     [Fact]
     public void The_generated_wc_rooms_get_the_library_fixtures_and_the_water_steps_pipe_them()
     {
@@ -54,8 +58,10 @@ public class MepFurnishTests
 
         Type(ctl, "DNCN");
         Type(ctl, "DNTN");
-        Assert.Contains(Tags(ctl, "ONG"), t => t.Item2[1] == "C" && t.Item1 is LwPolyline);
-        Assert.Contains(Tags(ctl, "ONG"), t => t.Item2[1] == "T" && t.Item1 is LwPolyline);
+        var pipes = Tags(ctl, "ONG").Where(t => t.Item1 is LwPolyline).ToList();
+        Assert.Contains(pipes, t => t.Item2[1] == "C");
+        Assert.Contains(pipes, t => t.Item2[1] == "T");
+        Assert.All(pipes, t => Assert.All(((LwPolyline)t.Item1).Vertices, v => Assert.True(On(ctl, t.Item2[1], v.Location.X, v.Location.Y, t.Item2[2]))));
     }
 
     [Fact]
@@ -63,15 +69,15 @@ public class MepFurnishTests
     {
         var (doc, ctl) = House();
         Type(ctl, "DNBT", "");
+        // each floor's copy of a system has a place of its own
         var copies = DnCad.Copies(new DnCtx(ctl.Ed));
-        bool On(string sys, double x, double y) => copies.Any(c => c.Sys == sys && x >= c.X0 + c.Dx && x <= c.X1 + c.Dx && y >= c.Y0 + c.Dy && y <= c.Y1 + c.Dy);
-
+        Assert.Equal(copies.Count, copies.Select(c => (c.Sys, Math.Round(c.X0 + c.Dx), Math.Round(c.Y0 + c.Dy))).Distinct().Count());
         var devs = Tags(ctl, "DEV");
         Assert.NotEmpty(devs);
-        Assert.All(devs, t => Assert.True(On(t.Item2[1], ((Insert)t.Item1).InsertPoint.X, ((Insert)t.Item1).InsertPoint.Y), string.Join("|", t.Item2)));
+        Assert.All(devs, t => Assert.True(On(ctl, t.Item2[1], ((Insert)t.Item1).InsertPoint.X, ((Insert)t.Item1).InsertPoint.Y, t.Item2[2]), string.Join("|", t.Item2)));
         var wires = Tags(ctl, "DAY").Select(t => t.Item1).OfType<LwPolyline>().ToList();
         Assert.NotEmpty(wires);
-        Assert.All(wires, w => Assert.All(w.Vertices, v => Assert.True(On(DnCad.Get(w)[1], v.Location.X, v.Location.Y))));
+        Assert.All(wires, w => Assert.All(w.Vertices, v => Assert.True(On(ctl, DnCad.Get(w)[1], v.Location.X, v.Location.Y, DnCad.Get(w)[2]))));
     }
 
     [Fact]

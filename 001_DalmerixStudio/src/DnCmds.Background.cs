@@ -17,7 +17,7 @@ public static partial class DnCmds
         DnCad.Prepare(x, false);
         DnCad.EraseWhere(x, d => d[0] == "NEN");
         double S = Scale(x);
-        double right = floors.Max(f => f.X1), w = floors.Max(f => f.X1 - f.X0), gap = Math.Max(20 * S, 0.25 * w);
+        double right = floors.Max(f => f.X1), w = floors.Max(f => f.X1 - f.X0), h = floors.Max(f => f.Y1 - f.Y0), gap = Math.Max(20 * S, 0.25 * w);
         var ents = x.Doc.Entities.Where(e => DnCad.Get(e) == null && e is not Viewport).ToList();
         int n = 0;
         for (int j = 0; j < BackgroundSys.Length; j++)
@@ -25,7 +25,7 @@ public static partial class DnCmds
             string sys = BackgroundSys[j];
             foreach (var f in floors)
             {
-                double dx = right - f.X0 + gap + j * (w + gap), dy = 0;
+                double dx = right - f.X0 + gap + j * (w + gap), dy = floors[0].Y0 - f.Y0 - floors.IndexOf(f) * (h + gap);
                 var copy = new List<Entity>();
                 foreach (var e in ents)
                 {

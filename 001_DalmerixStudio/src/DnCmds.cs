@@ -53,7 +53,8 @@ public static partial class DnCmds
         var R = DnPlumb.Build(floors, Opt, KeepStacksAll(x, floors));
         DnCad.EraseWhere(x, Mine);
         double S = Scale(x), th = 2.5 * S;
-        DnPt W(DnFloor f, DnPt p) { var d = Shift(x, sys, f); var w = f.World(p); return new DnPt(w.X + d.X, w.Y + d.Y); }
+        // Pipes and marks come in drawing coordinates, stacks in floor coordinates.
+        DnPt W(DnFloor f, DnPt p) { var d = Shift(x, sys, f); return new DnPt(p.X + d.X, p.Y + d.Y); }
         int nPipe = 0;
         foreach (var p in R.Pipes.Where(p => Supply(p.Sys) == (sys == "C") && p.Pts.Count > 1))
         {
@@ -73,8 +74,8 @@ public static partial class DnCmds
             for (int z = Math.Max(0, s.Z0); z <= s.Z1 && z < floors.Count; z++)
             {
                 var f = floors[z];
-                DnCad.Put(DnCad.Sym(x, "TRUC", W(f, s.L), 0, S, DnCad.PipeLayer(s.Sys)), "TRUC", sys, f.Name, s.Code, s.Sys, F(s.D.TryGetValue(z, out var dz) ? dz : s.Dmax));
-                DnCad.Put(DnCad.Text(x, s.Code, W(f, new DnPt(s.L.X + 2 * th, s.L.Y + 2 * th)), th, 0, "DN-CHU", 0), "TRUC", sys, f.Name, s.Code);
+                DnCad.Put(DnCad.Sym(x, "TRUC", W(f, f.World(s.L)), 0, S, DnCad.PipeLayer(s.Sys)), "TRUC", sys, f.Name, s.Code, s.Sys, F(s.D.TryGetValue(z, out var dz) ? dz : s.Dmax));
+                DnCad.Put(DnCad.Text(x, s.Code, W(f, f.World(new DnPt(s.L.X + 2 * th, s.L.Y + 2 * th))), th, 0, "DN-CHU", 0), "TRUC", sys, f.Name, s.Code);
             }
         return DnCad.SysTitle(sys) + ": " + nPipe + " đoạn ống, " + stacks.Count + " trục"
             + (R.Notes.Count > 0 ? "\n" + string.Join("\n", R.Notes) : "");
