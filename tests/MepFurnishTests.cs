@@ -101,7 +101,7 @@ public class MepFurnishTests
     }
 
     [Fact]
-    public void The_town_house_package_places_the_four_mep_sheets()
+    public void The_town_house_package_places_the_four_mep_sheets_and_packs_them_with_the_plan_copies()
     {
         string dir = Directory.CreateTempSubdirectory("nhapho18").FullName;
         Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", dir);
@@ -111,6 +111,11 @@ public class MepFurnishTests
             Type(ctl, "NHAPHO", "A", "B", "C", "", "", "", "", "T", "0");
             var kinds = Tags(ctl, "SODO").Select(t => t.Item2[1]).Distinct().ToList();
             Assert.Equal(new[] { "CHUTHICH", "DIEN", "NUOC", "THONGKE" }, kinds.Order(StringComparer.Ordinal));
+            // and its MEP sheet set holds them with the plan copies
+            var titles = doc.Entities.OfType<Insert>().Select(i => Kx.Values(i, SheetCmds.SetApp)).Where(v => v.Count > 2 && Convert.ToString(v[1]).StartsWith("DN-"))
+                .Select(v => Convert.ToString(v[2])).ToList();
+            Assert.Contains(titles, t => t.Contains("SƠ ĐỒ NGUYÊN LÝ"));
+            Assert.Contains(titles, t => t.Contains("MẶT BẰNG CẤP NƯỚC"));
         }
         finally { Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", null); }
     }

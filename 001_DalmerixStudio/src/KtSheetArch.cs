@@ -34,20 +34,42 @@ public static class KtSheetArch
 
     static string TextOf(Entity e) => e is TextEntity t ? t.Value : e is MText m ? CadScene.MTextPlain(m) : null;
 
-    /// <summary>Các hộp hình kiến trúc; paper / port (khổ ngang / đứng) cho trước thì hình không vừa khổ ở tỉ lệ của nó
+    /// <summary>Các hộp hình kiến trúc (tờ điện nước: các hình điện nước); paper / port (khổ ngang / đứng) cho trước thì hình không vừa khổ ở tỉ lệ của nó
     /// được đổi sang tỉ lệ lớn hơn kế tiếp vừa khổ, ghi vào notes.</summary>
     public static List<SheetBox> Collect(CadEditor ed, Project prj, SheetCmds.Opt o, List<string> notes, Paper paper, Paper port)
     {
         var doc = ed.Doc;
         var r = new List<SheetBox>();
-        if (o.Plans)
+        if (o.Dn)
+        {
+            // Điện nước: các bản sao mặt bằng nền theo hệ (DNNEN, tên theo dòng tên của bản sao), rồi mỗi sơ đồ / bảng (SODO) một hình
+            var x = new DnCtx(ed);
+            double s = DnCmds.Scale(x);
+            var tags = DnCad.Tagged(x).ToList();
+            if (o.Plans)
+                foreach (var c in DnCad.Copies(x))
+                    r.Add(new SheetBox { X0 = c.X0 + c.Dx, Y0 = c.Y0 + c.Dy, X1 = c.X1 + c.Dx, Y1 = c.Y1 + c.Dy, Scale = s, Plan = true, Group = "",
+                        Title = tags.Where(t => t.Item1 is TextEntity && t.Item2.Length > 2 && t.Item2[0] == "NEN" && t.Item2[1] == c.Sys && t.Item2[2] == c.Floor)
+                            .Select(t => ((TextEntity)t.Item1).Value).FirstOrDefault() ?? "MẶT BẰNG " + DnCad.SysTitle(c.Sys).ToUpperInvariant() + " " + c.Floor });
+            if (o.Details)
+                foreach (var g in tags.Where(t => t.Item2[0] == "SODO" && t.Item2.Length > 1).GroupBy(t => t.Item2[1]))
+                {
+                    var bs = g.Select(t => x.Box(t.Item1)).Where(b => b != null).ToList();
+                    if (bs.Count == 0) continue;
+                    // the title is the group's highest line of text
+                    var tt = g.Select(t => (E: t.Item1, T: TextOf(t.Item1))).Where(t => !string.IsNullOrWhiteSpace(t.T)).OrderByDescending(t => x.Box(t.E)?[3] ?? 0).FirstOrDefault();
+                    r.Add(new SheetBox { X0 = bs.Min(b => b[0]), Y0 = bs.Min(b => b[1]), X1 = bs.Max(b => b[2]), Y1 = bs.Max(b => b[3]), Scale = s, Group = "",
+                        Title = tt.T?.Trim().ToUpper(CultureInfo.CurrentCulture) ?? g.Key });
+                }
+        }
+        if (o.Plans && !o.Dn)
         {
             double s = TorvoLia.Ctx.G("sLay") > 0 ? TorvoLia.Ctx.G("sLay") : 100;
             foreach (var t in Storeys.Get(prj).Where(x => x.HasRegion && x.Arch).OrderBy(x => x.Elev))
                 r.Add(new SheetBox { X0 = t.X0, Y0 = t.Y0, X1 = t.X1, Y1 = t.Y1, Scale = s, Plan = true, Group = "",
                     Title = "MẶT BẰNG " + t.Name.ToUpper(CultureInfo.CurrentCulture), Tag = t });
         }
-        if (o.Details)
+        if (o.Details && !o.Dn)
         {
             var titles = doc.Entities.Select(e => (E: e, T: TextOf(e))).Where(x => x.T != null && Rank(x.T) < Kinds.Length).ToList();
             foreach (var v in KtStair.All(doc).Where(v => v.Boxes.Count > 0))
