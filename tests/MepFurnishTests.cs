@@ -55,6 +55,7 @@ public class MepFurnishTests
         Assert.Contains("Bồn cầu", names);
         Assert.Contains("Lavabo", names);
         Assert.Contains("Giường ngủ", names);
+        Assert.Contains("Chậu rửa", names);
 
         Type(ctl, "DNCN");
         Type(ctl, "DNTN");
