@@ -400,6 +400,14 @@ public sealed partial class MainWindow : Window
             if (n == null) { ClosePlan(); View.ZoomExtents(); return true; }
             return OpenPlan(n, ceil);
         };
+        // the member manager (QLM, QLD, QLTH, QLC …): the button pressed and the members chosen; "discard" = null.
+        ScriptCmds.KcManageHook = (prj, counts, strips, type) =>
+        {
+            var f = new MainForm(prj, counts, strips, type == "dam");
+            if (type != null) f.TestSelectType(type);
+            Dlg.ShowModal(f, this);
+            return f.Discard ? null : Tuple.Create(f.Act, f.BatchIds);
+        };
         ScriptCmds.PlanChangedHook = () => ApplyPlan();
         ScriptCmds.LevelDialogHook = (list, pick) =>      // the level manager dialog
         {

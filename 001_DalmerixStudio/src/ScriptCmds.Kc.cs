@@ -42,6 +42,44 @@ public static partial class ScriptCmds
         }
         c.Note("Đã vẽ chi tiết " + n + "/" + items.Count + " cấu kiện" + (bad.Count > 0 ? " — lỗi: " + string.Join("; ", bad.Take(3)) : ""));
     }
+    // Hộp quản lý cấu kiện (QLM, QLD, QLTH, QLC …): bảng MainForm qua KcManageHook, rồi việc đã bấm trong bảng.
+    static IEnumerable<Ask> KcManage(ScriptCtx c, int part, string type)
+    {
+        var prj = KcCad.Open(c.Ed);
+        if (KcManageHook == null) { c.Note("Hộp quản lý cần cửa sổ — trên dòng lệnh dùng " + (part == 2 ? "-QLTH" : part == 1 ? "-QLD" : "-QLM") + "."); yield break; }
+        KcCad.CountPlacements(c.Doc, prj, out var counts, out var strips);
+        var snap = Cmds.Snapshot(prj); string snapSet = Cmds.SnapSettings(prj);
+        Tuple<string, List<string>> r;
+        using (KcMode(part)) r = KcManageHook(prj, counts, strips, type);
+        // "Hủy thay đổi": the project is read back from the drawing.
+        if (r == null) { Ctx.Prj = KcCad.Load(c.Doc); yield break; }
+        int redrawn = 0;
+        using (KcMode(part))
+        {
+            KcCad.Save(c.Ed, prj);
+            try
+            {
+                KcCad.SyncBlocks(c.Ed, prj);
+                var changed = Cmds.Changed(prj, snap, snapSet);
+                if (changed.Count > 0) redrawn = KcCad.RefreshDrawn(c.Ed, prj, changed, part >= 1, part == 2);
+            }
+            catch (Exception e) { c.Note("Không vẽ lại được chi tiết: " + e.Message); }
+        }
+        if (redrawn > 0) c.Note("Đã lưu; tự vẽ lại " + redrawn + " chi tiết / bảng.");
+        var cur = prj.Current;
+        var next = r.Item1 switch
+        {
+            "ct" => KcManyList(c, prj, new List<Mong> { cur }),
+            "ctn" => KcManyList(c, prj, prj.Items.Where(i => r.Item2.Contains(i.Id)).ToList()),
+            "dat" => part == 2 ? KcBodyPlace(c, cur) : part == 1 ? KcBeam(c, cur)
+                : Defs.IsLinear(cur.Type) ? KcLinear(c, cur.Type, Defs.Label[cur.Type].ToLower(), cur) : KcPlace(c, cur),
+            "luoi" => KcGrid(c, null),
+            "kl" => KcQty(c, part),
+            "mbd" => KcBeamPlan(c),
+            _ => null,
+        };
+        if (next != null) foreach (var a in next) yield return a;
+    }
     // ===== Lưới trục: vẽ sẵn mặt bằng xác định, rồi đặt cấu kiện bắt theo giao trục =====
     // Phần dựng hình của lưới nằm trong TorvoLia. Ở đây chỉ còn thực thi: vẽ vào bản vẽ.
     static IEnumerable<Ask> KcGrid(ScriptCtx c, string preset)
@@ -358,6 +396,9 @@ public static partial class ScriptCmds
     {
         RegKcBody(); RegKcLine(); RegKcPlan(); RegKcScript(); RegKcNhaPho(); RegKcShop(); RegKcSlabRun();
         RegKcTongHop(); RegKcView3d(); RegKcDuToan();
+        foreach (var (cmd, part, type) in new[] { ("QLM", 0, (string)null), ("QLD", 1, "dam"), ("QLTH", 2, null), ("QLC", 2, "cot"),
+            ("QLS", 2, "san"), ("QLV", 2, "vach"), ("QLLT", 2, "lanhto"), ("QLOV", 2, "ovang"), ("QLTB", 2, "thang"), ("QLBE", 2, "be") })
+            Reg(cmd, "QUẢN LÝ " + (type == null ? PartName(part) : Defs.Label[type]).ToUpper(), cmd, c => KcManage(c, part, type));
         Reg("LUOI", "LƯỚI TRỤC", "LUOI", c => KcGrid(c, null));
         Reg("DM", "ĐẶT MÓNG", "DM", c => KcPlace(c, null));
         Reg("GM", "GIẰNG MÓNG", "GM", c => KcLinear(c, "giang", "giằng móng", null));
