@@ -323,51 +323,13 @@ public sealed partial class MainWindow : Window
         var bar = new ProgressBar { Height = 14, Minimum = 0, Maximum = 1000, IsVisible = false, Margin = new Thickness(0, 4, 0, 0) };
         stack.Children.Add(state); stack.Children.Add(notes); stack.Children.Add(bar);
         var get = DlgUi.Btn("Tải và cài", true, false); get.IsEnabled = false; get.Name = "get";
-        Updater.Info? info = null;
-        System.Threading.CancellationTokenSource? cts = null;
-        string? setupDir = null;
-        var close = DlgUi.Btn("Đóng", false, true); close.Name = "close"; close.Click += (_, _) => { cts?.Cancel(); dlg.Close(); };
+        var close = DlgUi.Btn("Đóng", false, true); close.Name = "close";
+        var st = new UpdateDialogState { d = dlg, state = state, notes = notes, getBtn = get, bar = bar, owner = this };
+        close.Click += st.OnCloseClick; get.Click += st.OnGetClick; dlg.Closed += st.OnClosed;
         dlg.Content = DlgUi.Shell(stack, DlgUi.Bar(get, close), false);
         // bản nền vừa thấy có bản mới thì hiện sẵn, không kiểm lại
-        void Show(Updater.Info i)
-        {
-            info = i;
-            notes.Text = i.Notes ?? "";
-            if (i.Error != null) state.Text = Lang.T("Lỗi: ") + i.Error;
-            else if (i.Newer) { state.Text = Lang.T("Đã có bản mới: ") + i.Version; get.IsEnabled = true; }
-            else state.Text = Lang.T("Đang dùng bản mới nhất.");
-        }
-        // If the background check already found a result, it is shown directly and no second check
-        // is made.
-        if (known != null) Show(known);
-        else _ = Task.Run(() => Updater.Check()).ContinueWith(t =>
-            Dispatcher.UIThread.Post(() => { if (t.IsFaulted) { state.Text = Lang.T("Lỗi: ") + t.Exception!.GetBaseException().Message; bar.IsVisible = false; } else Show(t.Result); }));
-        get.Click += async (_, _) =>
-        {
-            if (info == null) return;
-            cts = new System.Threading.CancellationTokenSource(); bar.IsVisible = true; get.IsEnabled = false;
-            try
-            {
-                string? err = null;
-                setupDir = await Task.Run(() => Updater.Download(info, (done, total) => Dispatcher.UIThread.Post(() =>
-                {
-                    // Progress p runs from 0 to 1; the bar's range is 0 to 1000, so for example p
-                    // = 0.42 gives 420 and "42%".
-                    double p = total > 0 ? (double)done / total : 0;
-                    bar.Value = p * 1000;
-                    state.Text = Lang.T("Đang tải ") + (p * 100).ToString("0") + "%";
-                }), cts.Token, out err));
-                // A null result means the download failed or did not verify; nothing is queued,
-                // and the button is enabled again so the user can retry.
-                if (setupDir == null) { state.Text = Lang.T("Lỗi tải: ") + err; bar.IsVisible = false; get.IsEnabled = true; return; }
-                dlg.Close();
-                QueueInstall(setupDir);
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception e) { state.Text = Lang.T("Lỗi tải: ") + e.Message; bar.IsVisible = false; get.IsEnabled = true; }
-        };
-        // Closing the dialog in any way cancels a download in progress.
-        dlg.Closed += (_, _) => cts?.Cancel();
+        if (known != null) st.Show(known);
+        else Task.Run(() => Updater.Check()).ContinueWith(st.OnChecked);
         AvaUi.ShowModal(dlg, this);
         CmdBox.Focus();
     }
