@@ -42,6 +42,25 @@ public static partial class ScriptCmds
         }
         c.Note("Đã vẽ chi tiết " + n + "/" + items.Count + " cấu kiện" + (bad.Count > 0 ? " — lỗi: " + string.Join("; ", bad.Take(3)) : ""));
     }
+    // Chi tiết một cấu kiện (CTM, CTD, CTC …): chọn theo tên rồi vẽ như danh sách một cái.
+    static IEnumerable<Ask> KcDetailOne(ScriptCtx c, string[] types, string what)
+    {
+        var prj = KcCad.Open(c.Ed); Mong it = null;
+        foreach (var a in KcChoose(c, prj, i => types.Contains(i.Type), types[0], what, null, m => it = m)) yield return a;
+        if (it == null) yield break;
+        foreach (var a in KcManyList(c, prj, new List<Mong> { it })) yield return a;
+    }
+    // Chi tiết nhiều cấu kiện (CTMN, CTDN, CTNT): các tên cách nhau dấu cách, * = tất cả.
+    static IEnumerable<Ask> KcDetailMany(ScriptCtx c, string[] types, string what)
+    {
+        var prj = KcCad.Open(c.Ed);
+        var all = prj.Items.Where(i => types.Contains(i.Type)).ToList();
+        yield return c.Text("tên các " + what + " cần vẽ chi tiết (* = tất cả: " + string.Join(", ", all.Select(i => i.Name)) + ")", "*", true);
+        var t = c.R.None ? "*" : (c.R.Text ?? "").Trim();
+        var items = t == "*" || t == "" ? all : t.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(n => all.FirstOrDefault(i => string.Equals(i.Name, n, StringComparison.OrdinalIgnoreCase))).Where(i => i != null).ToList();
+        foreach (var a in KcManyList(c, prj, items)) yield return a;
+    }
     // Hộp quản lý cấu kiện (QLM, QLD, QLTH, QLC …): bảng MainForm qua KcManageHook, rồi việc đã bấm trong bảng.
     static IEnumerable<Ask> KcManage(ScriptCtx c, int part, string type)
     {
@@ -399,6 +418,14 @@ public static partial class ScriptCmds
         foreach (var (cmd, part, type) in new[] { ("QLM", 0, (string)null), ("QLD", 1, "dam"), ("QLTH", 2, null), ("QLC", 2, "cot"),
             ("QLS", 2, "san"), ("QLV", 2, "vach"), ("QLLT", 2, "lanhto"), ("QLOV", 2, "ovang"), ("QLTB", 2, "thang"), ("QLBE", 2, "be") })
             Reg(cmd, "QUẢN LÝ " + (type == null ? PartName(part) : Defs.Label[type]).ToUpper(), cmd, c => KcManage(c, part, type));
+        Reg("CTM", "CHI TIẾT MÓNG", "CTM", c => KcDetailOne(c, Defs.FoundationTypes, "móng"));
+        Reg("CTD", "CHI TIẾT DẦM", "CTD", c => KcDetailOne(c, Defs.BeamTypes, "dầm"));
+        Reg("CTTH", "CHI TIẾT PHẦN THÂN", "CTTH", c => KcDetailOne(c, Defs.BodyTypes, "cấu kiện thân"));
+        foreach (var (cmd, type) in new[] { ("CTC", "cot"), ("CTS", "san"), ("CTV", "vach"), ("CTLT", "lanhto"), ("CTOV", "ovang"), ("CTTB", "thang"), ("CTBE", "be") })
+            Reg(cmd, "CHI TIẾT " + Defs.Label[type].ToUpper(), cmd, c => KcDetailOne(c, new[] { type }, Defs.Label[type].ToLower()));
+        Reg("CTMN", "CHI TIẾT NHIỀU MÓNG", "CTMN", c => KcDetailMany(c, Defs.FoundationTypes, "móng"));
+        Reg("CTDN", "CHI TIẾT NHIỀU DẦM", "CTDN", c => KcDetailMany(c, Defs.BeamTypes, "dầm"));
+        Reg("CTNT", "CHI TIẾT NHIỀU CẤU KIỆN THÂN", "CTNT", c => KcDetailMany(c, Defs.BodyTypes, "cấu kiện thân"));
         Reg("LUOI", "LƯỚI TRỤC", "LUOI", c => KcGrid(c, null));
         Reg("DM", "ĐẶT MÓNG", "DM", c => KcPlace(c, null));
         Reg("GM", "GIẰNG MÓNG", "GM", c => KcLinear(c, "giang", "giằng móng", null));
