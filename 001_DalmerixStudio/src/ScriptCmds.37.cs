@@ -35,6 +35,33 @@ public static partial class ScriptCmds
         c.Note("Đã lưu thông tin khung tên — chạy lại DTRKT / DTR / DTRDN để cập nhật các tờ.");
     }
 
+    /// <summary>Dàn trang hồ sơ (DTR kết cấu, DTRKT kiến trúc, DTRDN điện nước): hộp SheetForm, không có cửa sổ thì hỏi ở dòng lệnh.</summary>
+    static IEnumerable<Ask> KcSheets(ScriptCtx c, bool arch, bool dn)
+    {
+        var prj = KcCad.Open(c.Ed);
+        var o = SheetCmds.Load(prj, arch, dn);
+        if (Dlg.HasUi)
+        {
+            var f = new SheetForm(o);
+            Dlg.ShowModal(f);
+            if (!f.Ok) yield break;
+        }
+        else
+        {
+            yield return c.Key("khổ giấy [" + string.Join("/", Paper.Choices) + "]", string.Join(" ", Paper.Choices), Paper.Of(o.Paper).Name);
+            if (c.R.Key != null) o.Paper = c.R.Key;
+            yield return c.Text("tiền tố số hiệu", o.Prefix);
+            if (!c.R.None && !string.IsNullOrWhiteSpace(c.R.Text)) o.Prefix = c.R.Text.Trim();
+            yield return c.Key("thay các trang do lần dàn trước tạo [C = có / K = không]", "C K", "C");
+            o.Replace = !c.R.Is("K");
+            yield return c.Key("dàn trên [L = Layout / M = Model]", "L M", o.Model ? "M" : "L");
+            if (c.R.Key != null) o.Model = c.R.Is("M");
+        }
+        Paper paper, port = null;
+        if (o.Strip) Paper.StripPair(o.Paper, out paper, out port); else paper = SheetCmds.DesignPaper(o);
+        foreach (var a in KcSheetsRun(c, prj, o, paper, port, new List<string>(), arch || dn, dn)) yield return a;
+    }
+
     /// <summary>Dàn trang + ghi vào DNG (mở + dựng) hoặc vào Model (thêm vào sau). Chạy sau khi hỏi + khung tên xong.</summary>
     static IEnumerable<Ask> KcSheetsRun(ScriptCtx c, Project prj, SheetCmds.Opt o, Paper paper, Paper port,
         List<string> notes, bool arch, bool dn)

@@ -441,6 +441,9 @@ public static partial class ScriptCmds
         Reg("CN", "CẬP NHẬT THEO THÔNG SỐ", "CN", KcUpdate);
         Reg("TEN", "ĐỔI TÊN CẤU KIỆN", "TEN", KcRename);
         Reg("TTHS", "THÔNG TIN KHUNG TÊN HỒ SƠ", "TTHS", KcTitleInfo);
+        Reg("DTR", "DÀN TRANG HỒ SƠ KẾT CẤU", "DTR", c => KcSheets(c, false, false));
+        Reg("DTRKT", "DÀN TRANG HỒ SƠ KIẾN TRÚC", "DTRKT", c => KcSheets(c, true, false));
+        Reg("DTRDN", "DÀN TRANG HỒ SƠ ĐIỆN NƯỚC", "DTRDN", c => KcSheets(c, false, true));
         Reg("RALOI", "RÀ LỖI HỒ SƠ", "RALOI", c => KcAuditCmd(c, false));
         Reg("-RALOI", "RÀ LỖI HỒ SƠ (DÒNG LỆNH)", "-RALOI", c => KcAuditCmd(c, true));
         Reg("CATTHEP", "BẢNG CẮT UỐN THÉP", "CATTHEP", KcCut);

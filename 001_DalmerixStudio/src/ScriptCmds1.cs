@@ -419,5 +419,6 @@ public static partial class ScriptCmds
         Reg("PCMB", "PHỐI CẢNH MẶT BẰNG", "PCMB", PerspPlanCmd);
         Reg("PCMC", "PHỐI CẢNH MẶT CẮT", "PCMC", PerspSectionCmd);
         Reg("PCMD", "PHỐI CẢNH MẶT ĐỨNG", "PCMD", PerspElevCmd);
+        Reg("PCCN", "CẬP NHẬT ẢNH PHỐI CẢNH", "PCCN", c => { c.Note(KtPerspAuto.Update(c.Ed)); return Enumerable.Empty<Ask>(); });
     }
 }
