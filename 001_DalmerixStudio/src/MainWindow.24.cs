@@ -232,6 +232,14 @@ public sealed partial class MainWindow : Window
             case "THUNGHIEM_QS": StartUx("qs"); return true;
             case "MAUBV": OpenSamples(); return true;
             case "CNDCAD": ShowUpdate(); return true;
+            case "TAPPDF": ExportPdfSet(); return Done();
+            case "TAPPDFBO": DropPdfSet(); return Done();
+            case "PLOTSTAMP":
+            {
+                var ps = new PlotStampDialog(PlotStamp.Current);
+                if (Dlg.ShowModal(ps, this) == true) { PlotStamp.Current = ps.Stamp; PlotStamp.Save(); }
+                return Done();
+            }
             case "SHXDIR": ChooseShxDir(); return true;
             case "PHIMTATVN_ON": VnLisp.Set(!VnLisp.On); AddHistory(VnLisp.On ? "Tên tắt LISP Việt: BẬT" : "Tên tắt LISP Việt: tắt"); return Done();
             // Menu ngữ cảnh hatch

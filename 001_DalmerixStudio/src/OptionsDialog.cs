@@ -22,6 +22,8 @@ public sealed class OptionsDialog : AvaDialog
     private readonly TextBox save, pick, grip, snap, marker;
     private readonly TextBlock err;
 
+    /// <summary>The drawing window colours chosen this session (DrawingColorsDialog keys).</summary>
+    static IDictionary<string, string> drawColors;
     public int UiScale { get; private set; }
     public bool MenuBar { get; private set; }
     /// <summary>hethong / sang / toi.</summary>
@@ -47,6 +49,9 @@ public sealed class OptionsDialog : AvaDialog
         DlgUi.Row(ui, "Chủ đề:", theme);
         DlgUi.Row(ui, "Cỡ giao diện:", scale);
         DlgUi.Span(ui, menu);
+        var colors = DlgUi.Btn("Màu khung vẽ…"); colors.Name = "colors";
+        colors.Click += (_, _) => { var d = new DrawingColorsDialog(drawColors); if (Dlg.ShowModal(d, this) == true) DrawingColorsDialog.Apply(drawColors = d.Colors); };
+        DlgUi.Span(ui, colors);
         var files = DlgUi.Grid2(200);
         DlgUi.Row(files, "Tự lưu sau (phút, 0 = tắt):", save, 80);
         var sel = DlgUi.Grid2(200);
@@ -54,6 +59,15 @@ public sealed class OptionsDialog : AvaDialog
         DlgUi.Row(sel, "Cỡ nắm (điểm ảnh):", grip, 80);
         DlgUi.Row(sel, "Ô bắt điểm (điểm ảnh):", snap, 80);
         DlgUi.Row(sel, "Dấu bắt điểm (điểm ảnh):", marker, 80);
+        var effects = DlgUi.Btn("Hiệu ứng hiển thị…"); effects.Name = "effects";
+        effects.Click += (_, _) =>
+        {
+            var d = new VisualEffectDialog(EditController.PreviewFilter, EditController.SelArea, EditController.WindowAreaColor, EditController.CrossingAreaColor, EditController.SelAreaOpacity);
+            if (Dlg.ShowModal(d, this) != true) return;
+            EditController.PreviewFilter = d.PreviewFilter; EditController.SelArea = d.Area;
+            EditController.WindowAreaColor = d.WindowColor; EditController.CrossingAreaColor = d.CrossingColor; EditController.SelAreaOpacity = d.Opacity;
+        };
+        DlgUi.Span(sel, effects);
         var tabs = new TabControl { Name = "tabs", Width = 480, Height = 260 };
         tabs.Items.Add(new TabItem { Header = Lang.T("Giao diện"), Content = new Border { Padding = new Thickness(12), Child = ui } });
         tabs.Items.Add(new TabItem { Header = Lang.T("Mở và lưu"), Content = new Border { Padding = new Thickness(12), Child = files } });
