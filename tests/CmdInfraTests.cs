@@ -55,9 +55,8 @@ public class CmdInfraTests
     [Fact]
     public void Every_structure_command_the_ribbon_and_menu_offer_resolves_save_those_with_no_body_yet()
     {
-        // The member managers (QL…), the member details (CT…), KCTD and DTR have no command written yet;
-        // THEP3D is a window command.
-        var open = "QLM QLD QLTH QLC QLS QLV QLLT QLOV QLTB QLBE CTM CTMN CTD CTDN CTTH CTC CTS CTV CTLT CTOV CTTB CTBE CTNT KCTD DTR THEP3D".Split(' ');
+        // KCTD has no command written (README); THEP3D is a window command.
+        var open = "KCTD THEP3D".Split(' ');
         var ribbon = UiLayout.RibbonDef.Single(t => t[0][0] == "Kết cấu").Skip(1).SelectMany(g => g.Skip(1)).SelectMany(UiLayout.ColumnIds);
         var menu = UiLayout.MenuDef.Single(m => m[0] == "Kết cấ_u").Skip(1).Where(x => x != "-" && !x.StartsWith('#'));
         var ids = ribbon.Concat(menu).Where(id => !id.Contains(':') && !open.Contains(id)).Distinct();
