@@ -131,7 +131,7 @@ public sealed class MainForm : AvaDialog
 
         // Cột danh sách: loại + danh sách + nút.
         var head = new StackPanel();
-        head.Children.Add(Caption(beams ? "LOẠI CẤU KIỆN" : "LOẠI MÓNG", 0));
+        head.Children.Add(Caption(beams || Ctx.Body ? "LOẠI CẤU KIỆN" : "LOẠI MÓNG", 0));
         cboType = new ComboBox { Name = "type", HorizontalAlignment = HorizontalAlignment.Stretch, FontSize = 14, MinHeight = 28, ItemsSource = TypeKeys.Select(t => Lang.T(Defs.Label[t])).ToList(), SelectedIndex = Array.IndexOf(TypeKeys, curType) };
         cboType.SelectionChanged += (_, _) => { if (busy || cboType.SelectedIndex < 0) { return; } SwitchType(TypeKeys[cboType.SelectedIndex]); };
         head.Children.Add(cboType);
