@@ -50,6 +50,17 @@ public class MenuCmdTests
     }
 
     [Fact]
+    public void Many_member_details_and_the_structure_sheets_run_on_the_command_line()
+    {
+        string dir = Directory.CreateTempSubdirectory("ctmn").FullName, scr = Path.Combine(dir, "a.scr");
+        File.WriteAllText(scr, "-QLM\nDON\nM1\n\nCTMN\n*\n0,0\nDTR\nA3\nKC-\nC\nL\n");
+        var o = new StringWriter();
+        CoreConsole.Execute(new[] { "/new", Path.Combine(dir, "a.dwg"), "/s", scr }, o, new LorlefenLicUnix(dir));
+        Assert.Contains("Đã vẽ chi tiết 1/1 cấu kiện", o.ToString());
+        Assert.Contains("KC-00, KC-01", o.ToString());
+    }
+
+    [Fact]
     public void The_build_version_is_read_and_a_newer_loopback_package_is_offered_refused_when_tampered_and_unpacked_when_right()
     {
         Assert.Matches(@"^\d{8}-[0-9a-f]{4,40}$", Updater.Current);
