@@ -42,6 +42,63 @@ public static partial class ScriptCmds
         }
         c.Note("Đã vẽ chi tiết " + n + "/" + items.Count + " cấu kiện" + (bad.Count > 0 ? " — lỗi: " + string.Join("; ", bad.Take(3)) : ""));
     }
+    // Chi tiết một cấu kiện (CTM, CTD, CTC …): chọn theo tên rồi vẽ như danh sách một cái.
+    static IEnumerable<Ask> KcDetailOne(ScriptCtx c, string[] types, string what)
+    {
+        var prj = KcCad.Open(c.Ed); Mong it = null;
+        foreach (var a in KcChoose(c, prj, i => types.Contains(i.Type), types[0], what, null, m => it = m)) yield return a;
+        if (it == null) yield break;
+        foreach (var a in KcManyList(c, prj, new List<Mong> { it })) yield return a;
+    }
+    // Chi tiết nhiều cấu kiện (CTMN, CTDN, CTNT): các tên cách nhau dấu cách, * = tất cả.
+    static IEnumerable<Ask> KcDetailMany(ScriptCtx c, string[] types, string what)
+    {
+        var prj = KcCad.Open(c.Ed);
+        var all = prj.Items.Where(i => types.Contains(i.Type)).ToList();
+        yield return c.Text("tên các " + what + " cần vẽ chi tiết (* = tất cả: " + string.Join(", ", all.Select(i => i.Name)) + ")", "*", true);
+        var t = c.R.None ? "*" : (c.R.Text ?? "").Trim();
+        var items = t == "*" || t == "" ? all : t.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(n => all.FirstOrDefault(i => string.Equals(i.Name, n, StringComparison.OrdinalIgnoreCase))).Where(i => i != null).ToList();
+        foreach (var a in KcManyList(c, prj, items)) yield return a;
+    }
+    // Hộp quản lý cấu kiện (QLM, QLD, QLTH, QLC …): bảng MainForm qua KcManageHook, rồi việc đã bấm trong bảng.
+    static IEnumerable<Ask> KcManage(ScriptCtx c, int part, string type)
+    {
+        var prj = KcCad.Open(c.Ed);
+        if (KcManageHook == null) { c.Note("Hộp quản lý cần cửa sổ — trên dòng lệnh dùng " + (part == 2 ? "-QLTH" : part == 1 ? "-QLD" : "-QLM") + "."); yield break; }
+        KcCad.CountPlacements(c.Doc, prj, out var counts, out var strips);
+        var snap = Cmds.Snapshot(prj); string snapSet = Cmds.SnapSettings(prj);
+        Tuple<string, List<string>> r;
+        using (KcMode(part)) r = KcManageHook(prj, counts, strips, type);
+        // "Hủy thay đổi": the project is read back from the drawing.
+        if (r == null) { Ctx.Prj = KcCad.Load(c.Doc); yield break; }
+        int redrawn = 0;
+        using (KcMode(part))
+        {
+            KcCad.Save(c.Ed, prj);
+            try
+            {
+                KcCad.SyncBlocks(c.Ed, prj);
+                var changed = Cmds.Changed(prj, snap, snapSet);
+                if (changed.Count > 0) redrawn = KcCad.RefreshDrawn(c.Ed, prj, changed, part >= 1, part == 2);
+            }
+            catch (Exception e) { c.Note("Không vẽ lại được chi tiết: " + e.Message); }
+        }
+        if (redrawn > 0) c.Note("Đã lưu; tự vẽ lại " + redrawn + " chi tiết / bảng.");
+        var cur = prj.Current;
+        var next = r.Item1 switch
+        {
+            "ct" => KcManyList(c, prj, new List<Mong> { cur }),
+            "ctn" => KcManyList(c, prj, prj.Items.Where(i => r.Item2.Contains(i.Id)).ToList()),
+            "dat" => part == 2 ? KcBodyPlace(c, cur) : part == 1 ? KcBeam(c, cur)
+                : Defs.IsLinear(cur.Type) ? KcLinear(c, cur.Type, Defs.Label[cur.Type].ToLower(), cur) : KcPlace(c, cur),
+            "luoi" => KcGrid(c, null),
+            "kl" => KcQty(c, part),
+            "mbd" => KcBeamPlan(c),
+            _ => null,
+        };
+        if (next != null) foreach (var a in next) yield return a;
+    }
     // ===== Lưới trục: vẽ sẵn mặt bằng xác định, rồi đặt cấu kiện bắt theo giao trục =====
     // Phần dựng hình của lưới nằm trong TorvoLia. Ở đây chỉ còn thực thi: vẽ vào bản vẽ.
     static IEnumerable<Ask> KcGrid(ScriptCtx c, string preset)
@@ -358,6 +415,17 @@ public static partial class ScriptCmds
     {
         RegKcBody(); RegKcLine(); RegKcPlan(); RegKcScript(); RegKcNhaPho(); RegKcShop(); RegKcSlabRun();
         RegKcTongHop(); RegKcView3d(); RegKcDuToan();
+        foreach (var (cmd, part, type) in new[] { ("QLM", 0, (string)null), ("QLD", 1, "dam"), ("QLTH", 2, null), ("QLC", 2, "cot"),
+            ("QLS", 2, "san"), ("QLV", 2, "vach"), ("QLLT", 2, "lanhto"), ("QLOV", 2, "ovang"), ("QLTB", 2, "thang"), ("QLBE", 2, "be") })
+            Reg(cmd, "QUẢN LÝ " + (type == null ? PartName(part) : Defs.Label[type]).ToUpper(), cmd, c => KcManage(c, part, type));
+        Reg("CTM", "CHI TIẾT MÓNG", "CTM", c => KcDetailOne(c, Defs.FoundationTypes, "móng"));
+        Reg("CTD", "CHI TIẾT DẦM", "CTD", c => KcDetailOne(c, Defs.BeamTypes, "dầm"));
+        Reg("CTTH", "CHI TIẾT PHẦN THÂN", "CTTH", c => KcDetailOne(c, Defs.BodyTypes, "cấu kiện thân"));
+        foreach (var (cmd, type) in new[] { ("CTC", "cot"), ("CTS", "san"), ("CTV", "vach"), ("CTLT", "lanhto"), ("CTOV", "ovang"), ("CTTB", "thang"), ("CTBE", "be") })
+            Reg(cmd, "CHI TIẾT " + Defs.Label[type].ToUpper(), cmd, c => KcDetailOne(c, new[] { type }, Defs.Label[type].ToLower()));
+        Reg("CTMN", "CHI TIẾT NHIỀU MÓNG", "CTMN", c => KcDetailMany(c, Defs.FoundationTypes, "móng"));
+        Reg("CTDN", "CHI TIẾT NHIỀU DẦM", "CTDN", c => KcDetailMany(c, Defs.BeamTypes, "dầm"));
+        Reg("CTNT", "CHI TIẾT NHIỀU CẤU KIỆN THÂN", "CTNT", c => KcDetailMany(c, Defs.BodyTypes, "cấu kiện thân"));
         Reg("LUOI", "LƯỚI TRỤC", "LUOI", c => KcGrid(c, null));
         Reg("DM", "ĐẶT MÓNG", "DM", c => KcPlace(c, null));
         Reg("GM", "GIẰNG MÓNG", "GM", c => KcLinear(c, "giang", "giằng móng", null));
@@ -373,6 +441,9 @@ public static partial class ScriptCmds
         Reg("CN", "CẬP NHẬT THEO THÔNG SỐ", "CN", KcUpdate);
         Reg("TEN", "ĐỔI TÊN CẤU KIỆN", "TEN", KcRename);
         Reg("TTHS", "THÔNG TIN KHUNG TÊN HỒ SƠ", "TTHS", KcTitleInfo);
+        Reg("DTR", "DÀN TRANG HỒ SƠ KẾT CẤU", "DTR", c => KcSheets(c, false, false));
+        Reg("DTRKT", "DÀN TRANG HỒ SƠ KIẾN TRÚC", "DTRKT", c => KcSheets(c, true, false));
+        Reg("DTRDN", "DÀN TRANG HỒ SƠ ĐIỆN NƯỚC", "DTRDN", c => KcSheets(c, false, true));
         Reg("RALOI", "RÀ LỖI HỒ SƠ", "RALOI", c => KcAuditCmd(c, false));
         Reg("-RALOI", "RÀ LỖI HỒ SƠ (DÒNG LỆNH)", "-RALOI", c => KcAuditCmd(c, true));
         Reg("CATTHEP", "BẢNG CẮT UỐN THÉP", "CATTHEP", KcCut);
