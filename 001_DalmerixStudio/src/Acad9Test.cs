@@ -63,9 +63,9 @@ internal static class Acad9Test
             // left to right across the top of the arc.
             string readOrder = string.Concat(lab.OrderBy(t => -t.AlignmentPoint.X).Select(t => t.Value).Reverse()); // trái → phải
             var mid = lab.OrderBy(t => Math.Abs(t.AlignmentPoint.X)).FirstOrDefault();
-            bool grouped = GroupOps.Of(doc).Any(g => g.Entities.Count() == 4);
-            chk(doc.Entities.OfType<TextEntity>().Count() == nText0 + 4 && lab.Count == 4 && readOrder == "LORLEFEN" && grouped,
-                "ARCTEXT: 4 ký tự trên bán kính 1050, đọc \"" + readOrder + "\", một nhóm — " + outA);
+            bool grouped = GroupOps.Of(doc).Any(g => g.Entities.Count() == "LORLEFEN".Length);
+            chk(doc.Entities.OfType<TextEntity>().Count() == nText0 + "LORLEFEN".Length && lab.Count == "LORLEFEN".Length && readOrder == "LORLEFEN" && grouped,
+                "ARCTEXT: 8 ký tự trên bán kính 1050, đọc \"" + readOrder + "\", một nhóm — " + outA);
             // The second form allows for atan2 returning a value in (−π, π] while the rotation may
             // lie a full turn away; either form means the glyph is tangent to the arc.
             chk(lab.All(t => Math.Abs(Math.Atan2(t.AlignmentPoint.Y, t.AlignmentPoint.X) - Math.PI / 2 - t.Rotation) < 1e-6

@@ -33,7 +33,7 @@ public sealed partial class CadScene
     public void RegenAll()
     {
         var ents = DrawOrder(Space).ToList();
-        chunks.Clear(); byEnt.Clear();
+        chunks.Clear(); byEnt.Clear(); Read.Clear(); Skipped.Clear();
         if (!BuildParallel(ents, Progress.Current))
         {
             blkCache = UseBlockCache ? new(ReferenceEqualityComparer.Instance) : null;

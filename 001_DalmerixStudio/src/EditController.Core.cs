@@ -159,7 +159,7 @@ public sealed partial class EditController
     public string HatchStd;
     public double HatchScale = 1, HatchAngle, HatchGap, OffsetDist = 10, FilletR, JoinGap, JoinAngle = Math.PI / 4;
     public int HatchMat = 1, JoinMat;
-    public bool HatchAnno, ArAssoc = true, ArRot = true;
+    public bool HatchAnno, ArAssoc = TorvoLia.UiMem.Get("mang_lienket") != "0", ArRot = true;
     public int ArRows = 3, ArCols = 3, ArN = 6;
     public double ArDH = 1000, ArDC = 1000, ArFill = 360;
 

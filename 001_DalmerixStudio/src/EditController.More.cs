@@ -150,6 +150,7 @@ public partial class EditController
     {
         string t = opt.Substring(2);
         ArAssoc = t == "" ? !ArAssoc : t == "C" || t == "Y";
+        TorvoLia.UiMem.Set("mang_lienket", ArAssoc ? "1" : "0");
         Note(ArAssoc ? "Mảng liên kết" : "Mảng rời (các bản chép thường)");
         UpdatePrompt();
     }

@@ -229,6 +229,7 @@ static class Program
             int vgr = VgTest.Run(Args[1], sb);
             // The report is saved as report.txt inside the input folder, overwriting any earlier
             // one, before it is echoed to the console.
+            System.IO.Directory.CreateDirectory(Args[1]);
             System.IO.File.WriteAllText(System.IO.Path.Combine(Args[1], "report.txt"), sb.ToString());
             Console.Write(sb);
             return vgr;

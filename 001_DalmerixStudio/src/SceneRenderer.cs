@@ -31,7 +31,7 @@ public static class SceneRenderer
     /// <summary>Vẽ cả cảnh: bỏ nét ẩn (lớp tắt, chú thích sai tỉ lệ), nét ngoài khung; sel(owner) đúng ⇒ tô
     /// màu chọn. hideTitle = false thì ghi Title góc trên trái; markSize nhân độ rộng nét.</summary>
     public static void Render(SKCanvas c, Scene s, ViewXf v, Func<object, bool> sel = null, RenderStyle style = null,
-        bool hideTitle = false, double markSize = 1)
+        bool hideTitle = true, double markSize = 1)
     {
         if (s == null || v == null) return;
         style ??= Screen;

@@ -102,7 +102,7 @@ public static partial class ScriptCmds
         if (b.IsDynamic) { c.Note("Block động — XREF làm mất tham số động, không đổi"); yield break; }
         string? host = XrefCache.HostPath(doc);
         // The default folder is the open drawing's folder, then BlockToXrefDir, then My Documents.
-        string dir = host != null ? Path.GetDirectoryName(host)! : BlockToXrefDir ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        string dir = Path.GetFullPath(host != null ? Path.GetDirectoryName(host)! : BlockToXrefDir ?? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
         string def = Path.Combine(dir, MakeFileName(b.Name) + ".dwg");
         yield return c.Text("tệp XREF ghi ra", def, true);
         if (c.R.None) yield break;

@@ -158,7 +158,7 @@ internal static class MarkupTest
             var msgL = run(new[] { "MARKUP", "L" });
             // One of four markups starts as Completed, which comes from the reply's /State, so the
             // summary must show 3 not reviewed and 1 done.
-            ck(msgL.Contains("chưa xem 3") && msgL.Contains("đã xong 1"), "MARKUP L: " + msgL);
+            ck(msgL.Contains("3 Chưa xem") && msgL.Contains("1 Đã xong"), "MARKUP L: " + msgL);
             // chọn thẳng tới đánh dấu chưa xong tiếp theo
             var msgN = run(new[] { "MARKUP", "N" });
             ck(ed.Selection.Count > 0 && msgN.StartsWith("#"), "MARKUP N tới đánh dấu chưa xong + chọn — " + msgN);
