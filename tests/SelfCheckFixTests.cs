@@ -53,6 +53,23 @@ public class SelfCheckFixTests
     }
 
     [Fact]
+    public void The_ceiling_and_shaft_check_passes_with_ceilings_built_in_3D_and_cut_by_the_shaft()
+    {
+        string dir = Scratch();
+        var doc = DalmerixCad.NewDocument();
+        var ctl = new EditController();
+        ctl.Attach(new CadEditor(doc, CadScene.From(doc, "t")), new ViewXf { W = 1600, H = 1000 });
+        var toks = new List<string> { "-TANG" };
+        for (int i = 0; i < 5; i++) toks.AddRange(["THEM", "Tầng " + (i + 1), (3.6 * i).ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        for (int i = 0; i < 5; i++) toks.AddRange(["VUNG", "Tầng " + (i + 1), $"{30000 * i - 1000},-1000", $"{30000 * i + 20000},15000", $"{30000 * i},0"]);
+        toks.AddRange(["", "TUONG", "31000,1000", "37000,1000", "37000,6000", "31000,6000", "C", "", "", "PHONG", "34000,3500", ""]);
+        foreach (var t in toks) ctl.Submit(t);
+        string path = Path.Combine(dir, "c.dwg");
+        DalmerixCad.Save(doc, path);
+        Assert.Equal(0, CeilShaftTest.Run(dir, path));
+    }
+
+    [Fact]
     public void The_vgtest_start_makes_its_folder_and_writes_its_report()
     {
         string dir = Path.Combine(Scratch(), "new");

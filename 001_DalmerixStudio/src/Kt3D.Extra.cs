@@ -40,8 +40,8 @@ public static partial class Kt3D
     }
 
     /// <summary>Phần phụ của một tầng từ dữ liệu đã gom: lan can (dải dày theo tuyến, cao theo thông số), vách kính (dải dày theo
-    /// tuyến, từ Z0 lên H) và đường dốc (bản nghiêng từ cạnh Edge cao Z0 tới cạnh xa nhất cao Z1, dày T); chỉ những cái có tâm trong
-    /// khung tầng.</summary>
+    /// tuyến, từ Z0 lên H), đường dốc (bản nghiêng từ cạnh Edge cao Z0 tới cạnh xa nhất cao Z1, dày T) và trần; chỉ những cái có
+    /// tâm trong khung tầng.</summary>
     static void BuildExtra(Result res, Opts o, Extra ex, Lvl L, int k, double dx, double dy, double h, List<Cutter> cutters)
     {
         List<XY> Path(List<double[]> pts) => pts.Select(q => new XY(q[0] + dx, q[1] + dy)).ToList();
@@ -74,6 +74,18 @@ public static partial class Kt3D
             var top = q.Select(p => new[] { p.X + dx, p.Y + dy, L.Z0 + ramp.Z0 + (ramp.Z1 - ramp.Z0) * Dist(p) / far }).ToList();
             try { res.Parts.Add(new Part { B = Slanted(top, ramp.T > 0 ? ramp.T : 150), Layer = "KT-3D-SAN", Storey = L.Name, What = "đường dốc", Src = rp.Item1, Level = k }); }
             catch { }
+        }
+        // Trần: tấm dày 10 có mặt dưới ở cao độ của nhãn KT_CEIL (so với sàn tầng), theo biên phòng hoặc biên vẽ tay;
+        // lỗ của biên và các ô thông tầng đi qua trần (khoét sàn tầng trên) bỏ ra.
+        foreach (var m in ex.Ceils)
+        {
+            var lvls = Kx.Values(m, KtCeiling.App).OfType<double>().ToList();
+            if (lvls.Count == 0 || !ex.Doc.TryGetCadObject(Kx.Handle(m, KtCeiling.App), out ACadSharp.CadObject co) || co is not Entity bound) continue;
+            var loops = KtFloor.Loops(bound).Select(Pairs).ToList();
+            if (loops.Count == 0 || !Inside(L.Box, Center(loops[0])[0], Center(loops[0])[1])) continue;
+            if (ex.ShaftCut != null && ex.ShaftCut.TryGetValue(k + 1, out var sc))
+                loops.AddRange(sc.Select(sp => sp.Select(q => new[] { q.x - dx, q.y - dy }).ToList()));
+            AddG3(res, o, new G3 { Loops = loops, Zb = lvls[0], Zt = lvls[0] + 10, Layer = "KT-3D-TRAN", What = "trần" }, L, k, dx, dy, m, "TRAN");
         }
     }
 }
