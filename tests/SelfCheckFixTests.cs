@@ -34,6 +34,10 @@ public class SelfCheckFixTests
         => Assert.Equal(0, ArrayAssocTest.Run(Scratch()));
 
     [Fact]
+    public void The_skew_axis_check_passes_with_the_grid_its_columns_and_footing_following_a_moved_axis()
+        => Assert.Equal(0, SkewAxisTest.Run(Scratch()));
+
+    [Fact]
     public void A_regen_keeps_the_scenes_read_statistics_as_a_fresh_build_counts_them()
     {
         var cs = CadScene.From(DalmerixCad.Open(Drawing(Scratch())), "t");

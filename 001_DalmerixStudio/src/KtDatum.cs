@@ -238,6 +238,68 @@ namespace Dalmerix.Studio
             return true;
         }
 
+        /// <summary>Bước sửa đã dời một đường trục của lưới chung: lưới chung ghi theo chỗ mới và vẽ lại ở mọi tầng; cột KT và cấu kiện
+        /// Dalmerix nằm trên trục cũ ở mọi tầng đi theo — ở giao với trục khác thì trượt dọc trục đó tới giao mới; dầm, móng băng
+        /// chỉ dời các đầu nằm trên trục.</summary>
+        public static void Follow(CadEditor ed, HashSet<Entity> touched)
+        {
+            foreach (var l in touched.OfType<Line>())
+            {
+                if (l.Document == null || !Kx.Has(l, App)) continue;
+                var v = Tag(l);
+                var st = v.ElementAtOrDefault(1) == "AX" ? StoreyOf(ed.Doc, v[0]) : null;
+                if (st == null) continue;
+                var prj = KcCad.Open(ed);
+                var g = LoadGrid(prj);
+                // Mọi trục theo tọa độ gốc tầng: (tên, điểm, hướng đơn vị).
+                var axes = g.X.Select((x, i) => ("X:" + g.NX[i], x, 0.0, 0.0, 1.0))
+                    .Concat(g.Y.Select((y, i) => ("Y:" + g.NY[i], 0.0, y, 1.0, 0.0)))
+                    .Concat(g.E.Select(e => { double n = Math.Max(1e-9, Math.Sqrt(Math.Pow(e.X2 - e.X1, 2) + Math.Pow(e.Y2 - e.Y1, 2)));
+                        return ("E:" + e.Name, e.X1, e.Y1, (e.X2 - e.X1) / n, (e.Y2 - e.Y1) / n); })).ToList();
+                var me = axes.FirstOrDefault(a => a.Item1 == v.ElementAtOrDefault(2) + ":" + v.ElementAtOrDefault(3));
+                if (me.Item1 == null) continue;
+                double dx = l.StartPoint.X - st.Ox - me.Item2, dy = l.StartPoint.Y - st.Oy - me.Item3;
+                if (v[2] == "X") dy = 0; else if (v[2] == "Y") dx = 0;
+                if (Math.Abs(dx) < 1e-9 && Math.Abs(dy) < 1e-9) continue;
+                if (v[2] == "X") g.X[g.NX.IndexOf(v[3])] += dx;
+                else if (v[2] == "Y") g.Y[g.NY.IndexOf(v[3])] += dy;
+                else { var e = g.E.First(q => q.Name == v[3]); e.X1 += dx; e.Y1 += dy; e.X2 += dx; e.Y2 += dy; }
+                if (StoreGrid(prj, g) != null) continue;
+                double Off((string, double, double, double, double) a, double x, double y) => (x - a.Item2) * a.Item5 - (y - a.Item3) * a.Item4;
+                var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
+                // Chỗ mới của một điểm tuyệt đối; null khi điểm không nằm trên trục cũ.
+                XY? Moved(XY p)
+                {
+                    var t = sts.FirstOrDefault(q => q.Contains(p.X, p.Y));
+                    if (t == null) return null;
+                    double x = p.X - t.Ox, y = p.Y - t.Oy;
+                    if (Math.Abs(Off(me, x, y)) > 1) return null;
+                    var o = axes.FirstOrDefault(a => a.Item1 != me.Item1 && Math.Abs(a.Item4 * me.Item5 - a.Item5 * me.Item4) > 1e-6 && Math.Abs(Off(a, x, y)) <= 1);
+                    if (o.Item1 == null) return new XY(p.X + dx, p.Y + dy);
+                    // giao của trục đã dời với trục o
+                    double s = Off(me, o.Item2 - dx, o.Item3 - dy) / (o.Item4 * me.Item5 - o.Item5 * me.Item4);
+                    return new XY(t.Ox + o.Item2 - s * o.Item4, t.Oy + o.Item3 - s * o.Item5);
+                }
+                ed.Begin("Trục " + v[3] + " và cấu kiện trên trục");
+                try
+                {
+                    KcCad.Save(ed, prj);
+                    foreach (var c in ed.Doc.Entities.Where(KtModel.IsColumn).ToList())
+                        if (KtModel.Box(c) is { } b && Moved(new XY((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)) is { } q)
+                            ed.Move(new List<Entity> { c }, q.X - (b[0] + b[2]) / 2, q.Y - (b[1] + b[3]) / 2);
+                    foreach (var k in KcMembers.All(ed.Doc, KcMembers.ProjectOf(ed.Doc)))
+                    {
+                        var gp = k.S == KcMembers.Shape.Point ? new List<XY> { new XY(k.X, k.Y) } : KcMembers.GripPts(k);
+                        var to = gp.Select(Moved).ToList();
+                        if (to.All(q => q != null)) ed.Move(new List<Entity> { k.E }, to[0].Value.X - gp[0].X, to[0].Value.Y - gp[0].Y);
+                        else for (int i = 0; i < gp.Count; i++) if (to[i] is { } q) KcMembers.ApplyGrip(ed, k.E, i, q.X, q.Y);
+                    }
+                    RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Trục " + v[3]);
+                }
+                finally { ed.End(); }
+            }
+        }
+
         /// <summary>Khung bao nội dung hình học của bản vẽ (null khi trống).</summary>
         public static double[] Content(CadEditor ed)
         {

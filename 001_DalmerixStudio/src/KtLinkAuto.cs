@@ -24,6 +24,7 @@ public static class KtLinkAuto
     {
         if (!On || ed == null || touched == null || touched.Count == 0) return;
         KtAlign.Follow(ed, touched);
+        KtDatum.Follow(ed, touched);
         foreach (var v in Affected(ed, touched))
         {
             if (Defer != null && Defer(ed, v)) pending.GetOrCreateValue(ed).Add(v.Id);
