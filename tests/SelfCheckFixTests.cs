@@ -1,3 +1,4 @@
+using ACadSharp;
 using ACadSharp.Entities;
 using Xunit;
 
@@ -56,21 +57,47 @@ public class SelfCheckFixTests
         Assert.DoesNotContain("SAI", report);
     }
 
-    [Fact]
-    public void The_ceiling_and_shaft_check_passes_with_ceilings_built_in_3D_and_cut_by_the_shaft()
+    /// Five storeys 30 m apart on the plan and one walled, labelled 6 × 5 m room on storey 2, drawn through the commands.
+    static (CadDocument, EditController) Building(params string[] wallOpts)
     {
-        string dir = Scratch();
         var doc = DalmerixCad.NewDocument();
         var ctl = new EditController();
         ctl.Attach(new CadEditor(doc, CadScene.From(doc, "t")), new ViewXf { W = 1600, H = 1000 });
         var toks = new List<string> { "-TANG" };
         for (int i = 0; i < 5; i++) toks.AddRange(["THEM", "Tầng " + (i + 1), (3.6 * i).ToString(System.Globalization.CultureInfo.InvariantCulture)]);
         for (int i = 0; i < 5; i++) toks.AddRange(["VUNG", "Tầng " + (i + 1), $"{30000 * i - 1000},-1000", $"{30000 * i + 20000},15000", $"{30000 * i},0"]);
-        toks.AddRange(["", "TUONG", "31000,1000", "37000,1000", "37000,6000", "31000,6000", "C", "", "", "PHONG", "34000,3500", ""]);
+        toks.AddRange(["", "TUONG", .. wallOpts, "31000,1000", "37000,1000", "37000,6000", "31000,6000", "C", "", "", "PHONG", "34000,3500", ""]);
         foreach (var t in toks) ctl.Submit(t);
-        string path = Path.Combine(dir, "c.dwg");
-        DalmerixCad.Save(doc, path);
+        return (doc, ctl);
+    }
+
+    [Fact]
+    public void The_ceiling_and_shaft_check_passes_with_ceilings_built_in_3D_and_cut_by_the_shaft()
+    {
+        string dir = Scratch(), path = Path.Combine(dir, "c.dwg");
+        DalmerixCad.Save(Building().Item1, path);
         Assert.Equal(0, CeilShaftTest.Run(dir, path));
+    }
+
+    [Fact]
+    public void A_recessed_light_gives_a_3D_lamp_just_under_its_rooms_ceiling()
+    {
+        var (doc, ctl) = Building();
+        foreach (var t in new[] { "TRAN", "34000,3500", "", "DEN", "D", "A", "34000,3500", "", "" }) ctl.Submit(t);
+        var res = Kt3D.Build(doc, new Kt3D.Opts { AtFirst = true, QuadOnly = true });
+        var lamp = Assert.Single(res.Parts, p => p.Lamp != null).Lamp!;
+        double ceil = res.Parts.Where(p => p.Layer == "KT-3D-TRAN").Min(p => p.Zb);
+        Assert.InRange(ceil - lamp.Z, 0.1, 40);
+    }
+
+    [Fact]
+    public void A_floor_finish_and_wall_plaster_become_3D_parts()
+    {
+        var (doc, ctl) = Building("V15");
+        foreach (var t in new[] { "LSAN", "34000,3500", "31100,1100", "" }) ctl.Submit(t);
+        var res = Kt3D.Build(doc, new Kt3D.Opts { AtFirst = true });
+        Assert.Contains(res.Parts, p => p.What == "lát sàn" && p.Src is Hatch);
+        Assert.Contains(res.Parts, p => p.What == "lớp trát" && p.B != null);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using ACadSharp.Entities;
 using Clipper2Lib;
+using System.Globalization;
 using CSMath;
 
 namespace Dalmerix.Studio;
@@ -40,8 +41,8 @@ public static partial class Kt3D
     }
 
     /// <summary>Phần phụ của một tầng từ dữ liệu đã gom: lan can (dải dày theo tuyến, cao theo thông số), vách kính (dải dày theo
-    /// tuyến, từ Z0 lên H), đường dốc (bản nghiêng từ cạnh Edge cao Z0 tới cạnh xa nhất cao Z1, dày T) và trần; chỉ những cái có
-    /// tâm trong khung tầng.</summary>
+    /// tuyến, từ Z0 lên H), đường dốc (bản nghiêng từ cạnh Edge cao Z0 tới cạnh xa nhất cao Z1, dày T), trần, lát sàn, lớp trát
+    /// và đèn; chỉ những cái có tâm trong khung tầng.</summary>
     static void BuildExtra(Result res, Opts o, Extra ex, Lvl L, int k, double dx, double dy, double h, List<Cutter> cutters)
     {
         List<XY> Path(List<double[]> pts) => pts.Select(q => new XY(q[0] + dx, q[1] + dy)).ToList();
@@ -77,6 +78,7 @@ public static partial class Kt3D
         }
         // Trần: tấm dày 10 có mặt dưới ở cao độ của nhãn KT_CEIL (so với sàn tầng), theo biên phòng hoặc biên vẽ tay;
         // lỗ của biên và các ô thông tầng đi qua trần (khoét sàn tầng trên) bỏ ra.
+        var ceilAt = new List<(double[], double)>();
         foreach (var m in ex.Ceils)
         {
             var lvls = Kx.Values(m, KtCeiling.App).OfType<double>().ToList();
@@ -86,6 +88,50 @@ public static partial class Kt3D
             if (ex.ShaftCut != null && ex.ShaftCut.TryGetValue(k + 1, out var sc))
                 loops.AddRange(sc.Select(sp => sp.Select(q => new[] { q.x - dx, q.y - dy }).ToList()));
             AddG3(res, o, new G3 { Loops = loops, Zb = lvls[0], Zt = lvls[0] + 10, Layer = "KT-3D-TRAN", What = "trần" }, L, k, dx, dy, m, "TRAN");
+            ceilAt.Add((KtFloor.Loops(bound)[0], lvls[0]));
+        }
+        // Lát sàn: tấm dày 20 trên mặt sàn theo biên phòng của hatch KT_FLOOR, khoét các ô thông tầng qua sàn.
+        foreach (var f in ex.Floors)
+        {
+            if (!ex.Doc.TryGetCadObject(Kx.Handle(f, KtFloor.App), out ACadSharp.CadObject co) || co is not Entity bound) continue;
+            var loops = KtFloor.Loops(bound).Select(Pairs).ToList();
+            if (loops.Count == 0 || !Inside(L.Box, Center(loops[0])[0], Center(loops[0])[1])) continue;
+            if (ex.ShaftCut != null && ex.ShaftCut.TryGetValue(k, out var sc))
+                loops.AddRange(sc.Select(sp => sp.Select(q => new[] { q.x - dx, q.y - dy }).ToList()));
+            AddG3(res, o, new G3 { Loops = loops, Zb = 0, Zt = 20, Layer = "KT-3D-SAN", What = "lát sàn" }, L, k, dx, dy, f, "SAN");
+        }
+        // Lớp trát: mặt lớp hoàn thiện dựng cao như tường chủ, khoét theo các hộc cắt tường.
+        foreach (var (f, wall) in ex.Plasters)
+        {
+            var its = new List<Item>();
+            Classify(f, its);
+            var q = Kx.Values(wall, "KT_QTY");
+            foreach (var it in its.Where(it => Inside(L.Box, it.Cx, it.Cy)))
+            {
+                WallZ(wall, q.Count > 4 && q[4] is double qh ? qh : 0, L, h, out double zb, out double zt);
+                if (zt - zb >= 1) ExtrudeCut(res, ShiftFace(it.Face, dx, dy), L, k, zb, zt, cutters, "KT-3D-TUONG", "lớp trát", f, null, FinishMat(o, f));
+            }
+        }
+        // Đèn: mặt phát sáng dày 10 sát dưới trần phòng (không có trần thì dưới sàn tầng trên), hạ theo Z của thông số; đèn ray
+        // có 3 đầu cách 300 dọc thân. Nguồn sáng theo thông số đèn, xoay theo bản chèn.
+        foreach (var li in ex.Lights.Where(li => Inside(L.Box, li.InsertPoint.X, li.InsertPoint.Y)))
+        {
+            var sp = KtLights.SpecOf(li);
+            double x = li.InsertPoint.X, y = li.InsertPoint.Y, ca = Math.Cos(li.Rotation), sa = Math.Sin(li.Rotation);
+            double zt = ceilAt.Where(c => KtWalls.Inside(c.Item1, x, y)).Select(c => c.Item2).DefaultIfEmpty(h).Min() + sp.Z;
+            double hl = Math.Max(sp.R, sp.Len / 2), lum = sp.Lum > 0 ? sp.Lum : sp.Lm / (Math.PI * sp.R * sp.R / 1e6);
+            foreach (double s in KtLights.KindOf(li) == 'Y' ? new[] { -300.0, 0, 300 } : new[] { 0.0 })
+            {
+                double px = x + (sp.X + s) * ca - sp.Y * sa, py = y + (sp.X + s) * sa + sp.Y * ca;
+                var quad = new[] { (-hl, -sp.R), (hl, -sp.R), (hl, sp.R), (-hl, sp.R) }
+                    .Select(c => new[] { px + c.Item1 * ca - c.Item2 * sa, py + c.Item1 * sa + c.Item2 * ca }).ToList();
+                AddG3(res, o, new G3 { Q = quad, Zb = zt - 10, Zt = zt, Layer = "KT-3D-DEN", What = KtCeiling.LightName(KtLights.KindOf(li).ToString()),
+                    M = new DMat { Name = "Đèn " + sp.K.ToString("0", CultureInfo.InvariantCulture) + "K", Cat = "Đèn", Rgb = KtLights.Kelvin(sp.K), Lum = lum } }, L, k, dx, dy, li, "DEN");
+                res.Parts[^1].Lamp = new KtLights.Lamp { Mode = sp.Mode, X = px + dx, Y = py + dy, Z = L.Z0 + zt - 14,
+                    Dx = sp.Dx * ca - sp.Dy * sa, Dy = sp.Dx * sa + sp.Dy * ca, Dz = sp.Dz, Ux = sp.Ux * ca - sp.Uy * sa, Uy = sp.Ux * sa + sp.Uy * ca, Uz = sp.Uz,
+                    Len = sp.Len, Lm = sp.Lm, K = sp.K, HalfIn = sp.HalfIn, HalfOut = sp.HalfOut, R = sp.R, Lum = lum };
+            }
+            res.Lights++;
         }
     }
 }
