@@ -57,6 +57,15 @@ public class SelfCheckFixTests
         Assert.DoesNotContain("SAI", report);
     }
 
+    /// Runs as the console does, with no dialog host and no form hook (a window test may have left them), and puts both back.
+    static void Headless(Action run)
+    {
+        var (host, hook) = (Dlg.Host, SimpleForm.UiHook);
+        (Dlg.Host, SimpleForm.UiHook) = (null, null);
+        try { run(); }
+        finally { (Dlg.Host, SimpleForm.UiHook) = (host, hook); }
+    }
+
     /// Five storeys 30 m apart on the plan and one walled, labelled 6 × 5 m room on storey 2, drawn through the commands.
     static (CadDocument, EditController) Building(params string[] wallOpts)
     {
@@ -72,15 +81,15 @@ public class SelfCheckFixTests
     }
 
     [Fact]
-    public void The_ceiling_and_shaft_check_passes_with_ceilings_built_in_3D_and_cut_by_the_shaft()
+    public void The_ceiling_and_shaft_check_passes_with_ceilings_built_in_3D_and_cut_by_the_shaft() => Headless(() =>
     {
         string dir = Scratch(), path = Path.Combine(dir, "c.dwg");
         DalmerixCad.Save(Building().Item1, path);
         Assert.Equal(0, CeilShaftTest.Run(dir, path));
-    }
+    });
 
     [Fact]
-    public void A_recessed_light_gives_a_3D_lamp_just_under_its_rooms_ceiling()
+    public void A_recessed_light_gives_a_3D_lamp_just_under_its_rooms_ceiling() => Headless(() =>
     {
         var (doc, ctl) = Building();
         foreach (var t in new[] { "TRAN", "34000,3500", "", "DEN", "D", "A", "34000,3500", "", "" }) ctl.Submit(t);
@@ -88,17 +97,17 @@ public class SelfCheckFixTests
         var lamp = Assert.Single(res.Parts, p => p.Lamp != null).Lamp!;
         double ceil = res.Parts.Where(p => p.Layer == "KT-3D-TRAN").Min(p => p.Zb);
         Assert.InRange(ceil - lamp.Z, 0.1, 40);
-    }
+    });
 
     [Fact]
-    public void A_floor_finish_and_wall_plaster_become_3D_parts()
+    public void A_floor_finish_and_wall_plaster_become_3D_parts() => Headless(() =>
     {
         var (doc, ctl) = Building("V15");
         foreach (var t in new[] { "LSAN", "34000,3500", "31100,1100", "" }) ctl.Submit(t);
         var res = Kt3D.Build(doc, new Kt3D.Opts { AtFirst = true });
         Assert.Contains(res.Parts, p => p.What == "lát sàn" && p.Src is Hatch);
         Assert.Contains(res.Parts, p => p.What == "lớp trát" && p.B != null);
-    }
+    });
 
     [Fact]
     public void The_vgtest_start_makes_its_folder_and_writes_its_report()
