@@ -39,6 +39,26 @@ public class SelfCheckFixTests
         => Assert.Equal(0, SkewAxisTest.Run(Scratch()));
 
     [Fact]
+    public void A_grid_label_renamed_an_axis_end_dragged_or_an_axis_deleted_on_one_storey_changes_the_shared_grid()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t")) { AfterStep = KtLinkAuto.Run };
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1600, H = 1000 });
+        foreach (var t in new[] { "-TANG", "THEM", "Tầng 1", "0", "THEM", "Tầng 2", "3.6", "VUNG", "Tầng 1", "-4000,-4000", "16000,13000", "0,0",
+                                  "VUNG", "Tầng 2", "26000,-4000", "46000,13000", "30000,0", "", "-QLTRUC", "4000 4000 4000", "", "5000 4000", "", "", "M" }) ctl.Submit(t);
+        ed.SetText(doc.Entities.OfType<TextEntity>().First(t => t.Value == "B" && t.InsertPoint.X < 20000), "B1");
+        var x3 = KtDatum.FindAxis(doc, "Tầng 2", "X", "3");
+        ed.EditEntity(x3, () => x3.EndPoint = new CSMath.XYZ(x3.EndPoint.X, Math.Max(x3.StartPoint.Y, x3.EndPoint.Y) + 2000, 0), "kéo đầu trục");
+        ed.Delete([KtDatum.FindAxis(doc, "Tầng 2", "Y", "C")]);
+        var g = KtDatum.LoadGrid(KcCad.Load(doc));
+        Assert.Equal(["A", "B1"], g.NY);
+        Assert.NotNull(KtDatum.FindAxis(doc, "Tầng 2", "Y", "B1"));
+        Assert.Null(KtDatum.FindAxis(doc, "Tầng 1", "Y", "C"));
+        Assert.Equal("Tầng 2|X|3", Assert.Single(g.Ext).Key);
+    }
+
+    [Fact]
     public void A_regen_keeps_the_scenes_read_statistics_as_a_fresh_build_counts_them()
     {
         var cs = CadScene.From(DalmerixCad.Open(Drawing(Scratch())), "t");

@@ -69,7 +69,7 @@ namespace Dalmerix.Studio
                 var f = r.Split('=');
                 var v = f.Length == 2 ? f[1].Split(' ') : null;
                 if (v?.Length == 2 && double.TryParse(v[0], NumberStyles.Float, IC, out var a) && double.TryParse(v[1], NumberStyles.Float, IC, out var b))
-                    g.Ext[f[0]] = new[] { a, b };
+                    g.Ext[Uri.UnescapeDataString(f[0])] = new[] { a, b };
             }
             foreach (var r in S("gridE").Split(';', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -95,7 +95,7 @@ namespace Dalmerix.Studio
             prj.GridX = Sp(g.X); prj.GridY = Sp(g.Y);
             prj.S["gridNX"] = string.Join(", ", g.NX); prj.S["gridNY"] = string.Join(", ", g.NY);
             prj.S["gridHide"] = string.Join(" ", g.Hide.OrderBy(h => h, StringComparer.Ordinal));
-            prj.S["gridExt"] = string.Join(";", g.Ext.Select(kv => kv.Key + "=" + kv.Value[0].ToString("R", IC) + " " + kv.Value[1].ToString("R", IC)));
+            prj.S["gridExt"] = string.Join(";", g.Ext.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + kv.Value[0].ToString("R", IC) + " " + kv.Value[1].ToString("R", IC)));
             prj.S["gridE"] = string.Join(";", g.E.Select(e => Uri.EscapeDataString(e.Name) + " " + string.Join(" ", new[] { e.X1, e.Y1, e.X2, e.Y2 }.Select(v => v.ToString("R", IC))) + " " + (e.Both ? "1" : "0")));
             return null;
         }
@@ -238,19 +238,30 @@ namespace Dalmerix.Studio
             return true;
         }
 
-        /// <summary>Bước sửa đã dời một đường trục của lưới chung: lưới chung ghi theo chỗ mới và vẽ lại ở mọi tầng; cột KT và cấu kiện
-        /// Dalmerix nằm trên trục cũ ở mọi tầng đi theo — ở giao với trục khác thì trượt dọc trục đó tới giao mới; dầm, móng băng
-        /// chỉ dời các đầu nằm trên trục.</summary>
+        /// <summary>Bước sửa đổi lưới chung trên một tầng thì lưới chung theo và vẽ lại ở mọi tầng: sửa chữ bóng đổi tên trục, kéo đầu
+        /// trục X / Y đổi độ dài riêng của tầng đó, xóa đường trục bỏ trục. Dời đường trục thì cột KT và cấu kiện Dalmerix nằm trên
+        /// trục cũ ở mọi tầng đi theo — ở giao với trục khác thì trượt dọc trục đó tới giao mới; dầm, móng băng chỉ dời các đầu nằm
+        /// trên trục.</summary>
         public static void Follow(CadEditor ed, HashSet<Entity> touched)
         {
-            foreach (var l in touched.OfType<Line>())
+            foreach (var t in touched)
             {
-                if (l.Document == null || !Kx.Has(l, App)) continue;
-                var v = Tag(l);
-                var st = v.ElementAtOrDefault(1) == "AX" ? StoreyOf(ed.Doc, v[0]) : null;
+                if (!Kx.Has(t, App)) continue;
+                var v = Tag(t);
+                var st = StoreyOf(ed.Doc, v.ElementAtOrDefault(0) ?? "");
                 if (st == null) continue;
                 var prj = KcCad.Open(ed);
                 var g = LoadGrid(prj);
+                if (Edited(ed.Doc, t, v, st, g))
+                {
+                    string err = StoreGrid(prj, g);
+                    if (err != null) { ed.AutoNote = "Lưới trục chung giữ nguyên: " + err; g = LoadGrid(prj); }
+                    ed.Begin("Lưới trục chung");
+                    try { KcCad.Save(ed, prj); RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Lưới trục chung"); }
+                    finally { ed.End(); }
+                    continue;
+                }
+                if (t is not Line l || t.Document == null || v.ElementAtOrDefault(1) != "AX") continue;
                 // Mọi trục theo tọa độ gốc tầng: (tên, điểm, hướng đơn vị).
                 var axes = g.X.Select((x, i) => ("X:" + g.NX[i], x, 0.0, 0.0, 1.0))
                     .Concat(g.Y.Select((y, i) => ("Y:" + g.NY[i], 0.0, y, 1.0, 0.0)))
@@ -298,6 +309,41 @@ namespace Dalmerix.Studio
                 }
                 finally { ed.End(); }
             }
+        }
+
+        /// <summary>Đổi tên (chữ bóng đã sửa), độ dài riêng của tầng (đầu trục X / Y đã kéo) hoặc bỏ trục (đường trục đã xóa ở một
+        /// tầng, còn ở tầng khác) vào <paramref name="g"/>; false khi thực thể không đổi lưới.</summary>
+        static bool Edited(CadDocument doc, Entity t, List<string> v, Storey st, Grid g)
+        {
+            string dir = v.ElementAtOrDefault(2), n = v.ElementAtOrDefault(3);
+            int i = (dir == "X" ? g.NX : dir == "Y" ? g.NY : g.E.Select(e => e.Name).ToList()).IndexOf(n);
+            if (i < 0) return false;
+            if (t is TextEntity tx && t.Document != null && v[1] == "TXT" && tx.Value.Trim() != n)
+            {
+                string nn = tx.Value.Trim();
+                if (dir == "X") g.NX[i] = nn; else if (dir == "Y") g.NY[i] = nn; else g.E[i].Name = nn;
+                foreach (var h in g.Hide.Where(h => h.StartsWith(n + ":")).ToList()) { g.Hide.Remove(h); g.Hide.Add(nn + h[n.Length..]); }
+                foreach (var k in g.Ext.Keys.Where(k => k.EndsWith("|" + dir + "|" + n)).ToList()) { g.Ext[k[..^n.Length] + nn] = g.Ext[k]; g.Ext.Remove(k); }
+                return true;
+            }
+            if (t is not Line l || v[1] != "AX") return false;
+            if (t.Document == null)
+            {
+                // Vẽ lại lưới xóa đường trục của mọi tầng cùng lúc; chỉ đường trục xóa ở một tầng mới bỏ trục.
+                if (!GridStoreys(doc).Any(s => s != st.Name && FindAxis(doc, s, dir, n) != null)) return false;
+                if (dir == "X") { g.X.RemoveAt(i); g.NX.RemoveAt(i); } else if (dir == "Y") { g.Y.RemoveAt(i); g.NY.RemoveAt(i); } else g.E.RemoveAt(i);
+                return true;
+            }
+            if (dir is not ("X" or "Y") || Math.Abs(dir == "X" ? l.StartPoint.X - st.Ox - g.X[i] : l.StartPoint.Y - st.Oy - g.Y[i]) > 1e-9) return false;
+            double over = 8 * KtDims.Scale(doc), o = dir == "X" ? st.Oy : st.Ox;
+            double a = dir == "X" ? l.StartPoint.Y : l.StartPoint.X, b = dir == "X" ? l.EndPoint.Y : l.EndPoint.X;
+            var p = dir == "X" ? g.Y : g.X;
+            var ext = new[] { p[0] - over - (Math.Min(a, b) - o), Math.Max(a, b) - o - p[^1] - over };
+            string key = st.Name + "|" + dir + "|" + n;
+            var was = g.Ext.TryGetValue(key, out var e0) ? e0 : new double[2];
+            if (Math.Abs(ext[0] - was[0]) < 1e-6 && Math.Abs(ext[1] - was[1]) < 1e-6) return false;
+            g.Ext[key] = ext;
+            return true;
         }
 
         /// <summary>Khung bao nội dung hình học của bản vẽ (null khi trống).</summary>
