@@ -95,7 +95,8 @@ public class ConsoleJobTests : IDisposable
         Core("/new", dwg, "/c", "PSPACE", "/c", "LINE 0,0 10,0 ", "/c", "MSPACE", "/c", "LINE 0,0 0,10 ", "/save");
         string log = Core("/i", dwg, "/c", "(getvar \"DWGNAME\")", "/c", "(sslength (ssget \"X\"))");
         Assert.Contains("\"ten.dwg\"", log);
-        Assert.Contains("(sslength (ssget \"X\"))\n2\n", log.Replace("\r", ""));
+        // the two lines and Layout1's own sheet viewport
+        Assert.Contains("(sslength (ssget \"X\"))\n3\n", log.Replace("\r", ""));
     }
 
     [Fact]

@@ -79,6 +79,13 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Both_viewports_of_mview_2_on_a_new_drawings_layout1_are_listed_beside_the_sheets_own()
+    {
+        string log = Core("/new", Path.Combine(dir, "a.dwg"), "/c", "CIRCLE 0,0 50", "/c", "CTAB Layout1", "/c", "MVIEW 2 D 20,20 190,280", "/c", "LAYOUT ?");
+        Assert.Contains("Layout1   A4   2 khung nhìn", log);
+    }
+
+    [Fact]
     public void Hatch_and_text_of_a_new_drawing_take_the_current_layer_and_the_dalmerix_style()
     {
         var doc = Drawn("RECTANG 0,0 100,100", "-LAYER M A ", "HATCH 50,50 ", "TEXT 0,200 5 0 abc ");

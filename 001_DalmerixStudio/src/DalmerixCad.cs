@@ -37,11 +37,12 @@ public static partial class DalmerixCad
         _ => v.ToString(),
     };
 
-    /// <summary>Bản vẽ trống: kiểu chữ DALMERIX có sẵn và hiện hành.</summary>
+    /// <summary>Bản vẽ trống: kiểu chữ DALMERIX có sẵn và hiện hành; Layout1 có khung nhìn của chính tờ giấy (số 1).</summary>
     public static CadDocument NewDocument()
     {
         var doc = new CadDocument();
         doc.Header.CurrentTextStyleName = KcCad.TextStyleOf(doc).Name;
+        foreach (var l in LayoutOps.Paper(doc)) l.UpdatePaperViewport();
         return doc;
     }
 
