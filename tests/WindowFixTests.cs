@@ -165,4 +165,16 @@ public class WindowFixTests
             w.Close();
         }
     }
+
+    [AvaloniaFact]
+    public void The_language_menu_keeps_the_choice_for_the_next_start()
+    {
+        var w = Open();
+        try
+        {
+            w.Send("LANG_EN");
+            Assert.Equal("en", TorvoLia.UiMem.Get("ava_lang"));
+        }
+        finally { TorvoLia.UiMem.Set("ava_lang", "vi"); w.Close(); }
+    }
 }

@@ -155,6 +155,8 @@ public sealed partial class MainWindow : Window
             case "ZPREV":
                 if (View.View.Pop()) View.InvalidateScene(); else AddHistory("Không còn khung nhìn trước");
                 return Done();
+            case "LANG_VI":
+            case "LANG_EN": SetLanguage(id == "LANG_EN"); return Done();
             case "LAMMIN": // Làm mịn nét vẽ
                 SceneRenderer.LineSmoothing = !SceneRenderer.LineSmoothing;
                 View.InvalidateScene();
