@@ -99,18 +99,28 @@ public class DraftFixTests : IDisposable
         var w = new MainWindow { NoClosePrompt = true };
         w.Show();
         w.Startup(Array.Empty<string>());
-        foreach (var t in new[] { "CIRCLE", "0,0", "50", "LAYOUT", "N", "L1" }) w.Send(t);
+        foreach (var t in new[] { "CIRCLE", "0,0", "50", "LAYOUT", "N", "L1", "LAYOUT", "N", "L2" }) w.Send(t);
+        string target = "L1"; bool pickA4 = true;
         AvaUi.DialogShown = async d =>
         {
             await Task.Yield();
-            if (d is PageSetupManager m) { m.TestSelect(1); m.TestModify(); m.Close(); return; }
-            d.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "paper").SelectedIndex = 0;   // A4 ngang
+            if (d is PageSetupManager m) { for (int i = 0; i < 9 && m.TestSelected != target; i++) m.TestSelect(i); m.TestModify(); m.Close(); return; }
+            if (pickA4) d.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "paper").SelectedIndex = 0;   // A4 ngang
             d.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "ok").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         };
-        try { w.Send("PAGESETUP"); }
+        var l2 = LayoutOps.ByName(w.Doc, "L2");
+        var own = (l2.PaperWidth, l2.PaperHeight);
+        try
+        {
+            w.Send("PAGESETUP");
+            // The plot dialog opens on the layout's own paper, so OK alone leaves it as it was.
+            target = "L2"; pickA4 = false;
+            w.Send("PAGESETUP");
+        }
         finally { AvaUi.DialogShown = null; }
         var l1 = LayoutOps.ByName(w.Doc, "L1");
         Assert.Equal((297.0, 210.0), (l1.PaperWidth, l1.PaperHeight));
+        Assert.Equal(own, (l2.PaperWidth, l2.PaperHeight));
         w.Close();
     }
 }

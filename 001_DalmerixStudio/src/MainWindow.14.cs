@@ -125,6 +125,7 @@ public sealed partial class MainWindow : Window
             double[] sheet = { 0, 0, l.PaperWidth, l.PaperHeight };
             var dlg = new PlotDialog(this, null, null, sheet, sheet, Path.Combine(dir ?? "", l.Name + ".pdf"), 1, false, Doc, dir)
                 { Title = Lang.T("Thiết lập trang — ") + l.Name };
+            dlg.SelectPaper(l.PaperWidth, l.PaperHeight);
             if (Dlg.ShowModal(dlg) != true || dlg.PickPaper is not { } p) return false;   // chủ = hộp quản lý đang mở
             string n = p.Item1.TrimEnd('D');          // A4D = A4 đứng
             LayoutOps.PageSetup(Ed, l, new TorvoLia.Paper { Name = n, W = p.Item2, H = p.Item3,

@@ -703,6 +703,13 @@ Lang.En ? $"Layouts ({layouts.Count})"
 
         /// <summary>Khổ giấy đã chọn (tên, rộng, cao mm): cho vùng «Chọn khung» và Thiết lập trang.</summary>
         public Tuple<string, double, double> PickPaper { get; private set; }
+        /// <summary>Chọn sẵn khổ giấy cỡ w × h mm và hướng của nó (Thiết lập trang mở trên khổ của bố cục); không có thì giữ khổ đang chọn.</summary>
+        public void SelectPaper(double w, double h)
+        {
+            int i = Array.FindIndex(Plot.Papers, p => Math.Abs(p.Item2 - w) < 1 && Math.Abs(p.Item3 - h) < 1);
+            if (i < 0) i = Array.FindIndex(Plot.Papers, p => Math.Abs(p.Item2 - h) < 1 && Math.Abs(p.Item3 - w) < 1);
+            if (i >= 0) { paperBox.SelectedIndex = i; SetPortrait(h > w); }
+        }
         /// <summary>Bảng kiểu in đã chọn theo tên (.ctb/.stb); null khi theo bản vẽ hay không dùng bảng.</summary>
         public string StyleSheet { get; private set; }
         double PickK;
