@@ -234,6 +234,23 @@ static class Program
             return vgr;
         }
 
+        // --headless <Tên>[.<Hàm>] <thư mục> [dwg…]: chạy Headless<Tên>.Run (hoặc .<Hàm>) theo thứ tự tham số của nó
+        if (Args.Length >= 3 && Args[0] == "--headless")
+            return RunCheck(null, "Headless", Args.Skip(1).ToArray()).GetAwaiter().GetResult();
+        // --avatest <Tên> <thư mục> [dwg…]: chạy AvaTest<Tên>.Run (hoặc AvaTest.<Tên>) trong cửa sổ rồi đóng cửa sổ
+        if (Args.Length >= 3 && Args[0] == "--avatest")
+        {
+            var check = Args.Skip(1).ToArray(); int verdict = 1;
+            Args = new[] { Args[0] };
+            LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
+            BuildAvaloniaApp().AfterSetup(b =>
+            {
+                var w = (MainWindow)((Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)b.Instance!.ApplicationLifetime!).MainWindow!;
+                w.NoClosePrompt = true; w.HideStartPage();
+                w.Opened += async (_, _) => { verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
+            }).StartWithClassicDesktopLifetime(Args);
+            return verdict;
+        }
         // D-Cad PHASE 13.9: --updatetest <dir> [exit]
         if (Args.Length >= 2 && Args[0] == "--updatetest")
             return UpdateTest.Run(Args[1], Args.Length > 2 && Args[2] == "exit");
@@ -253,6 +270,37 @@ static class Program
         // Cửa sổ chạy dưới bản quyền như chạy ngầm (lệnh BQ, chế độ xem).
         LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(Args);
+    }
+
+    /// <summary>Tự thử theo tên: cửa sổ, nhật ký, Ok và string[] điền theo kiểu, mỗi tham số chuỗi lấy một đối số còn lại;
+    /// in nhật ký, trả số lỗi (hàm trả int) hoặc số Ok sai.</summary>
+    private static async System.Threading.Tasks.Task<int> RunCheck(MainWindow w, string prefix, string[] a)
+    {
+        var log = new System.Text.StringBuilder(); int bad = 0; var rest = new System.Collections.Generic.Queue<string>(a.Skip(1));
+        Action<bool, string> ok = (c, s) => { log.AppendLine((c ? "  ĐẠT  " : "  SAI   ") + s); if (!c) bad++; };
+        var n = a[0].Split('.');
+        var t = typeof(Program).Assembly.GetType("Dalmerix.Studio." + prefix + n[0]) ?? (w != null ? typeof(AvaTest) : null);
+        string name = n.Length > 1 ? n[1] : t == typeof(AvaTest) ? n[0] : "Run";
+        var m = t?.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+            .FirstOrDefault(x => x.Name == name && x.GetParameters().Any(q => q.ParameterType == typeof(System.Text.StringBuilder)));
+        if (m == null) { Console.WriteLine("không có tự thử " + prefix + a[0]); return 1; }
+        var args = m.GetParameters().Select(q =>
+        {
+            if (q.ParameterType == typeof(MainWindow)) return (object)w;
+            if (q.ParameterType == typeof(System.Text.StringBuilder)) return log;
+            if (q.ParameterType == typeof(Action<bool, string>)) return ok;
+            if (q.ParameterType == typeof(string[])) { var left = rest.ToArray(); rest.Clear(); return left; }
+            return (object)(rest.Count > 0 ? rest.Dequeue() : null);
+        }).ToArray();
+        try
+        {
+            var r = m.Invoke(null, args);
+            if (r is System.Threading.Tasks.Task task) await task; else bad += (int)r;
+        }
+        catch (Exception ex) { ok(false, (ex.InnerException ?? ex).ToString()); }
+        log.AppendLine(a[0] + ": " + (bad == 0 ? "ĐẠT" : bad + " lỗi"));
+        Console.Write(log);
+        return bad == 0 ? 0 : 1;
     }
 
     /// <summary>Gate Studio: --studio (bỏ khỏi Args) hoặc LORLEFEN_STUDIO=1.</summary>
