@@ -243,12 +243,12 @@ static class Program
             var check = Args.Skip(1).ToArray(); int verdict = 1;
             Args = new[] { Args[0] };
             LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
-            BuildAvaloniaApp().AfterSetup(b =>
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(Args, l => l.Startup += (_, _) =>
             {
-                var w = (MainWindow)((Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)b.Instance!.ApplicationLifetime!).MainWindow!;
+                var w = (MainWindow)l.MainWindow!;
                 w.NoClosePrompt = true; w.HideStartPage();
                 w.Opened += async (_, _) => { verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
-            }).StartWithClassicDesktopLifetime(Args);
+            });
             return verdict;
         }
         // D-Cad PHASE 13.9: --updatetest <dir> [exit]
