@@ -48,9 +48,23 @@ public static class EntityOps
                 return null;
             case ACadSharp.Entities.Point p: p.Location = P(p.Location); return null;
             case TextEntity te:
-                te.InsertPoint = P(te.InsertPoint); te.AlignmentPoint = P(te.AlignmentPoint);
-                te.Rotation = 2 * a - te.Rotation; te.Mirror ^= TextMirrorFlag.Backward;
-                return null;
+                {
+                    // The text keeps reading forwards: turned half round with its ends swapped, or
+                    // upright when a half turn would take it further from its old direction.
+                    XYZ ins = P(te.InsertPoint), al = P(te.AlignmentPoint);
+                    double r = 2 * a - te.Rotation;
+                    te.InsertPoint = ins; te.AlignmentPoint = al;
+                    if (Math.Cos(r + Math.PI - te.Rotation) < Math.Cos(r - te.Rotation)) { te.Rotation = r; return null; }
+                    te.Rotation = ((r + Math.PI) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
+                    if (te.HorizontalAlignment == TextHorizontalAlignment.Left)
+                    {
+                        te.HorizontalAlignment = TextHorizontalAlignment.Right;
+                        if (te.VerticalAlignment == TextVerticalAlignmentType.Baseline) te.AlignmentPoint = ins;
+                    }
+                    else if (te.HorizontalAlignment == TextHorizontalAlignment.Right) { te.HorizontalAlignment = TextHorizontalAlignment.Left; te.InsertPoint = al; }
+                    else if (te.HorizontalAlignment is TextHorizontalAlignment.Aligned or TextHorizontalAlignment.Fit) { te.InsertPoint = al; te.AlignmentPoint = ins; }
+                    return null;
+                }
             case MText m: m.InsertPoint = P(m.InsertPoint); m.AlignmentPoint = V(m.AlignmentPoint); return null;
             case Insert i:
                 i.InsertPoint = P(i.InsertPoint); i.Rotation = 2 * a - i.Rotation; i.YScale = -i.YScale;
