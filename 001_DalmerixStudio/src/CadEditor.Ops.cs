@@ -302,21 +302,30 @@ public sealed partial class CadEditor
         var list = ents.Where(e => e != null).ToList();
         var pairs = new List<KeyValuePair<Entity, Entity>>();
         var owners = new List<BlockRecord>();
+        var sets = new List<List<KeyValuePair<Entity, Entity>>>();
         string fail = null;
         foreach (var t in xfs)
+        {
+            sets.Add(new());
             foreach (var e in list)
             {
                 var c = CloneEntity(e);
                 string why = XformDetached(c, t);
                 if (why != null) { fail ??= why; continue; }
-                pairs.Add(new(e, c));
+                pairs.Add(new(e, c)); sets[^1].Add(new(e, c));
                 owners.Add(space ?? e.Owner as BlockRecord ?? Space);
             }
+        }
         LastCopyPairs = pairs;
         var copies = pairs.Select(p => p.Value).ToList();
         if (copies.Count == 0) { LastNote = fail ?? "không có đối tượng để chép"; return copies; }
         Guard(name);
-        Record(name, () => { for (int i = 0; i < copies.Count; i++) Attach(owners[i], copies[i]); },
+        // Each copy set's links among the copied objects point at their copies.
+        Record(name, () =>
+        {
+            for (int i = 0; i < copies.Count; i++) Attach(owners[i], copies[i]);
+            foreach (var set in sets) RemapHandles(set.Select(p => p.Value), set.GroupBy(p => p.Key.Handle).ToDictionary(g => g.Key, g => g.First().Value.Handle));
+        },
             () => { foreach (var c in copies) Remove(c); }, copies, true);
         LastNote = name;
         return copies;
