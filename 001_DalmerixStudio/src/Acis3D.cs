@@ -141,6 +141,25 @@ public sealed class Acis3D
             }
             Faces.Add(f);
         }
+        Place();
+    }
+
+    /// <summary>Đặt mọi điểm theo bản ghi transform của thân: p' = (p·M)·s + t (M hàng-vector, rồi t, rồi s).</summary>
+    void Place()
+    {
+        var tf = R.FirstOrDefault(r => r.Name == "transform");
+        var t = tf == null ? null : Nums(tf);
+        if (t == null || t.Count < 13) return;
+        void Xf(float[] a)
+        {
+            for (int i = 0; i + 2 < a.Length; i += 3)
+            {
+                double x = a[i], y = a[i + 1], z = a[i + 2];
+                for (int k = 0; k < 3; k++) a[i + k] = (float)((x * t[k] + y * t[3 + k] + z * t[6 + k]) * t[12] + t[9 + k]);
+            }
+        }
+        foreach (var f in Faces) { Xf(f.Tri); f.Loops.ForEach(Xf); if (f.Grid != null) Xf(f.Grid); }
+        Wire.ForEach(Xf); Iso.ForEach(Xf);
     }
 
     static float[] Flat(List<double[]> pts) => pts.SelectMany(p => p.Select(v => (float)v)).ToArray();

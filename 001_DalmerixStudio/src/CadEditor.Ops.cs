@@ -495,6 +495,13 @@ public sealed partial class CadEditor
                 if (data == null) return "không biến đổi được " + e.ObjectName;
                 r.AcisData = data; r.IsBinaryAcisData = false;
                 return null;
+            case Solid3D so:
+                {
+                    var sab = AcisEdit.XformSab(so.AcisData, t, out var why);
+                    if (sab == null) return why ?? "không biến đổi được " + e.ObjectName;
+                    so.AcisData = sab;
+                    return null;
+                }
             default: return "không biến đổi được " + e.ObjectName;
         }
     }

@@ -78,6 +78,13 @@ public static class EntityOps
                 for (int k = 0; k < sp.ControlPoints.Count; k++) sp.ControlPoints[k] = P(sp.ControlPoints[k]);
                 for (int k = 0; k < sp.FitPoints.Count; k++) sp.FitPoints[k] = P(sp.FitPoints[k]);
                 return null;
+            case Solid3D so:
+                {
+                    var sab = AcisEdit.MirrorSab(so.AcisData, x1, y1, ux, uy, out var why);
+                    if (sab == null) return why ?? "không gương được " + e.ObjectName;
+                    so.AcisData = sab;
+                    return null;
+                }
             default: return "không gương được " + e.ObjectName;
         }
     }
