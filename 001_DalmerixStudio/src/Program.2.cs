@@ -241,13 +241,13 @@ static class Program
         if (Args.Length >= 3 && Args[0] == "--avatest")
         {
             var check = Args.Skip(1).ToArray(); int verdict = 1;
-            Args = new[] { Args[0] };
+            Args = new[] { Args[0] }; System.IO.Directory.CreateDirectory(check[1]);
             LorlefenLic.Platform = OperatingSystem.IsWindows() ? new LorlefenLicWin() : new LorlefenLicUnix(null); LorlefenLic.Enforce = true;
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(Args, l => l.Startup += (_, _) =>
             {
                 var w = (MainWindow)l.MainWindow!;
                 w.NoClosePrompt = true; w.HideStartPage();
-                w.Opened += async (_, _) => { verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
+                w.Opened += async (_, _) => { await System.Threading.Tasks.Task.Yield(); verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
             });
             return verdict;
         }
