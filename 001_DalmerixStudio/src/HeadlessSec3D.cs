@@ -133,7 +133,7 @@ public static class HeadlessSec3D {
       if (r.Err == null) Png(doc, r.Ents, Path.Combine(dir, "sec3d_" + tag + "_" + ext + ".png"));
       // đầu vào: "far" · "hid" · "src3d" ghi rồi đọc lại giữ nguyên
       if (ext == "3d") { var r2 = KtSection.Parse(KtSection.Format(p));
-        ok(r2 != null && r2.S("") == "1", tag + ": đầu vào ghi / đọc giữ khóa src3d"); }
+        ok(r2 != null && r2.S("src3d") == "1", tag + ": đầu vào ghi / đọc giữ khóa src3d"); }
       if (ext == "3dx") { var r2 = KtSection.Parse(KtSection.Format(p));
         ok(r2 != null && r2.S("far") == p.S("far") && r2.S("hid") == "2", tag + ": đầu vào ghi / đọc giữ nét xa / nét khuất"); }
     }

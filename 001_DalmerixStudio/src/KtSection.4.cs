@@ -216,7 +216,7 @@ namespace Dalmerix.Studio
                 PT("", prof);
                 if (serr != null) { res.Err = serr; return res; }
                 string w3 = null;
-                if (inp.S("") == "1")
+                if (inp.S("src3d") == "1")
                 {   // MẶT ĐỨNG + nội thất thật (chữ cái) trên mặt đứng
                     string err3 = Replace3D(c, ta?.T.Name, ox, oy, rx, ry, vx, vy, len, depth, false, inp.PZ[0], inp.PZ[1], inp.N("ground", -450), out w3, inp.N("far", 0), (int)inp.N("hid", 0));
                     if (err3 != null) w3 = err3 + " — giữ hình theo quy tắc";
@@ -250,7 +250,7 @@ namespace Dalmerix.Studio
             PT("", prof);
             if (err != null) { res.Err = err; return res; }
             string w = null;
-            if (inp.S("") == "1")
+            if (inp.S("src3d") == "1")
             {
                 double zg = Math.Min(list.Count > 0 ? list.Min(t => t.Z0) : 0, inp.N("ground", -450)) - 2000;
                 string err2 = Replace3D(c, ta?.T.Name, ox, oy, rx, ry, vx, vy, len, depth, true,

@@ -120,7 +120,7 @@ public static partial class ScriptCmds
         foreach (var k in new[] { "conc", "axes", "ceil", "steps", "earth", "finish" })
             inp.Set(k, v.I(k).ToString(CultureInfo.InvariantCulture));
         inp.Set("furn", "1");                         // mặt cắt luôn vẽ nội thất trong phòng
-        if (v.I("") == 1) { inp.Set("src3d", "1"); McFarHid(inp, v); }
+        if (v.I("src3d") == 1) { inp.Set("src3d", "1"); McFarHid(inp, v); }
 
         yield return c.Point("MẶT CẮT: điểm đầu đường cắt trên MẶT BẰNG " +
                              "(cắt ngang hoặc dọc qua nhà)");
@@ -193,7 +193,7 @@ public static partial class ScriptCmds
         inp.Set("floors", v.S("floors"));
         foreach (var k in new[] { "zero", "ground", "slab", "parapet", "depth" }) inp.Set(k, fmt(v.N(k)));
         inp.Set("axes", v.I("axes").ToString(CultureInfo.InvariantCulture));
-        if (v.I("") == 1) { inp.Set("src3d", "1"); McFarHid(inp, v); }
+        if (v.I("src3d") == 1) { inp.Set("src3d", "1"); McFarHid(inp, v); }
 
         yield return c.Point("MẶT ĐỨNG: điểm đầu đường nhìn (NGOÀI nhà, song song mặt nhà)");
         if (c.R.None) yield break;
