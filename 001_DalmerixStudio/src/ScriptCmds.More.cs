@@ -113,7 +113,21 @@ public static partial class ScriptCmds
         yield return c.Pick("chọn sàn phác (SANPHAC)", e => KtArch2.FloorOf(e) != null ? null : "không phải sàn phác");
         if (c.R.None || c.R.Ent is not LwPolyline fl) yield break;
         var old = KtArch2.HolesOf(c.Doc, fl);
-        yield return c.Key("lỗ trong sàn [T thêm lỗ / X xóa " + old.Count + " lỗ đang có] <T>", "T X", "T");
+        yield return c.Key("lỗ trong sàn [T thêm lỗ / B bỏ lỗ / X xóa " + old.Count + " lỗ đang có] <T>", "T B X", "T");
+        if (c.R.Is("B"))
+        {
+            // B releases picked holes: each outline stays as a plain polyline.
+            int nb = 0;
+            while (true)
+            {
+                yield return c.Pick("chọn lỗ cần bỏ (đa tuyến giữ lại; Enter = xong)", e => old.Contains(e) ? null : "không phải lỗ của sàn này");
+                if (c.R.None || c.R.Ent == null) break;
+                c.Ed.EditProps(new[] { c.R.Ent }, x => Kx.Remove(x, KtArch2.HoleApp), "Bỏ lỗ trong sàn");
+                nb++;
+            }
+            c.Note("Đã bỏ " + nb + " lỗ — sàn còn " + F(KtArch2.NetArea(c.Doc, fl)) + " m²");
+            yield break;
+        }
         if (c.R.Is("X"))
         {
             if (old.Count > 0) c.Ed.Delete(old);
