@@ -277,6 +277,22 @@ public static class KtAnno5
         return o;
     }
 
+    /// <summary>AfterStep: ký hiệu cao độ điểm đã dời nhận điểm mới (chữ đặt tại x + h, y + 1,5 h) và tính lại cao độ ở đó.</summary>
+    public static void FollowSpots(CadEditor ed, HashSet<Entity> touched)
+    {
+        KtLive3D m = null;
+        foreach (var t in touched.OfType<TextEntity>().Where(t => t.Document != null && Kx.Values(t, SpotApp).Count >= 2).ToList())
+        {
+            var v = Kx.Values(t, SpotApp);
+            double x = t.AlignmentPoint.X - t.Height, y = t.AlignmentPoint.Y - 1.5 * t.Height;
+            if (Math.Abs(Convert.ToDouble(v[0], IC) - x) + Math.Abs(Convert.ToDouble(v[1], IC) - y) < 1e-6) continue;
+            m ??= KtLive3D.BuildNoMep(ed.Doc);
+            double el = SpotZ(m, x, y);
+            var own = touched.Where(e => e.Document != null && Kx.Values(e, SpotApp) is { Count: >= 2 } w && w[0].Equals(v[0]) && w[1].Equals(v[1])).ToList();
+            ed.EditProps(own, e => { Kx.Set(e, SpotApp, x, y); if (e is TextEntity te) te.Value = double.IsNaN(el) ? "?" : ElevText(el); }, "Cao độ điểm");
+        }
+    }
+
     /// <summary>Tính lại chữ của mọi ký hiệu cao độ điểm theo mô hình 3D (dựng mới nếu m null); trả số ký hiệu đã đổi.</summary>
     public static int RefreshSpots(CadEditor ed, KtLive3D m)
     {

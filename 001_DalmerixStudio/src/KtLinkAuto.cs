@@ -35,6 +35,7 @@ public static class KtLinkAuto
         KtDormer.Follow(ed, touched);
         KcMembers.Follow(ed, touched);
         CenterAssoc.Follow(ed, touched);
+        KtAnno5.FollowSpots(ed, touched);
         KtSchedules.Follow(ed, touched);
         KtSchedDef.Follow(ed, touched);
         KtRevisions.Follow(ed, touched);
