@@ -10,7 +10,7 @@ namespace Dalmerix.Studio;
 public static class KtAnno5
 {
     static readonly CultureInfo IC = CultureInfo.InvariantCulture;
-    const string VtKey = "dcVT:", LegendApp = "LORLEFEN_LEGENDCOMP", KeyApp = "LORLEFEN_KEYNOTE", KeyTagApp = "LORLEFEN_KEYNOTETAG",
+    const string VtKey = "dcVT:", LegendApp = "LORLEFEN_LEGENDCOMP", KeyApp = "LORLEFEN_KEYNOTE", KeyTagApp = "LORLEFEN_KNTAG",
         TagApp = "LORLEFEN_TAG", SpotApp = "LORLEFEN_SPOT";
 
     // ---------- mẫu khung nhìn ----------
@@ -153,10 +153,10 @@ public static class KtAnno5
 
     static readonly string[][] Sample =
     {
-        new[] { "A.01.01", "TƯỜNG GẠCH XÂY, VỮA XM MÁC 75" }, new[] { "A.01.02", "TƯỜNG BÊ TÔNG" }, new[] { "A.01.03", "TƯỜNG BÊ TÔNG CỐT THÉP" },
-        new[] { "A.01.04", "TƯỜNG ĐÁ" }, new[] { "A.02.01", "CỘT BÊ TÔNG CỐT THÉP" }, new[] { "A.03.01", "SÀN BÊ TÔNG CỐT THÉP, LÁT GẠCH" },
-        new[] { "A.04.01", "TRẦN THẠCH CAO KHUNG XƯƠNG CHÌM" }, new[] { "A.05.01", "CỬA ĐI" }, new[] { "A.05.02", "CỬA SỔ" },
-        new[] { "A.06.01", "LAN CAN" }, new[] { "A.07.01", "THIẾT BỊ, ĐỒ ĐẠC" },
+        new[] { "A.01.10", "TƯỜNG GẠCH XÂY, VỮA XM MÁC 75" }, new[] { "A.01.20", "TƯỜNG BÊ TÔNG" }, new[] { "A.01.30", "TƯỜNG BÊ TÔNG CỐT THÉP" },
+        new[] { "A.01.40", "TƯỜNG ĐÁ" }, new[] { "A.02.10", "CỘT BÊ TÔNG CỐT THÉP" }, new[] { "A.03.10", "SÀN BÊ TÔNG CỐT THÉP, LÁT GẠCH" },
+        new[] { "A.04.10", "TRẦN THẠCH CAO KHUNG XƯƠNG CHÌM" }, new[] { "A.05.10", "CỬA ĐI" }, new[] { "A.05.20", "CỬA SỔ" },
+        new[] { "A.06.10", "LAN CAN" }, new[] { "A.07.10", "THIẾT BỊ, ĐỒ ĐẠC" },
     };
 
     public static List<Keynote> Keynotes()
@@ -169,15 +169,15 @@ public static class KtAnno5
     public static Keynote FindKey(List<Keynote> all, string key)
         => all.FirstOrDefault(k => string.Equals(k.Key, (key ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Mã của cấu kiện: mã đã gán (LORLEFEN_KEYNOTE), không thì mặc định theo loại (tường A.01 theo vật liệu, cột A.02, cửa A.05, block A.07).</summary>
+    /// <summary>Mã của cấu kiện: mã đã gán (LORLEFEN_KEYNOTE), không thì mặc định theo loại (tường A.01.x0 theo vật liệu, cột A.02.10, cửa A.05, block A.07.10).</summary>
     public static string KeyOf(CadDocument doc, Entity e)
     {
         var k = Q(e, KeyApp).FirstOrDefault();
         if (!string.IsNullOrEmpty(k)) return k;
-        if (IsDoor(e)) return Q(e, "KT_DOOR")[4] == "CUA SO" ? "A.05.02" : "A.05.01";
-        if (KtModel.IsWall(e)) { int m = WallMat(Q(e, "KT_QTY").ElementAtOrDefault(3)); return "A.01.0" + (m is >= 1 and <= 4 ? m : 1); }
-        if (KtModel.IsColumn(e)) return "A.02.01";
-        return e is Insert ? "A.07.01" : null;
+        if (IsDoor(e)) return Q(e, "KT_DOOR")[4] == "CUA SO" ? "A.05.20" : "A.05.10";
+        if (KtModel.IsWall(e)) { int m = WallMat(Q(e, "KT_QTY").ElementAtOrDefault(3)); return "A.01." + (m is >= 1 and <= 4 ? m : 1) + "0"; }
+        if (KtModel.IsColumn(e)) return "A.02.10";
+        return e is Insert ? "A.07.10" : null;
     }
 
     /// <summary>Điểm neo của nhãn trên cấu kiện: điểm chèn của block, tâm khung bao với hình khác.</summary>
@@ -188,7 +188,7 @@ public static class KtAnno5
         return b == null ? null : new XY((b[0] + b[2]) / 2, (b[1] + b[3]) / 2);
     }
 
-    /// <summary>Nhãn ghi chú mã: đường dẫn từ cấu kiện tới điểm đặt và mã trong khung; cả hai mang LORLEFEN_KEYNOTETAG (cấu kiện, mã).</summary>
+    /// <summary>Nhãn ghi chú mã: đường dẫn từ cấu kiện tới điểm đặt và mã trong khung; cả hai mang LORLEFEN_KNTAG (cấu kiện, mã).</summary>
     public static List<Entity> KeynoteTag(CadDocument doc, Entity e, string key, XY p, double h)
     {
         var a = Anchor(e) ?? p;
@@ -230,8 +230,33 @@ public static class KtAnno5
     public static TextEntity Tag(CadDocument doc, Entity e, string field, XY p, double h)
     {
         var t = Text(doc, FieldOf(e, field), p.X, p.Y, h);
-        Kx.Set(t, TagApp, e.Handle, field);
+        var a = Anchor(e) ?? p;
+        Kx.Set(t, TagApp, e.Handle, field, a.X, a.Y);
         return t;
+    }
+
+    /// <summary>AfterStep: nhãn của cấu kiện đã sửa đi theo điểm neo của nó và đọc lại trường; cấu kiện bị xóa thì nhãn xóa theo.</summary>
+    public static void FollowTags(CadEditor ed, HashSet<Entity> touched)
+    {
+        var hs = new HashSet<ulong>(touched.Select(e => e.Handle));
+        var gone = new List<Entity>();
+        foreach (var t in ed.Doc.Entities.OfType<TextEntity>().Where(t => Kx.Has(t, TagApp) && hs.Contains(Kx.Handle(t, TagApp))).ToList())
+        {
+            var v = Kx.Values(t, TagApp);
+            if (!ed.Doc.TryGetCadObject<CadObject>(Kx.Handle(t, TagApp), out var o) || o is not Entity e || e.Document == null) { gone.Add(t); continue; }
+            string field = Convert.ToString(v.ElementAtOrDefault(1), IC) ?? "", s = FieldOf(e, field);
+            var d = v.OfType<double>().ToList(); var a = Anchor(e);
+            double dx = a != null && d.Count >= 2 ? a.Value.X - d[0] : 0, dy = a != null && d.Count >= 2 ? a.Value.Y - d[1] : 0;
+            if (s == t.Value && Math.Abs(dx) + Math.Abs(dy) < 1e-9) continue;
+            ed.EditProps(new Entity[] { t }, x =>
+            {
+                var te = (TextEntity)x;
+                te.Value = s;
+                te.InsertPoint = new XYZ(te.InsertPoint.X + dx, te.InsertPoint.Y + dy, 0); te.AlignmentPoint = new XYZ(te.AlignmentPoint.X + dx, te.AlignmentPoint.Y + dy, 0);
+                if (a != null) Kx.Set(te, TagApp, e.Handle, field, a.Value.X, a.Value.Y);
+            }, "Nhãn theo cấu kiện");
+        }
+        if (gone.Count > 0) ed.Delete(gone);
     }
 
     // ---------- cao độ điểm ----------

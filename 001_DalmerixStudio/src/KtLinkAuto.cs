@@ -36,6 +36,7 @@ public static class KtLinkAuto
         KcMembers.Follow(ed, touched);
         CenterAssoc.Follow(ed, touched);
         KtAnno5.FollowSpots(ed, touched);
+        KtAnno5.FollowTags(ed, touched);
         KtSchedules.Follow(ed, touched);
         KtSchedDef.Follow(ed, touched);
         KtRevisions.Follow(ed, touched);

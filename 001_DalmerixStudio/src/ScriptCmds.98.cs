@@ -185,11 +185,10 @@ public static partial class ScriptCmds
         yield return c.Pick("chọn cấu kiện cần nhãn");
         if (c.R.None || c.R.Ent == null) yield break;
         var e = c.R.Ent;
-        var opts = string.Join(" ", Enumerable.Range(1, KtAnno5.TagFields.Length).Select(i => i.ToString(IC)));
-        yield return c.Key("trường [" + string.Join(" / ", KtAnno5.TagFieldNames.Select((n, i) => (i + 1) + " " + n)) + "] <1>", opts, "1");
-        // A non-numeric answer falls back to field 1; the next line clamps the value into
-        // 1..TagFields.Length and then makes it 0-based, so 9 with five fields gives index 4.
-        if (!int.TryParse(c.R.Key ?? "1", out var fi)) fi = 1;
+        yield return c.Number("trường [" + string.Join(" / ", KtAnno5.TagFieldNames.Select((n, i) => (i + 1) + " " + n)) + "] <1>", 1);
+        // Enter gives field 1; the next line clamps the value into 1..TagFields.Length and then
+        // makes it 0-based, so 9 with five fields gives index 4.
+        int fi = c.R.None ? 1 : (int)c.R.Num;
         fi = Math.Max(1, Math.Min(KtAnno5.TagFields.Length, fi)) - 1;
         yield return c.Point("điểm đặt nhãn", KtAnno5.Anchor(e));
         if (c.R.None) yield break;
