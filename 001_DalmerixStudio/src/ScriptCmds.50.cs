@@ -317,7 +317,7 @@ namespace Dalmerix.Studio
             AlignFace best = null;
             double bd = double.MaxValue;
             var seen = new HashSet<Entity>(ReferenceEqualityComparer.Instance);
-            foreach (var e in c.InBox(p.X - band, p.Y - band, p.X + band, p.Y + band, crossing: false))
+            foreach (var e in c.InBox(p.X - band, p.Y - band, p.X + band, p.Y + band, crossing: true))
             {
                 if (ReferenceEquals(e, dim) || e is Dimension) continue;
                 var gp = KtAlign.Owner(doc, e);
