@@ -17,8 +17,7 @@ public static partial class ScriptCmds
         {
             // REGION: các vòng của đường bao ACIS (vòng đầu là viền ngoài, sau là lỗ).
             var ls = e is Region r && r.AcisData != null
-                ? AcisOutline.From(r.AcisData, r.IsBinaryAcisData).Loops.Select(l => PolySegs(
-                    Enumerable.Range(0, l.Length / 2).Select(i => new XY(l[2 * i], l[2 * i + 1])).ToList(), true)).ToList()
+                ? RegionOps.Of(r, out _)?.SelectMany(f => f).ToList() ?? new List<List<Seg>>()
                 : RegionOps.Loops(new[] { e }, out _, out _, out _);
             if (ls.Count == 0) open.Add(e);
             foreach (var l in ls) o.Add((l, e));
