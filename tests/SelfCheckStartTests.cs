@@ -18,10 +18,12 @@ public class SelfCheckStartTests
     [Fact]
     public void Headless_with_a_check_name_runs_its_Run_and_returns_the_verdict()
     {
-        // Model tags, spot levels, floor holes and keynotes; a copied centre line; a dimension chain spaced equally.
+        // Model tags, spot levels, floor holes and keynotes; a copied centre line; a dimension chain spaced equally;
+        // 3D solids extruded, moved, turned and mirrored.
         Assert.Equal(0, Start("--headless", "Arch5", Scratch()));
         Assert.Equal(0, Start("--headless", "CenterAssoc", Scratch()));
         Assert.Equal(0, Start("--headless", "Align2", Scratch()));
+        Assert.Equal(0, Start("--headless", "Solid", Scratch()));
     }
 
     [Fact]
