@@ -33,7 +33,8 @@ public static class PlanPvDims
     public static string HeightKey(PgPlan p, int i, PgOpt opt)
     {
         if (opt == null || p == null || i < 0 || i >= p.Floors.Count) return null;
-        int lv = p.Floors[i].Level;
+        // Levels count from the plan's lowest floor, whether the plan numbers it 0 or 1.
+        int lv = p.Floors[i].Level - p.Floors.Min(f => f.Level);
         if (lv == 0) return "h1";
         return lv < opt.Levels.Count && opt.Levels[lv].Tum ? null : "hn";
     }
