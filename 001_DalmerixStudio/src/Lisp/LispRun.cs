@@ -29,7 +29,7 @@ public static class LispRun
         {
             LispLib.Need(a, 1, 2);
             string name = LispLib.S(a[0]);
-            string? path = LispLib.FindFile(name) ?? LispLib.FindFile(name + ".lsp") ?? InLoadedDirs(name);
+            string? path = LispLib.FindFile(name) ?? LispLib.FindFile(name + ".lsp");
             if (path == null)
             {
                 // The second argument is returned when the file is missing.
@@ -38,6 +38,9 @@ public static class LispRun
             }
             var r = vv.EvalString(LispLib.ReadText(path));
             lock (loaded) if (!loaded.Contains(path, StringComparer.OrdinalIgnoreCase)) loaded.Add(path);
+            // A loaded file's folder is searched afterwards for bare names (load, load_dialog).
+            string? dir = Path.GetDirectoryName(path);
+            lock (LispLib.SearchDirs) if (dir != null && !LispLib.SearchDirs.Contains(dir)) LispLib.SearchDirs.Add(dir);
             return r;
         });
         vm = v;
@@ -49,13 +52,6 @@ public static class LispRun
             .Select(s => s.Name[2..]).OrderBy(n => n, StringComparer.Ordinal).ToList();
 
     public static IEnumerable<string> Loaded { get { lock (loaded) return loaded.ToList(); } }
-
-    /// <summary>A bare name is also looked for in the folders of the files already loaded (APPLOAD's folder).</summary>
-    static string? InLoadedDirs(string name)
-    {
-        lock (loaded)
-            return loaded.Select(Path.GetDirectoryName).Distinct().SelectMany(d => new[] { name, name + ".lsp" }.Select(n => Path.Combine(d ?? "", n))).FirstOrDefault(File.Exists);
-    }
 
     public static bool HasCommand(string name) => vm != null && vm.Get("C:" + name) is Lambda or Builtin;
 
