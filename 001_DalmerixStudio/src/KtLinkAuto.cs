@@ -73,7 +73,8 @@ public static class KtLinkAuto
         var hs = new HashSet<ulong>();
         foreach (var e in touched)
         {
-            if (own.Contains(e.Handle)) continue;
+            // A linked view's own entities, also the ones its redraw just replaced, don't trigger it.
+            if (own.Contains(e.Handle) || Kx.Has(e, KtStair.ViewApp)) continue;
             hs.Add(e.Handle);
             double[] b; try { b = ScriptCmds.EntBoxOf(e); } catch { b = null; }
             if (b != null) boxes.Add(b);

@@ -49,7 +49,8 @@ public sealed partial class MainWindow : Window
         {
             if (!ed.Doc.TryGetCadObject(h, out Entity e)) continue;
             double[] b; try { b = ScriptCmds.EntBoxOf(e); } catch { b = null; }
-            if (b != null && linkVis(ed, b)) return false;
+            // Marks the view leaves on its source plan (the cut line) don't count: only its drawing.
+            if (b != null && !v.Boxes.Any(s => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3]) && linkVis(ed, b)) return false;
         }
         return true;
     }
