@@ -584,7 +584,13 @@ public static class KcSolver
             if (e == null) continue;
             e.Label = f.Label ?? ""; e.Frame = fi;
             Section(e, E, s.B, s.H);
-            e.Loads[0].Add(new[] { 0, e.L, 0, 0, -Gamma * s.B * s.H });
+            // A round or L column takes its own area and inertias (Ix about the local y axis).
+            if (s.Shape != TorvoLia.ColShape.Rect)
+            {
+                TorvoLia.ColShape.Props(s.Shape, s.B, s.H, s.T1, s.T2, out double a, out _, out _, out double ix, out double iy, out double j);
+                e.A = a; e.Iy = ix; e.Iz = iy; e.J = j;
+            }
+            e.Loads[0].Add(new[] { 0, e.L, 0, 0, -Gamma * e.A });
             foreach (var w in f.Wall) e.Loads[2].Add(new[] { w[0] * e.L, w[1] * e.L, 0, 0, -w[2] });
         }
         for (int ai = 0; ai < m.Areas.Count; ai++)
