@@ -38,6 +38,9 @@ public static class LispRun
             }
             var r = vv.EvalString(LispLib.ReadText(path));
             lock (loaded) if (!loaded.Contains(path, StringComparer.OrdinalIgnoreCase)) loaded.Add(path);
+            // A loaded file's folder is searched afterwards for bare names (load, load_dialog).
+            string? dir = Path.GetDirectoryName(path);
+            lock (LispLib.SearchDirs) if (dir != null && !LispLib.SearchDirs.Contains(dir)) LispLib.SearchDirs.Add(dir);
             return r;
         });
         vm = v;
