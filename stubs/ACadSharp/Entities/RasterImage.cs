@@ -63,6 +63,13 @@ namespace ACadSharp.Entities
 		public RasterImage(ImageDefinition definition) { Definition = definition; }
 
 		public override string ObjectName => "IMAGE";
+
+		/// <summary>A new image's definition joins the drawing's image dictionary with it, so it is saved under its own handle.</summary>
+		internal override void AssignDocument(CadDocument doc)
+		{
+			base.AssignDocument(doc);
+			if (Definition is { Document: null } d && !doc.ImageDefinitions.ContainsKey(d.Name)) doc.ImageDefinitions.Add(d);
+		}
 	}
 
 	/// <summary>A blank area that hides what lies under it: an image with no picture, seen through its clip outline.</summary>
