@@ -409,6 +409,20 @@ public static partial class ScriptCmds
         Reg("PTKC", "PHÂN TÍCH KẾT CẤU", "PHANTICHKC TINHKC KCANALYZE ANALYZE", KcAnalysisCmd);
         Reg("TKKC", "THIẾT KẾ KẾT CẤU THEO PTKC", "THIETKEKC KCDESIGN", KcDesignCmd);
         Reg("TKMONG", "THIẾT KẾ MÓNG THEO PHẢN LỰC", "TKMONG THIETKEMONG FOOTDESIGN", KcFootCmd);
+        Reg("KCTD", "KẾT CẤU TỰ ĐỘNG", "KCTD", KcAutoCmd);
+    }
+
+    // Kết cấu tự động (KCTD): bước kết cấu của NHAPHO trọn gói — cột, dầm, đài cọc, giằng theo cột kiến trúc các tầng, rồi TKMONG.
+    static IEnumerable<Ask> KcAutoCmd(ScriptCtx c)
+    {
+        if (KcAuto.HasStructure(c.Doc)) { c.Note("KCTD: bản vẽ đã có cấu kiện kết cấu — sửa bằng QLM / QLD / QLTH, thiết kế lại bằng TKMONG."); yield break; }
+        var ko = new KcAuto.Opts();
+        if (KcCad.Open(c.Ed).S.TryGetValue(FootPcKey, out var pcs) && double.TryParse(pcs, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var pc0) && pc0 > 0) ko.Pc = pc0;
+        yield return c.Number("kết cấu móng CỌC — sức chịu tải tính toán một cọc Pc (kN, theo khảo sát địa chất)", ko.Pc);
+        if (!c.R.None) ko.Pc = Math.Max(50, c.R.Num);
+        try { ko.Party = PlanState.Opt == null || PlanState.Opt.Party; } catch { }
+        var r = KcAuto.Build(c, ko, c.Note);
+        if (r != null) c.Note("Kết cấu: " + r);
     }
 
     static void RegKc()
