@@ -280,7 +280,9 @@ public sealed partial class MainWindow : Window
     void ShowOptions()
     {
         var d = new OptionsDialog(Ctl, uiScale, menuBarOn, themeAuto ? "hethong" : lightUi ? "sang" : "toi");
-        if ((OptionsProbe != null ? OptionsProbe(d) : Dlg.ShowModal(d, this)) != true) return;
+        bool ok = (OptionsProbe != null ? OptionsProbe(d) : Dlg.ShowModal(d, this)) == true;
+        View.InvalidateScene();   // màu khung vẽ chọn trong hộp
+        if (!ok) return;
         if (d.UiScale != uiScale) SetUiScale(d.UiScale);
         if (d.MenuBar != menuBarOn) SetMenuBar(d.MenuBar);
         themeAuto = d.Theme == "hethong";
