@@ -61,6 +61,29 @@ public class MenuCmdTests
     }
 
     [Fact]
+    public void The_automatic_structure_builds_on_the_generated_plan_once()
+    {
+        string dir = Directory.CreateTempSubdirectory("kctd").FullName, scr = Path.Combine(dir, "a.scr");
+        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nKCTD\n");
+        var o = new StringWriter();
+        CoreConsole.Execute(new[] { "/new", Path.Combine(dir, "a.dwg"), "/s", scr }, o, new LorlefenLicUnix(dir));
+        Assert.Matches(@"Kết cấu: [1-9]\d* cột .* đài cọc", o.ToString());
+        Assert.Contains("KCTD: bản vẽ đã có cấu kiện kết cấu", o.ToString());
+    }
+
+    [Fact]
+    public void A_saved_perspective_image_is_found_again_for_its_update()
+    {
+        string dir = Directory.CreateTempSubdirectory("pccn").FullName, dwg = Path.Combine(dir, "a.dwg");
+        var doc = DalmerixCad.NewDocument();
+        var sp = new KtPersp3D.Spec { K = KtPersp3D.Kind.Plan, Level = 1, CutH = 1400, H = 1700, Title = "PHỐI CẢNH MẶT BẰNG T1", Key = "MB T1" };
+        KtPersp3D.PlaceImage(new CadEditor(doc, CadScene.From(doc, "t")), Path.Combine(dir, "MB_T1_PhoiCanh.png"), 20, 10, 0, 0, 1,
+            KtPerspAuto.App, KtPerspAuto.Chunks("PCMB", sp.ToString()), sp.Title, 1);
+        DalmerixCad.Save(doc, dwg);
+        Assert.Equal("MB T1", Assert.Single(KtPerspAuto.All(DalmerixCad.Open(dwg))).Spec.Key);
+    }
+
+    [Fact]
     public void The_build_version_is_read_and_a_newer_loopback_package_is_offered_refused_when_tampered_and_unpacked_when_right()
     {
         Assert.Matches(@"^\d{8}-[0-9a-f]{4,40}$", Updater.Current);
