@@ -139,6 +139,19 @@ public sealed partial class CadScene
                         if (l.Count >= 4) loops.Add(l);
                     }
                     if (h.IsSolid) sc.Fill(loops, col, false, ly);
+                    // A pattern hatch is a clear fill that carries its pattern lines (at the annotative
+                    // scale when one is drawn); one too dense to draw keeps only its outline.
+                    else if (h.Pattern is { Lines.Count: > 0 } && !OpenHatchDropped(h) && sc.Fill(loops, col.WithAlpha(0), false, ly) is Prim f)
+                    {
+                        f.Pattern = h.Pattern.Name; f.PatLines = new();
+                        foreach (var l in annoHatchLines ?? h.Pattern.Lines)
+                        {
+                            var b = P(l.BasePoint.X, l.BasePoint.Y);
+                            double ux = Math.Cos(l.Angle), uy = Math.Sin(l.Angle);
+                            f.PatLines.Add(new PatLine { Bx = b[0], By = b[1], Dx = m.A * ux + m.C * uy, Dy = m.B * ux + m.D * uy,
+                                Ox = m.A * l.Offset.X + m.C * l.Offset.Y, Oy = m.B * l.Offset.X + m.D * l.Offset.Y, Dash = l.DashLengths.ToArray() });
+                        }
+                    }
                     else foreach (var l in loops) { var p = Poly(l.ToArray(), true); if (p != null) p.Pattern = h.Pattern?.Name; }
                     break;
                 }

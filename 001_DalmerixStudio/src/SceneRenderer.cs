@@ -77,7 +77,16 @@ public static class SceneRenderer
                 using (var path = PathOf(p.Pts, p.Loops, v, dx, dy, true))
                 {
                     path.FillType = SKPathFillType.EvenOdd;
-                    c.DrawPath(path, fill);
+                    // A clear fill that carries pattern lines shows only its lines.
+                    if (p.PatLines == null || p.Color.Alpha > 0) c.DrawPath(path, fill);
+                    if (p.PatLines == null) return;
+                    stroke.Color = col.WithAlpha(color == null && style.Transparency ? p.TrA : (byte)255);
+                    stroke.StrokeWidth = Width(p, v, style) * widthK;
+                    stroke.PathEffect = null;
+                    c.Save();
+                    c.ClipPath(path, SKClipOperation.Intersect, true);
+                    using (var lines = PatPath(p, v, dx, dy, style.LtBudget)) c.DrawPath(lines, stroke);
+                    c.Restore();
                 }
                 return;
             default:
@@ -123,6 +132,53 @@ public static class SceneRenderer
         if ((ShowLineWeights || style.ExactLw) && p.Lw > 0) w = p.Lw * (style.LwScale > 0 ? style.LwScale : 4f);
         else w = p.Weight <= 0 ? style.Widths[0] : style.Widths[Math.Min(p.Weight, style.Widths.Length - 1)];
         return Math.Max(w, style.LwMin);
+    }
+
+    // Hatch pattern lines over the prim's box: each family runs through (Bx, By) + k·(Ox, Oy) along
+    // (Dx, Dy); Dash lengths are measured in steps of (Dx, Dy), negative for a gap, 0 for a dot.
+    // Only the part of the box in view is walked; the caller clips them to the fill; budget caps
+    // the dashes walked.
+    static SKPath PatPath(Prim p, ViewXf v, double dx, double dy, int budget)
+    {
+        var o = new SKPath();
+        double x0 = Math.Max(p.Bx0, v.Wx(0) - dx), x1 = Math.Min(p.Bx1, v.Wx(v.W) - dx);
+        double y0 = Math.Max(p.By0, v.Wy(v.H) - dy), y1 = Math.Min(p.By1, v.Wy(0) - dy);
+        if (x0 > x1 || y0 > y1) return o;
+        double[] bx = { x0, y0, x1, y0, x1, y1, x0, y1 };
+        foreach (var l in p.PatLines)
+        {
+            double dd = l.Dx * l.Dx + l.Dy * l.Dy, step = l.Oy * l.Dx - l.Ox * l.Dy, k0 = double.MaxValue, k1 = double.MinValue;
+            if (!(Math.Abs(step) > 1e-9 * dd)) continue;
+            for (int i = 0; i < 8; i += 2)
+            {
+                double q = ((bx[i + 1] - l.By) * l.Dx - (bx[i] - l.Bx) * l.Dy) / step;
+                k0 = Math.Min(k0, q); k1 = Math.Max(k1, q);
+            }
+            double per = 0;
+            if (l.Dash != null) foreach (var d in l.Dash) per += Math.Abs(d);
+            for (double k = Math.Ceiling(k0); k <= k1 && budget > 0; k++)
+            {
+                double ox = l.Bx + k * l.Ox, oy = l.By + k * l.Oy, t0 = double.MaxValue, t1 = double.MinValue;
+                for (int i = 0; i < 8; i += 2)
+                {
+                    double t = ((bx[i] - ox) * l.Dx + (bx[i + 1] - oy) * l.Dy) / dd;
+                    t0 = Math.Min(t0, t); t1 = Math.Max(t1, t);
+                }
+                void Seg(double a, double b)
+                {
+                    o.MoveTo((float)v.Sx(ox + a * l.Dx + dx), (float)v.Sy(oy + a * l.Dy + dy));
+                    o.LineTo((float)v.Sx(ox + b * l.Dx + dx), (float)v.Sy(oy + b * l.Dy + dy));
+                }
+                if (!(per > 0)) { Seg(t0, t1); budget--; continue; }
+                for (double t = Math.Floor(t0 / per) * per; t < t1 && budget > 0;)
+                    foreach (var d in l.Dash)
+                    {
+                        if (d >= 0) Seg(t, t + d);
+                        t += Math.Abs(d); budget--;
+                    }
+            }
+        }
+        return o;
     }
 
     // Loops: null = one loop of all points; empty = one open run.
