@@ -1,3 +1,4 @@
+using ACadSharp.Entities;
 using SkiaSharp;
 using Xunit;
 
@@ -32,5 +33,13 @@ public class HatchLeaderTests : IDisposable
             for (int y = bmp.Height * 2 / 5; y < bmp.Height * 3 / 5; y++)
                 if (bmp.GetPixel(x, y) != bg) lit++;
         Assert.True(lit > 500, "lit " + lit);
+    }
+
+    [Fact]
+    public void Move_takes_a_leader_and_all_its_vertices_along()
+    {
+        var doc = DalmerixCad.Open(Run("LEADER 0,0 100,100 200,100  ", "MOVE ALL  0,0 1000,500"));
+        Assert.Equal(new[] { "1000,500", "1100,600", "1200,600" },
+            doc.Entities.OfType<Leader>().Single().Vertices.Select(v => v.X + "," + v.Y));
     }
 }

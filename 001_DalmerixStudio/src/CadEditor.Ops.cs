@@ -467,6 +467,10 @@ public sealed partial class CadEditor
                 for (int k = 0; k < sp.FitPoints.Count; k++) sp.FitPoints[k] = t.P(sp.FitPoints[k]);
                 return null;
             case MultiLeader ml: MLeaderOps.Xform(ml, t); return null;
+            case Leader ld:
+                for (int k = 0; k < ld.Vertices.Count; k++) ld.Vertices[k] = t.P(ld.Vertices[k]);
+                ld.HorizontalDirection = t.V(ld.HorizontalDirection);
+                return null;
             case Hatch h:
                 foreach (var path in h.Paths)
                     foreach (var ed in path.Edges) XformEdge(ed, t);
