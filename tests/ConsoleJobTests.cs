@@ -13,7 +13,10 @@ public class ConsoleJobTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    string Core(params string[] args)
+    string Core(params string[] args) => CoreIn(dir, args);
+
+    /// <summary>Runs the console start with a fresh trial in <paramref name="dir"/>; the run must succeed.</summary>
+    internal static string CoreIn(string dir, params string[] args)
     {
         var log = new StringWriter();
         int rc = CoreConsole.Execute(args, log, new LorlefenLicUnix(Path.Combine(dir, "lic")));

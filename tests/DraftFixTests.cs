@@ -14,13 +14,7 @@ public class DraftFixTests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    string Core(params string[] args)
-    {
-        var log = new StringWriter();
-        int rc = CoreConsole.Execute(args, log, new LorlefenLicUnix(Path.Combine(dir, "lic")));
-        Assert.True(rc == 0, log.ToString());
-        return log.ToString();
-    }
+    string Core(params string[] args) => ConsoleJobTests.CoreIn(dir, args);
 
     ACadSharp.CadDocument Drawn(params string[] commands)
     {
