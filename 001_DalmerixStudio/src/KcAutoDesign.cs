@@ -6,8 +6,8 @@ namespace Dalmerix.Studio;
 public static partial class KcAutoDesign
 {
     /// <summary>Thông số loại cột và loại dầm mà TKKC ghi lại.</summary>
-    public static readonly string[] ColKeys = { "b", "h", "nB", "nH", "dM" };
-    public static readonly string[] BeamKeys = { "b", "h", "nTop", "dTop", "nBot", "dBot" };
+    public static readonly string[] ColKeys = { "b", "h", "nB", "nH", "dM", "dd", "s1", "s2", "hinh", "tb", "th" };
+    public static readonly string[] BeamKeys = { "b", "h", "nTop", "dTop", "nBot", "dBot", "nG1", "dG1", "nN1", "dN1", "dd", "s1", "s2" };
 
     /// <summary>Thép chủ dạng chữ: cột "8Ø16" (số thanh theo hình tiết diện), dầm "trên 2Ø16, dưới 2Ø18".</summary>
     public static string RebarText(bool col, Dictionary<string, double> p)

@@ -29,7 +29,8 @@ public static partial class ScriptCmds
         var plan = new KcAutoDesign.Plan();
         LastKcPlan = plan;
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        var cur = prj0.Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id, i => new Dictionary<string, double>(i.P));
+        var cur = prj0.Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id,
+            i => (i.Type == "cot" ? KcAutoDesign.ColKeys : KcAutoDesign.BeamKeys).Where(i.P.ContainsKey).ToDictionary(k => k, k => i.P[k]));
         var orig = cur.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value));
         var why = cur.Keys.ToDictionary(k => k, k => new List<string>());
         bool began = false;
@@ -153,7 +154,6 @@ public static partial class ScriptCmds
             var t = new KcAutoDesign.TypeRes { Id = it.Id, Name = it.Name, Col = col, Old = orig[it.Id], New = P, Why = why[it.Id] };
             plan.Types.Add(t);
             if (rows.Count == 0) { t.Skip = "không có trong mô hình phân tích"; continue; }
-            if (col && !ColShape.IsRect(P)) { t.Skip = "cột không chữ nhật: giữ thép"; continue; }
             t.ReqTop = rows.Max(x => x.AsTop); t.ReqBot = col ? 0 : rows.Max(x => x.AsBot); t.V = rows.Max(x => x.Vmax);
             for (int step = 0; ; step++)
             {
@@ -161,7 +161,8 @@ public static partial class ScriptCmds
                 if (ok) break;
                 if (hold || step >= 10) { plan.Fail.Add(it.Name + ": thép yêu cầu không đặt vừa tiết diện " + P["b"] + "×" + P["h"]); break; }
                 // Không đặt vừa: cột tăng cạnh nhỏ, dầm tăng bề rộng.
-                if (col && P["b"] > P["h"]) P["h"] += 50; else P["b"] += 50;
+                if (col && ColShape.Kind(P) == ColShape.Round) { P["b"] += 50; P["h"] = P["b"]; }
+                else if (col && P["b"] > P["h"]) P["h"] += 50; else P["b"] += 50;
                 grow = true;
                 t.Why.Add("thép " + Math.Round(Math.Max(t.ReqTop, t.ReqBot)) + " mm² không đặt vừa → " + P["b"] + "×" + P["h"]);
             }
@@ -302,13 +303,19 @@ public static partial class ScriptCmds
             for (int nb = 2; nb <= 12; nb++)
                 for (int nh = 2; nh <= 12; nh++)
                 {
-                    double area = (2 * nb + 2 * (nh - 2)) * Ab(d);
+                    var q = new Dictionary<string, double>(P) { ["dd"] = dd, ["dM"] = d, ["nB"] = nb, ["nH"] = nh };
+                    bool rect = ColShape.IsRect(P);
+                    if (!rect && ColShape.Kind(P) == ColShape.Round && nh > 2) continue;
+                    double area = ColShape.BarCount(q) * Ab(d);
                     if (area < req || area >= best) continue;
-                    bool fit = new[] { (P["b"], nb), (P["h"], nh) }.All(f =>
+                    // Tròn / chữ L: khoảng cách tim đến thanh gần nhất theo vị trí thanh của tiết diện.
+                    var bars = rect ? null : ColShape.Bars(q);
+                    var near = bars?.Select(a => bars.Where(c => c != a).Min(c => Math.Sqrt(Math.Pow(c[0] - a[0], 2) + Math.Pow(c[1] - a[1], 2)))).ToList();
+                    bool fit = rect ? new[] { (P["b"], nb), (P["h"], nh) }.All(f =>
                     {
                         double s = (f.Item1 - 2 * (25 + dd) - d) / (f.Item2 - 1);
                         return s <= 400 && s - d >= Math.Max(d, 50);
-                    });
+                    }) : near.Max() <= 400 && near.Min() - d >= Math.Max(d, 50);
                     if (fit) { best = area; pick = new[] { d, nb, nh }; }
                 }
         if (pick == null) return false;
