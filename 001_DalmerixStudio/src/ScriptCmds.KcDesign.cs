@@ -33,7 +33,8 @@ public static partial class ScriptCmds
             i => (i.Type == "cot" ? KcAutoDesign.ColKeys : KcAutoDesign.BeamKeys).Where(i.P.ContainsKey).ToDictionary(k => k, k => i.P[k]));
         var orig = cur.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value));
         var why = cur.Keys.ToDictionary(k => k, k => new List<string>());
-        bool began = false;
+        // Phân tích, thép cột / dầm và thép sàn là một bước hoàn tác; xem trước bỏ cả bước.
+        c.Ed.Begin("Thiết kế kết cấu");
         try
         {
             for (plan.Iter = 1; ; plan.Iter++)
@@ -58,7 +59,6 @@ public static partial class ScriptCmds
                     }
                 if (split && plan.Iter == 1)
                 {
-                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
                     if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
                     foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
                 }
@@ -88,22 +88,22 @@ public static partial class ScriptCmds
                 }
                 if (preview) break;
                 var ch = plan.Changes();
-                if (ch.Count > 0)
+                var hsp = plan.Types.Where(t => t.Hsp != null).ToDictionary(t => t.Id, t => new Dictionary<string, string> { ["hsp"] = t.Hsp });
+                if (ch.Count > 0 || hsp.Count > 0)
                 {
-                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
-                    KcMembers.ApplyTypes(c.Ed, ch);
+                    KcMembers.ApplyTypes(c.Ed, ch, hsp);
                 }
                 if (!grow && !down || plan.Iter >= 8) { if (grow) plan.Fail.Add("sau " + plan.Iter + " vòng vẫn cần tăng tiết diện"); break; }
                 if (grow) plan.Log.Add("vòng " + plan.Iter + ": tăng tiết diện " + string.Join(", ", plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Name)) + ", phân tích lại");
             }
+            // Thép sàn theo ô của lần phân tích cuối (hệ số ô bản): mỗi loại ô sàn một bộ thép.
+            if (plan.Error == null && plan.Last != null)
+            {
+                var sch = KcSlabPlan(c.Doc, plan, hold);
+                if (!preview && sch.Count > 0) KcMembers.ApplyTypes(c.Ed, sch);
+            }
         }
-        finally { if (began) c.Ed.End(); }
-        // Thép sàn theo ô của lần phân tích cuối (hệ số ô bản): mỗi loại ô sàn một bộ thép.
-        if (plan.Error == null && plan.Last != null)
-        {
-            var sch = KcSlabPlan(c.Doc, plan, hold);
-            if (!preview && sch.Count > 0) { c.Ed.Begin("Thiết kế thép sàn"); try { KcMembers.ApplyTypes(c.Ed, sch); } finally { c.Ed.End(); } }
-        }
+        finally { if (preview) c.Ed.AbortOpen(); else c.Ed.End(); }
         // Thép đã ghi: kiểm lại theo bảng thiết kế của lần phân tích cuối (không phân tích thêm).
         if (!preview && plan.Error == null && LastDesign != null)
             LastCheck = RebarCheck(c.Doc, LastDesign.ToDictionary(x => x.Label, x => new[] { x.AsTop, x.AsBot }, StringComparer.OrdinalIgnoreCase), new List<string>());
@@ -166,10 +166,26 @@ public static partial class ScriptCmds
                 grow = true;
                 t.Why.Add("thép " + Math.Round(Math.Max(t.ReqTop, t.ReqBot)) + " mm² không đặt vừa → " + P["b"] + "×" + P["h"]);
             }
-            if (!col && !hold && rows.Any(x => x.Note.Contains("tăng tiết diện")))
+            // Nhịp có chiều cao riêng (hsp, nhịp i + 1 của mô hình) tăng riêng nhịp đó, tới ít nhất max(250, b).
+            var hs = col ? new string[0] : (it.TS("hsp") ?? "").Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var spanOf = plan.Last.M.Frames.Where(f => !f.Col).GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Span, StringComparer.OrdinalIgnoreCase);
+            bool Own(KcDesign.Row x) => spanOf.TryGetValue(x.Label, out var s) && s >= 1 && s <= hs.Length && V(hs[s - 1]) > 0;
+            static double V(string x) => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+            if (!col && !hold && rows.Any(x => !Own(x) && x.Note.Contains("tăng tiết diện")))
             {
                 P["h"] += 50; grow = true;
                 t.Why.Add("αm > αR: tăng chiều cao → " + P["h"]);
+            }
+            for (int i = 0; i < hs.Length && !hold; i++)
+            {
+                double h0 = V(hs[i]), hh = h0;
+                if (h0 <= 0) continue;
+                if (rows.Any(x => Own(x) && spanOf[x.Label] == i + 1 && x.Note.Contains("tăng tiết diện"))) hh += 50;
+                while (hh < Math.Max(250, P["b"])) hh += 50;
+                if (hh == h0) continue;
+                hs[i] = hh.ToString("0", CultureInfo.InvariantCulture); t.Hsp = string.Join(" ", hs); grow = true;
+                t.Why.Add("nhịp " + (i + 1) + " cao riêng " + h0 + " → " + hh);
+                plan.Log.Add(it.Name + " nhịp " + (i + 1) + ": cao riêng " + h0 + " → " + hh);
             }
             if (col) KcColTies(P); else KcBeamTies(P, t.V);
             t.ProvTop = col ? ColShape.BarCount(P) * Ab(P["dM"]) : P["nTop"] * Ab(P["dTop"]) + V0(P, "nG1") * Ab(V0(P, "dG1"));
