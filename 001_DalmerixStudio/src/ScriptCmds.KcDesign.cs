@@ -202,7 +202,8 @@ public static partial class ScriptCmds
     static int KcSplitLevels(CadEditor ed, Project prj, List<KcDesign.Row> des, Dictionary<string, Dictionary<string, double>> cur,
         Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, Dictionary<string, (string Root, int Lv, string Levels)> groups)
     {
-        var lvs = Storeys.Get(prj).OrderBy(t => t.Elev).Select(t => t.Name).ToList();
+        // Mức của mô hình vừa phân tích (bảng nhãn ghi tên ASCII của mức), thứ tự theo cao độ.
+        var lvs = LastAnalysis.M.Levels;
         var req = des.Where(x => x.Kind == "C").GroupBy(x => x.Label, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Max(x => x.AsTop), StringComparer.OrdinalIgnoreCase);
         // loại cột → tầng → (các bản chèn, thép yêu cầu lớn nhất)
         var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, double Req)>>();
@@ -210,7 +211,7 @@ public static partial class ScriptCmds
         {
             var p = line.Split('|');
             if (p.Length < 5 || p[1] != "C" || !ulong.TryParse(p[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)) continue;
-            int lv = lvs.IndexOf(p[4]);
+            int lv = lvs.FindIndex(l => l.Ascii == p[4]);
             if (lv < 0 || !ed.Doc.TryGetCadObject<CadObject>(h, out var o) || o is not Insert ins || KcMembers.Of(prj, ins) is not { } k
                 || !cur.ContainsKey(k.It.Id) || !ColShape.IsRect(cur[k.It.Id])) continue;
             if (!per.TryGetValue(k.It.Id, out var byLv)) per[k.It.Id] = byLv = new();
@@ -241,7 +242,7 @@ public static partial class ScriptCmds
             for (int i = 1; i <= secs.Count; i++)
             {
                 if (i < secs.Count && secs[i] == secs[g0]) continue;
-                string names = string.Join(", ", lvList.Skip(g0).Take(i - g0).Select(l => lvs[l]));
+                string names = string.Join(", ", lvList.Skip(g0).Take(i - g0).Select(l => lvs[l].Name));
                 string tid = id;
                 if (g0 > 0)
                 {
