@@ -53,12 +53,17 @@ namespace TorvoLia
                 sb.Append("(").Append(Q("MẶT BẰNG " + title)).Append(' ').Append(Pt(p.W / 2, -3000)).Append(' ').Append(k)
                   .Append(' ').Append(Pt(0, 0)).Append(" (").Append(N(p.W)).Append(' ').Append(N(p.D)).Append(") (");
                 // Tường: (đa giác dày T cờ): cờ 0 tường ngoài (viền sàn), 1 tường trong, 2 tường thấp.
+                // Khu đất lõm (LotPoly): tường và phòng cắt theo lô, thêm tường bao dọc các cạnh khoét.
+                var lot = PlanState.LotPoly != null ? PlanLot.Ccw(PlanState.LotPoly) : null;
+                List<double[]> InLot(List<double[]> q) => lot == null ? q : PlanLot.ClipAny(q, lot) is { Count: >= 3 } c && PlanLot.Area(c) > 1 ? c : null;
                 foreach (var w in f.Walls)
                 {
                     double h = w.T / 2;
-                    var b = w.AlongX ? Box(Math.Min(w.X0, w.X1), w.Y0 - h, Math.Max(w.X0, w.X1), w.Y0 + h) : Box(w.X0 - h, Math.Min(w.Y0, w.Y1), w.X0 + h, Math.Max(w.Y0, w.Y1));
-                    sb.Append('(').Append(b).Append(' ').Append(N(w.T)).Append(' ').Append(w.Low ? 2 : w.Ext ? 0 : 1).Append(')');
+                    var b = InLot(w.AlongX ? PlanLot.Rect(Math.Min(w.X0, w.X1), w.Y0 - h, Math.Max(w.X0, w.X1), w.Y0 + h) : PlanLot.Rect(w.X0 - h, Math.Min(w.Y0, w.Y1), w.X0 + h, Math.Max(w.Y0, w.Y1)));
+                    if (b != null) sb.Append('(').Append(Poly(b)).Append(' ').Append(N(w.T)).Append(' ').Append(w.Low ? 2 : w.Ext ? 0 : 1).Append(')');
                 }
+                foreach (var e in lot == null ? new List<double[][]>() : PlanLot.InnerEdges(lot, p.W, p.D))
+                    sb.Append('(').Append(Poly(PlanLot.Band(e[0], e[1], PlanState.Opt.To))).Append(' ').Append(N(PlanState.Opt.To)).Append(" 0)");
                 sb.Append(") (");
                 // Phòng: (loại tên diện tích đa giác thông-tầng kiểu-đồ-đạc gầm-thang ngoài-lô ()).
                 double area = 0;
@@ -68,6 +73,7 @@ namespace TorvoLia
                     var pts = new List<double[]>();
                     for (int i = 0; i + 1 < rp.Count; i += 2) pts.Add(new[] { rp[i], rp[i + 1] });
                     if (pts.Count < 3) pts = new List<double[]> { new[] { c.X0, c.Y0 }, new[] { c.X1, c.Y0 }, new[] { c.X1, c.Y1 }, new[] { c.X0, c.Y1 } };
+                    if ((pts = InLot(pts)) == null) continue;
                     double a = PlanLot.Area(pts) / 1e6;
                     bool outLot = PlanState.LotPoly != null && !PlanLot.Inside(PlanState.LotPoly, (c.X0 + c.X1) / 2, (c.Y0 + c.Y1) / 2, 50);
                     if (!c.Air) area += a;
