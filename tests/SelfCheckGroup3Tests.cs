@@ -1,4 +1,5 @@
 using Xunit;
+using TorvoLia;
 
 namespace Dalmerix.Studio.Tests;
 
@@ -45,5 +46,33 @@ public class SelfCheckGroup3Tests : IDisposable
         var d1 = KcCad.Load(DalmerixCad.Open(Frame("TKKC "))).Find("D1");
         Assert.Equal("0 250", d1.TS("hsp"));
         Assert.Equal(450, d1.P["h"]);
+    }
+}
+
+[Collection("MBTD state")]
+public class SelfCheckGroup3PlanTests
+{
+    [Fact]
+    public void On_an_L_shaped_lot_the_plan_walls_and_rooms_stay_inside_the_lot()
+    {
+        var lot = new List<double[]> { new double[] { 0, 0 }, new double[] { 8000, 0 }, new double[] { 8000, 10000 }, new double[] { 5000, 10000 }, new double[] { 5000, 15000 }, new double[] { 0, 15000 } };
+        UiMem.Dir = null;
+        UiMem.Reload();
+        PlanState.Editing = false; PlanState.Edit = null; PlanState.EditPlan = null; PlanState.Index = 0;
+        PlanState.Opt = PgOpt.Parse("W=8000;D=15000;Front=0;Rear=0;Party=1;To=220;Ti=110", PgOpt.Typical(2, true));
+        PlanState.HasLot = true; PlanState.Ox = 0; PlanState.Oy = 0; PlanState.Ux = 1; PlanState.Uy = 0;
+        PlanState.LotPoly = lot;
+        try
+        {
+            PlanState.RegenerateNow();
+            var floors = (List<object>)KtSection.ReadSexp(MbtdCmds.DataStr(0, 0));
+            var f = (List<object>)floors[0];
+            var pts = ((List<object>)f[5]).Select(w => (List<object>)((List<object>)w)[0])
+                .Concat(((List<object>)f[6]).Select(r => ((List<object>)r).OfType<List<object>>().First()))
+                .SelectMany(q => q.Select(Convert.ToDouble).Chunk(2)).ToList();
+            Assert.NotEmpty(pts);
+            Assert.All(pts, v => Assert.True(PlanLot.Inside(lot, v[0], v[1], 1), v[0] + "," + v[1]));
+        }
+        finally { PlanState.HasLot = false; PlanState.LotPoly = null; }
     }
 }
