@@ -62,10 +62,11 @@ public static partial class ScriptCmds
                     if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
                     foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
                 }
-                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa.
+                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa —
+                // trừ vòng cuối (8), vì tiết diện giảm ở đó không còn được phân tích lại.
                 locked.UnionWith(plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Id));
                 bool down = false;
-                if (reduce && !grow)
+                if (reduce && !grow && plan.Iter < 8)
                     foreach (var t in plan.Types.Where(t => t.Skip == null && !locked.Contains(t.Id)))
                     {
                         var q = new Dictionary<string, double>(t.New);
