@@ -11,15 +11,15 @@ public class SelfCheckGroup3Tests : IDisposable
 
     public void Dispose() => Directory.Delete(dir, true);
 
-    string Frame(string design)
+    string Frame(string design, string col = "hinh=1 b=400 h=400", string beam = "h=450")
     {
         string scr = Path.Combine(dir, "kc.scr"), dwg = Path.Combine(dir, "kc.dwg");
         File.WriteAllLines(scr, new[]
         {
             "-TANG THEM MONG -1.5 THEM T1 0 THEM MAI 3.6 VUNG MONG -3000,-3000 11000,7000 0,0 VUNG T1 27000,-3000 41000,7000 30000,0 VUNG MAI 57000,-3000 71000,7000 60000,0 ",
-            "-QLTH Cot C1 hinh=1 b=400 h=400 nt=1 H1=3600 H=3600 hd=450 cotChan=-0.05 ",
+            "-QLTH Cot C1 " + col + " nt=1 H1=3600 H=3600 hd=450 cotChan=-0.05 ",
             "-QLTH San S1 t=120 bd=220 hdam=450 ",
-            "-QLD D1 b=220 h=450 hs=120 cotPelroro=3.6 \"spans=4000 4000\" \"truc=1 2 3\" \"hsp=0 200\" ",
+            "-QLD D1 b=220 " + beam + " hs=120 cotPelroro=3.6 \"spans=4000 4000\" \"truc=1 2 3\" \"hsp=0 200\" ",
             "DCOT C1 30000,0 34000,0 38000,0 30000,4000 34000,4000 38000,4000 ",
             "DD D1 60000,0 68000,0  60000,4000 68000,4000  ",
             "DSAN S1 60000,0 68000,4000 ",
@@ -38,6 +38,15 @@ public class SelfCheckGroup3Tests : IDisposable
         Assert.Null(c1.Skip);
         Assert.Equal(c1.New["b"], c1.New["h"]);
         Assert.True(c1.ProvTop >= c1.ReqTop && c1.ProvTop == TorvoLia.ColShape.BarCount(c1.New) * Math.PI * c1.New["dM"] * c1.New["dM"] / 4);
+    }
+
+    [Fact]
+    public void A_reduction_that_runs_to_its_last_round_writes_the_sections_it_analysed_last()
+    {
+        var doc = DalmerixCad.Open(Frame("TKKC R", "b=600 h=600", "h=900"));
+        var plan = ScriptCmds.LastKcPlan;
+        Assert.Equal(8, plan.Analyses);
+        Assert.Equal(plan.Last.M.Frames.Select(f => f.Sec).Order(), KcAnalytic.Build(doc).Frames.Select(f => f.Sec).Order());
     }
 
     [Fact]
