@@ -29,10 +29,12 @@ public static partial class ScriptCmds
         var plan = new KcAutoDesign.Plan();
         LastKcPlan = plan;
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        var cur = prj0.Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id, i => new Dictionary<string, double>(i.P));
+        var cur = prj0.Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id,
+            i => (i.Type == "cot" ? KcAutoDesign.ColKeys : KcAutoDesign.BeamKeys).Where(i.P.ContainsKey).ToDictionary(k => k, k => i.P[k]));
         var orig = cur.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value));
         var why = cur.Keys.ToDictionary(k => k, k => new List<string>());
-        bool began = false;
+        // Phân tích, thép cột / dầm và thép sàn là một bước hoàn tác; xem trước bỏ cả bước.
+        c.Ed.Begin("Thiết kế kết cấu");
         try
         {
             for (plan.Iter = 1; ; plan.Iter++)
@@ -57,14 +59,14 @@ public static partial class ScriptCmds
                     }
                 if (split && plan.Iter == 1)
                 {
-                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
                     if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
                     foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
                 }
-                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa.
+                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa —
+                // trừ vòng cuối (8), vì tiết diện giảm ở đó không còn được phân tích lại.
                 locked.UnionWith(plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Id));
                 bool down = false;
-                if (reduce && !grow)
+                if (reduce && !grow && plan.Iter < 8)
                     foreach (var t in plan.Types.Where(t => t.Skip == null && !locked.Contains(t.Id)))
                     {
                         var q = new Dictionary<string, double>(t.New);
@@ -87,22 +89,22 @@ public static partial class ScriptCmds
                 }
                 if (preview) break;
                 var ch = plan.Changes();
-                if (ch.Count > 0)
+                var hsp = plan.Types.Where(t => t.Hsp != null).ToDictionary(t => t.Id, t => new Dictionary<string, string> { ["hsp"] = t.Hsp });
+                if (ch.Count > 0 || hsp.Count > 0)
                 {
-                    if (!began) { c.Ed.Begin("Thiết kế kết cấu"); began = true; }
-                    KcMembers.ApplyTypes(c.Ed, ch);
+                    KcMembers.ApplyTypes(c.Ed, ch, hsp);
                 }
                 if (!grow && !down || plan.Iter >= 8) { if (grow) plan.Fail.Add("sau " + plan.Iter + " vòng vẫn cần tăng tiết diện"); break; }
                 if (grow) plan.Log.Add("vòng " + plan.Iter + ": tăng tiết diện " + string.Join(", ", plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Name)) + ", phân tích lại");
             }
+            // Thép sàn theo ô của lần phân tích cuối (hệ số ô bản): mỗi loại ô sàn một bộ thép.
+            if (plan.Error == null && plan.Last != null)
+            {
+                var sch = KcSlabPlan(c.Doc, plan, hold);
+                if (!preview && sch.Count > 0) KcMembers.ApplyTypes(c.Ed, sch);
+            }
         }
-        finally { if (began) c.Ed.End(); }
-        // Thép sàn theo ô của lần phân tích cuối (hệ số ô bản): mỗi loại ô sàn một bộ thép.
-        if (plan.Error == null && plan.Last != null)
-        {
-            var sch = KcSlabPlan(c.Doc, plan, hold);
-            if (!preview && sch.Count > 0) { c.Ed.Begin("Thiết kế thép sàn"); try { KcMembers.ApplyTypes(c.Ed, sch); } finally { c.Ed.End(); } }
-        }
+        finally { if (preview) c.Ed.AbortOpen(); else c.Ed.End(); }
         // Thép đã ghi: kiểm lại theo bảng thiết kế của lần phân tích cuối (không phân tích thêm).
         if (!preview && plan.Error == null && LastDesign != null)
             LastCheck = RebarCheck(c.Doc, LastDesign.ToDictionary(x => x.Label, x => new[] { x.AsTop, x.AsBot }, StringComparer.OrdinalIgnoreCase), new List<string>());
@@ -153,7 +155,6 @@ public static partial class ScriptCmds
             var t = new KcAutoDesign.TypeRes { Id = it.Id, Name = it.Name, Col = col, Old = orig[it.Id], New = P, Why = why[it.Id] };
             plan.Types.Add(t);
             if (rows.Count == 0) { t.Skip = "không có trong mô hình phân tích"; continue; }
-            if (col && !ColShape.IsRect(P)) { t.Skip = "cột không chữ nhật: giữ thép"; continue; }
             t.ReqTop = rows.Max(x => x.AsTop); t.ReqBot = col ? 0 : rows.Max(x => x.AsBot); t.V = rows.Max(x => x.Vmax);
             for (int step = 0; ; step++)
             {
@@ -161,14 +162,31 @@ public static partial class ScriptCmds
                 if (ok) break;
                 if (hold || step >= 10) { plan.Fail.Add(it.Name + ": thép yêu cầu không đặt vừa tiết diện " + P["b"] + "×" + P["h"]); break; }
                 // Không đặt vừa: cột tăng cạnh nhỏ, dầm tăng bề rộng.
-                if (col && P["b"] > P["h"]) P["h"] += 50; else P["b"] += 50;
+                if (col && ColShape.Kind(P) == ColShape.Round) { P["b"] += 50; P["h"] = P["b"]; }
+                else if (col && P["b"] > P["h"]) P["h"] += 50; else P["b"] += 50;
                 grow = true;
                 t.Why.Add("thép " + Math.Round(Math.Max(t.ReqTop, t.ReqBot)) + " mm² không đặt vừa → " + P["b"] + "×" + P["h"]);
             }
-            if (!col && !hold && rows.Any(x => x.Note.Contains("tăng tiết diện")))
+            // Nhịp có chiều cao riêng (hsp, nhịp i + 1 của mô hình) tăng riêng nhịp đó, tới ít nhất max(250, b).
+            var hs = col ? new string[0] : (it.TS("hsp") ?? "").Split(new[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            var spanOf = plan.Last.M.Frames.Where(f => !f.Col).GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Span, StringComparer.OrdinalIgnoreCase);
+            bool Own(KcDesign.Row x) => spanOf.TryGetValue(x.Label, out var s) && s >= 1 && s <= hs.Length && V(hs[s - 1]) > 0;
+            static double V(string x) => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+            if (!col && !hold && rows.Any(x => !Own(x) && x.Note.Contains("tăng tiết diện")))
             {
                 P["h"] += 50; grow = true;
                 t.Why.Add("αm > αR: tăng chiều cao → " + P["h"]);
+            }
+            for (int i = 0; i < hs.Length && !hold; i++)
+            {
+                double h0 = V(hs[i]), hh = h0;
+                if (h0 <= 0) continue;
+                if (rows.Any(x => Own(x) && spanOf[x.Label] == i + 1 && x.Note.Contains("tăng tiết diện"))) hh += 50;
+                while (hh < Math.Max(250, P["b"])) hh += 50;
+                if (hh == h0) continue;
+                hs[i] = hh.ToString("0", CultureInfo.InvariantCulture); t.Hsp = string.Join(" ", hs); grow = true;
+                t.Why.Add("nhịp " + (i + 1) + " cao riêng " + h0 + " → " + hh);
+                plan.Log.Add(it.Name + " nhịp " + (i + 1) + ": cao riêng " + h0 + " → " + hh);
             }
             if (col) KcColTies(P); else KcBeamTies(P, t.V);
             t.ProvTop = col ? ColShape.BarCount(P) * Ab(P["dM"]) : P["nTop"] * Ab(P["dTop"]) + V0(P, "nG1") * Ab(V0(P, "dG1"));
@@ -185,7 +203,8 @@ public static partial class ScriptCmds
     static int KcSplitLevels(CadEditor ed, Project prj, List<KcDesign.Row> des, Dictionary<string, Dictionary<string, double>> cur,
         Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, Dictionary<string, (string Root, int Lv, string Levels)> groups)
     {
-        var lvs = Storeys.Get(prj).OrderBy(t => t.Elev).Select(t => t.Name).ToList();
+        // Mức của mô hình vừa phân tích (bảng nhãn ghi tên ASCII của mức), thứ tự theo cao độ.
+        var lvs = LastAnalysis.M.Levels;
         var req = des.Where(x => x.Kind == "C").GroupBy(x => x.Label, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Max(x => x.AsTop), StringComparer.OrdinalIgnoreCase);
         // loại cột → tầng → (các bản chèn, thép yêu cầu lớn nhất)
         var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, double Req)>>();
@@ -193,7 +212,7 @@ public static partial class ScriptCmds
         {
             var p = line.Split('|');
             if (p.Length < 5 || p[1] != "C" || !ulong.TryParse(p[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)) continue;
-            int lv = lvs.IndexOf(p[4]);
+            int lv = lvs.FindIndex(l => l.Ascii == p[4]);
             if (lv < 0 || !ed.Doc.TryGetCadObject<CadObject>(h, out var o) || o is not Insert ins || KcMembers.Of(prj, ins) is not { } k
                 || !cur.ContainsKey(k.It.Id) || !ColShape.IsRect(cur[k.It.Id])) continue;
             if (!per.TryGetValue(k.It.Id, out var byLv)) per[k.It.Id] = byLv = new();
@@ -224,7 +243,7 @@ public static partial class ScriptCmds
             for (int i = 1; i <= secs.Count; i++)
             {
                 if (i < secs.Count && secs[i] == secs[g0]) continue;
-                string names = string.Join(", ", lvList.Skip(g0).Take(i - g0).Select(l => lvs[l]));
+                string names = string.Join(", ", lvList.Skip(g0).Take(i - g0).Select(l => lvs[l].Name));
                 string tid = id;
                 if (g0 > 0)
                 {
@@ -302,13 +321,19 @@ public static partial class ScriptCmds
             for (int nb = 2; nb <= 12; nb++)
                 for (int nh = 2; nh <= 12; nh++)
                 {
-                    double area = (2 * nb + 2 * (nh - 2)) * Ab(d);
+                    var q = new Dictionary<string, double>(P) { ["dd"] = dd, ["dM"] = d, ["nB"] = nb, ["nH"] = nh };
+                    bool rect = ColShape.IsRect(P);
+                    if (!rect && ColShape.Kind(P) == ColShape.Round && nh > 2) continue;
+                    double area = ColShape.BarCount(q) * Ab(d);
                     if (area < req || area >= best) continue;
-                    bool fit = new[] { (P["b"], nb), (P["h"], nh) }.All(f =>
+                    // Tròn / chữ L: khoảng cách tim đến thanh gần nhất theo vị trí thanh của tiết diện.
+                    var bars = rect ? null : ColShape.Bars(q);
+                    var near = bars?.Select(a => bars.Where(c => c != a).Min(c => Math.Sqrt(Math.Pow(c[0] - a[0], 2) + Math.Pow(c[1] - a[1], 2)))).ToList();
+                    bool fit = rect ? new[] { (P["b"], nb), (P["h"], nh) }.All(f =>
                     {
                         double s = (f.Item1 - 2 * (25 + dd) - d) / (f.Item2 - 1);
                         return s <= 400 && s - d >= Math.Max(d, 50);
-                    });
+                    }) : near.Max() <= 400 && near.Min() - d >= Math.Max(d, 50);
                     if (fit) { best = area; pick = new[] { d, nb, nh }; }
                 }
         if (pick == null) return false;
