@@ -20,9 +20,9 @@ public static class KtAnno5
         => prj == null ? new() : prj.S.Keys.Where(k => k.StartsWith(VtKey)).Select(k => k[VtKey.Length..]).OrderBy(k => k, StringComparer.CurrentCulture).ToList();
 
     public static KtModelVis.ViewState Template(TorvoLia.Project prj, string name)
-        => prj != null && prj.S.TryGetValue(VtKey + name, out var s) ? KtModelVis.ViewState.Parse(s.Split('\n')) : new KtModelVis.ViewState();
+        => prj != null && prj.S.TryGetValue(VtKey + name, out var s) ? KtModelVis.ViewState.Parse(s.Split('~')) : new KtModelVis.ViewState();
 
-    public static string Ser(KtModelVis.ViewState vs) => string.Join("\n", vs.Lines());
+    public static string Ser(KtModelVis.ViewState vs) => string.Join("~", vs.Lines());
 
     /// <summary>Áp mẫu lên trạng thái nền: giai đoạn, lọc, nhóm ẩn / hiện, bộ môn lấy theo mẫu; phương án và V/G của mẫu đè lên nền;
     /// mức chi tiết theo mẫu nếu mẫu có đặt; phương án / nhóm đang sửa giữ của nền. Nền null = chỉ mẫu.</summary>

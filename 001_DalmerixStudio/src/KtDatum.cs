@@ -184,6 +184,7 @@ namespace Dalmerix.Studio
             double S = KtDims.Scale(doc), r = bubble ?? 4 * S, over = 8 * S;
             var old = doc.Entities.Where(e => Kx.Has(e, App) && storeys.Contains(Tag(e).ElementAtOrDefault(0))).Concat(replace ?? Enumerable.Empty<Entity>()).Distinct().ToList();
             var o = new List<Entity>();
+            var dims = new List<Dimension>();
             foreach (var st in sts)
             {
                 double[] X(string dir, string n) => g.Ext.TryGetValue(st.Name + "|" + dir + "|" + n, out var v) ? v : new double[2];
@@ -200,9 +201,17 @@ namespace Dalmerix.Studio
                 }
                 foreach (var e in g.E)
                     Axis(o, doc, st.Name, "E", e.Name, st.Ox + e.X1, st.Oy + e.Y1, st.Ox + e.X2, st.Oy + e.Y2, End(e.Name, "A"), e.Both ? End(e.Name, "B") : null, r);
+                // kích thước trục dưới / trái lưới: chuỗi nhịp sát lưới, kích thước tổng xa hơn (bỏ khi chỉ một nhịp)
+                foreach (var (dir, p, n) in new[] { ("X", g.X, g.NX), ("Y", g.Y, g.NY) })
+                    foreach (var (i, j, row) in Enumerable.Range(0, p.Count - 1).Select(i => (i, i + 1, 3.0)).Concat(p.Count > 2 ? new[] { (0, p.Count - 1, 6.0) } : []))
+                    {
+                        bool x = dir == "X";
+                        XYZ At(int k, double off) => x ? new XYZ(st.Ox + p[k], st.Oy + g.Y[0] - off, 0) : new XYZ(st.Ox + g.X[0] - off, st.Oy + p[k], 0);
+                        if (KtDims.Aligned(At(i, 0), At(j, 0), At(j, row * S).X, At(j, row * S).Y) is { } d) dims.Add((Dimension)Tagged(d, st.Name, "DIM", dir, n[i], n[j]));
+                    }
             }
             ed.Begin(title ?? "Lưới trục chung");
-            try { if (old.Count > 0) ed.Delete(old); if (o.Count > 0) ed.AddEntities(o, title ?? "Lưới trục chung"); }
+            try { if (old.Count > 0) ed.Delete(old); if (o.Count > 0) ed.AddEntities(o, title ?? "Lưới trục chung"); if (dims.Count > 0) KtDims.Add(ed, dims, title ?? "Lưới trục chung"); }
             finally { ed.End(); }
             return sts.Count;
         }
@@ -224,13 +233,15 @@ namespace Dalmerix.Studio
         }
 
         /// <summary>Trục lẻ từ (x1, y1) tới (x2, y2) trong vùng một tầng thành trục lẻ của lưới chung, vẽ trên mọi tầng đang có lưới chung;
-        /// false khi điểm đầu không nằm trong vùng tầng nào, chưa có lưới chung hoặc tên đã dùng.</summary>
+        /// tên đã dùng thì lấy tên kế tiếp còn trống; false khi điểm đầu không nằm trong vùng tầng nào hoặc chưa có lưới chung.</summary>
         public static bool AddExtra(CadEditor ed, Project prj, double x1, double y1, double x2, double y2, string name, bool both = false)
         {
             var st = Storeys.Get(prj).FirstOrDefault(t => t.HasRegion && t.Contains(x1, y1));
             var gs = GridStoreys(ed.Doc);
             if (st == null || gs.Count == 0) return false;
             var g = LoadGrid(prj);
+            var used = g.NX.Concat(g.NY).Concat(g.E.Select(e => e.Name)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            while (used.Contains(name)) name = ScriptCmds.KcAxisNext(name);
             g.E.Add(new Extra { Name = name, X1 = x1 - st.Ox, Y1 = y1 - st.Oy, X2 = x2 - st.Ox, Y2 = y2 - st.Oy, Both = both });
             if (StoreGrid(prj, g) != null) return false;
             KcCad.Save(ed, prj);
@@ -246,6 +257,7 @@ namespace Dalmerix.Studio
         {
             foreach (var t in touched)
             {
+                if (Kx.Has(t, "DALMERIX_LEVEL") && t.Document != null) FollowLevel(ed, t);
                 if (!Kx.Has(t, App)) continue;
                 var v = Tag(t);
                 var st = StoreyOf(ed.Doc, v.ElementAtOrDefault(0) ?? "");
@@ -257,58 +269,114 @@ namespace Dalmerix.Studio
                     string err = StoreGrid(prj, g);
                     if (err != null) { ed.AutoNote = "Lưới trục chung giữ nguyên: " + err; g = LoadGrid(prj); }
                     ed.Begin("Lưới trục chung");
-                    try { KcCad.Save(ed, prj); RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Lưới trục chung"); }
+                    try { KcCad.Save(ed, prj); RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Lưới trục chung"); if (KtLinkAuto.On) RebuildViews(ed, new List<string>()); }
                     finally { ed.End(); }
                     continue;
                 }
+                if (t is Dimension dm && t.Document != null && v.ElementAtOrDefault(1) == "DIM") { FollowDim(ed, prj, g, dm, v); continue; }
                 if (t is not Line l || t.Document == null || v.ElementAtOrDefault(1) != "AX") continue;
-                // Mọi trục theo tọa độ gốc tầng: (tên, điểm, hướng đơn vị).
-                var axes = g.X.Select((x, i) => ("X:" + g.NX[i], x, 0.0, 0.0, 1.0))
-                    .Concat(g.Y.Select((y, i) => ("Y:" + g.NY[i], 0.0, y, 1.0, 0.0)))
-                    .Concat(g.E.Select(e => { double n = Math.Max(1e-9, Math.Sqrt(Math.Pow(e.X2 - e.X1, 2) + Math.Pow(e.Y2 - e.Y1, 2)));
-                        return ("E:" + e.Name, e.X1, e.Y1, (e.X2 - e.X1) / n, (e.Y2 - e.Y1) / n); })).ToList();
-                var me = axes.FirstOrDefault(a => a.Item1 == v.ElementAtOrDefault(2) + ":" + v.ElementAtOrDefault(3));
-                if (me.Item1 == null) continue;
-                double dx = l.StartPoint.X - st.Ox - me.Item2, dy = l.StartPoint.Y - st.Oy - me.Item3;
-                if (v[2] == "X") dy = 0; else if (v[2] == "Y") dx = 0;
-                if (Math.Abs(dx) < 1e-9 && Math.Abs(dy) < 1e-9) continue;
-                if (v[2] == "X") g.X[g.NX.IndexOf(v[3])] += dx;
-                else if (v[2] == "Y") g.Y[g.NY.IndexOf(v[3])] += dy;
-                else { var e = g.E.First(q => q.Name == v[3]); e.X1 += dx; e.Y1 += dy; e.X2 += dx; e.Y2 += dy; }
-                if (StoreGrid(prj, g) != null) continue;
-                double Off((string, double, double, double, double) a, double x, double y) => (x - a.Item2) * a.Item5 - (y - a.Item3) * a.Item4;
-                var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
-                // Chỗ mới của một điểm tuyệt đối; null khi điểm không nằm trên trục cũ.
-                XY? Moved(XY p)
-                {
-                    var t = sts.FirstOrDefault(q => q.Contains(p.X, p.Y));
-                    if (t == null) return null;
-                    double x = p.X - t.Ox, y = p.Y - t.Oy;
-                    if (Math.Abs(Off(me, x, y)) > 1) return null;
-                    var o = axes.FirstOrDefault(a => a.Item1 != me.Item1 && Math.Abs(a.Item4 * me.Item5 - a.Item5 * me.Item4) > 1e-6 && Math.Abs(Off(a, x, y)) <= 1);
-                    if (o.Item1 == null) return new XY(p.X + dx, p.Y + dy);
-                    // giao của trục đã dời với trục o
-                    double s = Off(me, o.Item2 - dx, o.Item3 - dy) / (o.Item4 * me.Item5 - o.Item5 * me.Item4);
-                    return new XY(t.Ox + o.Item2 - s * o.Item4, t.Oy + o.Item3 - s * o.Item5);
-                }
-                ed.Begin("Trục " + v[3] + " và cấu kiện trên trục");
-                try
-                {
-                    KcCad.Save(ed, prj);
-                    foreach (var c in ed.Doc.Entities.Where(KtModel.IsColumn).ToList())
-                        if (KtModel.Box(c) is { } b && Moved(new XY((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)) is { } q)
-                            ed.Move(new List<Entity> { c }, q.X - (b[0] + b[2]) / 2, q.Y - (b[1] + b[3]) / 2);
-                    foreach (var k in KcMembers.All(ed.Doc, KcMembers.ProjectOf(ed.Doc)))
-                    {
-                        var gp = k.S == KcMembers.Shape.Point ? new List<XY> { new XY(k.X, k.Y) } : KcMembers.GripPts(k);
-                        var to = gp.Select(Moved).ToList();
-                        if (to.All(q => q != null)) ed.Move(new List<Entity> { k.E }, to[0].Value.X - gp[0].X, to[0].Value.Y - gp[0].Y);
-                        else for (int i = 0; i < gp.Count; i++) if (to[i] is { } q) KcMembers.ApplyGrip(ed, k.E, i, q.X, q.Y);
-                    }
-                    RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Trục " + v[3]);
-                }
-                finally { ed.End(); }
+                Shift(ed, prj, g, v[2], v[3], l.StartPoint.X - st.Ox, l.StartPoint.Y - st.Oy);
             }
+        }
+
+        /// <summary>Chữ kích thước trục đã sửa: số khác số đo thì trục thứ hai cùng các trục sau dời theo khoảng mới, chữ khác thì
+        /// lưới giữ; kích thước vẽ lại theo số đo.</summary>
+        static void FollowDim(CadEditor ed, Project prj, Grid g, Dimension d, List<string> v)
+        {
+            var (p, n) = v[2] == "X" ? (g.X, g.NX) : (g.Y, g.NY);
+            int i = n.IndexOf(v[3]), j = n.IndexOf(v.ElementAtOrDefault(4));
+            if (i < 0 || j <= i || string.IsNullOrWhiteSpace(d.Text)) return;
+            double dd = double.TryParse(d.Text.Trim(), NumberStyles.Float, IC, out var nv) ? nv - (p[j] - p[i]) : 0;
+            ed.Begin("Kích thước trục");
+            try
+            {
+                if (p[j] + dd <= p[j - 1]) { ed.AutoNote = "Lưới trục chung giữ nguyên: trục " + n[j] + " sẽ vượt trục " + n[j - 1]; dd = 0; }
+                if (Math.Abs(dd) < 1e-9) RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Kích thước trục");
+                else foreach (int k in dd > 0 ? Enumerable.Range(j, p.Count - j).Reverse() : Enumerable.Range(j, p.Count - j))
+                    Shift(ed, prj, g, v[2], n[k], p[k] + dd, p[k] + dd);
+            }
+            finally { ed.End(); }
+        }
+
+        /// <summary>Dời trục <paramref name="dir"/>:<paramref name="name"/> của lưới chung qua điểm (px, py) theo gốc tầng (trục X / Y
+        /// chỉ theo hướng vuông góc); cột KT và cấu kiện trên trục cũ ở mọi tầng đi theo, lưới vẽ lại mọi tầng.</summary>
+        static void Shift(CadEditor ed, Project prj, Grid g, string dir, string name, double px, double py)
+        {
+            // Mọi trục theo tọa độ gốc tầng: (tên, điểm, hướng đơn vị).
+            var axes = g.X.Select((x, i) => ("X:" + g.NX[i], x, 0.0, 0.0, 1.0))
+                .Concat(g.Y.Select((y, i) => ("Y:" + g.NY[i], 0.0, y, 1.0, 0.0)))
+                .Concat(g.E.Select(e => { double n = Math.Max(1e-9, Math.Sqrt(Math.Pow(e.X2 - e.X1, 2) + Math.Pow(e.Y2 - e.Y1, 2)));
+                    return ("E:" + e.Name, e.X1, e.Y1, (e.X2 - e.X1) / n, (e.Y2 - e.Y1) / n); })).ToList();
+            var me = axes.FirstOrDefault(a => a.Item1 == dir + ":" + name);
+            if (me.Item1 == null) return;
+            double dx = px - me.Item2, dy = py - me.Item3;
+            if (dir == "X") dy = 0; else if (dir == "Y") dx = 0;
+            if (Math.Abs(dx) < 1e-9 && Math.Abs(dy) < 1e-9) return;
+            if (dir == "X") g.X[g.NX.IndexOf(name)] += dx;
+            else if (dir == "Y") g.Y[g.NY.IndexOf(name)] += dy;
+            else { var e = g.E.First(q => q.Name == name); e.X1 += dx; e.Y1 += dy; e.X2 += dx; e.Y2 += dy; }
+            if (StoreGrid(prj, g) != null) return;
+            double Off((string, double, double, double, double) a, double x, double y) => (x - a.Item2) * a.Item5 - (y - a.Item3) * a.Item4;
+            var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
+            // Chỗ mới của một điểm tuyệt đối; null khi điểm không nằm trên trục cũ.
+            XY? Moved(XY p)
+            {
+                var t = sts.FirstOrDefault(q => q.Contains(p.X, p.Y));
+                if (t == null) return null;
+                double x = p.X - t.Ox, y = p.Y - t.Oy;
+                if (Math.Abs(Off(me, x, y)) > 1) return null;
+                var o = axes.FirstOrDefault(a => a.Item1 != me.Item1 && Math.Abs(a.Item4 * me.Item5 - a.Item5 * me.Item4) > 1e-6 && Math.Abs(Off(a, x, y)) <= 1);
+                if (o.Item1 == null) return new XY(p.X + dx, p.Y + dy);
+                // giao của trục đã dời với trục o
+                double s = Off(me, o.Item2 - dx, o.Item3 - dy) / (o.Item4 * me.Item5 - o.Item5 * me.Item4);
+                return new XY(t.Ox + o.Item2 - s * o.Item4, t.Oy + o.Item3 - s * o.Item5);
+            }
+            ed.Begin("Trục " + name + " và cấu kiện trên trục");
+            try
+            {
+                KcCad.Save(ed, prj);
+                foreach (var c in ed.Doc.Entities.Where(KtModel.IsColumn).ToList())
+                    if (KtModel.Box(c) is { } b && Moved(new XY((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)) is { } q)
+                        ed.Move(new List<Entity> { c }, q.X - (b[0] + b[2]) / 2, q.Y - (b[1] + b[3]) / 2);
+                foreach (var k in KcMembers.All(ed.Doc, KcMembers.ProjectOf(ed.Doc)))
+                {
+                    var gp = k.S == KcMembers.Shape.Point ? new List<XY> { new XY(k.X, k.Y) } : KcMembers.GripPts(k);
+                    var to = gp.Select(Moved).ToList();
+                    if (to.All(q => q != null)) ed.Move(new List<Entity> { k.E }, to[0].Value.X - gp[0].X, to[0].Value.Y - gp[0].Y);
+                    else for (int i = 0; i < gp.Count; i++) if (to[i] is { } q) KcMembers.ApplyGrip(ed, k.E, i, q.X, q.Y);
+                }
+                RegenGrid(ed, prj, g, GridStoreys(ed.Doc), null, "Trục " + name);
+            }
+            finally { ed.End(); }
+        }
+
+        /// <summary>Ký hiệu cao độ tầng có chữ đã sửa, hay đã dời so với hình của nó, đổi cao độ tầng đó; cầu thang và mặt cắt theo.
+        /// Cao độ ra ngoài khoảng giữa hai tầng kề thì bị từ chối, ký hiệu vẽ lại như cũ.</summary>
+        static void FollowLevel(CadEditor ed, Entity t)
+        {
+            var q = Kx.Values(t, "DALMERIX_LEVEL");
+            if (q.Count < 3) return;
+            string name = Convert.ToString(q[0], IC);
+            double z = Convert.ToDouble(q[1], IC), typed = t is TextEntity tx ? ParseElev(tx.Value) * 1000 : double.NaN;
+            var view = KtStair.Get(ed.Doc, t);
+            double mm = Math.Abs(typed - z) > 0.5 ? typed : z + RefY(t) - Convert.ToDouble(q[2], IC) - (view == null ? 0 : KtStair.AnchorShift(ed.Doc, view).Y);
+            if (!(Math.Abs(mm - z) > 0.5)) return;
+            var prj = KcCad.Open(ed);
+            var before = Storeys.Get(prj);
+            var o = before.OrderBy(s => s.Elev).ToList();
+            int i = o.FindIndex(s => s.Name == name);
+            if (i < 0) return;
+            double e = Math.Round(mm) / 1000;
+            string err = (i > 0 && e <= o[i - 1].Elev) || (i + 1 < o.Count && e >= o[i + 1].Elev)
+                ? "cao độ " + Dwg.FmtElev(e) + " ngoài khoảng giữa hai tầng kề" : SetLevel(prj, name, mm);
+            ed.Begin("Cao độ " + name);
+            try
+            {
+                if (err != null) ed.AutoNote = "Không đổi cao độ " + name + ": " + err;
+                else { KcCad.Save(ed, prj); StairsFollow(ed, prj, before); }
+                RebuildViews(ed, new List<string>());
+            }
+            finally { ed.End(); }
         }
 
         /// <summary>Đổi tên (chữ bóng đã sửa), độ dài riêng của tầng (đầu trục X / Y đã kéo) hoặc bỏ trục (đường trục đã xóa ở một

@@ -7,8 +7,8 @@ using ACadSharp.Entities;
 namespace Dalmerix.Studio;
 
 // Liên kết tự động: sau mỗi bước sửa (CadEditor.AfterStep), vẽ lại các hình liên kết với đối tượng
-// vừa đổi: mặt cắt / mặt đứng có vùng nguồn chạm đối tượng đó, và các hình do các hàm Follow sẵn có
-// quản lý. Mặt cắt mà cửa sổ cho hoãn (Defer) được hẹn lại theo từng editor và vẽ khi Flush.
+// vừa đổi: mặt cắt / mặt đứng có vùng nguồn chạm đối tượng đó, mặt bằng cắt từ 3D của tầng chứa nó,
+// và các hình do các hàm Follow sẵn có quản lý. Mặt cắt mà cửa sổ cho hoãn (Defer) được hẹn lại theo từng editor và vẽ khi Flush.
 public static class KtLinkAuto
 {
     public static bool On = true;
@@ -30,6 +30,7 @@ public static class KtLinkAuto
             if (Defer != null && Defer(ed, v)) pending.GetOrCreateValue(ed).Add(v.Id);
             else Rebuild(ed, v);
         }
+        PlanCuts(ed, touched);
         KtArch2.Follow(ed, touched);
         KtCurtainEmbed.Follow(ed, touched);
         KtRoofJoin.Follow(ed, touched);
@@ -84,6 +85,25 @@ public static class KtLinkAuto
             if (v.Srcs.Any(hs.Contains)
                 || v.Boxes.Any(s => boxes.Any(b => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])))
                 yield return v;
+    }
+
+    // Mặt bằng cắt từ 3D (MBCAT) của tầng có đối tượng vừa đổi: vẽ lại theo tham số đã lưu.
+    static void PlanCuts(CadEditor ed, HashSet<Entity> touched)
+    {
+        var specs = KtPlan3D.Titles(ed.Doc).Select(KtPlan3D.SpecOf).Where(sp => sp != null).ToList();
+        if (specs.Count == 0) return;
+        var levels = KtArch2.Levels(ed.Doc);
+        var boxes = new List<double[]>();
+        foreach (var e in touched)
+        {
+            if (Kx.Has(e, KtPlan3D.App) || Kx.Has(e, KtPlan3D.TitleApp)) continue;
+            double[] b; try { b = ScriptCmds.EntBoxOf(e); } catch { b = null; }
+            if (b != null) boxes.Add(b);
+        }
+        foreach (var sp in specs)
+            if (levels.FirstOrDefault(t => string.Equals(t.Name, sp.Storey, StringComparison.OrdinalIgnoreCase)) is { } st
+                && boxes.Any(b => b[0] <= st.X1 && st.X0 <= b[2] && b[1] <= st.Y1 && st.Y0 <= b[3]))
+                KtPlan3D.Place(ed, sp);
     }
 
     // Vẽ lại từ đầu vào đã lưu; hình không dựng được thì giữ hình cũ.

@@ -43,7 +43,7 @@ public static class KtModelVis
         public List<string> Lines()
         {
             var o = new List<string> { "phase=" + Phase, "filter=" + Filter, "edit=" + EditOpt, "ws=" + ActiveWs, "bomon=" + Bomon, "detail=" + Detail.ToString(IC),
-                "wshide=" + string.Join("|", WsHide.OrderBy(x => x, StringComparer.Ordinal)), "wsshow=" + string.Join("|", WsShow.OrderBy(x => x, StringComparer.Ordinal)) };
+                "wshide=" + string.Join(";", WsHide.OrderBy(x => x, StringComparer.Ordinal)), "wsshow=" + string.Join(";", WsShow.OrderBy(x => x, StringComparer.Ordinal)) };
             o.AddRange(Opt.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "opt:" + kv.Key + "=" + kv.Value));
             o.AddRange(Vg.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "vg:" + kv.Key + "=" + kv.Value));
             return o;
@@ -56,7 +56,7 @@ public static class KtModelVis
             {
                 int i = l.IndexOf('='); if (i <= 0) continue;
                 string k = l[..i], val = l[(i + 1)..];
-                static HashSet<string> Set(string s) => new(s.Split('|', StringSplitOptions.RemoveEmptyEntries));
+                static HashSet<string> Set(string s) => new(s.Split(';', StringSplitOptions.RemoveEmptyEntries));
                 switch (k)
                 {
                     case "phase": v.Phase = val; break;
@@ -84,13 +84,13 @@ public static class KtModelVis
 
     // ---------- danh sách của dự án ----------
     public static List<string> Phases(TorvoLia.Project p)
-        => p != null && p.S.TryGetValue(PhaseKey, out var s) ? s.Split('|', StringSplitOptions.RemoveEmptyEntries).ToList() : new();
-    public static void SetPhases(TorvoLia.Project p, IEnumerable<string> names) => p.S[PhaseKey] = string.Join("|", names.Select(Clean).Where(n => n.Length > 0));
+        => p != null && p.S.TryGetValue(PhaseKey, out var s) ? s.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList() : new();
+    public static void SetPhases(TorvoLia.Project p, IEnumerable<string> names) => p.S[PhaseKey] = string.Join(";", names.Select(Clean).Where(n => n.Length > 0));
 
     public static List<OptSet> OptSets(TorvoLia.Project p)
         => p == null ? new() : p.S.Where(kv => kv.Key.StartsWith(OptKey)).OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv =>
         {
-            var f = kv.Value.Split('|', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var f = kv.Value.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
             return new OptSet { Name = kv.Key[OptKey.Length..], Primary = f.FirstOrDefault() ?? "", Opts = f.Skip(1).ToList() };
         }).ToList();
 
@@ -154,19 +154,19 @@ public static class KtModelVis
     public static ViewState View(CadDocument doc)
     {
         var p = KcCad.Load(doc);
-        return p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('\n')) : new ViewState();
+        return p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('~')) : new ViewState();
     }
 
     public static ViewState ViewOf(Viewport vp)
     {
         var t = vp == null ? null : Tag(vp, VpApp);
-        return t == null || t.Count == 0 ? null : ViewState.Parse(string.Concat(t).Split('\n'));
+        return t == null || t.Count == 0 ? null : ViewState.Parse(string.Concat(t).Split('~'));
     }
 
     public static void SetView(CadEditor ed, ViewState v, string name)
     {
         var p = KcCad.Open(ed);
-        p.S[ViewKey] = string.Join("\n", v.Lines());
+        p.S[ViewKey] = string.Join("~", v.Lines());
         KcCad.Save(ed, p);
         Apply(ed);
     }
@@ -174,7 +174,7 @@ public static class KtModelVis
     /// <summary>Trạng thái riêng cho các khung nhìn Layout (null = theo Mô hình), một bước hoàn tác.</summary>
     public static void SetViewportView(CadEditor ed, List<Viewport> vps, ViewState v, string name)
     {
-        var s = v == null ? null : string.Join("\n", v.Lines());
+        var s = v == null ? null : string.Join("~", v.Lines());
         ed.EditProps(vps.Cast<Entity>(), x =>
         {
             if (s == null) { Kx.Remove(x, VpApp); return; }
@@ -230,7 +230,7 @@ public static class KtModelVis
         var p = KcCad.Load(doc);
         var phases = Phases(p); int vp = ViewPhase(phases, v);
         var sets = OptSets(p).ToDictionary(s => s.Name);
-        string[] edit = (v.EditOpt ?? "").Split('|');
+        string[] edit = (v.EditOpt ?? "").Split(';');
         var o = new Dictionary<object, byte>(ReferenceEqualityComparer.Instance);
         foreach (var e in doc.ModelSpace.Entities)
         {

@@ -109,7 +109,7 @@ namespace Dalmerix.Studio
         }
 
         // Next axis label: number + 1, letters as a column index, otherwise a prime mark.
-        static string KcAxisNext(string s)
+        internal static string KcAxisNext(string s)
         {
             int n;
             if (int.TryParse(s, System.Globalization.NumberStyles.Integer, KIC, out n))

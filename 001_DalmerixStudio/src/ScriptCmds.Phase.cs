@@ -83,7 +83,7 @@ public static partial class ScriptCmds
             var opts = (c.R.Text ?? "").Split(';').Select(KtModelVis.Clean).Where(s => s.Length > 0).Distinct().ToList();
             if (opts.Count < 2) { c.Note("Cần ít nhất 2 phương án."); yield break; }
             var pr = KcCad.Open(c.Ed);
-            pr.S["dcOPT:" + nm] = string.Join("|", opts.Prepend(opts[0]));
+            pr.S["dcOPT:" + nm] = string.Join(";", opts.Prepend(opts[0]));
             KcCad.Save(c.Ed, pr);
             c.Note("Bộ phương án \"" + nm + "\": " + string.Join(", ", opts) + " (chính " + opts[0] + ").");
             yield break;
@@ -119,7 +119,7 @@ public static partial class ScriptCmds
                 break;
             }
             case "X": view.Opt[set.Name] = opt; KtModelVis.SetView(c.Ed, view, "Xem phương án " + opt); c.Note("Khung nhìn xem " + set.Name + " / " + opt + "."); break;
-            case "S": view.EditOpt = set.Name + "|" + opt; KtModelVis.SetView(c.Ed, view, "Sửa phương án " + opt); c.Note("Sửa trong " + set.Name + " / " + opt + "."); break;
+            case "S": view.EditOpt = set.Name + ";" + opt; KtModelVis.SetView(c.Ed, view, "Sửa phương án " + opt); c.Note("Sửa trong " + set.Name + " / " + opt + "."); break;
             default:
             {
                 // chấp nhận: xóa đối tượng của các phương án khác, phương án giữ lại vào mô hình chính, bỏ bộ
@@ -132,7 +132,7 @@ public static partial class ScriptCmds
                     var keep = mine.Except(drop).ToList();
                     if (keep.Count > 0) c.Ed.EditProps(keep, e => Kx.Remove(e, KtModelVis.OptApp), "Vào mô hình chính");
                     var pr = KcCad.Open(c.Ed); pr.S.Remove("dcOPT:" + set.Name); KcCad.Save(c.Ed, pr);
-                    view.Opt.Remove(set.Name); if (view.EditOpt.StartsWith(set.Name + "|")) view.EditOpt = "";
+                    view.Opt.Remove(set.Name); if (view.EditOpt.StartsWith(set.Name + ";")) view.EditOpt = "";
                     KtModelVis.SetView(c.Ed, view, "Chấp nhận phương án " + opt);
                 }
                 finally { c.Ed.End(); }

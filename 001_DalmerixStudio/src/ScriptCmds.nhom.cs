@@ -155,7 +155,7 @@ public static partial class ScriptCmds
                 // When AddExtra returns false, the axis is drawn as plain CAD geometry instead of
                 // joining the shared grid.
                 if (KtDatum.AddExtra(c.Ed, TorvoLia.Ctx.Prj, a.X, a.Y, b.X, b.Y, name, axisBoth))
-                    c.Note("Trục " + name + " thêm vào lưới trục chung (mọi tầng).");
+                    c.Note("Trục " + (name = KtDatum.LoadGrid(TorvoLia.Ctx.Prj).E[^1].Name) + " thêm vào lưới trục chung (mọi tầng).");
                 else
                     KcCad.EmitAxes(c.Ed, KcAxisDwg(a, b, name), a.X, a.Y, "Trục " + name);
             }

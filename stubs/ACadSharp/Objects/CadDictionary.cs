@@ -14,8 +14,9 @@ namespace ACadSharp.Objects
 	}
 
 	/// <summary>
-	/// A dictionary: objects by name (the case of the name not counting), in the order they came.
-	/// An object added gets the dictionary as owner and its document.
+	/// A dictionary: objects by name (the case of the name not counting), in the order they came;
+	/// an entry added after a removal takes the last freed place, so a replaced entry keeps its
+	/// place. An object added gets the dictionary as owner and its document.
 	/// </summary>
 	public partial class CadDictionary : NonGraphicalObject, IEnumerable<NonGraphicalObject>
 	{
@@ -31,6 +32,7 @@ namespace ACadSharp.Objects
 		public const string VariableDictionary = "AcDbVariableDictionary";
 
 		List<NonGraphicalObject> _entries = new List<NonGraphicalObject>();
+		List<int> _free = new List<int>();
 
 		public bool HardOwnerFlag { get; set; }
 
@@ -40,17 +42,17 @@ namespace ACadSharp.Objects
 
 		public CadDictionary(string name) : base(name) { }
 
-		public int Count => _entries.Count;
+		public int Count => _entries.Count - _free.Count;
 
-		public IEnumerable<string> EntryNames => _entries.Select(e => e.Name);
+		public IEnumerable<string> EntryNames => this.Select(e => e.Name);
 
-		public IEnumerable<ulong> EntryHandles => _entries.Select(e => e.Handle);
+		public IEnumerable<ulong> EntryHandles => this.Select(e => e.Handle);
 
 		public NonGraphicalObject this[string key] =>
 			Find(key) ?? throw new KeyNotFoundException($"The dictionary has no entry {key}.");
 
 		NonGraphicalObject Find(string key) =>
-			key == null ? null : _entries.FirstOrDefault(e => string.Equals(e.Name, key, StringComparison.OrdinalIgnoreCase));
+			key == null ? null : this.FirstOrDefault(e => string.Equals(e.Name, key, StringComparison.OrdinalIgnoreCase));
 
 		public bool ContainsKey(string key) => Find(key) != null;
 
@@ -68,7 +70,8 @@ namespace ACadSharp.Objects
 			value.Owner = null;
 			value.Name = key;
 			value.Owner = this;
-			_entries.Add(value);
+			if (_free.Count == 0) _entries.Add(value);
+			else { _entries[_free[^1]] = value; _free.RemoveAt(_free.Count - 1); }
 			if (Document != null) value.AssignDocument(Document);
 		}
 
@@ -77,7 +80,9 @@ namespace ACadSharp.Objects
 		{
 			var e = Find(key);
 			if (e == null) return null;
-			_entries.Remove(e);
+			int i = _entries.IndexOf(e);
+			_entries[i] = null;
+			_free.Add(i);
 			e.UnassignDocument();
 			e.Owner = null;
 			return e;
@@ -93,14 +98,14 @@ namespace ACadSharp.Objects
 
 		internal void Renamed(NonGraphicalObject entry, string oldName)
 		{
-			if (_entries.Any(e => e != entry && string.Equals(e.Name, entry.Name, StringComparison.OrdinalIgnoreCase)))
+			if (this.Any(e => e != entry && string.Equals(e.Name, entry.Name, StringComparison.OrdinalIgnoreCase)))
 			{
 				entry.Name = oldName;
 				throw new ArgumentException($"The dictionary already holds an entry {oldName}.");
 			}
 		}
 
-		public IEnumerator<NonGraphicalObject> GetEnumerator() => _entries.GetEnumerator();
+		public IEnumerator<NonGraphicalObject> GetEnumerator() => _entries.Where(e => e != null).GetEnumerator();
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -109,19 +114,20 @@ namespace ACadSharp.Objects
 		{
 			var c = (CadDictionary)base.Clone();
 			c._entries = new List<NonGraphicalObject>();
-			foreach (var e in _entries) c.Add(e.Name, (NonGraphicalObject)e.Clone());
+			c._free = new List<int>();
+			foreach (var e in this) c.Add(e.Name, (NonGraphicalObject)e.Clone());
 			return c;
 		}
 
 		internal override void AssignDocument(CadDocument doc)
 		{
 			base.AssignDocument(doc);
-			foreach (var e in _entries) e.AssignDocument(doc);
+			foreach (var e in this) e.AssignDocument(doc);
 		}
 
 		internal override void UnassignDocument()
 		{
-			foreach (var e in _entries) e.UnassignDocument();
+			foreach (var e in this) e.UnassignDocument();
 			base.UnassignDocument();
 		}
 	}
