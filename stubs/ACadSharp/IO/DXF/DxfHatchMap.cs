@@ -98,8 +98,10 @@ namespace ACadSharp.IO.DXF
 
 		static void WritePath(DxfStreamWriter w, Path p, DxfContext c)
 		{
-			w.Write(92, (long)p.Flags);
-			if (p.Flags.HasFlag(BoundaryPathFlags.Polyline) && p.Edges.FirstOrDefault() is Path.Polyline pl)
+			// A path made of one polyline edge is a polyline path, whatever its flags say.
+			var flags = p.Flags | (p.Edges.Count == 1 && p.Edges[0] is Path.Polyline ? BoundaryPathFlags.Polyline : 0);
+			w.Write(92, (long)flags);
+			if (flags.HasFlag(BoundaryPathFlags.Polyline) && p.Edges.FirstOrDefault() is Path.Polyline pl)
 			{
 				bool bulges = pl.Vertices.Any(v => v.Z != 0);
 				w.Write(72, bulges ? 1 : 0); w.Write(73, pl.IsClosed ? 1 : 0); w.Write(93, pl.Vertices.Count);
