@@ -40,4 +40,25 @@ public class SelfCheckGroup1Tests
         var v = KtModelVis.View(doc);
         Assert.Equal(("A", "W70"), (v.Vg["CUA"], v.Vg["TUONG"]));
     }
+
+    [Fact]
+    public void A_line_drawn_in_a_phased_view_takes_the_view_phase_and_keeps_it_shown_after_reopening()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "gd")) { AfterStep = KtLinkAuto.Run };
+        var c = new EditController();
+        c.Attach(ed, new ViewXf { W = 800, H = 600 });
+        var old = new ACadSharp.Entities.Line { EndPoint = new CSMath.XYZ(0, 2000, 0) };
+        ed.AddEntities(new List<ACadSharp.Entities.Entity> { old }, "old");
+        c.Submit("GIAIDOAN"); c.Submit("C");
+        var nu = new ACadSharp.Entities.Line { StartPoint = new CSMath.XYZ(0, 2500, 0), EndPoint = new CSMath.XYZ(3000, 2500, 0) };
+        ed.AddEntities(new List<ACadSharp.Entities.Entity> { nu }, "new");
+        Assert.Equal("Xây mới", Kx.Values(nu, KtModelVis.PhaseApp).FirstOrDefault() as string);
+        var path = Path.Combine(Scratch(), "gd.dwg");
+        DalmerixCad.Save(doc, path);
+        var doc2 = DalmerixCad.Open(path);
+        var ed2 = new CadEditor(doc2, CadScene.From(doc2, "gd2"));
+        var old2 = doc2.Entities.OfType<ACadSharp.Entities.Line>().First(l => l.EndPoint.Y == 2000);
+        Assert.True(ed2.ModelCs.Scene.ObjMode != null && ed2.ModelCs.Scene.ObjMode[old2] == 2);
+    }
 }

@@ -38,6 +38,8 @@ public sealed partial class CadEditor
         Doc = doc;
         ModelCs = cs;
         Space = doc.ModelSpace;
+        // Bản vẽ mở ra hiện theo trạng thái khung nhìn đã lưu (giai đoạn, phương án, nhóm làm việc, V/G).
+        if (KtModelVis.HasState(doc)) KtModelVis.Apply(this);
     }
 
     public CadDocument Doc { get; }

@@ -44,6 +44,7 @@ public static class KtLinkAuto
         KtRevisions.Follow(ed, touched);
         KtPerspAuto.Follow(ed, touched);
         ScriptCmds.ViewFollow(ed, touched);
+        KtModelVis.Follow(ed, touched);
     }
 
     /// <summary>Số hình liên kết còn chờ vẽ lại.</summary>

@@ -273,6 +273,35 @@ public static class KtModelVis
         return o;
     }
 
+    // Handle lớn nhất đã gặp của mỗi bản vẽ: đối tượng có handle lớn hơn là đối tượng vừa vẽ.
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadDocument, System.Runtime.CompilerServices.StrongBox<ulong>> seen = new();
+
+    /// <summary>Sau mỗi bước sửa: đối tượng vừa vẽ nhận giai đoạn của khung nhìn, phương án đang sửa và nhóm làm việc hiện hành;
+    /// hiển thị Mô hình áp lại khi dự án có giai đoạn, phương án, nhóm làm việc hay V/G.</summary>
+    public static void Follow(CadEditor ed, HashSet<Entity> touched)
+    {
+        if (Suspend || ed == null) return;
+        var doc = ed.Doc;
+        var box = seen.GetValue(doc, d => new(d.Entities.Where(e => !touched.Contains(e)).Select(e => e.Handle).DefaultIfEmpty(0UL).Max()));
+        var p = KcCad.Load(doc); var v = View(doc); var phases = Phases(p);
+        string[] edit = (v.EditOpt ?? "").Split(';');
+        foreach (var e in touched.Where(e => e.Handle > box.Value && Taggable(doc, e)))
+        {
+            if (phases.Count > 0 && !Kx.Has(e, PhaseApp)) Kx.Set(e, PhaseApp, phases[ViewPhase(phases, v)], "");
+            if (edit.Length == 2 && !Kx.Has(e, OptApp)) Kx.Set(e, OptApp, edit[0], edit[1]);
+            if (!string.IsNullOrEmpty(v.ActiveWs) && !Kx.Has(e, WsApp)) Kx.Set(e, WsApp, v.ActiveWs);
+        }
+        box.Value = Math.Max(box.Value, doc.Entities.Select(e => e.Handle).DefaultIfEmpty(0UL).Max());
+        if (HasState(doc)) Apply(ed);
+    }
+
+    /// <summary>Dự án có giai đoạn, phương án, nhóm làm việc, V/G hay mức chi tiết cần áp lên cảnh vẽ.</summary>
+    public static bool HasState(CadDocument doc)
+    {
+        var p = KcCad.Load(doc); var v = View(doc);
+        return Phases(p).Count > 0 || OptSets(p).Count > 0 || Worksets(p).Count > 0 || v.Vg.Count > 0 || v.Detail >= 0;
+    }
+
     /// <summary>Áp trạng thái Mô hình lên cảnh vẽ của bản vẽ: chế độ, màu và bề dày ghi đè.</summary>
     public static void Apply(CadEditor ed)
     {
