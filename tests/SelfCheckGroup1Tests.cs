@@ -61,4 +61,8 @@ public class SelfCheckGroup1Tests
         var old2 = doc2.Entities.OfType<ACadSharp.Entities.Line>().First(l => l.EndPoint.Y == 2000);
         Assert.True(ed2.ModelCs.Scene.ObjMode != null && ed2.ModelCs.Scene.ObjMode[old2] == 2);
     }
+
+    [Fact]
+    public void Team2_sync_keeps_an_associative_hatch_and_a_deleted_paper_space_layout_stays_deleted()
+        => Assert.Equal(0, Start("--headless", "Team2", Scratch()));
 }

@@ -309,13 +309,20 @@ namespace ACadSharp.IO.DXF
 			};
 		}
 
-		/// <summary>Puts the file's dictionary entries into the new document's: dictionaries merge, other entries replace.</summary>
+		/// <summary>Puts the file's dictionary entries into the new document's: dictionaries merge, other entries replace;
+		/// the layouts are the file's alone, so a default layout the file doesn't hold goes.</summary>
 		void Merge(CadDictionary from, CadDictionary into)
 		{
 			foreach (var e in from.ToList())
 			{
 				from.Remove(e.Name);
-				if (e is CadDictionary d && into.TryGetEntry(e.Name, out CadDictionary have)) { _c.Claim(d.Handle, have); Merge(d, have); continue; }
+				if (e is CadDictionary d && into.TryGetEntry(e.Name, out CadDictionary have))
+				{
+					_c.Claim(d.Handle, have);
+					if (e.Name == CadDictionary.AcadLayout) foreach (var n in have.EntryNames.Where(n => !d.ContainsKey(n)).ToList()) have.Remove(n);
+					Merge(d, have);
+					continue;
+				}
 				if (into.ContainsKey(e.Name)) into.Remove(e.Name);
 				into.Add(e);
 			}
