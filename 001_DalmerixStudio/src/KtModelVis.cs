@@ -43,7 +43,7 @@ public static class KtModelVis
         public List<string> Lines()
         {
             var o = new List<string> { "phase=" + Phase, "filter=" + Filter, "edit=" + EditOpt, "ws=" + ActiveWs, "bomon=" + Bomon, "detail=" + Detail.ToString(IC),
-                "wshide=" + string.Join("|", WsHide.OrderBy(x => x, StringComparer.Ordinal)), "wsshow=" + string.Join("|", WsShow.OrderBy(x => x, StringComparer.Ordinal)) };
+                "wshide=" + string.Join(";", WsHide.OrderBy(x => x, StringComparer.Ordinal)), "wsshow=" + string.Join(";", WsShow.OrderBy(x => x, StringComparer.Ordinal)) };
             o.AddRange(Opt.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "opt:" + kv.Key + "=" + kv.Value));
             o.AddRange(Vg.OrderBy(k => k.Key, StringComparer.Ordinal).Select(kv => "vg:" + kv.Key + "=" + kv.Value));
             return o;
@@ -56,7 +56,7 @@ public static class KtModelVis
             {
                 int i = l.IndexOf('='); if (i <= 0) continue;
                 string k = l[..i], val = l[(i + 1)..];
-                static HashSet<string> Set(string s) => new(s.Split('|', StringSplitOptions.RemoveEmptyEntries));
+                static HashSet<string> Set(string s) => new(s.Split(';', StringSplitOptions.RemoveEmptyEntries));
                 switch (k)
                 {
                     case "phase": v.Phase = val; break;
@@ -84,13 +84,13 @@ public static class KtModelVis
 
     // ---------- danh sách của dự án ----------
     public static List<string> Phases(TorvoLia.Project p)
-        => p != null && p.S.TryGetValue(PhaseKey, out var s) ? s.Split('|', StringSplitOptions.RemoveEmptyEntries).ToList() : new();
-    public static void SetPhases(TorvoLia.Project p, IEnumerable<string> names) => p.S[PhaseKey] = string.Join("|", names.Select(Clean).Where(n => n.Length > 0));
+        => p != null && p.S.TryGetValue(PhaseKey, out var s) ? s.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList() : new();
+    public static void SetPhases(TorvoLia.Project p, IEnumerable<string> names) => p.S[PhaseKey] = string.Join(";", names.Select(Clean).Where(n => n.Length > 0));
 
     public static List<OptSet> OptSets(TorvoLia.Project p)
         => p == null ? new() : p.S.Where(kv => kv.Key.StartsWith(OptKey)).OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv =>
         {
-            var f = kv.Value.Split('|', StringSplitOptions.RemoveEmptyEntries).ToList();
+            var f = kv.Value.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
             return new OptSet { Name = kv.Key[OptKey.Length..], Primary = f.FirstOrDefault() ?? "", Opts = f.Skip(1).ToList() };
         }).ToList();
 
@@ -154,19 +154,19 @@ public static class KtModelVis
     public static ViewState View(CadDocument doc)
     {
         var p = KcCad.Load(doc);
-        return p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('\n')) : new ViewState();
+        return p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('~')) : new ViewState();
     }
 
     public static ViewState ViewOf(Viewport vp)
     {
         var t = vp == null ? null : Tag(vp, VpApp);
-        return t == null || t.Count == 0 ? null : ViewState.Parse(string.Concat(t).Split('\n'));
+        return t == null || t.Count == 0 ? null : ViewState.Parse(string.Concat(t).Split('~'));
     }
 
     public static void SetView(CadEditor ed, ViewState v, string name)
     {
         var p = KcCad.Open(ed);
-        p.S[ViewKey] = string.Join("\n", v.Lines());
+        p.S[ViewKey] = string.Join("~", v.Lines());
         KcCad.Save(ed, p);
         Apply(ed);
     }
@@ -174,7 +174,7 @@ public static class KtModelVis
     /// <summary>Trạng thái riêng cho các khung nhìn Layout (null = theo Mô hình), một bước hoàn tác.</summary>
     public static void SetViewportView(CadEditor ed, List<Viewport> vps, ViewState v, string name)
     {
-        var s = v == null ? null : string.Join("\n", v.Lines());
+        var s = v == null ? null : string.Join("~", v.Lines());
         ed.EditProps(vps.Cast<Entity>(), x =>
         {
             if (s == null) { Kx.Remove(x, VpApp); return; }
@@ -230,7 +230,7 @@ public static class KtModelVis
         var p = KcCad.Load(doc);
         var phases = Phases(p); int vp = ViewPhase(phases, v);
         var sets = OptSets(p).ToDictionary(s => s.Name);
-        string[] edit = (v.EditOpt ?? "").Split('|');
+        string[] edit = (v.EditOpt ?? "").Split(';');
         var o = new Dictionary<object, byte>(ReferenceEqualityComparer.Instance);
         foreach (var e in doc.ModelSpace.Entities)
         {
@@ -271,6 +271,35 @@ public static class KtModelVis
             if (m != 0) o[e] = m;
         }
         return o;
+    }
+
+    // Handle lớn nhất đã gặp của mỗi bản vẽ: đối tượng có handle lớn hơn là đối tượng vừa vẽ.
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CadDocument, System.Runtime.CompilerServices.StrongBox<ulong>> seen = new();
+
+    /// <summary>Sau mỗi bước sửa: đối tượng vừa vẽ nhận giai đoạn của khung nhìn, phương án đang sửa và nhóm làm việc hiện hành;
+    /// hiển thị Mô hình áp lại khi dự án có giai đoạn, phương án, nhóm làm việc hay V/G.</summary>
+    public static void Follow(CadEditor ed, HashSet<Entity> touched)
+    {
+        if (Suspend || ed == null) return;
+        var doc = ed.Doc;
+        var box = seen.GetValue(doc, d => new(d.Entities.Where(e => !touched.Contains(e)).Select(e => e.Handle).DefaultIfEmpty(0UL).Max()));
+        var p = KcCad.Load(doc); var v = View(doc); var phases = Phases(p);
+        string[] edit = (v.EditOpt ?? "").Split(';');
+        foreach (var e in touched.Where(e => e.Handle > box.Value && Taggable(doc, e)))
+        {
+            if (phases.Count > 0 && !Kx.Has(e, PhaseApp)) Kx.Set(e, PhaseApp, phases[ViewPhase(phases, v)], "");
+            if (edit.Length == 2 && !Kx.Has(e, OptApp)) Kx.Set(e, OptApp, edit[0], edit[1]);
+            if (!string.IsNullOrEmpty(v.ActiveWs) && !Kx.Has(e, WsApp)) Kx.Set(e, WsApp, v.ActiveWs);
+        }
+        box.Value = Math.Max(box.Value, doc.Entities.Select(e => e.Handle).DefaultIfEmpty(0UL).Max());
+        if (HasState(doc)) Apply(ed);
+    }
+
+    /// <summary>Dự án có giai đoạn, phương án, nhóm làm việc, V/G hay mức chi tiết cần áp lên cảnh vẽ.</summary>
+    public static bool HasState(CadDocument doc)
+    {
+        var p = KcCad.Load(doc); var v = View(doc);
+        return Phases(p).Count > 0 || OptSets(p).Count > 0 || Worksets(p).Count > 0 || v.Vg.Count > 0 || v.Detail >= 0;
     }
 
     /// <summary>Áp trạng thái Mô hình lên cảnh vẽ của bản vẽ: chế độ, màu và bề dày ghi đè.</summary>
