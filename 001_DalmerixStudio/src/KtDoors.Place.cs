@@ -226,6 +226,8 @@ namespace Dalmerix.Studio
             var doc = ed.Doc;
             if (ReferenceEquals(def.Document, doc)) return def;
             if (doc.BlockRecords.TryGetValue(name, out var have)) return have;
+            // A dynamic definition comes over with its parameters and actions.
+            if (DynDef.Of(def) != null && DynImport.Def(doc, def, out _) is { } dyn) return dyn;
             var rec = new BlockRecord(name);
             if (def.BlockEntity != null && rec.BlockEntity != null) rec.BlockEntity.BasePoint = def.BlockEntity.BasePoint;
             foreach (var e in def.Entities)
@@ -345,6 +347,7 @@ namespace Dalmerix.Studio
                     d.InsertPoint = new XYZ(cx - (bx * cos - by * sin), cy - (bx * sin + by * cos), 0);
                     Kx.Set(d, "KT_OPENING", m[0], m[1], t);
                     Kx.Set(d, "KT_FOOT", 0.0, m[3], 0.0);
+                    Kx.Set(d, "KT_AUTOFOOT", (short)1);
                     if (pw != null) Kx.Set(d, "KT_DYNWIDTH", pw.Name);
                     Kx.Set(d, "KT_DOOR", code, Math.Round(w), o.Height, mat, kind);
                     Kx.Set(d, "KT_QTY", "D", code, o.Floor ?? "", mat, o.Height, o.Sill);
@@ -386,7 +389,9 @@ namespace Dalmerix.Studio
                 {
                     var i = (Insert)e;
                     i.InsertPoint = new XYZ(i.InsertPoint.X + sx * cos - sy * sin, i.InsertPoint.Y + sx * sin + sy * cos, i.InsertPoint.Z);
-                    if (hinge) i.XScale = -i.XScale; else i.YScale = -i.YScale;
+                    // A hinge flip mirrors along the wall as a half turn with the Y scale negated.
+                    if (hinge) i.Rotation = (i.Rotation + Math.PI) % (2 * Math.PI);
+                    i.YScale = -i.YScale;
                 }, hinge ? "Lật bản lề cửa" : "Lật hướng mở cửa");
                 return AfterDyn(ed, d);
             }
