@@ -34,4 +34,13 @@ public class SelfCheckGroup2Tests
         var log = new StringBuilder();
         Assert.True(HeadlessDyn.UiRun(Walls(dir), Path.Combine(dir, "out"), log) == 0, log.ToString());
     }
+
+    [Fact]
+    public void The_property_check_widens_a_placed_library_door_and_its_opening_and_label_follow()
+    {
+        string dir = Directory.CreateTempSubdirectory("selfcheckg2").FullName, doors = Path.Combine(dir, "doors");
+        var log = new StringBuilder();
+        Assert.Equal(0, HeadlessDyn.DoorRun(Walls(dir), doors, log));
+        Assert.True(HeadlessDyn.PropRun(Path.Combine(doors, "walls_cua.dwg"), Path.Combine(dir, "out"), log) == 0, log.ToString());
+    }
 }

@@ -401,6 +401,14 @@ namespace Dalmerix.Studio
         /// <summary>Sau khi sửa tham số động / lật: cắt lại tường chủ và ghi lại nhãn.</summary>
         public static string AfterDyn(CadEditor ed, Insert ins)
         {
+            // A library door's measured opening and its listed width follow the new block shape.
+            if (Kx.Has(ins, "KT_AUTOFOOT") && (Measure(ins, out _) ?? BoxMeasure(ins)) is { } m)
+                ed.EditProps(new[] { ins }, e =>
+                {
+                    var o = Kx.Values(e, "KT_OPENING"); var k = Kx.Values(e, "KT_DOOR");
+                    Kx.Set(e, "KT_OPENING", m[0], m[1], o.Count > 2 ? o[2] : m[2]);
+                    if (k.Count >= 5) { k[1] = Math.Round(m[1]); Kx.Set(e, "KT_DOOR", k.ToArray()); }
+                }, "Dấu chân cửa");
             ulong h = Kx.Handle(ins, "KT_HOST");
             if (h != 0) KtEdit.RebuildHosts(ed, new[] { h });
             if (Kx.Has(ins, "KT_DOOR")) LabelSync(ed, ins, true);
