@@ -62,6 +62,9 @@ public sealed class LispCad
     }
 
     /// <summary>Đối tượng vẽ sau cùng trong không gian đang làm việc.</summary>
+    /// <summary>Mọi thực thể của bản vẽ, Model rồi mọi Layout (ssget "X", entnext).</summary>
+    static List<Entity> Drawing(ScriptCtx c) => c.Doc.ModelSpace.Entities.Concat(c.Doc.BlockRecords.Where(b => b.Layout != null && b != c.Doc.ModelSpace).SelectMany(b => b.Entities)).ToList();
+
     public static Entity? Last(ScriptCtx c) => (c.Ed.Space ?? c.Doc.ModelSpace).Entities.LastOrDefault();
 
     /// <summary>Tập chọn trước (ssget gần nhất).</summary>
@@ -142,7 +145,7 @@ public sealed class LispCad
             var c = Ctx;
             return Ui(() =>
             {
-                var all = c.Doc.ModelSpace.Entities.ToList();
+                var all = Drawing(c);
                 int i = a.Count == 0 || a[0] is null ? 0 : all.IndexOf(EntOf(a[0])) + 1;
                 return i > 0 || a.Count == 0 || a[0] is null ? (i < all.Count ? new Ename(all[i]) : null) : null;
             });
@@ -157,7 +160,7 @@ public sealed class LispCad
             object? filter = a.Count > 0 && a[^1] is Cons f && f.Car is Cons ? f : null;
             List<Entity> got;
             if (mode == "X")
-                got = (List<Entity>)Ui(() => c.Doc.ModelSpace.Entities.Concat(c.Doc.BlockRecords.Where(b => b.Layout != null && b != c.Doc.ModelSpace).SelectMany(b => b.Entities)).ToList())!;   // mọi Layout, như AutoCAD
+                got = (List<Entity>)Ui(() => Drawing(c))!;
             else if (mode is "W" or "C" && a.Count > 2)
             {
                 LispLib.Pt(a[1], out double x0, out double y0); LispLib.Pt(a[2], out double x1, out double y1);
@@ -165,6 +168,11 @@ public sealed class LispCad
             }
             else if (mode is "P") got = Previous(c).ToList();
             else if (mode is "L") got = Last(c) is { } le ? new List<Entity> { le } : new();
+            else if (mode == ":S")
+            {
+                var r = h.Ask(c.Pick("Chọn đối tượng", filter == null ? null : e => LispDxf.Match(vv, e, filter, new()) ? null : "không khớp bộ lọc"));
+                got = r.None || r.Ent == null ? new() : new List<Entity> { r.Ent };
+            }
             else
             {
                 got = (List<Entity>)Ui(() => c.Ed.Selection.ToList())!;
