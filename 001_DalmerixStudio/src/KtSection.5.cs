@@ -102,13 +102,12 @@ public static partial class KtSection {
             var subs = g.Where(q => q.Sub != "vữa trát").ToList();
             if (subs.Count > 0) {
                 // Sub-parts with their own cut pattern keep it, and the rest fall back to the
-                // wall's material; only groups that differ from the wall material count as pattern
-                // hatches.
+                // wall's material; groups cut by a material's own pattern count as pattern hatches.
                 foreach (var mg in subs.GroupBy(q => q.Mat is DMat m && m.Cut >= 0 ? m.Cut : wm)) {
                     PathsD part = new PathsD();
                     foreach (var q in mg) part.AddRange(q.Area);
                     emitArea(Clipper.Union(part, FillRule.NonZero), mg.Key, "KT-TUONG");
-                    if (mg.Key != wm) nF++;
+                    if (mg.Any(q => q.Mat is DMat { Cut: >= 0 })) nF++;
                 }
             }
             foreach (var p in fin) {
