@@ -119,12 +119,12 @@ public sealed partial class MainWindow : Window
         menuBar = BuildMenu();
         ribbonBar = BuildRibbon();
         var root = new DockPanel();
-        DockPanel.SetDock(menuBar, Dock.Top); root.Children.Add(menuBar);
-        DockPanel.SetDock(ribbonBar, Dock.Top); root.Children.Add(ribbonBar);
-        DockPanel.SetDock(status, Dock.Bottom); root.Children.Add(status);
-        DockPanel.SetDock(cmdArea, Dock.Bottom); root.Children.Add(cmdArea);
-        DockPanel.SetDock(strip, Dock.Right); root.Children.Add(strip);
-        DockPanel.SetDock(propsPanel, Dock.Right); root.Children.Add(propsPanel);
+        DockPanel.SetDock(menuBar, Dock.Top); root.Children.Add(Scaled(menuBar));
+        DockPanel.SetDock(ribbonBar, Dock.Top); root.Children.Add(Scaled(ribbonBar));
+        DockPanel.SetDock(status, Dock.Bottom); root.Children.Add(Scaled(status));
+        DockPanel.SetDock(cmdArea, Dock.Bottom); root.Children.Add(Scaled(cmdArea));
+        DockPanel.SetDock(strip, Dock.Right); root.Children.Add(Scaled(strip));
+        DockPanel.SetDock(propsPanel, Dock.Right); root.Children.Add(Scaled(propsPanel));
         root.Children.Add(center);
         Content = root;
         BuildQpCard();
