@@ -248,7 +248,7 @@ static class Program
             {
                 var w = (MainWindow)l.MainWindow!;
                 w.NoClosePrompt = true; w.HideStartPage();
-                w.Opened += async (_, _) => { await System.Threading.Tasks.Task.Yield(); verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
+                w.Loaded += async (_, _) => { await System.Threading.Tasks.Task.Yield(); verdict = await RunCheck(w, "AvaTest", check); w.Close(); };
             });
             return verdict;
         }

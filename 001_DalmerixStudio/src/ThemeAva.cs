@@ -97,7 +97,8 @@ public static class ThemeAva
     /// <summary>Only values set on the control itself are mapped; style and theme values stay.</summary>
     private static void Swap(AvaloniaObject o, AvaloniaProperty<IBrush> prop)
     {
-        if (!o.IsSet(prop) || o.GetValue(prop) is not IBrush b) return;
+        if (Avalonia.Diagnostics.AvaloniaObjectExtensions.GetDiagnostic(o, prop).Priority != Avalonia.Data.BindingPriority.LocalValue
+            || o.GetValue(prop) is not IBrush b) return;
         var m = Map(b);
         if (!ReferenceEquals(m, b)) { o.SetValue(prop, m); Data(m); }
     }
