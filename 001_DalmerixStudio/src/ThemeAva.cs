@@ -89,16 +89,18 @@ public static class ThemeAva
         {
             if (v is Panel p) Swap(p, Panel.BackgroundProperty);
             if (v is Border bd) { Swap(bd, Border.BackgroundProperty); Swap(bd, Border.BorderBrushProperty); }
-            if (v is TextBlock tb) Swap(tb, TextBlock.ForegroundProperty);
-            if (v is TemplatedControl tc) { Swap(tc, TemplatedControl.BackgroundProperty); Swap(tc, TemplatedControl.ForegroundProperty); Swap(tc, TemplatedControl.BorderBrushProperty); }
+            if (v is TextBlock tb) Swap(tb, TextBlock.ForegroundProperty, true);
+            if (v is TemplatedControl tc) { Swap(tc, TemplatedControl.BackgroundProperty); Swap(tc, TemplatedControl.ForegroundProperty, true); Swap(tc, TemplatedControl.BorderBrushProperty); }
         }
     }
 
-    /// <summary>Only values set on the control itself are mapped; style and theme values stay.</summary>
-    private static void Swap(AvaloniaObject o, AvaloniaProperty<IBrush> prop)
+    /// <summary>Only values set on the control itself are mapped; style and theme values stay, and so
+    /// does a colour already chosen for the light theme (dark text, light fill).</summary>
+    private static void Swap(AvaloniaObject o, AvaloniaProperty<IBrush> prop, bool text = false)
     {
         if (Avalonia.Diagnostics.AvaloniaObjectExtensions.GetDiagnostic(o, prop).Priority != Avalonia.Data.BindingPriority.LocalValue
             || o.GetValue(prop) is not IBrush b) return;
+        if (b is ISolidColorBrush sc && Math.Max(sc.Color.R, Math.Max(sc.Color.G, sc.Color.B)) + Math.Min(sc.Color.R, Math.Min(sc.Color.G, sc.Color.B)) < 255 == text) return;
         var m = Map(b);
         if (!ReferenceEquals(m, b)) { o.SetValue(prop, m); Data(m); }
     }
