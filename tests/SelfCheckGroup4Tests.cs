@@ -41,4 +41,28 @@ public class SelfCheckGroup4Tests : IDisposable
             """, "CIRCLE 100,0 10\nLINE 0,0 50,0\n\nDEMSL 110,0\n");
         Assert.Equal("3/3/1", doc.ModelSpace.Entities.OfType<TextEntity>().Single().Value);
     }
+
+    [Fact]
+    public void A_section_from_the_3D_model_notes_the_walls_hatched_by_their_materials_cut_pattern()
+    {
+        string dwg = Path.Combine(dir, "nha.dwg");
+        var log = new StringWriter();
+        Assert.True(CoreConsole.Execute(new List<string> { "/new", dwg, "/s", "nha_pho_ntang", "/d", "SOTANG=1" }, log,
+            new LorlefenLicUnix(Path.Combine(dir, "lic"))) == 0, log.ToString());
+        var doc = DalmerixCad.Open(dwg);
+        var tier = Storeys.Get(KcCad.Load(doc)).First(t => t.HasRegion && t.Name == "T1");
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var mat = new DMat { Name = "Thử mẫu cắt", Cut = 8 };
+        ed.Begin("Mẫu cắt");
+        KtMaterials.Put(ed, mat);
+        KtMaterials.Assign(ed, doc.Entities.Where(e => KtModel.IsWall(e)).ToList(), mat.Name);
+        ed.End();
+        var pm = new KtSection.In { V = KtSection.Defaults() };
+        pm.Set("name", "T-T"); pm.Set("depth", "6000"); pm.Set("src3d", "1");
+        double ym = (tier.Y0 + tier.Y1) / 2;
+        pm.P1 = new[] { tier.X0, ym }; pm.P2 = new[] { tier.X1, ym }; pm.VV = new[] { 0.0, 1 }; pm.PZ = new[] { 0, -900000.0 };
+        var r = KtSection.Build(doc, pm);
+        Assert.Null(r.Err);
+        Assert.Contains("vùng hatch theo mẫu cắt vật liệu", r.Msg);
+    }
 }
