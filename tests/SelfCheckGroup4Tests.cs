@@ -39,7 +39,11 @@ public class SelfCheckGroup4Tests : IDisposable
               (entmake (list '(0 . "TEXT") '(10 0.0 0.0 0.0) '(40 . 1.0)
                 (cons 1 (strcat (itoa n) "/" (itoa (sslength (ssget "X"))) "/" (itoa (sslength s)))))))
             """, "CIRCLE 100,0 10\nLINE 0,0 50,0\n\nDEMSL 110,0\n");
-        Assert.Equal("3/3/1", doc.ModelSpace.Entities.OfType<TextEntity>().Single().Value);
+        // entnext walks what ssget X finds (the circle, the line and the paper sheet's viewport at least).
+        var n = doc.ModelSpace.Entities.OfType<TextEntity>().Single().Value.Split('/');
+        Assert.True(int.Parse(n[0]) >= 3, string.Join("/", n));
+        Assert.Equal(n[1], n[0]);
+        Assert.Equal("1", n[2]);
     }
 
     [Fact]
