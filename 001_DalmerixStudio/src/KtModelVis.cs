@@ -151,11 +151,10 @@ public static class KtModelVis
     }
 
     // ---------- trạng thái khung nhìn ----------
-    public static ViewState View(CadDocument doc)
-    {
-        var p = KcCad.Load(doc);
-        return p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('~')) : new ViewState();
-    }
+    public static ViewState View(CadDocument doc) => View(KcCad.Load(doc));
+
+    static ViewState View(TorvoLia.Project p)
+        => p != null && p.S.TryGetValue(ViewKey, out var s) ? ViewState.Parse(s.Split('~')) : new ViewState();
 
     public static ViewState ViewOf(Viewport vp)
     {
@@ -283,7 +282,7 @@ public static class KtModelVis
         if (Suspend || ed == null) return;
         var doc = ed.Doc;
         var box = seen.GetValue(doc, d => new(d.Entities.Where(e => !touched.Contains(e)).Select(e => e.Handle).DefaultIfEmpty(0UL).Max()));
-        var p = KcCad.Load(doc); var v = View(doc); var phases = Phases(p);
+        var p = KcCad.Load(doc); var v = View(p); var phases = Phases(p);
         string[] edit = (v.EditOpt ?? "").Split(';');
         foreach (var e in touched.Where(e => e.Handle > box.Value && Taggable(doc, e)))
         {
@@ -292,15 +291,18 @@ public static class KtModelVis
             if (!string.IsNullOrEmpty(v.ActiveWs) && !Kx.Has(e, WsApp)) Kx.Set(e, WsApp, v.ActiveWs);
         }
         box.Value = Math.Max(box.Value, doc.Entities.Select(e => e.Handle).DefaultIfEmpty(0UL).Max());
-        if (HasState(doc)) Apply(ed);
+        if (HasState(p, v)) Apply(ed);
     }
 
     /// <summary>Dự án có giai đoạn, phương án, nhóm làm việc, V/G hay mức chi tiết cần áp lên cảnh vẽ.</summary>
     public static bool HasState(CadDocument doc)
     {
-        var p = KcCad.Load(doc); var v = View(doc);
-        return Phases(p).Count > 0 || OptSets(p).Count > 0 || Worksets(p).Count > 0 || v.Vg.Count > 0 || v.Detail >= 0;
+        var p = KcCad.Load(doc);
+        return HasState(p, View(p));
     }
+
+    static bool HasState(TorvoLia.Project p, ViewState v)
+        => Phases(p).Count > 0 || OptSets(p).Count > 0 || Worksets(p).Count > 0 || v.Vg.Count > 0 || v.Detail >= 0;
 
     /// <summary>Áp trạng thái Mô hình lên cảnh vẽ của bản vẽ: chế độ, màu và bề dày ghi đè.</summary>
     public static void Apply(CadEditor ed)
