@@ -87,8 +87,8 @@ public static partial class ScriptCmds
         var d2 = c.R.P;
         double ls = Math.Sqrt((s2.X - s1.X) * (s2.X - s1.X) + (s2.Y - s1.Y) * (s2.Y - s1.Y)), ld = Math.Sqrt((d2.X - d1.X) * (d2.X - d1.X) + (d2.Y - d1.Y) * (d2.Y - d1.Y));
         if (ls < 1e-9) { c.Note(L("Hai điểm nguồn trùng nhau", "Source points coincide")); yield break; }
-        yield return c.Key(L("co giãn đối tượng theo điểm căn chỉnh? [Yes/No]", "Scale objects based on alignment points? [Yes/No]"), "Y N", "N");
-        double k = c.R.Is("Y") && ld > 1e-9 ? ld / ls : 1;
+        yield return c.Key(L("co giãn đối tượng theo điểm căn chỉnh? [Y có / N không]", "Scale objects based on alignment points? [Yes/No]"), "Y N C K", "N");
+        double k = (c.R.Is("Y") || c.R.Is("C")) && ld > 1e-9 ? ld / ls : 1;
         double a = Math.Atan2(d2.Y - d1.Y, d2.X - d1.X) - Math.Atan2(s2.Y - s1.Y, s2.X - s1.X);
         var t = new Xf2 { Cos = Math.Cos(a), Sin = Math.Sin(a), Ang = a, K = k, Bx = s1.X, By = s1.Y, Dx = d1.X - s1.X, Dy = d1.Y - s1.Y };
         c.Note(c.Xform(es, t, "ALIGN"));
