@@ -22,6 +22,7 @@ public sealed class LispCad
 
     static readonly Dictionary<string, object?> vars = new(StringComparer.OrdinalIgnoreCase);
     static List<Entity> previous = new();
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Insert, SeqEndMark> seqEnds = new();
 
     /// <summary>Giá trị biến hệ thống; tên không biết: giá trị setvar đã ghi, không thì nil
     /// (strict: báo lỗi).</summary>
@@ -145,8 +146,9 @@ public sealed class LispCad
             var c = Ctx;
             return Ui(() =>
             {
-                var all = Drawing(c);
-                int i = a.Count == 0 || a[0] is null ? 0 : all.IndexOf(EntOf(a[0])) + 1;
+                // Sau bản chèn có thuộc tính là các ATTRIB của nó rồi SEQEND.
+                var all = Drawing(c).SelectMany(e => e is Insert { HasAttributes: true } ins ? ins.Attributes.Prepend<CadObject>(ins).Append(seqEnds.GetValue(ins, p => new SeqEndMark(p))) : new CadObject[] { e }).ToList();
+                int i = a.Count == 0 || a[0] is null ? 0 : all.IndexOf(a[0] is Ename { Obj: SeqEndMark m } ? m : EntOf(a[0])) + 1;
                 return i > 0 || a.Count == 0 || a[0] is null ? (i < all.Count ? new Ename(all[i]) : null) : null;
             });
         });
