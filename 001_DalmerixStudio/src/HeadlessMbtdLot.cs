@@ -201,7 +201,7 @@ internal static class HeadlessMbtdLot
 
             // Inset by 220, matching the To=220 outer wall thickness in the options.
             var lotIn = TorvoLia.PlanLot.Inset(L, 220);
-            var refFar = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<double[]>>();
+            var refFar = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<System.Collections.Generic.List<double[]>>>();
             TorvoLia.PlanState.LotPoly = null;
             // Reference pass with LotPoly cleared, so rooms are generated as on the full
             // rectangle; LotPoly is set back to L right after, and the finally block clears it
@@ -227,8 +227,10 @@ internal static class HeadlessMbtdLot
                     for (int q = 0; q + 1 < gv.Count; q += 2)
                         g.Add(new[] { gv[q] - z0, gv[q + 1] });
                     // Key is floor id plus room name, so the clipped pass can look up the same
-                    // room from the rectangle pass; a duplicate key keeps only the last room read.
-                    refFar[System.Convert.ToString(fr[2], CI) + "|" + System.Convert.ToString(rl[1])] = g;
+                    // room from the rectangle pass; rooms sharing a name (two "WC riêng") are all kept.
+                    string rk = System.Convert.ToString(fr[2], CI) + "|" + System.Convert.ToString(rl[1]);
+                    if (!refFar.ContainsKey(rk)) refFar[rk] = new System.Collections.Generic.List<System.Collections.Generic.List<double[]>>();
+                    refFar[rk].Add(g);
                 }
             }
             TorvoLia.PlanState.LotPoly = L;
@@ -287,7 +289,10 @@ internal static class HeadlessMbtdLot
                     // A three-vertex room outline means a corner was cut off diagonally, which the
                     // check below treats as a failure.
                     if (poly.Count == 3) chamfers.Add(System.Convert.ToString(ri[1]) + " biên tam giác");
-                    else if (refFar.TryGetValue(key, out var refPoly)
+                    // Of the rooms sharing the name, the one whose vertex mean lies nearest is this room.
+                    else if (refFar.TryGetValue(key, out var refs)
+                        && System.Linq.Enumerable.MinBy(refs, r => System.Math.Abs(System.Linq.Enumerable.Average(r, v => v[0]) - System.Linq.Enumerable.Average(poly, v => v[0]))
+                            + System.Math.Abs(System.Linq.Enumerable.Average(r, v => v[1]) - System.Linq.Enumerable.Average(poly, v => v[1]))) is { } refPoly
                         && System.Linq.Enumerable.All(refPoly,
                             v => TorvoLia.PlanLot.Inside(lotIn, v[0], v[1], 1))
                         && System.Math.Abs(TorvoLia.PlanLot.Area(poly)
