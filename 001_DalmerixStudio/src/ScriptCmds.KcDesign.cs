@@ -197,17 +197,20 @@ public static partial class ScriptCmds
     }
 
     /// <summary>Tách loại cột theo nhóm tầng: mỗi tầng lấy tiết diện nhỏ nhất (bước 50 mm, cạnh ≥ 200, không lớn
-    /// hơn tầng dưới) mà thép yêu cầu của tầng (dự trữ 10 %) còn đặt vừa; các tầng liền nhau cùng tiết diện là
-    /// một nhóm; nhóm dưới cùng giữ loại cũ, mỗi nhóm trên thành loại mới chỉ vẽ các cột của nhóm đó.
+    /// hơn tầng dưới) mà thép yêu cầu của tầng, tính lại cho tiết diện đó từ nội lực cột-tầng (dự trữ 10 %), còn đặt
+    /// vừa; các tầng liền nhau cùng tiết diện là một nhóm; nhóm dưới cùng giữ loại cũ, mỗi nhóm trên thành loại mới
+    /// chỉ vẽ các cột của nhóm đó.
     /// groups ghi loại gốc, thứ tự nhóm và tên các tầng. Trả số loại mới.</summary>
     static int KcSplitLevels(CadEditor ed, Project prj, List<KcDesign.Row> des, Dictionary<string, Dictionary<string, double>> cur,
         Dictionary<string, Dictionary<string, double>> orig, Dictionary<string, List<string>> why, Dictionary<string, (string Root, int Lv, string Levels)> groups)
     {
         // Mức của mô hình vừa phân tích (bảng nhãn ghi tên ASCII của mức), thứ tự theo cao độ.
         var lvs = LastAnalysis.M.Levels;
-        var req = des.Where(x => x.Kind == "C").GroupBy(x => x.Label, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Max(x => x.AsTop), StringComparer.OrdinalIgnoreCase);
-        // loại cột → tầng → (các bản chèn, thép yêu cầu lớn nhất)
-        var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, double Req)>>();
+        var req = des.Where(x => x.Kind == "C").ToLookup(x => x.Label, StringComparer.OrdinalIgnoreCase);
+        var mat = KcDesign.MatOf(LastAnalysis.M);
+        var len = LastAnalysis.Elems.Where(e => e.Kind == "C").GroupBy(e => e.Frame).ToDictionary(g => g.Key, g => g.Sum(e => e.L));
+        // loại cột → tầng → (các bản chèn, các dòng thiết kế cột-tầng)
+        var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, List<KcDesign.Row> Rows)>>();
         foreach (var line in KtTeam.XGet(ed.Doc, CsiMapKey) ?? new List<string>())
         {
             var p = line.Split('|');
@@ -217,9 +220,9 @@ public static partial class ScriptCmds
                 || !cur.ContainsKey(k.It.Id) || !ColShape.IsRect(cur[k.It.Id])) continue;
             if (!per.TryGetValue(k.It.Id, out var byLv)) per[k.It.Id] = byLv = new();
             if (per[k.It.Id].Values.Any(v => v.H.Contains(h))) continue;
-            var (hs, rq) = byLv.TryGetValue(lv, out var x) ? x : (new HashSet<ulong>(), 0.0);
-            hs.Add(h);
-            byLv[lv] = (hs, Math.Max(rq, req.TryGetValue(p[0], out var a) ? a : 0));
+            var (hs, rq) = byLv.TryGetValue(lv, out var x) ? x : (new HashSet<ulong>(), new List<KcDesign.Row>());
+            hs.Add(h); rq.AddRange(req[p[0]]);
+            byLv[lv] = (hs, rq);
         }
         int made = 0;
         foreach (var (id, byLv) in per.Where(kv => kv.Value.Count >= 2).Select(kv => (kv.Key, kv.Value)))
@@ -233,7 +236,8 @@ public static partial class ScriptCmds
                 {
                     var t = new Dictionary<string, double>(q);
                     if (t["b"] >= t["h"]) t["b"] -= 50; else t["h"] -= 50;
-                    if (Math.Min(t["b"], t["h"]) < 200 || !KcColBars(t, v.Req * 1.1)) break;
+                    if (Math.Min(t["b"], t["h"]) < 200 || !KcColBars(t, v.Rows.Select(x => KcDesign.ColumnAs(mat, x.N, x.M3, x.M2, t["b"] / 1000, t["h"] / 1000, len[x.Frame], 0.04,
+                        out _)).DefaultIfEmpty(0).Max() * 1.1)) break;
                     q = t;
                 }
                 secs.Add((q["b"], q["h"]));

@@ -1,0 +1,48 @@
+using TorvoLia;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+/// The structure and lot self-checks' faults, run as a user starts them.
+[Collection("MBTD state")]
+public class SelfCheckKcTests
+{
+    static string Scratch() => Directory.CreateTempSubdirectory("selfkc").FullName;
+
+    [Fact]
+    public void The_lot_check_compares_each_of_two_rooms_of_one_name_with_its_own_outline_on_the_whole_lot()
+    {
+        // Its upper storeys hold two "WC riêng" of different sizes, neither touching the lot's notch.
+        bool sample = KcCad.TestSample;
+        try { Assert.Equal(0, Program.Main(new[] { "--headless", "MbtdLot", Scratch() })); }
+        finally { KcCad.TestSample = sample; }
+    }
+
+    [Fact]
+    public void Design_N_splits_a_column_type_whose_lower_storeys_need_a_larger_section_than_the_upper()
+    {
+        // A 5 × 20 m house of four storeys and a roof room, its structure from KCTD, its slabs from SANTD.
+        UiMem.Dir = null;
+        UiMem.Reload();
+        PlanState.Opt = PgOpt.Typical(3, true);
+        PlanState.Editing = false; PlanState.Edit = null; PlanState.HasLot = false; PlanState.Index = 0;
+        string dir = Scratch(), dwg = Path.Combine(dir, "a.dwg"), scr = Path.Combine(dir, "a.scr");
+        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n"
+            + "-TANG\nTHEM\nTUM\n13.8\nTHEM\n\"TẦNG 4\"\n10.4\nCHEP\n\"TẦNG 3\"\n\"TẦNG 4\"\nCO\n\n");
+        Assert.Equal(0, CoreConsole.Execute(new[] { "/new", dwg, "/s", scr, "/save" }, new StringWriter(), new LorlefenLicUnix(dir)));
+        var doc = DalmerixCad.Open(dwg);
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1000, H = 800 });
+        // Wind and earthquake on; every column type at 500 × 600 and beam at 700 deep first: each storey then takes
+        // the smallest section its own forces allow.
+        foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "3.3", "1", "P", "C", "K" }) ctl.Submit(a);
+        var cols = KcMembers.ProjectOf(doc).Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id,
+            i => i.Type == "cot" ? new Dictionary<string, double> { ["b"] = 500, ["h"] = 600 } : new Dictionary<string, double> { ["h"] = 700 });
+        ed.Begin("cột"); try { KcMembers.ApplyTypes(ed, cols, null); } finally { ed.End(); }
+        ctl.Submit("TKKC"); ctl.Submit("N");
+        var plan = ScriptCmds.LastKcPlan;
+        Assert.True(plan.Error == null && plan.Fail.Count == 0, ctl.Message);
+        Assert.True(plan.Splits().Count > 0, ScriptCmds.LastKcDesignReport);
+    }
+}
