@@ -27,7 +27,7 @@ public sealed partial class CadEditor
 
     readonly List<Step> undo = new(), redo = new();
     Step open;
-    int depth;
+    int depth, joinedAt;
     long serial, savedSerial;
     bool forcedModified, inAfterStep;
     readonly Dictionary<BlockRecord, CadScene> blockScenes = new();
@@ -56,7 +56,7 @@ public sealed partial class CadEditor
 
     public readonly HashSet<Entity> Selection = new();
 
-    /// <summary>Chạy sau mỗi thay đổi (còn trong bước đang mở) với các đối tượng vừa chạm.</summary>
+    /// <summary>Chạy một lần cuối mỗi bước (còn trong bước đang mở) với các đối tượng bước đó đã chạm.</summary>
     public Action<CadEditor, HashSet<Entity>> AfterStep { get; set; }
 
     /// <summary>Mọi bước đã ghi, hoàn tác hay làm lại của mọi trình sửa, với tập đối tượng chạm.</summary>
@@ -122,6 +122,7 @@ public sealed partial class CadEditor
     {
         if (depth++ > 0) return;
         open = new Step { Name = name };
+        joinedAt = 0;
         AutoNote = null;
     }
 
@@ -129,11 +130,24 @@ public sealed partial class CadEditor
     public void BeginJoin(string name)
     {
         if (depth > 0 || undo.Count == 0) { Begin(name); return; }
-        depth = 1; open = undo[^1]; undo.RemoveAt(undo.Count - 1); AutoNote = null;
+        depth = 1; open = undo[^1]; undo.RemoveAt(undo.Count - 1); joinedAt = open.Acts.Count; AutoNote = null;
     }
 
     /// <summary>Đóng nhóm; nhóm ngoài cùng có thay đổi thì thành một bước hoàn tác.</summary>
     public void End()
+    {
+        // The edit's followers run once, before the outermost group closes, on what the step touched since it opened.
+        if (depth == 1 && open.Acts.Count > joinedAt && AfterStep != null && !inAfterStep)
+        {
+            inAfterStep = true;
+            try { AfterStep(this, open.Acts.Skip(joinedAt).SelectMany(a => a.Touched).ToHashSet()); }
+            finally { inAfterStep = false; EndStep(); }
+            return;
+        }
+        EndStep();
+    }
+
+    void EndStep()
     {
         if (depth == 0 || --depth > 0) return;
         string cons = open.Acts.Count > 0 ? FollowConstraints(open.Touched) : null;
@@ -240,12 +254,6 @@ public sealed partial class CadEditor
             open.Touched.UnionWith(t);
             Refresh(t);
             if (!inHatchFollow) FollowHatches(t);
-            if (AfterStep != null && !inAfterStep)
-            {
-                inAfterStep = true;
-                try { AfterStep(this, new HashSet<Entity>(t)); }
-                finally { inAfterStep = false; }
-            }
         }
         finally { if (single) End(); }
     }

@@ -397,8 +397,8 @@ namespace Dalmerix.Studio
             if (t is not Line l || v[1] != "AX") return false;
             if (t.Document == null)
             {
-                // Vẽ lại lưới xóa đường trục của mọi tầng cùng lúc; chỉ đường trục xóa ở một tầng mới bỏ trục.
-                if (!GridStoreys(doc).Any(s => s != st.Name && FindAxis(doc, s, dir, n) != null)) return false;
+                // Vẽ lại lưới thay đường trục của mọi tầng; chỉ đường trục xóa ở một tầng (tầng đó hết trục) mới bỏ trục.
+                if (FindAxis(doc, st.Name, dir, n) != null || !GridStoreys(doc).Any(s => s != st.Name && FindAxis(doc, s, dir, n) != null)) return false;
                 if (dir == "X") { g.X.RemoveAt(i); g.NX.RemoveAt(i); } else if (dir == "Y") { g.Y.RemoveAt(i); g.NY.RemoveAt(i); } else g.E.RemoveAt(i);
                 return true;
             }
