@@ -88,7 +88,7 @@ public static class KtRoof
     }
 
     /// <summary>Mặt bằng mái dời (Dx, Dy): diềm khép kín khi không mái nào che, không thì các đoạn line còn lộ;
-    /// khe giao của mái này; mũi tên + độ dốc "i = " mỗi mặt; "CỐT NÓC " ở nóc cao nhất.</summary>
+    /// khe giao của mái này; hàng ngói trên phần lộ mỗi mặt; mũi tên + độ dốc "i = " mỗi mặt; "CỐT NÓC " ở nóc cao nhất.</summary>
     static List<Entity> Plan(CadDocument doc, RoofOut r, RoofOpt o, KtRoofJoin.Res j, bool whole)
     {
         var es = new List<Entity>();
@@ -107,6 +107,10 @@ public static class KtRoof
         for (int i = 0; i < r.Faces.Count; i++)
         {
             var f = r.Faces[i];
+            // Phần lộ của mặt mái kẻ hàng ngói song song diềm: bấm trong mặt mái là chọn mái (CUAMAI).
+            if (i < j.Vis.Count && KtWalls.MakeHatch(doc, j.Vis[i].Select(v => v.SelectMany(q => new[] { q.x + dx, q.y + dy }).ToArray()).ToList(),
+                    5, 2 * S, Math.Atan2(f.Fall.Y, f.Fall.X) + Math.PI / 2) is Hatch h)
+            { h.Layer = lay; es.Add(h); }
             if (f.Pl.Grade < 1e-6 || !KtRoofJoin.ArrowAt(j, i, f, out var m, out _)) continue;
             RP d = f.Fall * (8 * S), a = m - d * 0.5, b = m + d * 0.5, n = d.Left * 0.25;
             L(a, b); L(b, b - d * 0.3 + n); L(b, b - d * 0.3 - n);          // mũi tên xuôi dốc
