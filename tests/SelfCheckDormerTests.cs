@@ -1,8 +1,12 @@
+using ACadSharp.Entities;
+using ACadSharp.Tables;
+using CSMath;
 using Xunit;
 
 namespace Dalmerix.Studio.Tests;
 
-/// The dormer check and the skew-axis check, run through Program.Main as a user types them.
+/// The dormer and skew-axis checks, run through Program.Main as a user types them, and the typed picks
+/// that the room labels of the TrinhDien check rest on.
 public class SelfCheckDormerTests
 {
     static string Scratch() => Directory.CreateTempSubdirectory("selfdormer").FullName;
@@ -16,6 +20,15 @@ public class SelfCheckDormerTests
         finally { KcCad.TestSample = sample; SimpleForm.UiHook = hook; }
     }
 
+    static (CadEditor, EditController) Open()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1000, H = 800 });
+        return (ed, ctl);
+    }
+
     [Fact]
     public void Dormer_a_point_typed_on_a_roof_face_places_one_dormer_with_one_symbol()
         => Assert.Equal(0, Start("--headless", "Dormer", Scratch()));
@@ -23,4 +36,20 @@ public class SelfCheckDormerTests
     [Fact]
     public void Skew_axes_added_in_one_step_stay_on_every_storey_and_move_their_members()
         => Assert.Equal(0, Start("--skewaxistest", Scratch()));
+
+    [Fact]
+    public void A_typed_pick_misses_what_a_layer_turned_off_hides_also_inside_a_block()
+    {
+        var (ed, ctl) = Open();
+        foreach (var t in new[] { "-LAYER", "M", "A", "", "LINE", "0,0", "1000,0", "", "-LAYER", "S", "0", "" }) ctl.Submit(t);
+        var line = Assert.Single(ed.Doc.Entities.OfType<Line>());
+        var blk = new BlockRecord("K");
+        ed.Doc.BlockRecords.Add(blk);
+        blk.Entities.Add(new Line { StartPoint = new XYZ(0, 0, 0), EndPoint = new XYZ(0, 1000, 0) });
+        var ins = new Insert(blk) { InsertPoint = new XYZ(2000, 0, 0), Layer = KtWalls.EnsureLayer(ed.Doc, "B") };
+        ed.AddEntities([ins], "K");
+        foreach (var t in new[] { "-LAYER", "OFF", "A,B", "", "ERASE", "500,0", "2000,500", "" }) ctl.Submit(t);
+        Assert.Same(ed.Doc, line.Document);
+        Assert.Same(ed.Doc, ins.Document);
+    }
 }

@@ -316,7 +316,8 @@ public sealed partial class CadEditor
     void Refresh(IEnumerable<Entity> ents)
     {
         var list = ents.ToList();
-        if (list.Count == 0) return;
+        // A change that touches no object, such as a layer turned off, redraws with the layers' new state.
+        if (list.Count == 0) { ModelCs.SyncLayers(); foreach (var cs in blockScenes.Values) cs.SyncLayers(); return; }
         ModelCs.Update(list);
         foreach (var cs in blockScenes.Values) cs.Update(list);
     }

@@ -27,7 +27,8 @@ public sealed partial class CadScene
         int n0 = sc.Items.Count;
         var col = ColorOf(e, byBlock, depth, inhLayer);
         string ly = (xrefPre ?? "") + (e.Layer?.Name ?? "0");
-        var chain = Chain(parentChain ?? NoChain, LayerIndex(ly));
+        // Layer "0" under an INSERT is shown and hidden with the INSERT's layer, as it takes its colour.
+        var chain = depth > 0 && parentChain != null && IsLayer0(e) ? parentChain : Chain(parentChain ?? NoChain, LayerIndex(ly));
         var lt = LtOf(e, depth, byBlockLt, inhLayerLt);
         float lw = LwOf(e, depth);
         double[] P(double x, double y) { m.Map(x, y, out var u, out var v); return new[] { u, v }; }

@@ -446,7 +446,7 @@ namespace Dalmerix.Studio
         {
             double w = (t.Value ?? "").Length * 0.75 * t.Height;
             try { DimGen.TextBox(t.Value ?? "", t.Style, t.Height, out var mw, out _, out _); if (mw > 0) w = mw; } catch { }
-            if (TagParts(doc, t).OfType<Circle>().FirstOrDefault() is { } c) return new[] { 2 * c.Radius, 2 * c.Radius };
+            if (TagStyle(doc) == "VONG" && TagParts(doc, t).OfType<Circle>().FirstOrDefault() is { } c) return new[] { 2 * c.Radius, 2 * c.Radius };
             return new[] { w, t.Height };
         }
 
