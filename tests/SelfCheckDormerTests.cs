@@ -6,7 +6,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 /// The dormer and skew-axis checks, run through Program.Main as a user types them, and the typed picks
-/// that the room labels of the TrinhDien check rest on.
+/// and the image paths that the room labels and the images of the TrinhDien check rest on.
 public class SelfCheckDormerTests
 {
     static string Scratch() => Directory.CreateTempSubdirectory("selfdormer").FullName;
@@ -51,5 +51,17 @@ public class SelfCheckDormerTests
         foreach (var t in new[] { "-LAYER", "OFF", "A,B", "", "ERASE", "500,0", "2000,500", "" }) ctl.Submit(t);
         Assert.Same(ed.Doc, line.Document);
         Assert.Same(ed.Doc, ins.Document);
+    }
+
+    [Fact]
+    public void An_image_attached_to_a_drawing_with_a_path_is_stored_relative_to_it()
+    {
+        var dir = Scratch();
+        var (ed, ctl) = Open();
+        DalmerixCad.SetPath(ed.Doc, Path.Combine(dir, "a.dwg"));
+        var png = Path.Combine(dir, "p.png");
+        using (var b = new SkiaSharp.SKBitmap(4, 4)) using (var d = b.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90)) File.WriteAllBytes(png, d.ToArray());
+        foreach (var t in new[] { "IMAGEATTACH", png, "0,0", "100" }) ctl.Submit(t);
+        Assert.Equal(".\\p.png", Assert.Single(ed.Doc.Entities.OfType<RasterImage>()).Definition.FileName);
     }
 }

@@ -33,7 +33,7 @@ public static class XrefCache
         else hosts.AddOrUpdate(doc, Path.GetFullPath(path));
     }
 
-    public static string HostPath(CadDocument doc) => doc != null && hosts.TryGetValue(doc, out var p) ? p : null;
+    public static string HostPath(CadDocument doc) => doc != null && hosts.TryGetValue(doc, out var p) ? p : DalmerixCad.PathOf(doc);
 
     /// <summary>Đường dẫn ghi vào bản vẽ: ".\…" khi tệp nằm trong thư mục tệp chủ, "..\…" khi cùng ổ, còn lại đường dẫn đầy đủ.</summary>
     public static string StorePath(CadDocument doc, string file)
