@@ -55,14 +55,15 @@ public sealed class App : Application
             catch { /* tên không đọc được ⇒ giữ phông mặc định */ }
         }
         RequestedThemeVariant = ThemeAva.Light ? ThemeVariant.Light : ThemeVariant.Dark;
-        // In dark mode, checked toggle buttons get a near-black foreground so their text stays
-        // readable on the bright accent fill.
+        // In dark mode, checked toggle buttons and accent buttons get a near-black foreground so their
+        // text stays readable on the bright accent fill.
         if (!ThemeAva.Light)
         {
             foreach (string key in new[] {
                 "ToggleButtonForegroundChecked",
                 "ToggleButtonForegroundCheckedPointerOver",
-                "ToggleButtonForegroundCheckedPressed" })
+                "ToggleButtonForegroundCheckedPressed",
+                "AccentButtonForeground", "AccentButtonForegroundPointerOver", "AccentButtonForegroundPressed" })
                 Resources[key] = new SolidColorBrush(Color.FromRgb(21, 25, 29));
         }
         // Builds list highlight brushes from one amber hue at rising alpha, 0x40, then 0x58, then

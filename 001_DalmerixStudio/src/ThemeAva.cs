@@ -81,6 +81,8 @@ public static class ThemeAva
         installed = true;
         Window.LoadedEvent.AddClassHandler<Window>((w, _) => MapTree(w),
             Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+        // Text coloured once the window is up (the selected ribbon tab …) is mapped as it is set.
+        TextBlock.ForegroundProperty.Changed.AddClassHandler<TextBlock>((t, _) => { if (t.IsLoaded) Swap(t, TextBlock.ForegroundProperty, true); });
     }
 
     private static void MapTree(Visual root)
@@ -107,10 +109,11 @@ public static class ThemeAva
 
     /// <summary>
     /// Đảo độ sáng HSL, giữ sắc và độ bão hòa: với L' = 1 - L độ đậm màu không đổi, nên mỗi kênh
-    /// chỉ dời thêm 1 - 2L.
+    /// chỉ dời thêm 1 - 2L. Màu nhấn lấy màu nhấn của giao diện sáng (Tok.AccentLightTheme).
     /// </summary>
     private static (byte r, byte g, byte b) Flip(byte r, byte g, byte b)
     {
+        if (r == Tok.Accent.R && g == Tok.Accent.G && b == Tok.Accent.B) return (Tok.AccentLightTheme.R, Tok.AccentLightTheme.G, Tok.AccentLightTheme.B);
         int max = Math.Max(r, Math.Max(g, b)), min = Math.Min(r, Math.Min(g, b));
         int shift = 255 - (max + min);
         byte Ch(int x) => (byte)Math.Clamp(x + shift, 0, 255);

@@ -1,7 +1,7 @@
 using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Presenters;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using Avalonia.VisualTree;
@@ -66,8 +66,9 @@ internal static class UiAudit
         return n;
     }
 
-    /// <summary>The first opaque solid background at or above c; the theme's window colour if none.</summary>
-    static Color Back(Visual c)
+    /// <summary>The first solid background at or above c, laid over what lies behind it when see-through; the
+    /// theme's window colour if none.</summary>
+    static Color Back(Visual? c)
     {
         for (Visual? v = c; v != null; v = v.GetVisualParent())
         {
@@ -75,11 +76,12 @@ internal static class UiAudit
             {
                 Panel p => p.Background,
                 Border bd => bd.Background,
-                TemplatedControl tc => tc.Background,
+                ContentPresenter cp => cp.Background,
                 TextBlock tb => tb.Background,
                 _ => null,
             };
-            if (b is ISolidColorBrush s && s.Color.A > 0 && s.Opacity > 0) return s.Color;
+            if (b is ISolidColorBrush s && s.Color.A > 0 && s.Opacity > 0)
+                return s.Color.A == 255 && s.Opacity >= 1 ? s.Color : Over(s.Color, s.Opacity, Back(v.GetVisualParent()));
         }
         return ThemeAva.Light ? Colors.White : Color.FromRgb(0x1E, 0x23, 0x28);
     }
