@@ -33,4 +33,32 @@ public class SelfCheckWindowTests
         }
         finally { ThemeAva.Light = light; }
     }
+
+    [AvaloniaFact]
+    public void A_new_beam_in_the_beam_manager_shows_its_spans_as_numbers_to_edit_on_the_preview()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        List<string> hots = null;
+        AvaUi.DialogShown = d =>
+        {
+            if (d is MainForm mf)
+            {
+                mf.TestAddItem();
+                mf.TestSelectView(0);
+                mf.TestRefresh();
+                Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                hots = mf.TestHots;
+                mf.TestAct("discard");
+            }
+            else d.Close();
+            return Task.CompletedTask;
+        };
+        try { w.Send("QLD"); }
+        finally { AvaUi.DialogShown = null; }
+        Assert.Contains("spans#0=4200", hots);
+        w.Close();
+    }
 }

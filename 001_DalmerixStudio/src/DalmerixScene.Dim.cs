@@ -35,6 +35,8 @@ public static partial class DalmerixScene
         string val = Math.Round((b - a) * (e.Lf > 0 ? e.Lf : 1)).ToString(System.Globalization.CultureInfo.InvariantCulture);
         double[] p = fit.Text.TryGetValue(e, out var q) ? q
             : h ? new[] { (a + b) / 2, line + gap + txt / 2 } : new[] { line - gap - txt / 2, (a + b) / 2 };
-        sc.Text(val, p[0] + ox, p[1] + oy, txt, h ? 0 : 90, 'c', 'm', col, 0.8, ly);
+        // Số đo mang kích thước của nó: khung xem trước tìm thông số sửa được theo đó.
+        var th = sc.Text(val, p[0] + ox, p[1] + oy, txt, h ? 0 : 90, 'c', 'm', col, 0.8, ly);
+        if (th != null) th.Owner = e;
     }
 }
