@@ -11,13 +11,13 @@ namespace Dalmerix.Studio.Tests;
 [Collection("MBTD state")]
 public class MepFurnishTests
 {
-    static void Type(EditController ctl, string cmd, params string[] answers)
+    internal static void Type(EditController ctl, string cmd, params string[] answers)
     {
         ctl.Start(cmd);
         foreach (var a in answers) ctl.Submit(a);
     }
 
-    static (CadDocument, EditController) Lot()
+    internal static (CadDocument, EditController) Lot()
     {
         UiMem.Dir = null;
         UiMem.Reload();

@@ -35,8 +35,8 @@ public static partial class DnCmds
                     try { copy.Add(x.Ed.CloneEntity(e)); } catch { }
                 }
                 if (copy.Count == 0) continue;
-                string name = "DN_NEN_" + sys + "_" + f.Code; int k = 1;
-                while (x.Doc.BlockRecords.Contains(name)) name = "DN_NEN_" + sys + "_" + f.Code + "_" + ++k;
+                string name = "DALMERIX_DN_NEN_" + sys + "_" + f.Code; int k = 1;
+                while (x.Doc.BlockRecords.Contains(name)) name = "DALMERIX_DN_NEN_" + sys + "_" + f.Code + "_" + ++k;
                 var ins = CadEditor.InsertOf(KcSheet.NewBlock(x.Ed, name, copy));
                 ins.InsertPoint = new CSMath.XYZ(dx, dy, 0);
                 ins.Layer = DnCad.L(x.Doc, "DN-NEN");

@@ -93,6 +93,7 @@ public static partial class DnCmds
         if (!full) return "Giữ nguyên bố trí điện.";
         var floors = DnCad.ReadFloors(x, out var msg);
         if (floors.Count == 0) return msg;
+        if (DnCad.Copies(x).Count == 0) DoBackground(x);
         DnCad.Prepare(x, false);
         var sel = floors.Where(f => pick == null || pick(f)).ToList();
         DnCad.EraseWhere(x, d => d.Length > 9 && d[0] == "DEV" && d[9] == "1" && sel.Any(f => f.Name == d[2]));

@@ -4,7 +4,7 @@ using TorvoLia;
 namespace Dalmerix.Studio;
 
 /// <summary>Lệnh Điện nước trên bản vẽ: tùy chọn, tỉ lệ, trục ống giữ chỗ và đi ống cấp / thoát nước
-/// theo động cơ DnPlumb, vẽ lên các bản sao mặt bằng nền của hệ (hoặc tại chỗ khi chưa có).</summary>
+/// theo động cơ DnPlumb, vẽ lên các bản sao mặt bằng nền của hệ (dựng như DNNEN khi chưa có).</summary>
 public static partial class DnCmds
 {
     /// <summary>Tùy chọn Điện nước nhớ trong UiMem "dn_opt".</summary>
@@ -49,6 +49,7 @@ public static partial class DnCmds
         {
             if (!full) return "Giữ nguyên bản vẽ " + DnCad.SysTitle(sys).ToLowerInvariant() + ".";
         }
+        if (DnCad.Copies(x).Count == 0) DoBackground(x);
         // Stack positions are read before the old layout is erased, so moved symbols keep their place.
         var R = DnPlumb.Build(floors, Opt, KeepStacksAll(x, floors));
         DnCad.EraseWhere(x, Mine);

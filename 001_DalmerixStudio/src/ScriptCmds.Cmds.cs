@@ -84,7 +84,6 @@ public static partial class ScriptCmds {
         CadEditor.PT("", pt);
         Progress.Phase("Điện nước", 0.25, 0.45);
         if (full) {   // điện + cấp nước + thoát nước, rồi sơ đồ điện, sơ đồ nước, bảng kê, chú thích
-            if (DnCad.Copies(new DnCtx(c.Ed)).Count == 0) add(NpRun(c, "DNNEN", DnCmds.DoBackground));   // mặt bằng nền như DNNEN
             foreach (var (name, work) in new[] { ("DNBT", (Func<DnCtx, string>)(x => DnCmds.DoElec(x, full: true))),
                     ("DNCN", x => DnCmds.DoWater(x, "C", full: true)), ("DNTN", x => DnCmds.DoWater(x, "T", full: true)) })
                 add(NpRun(c, name, work));
