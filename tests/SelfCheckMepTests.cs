@@ -1,4 +1,7 @@
+using ACadSharp;
 using ACadSharp.Entities;
+using ACadSharp.Tables;
+using CSMath;
 using TorvoLia;
 using Xunit;
 using static Dalmerix.Studio.Tests.MepFurnishTests;
@@ -24,5 +27,46 @@ public class SelfCheckMepTests
         Assert.Contains(DnCad.Tagged(x), t => t.Item2[0] == "SODO" && t.Item2[1] == "DIEN");
         Type(ctl, "DTRDN", "A2", "DN-", "C", "L");
         Assert.Contains(Plot.LayoutPages(doc), p => p.Name.StartsWith("DN-", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void A_sheet_prints_alike_whatever_discipline_the_model_view_shows()
+    {
+        var (doc, ctl) = Lot();
+        Type(ctl, "MBTDVE");
+        Type(ctl, "DNBT", "");
+        Type(ctl, "DTRDN", "A2", "DN-", "C", "L");
+        var page = Plot.LayoutPages(doc).First(p => p.Name == "DN-01");
+        string Print(string view)
+        {
+            Type(ctl, "BOMON", view);
+            using var bmp = Plot.Raster(ctl.Ed.ModelCs, page, new PlotOpts { Mono = true }, 20);
+            return Convert.ToBase64String(System.Security.Cryptography.SHA1.HashData(bmp.Bytes));
+        }
+        Assert.Equal(Print("T"), Print("KT"));
+    }
+
+    [Fact]
+    public void The_architectural_views_hide_what_is_not_their_own()
+    {
+        var doc = DalmerixCad.NewDocument();
+        string[] names = { "KT-TUONG", "KT-NOITHAT", "KT-SAN", "KT-TRAN", "KC-MATBANG" };
+        foreach (var n in names)
+        {
+            var l = new Layer(n);
+            doc.Layers.Add(l);
+            doc.Entities.Add(new Line { StartPoint = XYZ.Zero, EndPoint = new XYZ(100, 0, 0), Layer = l });
+        }
+        var ctl = new EditController();
+        ctl.Attach(new CadEditor(doc, CadScene.From(doc, "t")), new ViewXf { W = 1000, H = 800, K = 4, Cx = 50, Cy = 50 });
+        string Hidden(string view)
+        {
+            Type(ctl, "BOMON", view);
+            var cs = ctl.Ed.ModelCs;
+            return string.Join(" ", names.Where(n => cs.Scene.LayerHidden[cs.LayerNames.IndexOf(n)]));
+        }
+        Assert.Equal("KT-SAN KT-TRAN KC-MATBANG", Hidden("KT"));
+        Assert.Equal("KT-NOITHAT KT-SAN KT-TRAN", Hidden("CUA"));
+        Assert.Equal("KT-NOITHAT KT-SAN", Hidden("TRAN"));
     }
 }

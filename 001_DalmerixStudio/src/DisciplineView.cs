@@ -237,6 +237,7 @@ public static class DisciplineView
         if (n is "DN-N-XI" or "DN-N-MUA" or "DN-N-RUA" or "DN-DAUNOI-NUOCTHAI" or "DN-DAUNOI-NUOCMUA") return "T";
         if (n.StartsWith("DN-N-") || n == "DN-DAUNOI-CAPNUOC") return "C";
         if (n.StartsWith("DN-")) return "N";
+        if (n == "KT-SAN") return "KT.FLOOR";
         return Match(LayerWords, Tokens(n[3..])) is string c && c.StartsWith("KT") ? c : "KT";
     }
 
@@ -476,8 +477,8 @@ public static class DisciplineView
         bool arch = code.StartsWith("KT"), mep = code is "D" or "C" or "T" or "W" or "H" or "N";
         switch (view)
         {
-            case "KT": return arch ? Visible : code == "KC" ? Half : Hidden;
-            case "CUA": case "XAY": return code == "KT" ? Visible : arch || code == "KC" ? Half : Hidden;
+            case "KT": return arch && code is not ("KT.CEIL" or "KT.FLOOR") ? Visible : Hidden;
+            case "CUA": case "XAY": return code == "KT" ? Visible : code is "KT.TAG" or "KT.LVL" or "KC" ? Half : Hidden;
             case "TRAN": return code == "KT.CEIL" ? Visible : code is "KT" or "KC" ? Half : Hidden;
             case "SAN": return code is "KT.FLOOR" or "KT.LVL" ? Visible : code is "KT" or "KC" ? Half : Hidden;
             case "KC": case "NOILUC": case "KIEMTHEP": return code == "KC" ? Visible : code is "KT" or "KT.LVL" ? Half : Hidden;

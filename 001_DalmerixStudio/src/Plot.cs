@@ -238,6 +238,8 @@ public static class Plot
     public static void DrawViewports(SKCanvas c, CadScene model, Layout l, ViewXf v, RenderStyle style, Func<object, bool> sel, bool frames)
     {
         if (model?.Scene == null || l?.AssociatedBlock == null) return;
+        // The Model view's discipline filter changes only that view; sheets show the drawing's own layer states.
+        var scene = model.ViewLayer == null ? model.Scene : model.ViewCopy();
         foreach (var vp in l.AssociatedBlock.Viewports)
         {
             if (vp.Id == 1 || vp.Width <= 0 || vp.Height <= 0 || vp.ViewHeight <= 0) continue;
@@ -249,7 +251,7 @@ public static class Plot
             mv.Cy = vp.ViewCenter.Y + (v.Sy(vp.Center.Y) - v.H / 2) / mv.K;
             c.Save();
             c.ClipRect(r);
-            SceneRenderer.Render(c, model.Scene, mv, sel, style, true, 1);
+            SceneRenderer.Render(c, scene, mv, sel, style, true, 1);
             c.Restore();
             if (frames)
             {
