@@ -108,7 +108,8 @@ public static class KtProject3D
                 }
         }
 
-        // Cạnh: gộp đoạn trùng nhau; hai chủ khác nhau cùng loại có mặt đồng phẳng chung cạnh ⇒ đường nối, bỏ.
+        // Cạnh: gộp đoạn trùng nhau; hai chủ khác nhau cùng loại có mặt đồng phẳng chung cạnh ⇒ đường nối, bỏ
+        // (y trùng khít một mặt của chủ x, như bản vẽ liên kết vào chính nó, thì không là đường nối).
         var segs = new Dictionary<string, List<(float[] P, int I, Model3D.Item It, double[]? Pl)>>();
         foreach (var it in m.Items)
         {
@@ -129,7 +130,8 @@ public static class KtProject3D
         foreach (var g in segs.Values)
         {
             bool seam = g.Any(x => g.Any(y => !ReferenceEquals(x.It.Owner, y.It.Owner) && x.It.Cat != null && x.It.Cat == y.It.Cat
-                && x.Pl != null && y.Pl != null && Coplanar(x.Pl, y.Pl)));
+                && x.Pl != null && y.Pl != null && Coplanar(x.Pl, y.Pl)
+                && !g.Any(z => ReferenceEquals(z.It.Owner, x.It.Owner) && z.It.P.AsSpan().SequenceEqual(y.It.P))));
             if (seam) { r.Seams++; continue; }
             var (a, i, it, _) = g[0];
             int oid = OwnerId(it.Owner);

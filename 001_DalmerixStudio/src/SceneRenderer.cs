@@ -35,6 +35,8 @@ public static class SceneRenderer
     {
         if (s == null || v == null) return;
         style ??= Screen;
+        // A print style lays its paper (Background) under what the canvas already holds.
+        if (style.Print) c.DrawColor(style.Background, SKBlendMode.DstOver);
         using var st = StrokePaint();
         using var fl = FillPaint();
         using var font = NewFont();
@@ -49,7 +51,9 @@ public static class SceneRenderer
             if (!p.Infinite && p.Bx0 <= p.Bx1 && (p.Bx1 < vx0 || p.Bx0 > vx1 || p.By1 < vy0 || p.By0 > vy1)) continue;
             SKColor? col = sel != null && p.Owner != null && sel(p.Owner) ? Highlight : null;
             float k = (float)markSize * (s.Half(p) ? 0.5f : 1f);
-            DrawPrim(c, p, v, st, fl, style, font, col, 0, 0, k, s.LtScale);
+            // A V/G weight override of the owner (hundredths of a mm) stands for the prim's own weight.
+            float lw = s.ObjLw != null && p.Owner != null && s.ObjLw.TryGetValue(p.Owner, out var ow) ? ow / 100f : -1;
+            DrawPrim(c, p, v, st, fl, style, font, col, 0, 0, k, s.LtScale, lw);
         }
         if (!hideTitle && !string.IsNullOrEmpty(s.Title))
         {
@@ -61,7 +65,7 @@ public static class SceneRenderer
 
     /// <summary>Vẽ một nét, dời (dx, dy) đơn vị bản vẽ; color khác null thì thay màu nét.</summary>
     public static void DrawPrim(SKCanvas c, Prim p, ViewXf v, SKPaint stroke, SKPaint fill, RenderStyle style, SKFont font,
-        SKColor? color = null, double dx = 0, double dy = 0, float widthK = 1, double ltScale = 1)
+        SKColor? color = null, double dx = 0, double dy = 0, float widthK = 1, double ltScale = 1, float lw = -1)
     {
         style ??= Screen;
         var col = color ?? style.Map(p.Color);
@@ -81,7 +85,7 @@ public static class SceneRenderer
                     if (p.PatLines == null || p.Color.Alpha > 0) c.DrawPath(path, fill);
                     if (p.PatLines == null) return;
                     stroke.Color = col.WithAlpha(color == null && style.Transparency ? p.TrA : (byte)255);
-                    stroke.StrokeWidth = Width(p, v, style) * widthK;
+                    stroke.StrokeWidth = Width(p, v, style, lw) * widthK;
                     stroke.PathEffect = null;
                     c.Save();
                     c.ClipPath(path, SKClipOperation.Intersect, true);
@@ -92,7 +96,7 @@ public static class SceneRenderer
             default:
                 if (p.Pts == null || p.Pts.Length < 4) return;
                 stroke.Color = col;
-                stroke.StrokeWidth = Width(p, v, style) * widthK;
+                stroke.StrokeWidth = Width(p, v, style, lw) * widthK;
                 stroke.PathEffect = null;
                 double[] pts = p.Pts;
                 if (p.Infinite) pts = Extend(pts, v);
@@ -125,11 +129,12 @@ public static class SceneRenderer
 
     // Stroke width in pixels: world-unit widths scale with the view; lineweights show only when
     // turned on (0.25 mm ≈ one pixel); otherwise the prim's weight picks one of the style's widths.
-    static float Width(Prim p, ViewXf v, RenderStyle style)
+    static float Width(Prim p, ViewXf v, RenderStyle style, float lw = -1)
     {
         if (p.WorldW > 0) return (float)Math.Max(1, p.WorldW * v.K);
         float w;
-        if ((ShowLineWeights || style.ExactLw) && p.Lw > 0) w = p.Lw * (style.LwScale > 0 ? style.LwScale : 4f);
+        if (lw < 0) lw = p.Lw;
+        if ((ShowLineWeights || style.ExactLw) && lw > 0) w = lw * (style.LwScale > 0 ? style.LwScale : 4f);
         else w = p.Weight <= 0 ? style.Widths[0] : style.Widths[Math.Min(p.Weight, style.Widths.Length - 1)];
         return Math.Max(w, style.LwMin);
     }
