@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Dalmerix.Studio.Tests;
 
-/// <summary>Jobs of the Arch5 and Team2 self-checks: the printed ink of a wall and a section with a linked model.</summary>
+/// <summary>Jobs of the Arch5, Team2 and Light self-checks: the printed ink of a wall, a section with a linked model,
+/// the sun of a rendered perspective and the front side of a house for material styles.</summary>
 public class SelfCheckArchTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("selfarch").FullName;
@@ -43,19 +44,26 @@ public class SelfCheckArchTests : IDisposable
         Assert.True(thin.Ink > 0 && wide.Ink > thin.Ink * 1.3, thin.Ink + " → " + wide.Ink);
     }
 
-    [Fact]
-    public void A_section_of_a_house_linked_onto_itself_keeps_the_seen_lines_of_the_house()
+    // The console's town house template: storeys side by side, 30 m apart, each with its walls.
+    (ACadSharp.CadDocument, CadEditor, EditController) House(string dwg, int storeys)
     {
-        string dwg = Path.Combine(dir, "nha.dwg"), lk = Path.Combine(dir, "lk.dwg");
         var log = new StringWriter();
-        Assert.True(CoreConsole.Execute(new List<string> { "/new", dwg, "/s", "nha_pho_ntang", "/d", "SOTANG=1" }, log,
+        Assert.True(CoreConsole.Execute(new List<string> { "/new", dwg, "/s", "nha_pho_ntang", "/d", "SOTANG=" + storeys }, log,
             new LorlefenLicUnix(Path.Combine(dir, "lic"))) == 0, log.ToString());
-        File.Copy(dwg, lk);
         var doc = DalmerixCad.Open(dwg);
         XrefCache.SetHost(doc, dwg);
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));
         var c = new EditController();
         c.Attach(ed, new ViewXf { W = 800, H = 600 });
+        return (doc, ed, c);
+    }
+
+    [Fact]
+    public void A_section_of_a_house_linked_onto_itself_keeps_the_seen_lines_of_the_house()
+    {
+        string dwg = Path.Combine(dir, "nha.dwg"), lk = Path.Combine(dir, "lk.dwg");
+        var (doc, ed, c) = House(dwg, 1);
+        File.Copy(dwg, lk);
         foreach (var t in new[] { "LKDCAD", "T", lk, "G" }) c.Submit(t);
         var tier = Storeys.Get(KcCad.Load(doc)).First(t => t.HasRegion);
         int Seen()
@@ -73,5 +81,29 @@ public class SelfCheckArchTests : IDisposable
         pr.S["dcSecLinks"] = "0";
         KcCad.Save(ed, pr);
         Assert.Equal(Seen(), linked);
+    }
+
+    [Fact]
+    public void A_perspective_takes_the_sun_of_the_drawings_set_time_so_8_pm_renders_a_night()
+    {
+        var gfx = Gfx3D.Save();
+        try
+        {
+            var (_, ed, c) = House(Path.Combine(dir, "nha.dwg"), 1);
+            foreach (var t in new[] { "RENDER", "N", "G", "20:00", "21/10/2026", "Hà Nội" }) c.Submit(t);
+            if (!c.IsIdle) c.Escape();
+            Gfx3D.SunAlt = 45;
+            Assert.Contains("ban đêm", KtRender3D.Perspective(ed, Path.Combine(dir, "dem.png"), 0, -300000, 100));
+        }
+        finally { Gfx3D.Load(gfx); }
+    }
+
+    [Fact]
+    public void The_front_picked_right_of_the_first_storey_is_the_right_side_though_other_storeys_lie_further_right()
+    {
+        var (doc, _, c) = House(Path.Combine(dir, "nha.dwg"), 2);
+        // The first storey's walls stand at x 30 000 to 34 000; the second storey's from x 60 000.
+        foreach (var t in new[] { "PHONGCACH", "M", "36000,4000", "" }) c.Submit(t);
+        Assert.Equal("R", KcCad.Load(doc).S["pcMatTien"]);
     }
 }

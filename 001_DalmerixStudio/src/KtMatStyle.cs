@@ -98,18 +98,24 @@ namespace Dalmerix.Studio
 
         static double[] Center(Entity e) { var b = KtModel.Box(e); return b == null ? null : new[] { (b[0] + b[2]) / 2, (b[1] + b[3]) / 2 }; }
 
-        /// <summary>Khung bao của mọi tường.</summary>
-        static double[] Envelope(CadDocument doc)
+        /// <summary>Khung bao các tường của tầng chứa điểm (x, y) — các tầng nằm cạnh nhau trên bản vẽ;
+        /// điểm ngoài mọi tầng thì khung bao của mọi tường.</summary>
+        static Func<double, double, double[]> Envelope(CadDocument doc)
         {
-            var bs = doc.Entities.Where(KtModel.IsWall).Select(KtModel.Box).Where(b => b != null).ToList();
-            if (bs.Count == 0) return null;
-            return new[] { bs.Min(b => b[0]), bs.Min(b => b[1]), bs.Max(b => b[2]), bs.Max(b => b[3]) };
+            var storeys = TorvoLia.Storeys.Get(KcCad.Load(doc)).Where(t => t.HasRegion).ToList();
+            var all = doc.Entities.Where(KtModel.IsWall).Select(KtModel.Box).Where(b => b != null).ToList();
+            return (x, y) =>
+            {
+                var st = storeys.FirstOrDefault(t => t.Contains(x, y));
+                var bs = st == null ? all : all.Where(b => st.Contains((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)).ToList();
+                return bs.Count == 0 ? null : new[] { bs.Min(b => b[0]), bs.Min(b => b[1]), bs.Max(b => b[2]), bs.Max(b => b[3]) };
+            };
         }
 
         /// <summary>Phía của biên nhà mà điểm ngoài nhà nằm về (xa biên nhất).</summary>
         public static char FrontFromPoint(CadDocument doc, double x, double y)
         {
-            var env = Envelope(doc);
+            var env = Envelope(doc)(x, y);
             if (env == null) return 'D';
             var d = new[] { ('L', env[0] - x), ('D', env[1] - y), ('R', x - env[2]), ('U', y - env[3]) };
             return d.OrderByDescending(p => p.Item2).First().Item1;
@@ -153,22 +159,23 @@ namespace Dalmerix.Studio
                 else if (Ly(e) == "KT-MAI") g.Roof.Add(e);
                 else if (Ly(e) == "KT-LANCAN") g.Rail.Add(e);
             }
-            var env = Envelope(doc);
+            var envAt = Envelope(doc);
             if (front is 'L' or 'R' or 'U' or 'D') { g.FrontDir = front; g.FrontAuto = false; }
-            else if (env != null)
+            else
             {
-                // Tự nhận: phía có nhiều kính nhất; hòa thì giữ phía dưới.
-                var cnt = g.Glass.Select(Center).Where(c => c != null).GroupBy(c => NearSide(env, c[0], c[1])).ToDictionary(k => k.Key, k => k.Count());
+                // Tự nhận: phía có nhiều kính nhất (so với biên nhà của tầng mình); hòa thì giữ phía dưới.
+                var cnt = g.Glass.Select(Center).Where(c => c != null && envAt(c[0], c[1]) != null)
+                    .GroupBy(c => NearSide(envAt(c[0], c[1]), c[0], c[1])).ToDictionary(k => k.Key, k => k.Count());
                 foreach (var s in new[] { 'U', 'L', 'R' })
                     if (cnt.GetValueOrDefault(s) > cnt.GetValueOrDefault(g.FrontDir)) g.FrontDir = s;
             }
-            if (env != null)
             {
-                // Cột mặt tiền: cột có khung chạm dải 1 m sát biên nhà phía mặt tiền.
+                // Cột mặt tiền: cột có khung chạm dải 1 m sát biên nhà (của tầng mình) phía mặt tiền.
                 const double Band = 1000;
                 foreach (var e in doc.Entities.Where(KtModel.IsColumn))
                 {
-                    var b = KtModel.Box(e); if (b == null) continue;
+                    var b = KtModel.Box(e); var env = b == null ? null : envAt((b[0] + b[2]) / 2, (b[1] + b[3]) / 2);
+                    if (env == null) continue;
                     bool at = g.FrontDir switch
                     {
                         'U' => b[3] >= env[3] - Band, 'L' => b[0] <= env[0] + Band, 'R' => b[2] >= env[2] - Band, _ => b[1] <= env[1] + Band
