@@ -20,7 +20,7 @@ public class SelfCheckArchTests : IDisposable
     }
 
     [Fact]
-    public void A_print_lays_white_paper_under_the_ink_and_a_VG_wall_weight_prints_wider()
+    public void A_print_lays_white_paper_under_the_ink_and_a_VG_wall_weight_prints_wider_and_a_VG_colour_shows()
     {
         var doc = DalmerixCad.NewDocument();
         var ed = new CadEditor(doc, CadScene.From(doc, "in"));
@@ -42,6 +42,11 @@ public class SelfCheckArchTests : IDisposable
         var wide = Print();
         Assert.Equal(0, thin.Bare);
         Assert.True(thin.Ink > 0 && wide.Ink > thin.Ink * 1.3, thin.Ink + " → " + wide.Ink);
+        foreach (var t in new[] { "VG", "M", "TUONG", "M", "1" }) c.Submit(t);
+        using var scr = SKSurface.Create(new SKImageInfo(400, 400));
+        SceneRenderer.Render(scr.Canvas, ed.ModelCs.Scene, new ViewXf { W = 400, H = 400, Cx = 2500, Cy = 0, K = 0.07 });
+        using var shot = scr.Snapshot(); using var sb = SKBitmap.FromImage(shot);
+        Assert.Contains(sb.Pixels, p => p.Alpha > 200 && p.Red == 255 && p.Green == 0 && p.Blue == 0);
     }
 
     // The console's town house template: storeys side by side, 30 m apart, each with its walls.

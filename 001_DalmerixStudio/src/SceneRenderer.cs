@@ -49,7 +49,9 @@ public static class SceneRenderer
             if (p == null || p.SnapOnly || !s.Visible(p) || style.Print && !s.Plottable(p)) continue;
             // Prims with filled bounds that lie wholly outside the view are skipped.
             if (!p.Infinite && p.Bx0 <= p.Bx1 && (p.Bx1 < vx0 || p.Bx0 > vx1 || p.By1 < vy0 || p.By0 > vy1)) continue;
-            SKColor? col = sel != null && p.Owner != null && sel(p.Owner) ? Highlight : null;
+            // A V/G colour override of the owner (a colour index) stands for the prim's own colour.
+            SKColor? col = sel != null && p.Owner != null && sel(p.Owner) ? Highlight
+                : s.ObjColor != null && p.Owner != null && s.ObjColor.TryGetValue(p.Owner, out var oc) ? style.Map(DalmerixScene.Aci(oc)) : null;
             float k = (float)markSize * (s.Half(p) ? 0.5f : 1f);
             // A V/G weight override of the owner (hundredths of a mm) stands for the prim's own weight.
             float lw = s.ObjLw != null && p.Owner != null && s.ObjLw.TryGetValue(p.Owner, out var ow) ? ow / 100f : -1;
