@@ -82,6 +82,17 @@ public class WindowFixTests
     }
 
     [AvaloniaFact]
+    public void A_typed_BOMON_shows_its_discipline_on_the_status_button()
+    {
+        var w = Open();
+        w.Send("BOMON");
+        w.Send("KC");
+        Frame();
+        Assert.Contains(w.GetVisualDescendants().OfType<Button>(), b => b.IsVisible && b.Content is string s && s.StartsWith("Bộ môn: Kết cấu"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void The_inline_3d_view_lies_over_the_plan()
     {
         var w = Open();

@@ -550,6 +550,7 @@ public static class DisciplineView
         if (ed.ModelCs == null) return;
         ed.ModelCs.ViewLayer = State(ed.Doc, i, null, PreparedFor(ed));
         ed.ModelCs.SyncLayers();
+        ed.Redraw();   // the window redraws and its discipline button follows, also for the typed BOMON
     }
 
     /// <summary>
