@@ -312,6 +312,8 @@ public sealed partial class CadEditor
                 var c = CloneEntity(e);
                 string why = XformDetached(c, t);
                 if (why != null) { fail ??= why; continue; }
+                // A copied dimension gets its own picture at its new place, not the original's block.
+                if (c is Dimension cd && DimGen.CanRebuild(cd)) DimGen.Prepare(cd, Doc);
                 pairs.Add(new(e, c)); sets[^1].Add(new(e, c));
                 owners.Add(space ?? e.Owner as BlockRecord ?? Space);
             }
