@@ -259,6 +259,19 @@ public sealed partial class CadScene
                     if (p != null) { sc.Snap(p.Pts[0], p.Pts[1], SnapKind.End, p); sc.Snap(p.Pts[^2], p.Pts[^1], SnapKind.End, p); }
                 }
                 break;
+            case RasterImage ri when ri is not Wipeout:
+                {
+                    // An image is a clear fill over its frame that carries its picture's file and corners
+                    // (lower left, lower right, upper right, upper left); the frame shows as ImageFrame says.
+                    var o = ri.InsertPoint; var u = ri.UVector * ri.Size.X; var w = ri.VVector * ri.Size.Y;
+                    var q = Map(new[] { (o.X, o.Y), (o.X + u.X, o.Y + u.Y), (o.X + u.X + w.X, o.Y + u.Y + w.Y), (o.X + w.X, o.Y + w.Y) });
+                    var p = sc.Fill(new() { q.ToList() }, SKColors.Transparent, false, ly);
+                    p.IsImage = true; p.ImgCorners = q; p.Image = XrefCache.ResolveFile(Doc, ri.Definition?.FileName);
+                    Images++; if (p.Image == null) ImagesMissing++;
+                    int fr = ImageFrame(Doc);
+                    if (fr > 0) Poly(q, true).NoPlot = fr == 2;
+                    break;
+                }
             default:
                 if (e.ProxyGeometries is { Count: > 0 }) { ProxyDraw(e, m, col, ly); ProxyDrawn++; }
                 else Count(Skipped, e.ObjectName);

@@ -10,4 +10,7 @@ public static class ImageCache
 
     /// <summary>Cất ảnh dưới khoá; khoá đã có thì thay ảnh.</summary>
     public static void Put(string key, SKImage img) => mem[key] = img;
+
+    /// <summary>Ảnh theo khoá "mem:…" hoặc đường dẫn tệp ảnh (giải mã một lần); null khi không có.</summary>
+    public static SKImage? Get(string? key) => key == null ? null : mem.TryGetValue(key, out var img) || key.StartsWith("mem:") ? img : mem.GetOrAdd(key, SKImage.FromEncodedData);
 }

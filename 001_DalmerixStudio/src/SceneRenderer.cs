@@ -79,6 +79,18 @@ public static class SceneRenderer
                 return;
             case PrimKind.Fill:
                 if (p.Pts == null || p.Pts.Length < 6) return;
+                if (p.IsImage)
+                {
+                    // The picture's pixel box is mapped onto its upper left, upper right and lower left corners.
+                    if (ImageCache.Get(p.Image) is not { } img || p.ImgCorners is not { } q) return;
+                    float X(int i) => (float)v.Sx(q[i] + dx);
+                    float Y(int i) => (float)v.Sy(q[i + 1] + dy);
+                    c.Save();
+                    c.Concat(new SKMatrix((X(4) - X(6)) / img.Width, (X(0) - X(6)) / img.Height, X(6), (Y(4) - Y(6)) / img.Width, (Y(0) - Y(6)) / img.Height, Y(6), 0, 0, 1));
+                    c.DrawImage(img, 0, 0);
+                    c.Restore();
+                    return;
+                }
                 fill.Color = p.Mask ? style.Background : col;
                 using (var path = PathOf(p.Pts, p.Loops, v, dx, dy, true))
                 {
