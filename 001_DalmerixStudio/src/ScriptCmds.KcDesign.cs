@@ -73,7 +73,10 @@ public static partial class ScriptCmds
                         if (t.Col && (plan.GX > 0.8 || plan.GY > 0.8)) continue;
                         if (!t.Col) q["h"] -= 50; else if (q["b"] >= q["h"]) q["b"] -= 50; else q["h"] -= 50;
                         if (t.Col ? Math.Min(q["b"], q["h"]) < 200 : q["h"] < 250 || q["h"] < q["b"]) continue;
-                        if (!(t.Col ? KcColBars(q, t.ReqTop * 1.1) : KcBeamBars(q, t.ReqTop * 1.1, t.ReqBot * 1.1))) continue;
+                        // Thép dầm tính lại cho chiều cao giảm, từ mô men các đoạn dầm của loại.
+                        double As(double M) => KcDesign.BeamAs(KcDesign.MatOf(r.M), M, q["b"] / 1000, q["h"] / 1000, 0.05, out _) * 1.1;
+                        var rows = LastDesign.Where(x => x.Kind == "B" && byLabel.TryGetValue(x.Label, out var m) && m.Id == t.Id).ToList();
+                        if (!(t.Col ? KcColBars(q, t.ReqTop * 1.1) : KcBeamBars(q, rows.Max(x => As(x.Mneg)), rows.Max(x => As(x.Mpos))))) continue;
                         if (t.Col) KcColTies(q); else KcBeamTies(q, t.V);
                         foreach (var kv in q) t.New[kv.Key] = kv.Value;
                         plan.LogDown.Add("vòng " + plan.Iter + ": " + t.Name + " giảm → " + q["b"] + "×" + q["h"]);
