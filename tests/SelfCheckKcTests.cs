@@ -18,31 +18,42 @@ public class SelfCheckKcTests
         finally { KcCad.TestSample = sample; }
     }
 
-    [Fact]
-    public void Design_N_splits_a_column_type_whose_lower_storeys_need_a_larger_section_than_the_upper()
+    // A 5 × 20 m house, its structure from KCTD, its slabs from SANTD, with the storeys `tang` adds; wind and
+    // earthquake on, every column type at 500 × 600 and beam at 700 deep first; then TKKC with the option given.
+    static KcAutoDesign.Plan Design(string tang, string option)
     {
-        // A 5 × 20 m house of four storeys and a roof room, its structure from KCTD, its slabs from SANTD.
         UiMem.Dir = null;
         UiMem.Reload();
         PlanState.Opt = PgOpt.Typical(3, true);
         PlanState.Editing = false; PlanState.Edit = null; PlanState.HasLot = false; PlanState.Index = 0;
         string dir = Scratch(), dwg = Path.Combine(dir, "a.dwg"), scr = Path.Combine(dir, "a.scr");
-        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n"
-            + "-TANG\nTHEM\nTUM\n13.8\nTHEM\n\"TẦNG 4\"\n10.4\nCHEP\n\"TẦNG 3\"\n\"TẦNG 4\"\nCO\n\n");
+        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n-TANG\n" + tang + "\n");
         Assert.Equal(0, CoreConsole.Execute(new[] { "/new", dwg, "/s", scr, "/save" }, new StringWriter(), new LorlefenLicUnix(dir)));
         var doc = DalmerixCad.Open(dwg);
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));
         var ctl = new EditController();
         ctl.Attach(ed, new ViewXf { W = 1000, H = 800 });
-        // Wind and earthquake on; every column type at 500 × 600 and beam at 700 deep first: each storey then takes
-        // the smallest section its own forces allow.
         foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "3.3", "1", "P", "C", "K" }) ctl.Submit(a);
         var cols = KcMembers.ProjectOf(doc).Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id,
             i => i.Type == "cot" ? new Dictionary<string, double> { ["b"] = 500, ["h"] = 600 } : new Dictionary<string, double> { ["h"] = 700 });
         ed.Begin("cột"); try { KcMembers.ApplyTypes(ed, cols, null); } finally { ed.End(); }
-        ctl.Submit("TKKC"); ctl.Submit("N");
+        ctl.Submit("TKKC"); ctl.Submit(option);
         var plan = ScriptCmds.LastKcPlan;
-        Assert.True(plan.Error == null && plan.Fail.Count == 0, ctl.Message);
+        Assert.True(plan.Error == null && plan.Fail.Count == 0, ctl.Message + " " + ScriptCmds.LastKcDesignReport);
+        return plan;
+    }
+
+    [Fact]
+    public void Design_N_splits_a_column_type_whose_lower_storeys_need_a_larger_section_than_the_upper()
+    {
+        // Four storeys and a roof room: each storey takes the smallest column section its own forces allow.
+        var plan = Design("THEM\nTUM\n13.8\nTHEM\n\"TẦNG 4\"\n10.4\nCHEP\n\"TẦNG 3\"\n\"TẦNG 4\"\nCO\n", "N");
         Assert.True(plan.Splits().Count > 0, ScriptCmds.LastKcDesignReport);
     }
+
+    [Fact]
+    public void Design_R_cuts_a_beam_only_while_the_steel_its_shallower_section_needs_fits()
+        // Six storeys and a roof room: R cuts for seven rounds and must not end needing a larger beam.
+        => Design("THEM\nTUM\n20.6\n" + string.Concat(new[] { "4\"\n10.4", "5\"\n13.8", "6\"\n17.2" }
+            .Select(s => "THEM\n\"TẦNG " + s + "\nCHEP\n\"TẦNG 3\"\n\"TẦNG " + s[..2] + "\nCO\n")), "R");
 }

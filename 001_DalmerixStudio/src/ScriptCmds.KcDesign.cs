@@ -76,7 +76,7 @@ public static partial class ScriptCmds
                         // Thép dầm tính lại cho chiều cao giảm, từ mô men các đoạn dầm của loại.
                         double As(double M) => KcDesign.BeamAs(KcDesign.MatOf(r.M), M, q["b"] / 1000, q["h"] / 1000, 0.05, out _) * 1.1;
                         var rows = LastDesign.Where(x => x.Kind == "B" && byLabel.TryGetValue(x.Label, out var m) && m.Id == t.Id).ToList();
-                        if (!(t.Col ? KcColBars(q, t.ReqTop * 1.1) : KcBeamBars(q, rows.Max(x => As(x.Mneg)), rows.Max(x => As(x.Mpos))))) continue;
+                        if (!(t.Col ? KcColBars(q, t.ReqTop * 1.1) : KcBeamBars(q, rows.Select(x => As(x.Mneg)).DefaultIfEmpty(t.ReqTop * 1.1).Max(), rows.Select(x => As(x.Mpos)).DefaultIfEmpty(t.ReqBot * 1.1).Max()))) continue;
                         if (t.Col) KcColTies(q); else KcBeamTies(q, t.V);
                         foreach (var kv in q) t.New[kv.Key] = kv.Value;
                         plan.LogDown.Add("vòng " + plan.Iter + ": " + t.Name + " giảm → " + q["b"] + "×" + q["h"]);
