@@ -11,14 +11,7 @@ public class SelfCheckDormerTests
 {
     static string Scratch() => Directory.CreateTempSubdirectory("selfdormer").FullName;
 
-    static int Start(params string[] args)
-    {
-        bool sample = KcCad.TestSample;
-        var hook = SimpleForm.UiHook;
-        SimpleForm.UiHook = null;
-        try { return Program.Main(args); }
-        finally { KcCad.TestSample = sample; SimpleForm.UiHook = hook; }
-    }
+    static int Start(params string[] args) => SelfCheckGroup1Tests.Start(args);
 
     static (CadEditor, EditController) Open()
     {

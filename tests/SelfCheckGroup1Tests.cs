@@ -8,7 +8,7 @@ public class SelfCheckGroup1Tests
     static string Scratch() => Directory.CreateTempSubdirectory("selfg1").FullName;
 
     // A window made by an earlier test leaves its form hook behind; a headless start has none.
-    static int Start(params string[] args)
+    internal static int Start(params string[] args)
     {
         bool sample = KcCad.TestSample;
         var hook = SimpleForm.UiHook;

@@ -104,12 +104,10 @@ namespace Dalmerix.Studio
         {
             var storeys = TorvoLia.Storeys.Get(KcCad.Load(doc)).Where(t => t.HasRegion).ToList();
             var all = doc.Entities.Where(KtModel.IsWall).Select(KtModel.Box).Where(b => b != null).ToList();
-            return (x, y) =>
-            {
-                var st = storeys.FirstOrDefault(t => t.Contains(x, y));
-                var bs = st == null ? all : all.Where(b => st.Contains((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)).ToList();
-                return bs.Count == 0 ? null : new[] { bs.Min(b => b[0]), bs.Min(b => b[1]), bs.Max(b => b[2]), bs.Max(b => b[3]) };
-            };
+            static double[] Box(List<double[]> bs) => bs.Count == 0 ? null : new[] { bs.Min(b => b[0]), bs.Min(b => b[1]), bs.Max(b => b[2]), bs.Max(b => b[3]) };
+            var whole = Box(all);
+            var own = storeys.Select(t => Box(all.Where(b => t.Contains((b[0] + b[2]) / 2, (b[1] + b[3]) / 2)).ToList())).ToList();
+            return (x, y) => storeys.FindIndex(t => t.Contains(x, y)) is var i && i >= 0 ? own[i] : whole;
         }
 
         /// <summary>Phía của biên nhà mà điểm ngoài nhà nằm về (xa biên nhất).</summary>
@@ -164,8 +162,8 @@ namespace Dalmerix.Studio
             else
             {
                 // Tự nhận: phía có nhiều kính nhất (so với biên nhà của tầng mình); hòa thì giữ phía dưới.
-                var cnt = g.Glass.Select(Center).Where(c => c != null && envAt(c[0], c[1]) != null)
-                    .GroupBy(c => NearSide(envAt(c[0], c[1]), c[0], c[1])).ToDictionary(k => k.Key, k => k.Count());
+                var cnt = g.Glass.Select(Center).Where(c => c != null).Select(c => (c, env: envAt(c[0], c[1]))).Where(p => p.env != null)
+                    .GroupBy(p => NearSide(p.env, p.c[0], p.c[1])).ToDictionary(k => k.Key, k => k.Count());
                 foreach (var s in new[] { 'U', 'L', 'R' })
                     if (cnt.GetValueOrDefault(s) > cnt.GetValueOrDefault(g.FrontDir)) g.FrontDir = s;
             }
