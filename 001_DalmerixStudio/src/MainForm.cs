@@ -1314,6 +1314,7 @@ public sealed class MainForm : AvaDialog
                     SKColorType.Bgra8888, SKAlphaType.Premul), fb.Address, fb.RowBytes);
                 if (sf == null) { return; }
                 var c = sf.Canvas;
+                c.Clear(BgSk);
                 // All scene rendering goes through the shared RenderGate lock.
                 lock (RenderGate.Lock)
                 {
