@@ -16,10 +16,13 @@ public class DraftFixTests : IDisposable
 
     string Core(params string[] args) => ConsoleJobTests.CoreIn(dir, args);
 
-    ACadSharp.CadDocument Drawn(params string[] commands)
+    ACadSharp.CadDocument Drawn(params string[] commands) => DrawnIn(dir, commands);
+
+    /// <summary>Runs the commands on a new drawing in <paramref name="dir"/>, saves it and reads it back.</summary>
+    internal static ACadSharp.CadDocument DrawnIn(string dir, params string[] commands)
     {
         string a = Path.Combine(dir, "a.dwg");
-        Core(new[] { "/new", a }.Concat(commands.SelectMany(c => new[] { "/c", c })).Append("/save").ToArray());
+        ConsoleJobTests.CoreIn(dir, new[] { "/new", a }.Concat(commands.SelectMany(c => new[] { "/c", c })).Append("/save").ToArray());
         return DalmerixCad.Open(a);
     }
 

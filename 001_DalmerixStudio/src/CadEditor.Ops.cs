@@ -282,6 +282,8 @@ public sealed partial class CadEditor
         var before = list.Select(Take).ToList();
         string fail = null;
         foreach (var e in list) fail ??= XformDetached(e, t);
+        // A dimension's picture is made again at its new place and length.
+        foreach (var d in list.OfType<Dimension>().Where(DimGen.CanRebuild)) DimGen.Rebuild(d);
         Changes(name, list, before);
         LastNote = fail ?? name;
         return fail;
@@ -468,6 +470,9 @@ public sealed partial class CadEditor
             case PdfUnderlay u:
                 u.InsertPoint = t.P(u.InsertPoint); u.Rotation += t.Ang;
                 u.XScale *= t.K; u.YScale *= t.K; u.ZScale *= t.K;
+                return null;
+            case CadWipeoutBase w:
+                w.InsertPoint = t.P(w.InsertPoint); w.UVector = t.V(w.UVector); w.VVector = t.V(w.VVector);
                 return null;
             case Solid s:
                 s.FirstCorner = t.P(s.FirstCorner); s.SecondCorner = t.P(s.SecondCorner);

@@ -272,6 +272,14 @@ public sealed partial class CadScene
                     if (fr > 0) Poly(q, true).NoPlot = fr == 2;
                     break;
                 }
+            case Wipeout wp when WipeoutLoop(wp, m) is { } wl:
+                {
+                    // A wipeout hides what lies under its clip outline; its frame shows as WIPEOUTFRAME says.
+                    sc.Fill(new() { wl }, col, true, ly);
+                    int wf = WipeVars.Get(Doc);
+                    if (wf > 0) Poly(wl.ToArray(), true).NoPlot = wf == 2;
+                    break;
+                }
             default:
                 if (e.ProxyGeometries is { Count: > 0 }) { ProxyDraw(e, m, col, ly); ProxyDrawn++; }
                 else Count(Skipped, e.ObjectName);

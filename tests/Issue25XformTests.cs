@@ -1,0 +1,36 @@
+using ACadSharp.Entities;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+/// <summary>Moving, turning and scaling from the console, the saved file read back.</summary>
+public class Issue25XformTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory("issue25xform").FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    ACadSharp.CadDocument Drawn(params string[] commands) => DraftFixTests.DrawnIn(dir, commands);
+
+    [Fact]
+    public void A_moved_turned_or_scaled_dimension_has_its_picture_made_again_at_its_new_place_and_length()
+    {
+        var doc = Drawn("DIMLINEAR 0,0 1000,0 500,300", "MOVE L  0,0 5000,0", "ROTATE L  5000,0 90",
+            "DIMLINEAR 0,2000 300,2000 150,2300", "SCALE L  0,2000 2");
+        var dims = doc.Entities.OfType<DimensionLinear>().OrderBy(d => d.FirstPoint.Y).ToList();
+        // The turned one stands along x = 5000 from y 0 to 1000, its dimension line 300 to the left.
+        var turned = dims[0].Block.Entities.OfType<Line>().ToList();
+        Assert.All(turned, l => Assert.InRange(l.StartPoint.X + l.EndPoint.X, 2 * 4500, 2 * 5100));
+        Assert.Contains(turned, l => Math.Round(l.StartPoint.X) == 4700 && Math.Round(l.EndPoint.X) == 4700
+            && Math.Round(Math.Abs(l.EndPoint.Y - l.StartPoint.Y)) == 1000);
+        Assert.Equal("600", dims[1].Block.Entities.OfType<MText>().Single().Value);
+    }
+
+    [Fact]
+    public void Wipeouts_are_selected_moved_and_copied_with_the_rest()
+    {
+        var doc = Drawn("LINE -50,50 150,50 ", "WIPEOUT 0,0 100,0 100,100 0,100 ", "MOVE ALL  0,0 0,500", "COPY ALL  0,0 1000,0 ");
+        Assert.Equal(new[] { "0,500", "1000,500" },
+            doc.Entities.OfType<Wipeout>().Select(w => w.InsertPoint.X + "," + w.InsertPoint.Y).OrderBy(s => s));
+    }
+}
