@@ -13,7 +13,7 @@ public class SolidIfcTests : IDisposable
 
     string Core(params string[] args) => ConsoleJobTests.CoreIn(dir, args);
 
-    static string Root()
+    internal static string Root()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(d.FullName, "Dalmerix.slnx"))) d = d.Parent;

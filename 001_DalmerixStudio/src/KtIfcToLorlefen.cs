@@ -70,7 +70,7 @@ public static class KtIfcToLorlefen
                 var g = groups[k];
                 double x0 = ox + k * (W + gap), dx = x0 - imp.X0, dy = oy - imp.Y0;
                 storeys.Add(new TorvoLia.Storey { Name = g.Name, Elev = Math.Round(g.Z) / 1000, HasRegion = true, Arch = true,
-                    X0 = x0 / 1000, Y0 = oy / 1000, X1 = (x0 + W) / 1000, Y1 = (oy + H) / 1000, Ox = dx / 1000, Oy = dy / 1000 });
+                    X0 = x0, Y0 = oy, X1 = x0 + W, Y1 = oy + H, Ox = dx, Oy = dy });
                 var made = new List<Entity>();
                 foreach (var p in g.Items)
                 {

@@ -11,8 +11,8 @@ namespace TorvoLia
         public string Name = "";
         public double Elev;          // z (m)
         public bool HasRegion;
-        public double X0, Y0, X1, Y1; // vùng cột/vách (m)
-        public double Ox, Oy;        // gốc toạ độ riêng (m)
+        public double X0, Y0, X1, Y1; // vùng cột/vách (mm)
+        public double Ox, Oy;        // gốc toạ độ riêng (mm)
         public bool Arch;
 
         public bool Contains(double x, double y)
