@@ -18,21 +18,28 @@ public class SelfCheckKcTests
         finally { KcCad.TestSample = sample; }
     }
 
-    // A 5 × 20 m house, its structure from KCTD, its slabs from SANTD, with the storeys `tang` adds; wind and
-    // earthquake on, every column type at 500 × 600 and beam at 700 deep first; then TKKC with the option given.
-    static KcAutoDesign.Plan Design(string tang, string option)
+    // A 5 × 20 m house, its structure from KCTD, its slabs from SANTD, then the script lines `more`; opened in an editor.
+    internal static (ACadSharp.CadDocument Doc, CadEditor Ed, EditController Ctl) House(string more)
     {
         UiMem.Dir = null;
         UiMem.Reload();
         PlanState.Opt = PgOpt.Typical(3, true);
         PlanState.Editing = false; PlanState.Edit = null; PlanState.HasLot = false; PlanState.Index = 0;
         string dir = Scratch(), dwg = Path.Combine(dir, "a.dwg"), scr = Path.Combine(dir, "a.scr");
-        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n-TANG\n" + tang + "\n");
+        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n" + more);
         Assert.Equal(0, CoreConsole.Execute(new[] { "/new", dwg, "/s", scr, "/save" }, new StringWriter(), new LorlefenLicUnix(dir)));
         var doc = DalmerixCad.Open(dwg);
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));
         var ctl = new EditController();
         ctl.Attach(ed, new ViewXf { W = 1000, H = 800 });
+        return (doc, ed, ctl);
+    }
+
+    // The house with the storeys `tang` adds; wind and earthquake on, every column type at 500 × 600 and beam
+    // at 700 deep first; then TKKC with the option given.
+    static KcAutoDesign.Plan Design(string tang, string option)
+    {
+        var (doc, ed, ctl) = House("-TANG\n" + tang + "\n");
         foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "3.3", "1", "P", "C", "K" }) ctl.Submit(a);
         var cols = KcMembers.ProjectOf(doc).Items.Where(i => i.Type == "cot" || i.Type == "dam").ToDictionary(i => i.Id,
             i => i.Type == "cot" ? new Dictionary<string, double> { ["b"] = 500, ["h"] = 600 } : new Dictionary<string, double> { ["h"] = 700 });

@@ -716,6 +716,15 @@ public static class KcSolver
                 foreach (var n in ns) nodal[n] = nodal.GetValueOrDefault(n) + area / ne;
             }
             r.SlabFallback += fallback.Count;
+            // Nút sàn không có phần tử nào (đỉnh sàn công-xôn, ô quanh lỗ cầu thang) không đỡ được tải:
+            // tải của nó về nút có phần tử gần nhất của ô sàn.
+            var held = ns.Where(n => r.Elems.Any(e => e.Ni == n || e.Nj == n)).ToList();
+            if (held.Count > 0)
+                foreach (var n in nodal.Keys.Except(held).ToList())
+                {
+                    int to = held.MinBy(h => Math.Pow(r.Nodes[h].X - r.Nodes[n].X, 2) + Math.Pow(r.Nodes[h].Y - r.Nodes[n].Y, 2));
+                    nodal[to] = nodal.GetValueOrDefault(to) + nodal[n]; nodal.Remove(n);
+                }
             double scale = area / sum;
             for (int c = 0; c < 4; c++)
             {
