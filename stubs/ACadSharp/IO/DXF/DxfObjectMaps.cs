@@ -60,9 +60,13 @@ namespace ACadSharp.IO.DXF
 		static readonly Dictionary<DxfMap, DxfMap> _rest = new Dictionary<DxfMap, DxfMap>();
 
 		/// <summary>A kind whose groups hold some members only, with its other members as named groups.</summary>
-		static DxfMap WithRest(DxfMap m) => m?.Covered == null || m.DxfName == null ? m
-			: _rest.TryGetValue(m, out var r) ? r
-			: _rest[m] = new DxfGenericMap(m.Type, m.DxfName, m, m.Covered) { ChildrenOf = m.ChildrenOf, AddChild = m.AddChild, ChildMap = m.ChildMap };
+		static DxfMap WithRest(DxfMap m)
+		{
+			// A DIMENSION's kind is looked up here by records built on several threads.
+			lock (Lock) return m?.Covered == null || m.DxfName == null ? m
+				: _rest.TryGetValue(m, out var r) ? r
+				: _rest[m] = new DxfGenericMap(m.Type, m.DxfName, m, m.Covered) { ChildrenOf = m.ChildrenOf, AddChild = m.AddChild, ChildMap = m.ChildMap };
+		}
 
 		/// <summary>The kind of a record name (LINE, LAYER, DICTIONARY …), or null.</summary>
 		public static DxfMap For(string dxfName)
