@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Dalmerix.Studio.Tests;
 
-/// Structural analysis as a user runs it: every gravity load arrives at the supports.
+/// Structural analysis as a user runs it: every gravity and lateral load arrives at the supports.
 [Collection("MBTD state")]
 public class KcBalanceTests
 {
@@ -15,5 +15,18 @@ public class KcBalanceTests
         ctl.Submit("PTKC");
         ctl.Submit("");
         Assert.Contains("cân bằng tải ↔ phản lực sai 0 %", ctl.Message);
+    }
+
+    [Fact]
+    public void PTKC_with_wind_and_earthquake_has_lateral_reactions_equal_to_the_loads_beside_the_rigid_floors()
+    {
+        var (_, _, ctl) = SelfCheckKcTests.House("");
+        foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "3.3", "1", "T", "C", "" }) ctl.Submit(a);
+        var r = ScriptCmds.LastAnalysis;
+        double wind = r.Levels.Sum(l => l.Wx);
+        Assert.True(r.Diaph > 0);
+        Assert.Equal(1, -r.React[4][0] / wind, 1e-9);
+        Assert.Equal(1, -r.React[6][0] / r.FbX, 1e-9);
+        Assert.Equal(1, -r.React[7][1] / r.FbY, 1e-9);
     }
 }

@@ -910,17 +910,25 @@ public static class KcSolver
         }
         r.K.Solve(v);
         var u = new double[nn * 6];
-        for (int n = 0; n < nn; n++) for (int k = 0; k < 6; k++) if (r.Eq[n][k] > 0) u[n * 6 + k] = v[r.Eq[n][k]];
         r.U[c] = u; r.Applied[c] = app;
         var nodeF = new double[nn * 6];
-        for (int i = 0; i < r.Elems.Count; i++)
+        // Hai lượt: lượt sau giải lại phần tải dư ở nút tự do (sai số làm tròn quanh thanh sàn cứng) rồi cộng vào.
+        for (int pass = 0; pass < 2; pass++)
         {
-            var e = r.Elems[i];
-            var fe = EndForces(e, u, peq[i]);
-            e.Fe[c] = fe;
-            var g = new double[12];
-            for (int b = 0; b < 4; b++) ToGlobal(e.R, fe, b * 3, g, b * 3);
-            for (int a = 0; a < 12; a++) nodeF[(a < 6 ? e.Ni : e.Nj) * 6 + a % 6] += g[a];
+            for (int n = 0; n < nn; n++) for (int k = 0; k < 6; k++) if (r.Eq[n][k] > 0) u[n * 6 + k] += v[r.Eq[n][k]];
+            Array.Clear(nodeF);
+            for (int i = 0; i < r.Elems.Count; i++)
+            {
+                var e = r.Elems[i];
+                var fe = EndForces(e, u, peq[i]);
+                e.Fe[c] = fe;
+                var g = new double[12];
+                for (int b = 0; b < 4; b++) ToGlobal(e.R, fe, b * 3, g, b * 3);
+                for (int a = 0; a < 12; a++) nodeF[(a < 6 ? e.Ni : e.Nj) * 6 + a % 6] += g[a];
+            }
+            if (pass == 1) break;
+            for (int n = 0; n < nn; n++) for (int k = 0; k < 6; k++) if (r.Eq[n][k] > 0) v[r.Eq[n][k]] = r.Nodes[n].Load[c][k] - nodeF[n * 6 + k];
+            r.K.Solve(v);
         }
         var re = new double[6];
         for (int n = 0; n < nn; n++)
