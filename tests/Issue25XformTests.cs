@@ -27,6 +27,19 @@ public class Issue25XformTests : IDisposable
     }
 
     [Fact]
+    public void A_mirrored_dimension_and_wipeout_stand_across_the_axis_with_the_dimension_picture_made_again()
+    {
+        var doc = Drawn("DIMLINEAR 0,0 1000,0 500,300", "WIPEOUT 0,0 100,0 100,100 0,100 ", "MIRROR ALL  2000,0 2000,100 C");
+        var dim = doc.Entities.OfType<DimensionLinear>().Single();
+        Assert.Equal(new[] { 3000.0, 4000.0 }, new[] { dim.FirstPoint.X, dim.SecondPoint.X }.Select(x => Math.Round(x)).Order());
+        var lines = dim.Block.Entities.OfType<Line>().ToList();
+        Assert.All(lines, l => Assert.InRange(Math.Min(l.StartPoint.X, l.EndPoint.X), 2900, 4100));
+        Assert.Equal("1000", dim.Block.Entities.OfType<MText>().Single().Value);
+        var w = doc.Entities.OfType<Wipeout>().Single();
+        Assert.Equal(4000, Math.Round(w.InsertPoint.X));
+    }
+
+    [Fact]
     public void Wipeouts_are_selected_moved_and_copied_with_the_rest()
     {
         var doc = Drawn("LINE -50,50 150,50 ", "WIPEOUT 0,0 100,0 100,100 0,100 ", "MOVE ALL  0,0 0,500", "COPY ALL  0,0 1000,0 ");

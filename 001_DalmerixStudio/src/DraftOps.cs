@@ -747,7 +747,12 @@ public static class DraftOps
                 if (orphans.Count > 0) ed.Delete(orphans);
             }
             if (mirrored.Count > 0)
-                ed.EditProps(mirrored, e => EntityOps.Mirror(e, x1, y1, ux, uy), "Gương");
+                ed.EditProps(mirrored, e =>
+                {
+                    EntityOps.Mirror(e, x1, y1, ux, uy);
+                    // A dimension's picture is made again on its mirrored points.
+                    if (e is Dimension d && DimGen.CanRebuild(d)) DimGen.Rebuild(d);
+                }, "Gương");
             // Door hosts are read before mirroring when erasing; for copies they are read from the
             // mirrored copies.
             KtEdit.RebuildHosts(ed, erase ? doorHosts : KtEdit.DoorHosts(mirrored));
