@@ -40,6 +40,18 @@ public class Issue25XformTests : IDisposable
     }
 
     [Fact]
+    public void A_copy_keeps_the_drawing_order_of_its_originals_and_carries_a_hatch_pattern_with_it()
+    {
+        // The wipeout over the line is chosen first, the line second.
+        var doc = Drawn("LINE -50,50 150,50 ", "WIPEOUT 0,0 100,0 100,100 0,100 ", "COPY 100,10 140,50  0,0 1000,0 ",
+            "RECTANG 0,500 100,600", "HATCH ANSI31 S20 50,550 ", "COPY L  0,0 1000,0 ");
+        Assert.Equal(new[] { "Line", "Wipeout" }, doc.Entities.Where(e => e is Line { StartPoint.X: > 500 } or Wipeout { InsertPoint.X: > 500 })
+            .Select(e => e.GetType().Name));
+        var pats = doc.Entities.OfType<Hatch>().Select(h => h.Pattern.Lines[0].BasePoint.X).Order().ToList();
+        Assert.Equal(pats[0] + 1000, pats[1], 6);
+    }
+
+    [Fact]
     public void Wipeouts_are_selected_moved_and_copied_with_the_rest()
     {
         var doc = Drawn("LINE -50,50 150,50 ", "WIPEOUT 0,0 100,0 100,100 0,100 ", "MOVE ALL  0,0 0,500", "COPY ALL  0,0 1000,0 ");

@@ -302,6 +302,9 @@ public sealed partial class CadEditor
     public List<Entity> CopyXform(IEnumerable<Entity> ents, IEnumerable<Xf2> xfs, string name, BlockRecord space = null)
     {
         var list = ents.Where(e => e != null).ToList();
+        // Copies keep the drawing order of their originals, whatever order they were chosen in.
+        var at = list.Select(e => e.Owner).OfType<BlockRecord>().Distinct().SelectMany(b => b.Entities.Select((x, i) => (x, i))).ToDictionary(p => p.x, p => p.i);
+        list = list.OrderBy(e => at.GetValueOrDefault(e, int.MaxValue)).ToList();
         var pairs = new List<KeyValuePair<Entity, Entity>>();
         var owners = new List<BlockRecord>();
         var sets = new List<List<KeyValuePair<Entity, Entity>>>();
@@ -490,7 +493,13 @@ public sealed partial class CadEditor
             case Hatch h:
                 foreach (var path in h.Paths)
                     foreach (var ed in path.Edges) XformEdge(ed, t);
-                if (!h.IsSolid) { h.PatternAngle += t.Ang; h.PatternScale *= t.K; }
+                if (!h.IsSolid)
+                {
+                    // Angle and scale turn the pattern's lines about the origin; the move carries them with the boundary.
+                    h.PatternAngle += t.Ang; h.PatternScale *= t.K;
+                    var o = t.P(new XY(0, 0));
+                    foreach (var pl in h.Pattern?.Lines ?? new()) pl.BasePoint = new XY(pl.BasePoint.X + o.X, pl.BasePoint.Y + o.Y);
+                }
                 return null;
             case Dimension d:
                 // Every point of the dimension is a world point; its normal is not.
