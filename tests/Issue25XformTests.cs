@@ -58,4 +58,17 @@ public class Issue25XformTests : IDisposable
         Assert.Equal(new[] { "0,500", "1000,500" },
             doc.Entities.OfType<Wipeout>().Select(w => w.InsertPoint.X + "," + w.InsertPoint.Y).OrderBy(s => s));
     }
+
+    [Fact]
+    public void An_undone_copy_of_a_dimension_takes_its_picture_block_with_it_and_a_redo_brings_it_back()
+    {
+        foreach (var (redo, count) in new[] { (false, 1), (true, 2) })
+        {
+            File.Delete(Path.Combine(dir, "a.dwg"));
+            var doc = Drawn(new[] { "DIMLINEAR 0,0 1000,0 500,300", "COPY L  0,0 0,2000 ", "U" }.Concat(redo ? ["REDO"] : []).ToArray());
+            var used = doc.Entities.OfType<Dimension>().Select(d => d.Block.Name).ToList();
+            Assert.Equal(count, used.Count);
+            Assert.Equal(used.Order(), doc.BlockRecords.Select(b => b.Name).Where(n => n.StartsWith("*D")).Order());
+        }
+    }
 }

@@ -38,8 +38,8 @@ public class SelfCheckFixTests
     public void The_skew_axis_check_passes_with_the_grid_its_columns_and_footing_following_a_moved_axis()
         => Assert.Equal(0, SkewAxisTest.Run(Scratch()));
 
-    [Fact]
-    public void A_grid_label_renamed_an_axis_end_dragged_or_an_axis_deleted_on_one_storey_changes_the_shared_grid()
+    /// A shared grid drawn with the dash grid manager on two storeys, the grid following each step.
+    static (CadDocument, CadEditor) SharedGrid()
     {
         var doc = DalmerixCad.NewDocument();
         var ed = new CadEditor(doc, CadScene.From(doc, "t")) { AfterStep = KtLinkAuto.Run };
@@ -47,6 +47,13 @@ public class SelfCheckFixTests
         ctl.Attach(ed, new ViewXf { W = 1600, H = 1000 });
         foreach (var t in new[] { "-TANG", "THEM", "Tầng 1", "0", "THEM", "Tầng 2", "3.6", "VUNG", "Tầng 1", "-4000,-4000", "16000,13000", "0,0",
                                   "VUNG", "Tầng 2", "26000,-4000", "46000,13000", "30000,0", "", "-QLTRUC", "4000 4000 4000", "", "5000 4000", "", "", "M" }) ctl.Submit(t);
+        return (doc, ed);
+    }
+
+    [Fact]
+    public void A_grid_label_renamed_an_axis_end_dragged_or_an_axis_deleted_on_one_storey_changes_the_shared_grid()
+    {
+        var (doc, ed) = SharedGrid();
         ed.SetText(doc.Entities.OfType<TextEntity>().First(t => t.Value == "B" && t.InsertPoint.X < 20000), "B1");
         var x3 = KtDatum.FindAxis(doc, "Tầng 2", "X", "3");
         ed.EditEntity(x3, () => x3.EndPoint = new CSMath.XYZ(x3.EndPoint.X, Math.Max(x3.StartPoint.Y, x3.EndPoint.Y) + 2000, 0), "kéo đầu trục");
@@ -56,6 +63,15 @@ public class SelfCheckFixTests
         Assert.NotNull(KtDatum.FindAxis(doc, "Tầng 2", "Y", "B1"));
         Assert.Null(KtDatum.FindAxis(doc, "Tầng 1", "Y", "C"));
         Assert.Equal("Tầng 2|X|3", Assert.Single(g.Ext).Key);
+    }
+
+    [Fact]
+    public void An_axis_move_the_shared_grid_refuses_is_noted_and_the_axis_drawn_back_on_its_storey()
+    {
+        var (doc, ed) = SharedGrid();
+        ed.Move([KtDatum.FindAxis(doc, "Tầng 2", "X", "1")], 1000, 0);
+        Assert.Equal(30000, Assert.IsType<Line>(KtDatum.FindAxis(doc, "Tầng 2", "X", "1")).StartPoint.X, 6);
+        Assert.StartsWith("Lưới trục chung giữ nguyên", ed.AutoNote);
     }
 
     [Fact]

@@ -308,6 +308,7 @@ public sealed partial class CadEditor
         var pairs = new List<KeyValuePair<Entity, Entity>>();
         var owners = new List<BlockRecord>();
         var sets = new List<List<KeyValuePair<Entity, Entity>>>();
+        var pics = new List<BlockRecord>();
         string fail = null;
         foreach (var t in xfs)
         {
@@ -318,7 +319,7 @@ public sealed partial class CadEditor
                 string why = XformDetached(c, t);
                 if (why != null) { fail ??= why; continue; }
                 // A copied dimension gets its own picture at its new place, not the original's block.
-                if (c is Dimension cd && DimGen.CanRebuild(cd)) DimGen.Prepare(cd, Doc);
+                if (c is Dimension cd && DimGen.CanRebuild(cd) && DimGen.Prepare(cd, Doc) == null) pics.Add(cd.Block);
                 pairs.Add(new(e, c)); sets[^1].Add(new(e, c));
                 owners.Add(space ?? e.Owner as BlockRecord ?? Space);
             }
@@ -330,10 +331,11 @@ public sealed partial class CadEditor
         // Each copy set's links among the copied objects point at their copies.
         Record(name, () =>
         {
+            foreach (var b in pics) if (!Doc.BlockRecords.Contains(b.Name)) Doc.BlockRecords.Add(b);
             for (int i = 0; i < copies.Count; i++) Attach(owners[i], copies[i]);
             foreach (var set in sets) RemapHandles(set.Select(p => p.Value), set.GroupBy(p => p.Key.Handle).ToDictionary(g => g.Key, g => g.First().Value.Handle));
         },
-            () => { foreach (var c in copies) Remove(c); }, copies, true);
+            () => { foreach (var c in copies) Remove(c); foreach (var b in pics) PurgeOps.DropBlock(Doc, b); }, copies, true);
         LastNote = name;
         return copies;
     }

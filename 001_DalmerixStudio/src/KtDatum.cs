@@ -315,7 +315,14 @@ namespace Dalmerix.Studio
             if (dir == "X") g.X[g.NX.IndexOf(name)] += dx;
             else if (dir == "Y") g.Y[g.NY.IndexOf(name)] += dy;
             else { var e = g.E.First(q => q.Name == name); e.X1 += dx; e.Y1 += dy; e.X2 += dx; e.Y2 += dy; }
-            if (StoreGrid(prj, g) != null) return;
+            if (StoreGrid(prj, g) is { } err)
+            {
+                ed.AutoNote = "Lưới trục chung giữ nguyên: " + err;
+                ed.Begin("Lưới trục chung");
+                try { RegenGrid(ed, prj, LoadGrid(prj), GridStoreys(ed.Doc), null, "Lưới trục chung"); }
+                finally { ed.End(); }
+                return;
+            }
             double Off((string, double, double, double, double) a, double x, double y) => (x - a.Item2) * a.Item5 - (y - a.Item3) * a.Item4;
             var sts = Storeys.Get(prj).Where(t => t.HasRegion).ToList();
             // Chỗ mới của một điểm tuyệt đối; null khi điểm không nằm trên trục cũ.
