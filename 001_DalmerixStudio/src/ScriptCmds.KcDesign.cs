@@ -211,7 +211,10 @@ public static partial class ScriptCmds
         var lvs = LastAnalysis.M.Levels;
         var req = des.Where(x => x.Kind == "C").ToLookup(x => x.Label, StringComparer.OrdinalIgnoreCase);
         var mat = KcDesign.MatOf(LastAnalysis.M);
-        var len = LastAnalysis.Elems.Where(e => e.Kind == "C").GroupBy(e => e.Frame).ToDictionary(g => g.Key, g => g.Sum(e => e.L));
+        var els = LastAnalysis.Elems.Where(e => e.Kind == "C").ToLookup(e => e.Frame);
+        // As của cột-tầng cho tiết diện b × h như bảng thiết kế: mỗi tổ hợp với N, M2, M3 của chính nó ở hai đầu mỗi đoạn.
+        double Req(KcDesign.Row x, double b, double h) => LastAnalysis.All.Skip(1).SelectMany(cb => els[x.Frame].SelectMany(e => new[] { 0, e.L }
+            .Select(s => KcSolver.Forces(e, cb.F, s)).Select(fo => KcDesign.ColumnAs(mat, -fo[0], Math.Abs(fo[5]), Math.Abs(fo[4]), b, h, e.L, 0.04, out _)))).DefaultIfEmpty(0).Max();
         // loại cột → tầng → (các bản chèn, các dòng thiết kế cột-tầng)
         var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, List<KcDesign.Row> Rows)>>();
         foreach (var line in KtTeam.XGet(ed.Doc, CsiMapKey) ?? new List<string>())
@@ -239,8 +242,7 @@ public static partial class ScriptCmds
                 {
                     var t = new Dictionary<string, double>(q);
                     if (t["b"] >= t["h"]) t["b"] -= 50; else t["h"] -= 50;
-                    if (Math.Min(t["b"], t["h"]) < 200 || !KcColBars(t, v.Rows.Select(x => KcDesign.ColumnAs(mat, x.N, x.M3, x.M2, t["b"] / 1000, t["h"] / 1000, len[x.Frame], 0.04,
-                        out _)).DefaultIfEmpty(0).Max() * 1.1)) break;
+                    if (Math.Min(t["b"], t["h"]) < 200 || !KcColBars(t, v.Rows.Select(x => Req(x, t["b"] / 1000, t["h"] / 1000)).DefaultIfEmpty(0).Max() * 1.1)) break;
                     q = t;
                 }
                 secs.Add((q["b"], q["h"]));
