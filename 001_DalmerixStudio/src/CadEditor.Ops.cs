@@ -446,6 +446,14 @@ public sealed partial class CadEditor
     /// <summary>Biến đổi e theo t tại chỗ, không ghi bước; trả lý do khi loại đối tượng này không biến đổi được.</summary>
     public static string XformDetached(Entity e, Xf2 t) => XformShape(e, t) ?? XformWorld(e, t);
 
+    /// <summary>Maps every point of the dimension: each is a world point; its normal is not.</summary>
+    internal static void DimPoints(Dimension d, Func<XYZ, XYZ> p)
+    {
+        foreach (var pi in d.GetType().GetProperties())
+            if (pi.PropertyType == typeof(XYZ) && pi.CanWrite && pi.Name != nameof(Dimension.Normal))
+                pi.SetValue(d, p((XYZ)pi.GetValue(d)));
+    }
+
     static string XformShape(Entity e, Xf2 t)
     {
         switch (e)
@@ -504,10 +512,7 @@ public sealed partial class CadEditor
                 }
                 return null;
             case Dimension d:
-                // Every point of the dimension is a world point; its normal is not.
-                foreach (var pi in d.GetType().GetProperties())
-                    if (pi.PropertyType == typeof(XYZ) && pi.CanWrite && pi.Name != nameof(Dimension.Normal))
-                        pi.SetValue(d, t.P((XYZ)pi.GetValue(d)));
+                DimPoints(d, t.P);
                 if (d is DimensionLinear dl) dl.Rotation += t.Ang;
                 return null;
             case Region r:

@@ -71,10 +71,7 @@ public static class EntityOps
                 foreach (var at in i.Attributes) Mirror(at, x1, y1, ux, uy);
                 return null;
             case Dimension dm:
-                // Every point of the dimension is a world point; its normal is not.
-                foreach (var pi in dm.GetType().GetProperties())
-                    if (pi.PropertyType == typeof(XYZ) && pi.CanWrite && pi.Name != nameof(Dimension.Normal))
-                        pi.SetValue(dm, P((XYZ)pi.GetValue(dm)));
+                CadEditor.DimPoints(dm, P);
                 if (dm is DimensionLinear dl) dl.Rotation = 2 * a - dl.Rotation;
                 return null;
             case CadWipeoutBase w: w.InsertPoint = P(w.InsertPoint); w.UVector = V(w.UVector); w.VVector = V(w.VVector); return null;

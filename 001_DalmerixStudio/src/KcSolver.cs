@@ -639,6 +639,7 @@ public static class KcSolver
     /// trên cạnh về dầm nằm dọc cạnh đó thành các đoạn tải đều; cạnh không có dầm thì về hai nút.</summary>
     static void SlabLoads(Result r, KcAnalytic.Model m, Dictionary<int, int> byJ)
     {
+        var withElem = r.Elems.SelectMany(e => new[] { e.Ni, e.Nj }).ToHashSet();
         foreach (var a in m.Areas)
         {
             if (a.Wall || a.Js.Count < 3 || !a.Js.All(byJ.ContainsKey)) continue;
@@ -718,7 +719,7 @@ public static class KcSolver
             r.SlabFallback += fallback.Count;
             // Nút sàn không có phần tử nào (đỉnh sàn công-xôn, ô quanh lỗ cầu thang) không đỡ được tải:
             // tải của nó về nút có phần tử gần nhất của ô sàn.
-            var held = ns.Where(n => r.Elems.Any(e => e.Ni == n || e.Nj == n)).ToList();
+            var held = ns.Where(withElem.Contains).ToList();
             if (held.Count > 0)
                 foreach (var n in nodal.Keys.Except(held).ToList())
                 {

@@ -211,10 +211,11 @@ public static partial class ScriptCmds
         var lvs = LastAnalysis.M.Levels;
         var req = des.Where(x => x.Kind == "C").ToLookup(x => x.Label, StringComparer.OrdinalIgnoreCase);
         var mat = KcDesign.MatOf(LastAnalysis.M);
-        var els = LastAnalysis.Elems.Where(e => e.Kind == "C").ToLookup(e => e.Frame);
-        // As của cột-tầng cho tiết diện b × h như bảng thiết kế: mỗi tổ hợp với N, M2, M3 của chính nó ở hai đầu mỗi đoạn.
-        double Req(KcDesign.Row x, double b, double h) => LastAnalysis.All.Skip(1).SelectMany(cb => els[x.Frame].SelectMany(e => new[] { 0, e.L }
-            .Select(s => KcSolver.Forces(e, cb.F, s)).Select(fo => KcDesign.ColumnAs(mat, -fo[0], Math.Abs(fo[5]), Math.Abs(fo[4]), b, h, e.L, 0.04, out _)))).DefaultIfEmpty(0).Max();
+        // Nội lực của cột-tầng như bảng thiết kế: mỗi tổ hợp với N, M2, M3 của chính nó ở hai đầu mỗi đoạn; As cho tiết diện b × h.
+        var forces = LastAnalysis.Elems.Where(e => e.Kind == "C").ToLookup(e => e.Frame, e => LastAnalysis.All.Skip(1)
+            .SelectMany(cb => new[] { 0, e.L }.Select(s => (F: KcSolver.Forces(e, cb.F, s), e.L))).ToList());
+        double Req(KcDesign.Row x, double b, double h) => forces[x.Frame].SelectMany(l => l)
+            .Select(p => KcDesign.ColumnAs(mat, -p.F[0], Math.Abs(p.F[5]), Math.Abs(p.F[4]), b, h, p.L, 0.04, out _)).DefaultIfEmpty(0).Max();
         // loại cột → tầng → (các bản chèn, các dòng thiết kế cột-tầng)
         var per = new Dictionary<string, SortedDictionary<int, (HashSet<ulong> H, List<KcDesign.Row> Rows)>>();
         foreach (var line in KtTeam.XGet(ed.Doc, CsiMapKey) ?? new List<string>())
