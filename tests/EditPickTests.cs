@@ -95,4 +95,19 @@ public class EditPickTests
         Click(ctl, 40, 50);
         Assert.Equal("NGUON", dst.Layer.Name);
     }
+
+    [Fact]
+    public void A_second_break_point_clicked_far_from_the_line_s_ends_is_taken_where_clicked()
+    {
+        var (doc, ed, ctl) = Open();
+        ed.AddLine(100, 0, 300, 0);
+        ctl.Start("BREAK");
+        foreach (double x in new[] { 150.0, 250.0 })
+        {
+            ctl.OnMove(ctl.View.Sx(x), ctl.View.Sy(0));
+            Click(ctl, x, 0);
+        }
+        var pieces = doc.Entities.OfType<Line>().Select(l => Math.Round(Math.Min(l.StartPoint.X, l.EndPoint.X)) + "-" + Math.Round(Math.Max(l.StartPoint.X, l.EndPoint.X))).OrderBy(t => t);
+        Assert.Equal(new[] { "100-150", "250-300" }, pieces);
+    }
 }

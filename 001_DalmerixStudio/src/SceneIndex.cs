@@ -745,8 +745,9 @@ public sealed class SceneIndex
                 double d = Math.Sqrt((s.X - x) * (s.X - x) + (s.Y - y) * (s.Y - y));
                 // Center and text Node snaps are scored as if they were 0.9·tol away, so they win
                 // only when nothing is closer. Among equal scores, the one truly nearest the
-                // cursor wins.
+                // cursor wins. Any other point counts only within tol of the cursor.
                 double eff = s.K == SnapKind.Center || p.Kind == PrimKind.Text ? 0.9 * tol : d;
+                if (eff > tol) continue;
                 if (eff < bd || (eff == bd && d < texBest)) { bd = eff; texBest = d; best = s; found = true; }
             }
         }
