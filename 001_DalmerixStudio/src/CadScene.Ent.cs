@@ -182,6 +182,23 @@ public sealed partial class CadScene
                     RichMText(sc, mt, a[0], a[1], mt.Height * m.ScaleY, m.ScaleY, rot, col, 1, ly);
                     break;
                 }
+            case MultiLeader ml when (annoMl ?? ml.ContextData) is { } cd:
+                {
+                    // Each leader runs from its arrow point through its vertices to its root's landing, then along
+                    // the dogleg; the content is the context's text (its corner at TextLocation) or block.
+                    foreach (var rt in cd.LeaderRoots)
+                    {
+                        var cp = rt.ConnectionPoint;
+                        foreach (var ln in rt.Lines) Poly(Map(ln.Points.Append(cp).Select(q => (q.X, q.Y))), false);
+                        if (ml.EnableDogleg) Poly(Map(new[] { (cp.X, cp.Y), (cp.X + rt.Direction.X * rt.LandingDistance, cp.Y + rt.Direction.Y * rt.LandingDistance) }), false);
+                    }
+                    if (cd.HasTextContents)
+                        Ent(new MText { Value = cd.TextLabel, InsertPoint = cd.TextLocation, Height = cd.TextHeight, Rotation = cd.TextRotation,
+                            AttachmentPoint = (AttachmentPointType)cd.TextAttachmentPoint, Style = cd.TextStyle ?? ml.TextStyle ?? new TextStyle("Standard") },
+                            m, col, depth + 1, chain, col, lt, lt);
+                    else if (cd.BlockContent != null) MLeaderBlock(ml, cd, m, col, depth, chain, lt);
+                    break;
+                }
             case Dimension d:
                 {
                     if (d.Block == null) { Count(Skipped, e.ObjectName); break; }

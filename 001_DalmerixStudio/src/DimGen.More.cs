@@ -163,7 +163,9 @@ public static partial class DimGen
                     if ((q - p).GetLength() > v.Exo * k) L(p + n * (sg * v.Exo * k), q + n * (sg * v.Exe * k));
                 L(q1, q2); Tick(q1, ang); Tick(q2, ang);
                 text = TextOf(d, a is DimensionLinear ? Math.Abs(XYZ.Dot(p2 - p1, u)) : a.Measurement, v);
-                tp = a.IsTextUserDefinedLocation ? a.TextMiddlePoint : (q1 + q2) * 0.5 + n * (sg * (v.Gap * k + txt / 2));
+                // The text sits above the line as it reads (DIMTAD 1): on n's side, or the other when turned half round.
+                double up = Turned(ang) ? -1 : 1;
+                tp = a.IsTextUserDefinedLocation ? a.TextMiddlePoint : (q1 + q2) * 0.5 + n * (up * (v.Gap * k + txt / 2));
                 rot = ang;
                 break;
             }
@@ -207,12 +209,15 @@ public static partial class DimGen
                 break;
             }
         }
-        if (Math.Cos(rot) < -1e-9) rot += Math.PI;
+        if (Turned(rot)) rot += Math.PI;
         r.Ents.Add(new MText { Value = text, InsertPoint = tp, Height = txt, AttachmentPoint = AttachmentPointType.MiddleCenter, Rotation = rot, Style = d.Style?.Style });
         if (!d.IsTextUserDefinedLocation) d.TextMiddlePoint = tp;
         Marks(d, doc, r, txt, text, tp, rot);
         return r;
     }
+
+    /// <summary>Text at angle a would read leftwards or downwards, so it is turned half round.</summary>
+    static bool Turned(double a) => Math.Cos(a) < -1e-9 || Math.Cos(a) < 1e-9 && Math.Sin(a) < 0;
 
     /// <summary>Dựng lại block hình của kích thước đã có; trả lý do khi không dựng được.</summary>
     public static string Rebuild(Dimension d)

@@ -212,8 +212,8 @@ public sealed partial class EditController
         ["PA"] = "//", ["PE"] = "_|", ["SY"] = "<>", ["T"] = "T", ["V"] = "V",
     };
 
-    // HATCH: các vùng đã bấm (vòng biên), điểm bấm của từng vùng, và bản xem trước tô.
-    private readonly List<List<XY>> hatchRegions = new();
+    // HATCH: các vùng đã bấm (vòng biên, rồi các đảo), điểm bấm của từng vùng, và bản xem trước tô.
+    private readonly List<List<List<XY>>> hatchRegions = new();
     private readonly List<XY> hatchSeeds = new();
     private Prim hatchPreview;
 

@@ -45,13 +45,18 @@ public partial class EditController
         if (r == null) { Note(msg ?? "Không thấy vùng kín"); return; }
         var l = r.Outer ?? r.Paths.FirstOrDefault();
         if (l == null) { Note("Không thấy vùng kín"); return; }
-        var pts = new List<XY>();
-        foreach (var s in l)
+        List<XY> Pts(List<Seg> loop)
         {
-            int n = s.IsArc ? Math.Max(2, (int)Math.Ceiling(Math.Abs(s.Sw) / (Math.PI / 32))) : 1;
-            for (int k = 0; k < n; k++) pts.Add(s.At((double)k / n));
+            var pts = new List<XY>();
+            foreach (var s in loop)
+            {
+                int n = s.IsArc ? Math.Max(2, (int)Math.Ceiling(Math.Abs(s.Sw) / (Math.PI / 32))) : 1;
+                for (int k = 0; k < n; k++) pts.Add(s.At((double)k / n));
+            }
+            return pts;
         }
-        hatchRegions.Add(pts);
+        // The islands inside the region are left out of it.
+        hatchRegions.Add(r.Holes.Prepend(l).Select(Pts).ToList());
         hatchSeeds.Add(new XY(x, y));
         HatchPreview();
         Note("Đã đánh dấu vùng (" + hatchRegions.Count + ")");
@@ -66,9 +71,10 @@ public partial class EditController
         double k = HatchAnno ? DimGen.CannoScale(Ed.Doc) : 1;
         if (HatchStd != null) PatternLib.Apply(h, PatternLib.Unit(Ed.Doc, HatchStd, null, out _), HatchScale * k, HatchAngle, false);
         else KtPatterns.Apply(h, HatchMat, HatchGap * k, HatchAngle, new XY(0, 0));
-        foreach (var loop in hatchRegions)
+        foreach (var region in hatchRegions)
+        foreach (var loop in region)
         {
-            var bp = new Hatch.BoundaryPath { Flags = BoundaryPathFlags.External | BoundaryPathFlags.Polyline };
+            var bp = new Hatch.BoundaryPath { Flags = (loop == region[0] ? BoundaryPathFlags.External : 0) | BoundaryPathFlags.Polyline };
             var pl = new Hatch.BoundaryPath.Polyline { IsClosed = true };
             foreach (var p in loop) pl.Vertices.Add(new XYZ(p.X, p.Y, 0));
             bp.Edges.Add(pl); h.Paths.Add(bp);
@@ -84,8 +90,8 @@ public partial class EditController
         if (hatchRegions.Count > 0)
         {
             var pts = new List<double>();
-            foreach (var l in hatchRegions) foreach (var p in l) { pts.Add(p.X); pts.Add(p.Y); }
-            hatchPreview = new Prim { Kind = PrimKind.Fill, Pts = pts.ToArray(), Loops = hatchRegions.Select(l => l.Count).ToArray(), Color = new SkiaSharp.SKColor(120, 200, 255, 90) };
+            foreach (var l in hatchRegions.SelectMany(g => g)) foreach (var p in l) { pts.Add(p.X); pts.Add(p.Y); }
+            hatchPreview = new Prim { Kind = PrimKind.Fill, Pts = pts.ToArray(), Loops = hatchRegions.SelectMany(g => g).Select(l => l.Count).ToArray(), Color = new SkiaSharp.SKColor(120, 200, 255, 90) };
         }
         OverlayChanged?.Invoke();
     }

@@ -213,7 +213,7 @@ public static class Plot
         style.FaceMap = map;
         style.Transparency = p.Transp;
         if (o.Table == null && o.TableFromLayout && !string.IsNullOrEmpty(p.Layout?.StyleSheet))
-            style.Table = PlotStyleTable.BuiltIn(p.Layout.StyleSheet);
+            style.Table = PlotStyleTable.Get(p.Layout.StyleSheet, o.DwgDir, out _);
         var v = new ViewXf { W = w, H = h, Cx = (p.X0 + p.X1) / 2, Cy = (p.Y0 + p.Y1) / 2 };
         if (p.Layout != null)
         {

@@ -55,6 +55,16 @@ public static class SceneRenderer
             float k = (float)markSize * (s.Half(p) ? 0.5f : 1f);
             // A V/G weight override of the owner (hundredths of a mm) stands for the prim's own weight.
             float lw = s.ObjLw != null && p.Owner != null && s.ObjLw.TryGetValue(p.Owner, out var ow) ? ow / 100f : -1;
+            // A plot style table gives the printed colour and weight: a CTB by the prim's colour number (a true
+            // colour has none), an STB by its named style; its colour starts from the colour number's print colour.
+            var pe = style.Table == null ? null : style.Table.IsCtb ? style.Table.Aci[p.Aci]
+                : style.Table.ByName(p.Ps > 0 && p.Ps <= s.PlotStyleNames.Count ? s.PlotStyleNames[p.Ps - 1] : "Normal");
+            if (pe != null)
+            {
+                byte a = style.Transparency ? (byte)(p.Color.Alpha * p.TrA / 255) : p.Color.Alpha;
+                col ??= PlotStyleTable.Apply(pe, p.Aci > 0 ? PlotStyleTable.PlotColor(p.Aci, a) : style.Map(p.Color).WithAlpha(a));
+                lw = style.Table.Lw(pe, lw < 0 ? p.Lw : lw);
+            }
             DrawPrim(c, p, v, st, fl, style, font, col, 0, 0, k, s.LtScale, lw);
         }
         if (!hideTitle && !string.IsNullOrEmpty(s.Title))
