@@ -193,6 +193,15 @@ public sealed partial class CadScene
                 {
                     if (ins.Block == null) { Count(Skipped, e.ObjectName); break; }
                     var bp = ins.Block.BlockEntity?.BasePoint ?? XYZ.Zero;
+                    // An XREF draws the Model of its file from that file's base point, its layers named "xref|layer".
+                    var body = DrawOrder(ins.Block); var preSave = xrefPre;
+                    if (XrefCache.IsXref(ins.Block))
+                    {
+                        Xrefs++;
+                        var xd = XrefCache.Resolve(Doc, ins.Block) is string xfile ? XrefCache.Load(xfile, out _) : null;
+                        if (xd == null) { XrefMissing++; body = Enumerable.Empty<Entity>(); }
+                        else { body = DrawOrder(xd.ModelSpace); bp = xd.Header.ModelSpaceInsertionBase; xrefPre = preSave + ins.Block.Name + "|"; }
+                    }
                     int s0 = sc.Snaps.Count;
                     int rows = Math.Max(1, (int)ins.RowCount), cols = Math.Max(1, (int)ins.ColumnCount);
                     var lwSave = lwByBlock; var lwInh = lwInhLayer; lwByBlock = lw; lwInhLayer = lw;
@@ -204,11 +213,11 @@ public sealed partial class CadScene
                                 var o2w = Xf.Move(-bp.X, -bp.Y).Then(Xf.Scale(ins.XScale, ins.YScale))
                                     .Then(Xf.Move(k * ins.ColumnSpacing, r * ins.RowSpacing)).Then(Xf.Rot(ins.Rotation))
                                     .Then(Xf.Move(ins.InsertPoint.X, ins.InsertPoint.Y)).Then(Ocs(ins.Normal)).Then(m);
-                                foreach (var be in DrawOrder(ins.Block))
+                                foreach (var be in body)
                                     if (be is not AttributeDefinition) Ent(be, o2w, col, depth + 1, chain, col, lt, lt);
                             }
                     }
-                    finally { lwByBlock = lwSave; lwInhLayer = lwInh; }
+                    finally { lwByBlock = lwSave; lwInhLayer = lwInh; xrefPre = preSave; }
                     foreach (var att in ins.Attributes) Ent(att, m, col, depth + 1, chain, col, lt, lt);
                     // An XCLIP boundary (block coordinates) that is on (XCLIP ON / OFF) clips what the insert drew.
                     if (XClip.FilterOf(ins) is { DisplayBoundary: true } xf && XClip.DefPolygon(xf, ins.Block) is double[] wp)

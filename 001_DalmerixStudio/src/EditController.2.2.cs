@@ -109,8 +109,8 @@ public sealed partial class EditController
 		if (View == null) return;
 		View.Push();
 		View.Fit(Math.Min(x0, x1), Math.Min(y0, y1), Math.Max(x0, x1), Math.Max(y0, y1));
-		// Dividing K by 0.96 zooms out about 4 % so the fitted box has a margin.
-		View.K /= 0.96;
+		// Taking 0.96 of K zooms out about 4 % so the fitted box has a margin.
+		View.K *= 0.96;
 		ViewChanged?.Invoke();
 	}
 

@@ -174,6 +174,8 @@ namespace ACadSharp.IO.DXF
 		{
 			foreach (var r in records)
 			{
+				// The LAYER table keeps its extension dictionary (the layer states).
+				if (r.Name == "TABLE" && r.Find(2) == "LAYER") ReadCommon(r, _doc.Layers, out _);
 				if (r.Name == "TABLE" || r.Name == "ENDTAB") continue;
 				var map = DxfMaps.For(r.Name);
 				if (map == null) { _c.Notify($"Table entry {r.Name} is not read.", NotificationType.NotImplemented); continue; }

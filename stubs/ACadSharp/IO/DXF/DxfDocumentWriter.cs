@@ -85,6 +85,14 @@ namespace ACadSharp.IO.DXF
 			_w.Write(0, "TABLE");
 			_w.Write(2, name);
 			_w.Write(5, _c.HandleOf(table));
+			// The table's own extension dictionary (the layer states of the LAYER table).
+			if (table.XDictionary != null)
+			{
+				_w.Write(102, "{ACAD_XDICTIONARY");
+				_w.Write(360, _c.HandleOf(table.XDictionary));
+				_w.Write(102, "}");
+				_c.Referenced.Add(table.XDictionary);
+			}
 			_w.Write(330, 0UL);
 			_w.Write(100, "AcDbSymbolTable");
 			_w.Write(70, list.Count);
