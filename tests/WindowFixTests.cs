@@ -75,6 +75,19 @@ public class WindowFixTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public void Ctrl_Z_in_the_command_line_undoes_the_last_command_and_Ctrl_Shift_Z_redoes_it()
+    {
+        var w = Open();
+        foreach (var t in new[] { "CIRCLE", "40,40", "9" }) w.Send(t);
+        w.CmdBox.Focus();
+        w.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Empty(w.Doc.Entities.OfType<Circle>());
+        w.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Assert.Single(w.Doc.Entities.OfType<Circle>());
+        w.Close();
+    }
+
     static void Box(MainWindow w)
     {
         foreach (var t in new[] { "BOX", "0,0", "100,50", "30" }) w.Send(t);

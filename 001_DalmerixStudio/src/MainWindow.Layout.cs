@@ -130,6 +130,10 @@ public sealed partial class MainWindow : Window
         BuildQpCard();
 
         Wire();
+        // Tên tắt và phím tắt người dùng (tentat.txt, phimtat.txt) nạp lúc khởi động; phím tắt đi trước ô lệnh.
+        AliasStore.Dir = AppDir;
+        AliasStore.Load();
+        AddHandler(KeyDownEvent, (_, e) => { if (!(e.Source is TextBox box && box != CmdBox) && ShortcutKey(e.Key, e.KeyModifiers)) e.Handled = true; }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         InitUiScale();
         LoadUiState();
         ReleaseStartup();
@@ -217,6 +221,20 @@ public sealed partial class MainWindow : Window
         }
         if (!inBox && !CmdBox.IsFocused) CmdBox.Focus();
         return false;
+    }
+
+    /// <summary>Phím tắt: phím người dùng đặt (phimtat.txt), rồi phím của lệnh trong MacGestures (Ctrl thay ⌘ ngoài macOS,
+    /// nơi menu gốc đã nhận chúng); chạy lệnh của phím và trả true.</summary>
+    internal bool ShortcutKey(Key k, KeyModifiers m)
+    {
+        string key = k is >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F12 ? k.ToString() : k is >= Key.D0 and <= Key.D9 ? ((int)(k - Key.D0)).ToString(UCI) : null;
+        string name = key == null ? null : AliasStore.NormKey((CtrlOrCmd(m) ? "Ctrl+" : "") + ((m & KeyModifiers.Alt) != 0 ? "Alt+" : "") + ((m & KeyModifiers.Shift) != 0 ? "Shift+" : "") + key);
+        if (name == null) return false;
+        string cmd = AliasStore.Keys.TryGetValue(name, out var own) ? own
+            : OperatingSystem.IsMacOS() ? null : MacGestures.FirstOrDefault(g => AliasStore.NormKey(g.Value.Replace("Cmd", "Ctrl")) == name).Key;
+        if (cmd == null) return false;
+        RunUi(cmd);
+        return true;
     }
 
     /// <summary>True while a typed Lisp expression ("(" first) still has a parenthesis or a quote open.</summary>
