@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
     // Chữ ký bản vẽ cho AI: mã (handle) mọi đối tượng của không gian đang vẽ.
     HashSet<ulong> AiSig() => new(AiSpace().Select(e => e.Handle));
 
-    /// <summary>Bảng Thuộc tính: loại và lớp của các đối tượng đang chọn.</summary>
+    /// <summary>Bảng Thuộc tính: các dòng PropModel của các đối tượng đang chọn, dòng có Set sửa được.</summary>
     void RefreshProps()
     {
         if (propHost == null || propBusy) return;
@@ -173,13 +173,39 @@ public sealed partial class MainWindow : Window
             propHost.Children.Clear();
             var sel = Ed?.Selection.ToList() ?? new List<ACadSharp.Entities.Entity>();
             propTitle.Text = sel.Count == 0 ? Lang.T("Không chọn đối tượng") : Lang.T("Đã chọn ") + sel.Count;
-            foreach (var g in sel.GroupBy(e => e.ObjectName))
-                propHost.Children.Add(new TextBlock { Text = g.Key + "  ×" + g.Count(), Foreground = Dim });
-            var layers = sel.Select(e => e.Layer?.Name ?? "0").Distinct().ToList();
-            if (layers.Count > 0)
-                propHost.Children.Add(new TextBlock { Text = Lang.T("Lớp: ") + (layers.Count == 1 ? layers[0] : "*" + Lang.T("khác nhau") + "*"), Margin = new Thickness(0, 6, 0, 0) });
+            foreach (var r in sel.Count == 0 ? new List<PropRow>() : PropModel.Build(Ed, sel))
+            {
+                var line = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
+                var name = new TextBlock { Text = Lang.T(r.Name), Width = 120, Foreground = Dim, VerticalAlignment = VerticalAlignment.Center };
+                DockPanel.SetDock(name, Dock.Left);
+                line.Children.Add(name);
+                line.Children.Add(PropEditor(r));
+                propHost.Children.Add(line);
+            }
         }
         finally { propBusy = false; }
+    }
+
+    /// <summary>Ô của một dòng: chọn trong danh sách, hoặc gõ rồi Enter; lời Set trả về (lỗi) vào lịch sử.</summary>
+    Control PropEditor(PropRow r)
+    {
+        if (r.Set == null || r.Edit == PropEdit.None) return new TextBlock { Text = r.Value, TextWrapping = TextWrapping.Wrap };
+        Action<string> set = v =>
+        {
+            AddHistory(r.Set(v));
+            if (PropModel.PendingCmd is string c) { PropModel.PendingCmd = null; StartCmd(c); }
+            View.InvalidateScene();
+            Dispatcher.UIThread.Post(RefreshProps);
+        };
+        if (r.Edit == PropEdit.Choice)
+        {
+            var cb = new ComboBox { ItemsSource = r.Choices, SelectedItem = r.Value, Focusable = false };
+            cb.SelectionChanged += (_, _) => { if (cb.SelectedItem is string v && v != r.Value) set(v); };
+            return cb;
+        }
+        var tb = new TextBox { Text = r.Value };
+        tb.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; set(tb.Text ?? ""); } };
+        return tb;
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

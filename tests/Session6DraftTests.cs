@@ -1,0 +1,40 @@
+using ACadSharp.Entities;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Xunit;
+
+namespace Dalmerix.Studio.Tests;
+
+/// Drawing and editing in the window as a user does it: commands typed, objects picked, panels changed.
+public class Session6DraftTests
+{
+    static MainWindow Open()
+    {
+        var w = new MainWindow { NoClosePrompt = true };
+        w.Show();
+        w.Startup(Array.Empty<string>());
+        return w;
+    }
+
+    [AvaloniaFact]
+    public void A_value_typed_into_the_properties_palette_changes_the_selected_object()
+    {
+        var w = Open();
+        foreach (var t in new[] { "CIRCLE", "0,0", "30" }) w.Send(t);
+        var c = Assert.Single(w.Doc.Entities.OfType<Circle>());
+        w.Ed.Selection.Add(c);
+        w.Ctl.SelectionEdited();
+        Dispatcher.UIThread.RunJobs();
+        var row = w.GetVisualDescendants().OfType<DockPanel>().Single(d => d.Children.OfType<TextBlock>().Any(t => t.Text == "Bán kính"));
+        var box = row.Children.OfType<TextBox>().Single();
+        box.Text = "45";
+        box.Focus();
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal(45, c.Radius, 6);
+        w.Close();
+    }
+}
