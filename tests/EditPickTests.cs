@@ -8,7 +8,7 @@ namespace Dalmerix.Studio.Tests;
 /// Clicks on objects while a command waits for one: each pick goes on to that command's next step.
 public class EditPickTests
 {
-    static (CadDocument, CadEditor, EditController) Open()
+    internal static (CadDocument, CadEditor, EditController) Open()
     {
         var doc = DalmerixCad.NewDocument();
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));
@@ -17,7 +17,7 @@ public class EditPickTests
         return (doc, ed, ctl);
     }
 
-    static void Click(EditController ctl, double wx, double wy)
+    internal static void Click(EditController ctl, double wx, double wy)
     {
         ctl.OnLeftDown(ctl.View.Sx(wx), ctl.View.Sy(wy), false);
         ctl.OnLeftUp(ctl.View.Sx(wx), ctl.View.Sy(wy), false);

@@ -37,4 +37,17 @@ public class Session6DraftTests
         Assert.Equal(45, c.Radius, 6);
         w.Close();
     }
+
+    [Fact]
+    public void A_crossing_polygon_takes_the_lines_that_cross_it()
+    {
+        var (doc, ed, ctl) = EditPickTests.Open();
+        foreach (double y in new[] { 0.0, 20, 40 }) ed.AddLine(0, y, 100, y);
+        ctl.Submit("ERASE");
+        ctl.Submit("CP");
+        foreach (var (x, y) in new[] { (50.0, -5.0), (60.0, -5.0), (60.0, 25.0) }) EditPickTests.Click(ctl, x, y);
+        ctl.Submit("");
+        ctl.Submit("");
+        Assert.Equal(40, Assert.Single(doc.Entities.OfType<Line>()).StartPoint.Y);
+    }
 }

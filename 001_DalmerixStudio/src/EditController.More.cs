@@ -339,7 +339,7 @@ public partial class EditController
             var bb = e.GetBoundingBox();
             var cs = new[] { new XY(bb.Min.X, bb.Min.Y), new XY(bb.Max.X, bb.Min.Y), new XY(bb.Max.X, bb.Max.Y), new XY(bb.Min.X, bb.Max.Y) };
             bool hit = fence ? Enumerable.Range(0, poly.Count - 1).Any(i => SegHitsBox(poly[i], poly[i + 1], bb))
-                : cross ? cs.Any(c => In(c.X, c.Y)) || poly.Any(p => p.X >= bb.Min.X && p.X <= bb.Max.X && p.Y >= bb.Min.Y && p.Y <= bb.Max.Y)
+                : cross ? cs.Any(c => In(c.X, c.Y)) || Enumerable.Range(0, poly.Count).Any(i => SegHitsBox(poly[i], poly[(i + 1) % poly.Count], bb))
                 : cs.All(c => In(c.X, c.Y));
             if (hit) o.Add(e);
         }
