@@ -38,6 +38,23 @@ public class Session6DraftTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public void The_quick_properties_card_leaves_with_the_objects_it_shows()
+    {
+        var w = Open();
+        foreach (var t in new[] { "CIRCLE", "0,0", "30" }) w.Send(t);
+        w.Ed.Selection.Add(w.Doc.Entities.OfType<Circle>().Single());
+        w.Ctl.SelectionEdited();
+        Dispatcher.UIThread.RunJobs();
+        var card = w.GetVisualDescendants().OfType<Border>().First(b => b.Child is StackPanel s && s.Children.OfType<TextBlock>().Any(t => t.Text == "Tất cả thuộc tính…"));
+        Assert.True(card.IsVisible);
+        w.Send("ERASE");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(w.Doc.Entities.OfType<Circle>());
+        Assert.False(card.IsVisible);
+        w.Close();
+    }
+
     [Fact]
     public void A_crossing_polygon_takes_the_lines_that_cross_it()
     {

@@ -163,7 +163,7 @@ public sealed partial class MainWindow : Window
     // Chữ ký bản vẽ cho AI: mã (handle) mọi đối tượng của không gian đang vẽ.
     HashSet<ulong> AiSig() => new(AiSpace().Select(e => e.Handle));
 
-    /// <summary>Bảng Thuộc tính: các dòng PropModel của các đối tượng đang chọn, dòng có Set sửa được.</summary>
+    /// <summary>Bảng Thuộc tính (và thẻ Thuộc tính nhanh): các dòng PropModel của các đối tượng đang chọn, dòng có Set sửa được.</summary>
     void RefreshProps()
     {
         if (propHost == null || propBusy) return;
@@ -182,6 +182,7 @@ public sealed partial class MainWindow : Window
                 line.Children.Add(PropEditor(r));
                 propHost.Children.Add(line);
             }
+            QpRefresh(false, false);
         }
         finally { propBusy = false; }
     }
