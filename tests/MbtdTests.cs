@@ -49,14 +49,14 @@ public class TorvoLiaCmdTests
     static List<(string V, double Y)> Texts(CadDocument doc) => doc.Entities
         .Select(e => e is MText m ? (m.Value, m.InsertPoint.Y) : e is TextEntity t ? (t.Value, t.InsertPoint.Y) : (null, 0)).Where(t => t.Item1 != null).ToList();
 
-    static void Type(EditController ctl, string cmd, params string[] answers)
+    internal static void Type(EditController ctl, string cmd, params string[] answers)
     {
         ctl.Start(cmd);
         foreach (var a in answers) ctl.Submit(a);
     }
 
     // A 5 × 20 m lot picked by its two corners, the short lower edge as frontage.
-    static (CadDocument, EditController) Lot(params string[] flags)
+    internal static (CadDocument, EditController) Lot(params string[] flags)
     {
         UiMem.Dir = null;
         UiMem.Reload();

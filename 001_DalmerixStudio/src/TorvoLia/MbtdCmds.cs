@@ -58,8 +58,7 @@ namespace TorvoLia
                 List<double[]> InLot(List<double[]> q) => lot == null ? q : PlanLot.ClipAny(q, lot) is { Count: >= 3 } c && PlanLot.Area(c) > 1 ? c : null;
                 foreach (var w in f.Walls)
                 {
-                    double h = w.T / 2;
-                    var b = InLot(w.AlongX ? PlanLot.Rect(Math.Min(w.X0, w.X1), w.Y0 - h, Math.Max(w.X0, w.X1), w.Y0 + h) : PlanLot.Rect(w.X0 - h, Math.Min(w.Y0, w.Y1), w.X0 + h, Math.Max(w.Y0, w.Y1)));
+                    var b = InLot(PlanLot.Rect(w.X0, w.Y0, w.X1, w.Y1));
                     if (b != null) sb.Append('(').Append(Poly(b)).Append(' ').Append(N(w.T)).Append(' ').Append(w.Low ? 2 : w.Ext ? 0 : 1).Append(')');
                 }
                 foreach (var e in lot == null ? new List<double[][]>() : PlanLot.InnerEdges(lot, p.W, p.D))
