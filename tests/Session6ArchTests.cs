@@ -17,4 +17,14 @@ public class Session6ArchTests
         int opens = PlanState.Current.Floors.Sum(f => f.Opens.Count);
         Assert.Equal(opens, doc.Entities.Count(e => e is Insert && Kx.Has(e, "KT_DOOR")));
     }
+
+    [Fact]
+    public void The_architectural_sheets_lay_out_a_section_s_own_picture_under_its_title()
+    {
+        var (_, ctl) = TorvoLiaCmdTests.Lot("cut");
+        TorvoLiaCmdTests.Type(ctl, "MBTDVE");
+        TorvoLiaCmdTests.Type(ctl, "DTRKT", "", "", "", "");
+        var cut = ScriptCmds.LastSheets.SelectMany(s => s.Boxes).Single(b => b.Title == "MẶT CẮT A");
+        Assert.True(cut.Y1 < 0, "the section's box reaches y " + cut.Y1 + ", into the storey plans above it");
+    }
 }

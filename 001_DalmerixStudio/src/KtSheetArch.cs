@@ -32,7 +32,7 @@ public static class KtSheetArch
         return i < 0 ? Kinds.Length : i;
     }
 
-    static string TextOf(Entity e) => e is TextEntity t ? t.Value : e is MText m ? CadScene.MTextPlain(m) : null;
+    static string TextOf(Entity e) => e is TextEntity t ? CadScene.TextValue(t.Value, out _) : e is MText m ? CadScene.MTextPlain(m) : null;
 
     /// <summary>Các hộp hình kiến trúc (tờ điện nước: các hình điện nước); paper / port (khổ ngang / đứng) cho trước thì hình không vừa khổ ở tỉ lệ của nó
     /// được đổi sang tỉ lệ lớn hơn kế tiếp vừa khổ, ghi vào notes.</summary>
@@ -74,8 +74,11 @@ public static class KtSheetArch
             var titles = doc.Entities.Select(e => (E: e, T: TextOf(e))).Where(x => x.T != null && Rank(x.T) < Kinds.Length).ToList();
             foreach (var v in KtStair.All(doc).Where(v => v.Boxes.Count > 0))
             {
-                var sh = KtStair.AnchorShift(doc, v);
-                double x0 = v.Boxes.Min(b => b[0]) + sh.X, y0 = v.Boxes.Min(b => b[1]) + sh.Y, x1 = v.Boxes.Max(b => b[2]) + sh.X, y1 = v.Boxes.Max(b => b[3]) + sh.Y;
+                // The view's picture: its own entities, less the marks it leaves on its source plans (its boxes).
+                var bs = v.Handles.Select(h => doc.TryGetCadObject(h, out Entity e) ? KtDoors.EntBox(e) : null)
+                    .Where(b => b != null && !v.Boxes.Any(s => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])).ToList();
+                if (bs.Count == 0) continue;
+                double x0 = bs.Min(b => b[0]), y0 = bs.Min(b => b[1]), x1 = bs.Max(b => b[2]), y1 = bs.Max(b => b[3]);
                 // The title is the first title line inside the view's box; without one the kind names it.
                 var tt = titles.FirstOrDefault(x => KtDoors.EntBox(x.E) is { } b && b[0] >= x0 && b[2] <= x1 && b[1] >= y0 && b[3] <= y1);
                 string title = tt.T != null ? tt.T.Trim().ToUpper(CultureInfo.CurrentCulture)
