@@ -56,9 +56,9 @@ public class SelfCheckKcTests
         // Four storeys and a roof room: each storey takes the smallest column section its own forces allow.
         var plan = Design("THEM\nTUM\n13.8\nTHEM\n\"TẦNG 4\"\n10.4\nCHEP\n\"TẦNG 3\"\n\"TẦNG 4\"\nCO\n", "N");
         Assert.True(plan.Splits().Count > 0, ScriptCmds.LastKcDesignReport);
-        // TẦNG 3's columns, each combination's N with its own moments, do not hold their steel in the smaller
-        // section that the largest N of all combinations with the governing moments let through.
-        Assert.DoesNotContain(plan.Splits(), t => t.Levels.Contains("TẦNG 3"));
+        // TUM's columns, each combination's N with its own moments, do not hold their steel in the smaller section
+        // of the roof's that the largest N of all combinations with the governing moments let through.
+        Assert.DoesNotContain(plan.Splits(), t => t.Levels.Contains("TUM") && t.Levels.Contains("MÁI"));
     }
 
     [Fact]
