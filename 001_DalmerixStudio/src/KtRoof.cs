@@ -114,8 +114,10 @@ public static class KtRoof
             if (f.Pl.Grade < 1e-6 || !KtRoofJoin.ArrowAt(j, i, f, out var m, out _)) continue;
             RP d = f.Fall * (8 * S), a = m - d * 0.5, b = m + d * 0.5, n = d.Left * 0.25;
             L(a, b); L(b, b - d * 0.3 + n); L(b, b - d * 0.3 - n);          // mũi tên xuôi dốc
+            // The angle is kept within (−90°, 90°] so the slope text never reads upside down; turned, it starts higher to stay beside the arrow.
+            double rot = Math.Atan2(d.Y, d.X); bool turn = rot > Math.PI / 2 || rot <= -Math.PI / 2;
             es.Add(new TextEntity { Value = "i = " + (f.Pl.Grade * 100).ToString("0", CI) + "%", Height = 2.5 * S,
-                InsertPoint = P(m + d.Unit.Left * (1.5 * S)), Rotation = Math.Atan2(d.Y, d.X), Layer = lay });
+                InsertPoint = P(m + d.Unit.Left * ((turn ? 4 : 1.5) * S)), Rotation = turn ? rot + Math.PI : rot, Layer = lay });
         }
         var top = j.Lines.Where(s => s.Kind == "RIDGE").OrderByDescending(s => s.ZA + s.ZB).FirstOrDefault();
         RP at = top != null ? (top.A + top.B) * 0.5 : RoofGeo.Centroid(r.Eave);
