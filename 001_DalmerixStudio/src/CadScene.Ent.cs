@@ -100,6 +100,10 @@ public sealed partial class CadScene
                 {
                     var p = Poly(Map(ld.Vertices.Select(q => (q.X, q.Y))), false);
                     foreach (var q in ld.Vertices) { var s = P(q.X, q.Y); sc.Snap(s[0], s[1], SnapKind.End, p); }
+                    // The arrow sits on the first vertex, its size and leader block (DIMLDRBLK) from the dimension style.
+                    if (ld.ArrowHeadEnabled && ld.Vertices.Count >= 2)
+                        Arrowhead(ld.Style?.LeaderArrow, ld.Vertices[0].X, ld.Vertices[0].Y, Math.Atan2(ld.Vertices[0].Y - ld.Vertices[1].Y, ld.Vertices[0].X - ld.Vertices[1].X),
+                            (ld.Style?.ArrowSize ?? 2.5) * (ld.Style?.ScaleFactor > 0 ? ld.Style.ScaleFactor : 1), m, col, depth, chain, ly, lt);
                     break;
                 }
             case XLine xl:
@@ -189,7 +193,14 @@ public sealed partial class CadScene
                     foreach (var rt in cd.LeaderRoots)
                     {
                         var cp = rt.ConnectionPoint;
-                        foreach (var ln in rt.Lines) Poly(Map(ln.Points.Append(cp).Select(q => (q.X, q.Y))), false);
+                        foreach (var ln in rt.Lines)
+                        {
+                            var pts = ln.Points.Append(cp).ToList();
+                            Poly(Map(pts.Select(q => (q.X, q.Y))), false);
+                            // The arrow at the first point: the line's size, else the context's, else the leader's times the scale.
+                            double asz = ln.ArrowheadSize > 0 ? ln.ArrowheadSize : cd.ArrowheadSize > 0 ? cd.ArrowheadSize : ml.ArrowheadSize * (cd.ScaleFactor > 0 ? cd.ScaleFactor : 1);
+                            if (pts.Count >= 2) Arrowhead(ln.Arrowhead ?? ml.Style?.Arrowhead, pts[0].X, pts[0].Y, Math.Atan2(pts[0].Y - pts[1].Y, pts[0].X - pts[1].X), asz, m, col, depth, chain, ly, lt);
+                        }
                         if (ml.EnableDogleg) Poly(Map(new[] { (cp.X, cp.Y), (cp.X + rt.Direction.X * rt.LandingDistance, cp.Y + rt.Direction.Y * rt.LandingDistance) }), false);
                     }
                     if (cd.HasTextContents)

@@ -70,17 +70,17 @@ public static partial class DimGen
         return d.Text.Replace("<>", num);
     }
 
-    /// <summary>Chữ kích thước bán kính "R…" hay đường kính "%%c…".</summary>
+    /// <summary>Chữ kích thước bán kính "R…" hay đường kính "Ø…".</summary>
     public static string RadialText(Dimension d, Vars v)
     {
         string t = TextOf(d, d.Measurement, v);
-        return string.IsNullOrEmpty(d.Text) ? (d is DimensionDiameter ? "%%c" : "R") + t : t;
+        return string.IsNullOrEmpty(d.Text) ? (d is DimensionDiameter ? "Ø" : "R") + t : t;
     }
 
     /// <summary>Chữ kích thước góc: góc a (radian) ra độ theo DIMADEC.</summary>
     public static string AngleText(Dimension d, double a, Vars v)
     {
-        string num = (Math.Abs(a) * 180 / Math.PI).ToString("0." + new string('#', Math.Max(0, Math.Min(8, v.ADec))), CultureInfo.InvariantCulture) + "%%d";
+        string num = (Math.Abs(a) * 180 / Math.PI).ToString("0." + new string('#', Math.Max(0, Math.Min(8, v.ADec))), CultureInfo.InvariantCulture) + "°";
         return string.IsNullOrEmpty(d.Text) ? num : d.Text.Replace("<>", num);
     }
 
@@ -174,9 +174,12 @@ public static partial class DimGen
                 XYZ c = d.DefinitionPoint, p = d is DimensionRadius rr ? rr.AngleVertex : ((DimensionDiameter)d).AngleVertex;
                 if (d is DimensionDiameter) c = (c + p) * 0.5;
                 double ang = Math.Atan2(p.Y - c.Y, p.X - c.X);
-                L(d is DimensionDiameter ? c * 2 - p : c, p); Tick(p, ang + Math.PI / 2);
+                XYZ u = new(Math.Cos(ang), Math.Sin(ang), 0);
                 text = RadialText(d, v);
-                tp = d.IsTextUserDefinedLocation ? d.TextMiddlePoint : p + new XYZ(Math.Cos(ang), Math.Sin(ang), 0) * (txt * text.Length * 0.4);
+                tp = d.IsTextUserDefinedLocation ? d.TextMiddlePoint : p + u * (txt * text.Length * 0.4);
+                // Text set outside the circle: the dimension line runs on past the mark to the text.
+                double far = XYZ.Dot(tp - c, u) - txt * text.Length * 0.4;
+                L(d is DimensionDiameter ? c * 2 - p : c, far > (p - c).GetLength() ? c + u * far : p); Tick(p, ang + Math.PI / 2);
                 rot = 0;
                 break;
             }
