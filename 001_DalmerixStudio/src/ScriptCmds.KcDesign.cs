@@ -147,7 +147,7 @@ public static partial class ScriptCmds
             if (p.Length >= 3 && ulong.TryParse(p[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)
                 && doc.TryGetCadObject<CadObject>(h, out var o) && o is Insert ins && KcMembers.Of(prj, ins) is { } k) byLabel[p[0]] = k.It;
         }
-        plan.Types.Clear();
+        plan.Types.Clear(); plan.Fail.Clear();
         bool grow = false;
         foreach (var it in prj.Items.Where(i => cur.ContainsKey(i.Id)))
         {
