@@ -65,22 +65,28 @@ public static class KtSheetArch
         if (o.Plans && !o.Dn)
         {
             double s = TorvoLia.Ctx.G("sLay") > 0 ? TorvoLia.Ctx.G("sLay") : 100;
-            foreach (var t in Storeys.Get(prj).Where(x => x.HasRegion && x.Arch).OrderBy(x => x.Elev))
+            // The storeys marked as architectural, and the floor plans MBTD drew (its own storeys, unmarked as KC needs them).
+            var own = KcCad.OwnStoreys(prj);
+            foreach (var t in Storeys.Get(prj).Where(x => x.HasRegion && (x.Arch || own.Contains(KcCad.StoreySig(x)))).OrderBy(x => x.Elev))
                 r.Add(new SheetBox { X0 = t.X0, Y0 = t.Y0, X1 = t.X1, Y1 = t.Y1, Scale = s, Plan = true, Group = "",
                     Title = "MẶT BẰNG " + t.Name.ToUpper(CultureInfo.CurrentCulture), Tag = t });
         }
         if (o.Details && !o.Dn)
         {
             var titles = doc.Entities.Select(e => (E: e, T: TextOf(e))).Where(x => x.T != null && Rank(x.T) < Kinds.Length).ToList();
-            foreach (var v in KtStair.All(doc).Where(v => v.Boxes.Count > 0))
+            var plans = Storeys.Get(prj).Where(x => x.HasRegion).Select(x => new[] { x.X0, x.Y0, x.X1, x.Y1 }).ToList();
+            foreach (var v in KtStair.All(doc))
             {
-                // The view's picture: its own entities, less the marks it leaves on its source plans (its boxes).
+                // The view's picture: its own entities, less the marks it leaves on its source plans (its boxes; a stair has
+                // none, and its plan drawn on a storey's plan stays there).
+                var marks = v.Boxes.Count > 0 ? v.Boxes : plans;
                 var bs = v.Handles.Select(h => doc.TryGetCadObject(h, out Entity e) ? KtDoors.EntBox(e) : null)
-                    .Where(b => b != null && !v.Boxes.Any(s => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])).ToList();
+                    .Where(b => b != null && !marks.Any(s => b[0] <= s[2] && s[0] <= b[2] && b[1] <= s[3] && s[1] <= b[3])).ToList();
                 if (bs.Count == 0) continue;
                 double x0 = bs.Min(b => b[0]), y0 = bs.Min(b => b[1]), x1 = bs.Max(b => b[2]), y1 = bs.Max(b => b[3]);
-                // The title is the first title line inside the view's box; without one the kind names it.
-                var tt = titles.FirstOrDefault(x => KtDoors.EntBox(x.E) is { } b && b[0] >= x0 && b[2] <= x1 && b[1] >= y0 && b[3] <= y1);
+                // The title is the first title line inside the view's box, its own lines first; without one the kind names it.
+                var tt = titles.Where(x => KtDoors.EntBox(x.E) is { } b && b[0] >= x0 && b[2] <= x1 && b[1] >= y0 && b[3] <= y1)
+                    .OrderBy(x => v.Handles.Contains(x.E.Handle) ? 0 : 1).FirstOrDefault();
                 string title = tt.T != null ? tt.T.Trim().ToUpper(CultureInfo.CurrentCulture)
                     : v.Kind == "MCAT" ? "MẶT CẮT " + v.Id : v.Kind == "THANG" ? "CHI TIẾT CẦU THANG " + v.Id : v.Kind + " " + v.Id;
                 if (!o.Tables && Rank(title) == 4) continue;
