@@ -12,7 +12,7 @@ namespace Dalmerix.Studio.Tests;
 
 public class WindowFixTests
 {
-    static MainWindow Open()
+    internal static MainWindow Open()
     {
         var w = new MainWindow { NoClosePrompt = true };
         w.Show();
@@ -20,7 +20,7 @@ public class WindowFixTests
         return w;
     }
 
-    static void Frame()
+    internal static void Frame()
     {
         Dispatcher.UIThread.RunJobs();
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();

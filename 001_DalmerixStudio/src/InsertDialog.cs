@@ -15,7 +15,7 @@ public sealed partial class InsertDialog
         filter = DlgUi.Box("");
         list = new ListBox { MinWidth = 220 };
         DlgUi.Compact(list);
-        preview = new Image { Stretch = Avalonia.Media.Stretch.Uniform, MinWidth = 260, MinHeight = 260 };
+        preview = new Image { Stretch = Avalonia.Media.Stretch.Uniform, MinWidth = 260, Height = 260 };
         info = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap, Foreground = DlgUi.Dim };
         scaleBox = DlgUi.Box("1", 90); rotBox = DlgUi.Box("0", 90);
         onScreen = new CheckBox { Content = Lang.T("Đặt trên màn hình (hỏi tỉ lệ, góc sau)"), IsChecked = true };

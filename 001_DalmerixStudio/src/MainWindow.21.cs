@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
                     Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
                 it.Children.Add(new TextBlock { Text = ly.Name + (ly.IsOn ? "" : "  (" + Lang.T("tắt") + ")"),
                     VerticalAlignment = VerticalAlignment.Center,
-                    Foreground = ly.IsOn ? Brushes.White : Dim });   // IsOn=false: lớp tắt, đối tượng ẩn
+                    Foreground = ly.IsOn ? ThemeAva.Map(Brushes.White) : Dim });   // IsOn=false: lớp tắt, đối tượng ẩn
                 items.Add(it);
                 if (ReferenceEquals(ly, cur)) selItem = it;
             }

@@ -228,6 +228,7 @@ public sealed partial class MainWindow : Window
         {
             case Key.Enter:
             case Key.Space when !Ctl.WantsRawText && !LispOpen(CmdBox.Text) && !(Ctl.IsIdle && CmdBox.Text?.StartsWith('?') == true):
+                View.InvalidateVisual();   // the tip beside the cursor shows the next prompt
                 if (AcEnter()) return true;
                 Submit();
                 return true;
