@@ -7,6 +7,7 @@ namespace Dalmerix.Studio.Tests;
 
 /// <summary>Jobs of the Arch5, Team2 and Light self-checks: the printed ink of a wall, a section with a linked model,
 /// the sun of a rendered perspective and the front side of a house for material styles.</summary>
+[Collection("Gfx3D state")]
 public class SelfCheckArchTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("selfarch").FullName;
