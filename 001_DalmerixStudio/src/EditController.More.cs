@@ -90,8 +90,9 @@ public partial class EditController
         if (hatchRegions.Count > 0)
         {
             var pts = new List<double>();
-            foreach (var l in hatchRegions.SelectMany(g => g)) foreach (var p in l) { pts.Add(p.X); pts.Add(p.Y); }
-            hatchPreview = new Prim { Kind = PrimKind.Fill, Pts = pts.ToArray(), Loops = hatchRegions.SelectMany(g => g).Select(l => l.Count).ToArray(), Color = new SkiaSharp.SKColor(120, 200, 255, 90) };
+            var loops = hatchRegions.SelectMany(g => g).ToList();
+            foreach (var l in loops) foreach (var p in l) { pts.Add(p.X); pts.Add(p.Y); }
+            hatchPreview = new Prim { Kind = PrimKind.Fill, Pts = pts.ToArray(), Loops = loops.Select(l => l.Count).ToArray(), Color = new SkiaSharp.SKColor(120, 200, 255, 90) };
         }
         OverlayChanged?.Invoke();
     }

@@ -26,7 +26,6 @@ public sealed partial class MainWindow : Window
 
     void InitQuickProps()
     {
-        Ctl.SelectionChanged += () => UiDo(() => QpRefresh(false, false));
         View.CursorWorld += (x, y) => { lastX = x; lastY = y; statusCoord.Text = Coord(x, y); };
     }
 
