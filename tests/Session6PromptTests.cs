@@ -67,4 +67,27 @@ public class Session6PromptTests
         }
         finally { ThemeAva.Light = light; }
     }
+
+    [AvaloniaFact]
+    public void After_erasing_a_picked_object_the_ribbon_layer_box_shows_the_current_layer()
+    {
+        var w = WindowFixTests.Open();
+        WindowFixTests.Frame();
+        var kt = new Layer("KT");
+        w.Doc.Layers.Add(kt);
+        w.Ed.AddLine(0, 0, 200, 0).Layer = kt;
+        string Shown()
+        {
+            WindowFixTests.Frame();
+            var box = w.GetVisualDescendants().OfType<ComboBox>().First(c => c.SelectedItem is Control { Tag: Layer });
+            return ((Layer)((Control)box.SelectedItem!).Tag!).Name;
+        }
+        w.Ctl.OnClick(w.Ctl.View.Sx(100), w.Ctl.View.Sy(0));
+        Assert.Equal("KT", Shown());
+        w.CmdBox.Text = "ERASE";
+        w.StudioKey(Key.Enter);
+        Assert.Empty(w.Doc.Entities);
+        Assert.Equal("0", Shown());
+        w.Close();
+    }
 }

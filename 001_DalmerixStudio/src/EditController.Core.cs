@@ -246,7 +246,7 @@ public sealed partial class EditController
         int n = 0;
         var note = WithDoors(es, "Xóa " + es.Count + " đối tượng", () => n = Ed.Delete(es));
         Note("Xóa " + n + " đối tượng" + note);
-        gripsDirty = true;
+        SelChanged();
     }
     void DoRotate(double a)
     {
