@@ -34,6 +34,27 @@ public class Session6PromptTests
     }
 
     [AvaloniaFact]
+    public void What_is_typed_in_the_command_box_is_drawn_in_the_tip_and_as_TEXT_s_live_text()
+    {
+        var w = WindowFixTests.Open();
+        w.Ctl.OnMove(300, 300);
+        foreach (var (typed, start) in new[] { ("LIN", new string[0]), ("Hello world", new[] { "TEXT", "0,0", "10", "0" }) })
+        {
+            foreach (var t in start) { w.CmdBox.Text = t; w.StudioKey(Key.Enter); }
+            WindowFixTests.Frame();
+            int frames = w.View.Frames;
+            w.CmdBox.Text = typed;
+            WindowFixTests.Frame();
+            Assert.Equal(typed, start.Length == 0 ? w.Ctl.DynText : w.Ctl.LiveText);
+            Assert.True(w.View.Frames > frames);
+            w.StudioKey(start.Length == 0 ? Key.Escape : Key.Enter);
+            Assert.Equal("", start.Length == 0 ? w.Ctl.DynText : w.Ctl.LiveText);
+        }
+        Assert.Equal("Hello world", w.Ctl.Ed.Doc.Entities.OfType<TextEntity>().Single().Value);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void The_insert_dialog_at_its_opening_size_shows_its_placement_box_and_its_scale_and_angle()
     {
         var doc = new CadDocument();

@@ -60,8 +60,8 @@ public sealed partial class MainWindow : Window
         Ctl.SelectionChanged += () => UiDo(() => { UpdateStatus(); RefreshProps(); RefreshRibbonState(); });
         Ctl.StateChanged += () => UiDo(SyncContextTab);
         // Only a new message refreshes the prompt. Otherwise every overlay change would rebuild
-        // the options row.
-        Ctl.OverlayChanged += () => { if (Ctl.Message != lastNote) UiDo(UpdatePrompt); };
+        // the options row. The view is redrawn on every overlay change.
+        Ctl.OverlayChanged += () => UiDo(() => { if (Ctl.Message != lastNote) UpdatePrompt(); View.InvalidateVisual(); });
         Ctl.ZoomExtentsRequested += () => UiDo(() => View.ZoomExtents());
         Ctl.ViewChanged += () => UiDo(() => { OnViewChangedVp(); View.InvalidateScene(); });
         Ctl.ReportRequested += (t, s) => UiDo(() => AvaUi.Report(t, s));

@@ -368,7 +368,9 @@ namespace Dalmerix.Studio
             DockPanel.SetDock(acPopup, Dock.Left);
             // Inserted at index 0 so the popup comes before the command box in tab order.
             row.Children.Insert(0, acPopup); // trước thanh lệnh để LÀ phần tử trước "❯" trong tab trật
-            CmdBox.PropertyChanged += (s, e) => { if (e.Property == TextBox.TextProperty) UpdateAutoComplete(); };
+            // The typed text is handed on as it changes: as live text where raw text is wanted (TEXT's
+            // preview), else to the dynamic-input tip.
+            CmdBox.PropertyChanged += (s, e) => { if (e.Property != TextBox.TextProperty) return; UpdateAutoComplete(); if (Ctl.WantsRawText) Ctl.LiveText = CmdBox.Text; else Ctl.DynText = CmdBox.Text; };
             // The close check is posted so it runs after focus settles. This lets a click on the
             // list land before the popup closes.
             CmdBox.LostFocus += (s, e) => Dispatcher.UIThread.Post(() => { if (!acList.IsPointerOver && !CmdBox.IsFocused) CloseAc(); });
