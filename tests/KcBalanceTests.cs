@@ -18,6 +18,22 @@ public class KcBalanceTests
     }
 
     [Fact]
+    public void PTKC_finds_a_beam_under_every_slab_edge_and_loads_beams_with_the_walls_of_every_storey_above_the_ground()
+    {
+        // KCTD draws a suspended floor's beams on that storey's plan and SANTD its slabs from them: both stand at its floor.
+        var (_, _, ctl) = SelfCheckKcTests.House("");
+        ctl.Submit("PTKC");
+        ctl.Submit("");
+        var r = ScriptCmds.LastAnalysis;
+        Assert.Equal(0, r.SlabFallback);
+        foreach (var name in new[] { "TẦNG 2", "TẦNG 3", "TUM" })
+        {
+            int lv = r.M.Levels.FindIndex(l => l.Name == name);
+            Assert.Contains(r.M.Frames, f => !f.Col && f.Lv == lv && f.Wall.Count > 0);
+        }
+    }
+
+    [Fact]
     public void PTKC_with_wind_and_earthquake_has_lateral_reactions_equal_to_the_loads_beside_the_rigid_floors()
     {
         var (_, _, ctl) = SelfCheckKcTests.House("");

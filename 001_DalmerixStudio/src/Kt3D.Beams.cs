@@ -20,7 +20,7 @@ public static partial class Kt3D
     }
 
     /// <summary>Các hộp nhịp của dầm thuộc một tầng (tâm dầm trong khung tầng): đáy bốn góc, cao độ đáy và đỉnh (đỉnh dầm ở
-    /// đỉnh tầng, cao theo nhịp), số thứ tự nhịp; dầm ngoài tầng thì rỗng.</summary>
+    /// sàn của tầng, dưới ô sàn vẽ từ nó; cao theo nhịp), số thứ tự nhịp; dầm ngoài tầng thì rỗng.</summary>
     static List<(List<double[]> Q, double Z0, double Z1, int Span)> BeamBoxes(TorvoLia.BeamBody b, Lvl ly)
     {
         var r = new List<(List<double[]>, double, double, int)>();
@@ -34,7 +34,7 @@ public static partial class Kt3D
             foreach (var (s, t) in new[] { (g.Ax[i], -g.b / 2), (g.Ax[i + 1], -g.b / 2), (g.Ax[i + 1], g.b / 2), (g.Ax[i], g.b / 2) })
             { b.World(s, t, out double x, out double y); q.Add(new[] { x, y }); }
             double h = g.Hh != null && i < g.Hh.Length ? g.Hh[i] : g.h;
-            r.Add((q, ly.Z1 - h, ly.Z1, i));
+            r.Add((q, ly.Z0 - h, ly.Z0, i));
         }
         return r;
     }
