@@ -62,6 +62,12 @@ public class SelfCheckKcTests
     }
 
     [Fact]
+    public void Design_N_cuts_no_beam_once_the_drift_nears_its_limit()
+        // The house as KCTD draws it: a shallower beam softens the frame too, and a drift past the limit found in the
+        // last round grows columns that no analysis checks again.
+        => Design("", "N");
+
+    [Fact]
     public void Design_R_cuts_a_beam_only_while_the_steel_its_shallower_section_needs_fits()
         // Six storeys and a roof room: R cuts for seven rounds and must not end needing a larger beam.
         => Design("THEM\nTUM\n20.6\n" + string.Concat(new[] { "4\"\n10.4", "5\"\n13.8", "6\"\n17.2" }

@@ -62,15 +62,16 @@ public static partial class ScriptCmds
                     if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
                     foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
                 }
-                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa —
-                // trừ vòng cuối (8), vì tiết diện giảm ở đó không còn được phân tích lại.
+                // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa và θ dưới
+                // 80 % giới hạn (dầm mỏng đi cũng làm khung mềm ngang) — trừ vòng cuối (8), vì tiết diện giảm ở đó không còn
+                // được phân tích lại.
                 locked.UnionWith(plan.Types.Where(t => t.Skip == null && t.New["b"] * t.New["h"] > size0[t.Id] + 1e-6).Select(t => t.Id));
                 bool down = false;
                 if (reduce && !grow && plan.Iter < 8)
                     foreach (var t in plan.Types.Where(t => t.Skip == null && !locked.Contains(t.Id)))
                     {
                         var q = new Dictionary<string, double>(t.New);
-                        if (t.Col && (plan.GX > 0.8 || plan.GY > 0.8)) continue;
+                        if (plan.GX > 0.8 || plan.GY > 0.8) continue;
                         if (!t.Col) q["h"] -= 50; else if (q["b"] >= q["h"]) q["b"] -= 50; else q["h"] -= 50;
                         if (t.Col ? Math.Min(q["b"], q["h"]) < 200 : q["h"] < 250 || q["h"] < q["b"]) continue;
                         // Thép dầm tính lại cho chiều cao giảm, từ mô men các đoạn dầm của loại.
