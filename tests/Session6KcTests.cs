@@ -19,4 +19,13 @@ public class Session6KcTests
         Assert.DoesNotContain(ScriptCmds.LastCheck, x => !x.Ok);
         Assert.Empty(ScriptCmds.LastKcPlan.Fail);
     }
+
+    [Fact]
+    public void The_3D_model_holds_each_suspended_floor_s_beams_under_its_slab()
+    {
+        // KCTD's beams on the plans of TẦNG 2, TẦNG 3 and TUM, as LIVE3D and XUAT3D build the house.
+        var (doc, _, _) = SelfCheckKcTests.House("");
+        var tops = Kt3D.Build(doc, new Kt3D.Opts { AtFirst = true, QuadOnly = true }).Parts.Where(p => p.Cat == "DAM").Select(p => p.Zt).Distinct();
+        Assert.Equal(new double[] { 3600, 7000, 10400 }, tops.OrderBy(z => z));
+    }
 }

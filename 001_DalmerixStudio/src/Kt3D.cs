@@ -243,6 +243,9 @@ namespace Dalmerix.Studio
             }
             ex.Doc = doc;
             var bodies = KcBodies(doc, lv, o, stairs, ops, ex, res);
+            // Dầm kết cấu (KcOwn) dựng từ thân dầm như KcSolids; không dựng được thì bỏ dầm.
+            try { ex.Beams = KcMembers.ProjectOf(doc) != null ? BeamBodies(doc) : []; }
+            catch { ex.Beams = []; }
             // Sàn của các khối: gom theo tầng để khoét sàn.
             var bodyFloors = new Dictionary<int, Clipper2Lib.PathsD>();
             foreach (var b in bodies.Where(kc => kc.SlabPoly != null))
@@ -387,6 +390,9 @@ namespace Dalmerix.Studio
                     res.Cols++;
                     outline.Add(new PathD(kc.Q.Select(q => new PointD(q[0] + dx, q[1] + dy))));
                 }
+                foreach (var b in ex.Beams)
+                    foreach (var (q, z0, z1, _) in BeamBoxes(b, L))
+                        AddG3(res, o, new G3 { Q = q, Zb = z0 - L.Z0, Zt = z1 - L.Z0, Layer = "KT-3D-DAM", What = "dầm " + b.It?.Name }, L, k, dx, dy, BeamSrc(ex, b), "DAM");
                 var shaftFn = shaftCut.Count != 0 ? shaftAtZ : null;
                 foreach (var kb in bodies.Where(b => b.Level == k && b.Stair == null))
                 {
