@@ -21,6 +21,18 @@ public class Session6KcTests
     }
 
     [Fact]
+    public void TKKC_N_sets_the_steel_it_plans_when_no_column_type_splits_by_storeys()
+    {
+        // The house as KCTD draws it, wind and earthquake on with q 4: its sway starts at 86 % of the limit, so N cuts
+        // no section, and its columns take one section on every storey.
+        var (_, _, ctl) = SelfCheckKcTests.House("");
+        foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "4", "1", "P", "C", "K" }) ctl.Submit(a);
+        ctl.Submit("TKKC");
+        ctl.Submit("N");
+        Assert.DoesNotContain(ScriptCmds.LastCheck, x => !x.Ok);
+    }
+
+    [Fact]
     public void The_3D_model_holds_each_suspended_floor_s_beams_under_its_slab()
     {
         // KCTD's beams on the plans of TẦNG 2, TẦNG 3 and TUM, as LIVE3D and XUAT3D build the house.

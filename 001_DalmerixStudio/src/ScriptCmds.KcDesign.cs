@@ -57,9 +57,10 @@ public static partial class ScriptCmds
                         t.Why.Add("θ / giới hạn X " + (plan.GX * 100).ToString("0", CultureInfo.InvariantCulture) + " %, Y " + (plan.GY * 100).ToString("0", CultureInfo.InvariantCulture) + " %: tăng cột");
                         grow = true;
                     }
-                if (split && plan.Iter == 1)
+                // Loại cột tách theo nhóm tầng đổi tiết diện: phân tích lại trước khi đặt thép; không tách thì giữ kế hoạch.
+                if (split && plan.Iter == 1 && KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0)
                 {
-                    if (KcSplitLevels(c.Ed, KcCad.Open(c.Ed), LastDesign, cur, orig, why, groups) > 0) grow = true;
+                    grow = true;
                     foreach (var t in plan.Types.Where(t => t.Skip == null)) t.New = cur[t.Id];
                 }
                 // Loại đã phải tăng lại thì thôi giảm; còn lại giảm một bước khi thép (dự trữ 10 %) vẫn đặt vừa và θ dưới
