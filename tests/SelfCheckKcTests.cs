@@ -18,15 +18,15 @@ public class SelfCheckKcTests
         finally { KcCad.TestSample = sample; }
     }
 
-    // A 5 × 20 m house, its structure from KCTD, its slabs from SANTD, then the script lines `more`; opened in an editor.
-    internal static (ACadSharp.CadDocument Doc, CadEditor Ed, EditController Ctl) House(string more)
+    // A 5 (or `width` mm) × 20 m house, its structure from KCTD, its slabs from SANTD, then the script lines `more`; opened in an editor.
+    internal static (ACadSharp.CadDocument Doc, CadEditor Ed, EditController Ctl) House(string more, int width = 5000)
     {
         UiMem.Dir = null;
         UiMem.Reload();
         PlanState.Opt = PgOpt.Typical(3, true);
         PlanState.Editing = false; PlanState.Edit = null; PlanState.HasLot = false; PlanState.Index = 0;
         string dir = Scratch(), dwg = Path.Combine(dir, "a.dwg"), scr = Path.Combine(dir, "a.scr");
-        File.WriteAllText(scr, "MBTDLO\n\n0,0\n5000,20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n" + more);
+        File.WriteAllText(scr, "MBTDLO\n\n0,0\n" + width + ",20000\n\nMBTDVE\nKCTD\n300\nSANTD\nS1\n\n" + more);
         Assert.Equal(0, CoreConsole.Execute(new[] { "/new", dwg, "/s", scr, "/save" }, new StringWriter(), new LorlefenLicUnix(dir)));
         var doc = DalmerixCad.Open(dwg);
         var ed = new CadEditor(doc, CadScene.From(doc, "t"));

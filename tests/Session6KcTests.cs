@@ -33,6 +33,16 @@ public class Session6KcTests
     }
 
     [Fact]
+    public void TKKC_R_writes_back_a_type_whose_last_round_returns_it_to_its_steel_before_the_command()
+    {
+        // A 6 m wide house of four storeys and a roof room, wind and earthquake on, designed by TKKC N: R's rounds
+        // change the beam type's steel, and its last round plans the steel the type had before R.
+        var (_, _, ctl) = SelfCheckKcTests.House("-TANG\nTHEM\nTUM\n13.8\nTHEM\n\"TẦNG 4\"\n10.4\nCHEP\n\"TẦNG 3\"\n\"TẦNG 4\"\nCO\n\n", 6000);
+        foreach (var a in new[] { "PTKC", "T", "C", "0.95", "B", "1.4", "0.85", "C", "0.1", "C", "3.3", "1", "P", "C", "K", "TKKC", "N", "TKKC", "R" }) ctl.Submit(a);
+        Assert.DoesNotContain(ScriptCmds.LastCheck, x => !x.Ok);
+    }
+
+    [Fact]
     public void The_3D_model_holds_each_suspended_floor_s_beams_under_its_slab()
     {
         // KCTD's beams on the plans of TẦNG 2, TẦNG 3 and TUM, as LIVE3D and XUAT3D build the house.

@@ -93,7 +93,10 @@ public static partial class ScriptCmds
                     t.SecChanged = Math.Abs(t.New["b"] - t.Old["b"]) > 1e-9 || Math.Abs(t.New["h"] - t.Old["h"]) > 1e-9;
                 }
                 if (preview) break;
-                var ch = plan.Changes();
+                // Ghi theo thông số loại đang có trong bản vẽ (không theo thông số trước TKKC): loại đã ghi ở vòng
+                // trước mà vòng này trở lại thông số cũ cũng phải ghi lại.
+                var ch = plan.Types.Where(t => t.Skip == null && t.New.Any(kv => !prj.Items.First(i => i.Id == t.Id).P.TryGetValue(kv.Key, out var o) || Math.Abs(o - kv.Value) > 1e-9))
+                    .ToDictionary(t => t.Id, t => new Dictionary<string, double>(t.New));
                 var hsp = plan.Types.Where(t => t.Hsp != null).ToDictionary(t => t.Id, t => new Dictionary<string, string> { ["hsp"] = t.Hsp });
                 if (ch.Count > 0 || hsp.Count > 0)
                 {
