@@ -51,9 +51,9 @@ public static partial class KcAutoDesign
         public bool SlabExtra;
         /// <summary>Kết quả phân tích của vòng lặp cuối.</summary>
         public KcSolver.Result Last;
-        /// <summary>Thông số mới của các loại có khác thông số cũ.</summary>
-        public Dictionary<string, Dictionary<string, double>> Changes() => Types
-            .Where(t => t.Skip == null && t.New.Any(kv => !t.Old.TryGetValue(kv.Key, out var o) || Math.Abs(o - kv.Value) > 1e-9))
+        /// <summary>Thông số mới của các loại có khác thông số cũ (hay khác thông số <paramref name="now"/> cho).</summary>
+        public Dictionary<string, Dictionary<string, double>> Changes(Func<TypeRes, Dictionary<string, double>> now = null) => Types
+            .Where(t => t.Skip == null && (now?.Invoke(t) ?? t.Old) is var old && t.New.Any(kv => !old.TryGetValue(kv.Key, out var o) || Math.Abs(o - kv.Value) > 1e-9))
             .ToDictionary(t => t.Id, t => new Dictionary<string, double>(t.New));
         /// <summary>Các loại tách ra theo nhóm tầng.</summary>
         public List<TypeRes> Splits() => Types.Where(t => t.Skip == null && t.NewName != null).ToList();

@@ -95,8 +95,7 @@ public static partial class ScriptCmds
                 if (preview) break;
                 // Ghi theo thông số loại đang có trong bản vẽ (không theo thông số trước TKKC): loại đã ghi ở vòng
                 // trước mà vòng này trở lại thông số cũ cũng phải ghi lại.
-                var ch = plan.Types.Where(t => t.Skip == null && t.New.Any(kv => !prj.Items.First(i => i.Id == t.Id).P.TryGetValue(kv.Key, out var o) || Math.Abs(o - kv.Value) > 1e-9))
-                    .ToDictionary(t => t.Id, t => new Dictionary<string, double>(t.New));
+                var ch = plan.Changes(t => prj.Items.First(i => i.Id == t.Id).P);
                 var hsp = plan.Types.Where(t => t.Hsp != null).ToDictionary(t => t.Id, t => new Dictionary<string, string> { ["hsp"] = t.Hsp });
                 if (ch.Count > 0 || hsp.Count > 0)
                 {
