@@ -111,4 +111,20 @@ public class Session6PromptTests
         Assert.Equal("0", Shown());
         w.Close();
     }
+
+    [AvaloniaFact]
+    public void A_segment_placed_while_LINE_still_runs_is_drawn_at_once()
+    {
+        var w = WindowFixTests.Open();
+        foreach (var t in new[] { "LINE", "0,0" }) { w.CmdBox.Text = t; w.StudioKey(Key.Enter); }
+        WindowFixTests.Frame();
+        int renders = w.View.SyncRenders;
+        w.CmdBox.Text = "200,0";
+        w.StudioKey(Key.Enter);
+        WindowFixTests.Frame();
+        Assert.Single(w.Doc.Entities.OfType<Line>());
+        Assert.StartsWith("ĐƯỜNG: điểm tiếp theo", w.Ctl.Prompt);
+        Assert.True(w.View.SyncRenders > renders);
+        w.Close();
+    }
 }

@@ -56,7 +56,7 @@ public sealed class CadView : Control
         Focusable = false;
     }
 
-    string Key() => FormattableString.Invariant($"{View.Cx};{View.Cy};{View.K};{View.W};{View.H};{TwistRad}");
+    string Key() => FormattableString.Invariant($"{View.Cx};{View.Cy};{View.K};{View.W};{View.H};{TwistRad};{Scene?.Version}");
 
     // ───── cảnh & khung nhìn ─────
 
