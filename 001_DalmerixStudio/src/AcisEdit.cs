@@ -28,11 +28,11 @@ public static class AcisEdit
         why = null;
         if (data == null || data.Length < 31) { why = "khong co du lieu ACIS"; return null; }
         // Data that is neither "ASM BinaryFile" nor "ACIS BinaryFile" is treated as SAT text, and
-        // the move is routed through the text editor as a pure Xf2 move.
+        // the move is routed through the text editor as an Xf2 move plus the Z shift.
         var magic = Encoding.ASCII.GetString(data, 0, 15);
         if (!magic.StartsWith("ASM BinaryFile", StringComparison.Ordinal)
          && !magic.StartsWith("ACIS BinaryFile", StringComparison.Ordinal))
-            return XformSat(data, Xf2.Move(dx, dy), out why);
+            return XformSat(data, Xf2.Move(dx, dy), out why, dz);
 
         var pos = new List<int>();
         var tfT = new List<int>();
@@ -627,11 +627,11 @@ public static class AcisEdit
 
     // ---- SAT -----------------------------------------------------------------
 
-    public static byte[] XformSat(byte[] data, Xf2 x, out string why)
+    public static byte[] XformSat(byte[] data, Xf2 x, out string why, double dz = 0)
     {
         why = null;
         string s;
-        try { s = Encoding.ASCII.GetString(data); }
+        try { s = Encoding.GetEncoding(28591).GetString(data); }
         catch (Exception e) { why = "loi doc SAT: " + e.Message; return null; }
         var toks = SatTokens(s);
         int idx = 0;
@@ -734,7 +734,7 @@ public static class AcisEdit
         }
         var M2 = new[] { rowMul(M0[0], R), rowMul(M0[1], R), rowMul(M0[2], R) };
         var w = rowMul(new[] { t0[0] - x.Bx, t0[1] - x.By, t0[2] }, R);
-        var t2 = new[] { w[0] * x.K + x.Bx + x.Dx, w[1] * x.K + x.By + x.Dy, w[2] * x.K };
+        var t2 = new[] { w[0] * x.K + x.Bx + x.Dx, w[1] * x.K + x.By + x.Dy, w[2] * x.K + dz };
         double sc = s0 * x.K;
         bool rot = Math.Abs(M2[0][0] - 1) > 1e-15 || Math.Abs(M2[0][1]) > 1e-15
                 || Math.Abs(M2[1][0]) > 1e-15 || Math.Abs(M2[1][1] - 1) > 1e-15;
@@ -775,7 +775,7 @@ public static class AcisEdit
         edits.Sort((a, b) => b.Item1.CompareTo(a.Item1));
         var sb2 = new StringBuilder(s);
         foreach (var ed in edits) { sb2.Remove(ed.Item1, ed.Item2 - ed.Item1); sb2.Insert(ed.Item1, ed.Item3); }
-        return Encoding.ASCII.GetBytes(sb2.ToString());
+        return Encoding.GetEncoding(28591).GetBytes(sb2.ToString());
     }
 
     /// <summary>
