@@ -518,7 +518,7 @@ namespace Dalmerix.Studio
             } else if (Has(f, "lop") && Regex.IsMatch(f, @"\b(tat|bat|dong bang|khoa|hien hanh|dua|chuyen)\b")) { p.Desc = "Không thấy lớp nhắc tới trong bản vẽ"; p.Suggest = new List<string> { "LAYER — quản lý lớp" }; return p; }
 
             // ---------------- xóa loại / đối tượng
-            if (Regex.IsMatch(f, @"^(xoa|bo|go)\b") && !Has(f, "xoa trung"))
+            if (Regex.IsMatch(f, @"^(xoa|bo|go)\b") && !Has(f, "xoa trung", "bo goc"))
             {
                 if (tf != null || lay != null)
                 {
@@ -681,7 +681,7 @@ namespace Dalmerix.Studio
                 int n = int.Parse(pm.Groups[1].Value, IC);
                 // Without a radius the POLYGON command asks for it. With one, "I" draws the
                 // polygon inscribed in that radius.
-                double r; if (!Measure(f, new[] { "ban kinh", "r" }, Kind.Len, uf, out r)) if (!AnyLen(f, uf, out r)) r = 0;
+                double r; if (!Measure(f, new[] { "ban kinh", "r" }, Kind.Len, uf, out r)) if (!AnyLen(f.Remove(pm.Index, pm.Length), uf, out r)) r = 0;
                 var cen = ptOrNeed(Pt(f, "tam", "tai", "o"), "tâm đa giác");
                 p.Desc = "Vẽ đa giác đều " + n + " cạnh" + (r > 0 ? " nội tiếp bán kính " + F(r) : "");
                 p.Inputs = d => r > 0 ? new List<string> { "POLYGON", n.ToString(IC), cen(d), "I", F(r) } : new List<string> { "POLYGON", n.ToString(IC), cen(d) };
@@ -768,7 +768,7 @@ namespace Dalmerix.Studio
 
             // ---- dời / chép theo hướng + khoảng cách ("chép lên 3000 thành 3 bản")
             bool copy = Regex.IsMatch(f, @"^(chep|sao chep|nhan ban|copy)\b");
-            if (copy || Regex.IsMatch(f, @"^(doi|di chuyen|dich|chuyen|move|keo)\b"))
+            if (copy || Regex.IsMatch(f, @"^(doi(?! xung\b)|di chuyen|dich|chuyen|move|keo)\b"))
             {
                 double dx, dy, d;
                 // Needs both a direction and a distance; if either is missing, the interactive
