@@ -74,7 +74,9 @@ public sealed partial class InsertDialog : AvaDialog
     {
         // A double-tap commits only when something is selected and the scale and rotation read
         // back valid. Otherwise the error stays in the info line.
-        if (list.SelectedItem != null && Read()) DialogResult = true;
+        if (list.SelectedItem == null) return;
+        FilePath = null;
+        if (Read()) DialogResult = true;
     }
 
     private void OnScreen_Changed(object? s, RoutedEventArgs e)
