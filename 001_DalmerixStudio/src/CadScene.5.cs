@@ -468,7 +468,8 @@ public sealed partial class CadScene
             return new MFace { Face = styleFace, CapK = styleCapK, Shx = DimGen.ShxOf(style), St = style };
         // Faces are cached process-wide by name, SHX flag and style, compared without case; the
         // plain style face is returned uncached.
-        string key = (f.Font ?? "") + "|" + f.Shx + "|" + f.Bold + "|" + f.Ital;
+        string key = (f.Font ?? "\0" + (style?.Filename ?? "") + "|" + (styleFace?.FamilyName ?? ""))
+                     + "|" + f.Shx + "|" + f.Bold + "|" + f.Ital;
         faceCache ??= new Dictionary<string, MFace>(StringComparer.OrdinalIgnoreCase);
         if (faceCache.TryGetValue(key, out var hit)) return hit;
         MFace mf;
