@@ -1663,6 +1663,7 @@ public static class CoreConsole
                     if (!ok) i = RtSkip(toks, i, true);          // sai: nhảy tới ELSE / END — lệnh trong nhánh KHÔNG chạy
                 }
                 else if (cmd == "ELSE") i = RtSkip(toks, i, false);   // hết nhánh đúng: bỏ tới END của khối
+                else if (cmd == "SCRIPTEND") x.Depth--;
                 continue;
             }
             // ${@…} in a normal keystroke is replaced with its value at this point. If a value
@@ -1855,15 +1856,16 @@ public static class CoreConsole
                 // the name as given.
                 if (!f.EndsWith(".scr", StringComparison.OrdinalIgnoreCase) && !File.Exists(f)) f += ".scr";
                 if (!File.Exists(f)) { x.Err("SCRIPT: không thấy " + f); return true; }
-                // Depth is raised for each SCRIPT. More than 8 levels are refused, which stops a
-                // script from calling itself forever.
-                if (++x.Depth > 8) { x.Err("SCRIPT lồng quá 8 cấp — bỏ " + f); return true; }
+                // Depth is raised for each SCRIPT and lowered when its tokens end. More than 8
+                // levels are refused, which stops a script from calling itself forever.
+                if (++x.Depth > 8) { x.Depth--; x.Err("SCRIPT lồng quá 8 cấp — bỏ " + f); return true; }
                 var missing = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
                 var more = new List<string>();
                 var moreW = new List<string>();
                 AddTokens(more, moreW, ReadLines(f), x.O.Defs, missing, null, Path.GetFileName(f) + ":");
                 // A sub-script with unset parameters or syntax errors is not injected at all.
-                if (missing.Count > 0) { x.Err("SCRIPT " + Path.GetFileName(f) + " dùng tham số chưa truyền: " + string.Join(", ", missing)); return true; }
+                if (missing.Count > 0) { x.Depth--; x.Err("SCRIPT " + Path.GetFileName(f) + " dùng tham số chưa truyền: " + string.Join(", ", missing)); return true; }
+                more.Add(RtMark + "SCRIPTEND"); moreW.Add(Path.GetFileName(f) + ":");
                 inject(more, moreW);
                 return true;
             }
