@@ -399,6 +399,7 @@ public sealed partial class MainWindow : Window
             if (lostMs)
             {
                 Cur.ActiveVp = null;
+                View.TwistRad = 0;
                 View.View.Cx = oldPv.Pv.Cx; View.View.Cy = oldPv.Pv.Cy; View.View.K = oldPv.Pv.K;   // trả lại camera giấy
                 Ed.SetSpace(CurLayout.AssociatedBlock); Ctl.PaperMode = true;
                 Ctl.SpaceSwitched();                          // huỷ preview/rubber-band dở khi đổi không gian
