@@ -145,7 +145,9 @@ public static class DynAuthor
         foreach (var e in m.B.Entities) f0[e] = e.IsInvisible;
         change(m); m.Dirty = true;
         var s1 = m.Copy();
-        ed.RunFn(name, () => { m.Restore(s1); ApplyFlags(m); }, () =>
+        var f1 = new Dictionary<Entity, bool>(ReferenceEqualityComparer.Instance);
+        foreach (var e in m.B.Entities) f1[e] = e.IsInvisible;
+        ed.RunFn(name, () => { m.Restore(s1); foreach (var kv in f1) kv.Key.IsInvisible = kv.Value; ApplyFlags(m); }, () =>
         { m.Restore(s0); foreach (var kv in f0) kv.Key.IsInvisible = kv.Value; },
             m.B.Entities.ToList());
     }
