@@ -63,9 +63,9 @@ public sealed partial class EditController
             r = AliasCore(pv) ?? EquivCore(pv);
             if (r == null) return null;   // PGP trỏ tới lệnh không biết: không tra tiếp
         }
-        // The untrimmed original text is passed here. AliasCore upper-cases it itself, but
-        // surrounding spaces reach the script and UI lookups unchanged.
-        r ??= AliasCore(t);
+        // The trimmed original text is passed here, keeping its case. AliasCore upper-cases it
+        // itself; a null input skips this step.
+        r ??= t == null ? null : AliasCore(t.Trim());
         if (r == null && T.Length > 0) r = EquivCore(T);
         if (r == null && T.Length > 0 && VnLisp.Map.TryGetValue(T, out var cm)) r = AliasCore(cm);
         // A LISP command with the same name wins over every alias above. The exception is when the
@@ -283,7 +283,7 @@ public sealed partial class EditController
                 case "WALL":
                     // When the parameter dialog exists and is cancelled, the command is abandoned.
                     // The posting flag skips the dialog.
-                    if (ParamDialog != null && !posting && !ParamDialog("WALL")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); return; }
+                    if (ParamDialog != null && !posting && !ParamDialog("WALL")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); if (notify) { finishCancel = true; FireEnded(c); } return; }
                     // The wall type is reloaded from the document each time. If the current type
                     // name changed, the new type is used; otherwise the same name is re-fetched so
                     // edits to its definition take effect. A failed lookup keeps the old type.
@@ -294,16 +294,16 @@ public sealed partial class EditController
                 case "KEOTUONG": mode = Mode.KwBox1; break;
                 // Door codes map to dialog variants: DOOR1 to 1, DOOR2 to 2, and anything else to
                 // 0.
-                case "DOOR": case "DOOR1": case "DOOR2": cmd = null; mode = Mode.Idle; UpdatePrompt(); DoorDialogRequested?.Invoke(c == "DOOR1" ? 1 : c == "DOOR2" ? 2 : 0); return;
+                case "DOOR": case "DOOR1": case "DOOR2": cmd = null; mode = Mode.Idle; UpdatePrompt(); DoorDialogRequested?.Invoke(c == "DOOR1" ? 1 : c == "DOOR2" ? 2 : 0); if (notify) FireEnded(c); return;
                 case "TTCOT": case "NTUONG":
-                    if (c == "NTUONG" && ParamDialog != null && !posting && !ParamDialog("NTUONG")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); return; }
+                    if (c == "NTUONG" && ParamDialog != null && !posting && !ParamDialog("NTUONG")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); if (notify) { finishCancel = true; FireEnded(c); } return; }
                     if (Ed.Selection.Count > 0) { RunSelCmd(c, Ed.Selection.ToList()); return; }
                     mode = Mode.Select; break;
                 case "COT":
-                    if (ParamDialog != null && !posting && !ParamDialog("COT")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); return; }
+                    if (ParamDialog != null && !posting && !ParamDialog("COT")) { cmd = null; mode = Mode.Idle; UpdatePrompt(); if (notify) { finishCancel = true; FireEnded(c); } return; }
                     mode = Mode.ColPoint; break;
-                case "FURN": cmd = null; mode = Mode.Idle; UpdatePrompt(); FurnDialogRequested?.Invoke(); return;
-                case "PLOT": cmd = null; mode = Mode.Idle; UpdatePrompt(); PlotDialogRequested?.Invoke(); return;
+                case "FURN": cmd = null; mode = Mode.Idle; UpdatePrompt(); FurnDialogRequested?.Invoke(); if (notify) FireEnded(c); return;
+                case "PLOT": cmd = null; mode = Mode.Idle; UpdatePrompt(); PlotDialogRequested?.Invoke(); if (notify) FireEnded(c); return;
                 case "CIRCLE": cirDiam = false; mode = Mode.CirCenter; break;
                 case "ARC": mode = Mode.ArcP1; break;
                 case "RECT": mode = Mode.RectP1; break;
