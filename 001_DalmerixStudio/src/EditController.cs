@@ -251,7 +251,7 @@ namespace Dalmerix.Studio
             // nothing is drawn.
             if (Ed == null || mode != Mode.Idle || Ed.Selection.Count == 0 || Ed.Selection.Count > 20
                 || Ed.BlockEdit != null || !ReferenceEquals(Ed.Space, Ed.Doc.ModelSpace))
-            { eqCache = null; pinCache = null; return null; }
+            { eqCache = null; pinCache = null; lockSelKey = null; return null; }
             int st = Stamp();
             // The key follows selection order, so the same entities selected in another order
             // force a recompute.
