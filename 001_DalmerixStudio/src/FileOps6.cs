@@ -34,12 +34,16 @@ public static class FileOps6
             if (real == null) { missing.AppendLine("THIẾU  " + kind + "  " + what + "  " + raw); return; }
             string relName = Path.GetFileName(real);
             // A file under the drawing's folder keeps its relative path inside the package; any
-            // other file goes in flat by its file name alone.
+            // other file goes in by its file name alone, under a numbered folder when that name is taken.
             if (dir != null && real.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 relName = real.Substring(dir.Length + 1);
             // The duplicate check runs on the resolved path, case-insensitively, so two references
             // to one file are packed once.
             if (files.Any(f => string.Equals(f.Item1, real, StringComparison.OrdinalIgnoreCase))) return;
+            string baseName = relName;
+            int n = 1;
+            while (files.Any(f => string.Equals(f.Item2, relName, StringComparison.OrdinalIgnoreCase)))
+                relName = Path.Combine("_" + n++, baseName);
             files.Add(Tuple.Create(real, relName, kind));
         };
         foreach (BlockRecord b in doc.BlockRecords.Where(XrefCache.IsXref))
