@@ -80,6 +80,7 @@ public sealed class GlbMesh
         private readonly Dictionary<int, Part> byMat = new();
         private readonly Dictionary<int, List<float>> pos = new();
         private readonly Dictionary<int, List<int>> idx = new();
+        private readonly HashSet<int> visited = new();
         private GlbMesh m = new();
 
         public GlbMesh Run()
@@ -150,8 +151,9 @@ public sealed class GlbMesh
 
         private void Node(JsonElement nodes, int i, double[] parent, int depth)
         {
-            // The depth limit stops runaway recursion when children lists form a cycle.
-            if (i < 0 || i >= nodes.GetArrayLength() || depth > 32) return;
+            // Each node is walked at most once, and the depth limit bounds nesting, so cycles
+            // and repeated children cannot cause runaway recursion.
+            if (i < 0 || i >= nodes.GetArrayLength() || depth > 32 || !visited.Add(i)) return;
             var nd = nodes[i];
             // The parent transform is applied after the node's own local transform.
             double[] W = Mul(parent, Local(nd));
