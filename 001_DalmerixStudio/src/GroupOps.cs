@@ -102,7 +102,7 @@ public static class GroupOps
             }
             // Members are added only when they share the owner of the first selected member, so a
             // group spread across several owners widens only within that one owner.
-            IHandledCadObject parent = set.First(m => mem.Contains(m)).Owner;
+            IHandledCadObject parent = extra.First(m => mem.Contains(m)).Owner;
             foreach (Entity m in mem)
             {
                 if (m.Document == doc && m.Owner == parent && seen.Add(m))
