@@ -107,8 +107,8 @@ internal static class HeadlessPathMap
             // directly; on Windows each condition holds on its own.
             bool unix = Path.DirectorySeparatorChar != '\\';
             // Tự đoán (không quy tắc): đường dẫn dạng Windows được nối vào ổ gắn; trên Windows bỏ qua.
-            Ok((unix || PathMap.Resolve("\\\\NAS\\duan\\sub\\nha.dwg") != null)
-                && (unix || PathMap.Resolve("Z:\\sub\\nha.dwg") != null),
+            Ok((!unix || PathMap.Resolve("\\\\NAS\\duan\\sub\\nha.dwg") != null)
+                && (!unix || PathMap.Resolve("Z:\\sub\\nha.dwg") != null),
                "tự đoán (không quy tắc): \\\\máy\\duan\\… → ổ gắn tên \"duan\"; Z:\\sub\\nha.dwg → ổ gắn có sub\\nha.dwg"
                + (unix ? "" : " (Windows: bỏ qua)"));
             // Mounts are cleared again so the team checks below reach the central file only
