@@ -175,16 +175,17 @@ internal static class HuongDanAva
                 { log.AppendLine("LOI  thiếu ảnh " + m.Groups[1].Value); bad++; }
 
             var dst = Path.Combine(outDir, "HuongDan.html");
+            // So với bản HuongDan.html đã commit cạnh tệp nguồn.
+            var committed = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(src))!, "HuongDan.html");
+            var committedText = check && File.Exists(committed) ? File.ReadAllText(committed, Encoding.UTF8) : null;
             // Written as UTF-8 without a BOM so the output matches the committed file byte for
             // byte, as the check below compares them.
             File.WriteAllText(dst, html, new UTF8Encoding(false));
             if (check)
             {
-                // So với bản HuongDan.html đã commit cạnh tệp nguồn.
-                var committed = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(src))!, "HuongDan.html");
                 // Plain text comparison, so any difference, including line endings, marks the
                 // committed page as stale.
-                if (!File.Exists(committed) || File.ReadAllText(committed, Encoding.UTF8) != html)
+                if (committedText == null || committedText != html)
                 { log.AppendLine("LOI  Studio\\HuongDan\\HuongDan.html cũ — chạy lại --huongdan Studio\\HuongDan\\HuongDan.src.html Studio\\HuongDan"); bad++; }
                 else log.AppendLine("  HuongDan.html đã commit trùng bản sinh");
             }
