@@ -226,9 +226,9 @@ public static class KcAnalytic
         // ---- Mức: cao độ các tầng; thêm đỉnh cột cao nhất nếu vượt tầng trên cùng quá 500 mm.
         Func<string, Storey> byName = n => sts.FirstOrDefault(t => t.Name == n);
         var zs = sts.Select(t => t.Elev * 1000).ToList();
-        // Khi không có cột nào thì lấy cao độ tầng cao nhất + 3300 mm, giá trị này không bao giờ
-        // vượt ngưỡng 500 mm.
-        double maxZ = solids.Where(s => s.Cat == "COT").Select(s => s.Zt).DefaultIfEmpty(zs.Count > 0 ? zs.Max() + 3300 : 3300).Max();
+        // Khi không có cột nào thì lấy cao độ tầng cao nhất (3300 mm nếu chưa có tầng); khi có tầng
+        // giá trị này không bao giờ vượt ngưỡng 500 mm.
+        double maxZ = solids.Where(s => s.Cat == "COT").Select(s => s.Zt).DefaultIfEmpty(zs.Count > 0 ? zs.Max() : 3300).Max();
         if (zs.Count == 0) zs.Add(solids.Min(s => s.Zb));
         if (maxZ > zs.Max() + 500) zs.Add(maxZ);
         // Distinct so sánh chính xác, nên hai cao độ lệch nhau rất ít vẫn thành hai mức riêng.
