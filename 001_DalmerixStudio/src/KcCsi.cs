@@ -420,7 +420,7 @@ namespace Dalmerix.Studio
                     else if (k == "FRAMESECTION")
                     {
                         var d = Kw(t, "D"); var b = Kw(t, "B");
-                        if (d != null && b != null) res.FSec[t[1]] = new[] { D(d), D(b) };
+                        if (d != null) res.FSec[t[1]] = new[] { D(d), D(b ?? d) };
                     }
                     else if (k == "SHELLPROP")
                     {
