@@ -431,7 +431,7 @@ public static class KcMembers
         {
             case Shape.Strip: return SetStrip(ed, prj, k, a, b);
             case Shape.Cantilever: return SetCantilever(ed, prj, k, a, b);
-            case Shape.Beam: return SetBeam(ed, prj, k, a.X, a.Y, Math.Atan2(b.Y - a.Y, b.X - a.X), spans!);
+            case Shape.Beam: return SetBeam(ed, prj, k, a.X, a.Y, Math.Atan2(b.Y - a.Y, b.X - a.X) + (ins.XScale < 0 ? Math.PI : 0), spans!);
             case Shape.Panel: return SetPanel(ed, prj, k, a.X, a.Y, lx, ly, ins.Rotation);
             default: return null;
         }
@@ -915,7 +915,7 @@ public static class KcMembers
             if (ins.XScale < 0) { (p0, p1) = (p1, p0); }
             return SetStrip(ed, prj, k, p0, p1);
         }
-        if (k.S == Shape.Cantilever) { var p0 = k.W(-click / 2, 0); var p1 = k.W(click / 2, 0); return SetCantilever(ed, prj, k, p0, p1); }
+        if (k.S == Shape.Cantilever) { var p0 = k.W(-click / 2, 0); var p1 = k.W(click / 2, 0); if (ins.XScale < 0) { (p0, p1) = (p1, p0); } return SetCantilever(ed, prj, k, p0, p1); }
         return "Chỉ đoạn / sàn công xôn có chiều dài";
     }
     public static string? SetSpans(CadEditor ed, Insert ins, string text)
