@@ -347,8 +347,7 @@ public sealed class KcStoreyForm : AvaDialog
     {
         Pull(false);
         var dst = Cur();
-        var srcName = cbSrc.SelectedItem as string;
-        var src = List.FirstOrDefault(t => t.Name == srcName);
+        var src = List.Where(t => t.HasRegion).ElementAtOrDefault(cbSrc.SelectedIndex);
         // The target is the selected row and the source is the storey named in the combo box. The
         // two must differ.
         if (dst == null || src == null || dst == src) { Dlg.Msg("Chọn tầng đích trong bảng (khác tầng nguồn).", Title, this, DlgIcon.None); return; }
