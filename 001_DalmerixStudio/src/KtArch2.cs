@@ -740,7 +740,7 @@ namespace Dalmerix.Studio
                     // unchanged. A moved vertex carries its elevation point with it, but after
                     // vertices are added or removed the stored XY is used as it stands.
                     if (i >= 0 && i < total && (int)q[4] == total)
-                    { q[0] = pl.Vertices[i].Location.X; q[1] = pl.Vertices[i].Location.Y; }
+                    { q[0] = pl.Normal.Z < 0 ? -pl.Vertices[i].Location.X : pl.Vertices[i].Location.X; q[1] = pl.Vertices[i].Location.Y; }
                 }
             }
             return list.Select(q => new[] { q[0], q[1], q[2] }).ToList();
