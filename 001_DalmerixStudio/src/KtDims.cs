@@ -73,7 +73,7 @@ public static class KtDims
     static int StyleScale(string? name)
     {
         if (name == null || !name.StartsWith("DALMERIX_1-", StringComparison.OrdinalIgnoreCase)) return 0;
-        return int.TryParse(name[8..], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) && n > 0 ? n : 0;
+        return int.TryParse(name[11..], NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) && n > 0 ? n : 0;
     }
 
     /// <summary>Print scale of the current block: the style name if ours (…-N), else the dominant
