@@ -497,7 +497,7 @@ public static class KtEnergy
                             double z0 = k * vH, z1 = (k + 1) * vH;
                             // Door panels count as glass below the door cut; above it only the
                             // part above the cut is checked against the panel grid.
-                            if (door) { if (z1 <= doorCut + 1e-6) { glass += ps * vH; glassZ = Math.Min(glassZ, z0); continue; } z0 = Math.Max(z0, doorCut); if (z1 - z0 < 1) continue; }
+                            if (door) { if (z1 <= doorCut + 1e-6) { glass += ps * vH; glassZ = Math.Min(glassZ, z0); continue; } if (doorCut > z0) { glass += ps * (doorCut - z0); glassZ = Math.Min(glassZ, z0); } z0 = Math.Max(z0, doorCut); if (z1 - z0 < 1) continue; }
                             string cell = cx.PanelAt(panBase + pp, k);
                             if (cell == "K" || cell == "S") { glass += ps * (z1 - z0); glassZ = Math.Min(glassZ, z0); }
                         }
