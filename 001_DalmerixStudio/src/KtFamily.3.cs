@@ -176,9 +176,9 @@ public static partial class KtFamily
         foreach (var s in r.Solids)
         {
             sb.Append("|S").Append(s.T.Count).Append(s.Plan ? 'p' : 'n');
-            // Only every 7th value of each solid's data is sampled, rounded to 0.1, so small
-            // changes elsewhere in a solid can leave the hash, and therefore the block, unchanged.
-            for (int i = 0; i < s.T.Count; i += 7) sb.Append(',').Append(Math.Round(s.T[i], 1).ToString(IC));
+            // Every value of each solid's data is included, rounded to 0.1, so a change anywhere in a
+            // solid changes the hash, and therefore the block.
+            for (int i = 0; i < s.T.Count; i++) sb.Append(',').Append(Math.Round(s.T[i], 1).ToString(IC));
         }
         // FNV-1a 64-bit over the definition string, truncated to the first 8 hex digits so block
         // names stay short; a collision between two definitions of the same family would make
@@ -390,7 +390,7 @@ public static partial class KtFamily
         {
             // Renaming removes the old key first; Put then writes the record under the new name's
             // key.
-            if (!string.IsNullOrEmpty(oldName) && !string.Equals(oldName, d.Name, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(oldName) && !string.Equals(oldName, d.Name, StringComparison.Ordinal))
                 Remove(ed, oldName!);
             Put(ed, d);
             // The list is materialized first because Regen changes the inserts during iteration.
