@@ -24,6 +24,7 @@ namespace Dalmerix.Studio
         private static readonly object ULock = new object();
         private static Dictionary<string, string> ulCache;
         private static string ulFor; private static DateTime ulTime;
+        [ThreadStatic] private static bool ulBad;
 
         public static Func<CadEditor, bool, string, string> DialogHook;
         public static Func<bool> DialogOk;
@@ -357,6 +358,7 @@ namespace Dalmerix.Studio
         public static Dictionary<string, string> UserLib()
         {
             var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            ulBad = false;
             try
             {
                 var f = ULibFile;
@@ -383,7 +385,7 @@ namespace Dalmerix.Studio
                 // fails partway leaves the previous cache unchanged.
                 lock (ULock) { ulCache = new Dictionary<string, string>(o, StringComparer.OrdinalIgnoreCase); ulFor = f; ulTime = t; }
             }
-            catch { }
+            catch { ulBad = true; }
             return o;
         }
 
@@ -414,6 +416,7 @@ namespace Dalmerix.Studio
             if (m.Name.Length > 120 || m.Name.Contains("|") || m.Name.Contains("@") || m.Name.Contains("\t"))
                 return "Tên vật liệu quá dài hoặc có ký tự | @";
             var d = UserLib();
+            if (ulBad) return "Không đọc được thư viện của tôi";
             d[m.Name.Trim()] = m.Encode();
             return WriteUserLib(d);
         }
@@ -422,6 +425,7 @@ namespace Dalmerix.Studio
         public static string RemoveFromUserLib(string name)
         {
             var d = UserLib();
+            if (ulBad) return "Không đọc được thư viện của tôi";
             if (name == null || !d.Remove(name.Trim())) return "Không có vật liệu \"" + name + "\" trong thư viện của tôi";
             return WriteUserLib(d);
         }
@@ -520,7 +524,13 @@ namespace Dalmerix.Studio
             ed.Begin("Đổi tên vật liệu");
             try
             {
-                var err = Remove(ed, m.Name);
+                string err = null;
+                if (string.Equals(to, m.Name, StringComparison.OrdinalIgnoreCase))
+                {
+                    var nm = m.Name; var old = RecOf(doc, nm);
+                    ed.RunFn("Xóa vật liệu " + nm, () => WriteRec(doc, nm, null), () => WriteRec(doc, nm, old));
+                }
+                else err = Remove(ed, m.Name);
                 if (err != null) return err;
                 err = Put(ed, m.Clone(to));
                 if (err != null) return err;
