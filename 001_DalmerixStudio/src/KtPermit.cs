@@ -105,9 +105,9 @@ public static class KtPermit
             // A floor whose name contains "TUM" sets the flag instead of adding a storey. Storeys
             // therefore never counts the tum.
             if (tum) h.Tum = true; else h.Storeys++;
-            // Lot, footprint, columns and grid axes come only from the first row. Later rows add
+            // Lot, footprint, columns and grid axes come only from the first kept row. Later rows add
             // only a floor name, an area, a height and a storey or tum count.
-            if (ri == 0)
+            if (h.Floors.Count == 1)
             {
                 // The first four axis items are flattened together and read as the lot corners.
                 // Any odd trailing number is dropped by Flat.
