@@ -112,9 +112,9 @@ public static partial class KtSection
                 // An end cut off by the section limits is not a real eave edge, so it gets no
                 // block.
                 if ((eu == a0 && sg[0] < 0) || (eu == a1 && sg[2] > len)) continue; // span clipped here: no edge
-                // The block lies on the u<eu side when the span rises away from a0 or falls toward
+                // The block lies on the u<eu side when the span rises away from a0 or rises toward
                 // a1. Otherwise it lies on the u>eu side.
-                double bx = (eu == a0 && sg[1] <= sg[3]) || (eu == a1 && sg[3] < sg[1]) ? eu - 100 : eu;
+                double bx = (eu == a0 && sg[1] <= sg[3]) || (eu == a1 && sg[3] > sg[1]) ? eu - 100 : eu;
                 var ep = new List<double[]> { new[] { px + bx, py + eZ - slope }, new[] { px + bx + 100, py + eZ - slope },
                     new[] { px + bx + 100, py + eZ }, new[] { px + bx, py + eZ } };
                 HatchPts(c, ep, 6); AddP(c, ep, "KT-TUONG");
