@@ -77,16 +77,16 @@ public static partial class KtSection
             // far edge plus 100.
             if (Math.Abs(vy) > 0.5)
             {
-                double a = Math.Min(Math.Min(x1, x2), st.X0 + 300);
-                double b = Math.Max(Math.Max(x1, x2), st.X1 - 300);
+                double a = Math.Min(Math.Min(x1, x2), st.X0 - 300);
+                double b = Math.Max(Math.Max(x1, x2), st.X1 + 300);
                 x1 = a; x2 = b; y2 = y1;
                 // Example: vy > 0, st.Y1 = 12000, y1 = -500 gives dep = 100 + 12500 = 12600.
                 dep = 100 + (vy > 0 ? st.Y1 - y1 : y1 - st.Y0);
             }
             else
             {
-                double a = Math.Min(Math.Min(y1, y2), st.Y0 + 300);
-                double b = Math.Max(Math.Max(y1, y2), st.Y1 - 300);
+                double a = Math.Min(Math.Min(y1, y2), st.Y0 - 300);
+                double b = Math.Max(Math.Max(y1, y2), st.Y1 + 300);
                 y1 = a; y2 = b; x2 = x1;
                 dep = 100 + (vx > 0 ? st.X1 - x1 : x1 - st.X0);
             }
