@@ -111,7 +111,7 @@ public static class KtSketchUp
             // The file is written without a BOM because the Ruby encoding comment has to be on the
             // first line.
             File.WriteAllText(rb, r.ToString(), new UTF8Encoding(false));
-            var psi = new ProcessStartInfo(exe, "-RubyStartup " + rb + " \"" + src + "\"")
+            var psi = new ProcessStartInfo(exe, "-RubyStartup \"" + rb + "\" \"" + src + "\"")
             { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false };
             using (var p = Process.Start(psi))
                 if (!p.WaitForExit(timeoutSec * 1000)) { try { p.Kill(); p.WaitForExit(10000); } catch { } return "SketchUp quá " + timeoutSec + " s — đã tắt tiến trình " + p.Id; }
@@ -178,7 +178,7 @@ public static class KtSketchUp
             r.Append("  m.save('" + Rb(Path.GetFullPath(skp)) + "')\n  log.puts 'saved'\n");
             r.Append("rescue Exception => ex\n  log.puts \"!! #{ex.class}: #{ex.message}\"\nensure\n  log.close\nend\nUI.start_timer(1, false) { Sketchup.active_model.close(true) rescue nil; Sketchup.quit }\n");
             File.WriteAllText(rb, r.ToString(), new UTF8Encoding(false));
-            var psi = new ProcessStartInfo(exe, "-RubyStartup " + rb + " \"" + worksrc + "\"")
+            var psi = new ProcessStartInfo(exe, "-RubyStartup \"" + rb + "\" \"" + worksrc + "\"")
             { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false };
             using (var p = Process.Start(psi))
                 if (!p.WaitForExit(timeoutSec * 1000))
