@@ -201,7 +201,7 @@ public static class KtTypes
             {
                 double sill=Dbl(qty,5);
                 o.Add(new PropRow{Group=G,Name="Cao bậu (mm)",Value=PropModel.F(sill),Edit=PropEdit.Number,
-                    Set=s=>PropModel.Num(s,out var v)&&v>=0?SetDoorQty(ed,d,5,v,"Cao bậu cửa"):"Cần số ≥ 0"});
+                    Set=s=>PropModel.Num(s,out var v)&&v>=0?SetDoorSill(ed,d,v):"Cần số ≥ 0"});
             }
         }
         double w=DoorWidth(d);
