@@ -316,6 +316,7 @@ public static class LispCommands
         // point.
         if (c.R.None || c.R.Key != null) yield break;
         var first = c.R.P; var last = first;
+        var pts = new List<CSMath.XY> { first }; var segs = new List<Entity?>();
         int n = 0;
         while (true)
         {
@@ -324,10 +325,17 @@ public static class LispCommands
             yield return c.Point("điểm kế [C khép kín / U bỏ đoạn]", last, n >= 2 ? "C U" : "U");
             if (c.R.None) yield break;
             if (c.R.Is("C")) { if (n >= 2) c.Ed.AddLine(last.X, last.Y, first.X, first.Y); yield break; }
-            // U only asks again; the segment already added stays in the drawing and last is not
-            // moved back.
-            if (c.R.Is("U")) continue;
-            if (c.R.Key == null) { c.Ed.AddLine(last.X, last.Y, c.R.X, c.R.Y); last = c.R.P; n++; }
+            // U removes the last segment from the drawing and moves last back to its start.
+            if (c.R.Is("U"))
+            {
+                if (n > 0)
+                {
+                    var sg = segs[^1]; segs.RemoveAt(n - 1); pts.RemoveAt(n); n--; last = pts[n];
+                    if (sg != null) c.Erase(new List<Entity> { sg });
+                }
+                continue;
+            }
+            if (c.R.Key == null) { c.Ed.AddLine(last.X, last.Y, c.R.X, c.R.Y); segs.Add(LispCad.Last(c)); last = c.R.P; pts.Add(last); n++; }
         }
     }
 
@@ -691,7 +699,8 @@ public static class LispCommands
         // An integer is tried before a double so "1" is stored as an int, not 1.0.
         if (int.TryParse(text, System.Globalization.NumberStyles.Integer, CI, out var vi)) v = vi;
         else if (double.TryParse(text, System.Globalization.NumberStyles.Float, CI, out var vd)) v = vd;
-        else if (text.Contains(',')) v = List(text.Split(',').Select(x => (object)double.Parse(x, System.Globalization.NumberStyles.Float, CI)).ToList());
+        else if (text.Contains(',') && text.Split(',').All(x => double.TryParse(x, System.Globalization.NumberStyles.Float, CI, out _)))
+            v = List(text.Split(',').Select(x => (object)double.Parse(x, System.Globalization.NumberStyles.Float, CI)).ToList());
         else v = text;
         LispCad.SetVar(c, name, v);
     }
