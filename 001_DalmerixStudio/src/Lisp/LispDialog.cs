@@ -119,16 +119,16 @@ public sealed class LispDialog
     public int WidthPx(DclNode n)
     {
         double w = n.Num("width", 0), h = n.Num("height", 0), r = n.Num("aspect_ratio", 0);
-        // With only height and aspect_ratio, width is height*15/ratio, e.g. 4*15/2 = 30 px.
-        if (w <= 0 && h > 0 && r > 0) return (int)Math.Round(h * CharH / r);
+        // With only height and aspect_ratio, width is height*15*ratio, e.g. 4*15*2 = 120 px.
+        if (w <= 0 && h > 0 && r > 0) return (int)Math.Round(h * CharH * r);
         // Missing width defaults to 10 characters, i.e. 70 px.
         return (int)Math.Round((w > 0 ? w : 10) * CharW);
     }
     public int HeightPx(DclNode n)
     {
         double w = n.Num("width", 0), h = n.Num("height", 0), r = n.Num("aspect_ratio", 0);
-        // With only width and aspect_ratio, height is width*7*ratio, e.g. 10*7*0.5 = 35 px.
-        if (h <= 0 && w > 0 && r > 0) return (int)Math.Round(w * CharW * r);
+        // With only width and aspect_ratio, height is width*7/ratio, e.g. 10*7/0.5 = 140 px.
+        if (h <= 0 && w > 0 && r > 0) return (int)Math.Round(w * CharW / r);
         // Missing height defaults to 4 lines, i.e. 60 px.
         return (int)Math.Round((h > 0 ? h : 4) * CharH);
     }
