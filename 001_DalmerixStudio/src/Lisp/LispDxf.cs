@@ -686,7 +686,7 @@ namespace Dalmerix.Studio.Lisp
                 var recs = new List<ExtendedDataRecord>();
                 for (int k = 1; k < i.Count; k++)
                     if (i[k] is Cons p && p.Car is int code)
-                        recs.Add(XRecord(code, p.Cdr));
+                        recs.Add(XRecord(code, p.Cdr, doc));
                 // Each application's records are replaced as a whole. An entry with no records
                 // removes that application's XDATA. The application must be registered first, or
                 // the edit fails.
@@ -699,11 +699,12 @@ namespace Dalmerix.Studio.Lisp
         }
 
         /// <summary>Một bản ghi XDATA theo mã code.</summary>
-        internal static ExtendedDataRecord XRecord(int code, object v) => code switch
+        internal static ExtendedDataRecord XRecord(int code, object v, CadDocument doc = null) => code switch
         {
             1000 => new ExtendedDataString(LispLib.S(v)),
             1002 => new ExtendedDataControlString(LispLib.S(v) == "}"),
-            1003 => new ExtendedDataLayer(0),
+            // A layer is given by name; the hex handle that entget reports for 1003 is taken too.
+            1003 => new ExtendedDataLayer(doc != null && doc.Layers.TryGetValue(LispLib.S(v), out Layer l) ? l.Handle : Convert.ToUInt64(LispLib.S(v), 16)),
             1005 => new ExtendedDataHandle(Convert.ToUInt64(LispLib.S(v), 16)),
             1010 => new ExtendedDataCoordinate(ToXYZ(v, XYZ.Zero)),
             1011 => new ExtendedDataWorldCoordinate(ToXYZ(v, XYZ.Zero)),
@@ -781,10 +782,9 @@ namespace Dalmerix.Studio.Lisp
 
         private static object Data(CadObject o, Dictionary<CadObject, object> cache, bool xdata)
         {
-            // The cache is keyed by object alone, not by the xdata flag. Whichever call comes
-            // first decides whether the stored list includes -3. A -3 test after a plain test may
-            // therefore see no XDATA for that object.
-            if (cache.TryGetValue(o, out object d)) return d;
+            // The cache is keyed by object alone, not by the xdata flag. A cached list without -3
+            // is rebuilt with XDATA when an XDATA test asks for it.
+            if (cache.TryGetValue(o, out object d) && (!xdata || Has(d, -3))) return d;
             d = EntGet(o, xdata ? new List<string> { "*" } : null);
             cache[o] = d;
             return d;
