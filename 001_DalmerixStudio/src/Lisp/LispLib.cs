@@ -831,7 +831,7 @@ public static class LispLib
             {
                 var f = FindFile(S(a[0])); if (f is null) return null;
                 string dst = XrefCache.NativePath(S(a[1]));
-                if (a.Count > 2 && a[2] is not null) File.AppendAllText(dst, File.ReadAllText(f)); else File.Copy(f, dst, false);
+                if (a.Count > 2 && a[2] is not null) { var bytes = File.ReadAllBytes(f); using (var o = new FileStream(dst, FileMode.Append, FileAccess.Write)) o.Write(bytes, 0, bytes.Length); } else File.Copy(f, dst, false);
                 // Returns the size of the destination after the copy, which is the total file size
                 // when appending.
                 return (int)new FileInfo(dst).Length;
