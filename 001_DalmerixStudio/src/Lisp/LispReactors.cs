@@ -158,7 +158,7 @@ public static class LispReactors
                             erased.Add(ent);
                             FireOne(reactor, ":VLR-ERASED", [Owner(entity), reactor.Obj, null]);
                         }
-                        else if (erased.Remove(ent))
+                        else if (acdbReactors ? erased.Contains(ent) : erased.Remove(ent))
                             FireOne(reactor, ":VLR-UNERASED", [Owner(entity), reactor.Obj, null]);
                         else
                         {
