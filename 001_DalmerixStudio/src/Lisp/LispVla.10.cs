@@ -614,13 +614,30 @@ public static partial class LispVla
                 LTable lTable = Touch(Host.Ctx, t);
                 // Each removal uses the same index because later rows shift up. The loop also
                 // stops at the end of the table, so n larger than the remaining rows is harmless.
+                int removed = 0;
                 for (int i = 0; i < n && at < t.Rows.Count; i++)
                 {
                     t.Rows.RemoveAt(at);
+                    removed++;
                 }
-                // Only merged ranges whose bottom row now lies past the last row are dropped.
-                // Every other range is kept exactly as it was.
-                List<TableEntity.CellRange> list = t.MergedCellRanges.Where((TableEntity.CellRange g) => g.BottomRowIndex < t.Rows.Count).ToList();
+                // Merged ranges are shifted up past the removed rows and trimmed where they
+                // overlapped them. Ranges left empty or lying past the last row are dropped.
+                List<TableEntity.CellRange> list = new List<TableEntity.CellRange>();
+                foreach (TableEntity.CellRange g in t.MergedCellRanges)
+                {
+                    int top = (g.TopRowIndex < at) ? g.TopRowIndex : Math.Max(at, g.TopRowIndex - removed);
+                    int bottom = (g.BottomRowIndex < at) ? g.BottomRowIndex : Math.Max(at - 1, g.BottomRowIndex - removed);
+                    if (top <= bottom && bottom < t.Rows.Count)
+                    {
+                        list.Add(new TableEntity.CellRange
+                        {
+                            TopRowIndex = top,
+                            LeftColumnIndex = g.LeftColumnIndex,
+                            BottomRowIndex = bottom,
+                            RightColumnIndex = g.RightColumnIndex
+                        });
+                    }
+                }
                 t.MergedCellRanges.Clear();
                 foreach (TableEntity.CellRange item in list)
                 {
