@@ -268,7 +268,7 @@ public static partial class LispVla
         {
           // Clockwise arcs have their angles negated so they are walked in the direction they were
           // stored.
-          double a0 = ar.StartAngle, a1 = ar.EndAngle; if (!ar.CounterClockWise) { a0 = -a0; a1 = -a1; }
+          double a0 = ar.StartAngle, a1 = ar.EndAngle; if (a1 < a0) a1 += 2 * Math.PI; if (!ar.CounterClockWise) { a0 = -a0; a1 = -a1; }
           const int n = 64;
           for (int i = 0; i < n; i++)
           {
