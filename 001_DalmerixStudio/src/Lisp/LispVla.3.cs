@@ -113,14 +113,14 @@ public static partial class LispVla
                     case "VISIBLE":       { var vis = Truthy(val!); fn = x => { x.IsInvisible = !vis; }; break; }
                     case "TEXTSTRING":    { var s = LispLib.S(val!); fn = x => { if (x is MText t) { t.Value = s; } else if (x is TextEntity txt) { txt.Value = s; } }; break; }
                     case "TEXTOVERRIDE":  { var s = LispLib.S(val!); fn = x => { if (x is Dimension dm) { dm.Text = s; } }; break; }
-                    case "HEIGHT":        { var v = LispLib.D(val!); fn = x => { ((TextEntity)x).Height = v; }; break; }
-                    case "ROTATION":      { var v = LispLib.D(val!); fn = x => { ((TextEntity)x).Rotation = v; }; break; }
+                    case "HEIGHT":        { var v = LispLib.D(val!); fn = x => { if (x is TextEntity t) { t.Height = v; } else if (x is MText mt) { mt.Height = v; } }; break; }
+                    case "ROTATION":      { var v = LispLib.D(val!); fn = x => { if (x is TextEntity t) { t.Rotation = v; } else if (x is MText mt) { mt.Rotation = v; } else if (x is Insert ins) { ins.Rotation = v; } }; break; }
                     case "INSERTIONPOINT":{ var pt = ToXYZ(val!); fn = x => { if (x is MText mt) { mt.InsertPoint = pt; } else if (x is TextEntity t) { t.InsertPoint = pt; } };break; }
                     // For a polyline, vertex 0 is replaced by a new vertex built from X and Y
                     // only, so Z is dropped.
                     case "STARTPOINT":    { var pt = ToXYZ(val!); fn = x => { if (x is Line ln) { ln.StartPoint = pt; } else if (x is LwPolyline pl) { pl.Vertices[0] = new LwPolyline.Vertex(new XY(pt.X, pt.Y)); } }; break; }
                     // Only a polyline with at least two vertices is changed.
-                    case "ENDPOINT":      { var pt = ToXYZ(val!); fn = x => { if (x is Line ln) { ln.EndPoint = pt; } else if (x is LwPolyline pl && pl.Vertices.Count > 1) { pl.Vertices[1] = new LwPolyline.Vertex(new XY(pt.X, pt.Y)); } }; break; }
+                    case "ENDPOINT":      { var pt = ToXYZ(val!); fn = x => { if (x is Line ln) { ln.EndPoint = pt; } else if (x is LwPolyline pl && pl.Vertices.Count > 1) { pl.Vertices[pl.Vertices.Count - 1] = new LwPolyline.Vertex(new XY(pt.X, pt.Y)); } }; break; }
                     case "CENTER":        { var pt = ToXYZ(val!); fn = x => { if (x is Circle c) { c.Center = pt; } }; break; }
                     case "RADIUS":        { var v = LispLib.D(val!); fn = x => { if (x is Circle c) { c.Radius = v; } }; break; }
                     // The diameter is halved, so 10 gives radius 5.
