@@ -189,7 +189,7 @@ public static partial class LispVla
                 var c1 = CurveOf(e1); var c2 = CurveOf(e2); var pts = new List<double>();
                 if (c1 != null && c2 != null)
                     foreach (var s1 in c1.Segs) foreach (var s2 in c2.Segs)
-                        foreach (var p in Curves.Intersect(s2, s1, mode == 1 || mode == 3))
+                        foreach (var p in mode == 3 ? Curves.IntersectInf(s1, s2).Select(q => new[] { q.X, q.Y }).ToList() : mode == 1 ? Curves.Intersect(s1, s2, true) : Curves.Intersect(s2, s1, mode == 2))
                             if (!pts.Where((_, k) => k % 3 == 0).Select((xx, k) => Hyp(xx - p[0], pts[k * 3 + 1] - p[1])).Any(dd => dd < 1e-9)) { pts.Add(p[0]); pts.Add(p[1]); pts.Add(0); }
                 return DoublesToVariant(pts);
             });
