@@ -111,9 +111,9 @@ public static partial class LispVla {
         } else if (e is Hatch ht) {
             switch (p) {
                 case "PATTERNTYPE":
-                    // Custom maps to 2 and every other pattern type to 1.
+                    // Custom maps to 2, Predefined to 1 and every other pattern type to 0.
                     r = ht.PatternType == HatchPatternType.Custom ? 2
-                      : ht.PatternType == HatchPatternType.Predefined ? 1 : 1; return true;
+                      : ht.PatternType == HatchPatternType.Predefined ? 1 : 0; return true;
                 case "HATCHSTYLE": r = (int)ht.Style; return true;
                 case "PATTERNSPACE": r = 0.0; return true;
                 case "PATTERNDOUBLE": r = 0; return true;
