@@ -107,9 +107,9 @@ namespace Dalmerix.Studio.Lisp {
             } else {                                        // older header: double aspect
                 s.HighX = I16(b, at + 19, true); s.HighY = I16(b, at + 21, true);
                 s.Aspect = BitConverter.ToDouble(b, at + 23);
-                // The older header is two bytes longer than the newer one, so the data starts at
-                // at+33.
-                i = at + 31 + 2;
+                // The older header is three bytes longer than the newer one, so the data starts at
+                // at+34.
+                i = at + 31 + 3;
             }
             // A zero, negative, NaN or infinite aspect falls back to HighX/HighY, or to 1 when
             // HighY is 0.
