@@ -273,8 +273,11 @@ public static class MLeaderOps
         if (dst.HasContentsBlock)                                  // scale the linear part of the block matrix
         {
             var rows = Rows(dst.TransformationMatrix);
-            // Only the 3x3 linear entries are scaled. The translation column is left as copied.
+            // The 3x3 linear entries are scaled. The translation is scaled about the anchor in XY,
+            // like the points above.
             foreach (int i in new[] { 0, 1, 2, 4, 5, 6, 8, 9, 10 }) rows[i] *= r;
+            rows[3] = ax.X + (rows[3] - ax.X) * r;
+            rows[7] = ax.Y + (rows[7] - ax.Y) * r;
             dst.TransformationMatrix = new Matrix4(rows);
         }
     }
