@@ -182,7 +182,7 @@ public static class MTextCodec
         var p = l.Count > 0 ? l[^1] : null;
         // Plain-text neighbours with the same format are merged, so a format change back and forth
         // across a brace boundary still collapses into one span.
-        if (p != null && p.Stack == 0 && s.Stack == 0 && p.F.Same(s.F)) p.Text += s.Text;
+        if (p != null && p.Stack == 0 && s.Stack == 0 && (p.F == null ? s.F == null : p.F.Same(s.F))) p.Text += s.Text;
         else l.Add(s);
     }
 
