@@ -289,27 +289,36 @@ public sealed partial class MainWindow : Window
             if (r.TryGetValue(k, out string? f)) try { System.IO.File.Delete(f); } catch { }
     }
 
+    Task recoverQueue = Task.CompletedTask;   // recoveries open one after another
+
     public async void OpenRecovered(Dictionary<string, string> r)
     {
-        string dwg = r["dwg"];
-        r.TryGetValue("name", out string? nm);
-        bool ok = false;
-        // If the open fails, the backup files are kept, so the recovery is offered again on the
-        // next start.
-        try { ok = await OpenPath(dwg, false); } catch { }   // false = a recovery is not "last opened"
-        if (!ok || Cur == null) return;
-        string title = (string.IsNullOrEmpty(nm) ? "BanVe" : nm) + Lang.T(" (khôi phục)");
-        // Clearing Path makes the tab unnamed, so the next save has to go through Save As and the
-        // original file is left as it was.
-        Cur.Path = ""; Cur.Name = title;      // unnamed, so Save As and never overwrite the original
-        DocPath = ""; DocName = title;
-        // Marking the document modified means closing it still prompts, and autosave keeps backing
-        // it up.
-        Ed.SetModified();
-        // The old backup is deleted only after it has been opened successfully.
-        DeleteRecovery(r);
-        RefreshDocTabs(); UpdatePrompt();
-        AddHistory("Đã mở bản khôi phục " + title + " — lưu bằng Lưu thành (Ctrl+Shift+S)");
+        // Each recovery waits for the one before it, so Cur below is the tab this call opened.
+        var prev = recoverQueue; var turn = new TaskCompletionSource(); recoverQueue = turn.Task;
+        try
+        {
+            await prev;
+            string dwg = r["dwg"];
+            r.TryGetValue("name", out string? nm);
+            bool ok = false;
+            // If the open fails, the backup files are kept, so the recovery is offered again on the
+            // next start.
+            try { ok = await OpenPath(dwg, false); } catch { }   // false = a recovery is not "last opened"
+            if (!ok || Cur == null) return;
+            string title = (string.IsNullOrEmpty(nm) ? "BanVe" : nm) + Lang.T(" (khôi phục)");
+            // Clearing Path makes the tab unnamed, so the next save has to go through Save As and the
+            // original file is left as it was.
+            Cur.Path = ""; Cur.Name = title;      // unnamed, so Save As and never overwrite the original
+            DocPath = ""; DocName = title;
+            // Marking the document modified means closing it still prompts, and autosave keeps backing
+            // it up.
+            Ed.SetModified();
+            // The old backup is deleted only after it has been opened successfully.
+            DeleteRecovery(r);
+            RefreshDocTabs(); UpdatePrompt();
+            AddHistory("Đã mở bản khôi phục " + title + " — lưu bằng Lưu thành (Ctrl+Shift+S)");
+        }
+        finally { turn.SetResult(); }
     }
 
     // Every popup must open on the UI thread, after the keystroke that triggered it is dispatched.
