@@ -190,7 +190,7 @@ public sealed partial class MainWindow
         {
             ["file"] = string.IsNullOrEmpty(DocPath) ? "(chưa lưu) " + Ed.Cs.Scene.Title : DocPath,
             ["units"] = Ed.Doc.Header.InsUnits.ToString(),
-            ["space"] = Ed.Space == Ed.Doc.ModelSpace ? "Model" : Ed.Space!.Name,
+            ["space"] = Ed.Space == null || Ed.Space == Ed.Doc.ModelSpace ? "Model" : Ed.Space!.Name,
             ["entities"] = ents.Count,
             ["by_type"] = byType,
             ["current_layer"] = Ed.Doc.Header.CurrentLayerName,
