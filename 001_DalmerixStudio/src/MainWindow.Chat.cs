@@ -371,6 +371,7 @@ public sealed partial class MainWindow
                                 + (added.Count > 0 ? ", +" + added.Count + " " + Lang.T("đối tượng") : "")
                                 + (gone > 0 ? ", −" + gone : "") + (added.Count > 0 ? " (" + Lang.T("đang chọn sẵn để xem") + ")" : ""),
                         });
+                        chatDrafts[log.Last()] = (Ed, Ed.UndoMark());
                         // The upper bound keeps a very large result from being pushed into the
                         // selection one by one.
                         if (added.Count > 0 && added.Count <= 5000)   // select the new entities for review
@@ -389,8 +390,14 @@ public sealed partial class MainWindow
         ChatRender();
     }
 
+    // Drawing and undo position right after each agent turn, so a draft is only dropped while
+    // its steps are still the latest ones in that drawing.
+    readonly Dictionary<ChatMsg, (object Ed, object Mark)> chatDrafts = new();
+
     void ChatDrop(ChatMsg m)
     {
+        if (!chatDrafts.TryGetValue(m, out var d) || !ReferenceEquals(Ed, d.Ed) || !Equals(Ed.UndoMark(), d.Mark)) return;
+        chatDrafts.Remove(m);
         m.Done = true;
         int i = 0;
         // Undoes at most the recorded steps and stops at the first failed undo; i is the number
