@@ -1005,8 +1005,8 @@ public static class OleRender
                             int xD = I(4), yD = I(5), cxD = I(6), cyD = I(7);
                             uint rop = (uint)I(8);
                             int xS = I(9), yS = I(10);
-                            int offBmi = I(18), cbBmi = I(19), offBits = I(20), cbBits = I(21);
-                            int cxS = type == 77 ? I(22) : cxD, cyS = type == 77 ? I(23) : cyD;
+                            int offBmi = I(19), cbBmi = I(20), offBits = I(21), cbBits = I(22);
+                            int cxS = type == 77 ? I(23) : cxD, cyS = type == 77 ? I(24) : cyD;
                             // Without a bitmap only fill raster ops are drawn: PATCOPY, WHITENESS,
                             // BLACKNESS.
                             if (cbBmi == 0)
