@@ -33,7 +33,7 @@ public static class OverkillOps
     /// values that lie close together but on opposite sides of a rounding boundary still get
     /// different keys.
     /// </summary>
-    static string Q(double v, double tol) => Math.Round(v / tol).ToString(CultureInfo.InvariantCulture);
+    static string Q(double v, double tol) => (Math.Round(v / tol) + 0.0).ToString(CultureInfo.InvariantCulture);
     static string QP(XYZ p, double tol) => Q(p.X, tol) + "," + Q(p.Y, tol);
 
     /// <summary>Khoá hình dạng hình học (chuẩn hoá) — dùng để xác định nét trùng nhau; null = không xét.</summary>
