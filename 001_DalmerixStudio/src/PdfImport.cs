@@ -850,14 +850,15 @@ public static class PdfImport
 
         var nx = Enumerable.Repeat(-1, n).ToArray();
         var pv = Enumerable.Repeat(-1, n).ToArray();
+        var gp = new double[n]; // khoảng hở trước mỗi mẩu được nối
         // Pairs are taken nearest first, and each piece gets at most one successor and one
         // predecessor.
-        foreach (var (_, a, b, _) in pairs.OrderBy(q => q.dist))
+        foreach (var (_, a, b, gap) in pairs.OrderBy(q => q.dist))
             if (nx[a] < 0 && pv[b] < 0)
             {
                 int c = a;
                 while (pv[c] >= 0 && c != b) c = pv[c];
-                if (c != b) { nx[a] = b; pv[b] = a; }
+                if (c != b) { nx[a] = b; pv[b] = a; gp[b] = gap; }
             }
 
         var outp = new List<PdfText>();
@@ -874,6 +875,8 @@ public static class PdfImport
             for (int c = i; nx[c] >= 0; c = nx[c])
             {
                 var b = ts[nx[c]];
+                if (gp[nx[c]] > 0.15 * b.Size && !(m.Text ?? "").EndsWith(' ') && !(b.Text ?? "").StartsWith(' '))
+                    m.Text += " ";
                 m.Text += b.Text; // Advance mới tính tới cuối mẩu vừa nối
                 // Advance is measured from the merged start to the end of the last piece, so later
                 // joins use the right end point.
