@@ -135,6 +135,10 @@ public static class PurgeOps
                 if (!keptArr.Contains(ts))
                     foreach (var c in new[] { ts.TitleCellStyle, ts.HeaderCellStyle, ts.DataCellStyle, ts.TableCellStyle }.Concat(ts.CellStyles))
                         if (c != null && c.TextStyle != null) usedText.Add(c.TextStyle);
+        foreach (var lt in doc.LineTypes)
+            if (!keptArr.Contains(lt))
+                foreach (var s in lt.Segments)
+                    foreach (var t in PropsOf<TextStyle>(s)) usedText.Add(t);
         try { if (doc.Header.CurrentTextStyle != null) usedText.Add(doc.Header.CurrentTextStyle); } catch { }
         foreach (var t in doc.TextStyles)
             if (!usedText.Contains(t) && !t.Name.Equals("Standard", StringComparison.OrdinalIgnoreCase)
