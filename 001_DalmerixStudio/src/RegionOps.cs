@@ -287,7 +287,7 @@ public static class RegionOps
         return o;
     }
 
-    /// <summary>An ELLIPSE flattened into 256 chords, mirrored in X when its normal points down;
+    /// <summary>An ELLIPSE flattened into 256 chords, its minor axis flipped when its normal points down;
     /// closed when it spans a full turn.</summary>
     static List<Seg> EllipseLoop(Ellipse e, out bool closed)
     {
@@ -305,8 +305,8 @@ public static class RegionOps
         int n = 256;
         var o = new List<Seg>();
         Func<double, XY> pt = th => {
-            double u = a * Math.Cos(th), v = b * Math.Sin(th);
-            return new XY(sg * (e.Center.X + u * Math.Cos(rot) - v * Math.Sin(rot)),
+            double u = a * Math.Cos(th), v = sg * b * Math.Sin(th);
+            return new XY(e.Center.X + u * Math.Cos(rot) - v * Math.Sin(rot),
                           e.Center.Y + u * Math.Sin(rot) + v * Math.Cos(rot));
         };
         for (int i = 0; i < n; i++)
