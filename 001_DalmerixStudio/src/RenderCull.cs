@@ -113,7 +113,7 @@ public sealed class RenderCull
             {
                 c = s.CullCache as RenderCull;
                 // Re-checked under the lock so two threads do not both build the grid.
-                if (c == null || c.version != s.Version || c.count != s.Items.Count)
+                if (c == null || c.version != s.Version || c.items != s.Items || c.count != s.Items.Count)
                 {
                     c = new RenderCull(s);
                     s.CullCache = c;
