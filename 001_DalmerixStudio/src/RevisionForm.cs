@@ -104,7 +104,8 @@ public static class KtRevisions
         double s = KtDims.Scale(doc), d = 7 * s;
         // Old tags are found by the cloud handle stored on them, so re-tagging replaces rather
         // than stacks triangles.
-        var ex = doc.Entities.Where(e => Kx.Handle(e, TagApp) == cloud.Handle).ToList();
+        var ex = new[] { doc.ModelSpace }.Concat(doc.Layouts.Where(l => l.AssociatedBlock != null).Select(l => l.AssociatedBlock)).Distinct()
+            .SelectMany(b => b.Entities).Where(e => Kx.Handle(e, TagApp) == cloud.Handle).ToList();
         if (ex.Count > 0) ed.Delete(ex);
         ed.EditProps(new[] { cloud }, e => { Kx.Set(e, App, no ?? "");  e.Layer = KtWalls.EnsureLayer(doc, Layer); }, "Gắn lần sửa");
         var box = KtModel.Box(cloud);
