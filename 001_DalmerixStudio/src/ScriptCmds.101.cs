@@ -265,8 +265,9 @@ public static partial class ScriptCmds {
         foreach (var ent in es) {
             // Only types whose shape survives a one-axis scale through their points are accepted.
             // Bulged plines, arcs and circles would need elliptical output.
-            if (ent is Line or Point or Solid or Spline or Polyline2D or Polyline3D or TextEntity or MText or Dimension
+            if (ent is Line or Point or Solid or Spline or Polyline3D or TextEntity or MText or Dimension
                 || (ent is LwPolyline plw && plw.Vertices.All(v => Math.Abs(v.Bulge) < 1e-12))
+                || (ent is Polyline2D p2d && p2d.Vertices.All(v => Math.Abs(v.Bulge) < 1e-12))
                 || (ent is Insert ii && Math.Abs(Math.Sin(ii.Rotation)) < 1e-9 && !ii.HasAttributes)
                 || (ent is Hatch hh && hh.Paths.All(pa => pa.Edges.All(d => d is Hatch.BoundaryPath.Polyline hpp
                        ? hpp.Vertices.All(v => Math.Abs(v.Z) < 1e-12) : d is Hatch.BoundaryPath.Line)))) good.Add(ent);
