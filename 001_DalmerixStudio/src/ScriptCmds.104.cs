@@ -239,7 +239,7 @@ public static partial class ScriptCmds
                 var (P, _) = At(Math.Min(total, i * step));
                 // Bulge ±1 makes every span a half circle. The last vertex gets bulge 0 because
                 // there is no following span.
-                pl.Vertices.Add(new LwPolyline.Vertex(P) { Bulge = i < n ? dir : 0 });
+                pl.Vertices.Add(new LwPolyline.Vertex(P) { Bulge = i < n ? -dir : 0 });
             }
             ents.Add(Cur(c, pl));
         }
