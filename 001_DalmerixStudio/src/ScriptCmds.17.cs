@@ -37,9 +37,8 @@ public static partial class ScriptCmds
                     // Placed attributes are matched by the definition's old tag. They must be
                     // renamed before the definition changes, or they lose their link.
                     if (t != old)
-                        foreach (var ins in inss)
-                            foreach (var a in ins.Attributes)
-                                if (a.Tag == old) a.Tag = t;
+                        foreach (var r in refBefore)
+                            if (r.Tag == old) r.A.Tag = t;
                     x.Def.Tag = t;
                     x.Def.Prompt = x.Prompt ?? "";
                     x.Def.Value = x.Default ?? "";
