@@ -217,9 +217,9 @@ public static partial class ScriptCmds
     static double KcStock()
     {
         double v; using (Ctx.Mode(false)) v = Ctx.G("Lmax");
-        // The negated test also catches NaN, so a stored value that is missing, unparsable or
+        // The test also fails for NaN, so a stored value that is missing, unparsable or
         // under 1000 mm falls back to 11700 mm; any value of 1000 or more is kept as remembered.
-        return !(v < 1000) ? v : 11700;
+        return v >= 1000 ? v : 11700;
     }
 
     /// <summary>Bảng cắt uốn thép: tối ưu lượng đặt hàng theo đường kính, gộp kết quả các phần đã chọn.</summary>
