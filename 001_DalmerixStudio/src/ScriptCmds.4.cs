@@ -290,11 +290,11 @@ public static partial class ScriptCmds
             double dp = Dist(prev, cur), dn = Dist(cur, nxt);
             if (bo | vat)
             {
-                // Chamfer distances swap between even and odd corners. Consecutive corners then
-                // cut the same edge by ch1 on one side and ch2 on the other, and the user's
-                // first/second distances stay tied to alternating edges.
-                double a = bo ? fil : (i % 2 == 0 ? ch2 : ch1);
-                double b = bo ? fil : (i % 2 == 0 ? ch1 : ch2);
+                // Every corner cuts ch2 back along its incoming edge and ch1 along its outgoing
+                // edge, so each corner is a ch1 × ch2 chamfer and consecutive corners cut the same
+                // edge by ch1 on one side and ch2 on the other.
+                double a = bo ? fil : ch2;
+                double b = bo ? fil : ch1;
                 var A = new CSMath.XY(cur.X + (prev.X - cur.X) / dp * a, cur.Y + (prev.Y - cur.Y) / dp * a);
                 var B = new CSMath.XY(cur.X + (nxt.X - cur.X) / dn * b, cur.Y + (nxt.Y - cur.Y) / dn * b);
                 // Bulge is tan(θ/4). A 90° corner arc gives tan(π/8) ≈ 0.414. The bulge sits on
@@ -402,6 +402,7 @@ public static partial class ScriptCmds
             {
                 var src = c.R.Ent;
                 bool multi = false;
+                var prevSrc = new List<Entity>();
                 while (true)
                 {
                     string pr = through ? multi ? L("điểm đi qua hoặc [Exit / Undo] <đối tượng kế>", "Specify through point or [Exit/Undo] <next object>:")
@@ -445,6 +446,11 @@ public static partial class ScriptCmds
                             {
                                 c.Ed.UndoOpenTo(made[^1]);
                                 made.RemoveAt(made.Count - 1);
+                                if (prevSrc.Count > 0)
+                                {
+                                    src = prevSrc[^1];
+                                    prevSrc.RemoveAt(prevSrc.Count - 1);
+                                }
                             }
 
                             // Undo in single mode goes back to object selection. In Multiple mode
@@ -486,6 +492,7 @@ public static partial class ScriptCmds
 
                         // In Multiple mode the next offset is taken from the last result, so
                         // repeated picks step outward from the newest copy.
+                        prevSrc.Add(src);
                         src = outs[^1];
                     }
                 }
