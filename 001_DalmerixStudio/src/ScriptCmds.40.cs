@@ -178,9 +178,10 @@ public static partial class ScriptCmds
 					else if (wk == "m2" && u == "m" && mWallH.Success)
 					{
 						// A length in m priced by an m2 norm is converted using the height in the
-						// title; for example "cao 3300" with K = 1 gives 3.3, while "cao 3.3"
-						// gives 0.0033.
-						u = "m2"; kk = double.Parse(mWallH.Groups[1].Value.Replace(',', '.'), KIC) / 1000 * rk!.K;
+						// title; for example "cao 3300" with K = 1 gives 3.3, and "cao 3.3",
+						// read in metres because of its decimal part, also gives 3.3.
+						double hv = double.Parse(mWallH.Groups[1].Value.Replace(',', '.'), KIC);
+						u = "m2"; kk = (mWallH.Groups[1].Value.IndexOfAny(new[] { '.', ',' }) >= 0 ? hv : hv / 1000) * rk!.K;
 					}
 					else if (wk != "" && wk != u) { rk = new DmRow { Code = "", Name = rk!.Name, Unit = u, K = 1 }; }
 					// Lines are merged by part, title and unit, so repeated titles add details to
