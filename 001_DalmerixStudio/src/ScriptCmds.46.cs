@@ -419,9 +419,10 @@ public static partial class ScriptCmds {
         }
     }
     /// <summary>
-    /// The body is every row after the header that has at least one non-blank cell, through to the
-    /// end of the sheet, so trailing content after a table is included.
+    /// The body is every row after the header that has at least one non-blank cell, up to the next
+    /// BAN_VE or BO_MON header row or the end of the sheet.
     /// </summary>
     static List<string[]> Body(List<string[]> t, int head) =>
-        t.Skip(head + 1).Where(r => r.Any(v => !string.IsNullOrWhiteSpace(v))).Select(r => r.Select(v => v ?? "").ToArray()).ToList();
+        t.Skip(head + 1).TakeWhile(r => { string g = Cell(r, 0).Trim().ToUpperInvariant(); return g != "BAN_VE" && g != "BO_MON"; })
+         .Where(r => r.Any(v => !string.IsNullOrWhiteSpace(v))).Select(r => r.Select(v => v ?? "").ToArray()).ToList();
 }
