@@ -92,7 +92,7 @@ public static partial class ScriptCmds
             // = π gives r = 1000 / (2·sin 90°) = 500.
             double r = chord / (2 * Math.Sin(Math.Abs(theta) / 2));
             double mx = (x0.X + x1.X) / 2, my = (x0.Y + x1.Y) / 2;
-            double d = r * Math.Cos(Math.Abs(theta) / 2);
+            double d = r * Math.Abs(Math.Cos(Math.Abs(theta) / 2));
             // Unit normal to the chord, pointing to its left. The centre lies along it at distance
             // d from the chord midpoint, and sign picks the side.
             double ex = -(x1.Y - x0.Y) / chord, ey = (x1.X - x0.X) / chord;
