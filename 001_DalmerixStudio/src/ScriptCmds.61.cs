@@ -338,6 +338,7 @@ public static partial class ScriptCmds
             yield return st;
             if (c.R.None) yield break;
             double L = Math.Min(ax, c.R.X), B = Math.Min(ay, c.R.Y), Ri = Math.Max(ax, c.R.X), T = Math.Max(ay, c.R.Y);
+            if (Ri <= L || T <= B) { c.Note("Hai góc lô phải khác nhau theo cả hai phương."); yield break; }
             pts.Add(new[] { L, B }); pts.Add(new[] { Ri, B }); pts.Add(new[] { Ri, T }); pts.Add(new[] { L, T });
         }
         else yield break;
