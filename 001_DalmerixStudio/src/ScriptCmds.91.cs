@@ -30,12 +30,13 @@ public static partial class ScriptCmds
             yield break;
         }
         var made = new List<Entity>();
+        var failed = new List<List<Seg>>();
         foreach (var lp in loops)
         {
             // Each loop becomes its own REGION with one face and one outer ring, so nested loops
             // are not made into holes here.
             var rg = RegionOps.Make(new() { new() { lp } });
-            if (rg == null) continue;
+            if (rg == null) { failed.Add(lp); continue; }
             var src = orphans.FirstOrDefault(e => true);
             // Layer and colour come from the first orphan whose start point lies on this loop, or
             // else from the first orphan at all.
@@ -46,7 +47,7 @@ public static partial class ScriptCmds
         c.Ed.Begin("REGION");
         // Adding the regions and deleting their source entities share one edit group, so a single
         // undo restores the original curves.
-        try { c.Ed.AddEntities(made, "REGION"); c.Ed.Delete(orphans); }
+        try { c.Ed.AddEntities(made, "REGION"); c.Ed.Delete(orphans.Where(e => !failed.Any(f => Overlaps(e, f))).ToList()); }
         finally { c.Ed.End(); }
         c.Note(loops.Count + " vòng → " + made.Count + " REGION"
             + (unhatch > 0 ? "; " + unhatch + " đối tượng không thành vòng" : "")
