@@ -186,9 +186,11 @@ public static partial class ScriptCmds {
                 List<Insert> kids = chain.OfType<Insert>().Where(q => q.Block != null).ToList();
                 // điểm bấm xa mọi nét ở tầng này → chui vào block con
                 if (!(DistTo(got, x, y) > 3.0 / Math.Max(c.ViewK, 1e-9)) || kids.Count <= 0) break;
-                // This always enters the first child insert, not necessarily the one under the
-                // point.
-                hop = kids.First(); got = null;
+                // This enters the child insert whose contents lie nearest the point.
+                hop = kids.OrderBy(q => {
+                    List<Entity> sub = ModifyOps.WorldCopies(c.Ed, q, out _, out _);
+                    return sub == null || sub.Count == 0 ? double.MaxValue : sub.Min(p => DistTo(p, x, y));
+                }).First(); got = null;
             }
             if (got == null) { c.Note("Không lấy được đối tượng lồng" + (why != null ? ": " + why : "")); continue; }
             c.Ed.AddEntities(new List<Entity> { got }, "NCOPY");
