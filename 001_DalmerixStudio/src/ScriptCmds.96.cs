@@ -88,14 +88,15 @@ public static partial class ScriptCmds
 				if (fit)                                                                // spline qua điểm: dựng lại theo danh sách đỉnh mới
 				{
 					var pts = sp.FitPoints.Select(p => new XY(p.X, p.Y)).ToList();
+					bool dup = closed && pts.Count > 2 && Math.Abs(pts[0].X - pts[pts.Count - 1].X) < 1e-9 && Math.Abs(pts[0].Y - pts[pts.Count - 1].Y) < 1e-9;
 					pts[idx] = new XY(to.X, to.Y);
 					// In a closed fit list the last point may be a copy of the first. Moving point
 					// 0 updates that copy too, so the two stay equal before the next line drops
 					// the last entry.
-					if (closed && idx == 0 && pts.Count > 2) pts[pts.Count - 1] = pts[0];
+					if (dup && idx == 0) pts[pts.Count - 1] = pts[0];
 					// The trailing point of a closed list is removed before rebuilding, as in the
 					// close/open step, because Make(pts, true) adds the closure itself.
-					if (closed && pts.Count > 2) pts.RemoveAt(pts.Count - 1);
+					if (dup) pts.RemoveAt(pts.Count - 1);
 					Spline nsp = SplineEval.Make(pts, closed);
 					if (nsp == null) { c.Note("Không dựng được"); continue; }
 					DraftOps.CopyProps(sp, nsp);
