@@ -356,6 +356,8 @@ public static partial class ScriptCmds
             // otherwise be added twice.
             for (int i = 0; i < n; i++) raw.Add(s.At((double)i / n));
         }
+        // An open polyline's last end point starts no further segment, so it is added here.
+        if (!closedByNature) raw.Add(segs[segs.Count - 1].At(1));
         var pts = new List<XY>();
         foreach (var q in raw)
             if (pts.Count == 0 || Math.Abs(q.X - pts[pts.Count - 1].X) + Math.Abs(q.Y - pts[pts.Count - 1].Y) > 1e-9) pts.Add(q);
