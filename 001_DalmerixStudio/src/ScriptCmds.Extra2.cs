@@ -134,6 +134,7 @@ public static partial class ScriptCmds
         // perimeter 100 and L 8 give 12.5, which rounds to 13 vertices at arc lengths 0, 8, …, 96.
         // The closing arc is therefore 4 long.
         int N = Math.Max(3, (int)Math.Round(tot / L, MidpointRounding.AwayFromZero));
+        double step = (N - 1) * L < tot ? L : tot / N;
         double area2 = 0;
         for (int i = 0; i < m; i++)
         {
@@ -149,7 +150,7 @@ public static partial class ScriptCmds
         for (int j = 0; j < N; j++)
         {
             // Math.Min keeps s within the perimeter.
-            double s = Math.Min(j * L, tot);
+            double s = Math.Min(j * step, tot);
             while (seg < m - 1 && L1[seg + 1] < s - 1e-9) seg++;
             double lo = L1[seg + 1] - L1[seg];
             // A zero-length edge would divide by zero, so t falls back to the edge start.
