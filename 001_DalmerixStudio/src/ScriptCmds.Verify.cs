@@ -211,10 +211,10 @@ public static partial class ScriptCmds
                 // Codes that take an argument are copied unchanged up to and including ';', or to
                 // the end of the string when no ';' follows.
                 if ("fFHhCcTtQqWwAapS".IndexOf(k) >= 0) { flush(); int j = s.IndexOf(';', i); if (j < 0) j = s.Length - 1; o.Append(s, i, j - i + 1); i = j; continue; }
-                // For P, N and X a newline is briefly added so the current run ends at the line
-                // break, then removed before the code is copied. The other codes flush the run and
-                // are copied as two characters.
-                if ("PpNnLlOoKkXx~\\{}".IndexOf(k) >= 0) { if (k == 'P' || k == 'N' || k == 'X') { run.Append('\n'); } else { flush(); } if(k!='P'&&k!='N'&&k!='X') o.Append(s,i,2); else { run.Length-=1; flush(); o.Append(s,i,2); } i++; continue; }
+                // For P, N and X a newline is briefly added so the current run, passed on with it,
+                // ends at the line break; it is removed from the result before the code is copied.
+                // The other codes flush the run and are copied as two characters.
+                if ("PpNnLlOoKkXx~\\{}".IndexOf(k) >= 0) { if (k == 'P' || k == 'N' || k == 'X') { run.Append('\n'); } else { flush(); } if(k!='P'&&k!='N'&&k!='X') o.Append(s,i,2); else { var m = f(run.ToString()); o.Append(m.EndsWith("\n") ? m.Substring(0, m.Length - 1) : m); run.Clear(); o.Append(s,i,2); } i++; continue; }
                 // A \U+ sequence is copied as up to 7 characters without being case-mapped.
                 if (k == 'U' && i + 2 < s.Length && s[i + 2] == '+') { flush(); o.Append(s, i, Math.Min(7, s.Length - i)); i += 6; continue; }
             }
