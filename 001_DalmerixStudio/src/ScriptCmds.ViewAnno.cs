@@ -342,9 +342,9 @@ public static partial class ScriptCmds
         var cut = c.R.None ? c.Mem("cut", 1200) : c.R.Num;
         c.SetMem("cut", cut);
         yield return c.Number("SÂU NHÌN dưới mặt cắt (mm — tới sàn: = cao cắt)", c.Mem("depth", cut + 100), null, false, false);
-        // An empty reply here always uses cut + 100, not the remembered depth shown as the prompt
-        // default.
-        var depth = c.R.None ? cut + 100 : c.R.Num;
+        // An empty reply here uses the remembered depth shown as the prompt default, cut + 100 the
+        // first time.
+        var depth = c.R.None ? c.Mem("depth", cut + 100) : c.R.Num;
         c.SetMem("depth", depth);
         yield return c.Point("điểm đặt (góc trái dưới vùng tầng " + up.Name + ")");
         if (c.R.None) yield break;
