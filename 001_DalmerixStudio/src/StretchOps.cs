@@ -94,9 +94,11 @@ public static class StretchOps
                     }
                 case ACadSharp.Entities.Solid so:                                                                                // SOLID: kéo các đỉnh nằm trong hộp
                     {
-                        bool sa = In(b, so.FirstCorner), sb = In(b, so.SecondCorner), sc = In(b, so.ThirdCorner), sd = In(b, so.FourthCorner);
+                        int sx = so.Normal.Z < 0 ? -1 : 1;                                                                  // pháp tuyến −Z: lật X để so với hộp
+                        bool sa = In(b, sx * so.FirstCorner.X, so.FirstCorner.Y), sb = In(b, sx * so.SecondCorner.X, so.SecondCorner.Y), sc = In(b, sx * so.ThirdCorner.X, so.ThirdCorner.Y), sd = In(b, sx * so.FourthCorner.X, so.FourthCorner.Y);
                         if (!sa && !sb && !sc && !sd) break;
-                        ed.EditEntity(so, () => { if (sa) so.FirstCorner = Mv(so.FirstCorner, dx, dy); if (sb) so.SecondCorner = Mv(so.SecondCorner, dx, dy); if (sc) so.ThirdCorner = Mv(so.ThirdCorner, dx, dy); if (sd) so.FourthCorner = Mv(so.FourthCorner, dx, dy); }, "Kéo");
+                        double ox = sx * dx;
+                        ed.EditEntity(so, () => { if (sa) so.FirstCorner = Mv(so.FirstCorner, ox, dy); if (sb) so.SecondCorner = Mv(so.SecondCorner, ox, dy); if (sc) so.ThirdCorner = Mv(so.ThirdCorner, ox, dy); if (sd) so.FourthCorner = Mv(so.FourthCorner, ox, dy); }, "Kéo");
                         done++; break;
                     }
                 case ACadSharp.Entities.Leader lea:                                                                              // Đường dẫn: kéo các điểm nằm trong hộp
