@@ -264,7 +264,7 @@ public sealed class TableStyleDialog : AvaDialog
         ln(ox, y, ox + tableW * s, y);
         for (int r = 0; r < rows.Length; r++)
         {
-            double y2 = oy + rows[r] * s;
+            double y2 = y + rows[r] * s;
             ln(ox, y2, ox + tableW * s, y2);
             ln(ox, y, ox, y2);
             ln(ox + tableW * s, y, ox + tableW * s, y2);
