@@ -42,7 +42,7 @@ public static class TextPlace
         {
             // Bottom alignment with a drawable SHX font drops the origin by the font's
             // below-to-above ratio; for Below 2 and Above 8 at height 4 that gives dy of -1.
-            case TextVerticalAlignmentType.Bottom: dy = okShx ? -sh.Below * h / sh.Above : iT; break;
+            case TextVerticalAlignmentType.Bottom: dy = okShx ? -sh.Below * h / sh.Above : iB; break;
             case TextVerticalAlignmentType.Middle: dy = h / 2; break;
             case TextVerticalAlignmentType.Top: dy = h; break;
             default: dy = 0; break;
