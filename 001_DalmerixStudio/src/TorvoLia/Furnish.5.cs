@@ -108,9 +108,9 @@ public static partial class Furnish
                     cabs.Add(wt);
                 }
             }
-            // góc tường: cabin ở chế độ 2, sen mở ở chế độ 0/1, bồn tắm ở chế độ 3
-            // hoặc chế độ 0 khi phòng đủ rộng
-            if (bm == 2)
+            // góc tường: cabin ở chế độ 2 (và chế độ 3 khi phòng ≥6.5 m², để ghép với bồn tắm),
+            // sen mở ở chế độ 0/1, bồn tắm ở chế độ 3 hoặc chế độ 0 khi phòng đủ rộng
+            if (bm == 2 || (bm == 3 && area >= 6.5))
             {
                 foreach (var c in (area >= 5
                     ? new[] { new { W = 1200.0, D = 900.0 }, new { W = 1000.0, D = 1000.0 }, new { W = 900.0, D = 900.0 } }
@@ -160,6 +160,7 @@ public static partial class Furnish
             // Only the 12 tub+cabin pairs farthest from the door are kept. Without a door, all
             // pairs score 0 and the first 12 are kept.
             wets.AddRange(combos.OrderByDescending(x => door == null ? 0 : Dist(x.Items[0].Box, door) + Dist(x.Items[1].Box, door)).Take(12));
+            wets.RemoveAll(x => x.Kind == "CABIN");   // cabin lẻ chỉ dùng để ghép, không xếp riêng ở chế độ 3
         }
         RibbonUi.Log("   WC " + area.ToString("0.0", CultureInfo.InvariantCulture) + " m2, khu tam thu: " + string.Join(", ", wets.GroupBy(w => w.Kind).Select(g => g.Key + " " + g.Count())));
         // In rooms under 3 m² in mode 0/1, a no-wet entry is added even when wet options exist.
