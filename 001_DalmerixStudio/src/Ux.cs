@@ -201,7 +201,7 @@ public static class PathMap
                             rules.Add(new Rule { From = p[0].Trim(), To = p[1].Trim() });
                     }
             }
-            catch { }
+            catch { rulesFile = null; }
             return rules;
         }
     }
@@ -211,7 +211,9 @@ public static class PathMap
         string f = RulesFile;
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(f));
         var sb = new System.Text.StringBuilder("# Lorlefen — ánh xạ đường dẫn (lệnh ANHXA): gốc<TAB>đích — đường dẫn máy khác lưu → đường dẫn trên máy này\n");
-        foreach (Rule r in Rules) sb.Append(r.From).Append('\t').Append(r.To).Append('\n');
+        var list = Rules;
+        if (rulesFile != f) throw new System.IO.IOException("Không đọc được file quy tắc: " + f);
+        foreach (Rule r in list) sb.Append(r.From).Append('\t').Append(r.To).Append('\n');
         System.IO.File.WriteAllText(f, sb.ToString(), new System.Text.UTF8Encoding(false));
     }
 
