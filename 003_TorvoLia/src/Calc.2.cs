@@ -207,9 +207,9 @@ namespace TorvoLia
                 }
             };
             place(tq, f1, d2xs);
-            // With a fixed count and no bottom layer, only the top layer gets distribution bars,
+            // With no bottom layer, only the top layer gets distribution bars,
             // matching the single-layer count in Compute.
-            if (V(p, "d3") > 0 || nd <= 0) place(bq, -f3, d3xs);
+            if (V(p, "d3") > 0) place(bq, -f3, d3xs);
             foreach (var dp in d2xs.Concat(d3xs)) d.Bar(dp[0], dp[1], p["d2"]);
 
             // ----- Chỉ dẫn mặt cắt: dùng vạch gãy + bảng dẫn như mặt cắt ngang thép móng (giống ảnh mẫu), không kéo vạch tới từng đường thép.
