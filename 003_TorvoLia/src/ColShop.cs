@@ -34,7 +34,7 @@ public static class ColShop {
   /// CTop is static state shared with Leg and the drawing code, so it must be set before either is
   /// used. A missing or non-positive cTop falls back to CBot (70).
   /// </summary>
-  static void Setup(Dictionary<string, double> p) { CTop = V(p, "cTop", CBot) > 0 ? p["cTop"] : CBot; }
+  static void Setup(Dictionary<string, double> p) { double c = V(p, "cTop", CBot); CTop = c > 0 ? c : CBot; }
 
   public static bool On(Dictionary<string, double> p) => V(p, "nT") > 0;
 
