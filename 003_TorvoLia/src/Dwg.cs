@@ -479,7 +479,7 @@ namespace TorvoLia
             // The inner ring is drawn only when the gap is positive and smaller than the radius.
             if (BubGap > 0 && BubGap * 2 < BubD) C(x, y, r - BubGap * S, "TRUCKH");
             if (t > 0) { L(x + r, y, x + r + t, y, "TRUCKH"); L(x - r, y, x - r - t, y, "TRUCKH"); L(x, y + r, x, y + r + t, "TRUCKH"); L(x, y - r, x, y - r - t, "TRUCKH"); }
-            T(x, y, name, BubTxt, 'c', 'm', 0, "TEXT");
+            T(x, y, name ?? "", BubTxt, 'c', 'm', 0, "TEXT");
         }
         // tên hình (đậm, cỡ 5) + gạch dưới + dòng phụ (tỉ lệ) nếu có
         public void Title(double x, double y, string a, string b = null)
