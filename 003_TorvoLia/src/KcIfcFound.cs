@@ -95,7 +95,7 @@ public static class KcIfcFound
         if (t1 != null) Mesh(t1, "MAIN", "lưới trên phương X",
             Lane(t1.N, p["s3"]).Select(q => KcIfc.Straight(t1, ox - t1.Dims[1] / 2.0, oy + q, zt - t1.D / 2.0, -1, false)));
         if (t2 != null) Mesh(t2, "MAIN", "lưới trên phương Y",
-            Lane(t2.N, p["s3"]).Select(q => Swap(KcIfc.Straight(t2, oy - t2.Dims[1] / 2.0, ox + q, zt - t1.D - t2.D / 2.0, -1, false))));
+            Lane(t2.N, p["s3"]).Select(q => Swap(KcIfc.Straight(t2, oy - t2.Dims[1] / 2.0, ox + q, zt - (t1?.D ?? 0) - t2.D / 2.0, -1, false))));
         }
         else
         {   // lưới theo mép bê tông: thanh đủ dài dùng thanh chính, đoạn ngắn ở vùng vát dùng thanh riêng
