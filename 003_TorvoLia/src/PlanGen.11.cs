@@ -95,8 +95,8 @@ public static partial class PlanGen
       {
         set.Add(ysi ? b.Y0 : b.X0); set.Add(ysi ? b.Y1 : b.X1);
       }
-      var pos = new List<double>(); double acc = 0;
-      foreach (var s in set.OrderBy(z => z)) { if (acc + s > o.W + 1) break; pos.Add(acc += s); }
+      var pos = new List<double>(); double lim = ysi ? o.D : o.W;
+      foreach (var s in set.OrderBy(z => z)) { if (s > lim + 1) break; pos.Add(s); }
       return pos;
     }
     g.Xs = Pos(false); g.Ys = Pos(true); g.On = true;
