@@ -61,8 +61,9 @@ public static partial class PlanGen
                         double def = mn[c] - fo[c], slg = 0;
                         for (int j = 0; j < n; j++) if (j != c && !z[j]) slg += Math.Max(0, fo[j] - mn[j]);
                         if (slg < def - 1) return null;
-                        for (int j = 0; j < n; j++)
-                            if (j != c && !z[j]) fo[j] -= Math.Max(0, fo[j] - mn[j]) * def / slg;
+                        if (slg > 0)
+                            for (int j = 0; j < n; j++)
+                                if (j != c && !z[j]) fo[j] -= Math.Max(0, fo[j] - mn[j]) * def / slg;
                         fo[c] = mn[c];
                     }
         }
