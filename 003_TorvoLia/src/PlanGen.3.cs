@@ -109,7 +109,7 @@ public static partial class PlanGen
                         else r2.C("THANG", sw, sw).C(farM, -1, 900);
                         if (entry) { f.Core.Add(r1); f.Core.Add(r2); } else { f.Core.Add(r2); f.Core.Add(r1); }
                         if (back) f.Core.Add(new Band("tm", wcW, wcW, wcW).C("TM", wcW, wcW).C("COR", -1, 900));
-                        if (v.Well) f.Core.Add(new Band("gieng", VWcrD, VWcrD, VWcrD).C("COR", sw + MissTho, 900).C("GT", -1, 1100));
+                        if (v.Well) f.Core.Add(new Band("gieng", VWcrD, VWcrD, VWcrD).C("COR", sw + core, 900).C("GT", -1, 1100));
                     }
                     var fronts = new List<List<Band>>();
                     var rears = new List<List<Band>>();
