@@ -78,6 +78,7 @@ namespace TorvoLia
             {
                 // vs lẻ: order 2 → gần đầu dãy, 1 → cuối, 0 → giữa
                 int pos = order == 2 ? Math.Min(prepub.Count, 1) : order == 1 ? prepub.Count : (prepub.Count + 1) / 2;
+                while (pos < prepub.Count && prepub[pos] == "WCR") pos++;
                 prepub.Insert(pos, "WC");
             }
             if (L.Store) prepub.Add("KHO");
