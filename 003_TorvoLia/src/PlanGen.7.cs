@@ -17,7 +17,7 @@ public static partial class PlanGen
             {
                 case "PN": pri = new[] { "HALL", "SHC", "COR", "KHACH", "ANBEP", "AN" }; dw = 900; break;
                 case "WC": pri = new[] { "COR", "HALL", "SHC", "ANBEP", "AN", "BEP", "GIAT", "PHOI", "KHACH" };
-                           dw = ArriveI; kO = "CUAWC"; break;
+                           dw = 700; kO = "CUAWC"; break;
                 case "WCR": pri = new[] { "PN" }; dw = 700; kO = "CUAWC"; break;
                 case "THO": pri = new[] { "HALL", "SHC", "COR", "KHACH" }; dw = 1200; kO = "CUA2"; break;
                 case "KHO": case "GIAT": pri = new[] { "COR", "HALL", "SHC", "ANBEP", "BEP", "KHACH", "PHOI", "GIAT" }; dw = 800; break;
