@@ -232,7 +232,7 @@ namespace TorvoLia {
                 // depth reset to 0 so the bands stretch freely. CoreSet edits are not reapplied to
                 // this rebuild.
                 if (f == null && (ef.Front.Any(m => m.Depth > 0) || ef.Rear.Any(m => m.Depth > 0))) {
-                    PlanGen.FloorSpec fs2 = new(){Level=fs.Level,Bottom=fs.Bottom,Top=fs.Top,Tpl=fs.Tpl,Title=fs.Title,Height=fs.Height};
+                    PlanGen.FloorSpec fs2 = new(){Level=fs.Level,Bottom=fs.Bottom,Top=fs.Top,Tpl=fs.Tpl,Prog=fs.Prog,Title=fs.Title,Height=fs.Height};
                     fs2.Core.AddRange(fs.Core);
                     PgEditFloor ef2 = ef.Clone();
                     foreach (PgMod m in ef2.Front.Concat(ef2.Rear)) m.Depth = 0;
