@@ -120,7 +120,7 @@ public static class PlanRules {
           // WC gầm thang (hoặc nhà quá hẹp) được nới: cạnh 0,74 m, diện tích 1,1 m².
           bool sauThang = c.Under || o.W - 2 * o.To < 3300;
           if (mn < (sauThang ? 740.0 : 1100)           // hẹp quá
-              || A < (c.Under ? 1.1 : 1.8))            // nhỏ quá
+              || A < (sauThang ? 1.1 : 1.8))           // nhỏ quá
             Add(k, "WC_NHO", c.Name + " " + (c.NetW / 1000.0).ToString("0.0") + "x" + (c.NetD / 1000.0).ToString("0.0") + " m", true);
           // WC cells stop here, so the general room-size rules below never apply to them.
           continue;
