@@ -381,7 +381,7 @@ public static class RoofGeo
         // Orthogonal outlines are split into maximal rectangles. Other convex outlines form one
         // block. Only the remaining outlines fall back to the hull.
         if (Orthogonal(eave)) blocks = MaxRects(eave);
-        else if (Convex(eave)) blocks = new List<List<RP>> { eave };
+        else if (Convex(eave)) blocks = new List<List<RP>> { new List<RP>(eave) };
         else
         {
             blocks = new List<List<RP>> { Hull(eave) };
