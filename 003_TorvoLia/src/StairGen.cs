@@ -131,6 +131,7 @@ public static class StairGen
     static double KcRootOf(KcGeo g, Surf s, double[] q)
     {
         double ha = g.h, zt = s.Idx * ha;
+        if (g.Spiral) return zt;
         // On a straight tread the underside rises linearly from the tread below to the tread's own
         // level across its depth Bd. The result is clamped, so points past either edge take the
         // end level.
