@@ -214,7 +214,9 @@ namespace TorvoLia
         /// </summary>
         static string Clean(string s) { return (s ?? "").Replace("|", "/").Replace("\r", " ").Replace("\n", " "); }
 
-        public static List<Preset> Load()
+        public static List<Preset> Load() { return Load(false); }
+
+        static List<Preset> Load(bool strict)
         {
             var list = new List<Preset>();
             try
@@ -223,8 +225,8 @@ namespace TorvoLia
                 foreach (string ln in System.IO.File.ReadAllLines(FilePath, System.Text.Encoding.UTF8))
                 {
                     string[] f = ln.Split('|');
-                    // Lines that are not "M" records or have too few fields are skipped. Any read
-                    // error yields the presets read so far, or an empty list.
+                    // Lines that are not "M" records or have too few fields are skipped. Unless
+                    // strict, any read error yields the presets read so far, or an empty list.
                     if (f.Length < 5 || f[0] != "M") continue;
                     var p = new Preset { Type = f[1], Name = f[2], Saved = f[3] };
                     foreach (string kv in f[4].Split(';'))
@@ -243,7 +245,7 @@ namespace TorvoLia
                     list.Add(p);
                 }
             }
-            catch { }
+            catch { if (strict) throw; }
             return list;
         }
 
@@ -259,7 +261,7 @@ namespace TorvoLia
 
         public static void Put(Mong it, string name)
         {
-            var list = Load();
+            var list = Load(true);
             // Saving under an existing type and name replaces that preset; the name match ignores
             // case.
             list.RemoveAll(x => x.Type == it.Type && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -273,7 +275,7 @@ namespace TorvoLia
         }
         public static void Delete(string type, string name)
         {
-            var list = Load();
+            var list = Load(true);
             // Unlike Put, this name match is case-sensitive.
             list.RemoveAll(x => x.Type == type && x.Name == name);
             SaveAll(list);
