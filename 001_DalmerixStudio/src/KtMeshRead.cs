@@ -319,8 +319,12 @@ namespace Dalmerix.Studio
 
                 // duyệt nút từ gốc, ghép ma trận
                 Action<int, double[]> Walk = null!;
+                var walked = new HashSet<int>();
                 Walk = (ni, parent) =>
                 {
+                    // Each node is walked once, so a node listed among its own or shared children
+                    // cannot recurse without end.
+                    if (!walked.Add(ni)) return;
                     var nd0 = nodes[ni];
                     double[] local = I4();
                     if (nd0.TryGetProperty("matrix", out var mtxJ))
