@@ -74,4 +74,20 @@ public class CoreConsoleTests : IDisposable
         Assert.Equal(new[] { "LINE 0,0" }, Shapes(a));
         Assert.Contains("\"a.dwg\"", text);
     }
+
+    [Fact]
+    public void Nine_sub_scripts_called_one_after_another_all_run()
+    {
+        string a = Path.Combine(dir, "a.dwg"), main = Path.Combine(dir, "main.scr");
+        var calls = new List<string>();
+        for (int i = 1; i <= 9; i++)
+        {
+            string sub = Path.Combine(dir, "s" + i + ".scr");
+            File.WriteAllText(sub, "LINE 0," + i + " 100," + i + "\n\n");
+            calls.Add("SCRIPT " + sub);
+        }
+        File.WriteAllLines(main, calls);
+        Assert.Equal(0, Run(null, out _, "/new", a, "/s", main, "/save"));
+        Assert.Equal(9, DalmerixCad.Open(a).Entities.OfType<Line>().Count());
+    }
 }
