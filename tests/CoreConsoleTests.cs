@@ -90,4 +90,14 @@ public class CoreConsoleTests : IDisposable
         Assert.Equal(0, Run(null, out _, "/new", a, "/s", main, "/save"));
         Assert.Equal(9, DalmerixCad.Open(a).Entities.OfType<Line>().Count());
     }
+
+    [Fact]
+    public void The_assistant_runs_fillet_for_its_phrase_and_keeps_the_selected_lines()
+    {
+        string a = Path.Combine(dir, "a.dwg");
+        Run(null, out string text, "/new", a, "/c", "LINE 0,0 100,0 ", "/c", "LINE 100,0 100,100 ", "/c", "SELECT ALL ",
+            "/c", "\"?bỏ góc\"", "/save");
+        Assert.Contains("FILLET", text);
+        Assert.Equal(new[] { "LINE 0,0", "LINE 100,0" }, Shapes(a));
+    }
 }
