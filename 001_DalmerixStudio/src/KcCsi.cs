@@ -560,7 +560,7 @@ namespace Dalmerix.Studio
                             aConn[G("Area")] = js;
                             break;
                         case "FRAME SECTION PROPERTIES 01 - GENERAL":
-                            res.FSec[G("SectionName")] = new[] { D(G("t3")), D(G("t2")) };
+                            res.FSec[G("SectionName")] = new[] { D(G("t3")), D(G("t2") ?? G("t3")) };
                             break;
                         case "AREA SECTION PROPERTIES":
                             res.ASec[G("Section")] = D(G("Thickness"));
