@@ -123,7 +123,7 @@ public sealed class DMat : ISurface
     }
 
     // ---------- lấy mẫu bề mặt ----------
-    static double wrapU, wrapV;
+    [ThreadStatic] static double wrapU, wrapV;
     /// <summary>Bật lặp khít cho các vân nhiễu: ô tu×tv (mm); 0,0 = tắt.</summary>
     public static void SetWrap(double tu, double tv) { wrapU = tu; wrapV = tv; }
 
