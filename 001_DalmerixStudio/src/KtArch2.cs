@@ -761,7 +761,7 @@ namespace Dalmerix.Studio
                 // A point is tied to a vertex only if it lies within 1 mm on both axes. Untied
                 // points get no index records, and ReadPoints leaves them at index -1.
                 int idx = verts == null ? -1 :
-                    verts.FindIndex(v => Math.Abs(v.Location.X - p[0]) <= 1
+                    verts.FindIndex(v => Math.Abs((pl.Normal.Z < 0 ? -v.Location.X : v.Location.X) - p[0]) <= 1
                         && Math.Abs(v.Location.Y - p[1]) <= 1);
                 if (idx < 0) continue;
                 // The vertex index is stored as a 16-bit integer, so it holds only indices up to
