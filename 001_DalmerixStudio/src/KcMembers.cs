@@ -317,7 +317,10 @@ public static class KcMembers
             case Shape.Strip:
             // The grip not being dragged stays fixed, so the new segment runs from one old end to
             // the cursor.
-            case Shape.Cantilever: a = i == 0 ? new CSMath.XY(x, y) : c[0]; b = i == 1 ? new CSMath.XY(x, y) : c[1]; return Dist(a, b) < 100 ? "Đoạn quá ngắn" : null;
+            case Shape.Cantilever: a = i == 0 ? new CSMath.XY(x, y) : c[0]; b = i == 1 ? new CSMath.XY(x, y) : c[1];
+                // On an X-mirrored insert the ends swap, as in SetLength, so the rotation keeps its side.
+                if (k.E.XScale < 0) (a, b) = (b, a);
+                return Dist(a, b) < 100 ? "Đoạn quá ngắn" : null;
             case Shape.Beam:
             {
                 int n = k.Spans.Length;
