@@ -34,4 +34,13 @@ public class DimAssocTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void New_dimensions_take_the_current_dalmerix_style_of_its_own_scale()
+    {
+        // The drawing's current style DALMERIX_1-20 is kept, not replaced by one for another scale.
+        var doc = DalmerixCad.NewDocument();
+        doc.Header.CurrentDimensionStyleName = KtDims.EnsureStyle(doc, 20).Name;
+        Assert.Equal("DALMERIX_1-20", KtDims.Current(doc).Name);
+    }
 }
