@@ -39,4 +39,14 @@ public class KcTests
         // 8 × 150 × 3 = 3.6 m³ over 2000 × 1200: 1500 mm.
         Assert.Equal(1500, q.L);
     }
+
+    [Fact]
+    public void Etabs_and_sap_imports_read_a_round_section_as_its_diameter_both_ways()
+    {
+        // Round sections as the exports write them: ETABS gives D alone, SAP2000 t3 alone.
+        var e2k = KcCsi.ReadE2k("  FRAMESECTION  \"CD400\"  MATERIAL \"B25\"  SHAPE \"Concrete Circle\"  D 0.4  \n");
+        var s2k = KcCsi.ReadS2k("TABLE:  \"FRAME SECTION PROPERTIES 01 - GENERAL\"\n   SectionName=CD400   Material=B25   Shape=Circle   t3=0.4   Color=Red\n");
+        Assert.Equal(new[] { 0.4, 0.4 }, e2k.FSec["CD400"]);
+        Assert.Equal(new[] { 0.4, 0.4 }, s2k.FSec["CD400"]);
+    }
 }
