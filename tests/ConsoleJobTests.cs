@@ -122,4 +122,18 @@ public class ConsoleJobTests : IDisposable
         finally { Environment.SetEnvironmentVariable("HOME", home); }
         Assert.True(File.Exists(Path.Combine(dir, "Documents", "m.dwg_KhoiLuongMong.xlsx")));
     }
+
+    [Fact]
+    public void A_beam_mirrored_in_x_dragged_by_its_end_grip_grows_on_its_own_side()
+    {
+        string dwg = Path.Combine(dir, "d.dwg");
+        Core("/new", dwg, "/c", "DD D1 0,0 6000,0  ", "/save");
+        var doc = DalmerixCad.Open(dwg);
+        var beam = Assert.Single(KcMembers.All(doc, KcCad.Load(doc)), k => k.S == KcMembers.Shape.Beam);
+        // The same beam, drawn mirrored: X scale −1 turned by 180°, still from 0,0 to 6000,0.
+        beam.E.XScale = -1; beam.E.Rotation = Math.PI;
+        Assert.Null(KcMembers.ApplyGrip(new CadEditor(doc, CadScene.From(doc, "t")), beam.E, 1, 7000, 0));
+        var grips = KcMembers.GripPts(KcMembers.Of(KcMembers.ProjectOf(doc), beam.E));
+        Assert.Equal(7000, grips[1].X, 6);
+    }
 }
