@@ -168,7 +168,7 @@ public static partial class LispVla
                         // A 1005 entity handle passed as a string is kept as a string. Other
                         // values are passed as given.
                         object value = ty[k] == 1005 && va[k] is string handle ? handle : va[k];
-                        records.Add(LispDxf.XRecord(ty[k], value));
+                        records.Add(LispDxf.XRecord(ty[k], value, ctx.Doc));
                     }
                 }
                 // Application names must be registered in the document before xdata can refer to
