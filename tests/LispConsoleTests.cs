@@ -61,6 +61,14 @@ public class LispConsoleTests : IDisposable
     }
 
     [Fact]
+    public void U_in_a_lisp_line_command_takes_back_the_last_segment()
+    {
+        var doc = Run("/s run.scr /save", ("run.scr", "(command \"LINE\" \"0,0\" \"100,0\" \"100,100\" \"U\" \"0,100\" \"\")\n"));
+        var ends = doc.ModelSpace.Entities.OfType<Line>().Select(l => (l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y)).ToList();
+        Assert.Equal(new[] { (0.0, 0.0, 100.0, 0.0), (100.0, 0.0, 0.0, 100.0) }, ends);
+    }
+
+    [Fact]
     public void A_linear_parameter_made_with_bparameter_stretches_the_insert_when_set()
     {
         var doc = Run("/s run.scr /save", ("run.scr", """
