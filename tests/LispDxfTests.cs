@@ -21,4 +21,19 @@ public class LispDxfTests
         Assert.Null(LispDxf.Make(doc, vm.EvalString("'((0 . \"NOSUCH\"))"), out var why));
         Assert.Contains("NOSUCH", why);
     }
+
+    [Fact]
+    public void Entmod_keeps_the_layer_named_in_a_1003_xdata_record()
+    {
+        var vm = new LispVm();
+        var doc = new ACadSharp.CadDocument();
+        var walls = new ACadSharp.Tables.Layer("WALLS");
+        doc.Layers.Add(walls);
+        doc.AppIds.Add(new ACadSharp.Tables.AppId("MYAPP"));
+        var e = new ACadSharp.Entities.Line();
+        doc.ModelSpace.Entities.Add(e);
+        LispDxf.Apply(doc, e, vm.EvalString("'((-3 (\"MYAPP\" (1003 . \"WALLS\"))))"), false);
+        vm.Set("D", LispDxf.EntGet(e, new List<string> { "MYAPP" }));
+        Assert.Equal("((1003 . \"" + walls.Handle.ToString("X") + "\"))", LispFmt.Str(vm.EvalString("(cdr (cadr (assoc -3 d)))"), true));
+    }
 }
