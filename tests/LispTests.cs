@@ -52,4 +52,19 @@ public class LispTests
         Assert.Equal("\"bad argument type: consp 5\"", Run(vm, "msg"));
         Assert.Throws<LispError>(() => vm.EvalString("(nofunc 1)"));
     }
+
+    [Fact]
+    public void FileCopyInAppendModeAddsTheBytesAsTheyAre()
+    {
+        var dir = Directory.CreateTempSubdirectory("lispcopy").FullName;
+        try
+        {
+            string src = Path.Combine(dir, "a.bin"), dst = Path.Combine(dir, "b.bin");
+            File.WriteAllBytes(src, new byte[] { 0xE9, 0xFF, 0x41 });
+            File.WriteAllBytes(dst, new byte[] { 0x42 });
+            Assert.Equal("4", Run(new LispVm(), "(vl-file-copy \"" + src + "\" \"" + dst + "\" T)"));
+            Assert.Equal(new byte[] { 0x42, 0xE9, 0xFF, 0x41 }, File.ReadAllBytes(dst));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
