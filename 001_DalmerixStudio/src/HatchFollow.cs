@@ -367,7 +367,7 @@ static List<HSeg> OldSegs(BoundaryPath p)
                 // Clockwise arcs store mirrored angles, so both angles are negated before the
                 // points are placed.
                 double s0 = dir * a.StartAngle, s1 = dir * a.EndAngle;
-                double sw = Math.Abs(a.EndAngle - a.StartAngle);
+                double sw = a.EndAngle - a.StartAngle; if (sw < 0) sw += 2 * Math.PI;
                 var h = new HSeg
                 {
                     Ax = a.Center.X + a.Radius * Math.Cos(s0), Ay = a.Center.Y + a.Radius * Math.Sin(s0),
