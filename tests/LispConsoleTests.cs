@@ -85,4 +85,20 @@ public class LispConsoleTests : IDisposable
         Assert.Equal(150, DynBlock.Values(ins).Lin.Values.Single(), 9);
         Assert.Equal(150, ins.Block.Entities.OfType<LwPolyline>().Single().Vertices.Max(v => v.Location.X), 9);
     }
+
+    [Fact]
+    public void Intersectwith_extends_only_the_entity_that_its_mode_names()
+    {
+        var doc = Run("/lsp ix.lsp /s run.scr /save",
+            ("ix.lsp", """
+                (defun mk (l) (entmake l) (vlax-ename->vla-object (entlast)))
+                (defun c:ixt (/ a b)
+                  (setq a (mk '((0 . "LINE") (10 5.0 1.0 0.0) (11 5.0 5.0 0.0))) b (mk '((0 . "LINE") (10 0.0 0.0 0.0) (11 10.0 0.0 0.0))))
+                  (entmake (list '(0 . "TEXT") '(10 0.0 0.0 0.0) '(40 . 1.0)
+                    (cons 1 (vl-prin1-to-string (mapcar '(lambda (m) (vlax-safearray->list (vlax-variant-value (vla-intersectwith a b m)))) '(0 1 2)))))))
+                """),
+            ("run.scr", "IXT\n"));
+        Assert.Equal("(nil (5.0 0.0 0.0) nil)", doc.ModelSpace.Entities.OfType<TextEntity>().Single().Value);
+    }
+
 }
