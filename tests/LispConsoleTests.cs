@@ -101,4 +101,22 @@ public class LispConsoleTests : IDisposable
         Assert.Equal("(nil (5.0 0.0 0.0) nil)", doc.ModelSpace.Entities.OfType<TextEntity>().Single().Value);
     }
 
+    [Fact]
+    public void Vla_puts_set_height_and_rotation_of_mtext_and_move_the_last_vertex_of_a_polyline()
+    {
+        var doc = Run("/lsp pr.lsp /s run.scr /save",
+            ("pr.lsp", """
+                (defun mk (l) (entmake l) (vlax-ename->vla-object (entlast)))
+                (defun c:prt (/ mt pl)
+                  (setq mt (mk '((0 . "MTEXT") (10 0.0 0.0 0.0) (40 . 2.0) (1 . "ab")))
+                        pl (mk '((0 . "LWPOLYLINE") (100 . "AcDbEntity") (100 . "AcDbPolyline") (90 . 3) (70 . 0) (10 0.0 0.0) (10 10.0 0.0) (10 10.0 10.0))))
+                  (vla-put-rotation mt 0.5) (vla-put-height mt 3.0)
+                  (vla-put-endpoint pl (vlax-3d-point 20.0 10.0 0.0)))
+                """),
+            ("run.scr", "PRT\n"));
+        var mt = doc.ModelSpace.Entities.OfType<MText>().Single();
+        Assert.Equal((0.5, 3.0), (Math.Round(mt.Rotation, 9), mt.Height));
+        var vs = doc.ModelSpace.Entities.OfType<LwPolyline>().Single().Vertices.Select(v => (v.Location.X, v.Location.Y));
+        Assert.Equal(new[] { (0.0, 0.0), (10.0, 0.0), (20.0, 10.0) }, vs);
+    }
 }
