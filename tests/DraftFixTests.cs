@@ -36,6 +36,27 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Pdfimport_keeps_the_space_between_words_of_a_line()
+    {
+        // Words are set apart by a gap in the TJ array, not by a space; the small kern inside "Hello" is no space.
+        string pdf = Path.Combine(dir, "t.pdf");
+        File.WriteAllText(pdf, """
+            %PDF-1.4
+            1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
+            2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj
+            3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >> endobj
+            4 0 obj << /Length 48 >> stream
+            BT /F1 12 Tf 50 700 Td [(He) -20 (llo) -278 (World)] TJ ET
+            endstream endobj
+            5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
+            trailer << /Size 6 /Root 1 0 R >>
+            %%EOF
+            """);
+        var doc = Drawn("PDFIMPORT F " + pdf + " 0,0 1");
+        Assert.Equal("Hello World", Assert.Single(doc.Entities.OfType<MText>()).Value);
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
