@@ -57,6 +57,14 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Weld1_bows_its_half_circles_to_the_picked_side_of_the_line()
+    {
+        var box = Drawn("LINE 0,0 2000,0 ", "WELD1 1000,1").Entities.OfType<LwPolyline>().Single().GetBoundingBox();
+        Assert.Equal(0, box.Min.Y, 6);
+        Assert.True(box.Max.Y > 0);
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
