@@ -65,6 +65,13 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Overkill_removes_a_polyline_drawn_again_backwards()
+    {
+        var doc = Drawn("PLINE 0,0 100,0 100,50 ", "PLINE 100,50 100,0 0,0 ", "OVERKILL ALL  ");
+        Assert.Single(doc.Entities.OfType<LwPolyline>());
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
