@@ -72,6 +72,14 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void A_cloud_on_a_sheet_tagged_again_keeps_one_triangle_and_number()
+    {
+        var doc = Drawn("PSPACE", "(entmake '((0 . \"LWPOLYLINE\") (100 . \"AcDbEntity\") (100 . \"AcDbPolyline\") (90 . 3) (70 . 1) (10 10.0 10.0) (42 . 0.5) (10 60.0 10.0) (42 . 0.5) (10 35.0 50.0) (42 . 0.5)))",
+            "(setq cl (entlast))", "(command \"GANSD\" cl \"\" \"1\")", "(command \"GANSD\" cl \"\" \"1\")");
+        Assert.Equal(2, doc.BlockRecords.SelectMany(b => b.Entities).Count(e => Kx.Has(e, KtRevisions.TagApp)));
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
