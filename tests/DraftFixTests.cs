@@ -80,6 +80,24 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Rectang_with_two_chamfer_distances_cuts_each_corner_by_both()
+    {
+        var pl = Drawn("RECTANG C 6 2 0,0 10,10").Entities.OfType<LwPolyline>().Single();
+        var v = pl.Vertices.Select(p => p.Location).ToList();
+        var edges = v.Select((p, i) => v[(i + 1) % v.Count] - p).ToList();
+        // The outline turns left at every vertex, so no cut runs back over another.
+        Assert.All(edges.Select((e, i) => e.X * edges[(i + 1) % v.Count].Y - e.Y * edges[(i + 1) % v.Count].X), t => Assert.True(t > 0));
+        Assert.All(edges.Where(e => e.X != 0 && e.Y != 0), e => Assert.Equal(Math.Sqrt(6 * 6 + 2 * 2), e.GetLength(), 6));
+    }
+
+    [Fact]
+    public void Offset_undone_in_multiple_mode_steps_on_from_the_copy_still_drawn()
+    {
+        var doc = Drawn("LINE 0,0 100,0 ", "OFFSET 10 50,0 M 50,5 50,15 U 50,25 E");
+        Assert.Equal(new[] { 0.0, 10, 20 }, doc.Entities.OfType<Line>().Select(l => l.StartPoint.Y).OrderBy(y => y));
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
