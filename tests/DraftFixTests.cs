@@ -98,6 +98,13 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Ncopy_copies_the_circle_under_the_point_from_the_second_of_two_nested_blocks()
+    {
+        var doc = Drawn("CIRCLE 0,0 5", "-BLOCK L  A 0,0", "CIRCLE 100,0 5", "-BLOCK L  B 0,0", "-BLOCK ALL  C 0,0", "NCOPY 105,0 ");
+        Assert.Equal(100, doc.Entities.OfType<Circle>().Single().Center.X);
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
