@@ -105,6 +105,19 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Splinedit_moving_a_point_of_a_closed_spline_whose_list_does_not_repeat_its_start_keeps_the_last_point()
+    {
+        string a = Path.Combine(dir, "s.dwg");
+        var doc = new ACadSharp.CadDocument();
+        var sp = new Spline { Degree = 3, Flags = SplineFlags.Closed | SplineFlags.Planar };
+        foreach (var (x, y) in new[] { (0.0, 0.0), (100, 0), (100, 100), (0, 100) }) sp.FitPoints.Add(new CSMath.XYZ(x, y, 0));
+        doc.Entities.Add(sp);
+        DalmerixCad.Save(doc, a);
+        Core("/i", a, "/c", "SPLINEDIT 100,0 M 100,100 120,120 X", "/save");
+        Assert.Contains("0,100", DalmerixCad.Open(a).Entities.OfType<Spline>().Single().FitPoints.Select(p => p.X + "," + p.Y));
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
