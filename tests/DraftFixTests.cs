@@ -118,6 +118,14 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void A_revision_cloud_around_a_rectangle_shorter_than_its_arcs_keeps_apart_corners()
+    {
+        var doc = Drawn("REVCLOUD A 100 0,0 20,10");
+        var pts = doc.Entities.OfType<LwPolyline>().Single().Vertices.Select(v => v.Location.X + "," + v.Location.Y).ToList();
+        Assert.Equal(3, pts.Distinct().Count());
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
