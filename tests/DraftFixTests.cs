@@ -126,6 +126,13 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Title_case_on_mtext_starts_each_paragraph_with_a_capital()
+    {
+        var doc = Drawn("(entmake (list (cons 0 \"MTEXT\") (list 10 0.0 0.0 0.0) (cons 40 2.5) (cons 1 \"one two\\\\Pthree four\")))", "TCASE L  T");
+        Assert.Equal("One Two\\PThree Four", doc.Entities.OfType<MText>().Single().Value);
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
