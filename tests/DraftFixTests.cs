@@ -133,6 +133,16 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void A_large_bathroom_set_to_a_tub_gets_a_shower_cabin_beside_it()
+    {
+        // K three times steps the bath choice from automatic to the tub.
+        var doc = Drawn("BTWC K 0,0 3000,2600 K K K C ");
+        var names = doc.Entities.OfType<Insert>().Select(i => DynBlock.Definition(i)?.Name ?? i.Block.Name).ToList();
+        Assert.Contains("NT_SEN_1200x900", names);
+        Assert.Contains("Bồn tắm", names);
+    }
+
+    [Fact]
     public void Leader_with_text_keeps_its_link_to_the_text_in_the_saved_file()
     {
         var doc = Drawn("LEADER 0,0 50,50  Ghi ");
