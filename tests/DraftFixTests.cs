@@ -133,6 +133,15 @@ public class DraftFixTests : IDisposable
     }
 
     [Fact]
+    public void Text_justified_bottom_left_stays_put_with_its_alignment_point_below_the_baseline()
+    {
+        var doc = Drawn("(entmake (list (cons 0 \"TEXT\") (list 10 0.0 0.0 0.0) (cons 40 10.0) (cons 1 \"Agyp\")))", "JUSTIFYTEXT L  BL");
+        var t = doc.Entities.OfType<TextEntity>().Single();
+        Assert.Equal(0, t.InsertPoint.Y, 6);
+        Assert.InRange(t.AlignmentPoint.Y, -5, -0.5);
+    }
+
+    [Fact]
     public void A_large_bathroom_set_to_a_tub_gets_a_shower_cabin_beside_it()
     {
         // K three times steps the bath choice from automatic to the tub.
