@@ -18,6 +18,17 @@ public class KtMoreTests
         Assert.Equal(13200.0 * 9200, r.Faces.Sum(f => f.Area), 0);
     }
 
+    [Fact]
+    public void Hip_roof_over_a_sloped_outline_away_from_the_origin_keeps_its_eave_around_the_walls()
+    {
+        // A convex trapezoid whose first corner is not at the origin: the eave runs 600 outside
+        // the walls on every side.
+        var o = RoofOpt.Parse("kind=2;pitch=35;over=600;z=3000;gable=0");
+        var r = RoofGeo.Build(o.In(new List<RP> { new(1000, 1000), new(9000, 1000), new(7000, 6000), new(3000, 6000) }));
+        Assert.Equal(400, r.Eave.Min(p => p.Y), 0);
+        Assert.Equal(6600, r.Eave.Max(p => p.Y), 0);
+    }
+
     // Outward triangles of an axis-aligned box: two per face.
     static List<double> Cube(double a, double b)
     {
