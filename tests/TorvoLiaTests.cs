@@ -196,6 +196,19 @@ public class TorvoLiaTests
     }
 
     [Fact]
+    public void Free_plan_auto_grid_puts_its_axes_on_the_box_edges()
+    {
+        var o = PgOpt.TypicalFor(1, false, 5000, 12000, 0, 0, 220); o.W = 5000; o.D = 12000;
+        var f = PlanGen.FreeNew(o);
+        f.Floors[0].Boxes.Clear();
+        f.Floors[0].Boxes.Add(new PgBox { Kind = "KHACH", X0 = 0, Y0 = 0, X1 = 5000, Y1 = 4000 });
+        f.Floors[0].Boxes.Add(new PgBox { Kind = "WC", X0 = 0, Y0 = 4000, X1 = 2000, Y1 = 7000 });
+        PlanGen.FreeGridAuto(f);
+        Assert.Equal(new[] { 0.0, 2000, 5000 }, f.Grid.Xs);
+        Assert.Equal(new[] { 0.0, 4000, 7000, 12000 }, f.Grid.Ys);
+    }
+
+    [Fact]
     public void Basement_wall_from_its_plan_file_counts_both_faces_and_the_corner_bars()
     {
         Ctx.Prj = Project.Blank();
