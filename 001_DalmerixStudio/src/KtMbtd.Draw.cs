@@ -17,7 +17,7 @@ namespace Dalmerix.Studio;
 /// dimensions, labels and marks of a floor, the sections and elevations, and the roof.</summary>
 public static partial class KtMbtd
 {
-    // Extra drawing run after each floor and after the whole plan (KtMbtd.4 adds the WC notes and sets).
+    // Extra drawing run after each floor and after the whole plan (KtMbtd.CutElev adds the WC notes and sets).
     static readonly List<Action<DrawInfo>> PostFloor = new List<Action<DrawInfo>>(), PostDraw = new List<Action<DrawInfo>>();
     static readonly ConditionalWeakTable<DrawInfo, M2State> m2States = new ConditionalWeakTable<DrawInfo, M2State>();
 
