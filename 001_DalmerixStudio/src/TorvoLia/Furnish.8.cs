@@ -1,6 +1,0 @@
-namespace TorvoLia
-{
-public static partial class Furnish
-{
-}
-}
