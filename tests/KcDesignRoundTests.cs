@@ -4,7 +4,7 @@ namespace Dalmerix.Studio.Tests;
 
 /// Structure on the automatic plan's house, as a user runs it.
 [Collection("MBTD state")]
-public class Session6KcTests
+public class KcDesignRoundTests
 {
     [Fact]
     public void TKKC_keeps_no_shortfall_of_a_round_whose_grown_column_a_later_round_finds_fitting()

@@ -7,7 +7,7 @@ namespace Dalmerix.Studio.Tests;
 
 // Architecture jobs run as a user runs them.
 [Collection("MBTD state")]
-public class Session6ArchTests
+public class ArchDrawingTests
 {
     [Fact]
     public void Every_door_of_the_automatic_plan_is_set_into_its_wall_drawn_where_the_plan_puts_it()

@@ -4,9 +4,9 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 /// <summary>Moving, turning and scaling from the console, the saved file read back.</summary>
-public class Issue25XformTests : IDisposable
+public class TransformCopyTests : IDisposable
 {
-    readonly string dir = Directory.CreateTempSubdirectory("issue25xform").FullName;
+    readonly string dir = Directory.CreateTempSubdirectory("transformcopy").FullName;
 
     public void Dispose() => Directory.Delete(dir, true);
 

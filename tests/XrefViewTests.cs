@@ -3,7 +3,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 // Insert, view and 3D jobs run from the console start on drawings the same run makes.
-public class Session6ViewTests : IDisposable
+public class XrefViewTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("s6view").FullName;
 

@@ -6,7 +6,7 @@ namespace Dalmerix.Studio.Tests;
 
 // Architectural sheets (DTRKT) of the automatic house, run as a user runs them.
 [Collection("MBTD state")]
-public class Session6SheetTests
+public class ArchSheetTests
 {
     [Fact]
     public void The_architectural_sheets_take_each_floor_plan_the_automatic_house_drew()

@@ -10,7 +10,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 /// Drawing and editing in the window as a user does it: commands typed, objects picked, panels changed.
-public class Session6DraftTests
+public class PropertiesSelectionTests
 {
     static MainWindow Open()
     {

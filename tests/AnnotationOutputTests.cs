@@ -4,7 +4,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 // Annotation and output jobs run from the console start on a drawing the same run makes.
-public class Session6OutputTests : IDisposable
+public class AnnotationOutputTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("s6output").FullName;
 

@@ -4,7 +4,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 // Leaders and dimension pictures, run from the console start on a drawing the same run makes.
-public class Session6LeaderTests : IDisposable
+public class LeaderArrowTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("s6leader").FullName;
 

@@ -13,7 +13,7 @@ using Xunit;
 namespace Dalmerix.Studio.Tests;
 
 /// The window's prompts and dialogs as a user meets them: the tip beside the cursor, the INSERT dialog, the ribbon's layer box.
-public class Session6PromptTests
+public class WindowPromptTests
 {
     [AvaloniaFact]
     public void A_prompt_answered_in_the_command_line_redraws_the_tip_beside_the_cursor()
