@@ -57,9 +57,9 @@ internal sealed class OpenGcScope : IDisposable
 
 static class Program
 {
-    public static bool Studio;  // D-Cad Studio V5: chế độ workbench (gate: --studio / env LORLEFEN_STUDIO=1)
+    public static bool Studio;  // chế độ workbench (gate: --studio / env LORLEFEN_STUDIO=1)
 
-    public static string StudioScript; // V5-B5: script chạy headless (--studio-run)
+    public static string StudioScript; // script chạy headless (--studio-run)
 
     private static bool IsCoreExe()
     {
@@ -114,13 +114,13 @@ static class Program
         }
         catch { }
     }
-    public static string[] Args = new string[0];  // D-Cad Studio V4-B: tham số dòng lệnh (toạ độ tự động)
+    public static string[] Args = new string[0];  // tham số dòng lệnh (toạ độ tự động)
 
     [STAThread]
     public static int Main(string[] args)
     {
         Args = args ?? new string[0];
-        // D-Cad V5-B0 Bước 0: dalmerix/main.py trở thành adapter mỏng; lệnh console chính thức chạy bằng
+        // dalmerix/main.py trở thành adapter mỏng; lệnh console chính thức chạy bằng
         // exe native, chỉ có orchestration hạ tầng và không nạp Avalonia UI.
         if (IsCoreExe() || (Args.Length > 0 && Args[0] == "--core"))
             return RunCore(IsCoreExe() ? Args : Args.Skip(1).ToArray());
@@ -130,13 +130,13 @@ static class Program
         if (Args.Length > 0 && Args[0].StartsWith("--") && !Args[0].StartsWith("--studio"))
             KcCad.TestSample = true; // lệnh/test (--verify, --ddltest...) cũng mở mẫu
 
-        // --coretest <path.dwg>: kiểm tra Bước 1 KC.CAD.DB.* (read/max_id/handle/owner)
+        // --coretest <path.dwg>: kiểm tra KC.CAD.DB.* (read/max_id/handle/owner)
         if (Args.Length >= 2 && Args[0] == "--coretest")
             return CoreTest.Run(Args[1]);
         if (Args.Length >= 2 && Args[0] == "--savesafetytest")
             return SaveSafetyTest.Run(Args[1]);
 
-        // D-Cad PHASE 15.x: lorlefen --inkcmp <mẫu_wpf.json> <candidate> <meta_out> [smoke|perfgate]
+        // lorlefen --inkcmp <mẫu_wpf.json> <candidate> <meta_out> [smoke|perfgate]
         if (Args.Length >= 4 && Args[0] == "--inkcmp")
             return InkCmp.Run(Args);
         if (Args.Length >= 3 && Args[0] == "--stdsurvey")
@@ -144,31 +144,31 @@ static class Program
         if (Args.Length >= 3 && Args[0] == "--exportlayouttest")
             return ExportLayoutTest.Run(Args);
 
-        // D-Cad V4-B Bước 2: --acad8test <folder>
+        // --acad8test <folder>
         if (Args.Length >= 2 && Args[0] == "--acad8test")
             return Acad8Test.Run(Args[1]);
-        // D-Cad V4-B Bước 3: --acad9test <folder>
+        // --acad9test <folder>
         if (Args.Length >= 2 && Args[0] == "--acad9test")
             return Acad9Test.Run(Args[1]);
-        // D-Cad V4-C Bước B: --constrainttest <in/ của Phần 2>  (round-trip ghi vào out/)
+        // --constrainttest <in/ của Phần 2>  (round-trip ghi vào out/)
         if (Args.Length >= 2 && Args[0] == "--constrainttest")
             return ConstraintTest.Run(Args[1]);
-        // D-Cad V4-C B2: --spelltest <in/> (G2G của DTGR2000.dwg)
+        // --spelltest <in/> (G2G của DTGR2000.dwg)
         if (Args.Length >= 2 && Args[0] == "--spelltest")
             return SpellTest.Run(Args[1]);
-        // D-Cad V4-C B3: --acad3dtest <in/> (ZOOM -1 về 2D top + round-trip)
+        // --acad3dtest <in/> (ZOOM -1 về 2D top + round-trip)
         if (Args.Length >= 2 && Args[0] == "--acad3dtest")
             return Acad3DTest.Run(Args[1]);
-        // D-Cad V5-B0 Bước 6: --markuptest <in/>
+        // --markuptest <in/>
         if (Args.Length >= 2 && Args[0] == "--markuptest")
             return MarkupTest.Run(Args[1]);
-        // D-Cad PHASE 15.9: --bomonreal <folder|dwg…> [--file imap.xml] [--pass 1|2|none|-l idmap=D|path]
+        // --bomonreal <folder|dwg…> [--file imap.xml] [--pass 1|2|none|-l idmap=D|path]
         if (Args.Length >= 3 && Args[0] == "--bomonreal")
             return BomonRealTest.Run(Args[1], Args.Skip(2).ToArray());
-        // D-Cad PHASE 15.10: --bomonperf <in/> [--check] — F6/F7 hot paths + baseline JSON
+        // --bomonperf <in/> [--check] — F6/F7 hot paths + baseline JSON
         if (Args.Length >= 3 && Args[0] == "--bomonperf")
             return BomonPerfTest.Run(Args[1], Args.Skip(2).ToArray());
-        // D-Cad PHASE 15.12-15: --huongdan <win|mac> <out.html> [check]
+        // --huongdan <win|mac> <out.html> [check]
         if (Args.Length >= 3 && Args[0] == "--huongdan")
         {
             var sb = new System.Text.StringBuilder();
@@ -179,50 +179,50 @@ static class Program
             Console.Write(sb.ToString());
             return hde;
         }
-        // D-Cad Studio V4-D: --clashtest <DWG-A> <DWG-B> [--min-intersection|--full-overlap]
+        // --clashtest <DWG-A> <DWG-B> [--min-intersection|--full-overlap]
         if (Args.Length >= 2 && Args[0] == "--clashtest")
             return ClashTest.Run(Args[1], Args.Skip(2).ToArray());
-        // D-Cad Studio V4-E Bước 6: --view3dbench <file.dwg> [--frames N]
+        // --view3dbench <file.dwg> [--frames N]
         if (Args.Length >= 2 && Args[0] == "--view3dbench")
             return View3DBench.Run(Args[1], Args.Skip(2).ToArray());
-        // D-Cad Studio PHASE 21.1: --wallsplittest <in/> (WALLEDIT split: 2 tường + mặt cắt giữ)
+        // --wallsplittest <in/> (WALLEDIT split: 2 tường + mặt cắt giữ)
         if (Args.Length >= 2 && Args[0] == "--wallsplittest")
             return WallSplitTest.Run(Args[1]);
-        // D-Cad Studio PHASE 21.3: --acad7test <in/> (tìm text/bảng; bảng = ô TEXT có đặc tả)
+        // --acad7test <in/> (tìm text/bảng; bảng = ô TEXT có đặc tả)
         if (Args.Length >= 2 && Args[0] == "--acad7test")
             return Acad7Test.Run(Args[1]);
         // AcadCmdCheck (build mới): --acadcmds <folder .dwg>
         if (Args.Length >= 2 && Args[0] == "--acadcmds")
             return AcadCmdCheck.Run(Args[1]);
-        // D-Cad Studio V5: --roomschemetest <room.dwg> <tièn-lắp.dwg>
+        // --roomschemetest <room.dwg> <tièn-lắp.dwg>
         if (Args.Length >= 3 && Args[0] == "--roomschemetest")
             return RoomSchemeTest.Run(Args[1], Args[2]);
-        // D-Cad Studio V5: --ceilshafttest <ceiling.dwg> <cần lam.dwg>
+        // --ceilshafttest <ceiling.dwg> <cần lam.dwg>
         if (Args.Length >= 3 && Args[0] == "--ceilshafttest")
             return CeilShaftTest.Run(Args[1], Args[2]);
-        // D-Cad Studio V5: --floorshapetest <floor-shapes.dwg>
+        // --floorshapetest <floor-shapes.dwg>
         if (Args.Length >= 2 && Args[0] == "--floorshapetest")
             return FloorShapeTest.Run(Args[1]);
-        // D-Cad PHASE 21.2: --openbench <file.dwg> <rounds> [gen[:tag]|label] [--line]
+        // --openbench <file.dwg> <rounds> [gen[:tag]|label] [--line]
         if (Args.Length >= 3 && Args[0] == "--openbench")
             return OpenBench.Run(Args);
 
-        // D-Cad V5-B0 Bước 6: --arrayassoctest <MDF.dwg> (ARRAY 3D lưới + lọc SURFREV đa mặt)
+        // --arrayassoctest <MDF.dwg> (ARRAY 3D lưới + lọc SURFREV đa mặt)
         if (Args.Length >= 2 && Args[0] == "--arrayassoctest")
             return ArrayAssocTest.Run(Args[1]);
-        // D-Cad V5-B0 Bước 7: --handrailtest <HANDRAIL.dwg> (TD-14B round-trip)
+        // --handrailtest <HANDRAIL.dwg> (round-trip)
         if (Args.Length >= 2 && Args[0] == "--handrailtest")
             return HandrailTest.Run(Args[1]);
-        // D-Cad V5-B0 Bước 8: --wallextendtest <in/> (WALLEDIT kéo dài tường = trim_wall)
+        // --wallextendtest <in/> (WALLEDIT kéo dài tường = trim_wall)
         if (Args.Length >= 2 && Args[0] == "--wallextendtest")
             return WallExtendTest.Run(Args[1]);
-        // D-Cad V5-B0 Bước 11: --skewaxistest <in/> (SKEW axis-bbox, TD-DIR-63)
+        // --skewaxistest <in/> (SKEW axis-bbox)
         if (Args.Length >= 2 && Args[0] == "--skewaxistest")
             return SkewAxisTest.Run(Args[1]);
-        // D-Cad V5-B0 Bước 12: --rebartest <in/> <lib.rbl> (REBARCMD 0x010D)
+        // --rebartest <in/> <lib.rbl> (REBARCMD 0x010D)
         if (Args.Length >= 3 && Args[0] == "--rebartest")
             return RebarTest.Run(Args[1], Args[2]);
-        // D-Cad V5-B0 Bước 15: --vgtest <in/> — verify 4 lệnh (SETSA/SHEAREDIT/FLATLINKED2/BLOCKREFWODA)
+        // --vgtest <in/> — verify 4 lệnh (SETSA/SHEAREDIT/FLATLINKED2/BLOCKREFWODA)
         if (Args.Length >= 2 && Args[0] == "--vgtest")
         {
             var sb = new System.Text.StringBuilder();
@@ -252,13 +252,13 @@ static class Program
             });
             return verdict;
         }
-        // D-Cad PHASE 13.9: --updatetest <dir> [exit]
+        // --updatetest <dir> [exit]
         if (Args.Length >= 2 && Args[0] == "--updatetest")
             return UpdateTest.Run(Args[1], Args.Length > 2 && Args[2] == "exit");
-        // D-Cad V5-B0 review: --uifont <label> — in font face UI đã nạp.
+        // --uifont <label> — in font face UI đã nạp.
         if (Args.Length >= 2 && Args[0] == "--uifont")
             return UiFont.Check(Args[1]);
-        // D-Cad PHASE 15.11: --fontcheck <folder .shx> [--cp <paired.cp.shx>] — smoke/CI
+        // --fontcheck <folder .shx> [--cp <paired.cp.shx>] — smoke/CI
         if (Args.Length >= 3 && Args[0] == "--fontcheck")
             return FontCheck.Run(Args);
         // ParseStudio has to run before the single-instance check, because it removes the studio
@@ -327,7 +327,7 @@ static class Program
             else if (list[i] == "--studio-run" && i + 1 < list.Count)
             {
                 Studio = true;
-                StudioScript = list[i + 1]; // V5-B5: chạy script headless
+                StudioScript = list[i + 1]; // chạy script headless
                 list.RemoveRange(i, 2);
             }
             else
