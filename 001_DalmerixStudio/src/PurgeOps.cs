@@ -115,28 +115,28 @@ public static class PurgeOps
                     list.Add(new Item { Kind = KMLeader, Name = ms.Name, Obj = ms });
 
         // ── Chữ: kiểu kích thước, kiểu ghi chú dẫn và kiểu bảng cũng dùng chữ ──
-        var keptArr = new HashSet<object>(list.Select(i => i.Obj), ReferenceEqualityComparer.Instance);
+        var purgeArr = new HashSet<object>(list.Select(i => i.Obj), ReferenceEqualityComparer.Instance);
 
-        // This must run after the dimension, table and multileader checks. keptArr holds
+        // This must run after the dimension, table and multileader checks. purgeArr holds
         // everything already listed for removal, so styles on that list do not keep their text
         // styles alive.
         var usedText = new HashSet<TextStyle>(ReferenceEqualityComparer.Instance);
         foreach (var e in keepB)
             foreach (var t in PropsOf<TextStyle>(e)) usedText.Add(t);
         foreach (var d in doc.DimensionStyles)                             // đừng tính chữ của kiểu sẽ bị gỡ
-            if (!keptArr.Contains(d))
+            if (!purgeArr.Contains(d))
                 foreach (var t in PropsOf<TextStyle>(d)) usedText.Add(t);
         if (doc.MLeaderStyles != null)
             foreach (var ms in doc.MLeaderStyles)
-                if (!keptArr.Contains(ms))
+                if (!purgeArr.Contains(ms))
                     foreach (var t in PropsOf<TextStyle>(ms)) usedText.Add(t);
         if (doc.TableStyles != null)
             foreach (var ts in doc.TableStyles)
-                if (!keptArr.Contains(ts))
+                if (!purgeArr.Contains(ts))
                     foreach (var c in new[] { ts.TitleCellStyle, ts.HeaderCellStyle, ts.DataCellStyle, ts.TableCellStyle }.Concat(ts.CellStyles))
                         if (c != null && c.TextStyle != null) usedText.Add(c.TextStyle);
         foreach (var lt in doc.LineTypes)
-            if (!keptArr.Contains(lt))
+            if (!purgeArr.Contains(lt))
                 foreach (var s in lt.Segments)
                     foreach (var t in PropsOf<TextStyle>(s)) usedText.Add(t);
         try { if (doc.Header.CurrentTextStyle != null) usedText.Add(doc.Header.CurrentTextStyle); } catch { }
