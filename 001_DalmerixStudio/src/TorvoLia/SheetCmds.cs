@@ -176,7 +176,7 @@ public class SheetCmds
         for (int k = 1; k <= 3; k++) d.L(x0, tabT - k * lh, x1, tabT - k * lh, "BANG");
         var revs = new List<string[]>();                                // dcRevs thắng sdRevs
         // Revisions are separated by '~' and fields by ';'; a line needs at least two fields and a
-        // non-blank first field to count. Field 2 is not drawn; field 3 goes in the approver
+        // non-blank first field to count. Field 2 is not drawn; field 3 goes in the designer
         // column only when present.
         foreach (var line in PS("dcRevs", PS("sdRevs", "")).Split('~'))
         { var f = line.Split(';'); if (f.Length >= 2 && f[0].Trim() != "") revs.Add(f); }
