@@ -130,7 +130,7 @@ public static class KtSheetNotes
     }
 
     /// <summary>
-    /// corner: 0 = trái-dưới, 1 = phải-dưới, 2 = trái-trên, 3 = phải-trên.
+    /// corner: 0 = trái-trên, 1 = phải-trên, 2 = trái-dưới, 3 = phải-dưới.
     /// frame: có khung bao quanh; tắt đi thì chỉ còn chữ và các ký hiệu chú giải.
     /// </summary>
     public static Box Make(CadDocument doc, double S, IList<string> lines, double x, double y,
