@@ -8,7 +8,7 @@ using CSMath;
 
 namespace Dalmerix.Studio;
 
-/// <summary>Phòng thí nghiệm mức 7: MLEDIT cắt/nối mọi kiểu, hiệu chỉnh đường tâm trên đường biên, MLSTYLE,
+/// <summary>acad7test: MLEDIT cắt/nối mọi kiểu, hiệu chỉnh đường tâm trên đường biên, MLSTYLE,
 /// lệnh chữa mô hình cũ (TORIENT / MPEDIT / VPSCALE / XDLIST / TFRAMES / DBLIST), SKETCH,
 /// HATCHSETBOUNDARY, TXTEXP, PNGOUT/JPGOUT.</summary>
 internal static class Acad7Test

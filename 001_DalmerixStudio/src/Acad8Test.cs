@@ -11,7 +11,7 @@ using ACadSharp.Tables;
 using CSMath;
 
 /// <summary>
-/// acad8test — đợt AutoCAD số 8:
+/// acad8test:
 ///  1. tên lệnh mới được nhận;
 ///  2. GRIDDISPLAY [khoảng] bật lưới kèm khoảng lưới; LUOIVE OFF tắt lưới;
 ///     ORTHO ON / OFF;

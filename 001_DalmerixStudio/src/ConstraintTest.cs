@@ -173,7 +173,7 @@ internal static class ConstraintTest
                 && at(L1.StartPoint, 0, 300),
                 "sau DELCONSTRAINT dời L1 được, không còn ràng buộc của L1");
 
-            // ---- 11. ĐỐI XỨNG (Phase 2 #5): P và trục đứng yên, Q là ảnh của P.
+            // ---- 11. ĐỐI XỨNG: P và trục đứng yên, Q là ảnh của P.
             var axis = new Line(new XYZ(0, 8000, 0), new XYZ(0, 10000, 0));
             var P = new Line(new XYZ(-1000, 8500, 0), new XYZ(-500, 9500, 0));
             var Q = new Line(new XYZ(600, 8400, 0), new XYZ(1100, 9600, 0));

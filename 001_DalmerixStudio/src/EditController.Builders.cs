@@ -202,7 +202,7 @@ public sealed partial class EditController
         }
     }
 
-    /// <summary>Vẽ bóng mờ XEM TRƯỚC dim đang nhập theo con trỏ — xem #1185.</summary>
+    /// <summary>Vẽ bóng mờ XEM TRƯỚC dim đang nhập theo con trỏ.</summary>
     void DrawDimPreview(SKCanvas c, ViewXf v, SKPaint st, SKPaint fl, SKFont font)
     {
         if (!cursorIn) return;
@@ -254,7 +254,7 @@ public sealed partial class EditController
         mode = Mode.FurnPoint; gripsDirty = true; UpdatePrompt();
     }
 
-    // ---------------- cửa (xem #1182) ----------------
+    // ---------------- cửa ----------------
 
     public void StartDoor(DoorSample s, DoorOpts o)
     {
@@ -284,7 +284,7 @@ public sealed partial class EditController
         UpdatePrompt();
     }
 
-    // ---------------- lệnh cục bộ (xem #1186) ----------------
+    // ---------------- lệnh cục bộ ----------------
 
     void RunSelCmd(string c, List<Entity> sel)
     {
@@ -420,7 +420,7 @@ public sealed partial class EditController
         OverlayChanged?.Invoke();
     }
 
-    // ---------------- di — góc — co (xem #1183) ----------------
+    // ---------------- di — góc — co ----------------
 
     /// <summary>Gặp cửa Insert thì bọc thao tác cùng việc dựng lại tường chủ thành MỘT lần Undo. Trả dòng ghi nối; lỗi vẫn đóng lịch sử rồi ném tiếp.</summary>
     string WithDoors(IEnumerable<Entity> ents, string name, Action op)

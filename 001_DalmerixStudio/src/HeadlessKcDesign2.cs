@@ -10,7 +10,7 @@ using System.Text;
 
 namespace Dalmerix.Studio;
 
-/// <summary>Kiểm thử không giao diện lần 2: TKKC thường (N — tự tách loại cột theo nhóm tầng) và TKMONG (XT móng).</summary>
+/// <summary>Kiểm thử không giao diện: TKKC thường (N — tự tách loại cột theo nhóm tầng) và TKMONG (XT móng).</summary>
 internal static class HeadlessKcDesign2
 {
     static readonly CultureInfo IC = CultureInfo.InvariantCulture;

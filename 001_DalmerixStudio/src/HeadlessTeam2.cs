@@ -9,7 +9,7 @@ using ACadSharp.Objects;
 using CSMath;
 using SkiaSharp;
 
-// Kiểm thử bộ 2 — nhóm làm việc / giai đoạn / phương án + nhóm mô hình:
+// Kiểm thử nhóm làm việc / giai đoạn / phương án + nhóm mô hình:
 //   A. nhóm + yêu cầu mượn + DONGBO (hatch giữ liên kết biên trên trung tâm, Layout mới,
 //      bản lưu/khôi phục);
 //   E. DONGBO đổi tên / xóa Layout, xung đột;

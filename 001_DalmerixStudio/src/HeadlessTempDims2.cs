@@ -4,7 +4,7 @@ using CSMath;
 
 namespace Dalmerix.Studio;
 
-/// <summary>Test cho ĐỢT 2 — kích thước tạm trên tường xiên + dời tường xiên có nối góc.</summary>
+/// <summary>Test kích thước tạm trên tường xiên + dời tường xiên có nối góc.</summary>
 public static class HeadlessTempDims2
 {
     static readonly System.Globalization.CultureInfo CI = System.Globalization.CultureInfo.InvariantCulture;
