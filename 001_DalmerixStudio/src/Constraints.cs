@@ -211,8 +211,7 @@ public static class Constraints
     {
         var es = k.Refs.Select(r => Ent(doc, r.H)).ToList();
         var vs = es.Select(e => e == null ? Array.Empty<double>() : Vars(e)).ToList();
-        var val = Value(k, es, vs, out tgt);
-        return val;
+        return Value(k, es, vs, out tgt);
     }
 
     static double Value(Cons k, List<Entity> es, List<double[]> vs, out double tgt)

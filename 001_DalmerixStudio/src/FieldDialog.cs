@@ -57,8 +57,7 @@ namespace Dalmerix.Studio
 
         private static ComboBox Combo()
         {
-            var c = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
-            return c;
+            return new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         }
 
         public FieldDialog(CadDocument d)
