@@ -980,10 +980,10 @@ public static class DynAuthor
                     conns.Add(new[] { np - 1, acId - 1, 4, 0 });
                     break;
                 case "PolarStretch":
-                    var bPST_Stretchminx = Math.Min(op.P1.X, op.P2.X);
-                    var bPST_Stretchminy = Math.Min(op.P1.Y, op.P2.Y);
-                    var bPST_Stretchmaxx = Math.Max(op.P1.X, op.P2.X);
-                    var bPST_Stretchmaxy = Math.Max(op.P1.Y, op.P2.Y);
+                    var bPminX = Math.Min(op.P1.X, op.P2.X);
+                    var bPminY = Math.Min(op.P1.Y, op.P2.Y);
+                    var bPmaxX = Math.Max(op.P1.X, op.P2.X);
+                    var bPmaxY = Math.Max(op.P1.Y, op.P2.Y);
                     var ps = new BlockPolarStretchAction
                     {
                         BaseConnection = C(np, "Base"),
@@ -993,11 +993,11 @@ public static class DynAuthor
                         DistanceMultiplier = 1.0, AngleOffset = 0.0, LabelPosition = loc
                     };
                     var pst = Init(ps, acId, ElemName(op.Label, used));
-                    pst.Boundary.Add(new CSMath.XY(bPST_Stretchminx, bPST_Stretchminy));
-                    pst.Boundary.Add(new CSMath.XY(bPST_Stretchmaxx, bPST_Stretchmaxy));
+                    pst.Boundary.Add(new CSMath.XY(bPminX, bPminY));
+                    pst.Boundary.Add(new CSMath.XY(bPmaxX, bPmaxY));
                     foreach (var e in sel)
                     {
-                        var pts = PtsIn(e, bPST_Stretchminx, bPST_Stretchminy, bPST_Stretchmaxx, bPST_Stretchmaxy);
+                        var pts = PtsIn(e, bPminX, bPminY, bPmaxX, bPmaxY);
                         if (pts.Count > 0) { pst.Entities.Add(e); pst.StretchBindings.Add(new StretchEntityBind(e, pts)); }
                     }
                     // Entities in the rotate-only list are bound for rotation only if they were
