@@ -20,9 +20,9 @@ namespace Dalmerix.Studio;
 /// into a <see cref="Scene"/>.</summary>
 public sealed partial class CadScene
 {
-    // ---- TextStyle fonts: SHX and/or legacy Fendafen encodings ----
+    // ---- TextStyle fonts: SHX and/or legacy Vietnamese encodings ----
 
-    /// <summary>Draw a TextEntity's style (SHX-font file and/or legacy Fendafen) into the prim.</summary>
+    /// <summary>Draw a TextEntity's style (SHX-font file and/or legacy Vietnamese encoding) into the prim.</summary>
     internal static void ApplyShx(Prim tp, TextStyle st)
     {
         if (tp == null) return;
@@ -62,7 +62,7 @@ public sealed partial class CadScene
     /// <summary>Public wrapper of <see cref="DrawnWidth"/>.</summary>
     public static double DrawnWidthPublic(string s, SKTypeface? face, float capK, double h, double wf) => DrawnWidth(s, face, capK, h, wf);
     /// <summary>Drawn advance of <paramref name="s"/> in drawing units: measured at 1000 px in the face (the
-    /// default Fendafen face when none is given), scaled by height over the cap fraction and by the width factor.</summary>
+    /// Arial face when none is given), scaled by height over the cap fraction and by the width factor.</summary>
     internal static double DrawnWidth(string s, SKTypeface? face, float capK, double h, double wf)
     {
         if (string.IsNullOrEmpty(s)) return 0;
