@@ -222,9 +222,9 @@ public sealed class KcAuditForm : AvaDialog
 
         sum = new TextBlock { Name = "sum", Margin = new Thickness(10, 8, 10, 6), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
 
-        var zb = DlgUi.Btn("Phóng tới", false) as Button; zb!.Name = "zoom";
+        var zb = DlgUi.Btn("Phóng tới", false); zb.Name = "zoom";
         zb.Click += (s, e) => Zoom();
-        var rr = DlgUi.Btn("Rà lại", false) as Button; rr!.Name = "rerun";
+        var rr = DlgUi.Btn("Rà lại", false); rr.Name = "rerun";
         rr.Click += (s, e) =>
         {
             // A null result from the rerun is treated as no findings. If the rerun throws, the old
@@ -233,9 +233,9 @@ public sealed class KcAuditForm : AvaDialog
             catch (Exception ex) { Dlg.Msg(ex.Message, Title, this, DlgIcon.Warning); }
             Fill();
         };
-        var sv = DlgUi.Btn("Lưu danh sách…", false) as Button; sv!.Name = "save";
+        var sv = DlgUi.Btn("Lưu danh sách…", false); sv.Name = "save";
         sv.Click += (s, e) => SaveList();
-        var bc = DlgUi.Btn("Đóng", false, true) as Button; bc!.Name = "cancel";
+        var bc = DlgUi.Btn("Đóng", false, true); bc.Name = "cancel";
         bc.Click += (s, e) => Close();
 
         var bot = DlgUi.Bar(zb, rr, sv, bc);

@@ -83,7 +83,7 @@ public static class CenterAssoc
     }
     /// <summary>Cạnh nguồn có thể là LINE hoặc cạnh LWPOLYLINE; LineApp mang thêm chỉ số cạnh s1/s2.</summary>
     public static void TagLine(ACadSharp.Entities.Line cl, Entity e1, int s1, Entity e2, int s2, double ext)
-    { Kx.Set(cl, LineApp, (object)e1.Handle, (object)e2.Handle, ext, (double)s1, (double)s2); }
+    { Kx.Set(cl, LineApp, e1.Handle, e2.Handle, ext, (double)s1, (double)s2); }
     /// <summary>Mỗi phần của dấu tâm mang MarkApp: handle đường tròn, dimcen và gid của nhóm.</summary>
     public static void TagMark(IEnumerable<ACadSharp.Entities.Entity> parts, Circle c, double dimcen, string gid)
     {

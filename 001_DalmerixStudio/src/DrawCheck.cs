@@ -90,7 +90,7 @@ namespace Dalmerix.Studio
                     // 1000×200 box gives 3000.
                     it.Size = Math.Max(Math.Max(b[2] - b[0], b[3] - b[1]) * 3, 2000); }
                 // vật nằm trong Layout thì không nhảy tới trong Model được — chỉ ghi tên Layout
-                var bo = (e as ACadSharp.Entities.Entity)?.Owner as BlockRecord;
+                var bo = e?.Owner as BlockRecord;
                 // Entities owned by a Layout's block other than *Model_Space lose their
                 // coordinates, because those coordinates are paper space and would point to the
                 // wrong place in Model.

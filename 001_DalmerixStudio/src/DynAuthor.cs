@@ -486,7 +486,7 @@ public static class DynAuthor
     /// <summary>Bản sao sâu của biểu thức; tham chiếu tới entity không còn trong block bị bỏ.</summary>
     static CV CloneExpr(CV o, HashSet<Entity> alive)
     {
-        var c = (CV)((ACadSharp.CadObject)o).Clone();
+        var c = (CV)o.Clone();
         // Fields are copied from the concrete type upward, but stopping before the CadObject base
         // fields, so the clone keeps its own object identity. Entities that are no longer in the
         // block become null or are filtered out.

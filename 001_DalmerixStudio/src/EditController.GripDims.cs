@@ -91,7 +91,7 @@ public sealed partial class EditController
             if (h.IsAssociative)
                 foreach (var p in h.Paths)
                     foreach (var be in p.Entities)
-                        if (be != null && ((ACadSharp.CadObject)be).Document == Ed.Doc && seen.Add(be))
+                        if (be != null && be.Document == Ed.Doc && seen.Add(be))
                             outl.Add(be);
         return outl;
     }

@@ -298,7 +298,7 @@ public static class FieldOps
         // child chain with room to spare.
         for (int i = 0; i < 8 && o != null; i++)
         {
-            o = o.Owner as CadObject;
+            o = o.Owner;
             if (o is Entity e)
             {
                 // An attribute's field is shown through the Insert that owns it.
