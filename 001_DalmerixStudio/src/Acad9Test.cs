@@ -191,7 +191,7 @@ internal static class Acad9Test
             // so this picks cell (2,2). "A" is taken as the default placement.
             string outI = Enter("TINSERT", "21500," + ((rTop + rBot) / 2).ToString(), "B3", "A"); // mặc định: giữa theo cả hai trục
             var bc = TableGen.BlockContent(tbl.Rows[1].Cells[1]);
-            Insert wrap = ((BlockRecord)tbl.Block).Entities.OfType<Insert>().FirstOrDefault(x => x.Block != null && x.Block.Name == "B3");
+            Insert wrap = tbl.Block.Entities.OfType<Insert>().FirstOrDefault(x => x.Block != null && x.Block.Name == "B3");
             // B3 is a 200 by 200 square, so the size on screen is 200 times the insert's X scale.
             // A missing insert gives size 0, which the check below fails.
             double wx = wrap?.InsertPoint.X ?? 0, wy = wrap?.InsertPoint.Y ?? 0, wsz = wrap == null ? 0 : 200 * wrap.XScale;
@@ -201,7 +201,7 @@ internal static class Acad9Test
                 && wy >= rBot - 1e-6 && wy + wsz <= rTop + 1e-6 && wsz > 50,
                 "TINSERT: ô (2,2) chứa block B3, bản chèn trong block bảng giữa ô theo ngang, trong hàng (cỡ " + Math.Round(wsz, 2) + ") — " + outI);
             ed.Undo();
-            chk(TableGen.BlockContent(tbl.Rows[1].Cells[1]) == null && !((BlockRecord)tbl.Block).Entities.OfType<Insert>().Any(),
+            chk(TableGen.BlockContent(tbl.Rows[1].Cells[1]) == null && !tbl.Block.Entities.OfType<Insert>().Any(),
                 "hoàn tác TINSERT");
 
             // --- i) SUPERHATCH ---

@@ -114,7 +114,7 @@ namespace Dalmerix.Studio
                 var locks = KtAlign.Load(doc);
                 // The lock must point at refLine by its hex handle, the same form KtAlign stores.
                 expect(locks.Count == 1 && locks[0].TgtDesc == fdesc
-                    && locks[0].RefH == ((CadObject)refLine).Handle.ToString("X"),
+                    && locks[0].RefH == refLine.Handle.ToString("X"),
                     "K khóa: 1 khóa (" + (locks.Count > 0 ? KtAlign.Describe(doc, locks[0]) : "-") + ") — " + d2);
 
                 // Ổ khóa trên lớp phủ: chọn tường có khóa → đúng 1 ổ.
@@ -271,7 +271,7 @@ namespace Dalmerix.Studio
                     // KHOAKT chọn kích thước → nhập 1500 → cột dời ra 500.
                     string d6 = send(new[] { "KHOAKT", "12500,3200", "1500" });
                     double colX = dcol.Vertices.Min(v => v.Location.X);
-                    var locks2 = KtAlign.Load(doc).Where(q => q.DimH == ((CadObject)dim).Handle.ToString("X")).ToList();
+                    var locks2 = KtAlign.Load(doc).Where(q => q.DimH == dim.Handle.ToString("X")).ToList();
                     // Typing 1500 moves the column 500: left edge 13000 → 13500.
                     expect(Math.Abs(colX - 13500) < 1e-6 && Math.Abs(dimLen() - 1500) < 1e-6
                         && locks2.Count == 1 && Math.Abs(Math.Abs(locks2[0].Off) - 1500) < 1e-6,
@@ -295,7 +295,7 @@ namespace Dalmerix.Studio
 
                     // MOKHOA chọn DIM → bỏ khóa kích thước.
                     string d7 = send(new[] { "MOKHOA", "C", "12500,3200", "" });
-                    expect(KtAlign.Load(doc).All(q => q.DimH != ((CadObject)dim).Handle.ToString("X")),
+                    expect(KtAlign.Load(doc).All(q => q.DimH != dim.Handle.ToString("X")),
                         "MOKHOA chọn DIM → bỏ khóa kích thước — " + d7);
                 }
 
@@ -369,7 +369,7 @@ namespace Dalmerix.Studio
                         + "; mặt 0: " + (w0 != null ? F(w0.X0) + "," + F(w0.Y0) + "→" + F(w0.X1) + "," + F(w0.Y1) : "-") + ")");
                     expect(grids.Count > 0 && aw != null,
                         "bản vẽ thật: " + grids.Count + " đường trục lưới chung; chọn "
-                        + (ax == null ? "-" : ax.What + " (" + ((CadObject)ax.E).Handle.ToString("X") + ") lệch " + F(bestOff) + " mm khỏi " + aw.What));
+                        + (ax == null ? "-" : ax.What + " (" + ax.E.Handle.ToString("X") + ") lệch " + F(bestOff) + " mm khỏi " + aw.What));
 
                     // Căn mặt tường lên trục chọn được, bề dày đoạn tường phải giữ nguyên; rồi khóa (khoảng 0).
                     if (aw != null)

@@ -326,8 +326,8 @@ static class HeadlessColShape
 
             // khối 3D: tròn 48 đỉnh, chữ L 6 đỉnh
             var sols = Kt3D.KcSolids(doc).Where(s => s.Type == "cot" && s.Src != null).ToList();
-            var sR = sols.Where(s => typeOf(((CadObject)s.Src).Handle)?.Id == idR).ToList();
-            var sL = sols.Where(s => typeOf(((CadObject)s.Src).Handle)?.Id == idL).ToList();
+            var sR = sols.Where(s => typeOf(s.Src.Handle)?.Id == idR).ToList();
+            var sL = sols.Where(s => typeOf(s.Src.Handle)?.Id == idL).ToList();
             eq(sR.Count > 0 && sR.All(s => s.Q.Count == 48)
                && sL.Count > 0 && sL.All(s => s.Q.Count == 6),
                 $"khối 3D: {sR.Count} cột tròn (48 đỉnh), {sL.Count} cột chữ L (6 đỉnh)");

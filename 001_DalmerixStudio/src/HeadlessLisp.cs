@@ -181,7 +181,7 @@ public static class HeadlessLisp
         Cmd("(setq e (entlast) d (entget e))",
             "(entmod (subst (cons 11 '(200.0 50.0 0.0)) (assoc 11 d) d))",
             "(entmod (append (entget e) '((62 . 1))))");
-        Ok(Math.Abs(ln!.EndPoint.X - 200) < 1e-9 && Math.Abs(ln.EndPoint.Y - 50) < 1e-9 && ((Entity)ln).Color.Index == 1, "entmod sửa mã nhóm");
+        Ok(Math.Abs(ln!.EndPoint.X - 200) < 1e-9 && Math.Abs(ln.EndPoint.Y - 50) < 1e-9 && ln.Color.Index == 1, "entmod sửa mã nhóm");
         // LWPOLYLINE
         Cmd("(entmake '((0 . \"LWPOLYLINE\") (100 . \"AcDbEntity\") (100 . \"AcDbPolyline\") (90 . 4) (70 . 1) (10 0.0 100.0) (10 100.0 100.0) (42 . 0.0) (10 100.0 150.0) (10 0.0 150.0)))");
         var lw = Doc.Entities.OfType<LwPolyline>().LastOrDefault();

@@ -394,7 +394,7 @@ namespace Dalmerix.Studio
             // vẽ mới nhận giai đoạn mới chọn
             var nu = new Line { StartPoint = new XYZ(0, 2500, 0), EndPoint = new XYZ(3000, 2500, 0) };
             Add(ed, nu);
-            Ok(Tag(nu, "LORLEFEN_PHASE").FirstOrDefault() == "Xây mới" && Mode(ed, nu) == (byte)0, "vẽ mới nhận giai đoạn Xây mới, hiện bình thường");
+            Ok(Tag(nu, "LORLEFEN_PHASE").FirstOrDefault() == "Xây mới" && Mode(ed, nu) == 0, "vẽ mới nhận giai đoạn Xây mới, hiện bình thường");
 
             // PHADO đường 1 ở Xây mới → lọc Trước + mới ẩn
             var dd = Sel(c, ed, new[] { L[0] }, "PHADO");
@@ -660,7 +660,7 @@ namespace Dalmerix.Studio
             var inB = KtModelGroup.All(doc3).Where(i => i.Type == "Tuong cua").FirstOrDefault(i => i.Id != (inA?.Id ?? ""));
             var hostB = inB?.Members.OfType<Insert>().FirstOrDefault(i => Kx.Has(i, "KT_HOST"));
             // 0 when the copy has no hosted insert, and then hostCopied is false.
-            ulong hostH = hostB != null ? (ulong)Kx.Handle(hostB, "KT_HOST") : 0;
+            ulong hostH = hostB != null ? Kx.Handle(hostB, "KT_HOST") : 0;
             bool hostCopied = inB != null && inB.Members.Any(e => e.Handle == hostH);
             // Dangling entries may not grow beyond the count the drawing started with. Existing
             // ones are tolerated.
