@@ -5,7 +5,7 @@ using CSMath;
 
 namespace Dalmerix.Studio;
 
-/// <summary>Chú thích kiến trúc (PDKN KT-5): mẫu khung nhìn, chú giải tường / cửa và thành phần chú giải,
+/// <summary>Chú thích kiến trúc: mẫu khung nhìn, chú giải tường / cửa và thành phần chú giải,
 /// ghi chú mã (keynote), nhãn theo trường của cấu kiện, cao độ điểm theo mô hình 3D.</summary>
 public static class KtAnno5
 {

@@ -101,7 +101,7 @@ public sealed class KtLive3D
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var r = new KtLive3D();
         if (doc == null) return r;
-        // QUY TẮC KT‑5D‑LIVE (KT‑5D‑QTYTAG §8.5): MỖI phần mesh phải móc LẠI đúng
+        // QUY TẮC: MỖI phần mesh phải móc LẠI đúng
         // DKtMat của nó — không đoán tại thời điểm dựng (là nguyên nhân Studio còn
         // ăn bột mi dù 3D + bóc khối thô đã đồng bộ).
         var mats = KtMaterials.Snapshot(doc);
@@ -284,8 +284,8 @@ public sealed class KtLive3D
         r.FurnMs = sw.Elapsed.TotalMilliseconds;
         int furn0 = r.Model.Items.Count;
 
-        // Đồ nội thất: KT‑5D‑FURN Phần F (KT‑5D‑FURN.md §6.4) — CỔNG (DalmerixStudio.cs).
-        // Baseline Studio trước 391cf21 KHÔNG có ngữ nghĩa này: bản SKP box‑only cũ
+        // Đồ nội thất — CỔNG (DalmerixStudio.cs).
+        // Bản SKP box‑only cũ
         // đứng 5,11 ms
         // thành mesher bằng view core (ấn chìm 191 mm liên tiếp) + Z bìa 2800. Cổng:
         // lần mở đầu CHỈ Studio (FurnOn=true) · DalmerixLive tươi nguyên cost cũ. DIEN/

@@ -8,7 +8,7 @@ using CSMath;
 
 namespace Dalmerix.Studio;
 
-/// <summary>Bản dựng vẽ tường footprint từ bộ thiết lập (tường.tcl / tường.py) — lane tường.md M2b.</summary>
+/// <summary>Bản dựng vẽ tường footprint từ bộ thiết lập (tường.tcl / tường.py).</summary>
 public sealed class WallOpts
 {
     public double Width = 200, Angle = System.Math.PI / 4;
@@ -24,7 +24,7 @@ public sealed class WallOpts
     public static readonly string[] JustNames = { "giữa", "trái", "phải" };
     public string QtyMaterial => (Type != null ? Type.Hatch : Material) switch { 4 => "DA", 3 => "BTCT", 2 => "BT", _ => "GACH" };
 
-    /// <summary>T6: tách xác nhận — bỏ kiểu, ghi đúng bộ thiết lập hiện hành (để sửa từng lần).</summary>
+    /// <summary>Tách xác nhận — bỏ kiểu, ghi đúng bộ thiết lập hiện hành (để sửa từng lần).</summary>
     public void Detach()
     {
         var ty = Type; if (ty == null) return;

@@ -4,7 +4,7 @@ using ACadSharp.Entities;
 namespace Dalmerix.Studio;
 
 /// <summary>
-/// L9: kế hoạch CHUYỂN lớp (LAYTRANS) — ánh xạ lớp sang tiêu chuẩn khác.
+/// Kế hoạch CHUYỂN lớp (LAYTRANS) — ánh xạ lớp sang tiêu chuẩn khác.
 /// </summary>
 public sealed class LayTransPlan
 {

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 namespace Dalmerix.Studio;
 
 /// <summary>
-/// L6: chế độ theo dõi thiết lập lớp trước/hiện tại. Mỗi thay đổi thiết lập lớp được lưu vào một ngăn xếp để LAYERP trả
+/// Chế độ theo dõi thiết lập lớp trước/hiện tại. Mỗi thay đổi thiết lập lớp được lưu vào một ngăn xếp để LAYERP trả
 /// về.
 /// </summary>
 public static class LayerPrev

@@ -167,7 +167,7 @@ namespace Dalmerix.Studio.Lisp
             }
             catch (Exception ex) when (ex is LispError or LispCancel)
             {
-                // LSP2 §2.10: only the call that declared *ERROR* handles; the
+                // Only the call that declared *ERROR* handles; the
                 // handler is called on the innermost one and runs while its frame
                 // variables are still bound (called BEFORE the finally restores).
                 if (!ex.Data.Contains(Handled) && DeclaresError(l))
