@@ -279,7 +279,7 @@ public sealed class KtLive3D
                   || KtIfcToLorlefen.IsMesh(e));
         }
         catch (Exception k) { r.Warn.Add("3D: " + k.Message); }
-        // FurnMs first holds the start time; at 283 it becomes the elapsed time of the furniture
+        // FurnMs first holds the start time; further down it becomes the elapsed time of the furniture
         // stage.
         r.FurnMs = sw.Elapsed.TotalMilliseconds;
         int furn0 = r.Model.Items.Count;
