@@ -86,7 +86,7 @@ public static class KtColumns
         h.Paths.Add(path);
         // KT_OWNER holds the column's handle, which is how the hatch is found from its column
         // later.
-        Kx.Set(h, "KT_OWNER", (ulong)e.Handle);
+        Kx.Set(h, "KT_OWNER", e.Handle);
         return h;
     }
 
@@ -235,7 +235,7 @@ public static class KtColumns
                         Hatch? h = KtWalls.MakeHatch(doc, PolyOps.AllLoops(p.Faces).ToList(), p.Mat, p.Gap, p.Ang);
                         if (h != null)
                         {
-                            Kx.Set(h, "KT_OWNER", (ulong)reg.Handle);
+                            Kx.Set(h, "KT_OWNER", reg.Handle);
                             ed.AddEntities(new List<Entity> { h }, "Hatch tường");
                         }
                     }
@@ -244,7 +244,7 @@ public static class KtColumns
                     List<Entity> fin = model.RefsTo(p.Wall, "KT_FINISH_OWNER")
                         .Where(x => x is Region || x is LwPolyline).ToList();
                     if (fin.Count > 0)
-                        ed.EditProps(fin, f => Kx.Set(f, "KT_FINISH_OWNER", (ulong)reg.Handle), "Vữa theo tường mới");
+                        ed.EditProps(fin, f => Kx.Set(f, "KT_FINISH_OWNER", reg.Handle), "Vữa theo tường mới");
                     List<Entity> kids = model.RefsTo(p.Wall, "KT_OWNER").OfType<Hatch>().Cast<Entity>().ToList();
                     // The old wall is deleted together with the hatches it owns, since its
                     // replacement gets a new hatch.

@@ -300,7 +300,7 @@ namespace Dalmerix.Studio
             return null;
         }
 
-        public static ulong Seed(CadDocument doc) { return (ulong)doc.Header.HandleSeed; }
+        public static ulong Seed(CadDocument doc) { return doc.Header.HandleSeed; }
 
         // VẼ MỚI: hình chiếu (handle ≥ seed) ghi theo tên + đối tượng sinh ra không thuộc hình chiếu
         public static void Collect(CadEditor ed, ulong seed, Dictionary<string, string> ents, List<string> views)
@@ -316,7 +316,7 @@ namespace Dalmerix.Studio
                 if (v.Handles.Count > 0 && v.Handles.Min() >= seed && v.Id != null) views.Add(v.Id);
             }
             foreach (Entity e in doc.Entities)
-                if ((ulong)e.Handle >= seed && !vh.Contains(e.Handle)) ents[e.Handle.ToString("X")] = Sig(ed, e);
+                if (e.Handle >= seed && !vh.Contains(e.Handle)) ents[e.Handle.ToString("X")] = Sig(ed, e);
         }
 
         public static void Diff(CadEditor ed, Rec r, out int edited, out int erased, out string desc)
