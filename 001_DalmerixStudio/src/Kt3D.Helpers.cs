@@ -45,13 +45,13 @@ public static partial class Kt3D
             var f = new List<List<Seg>> { Loop(outer.Polygon) };
             for (int i = 0; i < outer.Count; i++)
             {
-                var hole = (PolyPathD)outer[i];
+                var hole = outer[i];
                 if (hole.Polygon != null && hole.Polygon.Count >= 3) f.Add(Loop(hole.Polygon));
-                for (int j = 0; j < hole.Count; j++) Walk((PolyPathD)hole[j]);
+                for (int j = 0; j < hole.Count; j++) Walk(hole[j]);
             }
             o.Add(f);
         }
-        for (int i = 0; i < tr.Count; i++) Walk((PolyPathD)tr[i]);
+        for (int i = 0; i < tr.Count; i++) Walk(tr[i]);
         return o;
     }
 
