@@ -202,7 +202,7 @@ public static partial class Kt3D
             foreach (var cs in B.Parts)
                 r.Add(new KcSolidPub
                 {
-                    Src = B.K.E as Insert, Type = B.K.It.Type, What = cs.What, Cat = cs.Cat,
+                    Src = B.K.E, Type = B.K.It.Type, What = cs.What, Cat = cs.Cat,
                     Level = LV(lv[B.Level].Name),
                     Q = cs.Q, Pts = cs.Pts, Faces = cs.Faces, Zb = cs.Zb, Zt = cs.Zt
                 });
