@@ -434,7 +434,7 @@ namespace Dalmerix.Studio
             {
                 var me = Ref(mid);
                 var ie = me?.Element(N("instance_effect"));
-                var ef = (XElement?)Ref((string?)ie?.Attribute("url"));
+                var ef = Ref((string?)ie?.Attribute("url"));
                 if (ef == null) return Tuple.Create(Gray, false);
                 var diff = ef.Descendants(N("diffuse")).FirstOrDefault();
                 var color = diff?.Element(N("color"));
@@ -488,7 +488,7 @@ namespace Dalmerix.Studio
                     var vin = inputs.FirstOrDefault(i => (string?)i.Attribute("semantic") == "VERTEX");
                     if (vin == null) continue;
                     int voff = int.Parse((string?)vin.Attribute("offset") ?? "0", CI);
-                    var posArr = (XElement?)Ref(posSrc ?? (string?)vin.Attribute("source"));
+                    var posArr = Ref(posSrc ?? (string?)vin.Attribute("source"));
                     if (posArr == null) continue;
                     var pos = Source(posArr);
                     string symb = (string?)tri.Attribute("material") ?? "";
@@ -549,12 +549,12 @@ namespace Dalmerix.Studio
                     var bind = new Dictionary<string, string>();
                     foreach (var im in ig.Descendants(N("instance_material")))
                         bind[(string?)im.Attribute("symbol") ?? ""] = (string?)im.Attribute("target")!; // mid
-                    var geo = (XElement?)Ref((string?)ig.Attribute("url"));
+                    var geo = Ref((string?)ig.Attribute("url"));
                     if (geo != null) Geo(geo, m, nname, bind);
                 }
                 foreach (var ig in nd.Elements(N("instance_node")))
                 {
-                    var inner = (XElement?)Ref((string?)ig.Attribute("url"));
+                    var inner = Ref((string?)ig.Attribute("url"));
                     if (inner != null) Node(inner, m, depth + 1);
                 }
                 foreach (var ch in nd.Elements(N("node"))) Node(ch, m, depth + 1);
@@ -562,7 +562,7 @@ namespace Dalmerix.Studio
 
             var scene = doc.Root!.Element(N("scene"));
             var inst = scene?.Element(N("instance_visual_scene"));
-            var visual = (XElement?)(inst != null ? Ref((string?)inst.Attribute("url")) : doc.Descendants(N("visual_scene")).FirstOrDefault());
+            var visual = inst != null ? Ref((string?)inst.Attribute("url")) : doc.Descendants(N("visual_scene")).FirstOrDefault();
             if (visual != null)
                 foreach (var nd in visual.Elements(N("node"))) Node(nd, I4(), 0);
             return a.Done();
