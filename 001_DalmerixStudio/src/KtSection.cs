@@ -271,7 +271,7 @@ public static partial class KtSection
             if (e is Region && ly == "KT-LINK-NOPLOT" && Kx.Has(e, "KT_SOURCE"))
             {
                 var L1 = KtEdit.Loops(e);
-                if (L1.Count > 0) c.WallSrc.Add(Tuple.Create((Entity)e, L1, LoopsBox(L1)));
+                if (L1.Count > 0) c.WallSrc.Add(Tuple.Create(e, L1, LoopsBox(L1)));
             }
             else if ((e is LwPolyline || e is Region) && (ly == "KT-TUONG" || ly == "KT-HATCH") && KtModel.IsWall(e))
             {
@@ -280,23 +280,23 @@ public static partial class KtSection
                 // WallSrc, so adding this one would count the wall twice.
                 if (need != 0 && doc.TryGetCadObject(need, out CadObject ho) && ho is Entity hv && Kx.Has(hv, "KT_SOURCE")) continue;
                 var L = KtEdit.Loops(e);
-                if (L.Count > 0) c.WallVis.Add(Tuple.Create((Entity)e, L, LoopsBox(L)));
+                if (L.Count > 0) c.WallVis.Add(Tuple.Create(e, L, LoopsBox(L)));
             }
             if ((e is Region || e is LwPolyline) && ly == "KT-VUA" && !e.IsInvisible && Kx.Has(e, "KT_FINISH_OWNER"))
             {
                 var L = KtEdit.Loops(e);
-                if (L.Count > 0) c.Fins.Add(Tuple.Create((Entity)e, L, LoopsBox(L),
+                if (L.Count > 0) c.Fins.Add(Tuple.Create(e, L, LoopsBox(L),
                     Kx.Values(e, "KT_FINISH_MAT").OfType<string>().FirstOrDefault() ?? "VUA"));
             }
             if (e is LwPolyline pl && ly.Contains("COT") && pl.Vertices.Count >= 3)
             {
                 var L = PolyLoop(pl);
-                c.Cols.Add(Tuple.Create((Entity)e, L, LoopsBox(L)));
+                c.Cols.Add(Tuple.Create(e, L, LoopsBox(L)));
             }
             if (e is LwPolyline lanLP && ly == "KT-LANCAN" && lanLP.IsClosed)
             {
                 var L = PolyLoop(lanLP);
-                c.Rails.Add(Tuple.Create((Entity)e, L, LoopsBox(L)));
+                c.Rails.Add(Tuple.Create(e, L, LoopsBox(L)));
             }
             if (e is Insert ins)
             {
