@@ -28,7 +28,7 @@ public static partial class LispVla
             Host.Ui(() =>
             {
                 var codes = xr.Entries.Select(en => (object)(short)en.Code).ToList();
-                var values = xr.Entries.Select(en => XVal((object)en.Value)).ToList();
+                var values = xr.Entries.Select(en => XVal(en.Value)).ToList();
                 SetOut(a[1], codes.Count > 0 ? VArrT(codes, 2) : null);
                 SetOut(a[2], values.Count > 0 ? VArr(values, 12) : null);
                 return null;
@@ -49,7 +49,7 @@ public static partial class LispVla
             {
                 // The old entries are captured before the edit so the second callback can rebuild
                 // the record exactly as it was.
-                var old = xr.Entries.Select(en => Tuple.Create(en.Code, (object)en.Value)).ToList();
+                var old = xr.Entries.Select(en => Tuple.Create(en.Code, en.Value)).ToList();
                 Host.Ctx.Ed.RunFn("XRECORD", () =>
                 {
                     xr.Clear();

@@ -57,7 +57,7 @@ public static partial class LispVla
                     if (p == "TRUECOLOR" || p == "COLOR")
                     {
                         var oldc = ly.Color;
-                        cx.Ed.RunFn("Màu lớp", () => ((ACadSharp.Tables.Layer)ly).Color = c, () => ((ACadSharp.Tables.Layer)ly).Color = oldc);
+                        cx.Ed.RunFn("Màu lớp", () => ly.Color = c, () => ly.Color = oldc);
                         return null;
                     }
                 }
@@ -105,7 +105,7 @@ public static partial class LispVla
                     case "COLOR":
                     // 256 means ByLayer and 0..255 becomes an indexed colour. Any other integer
                     // also falls back to ByLayer, so 300 gives ByLayer.
-                    case "TRUECOLOR":     { if (val is ACadSharp.Color tc) { fn = x => { ((Entity)x).Color = tc; }; } else { var ci = LispLib.I(val!); fn = x => { ((Entity)x).Color = ci == 256 ? ACadSharp.Color.ByLayer : ci is >= 0 and <= 255 ? new ACadSharp.Color((short)ci) : ACadSharp.Color.ByLayer; }; } break; }
+                    case "TRUECOLOR":     { if (val is ACadSharp.Color tc) { fn = x => { x.Color = tc; }; } else { var ci = LispLib.I(val!); fn = x => { x.Color = ci == 256 ? ACadSharp.Color.ByLayer : ci is >= 0 and <= 255 ? new ACadSharp.Color((short)ci) : ACadSharp.Color.ByLayer; }; } break; }
                     case "LINETYPE":      { var n = LispLib.S(val!); fn = x => { if (d!.TryGetLinetype(n, out var lt)) { x.LineType = lt; } }; break; }
                     case "LINEWEIGHT":    { var lw = LispLib.I(val!); fn = x => { x.LineWeight = (LineWeightType)lw; }; break; }
                     case "LINETYPESCALE": { var k = LispLib.D(val!); fn = x => { x.LineTypeScale = k; }; break; }
