@@ -193,7 +193,7 @@ public static class KtSchedDef
         {
             Code = "FAMILY", Name = "Family (cấu kiện có tham số)", DefTitle = "BẢNG THỐNG KÊ FAMILY",
             Fields = new[] { T("FAMILY", "Family"), T("KIEU", "Kiểu"), T("LOAI", "Loại"), T("TANG", "Tầng"), N("SL", "Số lượng", 0, true) }
-                .Concat(KtSharedParams.All().Select(sp => sp.Kind == "B" ? (SchedField)T(KtSharedParams.FieldKey(sp), sp.Name)
+                .Concat(KtSharedParams.All().Select(sp => sp.Kind == "B" ? T(KtSharedParams.FieldKey(sp), sp.Name)
                                                                          : N(KtSharedParams.FieldKey(sp), sp.Name, sp.Kind == "N" ? 0 : 0))).ToArray(),
             Default = new[] { "FAMILY", "KIEU", "SL" },
             DefSort = new[] { new SchedSort { Field = "FAMILY" }, new SchedSort { Field = "KIEU" } },
