@@ -83,7 +83,7 @@ public static partial class KtSection {
             var rest = new PathsD(kv.Value);
             // Each cut-material group is carved out of the category area, so the leftover keeps
             // the category's own material and no region is hatched twice.
-            foreach (var mg in own.GroupBy(q => ((DMat)q.Mat).Cut)) {
+            foreach (var mg in own.GroupBy(q => q.Mat.Cut)) {
                 PathsD part = new PathsD();
                 foreach (var q in mg) part.AddRange(q.Area);
                 part = Clipper.Union(part, FillRule.NonZero);

@@ -142,7 +142,7 @@ public static partial class LispVla
                 {
                     // A true colour has no exact index, so the nearest approximated ACI is
                     // reported.
-                    case "COLORINDEX": r = (object)(cb.Color.IsTrueColor ? cb.Color.GetApproxIndex() : (int)LispDxf.Aci(cb.Color)); return true;
+                    case "COLORINDEX": r = (object)(cb.Color.IsTrueColor ? cb.Color.GetApproxIndex() : LispDxf.Aci(cb.Color)); return true;
                     // Colour methods are 192 for ByLayer, 193 for ByBlock, 194 for true colour and
                     // 195 for an indexed colour.
                     case "COLORMETHOD": r = (object)(cb.Color.IsByLayer ? 192 : cb.Color.IsByBlock ? 193 : cb.Color.IsTrueColor ? 194 : 195); return true; // AcColorValue
