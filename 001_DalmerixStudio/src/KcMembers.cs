@@ -848,7 +848,7 @@ public static class KcMembers
             Choices = new List<string> { count, pickAll },
             Set = v => { if (v != pickAll) return null; ed.Selection.Clear();
                 // Skip copies erased since the list was taken (no document any more).
-                foreach (var mi in mates) { var mdb = ((ACadSharp.CadObject)mi).Document; if (mdb != null) ed.Selection.Add(mi); } return null; } });
+                foreach (var mi in mates) { var mdb = mi.Document; if (mdb != null) ed.Selection.Add(mi); } return null; } });
         if (copies > 1)
         {
             // 'Cả loại' (default) edits the Type so every copy updates; 'Chỉ cái đang chọn' splits

@@ -98,7 +98,7 @@ namespace Dalmerix.Studio
                 var ly = KtModel.Ly(ent);
                 // Entities that belong to stairs are skipped before classification and before any
                 // opening handling.
-                if (skipH.Contains(((ACadSharp.CadObject)ent).Handle)) continue;
+                if (skipH.Contains(ent.Handle)) continue;
                 // A curtain-wall host adds its openings and then still goes through the rest of
                 // the classification below.
                 if (ent is LwPolyline cwHost && Kx.Has(cwHost, "KT_CWHOST")) CurtainOps(doc, cwHost, ops);

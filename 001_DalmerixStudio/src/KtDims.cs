@@ -261,11 +261,11 @@ public static class KtDims
         // picked.
         d.TextMiddlePoint = new XYZ(px, py, 0);
         d.IsTextUserDefinedLocation = true;
-        ((CadObject)d).ExtendedData.Add("ACAD", new ExtendedData([
+        d.ExtendedData.Add("ACAD", new ExtendedData([
             new ExtendedDataString("DSTYLE"), new ExtendedDataControlString(false),
             new ExtendedDataInteger16(288), new ExtendedDataInteger16(1),
             new ExtendedDataControlString(true)]));
-        ((CadObject)d).ExtendedData.Add("ACAD_DSTYLE_DIMRADIAL_EXTENSION", new ExtendedData([
+        d.ExtendedData.Add("ACAD_DSTYLE_DIMRADIAL_EXTENSION", new ExtendedData([
             new ExtendedDataInteger16(387), new ExtendedDataInteger16(1), new ExtendedDataInteger16(388),
             new ExtendedDataReal(0), new ExtendedDataInteger16(390), new ExtendedDataReal(0)]));
         return d;

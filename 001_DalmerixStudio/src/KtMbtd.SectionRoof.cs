@@ -299,7 +299,7 @@ namespace Dalmerix.Studio
                     // Chỉ xóa mái CỦA ĐÚNG tầng này (tâm nằm trong nhà tầng). Dựng lại tầng
                     // dưới KHÔNG đụng mái tầng trên; để xóa vết cũ trên đáy man thì chạy
                     // lại MCAT (hoặc MBTD) từ dưới lên: F2 sẽ xóa mái của f2, F1 mái f1.
-                    string h = ((Entity)p).Handle.ToString("X");
+                    string h = p.Handle.ToString("X");
                     old.Add(p);
                     // Also removes every entity tagged "VE" whose second field equals this roof's
                     // handle in hex, so the drawn parts go together with their source polyline.

@@ -20,7 +20,7 @@ public static class LayerTools
     // Bits 0-7: 255 = đục, 217 ≈ xuyên suốt 15%; bits 24-31 = 0x02.
     public static int Transparency(Layer l)
     {
-        foreach (var kv in ((CadObject)l).ExtendedData)
+        foreach (var kv in l.ExtendedData)
             if (kv.Key.Name == "AcCmTransparency")
                 foreach (var rec in kv.Value.Records)
                     if (rec.RawValue is int v)
@@ -43,7 +43,7 @@ public static class LayerTools
         // Inverse of Transparency: 15% gives round(85*255/100) = 217, ORed with 0x02000000 in the
         // top byte.
         int pick = (int)Math.Round((100 - pct) * 255 / 100.0);
-        ((CadObject)l).ExtendedData.Add("AcCmTransparency",
+        l.ExtendedData.Add("AcCmTransparency",
             new ExtendedData(new List<ExtendedDataRecord> { new ExtendedDataInteger32(33554432 | pick) }));
     }
 

@@ -360,10 +360,10 @@ public sealed partial class MainWindow
                     int steps = Ed.StepsSince(mark);
                     if (steps > 0)
                     {
-                        var added = AiSpace().Where(e => !h0.Contains(((ACadSharp.CadObject)e).Handle)).ToList();
+                        var added = AiSpace().Where(e => !h0.Contains(e.Handle)).ToList();
                         // Removed count = entities in the start snapshot minus those still
                         // present; e.g. 10 at start, 8 of them left, gives −2.
-                        int gone = h0.Count - AiSpace().Count(e => h0.Contains(((ACadSharp.CadObject)e).Handle));
+                        int gone = h0.Count - AiSpace().Count(e => h0.Contains(e.Handle));
                         log.Add(new ChatMsg
                         {
                             Role = "draft", Steps = steps,

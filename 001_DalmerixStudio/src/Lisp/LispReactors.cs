@@ -151,7 +151,7 @@ public static class LispReactors
                         var reactor = r;
                         var entity = ent;
                         // Owner rời khỏi doc → :vlr-erased (ghi vào `erased`); quay lại → :vlr-unerased; còn lại → sửa đổi.
-                        if (((CadObject)ent).Document == null)
+                        if (ent.Document == null)
                         {
                             // The erased set is shared with the ACDB path below, so both reactor
                             // kinds agree on which objects are currently erased.
