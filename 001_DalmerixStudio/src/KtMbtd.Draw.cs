@@ -221,8 +221,7 @@ public static partial class KtMbtd
         if (!FurnKinds.TryGetValue(type, out var kind)) return 0;
         var pts = Flat(At(rm, 3));
         if (pts.Count < 3) return 0;
-        int n = KtFurnish.Auto(c.Ed, kind, pts, KtFurnish.Openings(c.Doc, pts), false, out _);
-        return n;
+        return KtFurnish.Auto(c.Ed, kind, pts, KtFurnish.Openings(c.Doc, pts), false, out _);
     }
 
     // the lot frame from its first edge: origin and unit vector

@@ -710,7 +710,7 @@ public sealed class MainForm : AvaDialog
 
     static void Put(Grid g, Control c, int row, int col, int span) { Grid.SetRow(c, row); Grid.SetColumn(c, col); if (span > 1) { Grid.SetColumnSpan(c, span); } g.Children.Add(c); }
     static Button Btn(string text, string name, Action a, double minW = 0) { var b = DlgUi.Btn(text, false, false); b.Name = name; if (minW > 0) { b.MinWidth = minW; } b.Click += delegate { a(); }; return b; }
-    static TextBlock Caption(string text, double top) { var c = new TextBlock { Text = Lang.T(text), FontWeight = FontWeight.Bold, FontSize = 11.5, Foreground = DlgUi.Dim, Margin = new Thickness(0, top, 0, 3) }; return c; }
+    static TextBlock Caption(string text, double top) { return new TextBlock { Text = Lang.T(text), FontWeight = FontWeight.Bold, FontSize = 11.5, Foreground = DlgUi.Dim, Margin = new Thickness(0, top, 0, 3) }; }
 
     /// <summary>Co cửa sổ vào vùng làm việc của màn hình để nút không bị che.</summary>
     internal static void FitScreen(Window w)
