@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
     {
         // Words split from arg once up front; sub-commands that need the untouched remainder (mbtd
         // load, dlg name/set/click) cut it from arg instead, so spaces inside a value survive.
-        string[] array = StudioWords(arg);
+        string[] words = StudioWords(arg);
         double cam;
         double studioSeg;
         double x;
@@ -57,14 +57,14 @@ public sealed partial class MainWindow : Window
             {
                 // "frame window" passes 0 × 0, which asks StudioSetFrame to drop the fixed frame
                 // size.
-                if (array.Length == 1 && array[0].ToLowerInvariant() == "window")
+                if (words.Length == 1 && words[0].ToLowerInvariant() == "window")
                 {
                     await StudioSetFrame(0, 0);
                     return null;
                 }
                 // Accepts either one token such as "1920x1080" or "1920×1080", or two separate
                 // numbers; anything smaller than 160 × 120 is rejected.
-                string[] parts = array.Length == 1 ? array[0].ToLowerInvariant().Replace('×', 'x').Split('x') : array;
+                string[] parts = words.Length == 1 ? words[0].ToLowerInvariant().Replace('×', 'x').Split('x') : words;
                 int w, h;
                 if (parts.Length != 2 || !int.TryParse(parts[0], out w) || !int.TryParse(parts[1], out h) || w < 160 || h < 120)
                     return "cỡ khung không hợp lệ (vd. 1920x1080)";
@@ -108,24 +108,24 @@ public sealed partial class MainWindow : Window
 
             case "rec":
             {
-                if (array.Length >= 1 && array[0].ToLowerInvariant() == "stop")
+                if (words.Length >= 1 && words[0].ToLowerInvariant() == "stop")
                 {
                     StudioRecStop();
                     return null;
                 }
-                if (array.Length < 1 || array[0].ToLowerInvariant() != "start")
+                if (words.Length < 1 || words[0].ToLowerInvariant() != "start")
                     return "rec start [tên.mp4] [screen] | rec stop";
                 // The "screen" flag may appear anywhere after "start"; the first other word is
                 // taken as the file name and may be null, leaving the naming to StudioRecStart.
-                bool flag = array.Skip(1).Any(q => q.ToLowerInvariant() == "screen");
-                string name = array.Skip(1).FirstOrDefault(q => q.ToLowerInvariant() != "screen");
+                bool screen = words.Skip(1).Any(q => q.ToLowerInvariant() == "screen");
+                string name = words.Skip(1).FirstOrDefault(q => q.ToLowerInvariant() != "screen");
                 // Settle before starting so the first recorded frame shows the finished layout.
                 await StudioSettle();
-                if (!StudioRecStart(name, flag, !flag))
+                if (!StudioRecStart(name, screen, !screen))
                     return studioNote;
                 // Screen capture gets 700 ms to get going before the script continues, so the
                 // first steps are not lost from the video.
-                if (flag)
+                if (screen)
                     await Task.Delay(700);
                 return null;
             }
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
 
             case "view":
             {
-                if (array.Length == 1 && array[0].ToLowerInvariant() == "extents")
+                if (words.Length == 1 && words[0].ToLowerInvariant() == "extents")
                 {
                     double[] ext = StudioCamExtents();
                     StudioCamSet(ext[0], ext[1], ext[2]);
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
                 }
                 // The third number is the camera height; it must be positive because zoom divides
                 // by it and pan scales by it.
-                if (array.Length != 3 || !StudioNum(array[0], out x) || !StudioNum(array[1], out y) || !StudioNum(array[2], out cam) || cam <= 0.0)
+                if (words.Length != 3 || !StudioNum(words[0], out x) || !StudioNum(words[1], out y) || !StudioNum(words[2], out cam) || cam <= 0.0)
                     return "view <x> <y> <cao> | view extents";
                 StudioCamSet(x, y, cam);
                 await StudioSettle();
@@ -172,22 +172,22 @@ public sealed partial class MainWindow : Window
             case "glide":
                 // "glide <seconds> extents" is tested first; otherwise exactly four numbers are
                 // required.
-                if (array.Length == 2 && StudioNum(array[0], out studioSeg) && array[1].ToLowerInvariant() == "extents")
+                if (words.Length == 2 && StudioNum(words[0], out studioSeg) && words[1].ToLowerInvariant() == "extents")
                 {
                     await StudioGlide(studioSeg, StudioCamExtents());
                     return null;
                 }
-                if (array.Length != 4 || !StudioNum(array[0], out studioSeg) || !StudioNum(array[1], out x) || !StudioNum(array[2], out y) || !StudioNum(array[3], out cam) || cam <= 0.0)
+                if (words.Length != 4 || !StudioNum(words[0], out studioSeg) || !StudioNum(words[1], out x) || !StudioNum(words[2], out y) || !StudioNum(words[3], out cam) || cam <= 0.0)
                     return "glide <giây> <x> <y> <cao> | glide <giây> extents";
                 await StudioGlide(studioSeg, new double[] { x, y, cam });
                 return null;
 
             case "ribbon":
             {
-                int num2 = RibbonTabIndex(arg);
-                if (num2 < 0)
+                int tab = RibbonTabIndex(arg);
+                if (tab < 0)
                     return "không có thẻ ribbon \"" + arg + "\"";
-                SelectRibbonTab(num2);
+                SelectRibbonTab(tab);
                 await StudioSettle();
                 return null;
             }
@@ -201,28 +201,28 @@ public sealed partial class MainWindow : Window
 
             case "mbtd":
             {
-                string text4 = array.Length != 0 ? array[0].ToLowerInvariant() : "";
-                if (text4 == "wait")
+                string sub = words.Length != 0 ? words[0].ToLowerInvariant() : "";
+                if (sub == "wait")
                 {
-                    double num6 = 30.0;
+                    double timeout = 30.0;
                     // The timeout defaults to 30 s; a given value must parse and be positive.
-                    if (array.Length > 1 && (!StudioNum(array[1], out num6) || num6 <= 0.0))
+                    if (words.Length > 1 && (!StudioNum(words[1], out timeout) || timeout <= 0.0))
                         return "mbtd wait [giây]";
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     // Short initial delay so a window that was just asked to open has a chance to
                     // report shown before polling starts; then poll every 50 ms until it is shown
                     // and not busy, the timeout passes, or the script is stopped.
                     await Task.Delay(120);
-                    while ((!TestMbtdShown || TestMbtdBusy) && stopwatch.Elapsed.TotalSeconds < num6 && !studioStop)
+                    while ((!TestMbtdShown || TestMbtdBusy) && stopwatch.Elapsed.TotalSeconds < timeout && !studioStop)
                         await Task.Delay(50);
                     await StudioSettle();
                     // Result is re-checked after the loop, so a timeout or a stop both come back
                     // as an error.
-                    return TestMbtdShown && !TestMbtdBusy ? null : "cửa sổ Mặt bằng tự động chưa sẵn sàng sau " + num6.ToString("0.#", StudioCi) + " giây";
+                    return TestMbtdShown && !TestMbtdBusy ? null : "cửa sổ Mặt bằng tự động chưa sẵn sàng sau " + timeout.ToString("0.#", StudioCi) + " giây";
                 }
-                if (text4 == "load")
+                if (sub == "load")
                 {
-                    // Substring(4) drops the word "load"; this relies on text4 being "load", and
+                    // Substring(4) drops the word "load"; this relies on sub being "load", and
                     // keeps any spaces in the file name.
                     string file = arg.Substring(4).Trim();
                     if (!Path.IsPathRooted(file))
@@ -231,21 +231,21 @@ public sealed partial class MainWindow : Window
                         return "không có tệp " + file;
                     return StudioMbtdLoad(file);
                 }
-                if (text4 == "edit")
+                if (sub == "edit")
                 {
                     // Edit mode defaults to 2 when no number is given.
-                    int num10 = 2;
-                    if (array.Length > 1 && !int.TryParse(array[1], out num10))
+                    int mode = 2;
+                    if (words.Length > 1 && !int.TryParse(words[1], out mode))
                         return "mbtd edit [0 | 1 | 2]";
-                    if (!TestMbtdEditOpen(num10))
+                    if (!TestMbtdEditOpen(mode))
                         return "không mở được khung kéo thả (chưa có bố trí)";
                     await StudioSettle();
                     return null;
                 }
-                if (text4 == "floor")
+                if (sub == "floor")
                 {
                     int floor;
-                    if (array.Length != 2 || !int.TryParse(array[1], out floor))
+                    if (words.Length != 2 || !int.TryParse(words[1], out floor))
                         return "mbtd floor <tầng từ 0>";
                     if (!TestMbtdEditShown)
                         return "khung kéo thả chưa mở";
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
                     await StudioSettle();
                     return null;
                 }
-                if (text4 == "editdraw")
+                if (sub == "editdraw")
                 {
                     if (!TestMbtdEditShown)
                         return "khung kéo thả chưa mở";
@@ -267,35 +267,35 @@ public sealed partial class MainWindow : Window
                 // it open.
                 if (!TestMbtdShown)
                     return "cửa sổ Mặt bằng tự động chưa mở";
-                if (text4 == "set")
+                if (sub == "set")
                 {
-                    if (array.Length != 3)
+                    if (words.Length != 3)
                         return "mbtd set <tên ô> <giá trị>";
-                    return TestMbtdSet(array[1], array[2]) ? null : "không có ô \"" + array[1] + "\"";
+                    return TestMbtdSet(words[1], words[2]) ? null : "không có ô \"" + words[1] + "\"";
                 }
-                if (text4 == "step")
+                if (sub == "step")
                 {
                     int dir;
-                    if (array.Length != 2 || !int.TryParse(array[1], out dir))
+                    if (words.Length != 2 || !int.TryParse(words[1], out dir))
                         return "mbtd step <-1 | 1>";
                     TestMbtdStep(dir);
                     await StudioSettle();
                     return null;
                 }
-                if (text4 == "draw")
+                if (sub == "draw")
                 {
                     void act() => TestMbtdDraw();
                     Dispatcher.UIThread.Post(act);
                     await StudioSettle();
                     return null;
                 }
-                if (text4 == "close")
+                if (sub == "close")
                 {
                     TestMbtdClose();
                     await StudioSettle();
                     return null;
                 }
-                if (text4 == "info")
+                if (sub == "info")
                 {
                     StudioSay("MBTD: " + TestMbtdPlans + " phương án, đang xem " + (TestMbtdIndex + 1) + " — " + TestMbtdTitle + " | " + TestMbtdMsg);
                     return null;
@@ -305,11 +305,11 @@ public sealed partial class MainWindow : Window
 
             case "orbit":
             {
-                if (array.Length < 2 || !StudioNum(array[0], out x) || !StudioNum(array[1], out y))
+                if (words.Length < 2 || !StudioNum(words[0], out x) || !StudioNum(words[1], out y))
                     return "orbit <dx> <dy> [giây]";
                 // Duration defaults to 0, meaning a single jump.
                 studioSeg = 0.0;
-                if (array.Length > 2 && (!StudioNum(array[2], out studioSeg) || studioSeg < 0.0))
+                if (words.Length > 2 && (!StudioNum(words[2], out studioSeg) || studioSeg < 0.0))
                     return "orbit <dx> <dy> [giây]";
                 // The live 3D pane is preferred; otherwise the test pane is used.
                 var pane = Live3DOn ? Pane3D : Main3DForTest;
@@ -406,7 +406,7 @@ public sealed partial class MainWindow : Window
 
             case "kcinfo":
             {
-                StringBuilder text6 = new StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 // Numbers use StudioCi with at most one decimal, so the report reads the same
                 // whatever the machine culture.
                 Func<double, string> F = q => q.ToString("0.#", StudioCi);
@@ -415,49 +415,49 @@ public sealed partial class MainWindow : Window
                     var kc = KcCad.Open(Ed);
                     foreach (TorvoLia.Storey s in TorvoLia.Storeys.Get(kc))
                     {
-                        text6.AppendLine(string.Concat("TANG ", s.Name, " cao ", F(s.Elev),
+                        sb.AppendLine(string.Concat("TANG ", s.Name, " cao ", F(s.Elev),
                             s.HasRegion ? (" vùng " + F(s.X0) + "," + F(s.Y0) + " → " + F(s.X1) + "," + F(s.Y1) + " gốc " + F(s.Ox) + "," + F(s.Oy)) : " (không vùng)",
                             s.Arch ? " KT" : ""));
                     }
-                    text6.AppendLine("KC loại: " + string.Join(", ", kc.Items.Select(i => i.Type + ":" + i.Name)));
+                    sb.AppendLine("KC loại: " + string.Join(", ", kc.Items.Select(i => i.Type + ":" + i.Name)));
                 }
-                catch (Exception ex) { text6.AppendLine("TANG lỗi: " + ex.Message); }
-                text6.AppendLine("Lô: HasLot " + TorvoLia.PlanState.HasLot + " O " +
+                catch (Exception ex) { sb.AppendLine("TANG lỗi: " + ex.Message); }
+                sb.AppendLine("Lô: HasLot " + TorvoLia.PlanState.HasLot + " O " +
                     F(TorvoLia.PlanState.Ox) + "," + F(TorvoLia.PlanState.Oy) + " U " +
                     F(TorvoLia.PlanState.Ux) + "," + F(TorvoLia.PlanState.Uy));
                 // The layout being edited wins over the current one.
                 TorvoLia.PgPlan p = TorvoLia.PlanState.EditPlan ?? TorvoLia.PlanState.Current;
                 if (p != null)
                 {
-                    text6.AppendLine("Nhà " + F(p.W) + " × " + F(p.D) +
+                    sb.AppendLine("Nhà " + F(p.W) + " × " + F(p.D) +
                         (p.Grid != null ? " lưới X " + string.Join(" ", p.Grid.Xs.Select(F)) +
                             " | Y " + string.Join(" ", p.Grid.Ys.Select(F)) +
                             " cột " + F(p.Grid.CW) + "×" + F(p.Grid.CD) : " (không lưới)"));
                     foreach (TorvoLia.PgFloor fl in p.Floors)
                     {
-                        text6.AppendLine("  " + fl.Title + " cao " + F(fl.Height) + ": " +
+                        sb.AppendLine("  " + fl.Title + " cao " + F(fl.Height) + ": " +
                             fl.Cols.Count + " cột — " +
                             string.Join(" ", fl.Cols.Select(c => "[" + F(c.X0) + "," + F(c.Y0) + "–" +
                                 F(c.X1) + "," + F(c.Y1) + "]")));
                         // The single stair and the stair list are merged, dropping nulls.
                         foreach (TorvoLia.PgStair st in new[] { fl.Stair }.Concat(fl.Stairs).Where(s => s != null))
-                            text6.AppendLine("    thang lọt lòng " + F(st.X0) + "," + F(st.Y0) +
+                            sb.AppendLine("    thang lọt lòng " + F(st.X0) + "," + F(st.Y0) +
                                 " – " + F(st.X1) + "," + F(st.Y1));
                         foreach (TorvoLia.PgCell c in fl.Cells.Where(c => c.Kind == "TM" || c.Kind == "THANG" ||
                             c.Kind == "THONG" || c.Kind == "GT" || c.Air))
-                            text6.AppendLine("    ô " + c.Kind + " " + c.Name + " " + F(c.X0) + "," +
+                            sb.AppendLine("    ô " + c.Kind + " " + c.Name + " " + F(c.X0) + "," +
                                 F(c.Y0) + " – " + F(c.X1) + "," + F(c.Y1));
                         var ext = fl.Walls.Where(w => w.Ext && !w.Low).ToList();
                         if (ext.Count > 0)
-                            text6.AppendLine("    tường bao bao " + F(ext.Min(w => w.X0)) + "," + F(ext.Min(w => w.Y0)) +
+                            sb.AppendLine("    tường bao bao " + F(ext.Min(w => w.X0)) + "," + F(ext.Min(w => w.Y0)) +
                                 " – " + F(ext.Max(w => w.X1)) + "," + F(ext.Max(w => w.Y1)));
                     }
                 }
                 else
                 {
-                    text6.AppendLine("không có bố trí MBTD");
+                    sb.AppendLine("không có bố trí MBTD");
                 }
-                StudioSay("KCINFO\n" + text6);
+                StudioSay("KCINFO\n" + sb);
                 return null;
             }
 
@@ -468,83 +468,83 @@ public sealed partial class MainWindow : Window
                     return "saveas <tệp.dwg>";
                 // Unlike open, a relative saveas path is taken from the output folder, which is
                 // created if missing.
-                string text5 = Path.IsPathRooted(arg) ? arg : Path.Combine(studioOutDir, arg);
-                Directory.CreateDirectory(Path.GetDirectoryName(text5));
-                return SaveTo(text5) ? null : "không lưu được " + text5;
+                string path = Path.IsPathRooted(arg) ? arg : Path.Combine(studioOutDir, arg);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                return SaveTo(path) ? null : "không lưu được " + path;
             }
 
             case "zoom":
             {
-                if (array.Length < 1 || !StudioNum(array[0], out cam) || cam <= 0.0)
+                if (words.Length < 1 || !StudioNum(words[0], out cam) || cam <= 0.0)
                     return "zoom <hệ số> [giây]";
                 studioSeg = 0.0;
-                if (array.Length > 1 && (!StudioNum(array[1], out studioSeg) || studioSeg < 0.0))
+                if (words.Length > 1 && (!StudioNum(words[1], out studioSeg) || studioSeg < 0.0))
                     return "zoom <hệ số> [giây]";
-                double[] array3 = StudioCamNow();
+                double[] now = StudioCamNow();
                 // Zoom divides the camera height: a factor of 2 on height 100 glides to 50, so the
                 // view gets closer.
                 await StudioGlide(studioSeg, new double[]
                 {
-                    array3[0],
-                    array3[1],
-                    array3[2] / cam
+                    now[0],
+                    now[1],
+                    now[2] / cam
                 });
                 return null;
             }
 
             case "pan":
             {
-                if (array.Length < 2 || !StudioNum(array[0], out x) || !StudioNum(array[1], out y))
+                if (words.Length < 2 || !StudioNum(words[0], out x) || !StudioNum(words[1], out y))
                     return "pan <dx> <dy> [giây]";
                 studioSeg = 0.0;
-                if (array.Length > 2 && (!StudioNum(array[2], out studioSeg) || studioSeg < 0.0))
+                if (words.Length > 2 && (!StudioNum(words[2], out studioSeg) || studioSeg < 0.0))
                     return "pan <dx> <dy> [giây]";
-                double[] array4 = StudioCamNow();
+                double[] now = StudioCamNow();
                 ViewXf view = View.View;
                 // pan dx and dy are in screen fractions. Horizontal width = height × W / H; for
                 // example height 100 at 1600 × 900 gives 177.8 per unit of dx. Max(1, H) keeps a
                 // zero-height view from dividing by zero.
-                double num11 = array4[2] * (double)view.W / Math.Max(1.0, (double)view.H);
+                double width = now[2] * (double)view.W / Math.Max(1.0, (double)view.H);
                 await StudioGlide(studioSeg, new double[]
                 {
-                    array4[0] + x * num11,
-                    array4[1] + y * array4[2],
-                    array4[2]
+                    now[0] + x * width,
+                    now[1] + y * now[2],
+                    now[2]
                 });
                 return null;
             }
 
             case "cam":
             {
-                string text4 = array.Length != 0 ? array[0].ToLowerInvariant() : "";
-                if (text4 == "clear")
+                string sub = words.Length != 0 ? words[0].ToLowerInvariant() : "";
+                if (sub == "clear")
                 {
                     studioKeys.Clear();
                     return null;
                 }
-                if (text4 == "add")
+                if (sub == "add")
                 {
-                    if (array.Length == 1)
+                    if (words.Length == 1)
                     {
                         studioKeys.Add(StudioCamNow());
                         return null;
                     }
-                    if (array.Length == 2 && array[1].ToLowerInvariant() == "extents")
+                    if (words.Length == 2 && words[1].ToLowerInvariant() == "extents")
                     {
                         studioKeys.Add(StudioCamExtents());
                         return null;
                     }
-                    if (array.Length != 4 || !StudioNum(array[1], out x) || !StudioNum(array[2], out y) || !StudioNum(array[3], out cam) || cam <= 0.0)
+                    if (words.Length != 4 || !StudioNum(words[1], out x) || !StudioNum(words[2], out y) || !StudioNum(words[3], out cam) || cam <= 0.0)
                         return "cam add [<x> <y> <cao> | extents]";
                     studioKeys.Add(new double[] { x, y, cam });
                     return null;
                 }
-                if (text4 == "play")
+                if (sub == "play")
                 {
                     // With no duration given, the per-segment time is the class field studioSeg,
                     // not the local of the same name.
                     studioSeg = this.studioSeg;
-                    if (array.Length > 1 && (!StudioNum(array[1], out studioSeg) || studioSeg <= 0.0))
+                    if (words.Length > 1 && (!StudioNum(words[1], out studioSeg) || studioSeg <= 0.0))
                         return "cam play [giây mỗi đoạn]";
                     // A path needs at least two key points.
                     if (studioKeys.Count < 2)
@@ -588,14 +588,14 @@ public sealed partial class MainWindow : Window
 
             case "dlg":
             {
-                string sub = array.Length != 0 ? array[0].ToLowerInvariant() : "";
+                string sub = words.Length != 0 ? words[0].ToLowerInvariant() : "";
                 // rest is arg without the first word, keeping the original case and spacing of the
                 // values.
                 string rest = arg.Length > sub.Length ? arg.Substring(sub.Length).Trim() : "";
                 if (sub == "wait")
                 {
                     studioSeg = 5.0;
-                    if (array.Length > 1 && (!StudioNum(array[1], out studioSeg) || studioSeg <= 0.0))
+                    if (words.Length > 1 && (!StudioNum(words[1], out studioSeg) || studioSeg <= 0.0))
                         return "dlg wait [giây]";
                     Stopwatch stopwatch = Stopwatch.StartNew();
                     while (StudioTopDialog() == null && stopwatch.Elapsed.TotalSeconds < studioSeg && !studioStop)
@@ -618,12 +618,12 @@ public sealed partial class MainWindow : Window
                 }
                 if (sub == "name")
                 {
-                    if (array.Length < 2)
+                    if (words.Length < 2)
                         return "dlg name <tên điều khiển> <giá trị>";
-                    string nm = array[1];
+                    string nm = words[1];
                     // The value is everything after the control name in rest, so it may hold
                     // spaces.
-                    string val = array.Length > 2 ? rest.Substring(rest.IndexOf(nm, StringComparison.Ordinal) + nm.Length).Trim() : "";
+                    string val = words.Length > 2 ? rest.Substring(rest.IndexOf(nm, StringComparison.Ordinal) + nm.Length).Trim() : "";
                     Control ctl = dlg.GetVisualDescendants().OfType<Control>().FirstOrDefault(q => q.Name == nm);
                     if (ctl == null)
                         return "hộp \"" + dlg.Title + "\" không có điều khiển \"" + nm + "\"";
@@ -709,11 +709,11 @@ public sealed partial class MainWindow : Window
 
             case "move":
             case "click":
-                if (array.Length < 2 || !StudioNum(array[0], out x) || !StudioNum(array[1], out y))
+                if (words.Length < 2 || !StudioNum(words[0], out x) || !StudioNum(words[1], out y))
                     return verb + " <x> <y> [giây]";
                 // Pointer moves default to 0.6 seconds.
                 studioSeg = 0.6;
-                if (array.Length > 2 && (!StudioNum(array[2], out studioSeg) || studioSeg < 0.0))
+                if (words.Length > 2 && (!StudioNum(words[2], out studioSeg) || studioSeg < 0.0))
                     return verb + " <x> <y> [giây]";
                 await StudioMouseTo(x, y, studioSeg);
                 if (verb == "click")
