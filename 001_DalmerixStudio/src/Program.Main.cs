@@ -264,7 +264,7 @@ static class Program
         // ParseStudio has to run before the single-instance check, because it removes the studio
         // flags from Args and sets Studio, which the check reads.
         ParseStudio();
-        // V4.5 yêu cầu 5: lần 2 mở DWG/BOM → gửi vào cửa sổ đang chạy (tái sử dụng layout tốc độ),
+        // Lần 2 mở DWG/BOM → gửi vào cửa sổ đang chạy (tái sử dụng layout tốc độ),
         // không spawn process mới. Studio (--studio/--studio-run) luôn vào cửa sổ riêng.
         if (!Studio && Args.Length > 0 && !Args[0].StartsWith("--") && SingleInstance.SendToRunning(Args))
             return 0;

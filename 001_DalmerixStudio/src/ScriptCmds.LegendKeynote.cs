@@ -76,7 +76,7 @@ public static partial class ScriptCmds
         }
     }
 
-    //=== CHÚ GIẢI (LEGEND) — PDKN C1 §3 / KT-5 bước 7 ===
+    //=== CHÚ GIẢI (LEGEND) ===
     // Chú giải kiểu tường / cửa; điểm đặt là góc trái trên.
     static IEnumerable<Ask?> LegendCmd(ScriptCtx c)
     {
@@ -93,7 +93,7 @@ public static partial class ScriptCmds
         c.Note("Chú giải " + (walls ? "tường" : "cửa") + ": " + cw + " mục.");
     }
 
-    //=== CHÚ GIẢI THÀNH PHẦN — PDKN KT-5 bước 7b: ký hiệu lấy đúng hình của cửa/block/
+    //=== CHÚ GIẢI THÀNH PHẦN: ký hiệu lấy đúng hình của cửa/block/
     //tường đã chọn; tường được dựng thành dải mẫu dài L. Chỉ là ghi chú, không vào thống kê. ===
     static IEnumerable<Ask?> LegendCompCmd(ScriptCtx c)
     {
@@ -132,7 +132,7 @@ public static partial class ScriptCmds
         if (made > 0) c.Note("Đã đặt " + made + " thành phần chú giải \"" + desc + "\" — chỉ là hình chú thích: không vào bảng thống kê / 3D.");
     }
 
-    //=== GHI CHÚ MÃ + BẢNG GHI CHÚ MÃ (KEYNOTE) -- PDKN KT-5 §3.3/§3.4 ===
+    //=== GHI CHÚ MÃ + BẢNG GHI CHÚ MÃ (KEYNOTE) ===
     static IEnumerable<Ask?> KeynoteCmd(ScriptCtx c)
     {
         yield return c.Pick("chọn cấu kiện cần ghi chú mã");
@@ -179,7 +179,7 @@ public static partial class ScriptCmds
         c.Note("Bảng ghi chú mã: " + used.Count + " mã.");
     }
 
-    //=== NHÃN CHO CẤU KIỆN — PDKN KT-5 bước 12 §3.3: nhãn đọc một trường của cấu kiện và tự cập nhật. ===
+    //=== NHÃN CHO CẤU KIỆN: nhãn đọc một trường của cấu kiện và tự cập nhật. ===
     static IEnumerable<Ask?> TagCmd(ScriptCtx c)
     {
         yield return c.Pick("chọn cấu kiện cần nhãn");
@@ -197,7 +197,7 @@ public static partial class ScriptCmds
         c.Note("Nhãn " + KtAnno5.TagFieldNames[fi] + ": \"" + t.Value + "\" — tự cập nhật khi cấu kiện đổi / dời.");
     }
 
-    //=== GÓC NHÌN 3D CÓ TÊN — phần C2 (PDKN KT-2 mục 6.1): lưu camera khung 3D thành góc nhìn có tên. ===
+    //=== GÓC NHÌN 3D CÓ TÊN: lưu camera khung 3D thành góc nhìn có tên. ===
     static void RegViews3D() =>
     Reg("GOCNHIN3D", "GÓC NHÌN 3D CÓ TÊN", "GOCNHIN3D GN3D NAMEDVIEW3D LUUGOCNHIN", NamedView3dCmd);
 
