@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
     /// nơi menu gốc đã nhận chúng); chạy lệnh của phím và trả true.</summary>
     internal bool ShortcutKey(Key k, KeyModifiers m)
     {
-        string key = k is >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F12 ? k.ToString() : k is >= Key.D0 and <= Key.D9 ? ((int)(k - Key.D0)).ToString(UCI) : null;
+        string key = k is >= Key.A and <= Key.Z or >= Key.F1 and <= Key.F12 ? k.ToString() : k is >= Key.D0 and <= Key.D9 ? (k - Key.D0).ToString(UCI) : null;
         string name = key == null ? null : AliasStore.NormKey((CtrlOrCmd(m) ? "Ctrl+" : "") + ((m & KeyModifiers.Alt) != 0 ? "Alt+" : "") + ((m & KeyModifiers.Shift) != 0 ? "Shift+" : "") + key);
         if (name == null) return false;
         string cmd = AliasStore.Keys.TryGetValue(name, out var own) ? own

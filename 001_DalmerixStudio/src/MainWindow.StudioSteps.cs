@@ -504,7 +504,7 @@ public sealed partial class MainWindow : Window
                 // pan dx and dy are in screen fractions. Horizontal width = height × W / H; for
                 // example height 100 at 1600 × 900 gives 177.8 per unit of dx. Max(1, H) keeps a
                 // zero-height view from dividing by zero.
-                double width = now[2] * (double)view.W / Math.Max(1.0, (double)view.H);
+                double width = now[2] * view.W / Math.Max(1.0, view.H);
                 await StudioGlide(studioSeg, new double[]
                 {
                     now[0] + x * width,

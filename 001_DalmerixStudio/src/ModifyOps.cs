@@ -387,7 +387,7 @@ public static class ModifyOps
         // mẫu tô
         if (src is Hatch hs && dst is Hatch hd)
         {
-            hd.Pattern = hs.Pattern != null ? (HatchPattern)hs.Pattern.Clone() : null;
+            hd.Pattern = hs.Pattern != null ? hs.Pattern.Clone() : null;
             hd.PatternType = hs.PatternType; hd.IsSolid = hs.IsSolid; hd.IsDouble = hs.IsDouble;
             // góc/tỉ lệ mẫu chép thẳng vào trường nội bộ để không biến đổi lại mẫu vừa chép
             HatchAngleF?.SetValue(hd, hs.PatternAngle);

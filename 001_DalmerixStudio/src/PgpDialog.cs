@@ -216,7 +216,7 @@ public sealed class PgpDialog : AvaDialog
 
     /// <summary>Test: (tên tắt, được chọn, được bật) theo thứ tự hiển thị.</summary>
     public List<Tuple<string, bool, bool>> TestItems() => items
-        .Select(it => Tuple.Create(it.Item2.Alias, it.Item1.IsChecked == true, (bool)it.Item1.IsEnabled)).ToList();
+        .Select(it => Tuple.Create(it.Item2.Alias, it.Item1.IsChecked == true, it.Item1.IsEnabled)).ToList();
 
     public bool TestCheck(string alias, bool on)
     {

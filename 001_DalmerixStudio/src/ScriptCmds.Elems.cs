@@ -26,7 +26,7 @@ public static partial class ScriptCmds
         yield return c.Select("chọn các cửa CÙNG LOẠI và CÙNG RỘNG để gán một mã rồi Enter");
         var doors = (c.R.Sel ?? new List<Entity>()).Where(IsKtDoor).Cast<Insert>().ToList();
         if (doors.Count == 0) { c.Note("Không có cửa KT nào trong các đối tượng chọn (cửa thư viện Dalmerix có KT_OPENING)."); yield break; }
-        if (doors.Any(e => e.Layer != null && ((LayerFlags)e.Layer.Flags).HasFlag(LayerFlags.Locked)))
+        if (doors.Any(e => e.Layer != null && e.Layer.Flags.HasFlag(LayerFlags.Locked)))
         { c.Note("Lớp cửa đang khóa."); yield break; }
         var first = DoorInfo(doors[0]);
         // Every selected door must match the first door's kind (Item1) and width (Item2) within

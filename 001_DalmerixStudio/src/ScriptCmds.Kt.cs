@@ -124,9 +124,9 @@ public static partial class ScriptCmds
             var dly = KtWalls.EnsureLayer(doc, "KT-DIM");
             TextStyle kts;
             // The KT-TEXT style is created on demand, so repeated runs reuse the same style.
-            if (!((CadDocument)doc).TextStyles.TryGetValue("KT-TEXT", out kts))
-            { kts = new TextStyle("KT-TEXT") { Filename = "arial.ttf", Width = 1 }; ((CadDocument)doc).TextStyles.Add(kts); }
-            LineType byl; ((CadDocument)doc).LineTypes.TryGetValue("ByLayer", out byl);
+            if (!doc.TextStyles.TryGetValue("KT-TEXT", out kts))
+            { kts = new TextStyle("KT-TEXT") { Filename = "arial.ttf", Width = 1 }; doc.TextStyles.Add(kts); }
+            LineType byl; doc.LineTypes.TryGetValue("ByLayer", out byl);
             // Colour, line weight and linetype are forced to ByLayer so the KT layers control
             // appearance. Only axes get a linetype scale of S, which lets dashed axis lines read
             // at the drawing scale.

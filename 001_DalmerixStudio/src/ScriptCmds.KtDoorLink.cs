@@ -347,7 +347,7 @@ public static partial class ScriptCmds
     var tags = c.Doc.Entities.Where(t => (t is TextEntity || t is Circle) && owned.Contains(Kx.Handle(t, "KT_DOOR_LABEL"))).ToList();
     // If any tag is on a locked layer, the command stops before any tag changes, so visibility
     // never ends up half applied.
-    if (tags.Any(t => t.Layer != null && ((LayerFlags)t.Layer.Flags & LayerFlags.Locked) != 0)) {
+    if (tags.Any(t => t.Layer != null && (t.Layer.Flags & LayerFlags.Locked) != 0)) {
       c.Note("Lớp nhãn cửa đang khóa."); yield break;
     }
     var changed = c.Ed.EditProps(tags, t => t.IsInvisible = !show, show ? "Hiện nhãn cửa" : "Ẩn nhãn cửa");

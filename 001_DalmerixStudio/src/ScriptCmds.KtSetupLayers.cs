@@ -251,7 +251,7 @@ namespace Dalmerix.Studio
                     {77,(short)1},   // DIMTAD=1: chữ trên đường kích thước
                     {73,(short)0},   // DIMTIH=0
                     {74,(short)0},   // DIMTOH=0
-                    {176,(short)ACadSharp.Color.ByLayer.Index},{177,(short)ACadSharp.Color.ByLayer.Index},{178,(short)ACadSharp.Color.ByLayer.Index},
+                    {176,ACadSharp.Color.ByLayer.Index},{177,ACadSharp.Color.ByLayer.Index},{178,ACadSharp.Color.ByLayer.Index},
                     {340,txt}};
                 if (tick != null) { ov[342] = tick; ov[46] = sd["dle"]; }
                 else ov[46] = 0d;
