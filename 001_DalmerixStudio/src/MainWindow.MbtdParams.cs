@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
             // or last item instead of no selection. With an empty list this still gives 0.
             cb.SelectedIndex = Math.Max(0, Math.Min(items.Length - 1, getValue()));
             Grid.SetColumn(cb, 1);
-            row.Children.Add(kfr(label));
+            row.Children.Add(MbtdLabel(label));
             row.Children.Add(cb);
             parent.Children.Add(row);
             uib.mbtdCtl[key] = cb;
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
                     FontWeight = FontWeight.Bold,
                     Margin = new Thickness(0, 10, 0, 2)
                 });
-                var g = kfq(levelsBox);
+                var g = MbtdCheckGrid(levelsBox);
                 AddCheck(g, p + "living", "Phòng khách", () => lv.Living, b => lv.Living = b);
                 AddCheck(g, p + "kitchen", "Bếp + ăn", () => lv.Kitchen, b => lv.Kitchen = b);
                 AddCheck(g, p + "kitchensep", "Bếp riêng", () => lv.KitchenSep, b => lv.KitchenSep = b);

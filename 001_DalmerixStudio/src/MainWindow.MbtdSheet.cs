@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             "Biệt thự: phần xây giữa lô (lùi trước / sau / hai bên), khối nhô phía trước một bên (mái trán tam giác), sảnh cột tròn + tam cấp bên cạnh, ban công các tầng trên sảnh, thang chữ U giữa nhà (vế theo bề ngang), phòng trước / sau mở ra sảnh giữa. Chọn biệt thự: chương trình mặc định biệt thự, mái Thái, mặt đứng tân cổ điển (sửa lại được)."));
         MbtdField(form, ci, "side", "Lùi hai bên — biệt thự (m)", b.GetSide, b.SetSide, true, true);
         ((InputElement)mbtdCtl["side"]).IsEnabled = o.House == 1;             // side setback is villa-only
-        var f3 = kfq(form);
+        var f3 = MbtdCheckGrid(form);
         b.AddCheck(f3, "party", "Hai bên sát nhà bên", b.GetParty, b.SetParty);
         b.AddCheck(f3, "feng", "Phong thủy cơ bản", b.GetFeng, b.SetFeng);
 
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
         // The level rows are resized on every change to the floor count, so they keep matching
         // the floor count.
         b.AddCombo(form, "floors", "Số tầng (không kể tum)", b.Range(1, 8), b.GetFloorIndex, b.SetFloorIndex, false);
-        var f1 = kfq(form);
+        var f1 = MbtdCheckGrid(form);
         b.AddCheck(f1, "tum", "Có tum (tầng mái)", b.HasTum, b.SetTum);
         b.AddCheck(f1, "stair", "Thang bộ", b.GetStair, b.SetStair);
         b.AddCheck(f1, "lift", "Thang máy", b.GetLift, b.SetLift);
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         b.BuildLevels();
 
         MbtdSection(form, "Vẽ ra bản vẽ");
-        var fr = kfq(form);
+        var fr = MbtdCheckGrid(form);
         foreach (var (key, label) in MbtdFlags)
         {
             var cb = new CheckBox { Content = Lang.T(label), IsChecked = PlanState.Flag(key),

@@ -34,14 +34,14 @@ namespace Dalmerix.Studio
 {
     public sealed partial class MainWindow : Window
     {
-        internal static Grid kfq(Panel parent)
+        internal static Grid MbtdCheckGrid(Panel parent)
         {
             Grid cards = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
             parent.Children.Add(cards);
             return cards;
         }
 
-        internal static TextBlock kfr(string t)
+        internal static TextBlock MbtdLabel(string t)
         {
             TextBlock block = new TextBlock { Text = Lang.T(t), Foreground = MbFg, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0) };
             return block;
