@@ -43,8 +43,7 @@ namespace Dalmerix.Studio
 
         internal static TextBlock MbtdLabel(string t)
         {
-            TextBlock block = new TextBlock { Text = Lang.T(t), Foreground = MbFg, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0) };
-            return block;
+            return new TextBlock { Text = Lang.T(t), Foreground = MbFg, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0) };
         }
 
         private sealed class AiCtl

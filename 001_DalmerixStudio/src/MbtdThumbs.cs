@@ -35,8 +35,7 @@ static class MbtdThumbs
     internal static Image ImageOf(Bitmap b, double w, double h)
     {
         if (b == null) return null;
-        var img = new Image { Source = b, Width = w, Height = h, Stretch = Avalonia.Media.Stretch.Uniform };
-        return img;
+        return new Image { Source = b, Width = w, Height = h, Stretch = Avalonia.Media.Stretch.Uniform };
     }
 
     /// <summary>
