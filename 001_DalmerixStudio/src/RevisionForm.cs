@@ -199,7 +199,7 @@ public static class KtRevisions
         var shown = rows.Skip(Math.Max(0, rows.Count - 4)).ToList();   // 4 lần sửa đổi gần nhất
         // Header row plus one row per revision, 5 each: with 4 revisions the top is 25 above the
         // title box, which equals BandH.
-        double yH = y1 + 5 * (shown.Count + 1);
+        double yH = y1 + RowH * (shown.Count + 1);
         Action<double, double, double, double> ln = (ax, ay, bx, by) =>
         { var l = new ACadSharp.Entities.Line { StartPoint = new CSMath.XYZ(ax, ay, 0), EndPoint = new CSMath.XYZ(bx, by, 0), Layer = ly }; Kx.Set(l, TabApp, "v1"); o.Add(l); };
         doc.TextStyles.TryGetValue("DALMERIX", out var st);
@@ -208,7 +208,7 @@ public static class KtRevisions
           if (st != null) t.Style = st;
           Kx.Set(t, TabApp, "v1"); o.Add(t); };
         ln(x1, yH, x2, yH); ln(x1, y1, x1, yH); ln(x2, y1, x2, yH); ln(c, y1, c, yH); ln(c2, y1, c2, yH);   // 3 cột: số | ngày | nội dung
-        double hd = yH - 5; ln(x1, hd, x2, hd);
+        double hd = yH - RowH; ln(x1, hd, x2, hd);
         tx(x1 + 1.5, hd + 1.5, "LẦN", 2, true); tx(c + 1.5, hd + 1.5, "NGÀY", 2, true); tx(c2 + 1.5, hd + 1.5, "NỘI DUNG SỬA ĐỔI", 2, true);
         for (int i = 0; i < shown.Count; i++)
         {
