@@ -29,7 +29,7 @@ public static partial class ScriptCmds
             // reference, so a later sheet writing the same attribute replaces the earlier target
             // value instead of adding a second entry.
             foreach (var kv in set.TitleBlockChanges(lay, sh))
-                chg[kv.Key] = Tuple.Create(((TextEntity)kv.Key).Value ?? "", kv.Value);
+                chg[kv.Key] = Tuple.Create(kv.Key.Value ?? "", kv.Value);
         }
         // With nothing to change no undo step is recorded, and the caller reports that the title
         // block already matches the set.
@@ -40,8 +40,8 @@ public static partial class ScriptCmds
         // Both directions run inside one RunFn, so a single Ctrl+Z reverts every sheet of the file
         // together.
         ed.RunFn("Khung tên theo tập bản vẽ",
-                 () => { foreach (var kv in chg) ((TextEntity)kv.Key).Value = kv.Value.Item2; },
-                 () => { foreach (var kv in chg) ((TextEntity)kv.Key).Value = kv.Value.Item1; },
+                 () => { foreach (var kv in chg) kv.Key.Value = kv.Value.Item2; },
+                 () => { foreach (var kv in chg) kv.Key.Value = kv.Value.Item1; },
                  owners!);
         return chg.Count;
     }

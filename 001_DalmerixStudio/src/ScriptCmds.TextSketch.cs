@@ -208,7 +208,7 @@ public static partial class ScriptCmds
         yield return c.Select("chọn đối tượng kín làm biên mới (đa tuyến kín, đường tròn, elip) rồi Enter");
         if (c.R.None || c.R.Sel == null) yield break;
         var paths = new List<BoundaryPath>(); int skip = 0;
-        foreach (Entity e in c.R.Sel.Where(e => e != (Entity)h))
+        foreach (Entity e in c.R.Sel.Where(e => e != h))
         {
             BoundaryPath? bp = HsbPath(e);
             if (bp == null) { skip++; continue; }

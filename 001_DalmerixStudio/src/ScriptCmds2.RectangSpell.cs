@@ -244,7 +244,7 @@ public static IEnumerable<Ask> Rectang(ScriptCtx c)
       foreach (var ht in hits)
         foreach (var iss in FendafenSpell.Check(SpellPlain(ht.Get()), dict))
           errs.Add("\"" + iss.Word + "\" — " + iss.Why + (iss.Suggest.Length > 0 ? " → \"" + iss.Suggest + "\"" : "")
-              + "   [" + ht.Where + " " + ((ACadSharp.CadObject)ht.E).Handle.ToString("X") + "]");
+              + "   [" + ht.Where + " " + ht.E.Handle.ToString("X") + "]");
       c.Report("Kiểm chính tả", errs.Count == 0 ? "Không thấy lỗi chính tả (" + hits.Count + " chỗ có chữ)." : string.Join("\n", errs));
       c.Note("KIỂM CHÍNH TẢ: " + errs.Count + " lỗi trong " + hits.Count + " chỗ có chữ");
       yield break;

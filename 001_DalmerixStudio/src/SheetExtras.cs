@@ -80,7 +80,7 @@ public static class SheetExtras
                 var ln = KtWalls.EnsureLayer(doc, c[0]);
                 extra.Add(new Line { StartPoint = new CSMath.XYZ(x, y, 0), EndPoint = new CSMath.XYZ(x + 30, y, 0), Layer = ln });   // chú thích y hệt bản vẽ
                 // Center and hidden lines get LineTypeScale 1 so the 30-long sample shows dashes.
-                if (c[0] == "KT-TRUC" || c[0] == "KT-KHUAT") { ((Entity)extra[extra.Count - 1]).LineTypeScale = 1; }
+                if (c[0] == "KT-TRUC" || c[0] == "KT-KHUAT") { extra[extra.Count - 1].LineTypeScale = 1; }
                 KtWalls.HsktRow(c[0], out var col, out var wmm, out _);
                 // The width comes back in hundredths of a millimetre, so 50 is shown as 0.50 mm.
                 d.T(x + 34, y, c[1] + " — " + (wmm / 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " mm, màu " + col, 2.2, 'l');
