@@ -483,7 +483,7 @@ public static class RoofGeo
                 foreach (var seg in f.Edges) if (LineX(a, b, seg[0], seg[1], out var hh))
                 { double tt = (hh - a).Dot(b - a) / (b - a).Dot(b - a);
                   double u = (hh - seg[0]).Dot(seg[1] - seg[0]) / (seg[1] - seg[0]).Dot(seg[1] - seg[0]);
-                  if (tt > Eps && tt < 1 - 1e-6 && u >= -1e-6 && u <= 1 + 1e-6) cuts.Add(tt); }
+                  if (tt > Eps && tt < 1 - Eps && u >= -Eps && u <= 1 + Eps) cuts.Add(tt); }
             cuts = cuts.Distinct().OrderBy(v => v).ToList();
             var poly = new List<double[]>();
             foreach (var tt in cuts)
@@ -746,7 +746,7 @@ public static class RoofGeo
                     // Only crossings within an edge's extent count. lo and hi bound the chord of
                     // the part along the cut line.
                     double s2 = (x - a).Dot(b - a) / Math.Max(1e-9, (b - a).Dot(b - a));
-                    if (s2 < -1e-6 || s2 > 1 + 1e-6) continue;
+                    if (s2 < -Eps || s2 > 1 + Eps) continue;
                     double t = (x - p0).Dot(dir);
                     lo = Math.Min(lo, t); hi = Math.Max(hi, t);
                 }
