@@ -343,7 +343,7 @@ namespace TorvoLia
         CultureInfo ci = CultureInfo.GetCultureInfo("vi-VN");
         Func<double, string> num = (d => (d / 1000).ToString("0.00", ci));
         string t = "thang: vế " + num(s.Flight) + " m, ô thang " + num(s.X1 - s.X0) + " × " + num(s.Y1 - s.Y0) + " m";
-        if (s.Kind == 3 && s.Turn == 0 && !s.Across) t += ", chiếu nghỉ " + num(s.Land) + " m";
+        if (s.Kind == StairKind.Uturn && s.Turn == 0 && !s.Across) t += ", chiếu nghỉ " + num(s.Land) + " m";
         if (s.Across) t += ", " + s.Winders + " bậc quạt";
         return t;
     }

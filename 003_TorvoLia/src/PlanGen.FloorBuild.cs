@@ -399,7 +399,7 @@ public static partial class PlanGen
                     double ux = dir[0] / len, uy = dir[1] / len;
                     var hits = new List<double[]>();
                     hits.Add([pt[0] - ux * 450, pt[1] - uy * 450]);                 // lùi 450 ngược chiều vế thang
-                    if (st.Kind == 0 || st.Kind == 1)
+                    if (st.Kind == StairKind.IRun || st.Kind == StairKind.IRunTurn)
                     {
                         double side = st.Flight / 2 + 450;                          // hai bên: nửa vế thang cộng 450
                         hits.Add([pt[0] - uy * side, pt[1] + ux * side]);

@@ -223,7 +223,7 @@ namespace TorvoLia
             {
                 f.Stair = new PgStair { X0 = thang.NX0, X1 = thang.NX1, Y0 = thang.NY0, Y1 = thang.NY1,
                     Dir = 1, Flight = o.Flight, Risers = Risers(fs.Height),
-                    Tread = 260, Kind = 3, Turn = 0, Across = true, Gap = 100, Land = Math.Max(o.Flight, 900),
+                    Tread = 260, Kind = StairKind.Uturn, Turn = 0, Across = true, Gap = 100, Land = Math.Max(o.Flight, 900),
                     FirstSide = g.StairLeft ? -1 : 1, Bottom = fs.Bottom, Top = fs.Top };
                 // The riser height follows from the storey height, e.g. 3300 over 18 risers is
                 // about 183.3.

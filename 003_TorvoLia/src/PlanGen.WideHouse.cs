@@ -271,7 +271,7 @@ namespace TorvoLia
                 // Every stair is checked against the first floor that has one, in position and in
                 // shape as well.
                 if (!eq(u.X0, v.X0) || !eq(u.X1, v.X1) || !eq(u.Y0, v.Y0) || !eq(u.Y1, v.Y1) || u.Dir != v.Dir || u.FirstSide != v.FirstSide
-                    || !eq(u.Flight, v.Flight) || !eq(u.Tread, v.Tread) || (u.Kind == 3) != (v.Kind == 3) || u.Turn != v.Turn || u.Across != v.Across)
+                    || !eq(u.Flight, v.Flight) || !eq(u.Tread, v.Tread) || (u.Kind == StairKind.Uturn) != (v.Kind == StairKind.Uturn) || u.Turn != v.Turn || u.Across != v.Across)
                     errs.Add("Hình thang " + withStair[t].Title.Replace("MẶT BẰNG ", "") + " khác tầng 1 (gốc / chiều lên / vế)");
             }
             for (int w = 1; w < p.Floors.Count; w++)

@@ -79,7 +79,7 @@ using System; using System.Collections.Generic; using System.Linq; namespace Tor
             else { ox = s.FirstSide < 0 ? s.X0 : s.X1; oy = s.Dir > 0 ? s.Y0 + s.Arrive : s.Y1 - s.Arrive; ax = 0; ay = s.Dir; cx = s.FirstSide < 0 ? 1 : -1; cy = 0; }
             Func<double, double, double[]> P = (a, c) => new[] { ox + ax * a + cx * c, oy + ay * a + cy * c };
             Action<double, double, double, double> L2 = (a1, c1, a2, c2) => { var u = P(a1, c1); var v = P(a2, c2); L.Add(new[] { u[0], u[1], v[0], v[1] }); };
-            if (s.Kind == 3)
+            if (s.Kind == StairKind.Uturn)
             {
                 int w = s.Turn == 1 ? (s.Winders > 0 ? s.Winders : 5) : 1;
                 int sd = rr - w;
@@ -106,7 +106,7 @@ using System; using System.Collections.Generic; using System.Linq; namespace Tor
                 else L2(span, 0, span, 2 * F + G);
                 if (walk != null) { walk.Add(P(0, F / 2)); walk.Add(P(span + land / 2, F / 2)); walk.Add(P(span + land / 2, 1.5 * F + G)); walk.Add(P(span - B * T, 1.5 * F + G)); }
             }
-            else if (s.Kind == 1)
+            else if (s.Kind == StairKind.IRunTurn)
             {
                 int R2 = rr - 1, A = (R2 + 1) / 2, B = R2 - A;
                 double land = Math.Max(F, s.Land);
