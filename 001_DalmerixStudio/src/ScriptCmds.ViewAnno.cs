@@ -281,7 +281,7 @@ public static partial class ScriptCmds
             c.Note("Kiểu hiển thị: " + nm);
     }
 
-    // ---------- V5: mat bang cat, hien thi theo loai, chu giai ----------
+    // ---------- mat bang cat, hien thi theo loai, chu giai ----------
     private static void RegView5()
     {
         Reg("MBCAT", "MẶT BẰNG CẮT TỪ 3D", "MBCAT PLANCUT3D VIEWRANGE", PlanCutCmd);
