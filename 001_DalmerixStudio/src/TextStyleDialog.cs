@@ -26,8 +26,7 @@ public sealed class TextStyleDialog : AvaDialog
 
     static AutoCompleteBox FontBox()
     {
-        var a = new AutoCompleteBox { Width = 210, FilterMode = AutoCompleteFilterMode.Contains, MinimumPrefixLength = 0, MaxDropDownHeight = 280 };
-        return a;
+        return new AutoCompleteBox { Width = 210, FilterMode = AutoCompleteFilterMode.Contains, MinimumPrefixLength = 0, MaxDropDownHeight = 280 };
     }
 
     static Control Grp(string head, params Control[] kids)
