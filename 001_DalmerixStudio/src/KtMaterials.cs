@@ -24,7 +24,6 @@ namespace Dalmerix.Studio
         private static readonly object ULock = new object();
         private static Dictionary<string, string> ulCache;
         private static string ulFor; private static DateTime ulTime;
-        [ThreadStatic] private static bool ulBad;
 
         public static Func<CadEditor, bool, string, string> DialogHook;
         public static Func<bool> DialogOk;
@@ -355,10 +354,13 @@ namespace Dalmerix.Studio
         private static string ULibFile => UserLibPath ?? Path.Combine(ImageDir, "thuvien.txt");
 
         /// <summary>Thư viện của tôi: tên → thông số; đọc lại khi file đổi.</summary>
-        public static Dictionary<string, string> UserLib()
+        public static Dictionary<string, string> UserLib() => UserLib(out _);
+
+        /// <summary>Như trên; <paramref name="bad"/> cho biết file có mà đọc lỗi.</summary>
+        private static Dictionary<string, string> UserLib(out bool bad)
         {
             var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            ulBad = false;
+            bad = false;
             try
             {
                 var f = ULibFile;
@@ -385,7 +387,7 @@ namespace Dalmerix.Studio
                 // fails partway leaves the previous cache unchanged.
                 lock (ULock) { ulCache = new Dictionary<string, string>(o, StringComparer.OrdinalIgnoreCase); ulFor = f; ulTime = t; }
             }
-            catch { ulBad = true; }
+            catch { bad = true; }
             return o;
         }
 
@@ -415,8 +417,8 @@ namespace Dalmerix.Studio
             // it is rejected here in addition to the rules Put applies.
             if (m.Name.Length > 120 || m.Name.Contains("|") || m.Name.Contains("@") || m.Name.Contains("\t"))
                 return "Tên vật liệu quá dài hoặc có ký tự | @";
-            var d = UserLib();
-            if (ulBad) return "Không đọc được thư viện của tôi";
+            var d = UserLib(out bool bad);
+            if (bad) return "Không đọc được thư viện của tôi";
             d[m.Name.Trim()] = m.Encode();
             return WriteUserLib(d);
         }
@@ -424,8 +426,8 @@ namespace Dalmerix.Studio
         /// <summary>Xóa khỏi thư viện của tôi. Bản mặc định còn lại thì trở về loại sẵn.</summary>
         public static string RemoveFromUserLib(string name)
         {
-            var d = UserLib();
-            if (ulBad) return "Không đọc được thư viện của tôi";
+            var d = UserLib(out bool bad);
+            if (bad) return "Không đọc được thư viện của tôi";
             if (name == null || !d.Remove(name.Trim())) return "Không có vật liệu \"" + name + "\" trong thư viện của tôi";
             return WriteUserLib(d);
         }
