@@ -732,6 +732,7 @@ namespace Dalmerix.Studio
             if (pl != null)
             {
                 int total = pl.Vertices.Count;
+                var xy = Pts(pl);
                 // chỉ số hợp lệ và tổng số đỉnh khớp → lấy XY từ đỉnh hiện tại
                 foreach (var q in list)
                 {
@@ -740,7 +741,7 @@ namespace Dalmerix.Studio
                     // unchanged. A moved vertex carries its elevation point with it, but after
                     // vertices are added or removed the stored XY is used as it stands.
                     if (i >= 0 && i < total && (int)q[4] == total)
-                    { q[0] = pl.Normal.Z < 0 ? -pl.Vertices[i].Location.X : pl.Vertices[i].Location.X; q[1] = pl.Vertices[i].Location.Y; }
+                    { q[0] = xy[i][0]; q[1] = xy[i][1]; }
                 }
             }
             return list.Select(q => new[] { q[0], q[1], q[2] }).ToList();
@@ -754,15 +755,15 @@ namespace Dalmerix.Studio
             var data = new List<ExtendedDataRecord> { new ExtendedDataString("v1") };
             var pl = e as LwPolyline;
             var verts = pl != null ? pl.Vertices : null;
+            var xy = pl != null ? Pts(pl) : null;
             // At most 600 points are written.
             foreach (var p in pts.Take(600))
             {
                 data.Add(new ExtendedDataWorldCoordinate(new XYZ(p[0], p[1], p[2])));
                 // A point is tied to a vertex only if it lies within 1 mm on both axes. Untied
                 // points get no index records, and ReadPoints leaves them at index -1.
-                int idx = verts == null ? -1 :
-                    verts.FindIndex(v => Math.Abs((pl.Normal.Z < 0 ? -v.Location.X : v.Location.X) - p[0]) <= 1
-                        && Math.Abs(v.Location.Y - p[1]) <= 1);
+                int idx = xy == null ? -1 :
+                    xy.FindIndex(v => Math.Abs(v[0] - p[0]) <= 1 && Math.Abs(v[1] - p[1]) <= 1);
                 if (idx < 0) continue;
                 // The vertex index is stored as a 16-bit integer, so it holds only indices up to
                 // 32767.
