@@ -96,6 +96,10 @@ public static class KtRevisions
 
     // ── ký hiệu sửa đổi ──
 
+    /// <summary>Model space, then the block of each sheet (the Model layout left out).</summary>
+    static IEnumerable<ACadSharp.Tables.BlockRecord> Spaces(ACadSharp.CadDocument doc) =>
+        new[] { doc.ModelSpace }.Concat(doc.Layouts.Where(l => l.AssociatedBlock != null && !string.Equals(l.Name, "Model", StringComparison.OrdinalIgnoreCase)).Select(l => l.AssociatedBlock)).Distinct();
+
     /// <summary>Gắn số sửa đổi cho đám mây (và đưa vào lớp sửa đổi), xoá ký hiệu cũ rồi vẽ ký hiệu
     /// tam giác kèm số ở góc trên phải khung bao của đám mây.</summary>
     public static void Tag(CadEditor ed, ACadSharp.Entities.Entity cloud, string no)
@@ -104,8 +108,7 @@ public static class KtRevisions
         double s = KtDims.Scale(doc), d = 7 * s;
         // Old tags are found by the cloud handle stored on them, so re-tagging replaces rather
         // than stacks triangles.
-        var ex = new[] { doc.ModelSpace }.Concat(doc.Layouts.Where(l => l.AssociatedBlock != null).Select(l => l.AssociatedBlock)).Distinct()
-            .SelectMany(b => b.Entities).Where(e => Kx.Handle(e, TagApp) == cloud.Handle).ToList();
+        var ex = Spaces(doc).SelectMany(b => b.Entities).Where(e => Kx.Handle(e, TagApp) == cloud.Handle).ToList();
         if (ex.Count > 0) ed.Delete(ex);
         ed.EditProps(new[] { cloud }, e => { Kx.Set(e, App, no ?? "");  e.Layer = KtWalls.EnsureLayer(doc, Layer); }, "Gắn lần sửa");
         var box = KtModel.Box(cloud);
@@ -253,7 +256,7 @@ public static class KtRevisions
             // Duplicate revision numbers take the Show of the first row with that number.
             var stMap = l.GroupBy(r => r.No).ToDictionary(g => g.Key, g => g.First().Show);
             var fix = new List<ACadSharp.Entities.Entity>();
-            foreach (var blk in new[] { doc.ModelSpace }.Concat(doc.Layouts.Where(l => l.AssociatedBlock != null && !string.Equals(l.Name, "Model", StringComparison.OrdinalIgnoreCase)).Select(l => l.AssociatedBlock)))
+            foreach (var blk in Spaces(doc))
             {
                 var cmap = new Dictionary<ulong, ACadSharp.Entities.Entity>();
                 foreach (var e in blk.Entities) if (IsCloud(e)) cmap[e.Handle] = e;
