@@ -29,6 +29,15 @@ public class SelfCheckCmdsLispTests : IDisposable
     }
 
     [Fact]
+    public void Lisp_check_expects_assoc_and_subst_as_the_language_gives_them()
+    {
+        var log = new System.Text.StringBuilder();
+        HeadlessLisp.Run(dir, log);
+        Assert.Contains("OK   assoc: 2", log.ToString());
+        Assert.Contains("OK   subst: (1 9 3 (2))", log.ToString());
+    }
+
+    [Fact]
     public void Lisp_entnext_walks_from_an_insert_through_its_attributes_to_SEQEND_and_on()
     {
         var log = Run("""

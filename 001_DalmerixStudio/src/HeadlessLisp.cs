@@ -130,8 +130,8 @@ public static class HeadlessLisp
         Ok(E("(vl-sort '(3 1 2) '<)") == "(1 2 3)", "vl-sort: " + S("ZZ"));
         Ok(E("(list (wcmatch \"TUONG-220\" \"TUONG*\") (wcmatch \"A1\" \"#*\") (wcmatch \"ab\" \"~a*\"))") == "(T nil nil)", "wcmatch: " + S("ZZ"));
         Ok(E("(list (/ 7 2) (/ 7 2.0) (rem 7 3) (fix 3.7) (atoi \"12abc\") (atof \"1.5e2\"))") == "(3 3.5 1 3 12 150.0)", "số học AutoLISP: " + S("ZZ"));
-        Ok(E("(cdr (assoc \"b\" '((\"a\" . 1) (\"b\" . 2))))") == "\"b\"", "assoc: " + S("ZZ"));
-        Ok(E("(subst 9 2 '(1 2 3 (2)))") == "(1 9 3 9)", "subst: " + S("ZZ"));
+        Ok(E("(cdr (assoc \"b\" '((\"a\" . 1) (\"b\" . 2))))") == "2", "assoc: " + S("ZZ"));
+        Ok(E("(subst 9 2 '(1 2 3 (2)))") == "(1 9 3 (2))", "subst: " + S("ZZ"));
         Ok(E("(vl-string-search \"cad\" \"Lorlefen\")") == "1", "vl-string-search: " + S("ZZ"));
         Ok(E("(angtos (/ pi 4) 0 2)") == "\"45.00\"", "angtos: " + S("ZZ"));
         Ok(E("(polar '(0 0 0) (/ pi 2) 10)").StartsWith("(") && Near(LispLib.ToList(V("ZZ"))[1], 10), "polar: " + S("ZZ"));
