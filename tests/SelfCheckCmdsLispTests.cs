@@ -29,12 +29,14 @@ public class SelfCheckCmdsLispTests : IDisposable
     }
 
     [Fact]
-    public void Lisp_check_expects_assoc_and_subst_as_the_language_gives_them()
+    public void Lisp_check_expects_substr_assoc_subst_and_search_as_the_language_gives_them()
     {
         var log = new System.Text.StringBuilder();
         HeadlessLisp.Run(dir, log);
         Assert.Contains("OK   assoc: 2", log.ToString());
         Assert.Contains("OK   subst: (1 9 3 (2))", log.ToString());
+        Assert.Contains("OK   chuỗi: ", log.ToString());
+        Assert.Contains("OK   vl-string-search: nil", log.ToString());
     }
 
     [Fact]

@@ -125,14 +125,14 @@ public static class HeadlessLisp
         L.AppendLine("== ngôn ngữ");
         Cmd("(defun fact (n) (if (<= n 1) 1 (* n (fact (1- n)))))");
         Ok(E("(fact 10)") == "3628800", "đệ quy (fact 10) = " + S("ZZ"));
-        Ok(E("(strcat \"a\" (itoa 5) (rtos 3.14159 2 2) (substr \"Lorlefen LISP\" 6))") == "\"a53.14LISP\"", "chuỗi: " + S("ZZ"));
+        Ok(E("(strcat \"a\" (itoa 5) (rtos 3.14159 2 2) (substr \"Lorlefen LISP\" 6))") == "\"a53.14fen LISP\"", "chuỗi: " + S("ZZ"));
         Ok(E("(apply '+ (mapcar '(lambda (x) (* x x)) '(1 2 3)))") == "14", "mapcar / lambda / apply: " + S("ZZ"));
         Ok(E("(vl-sort '(3 1 2) '<)") == "(1 2 3)", "vl-sort: " + S("ZZ"));
         Ok(E("(list (wcmatch \"TUONG-220\" \"TUONG*\") (wcmatch \"A1\" \"#*\") (wcmatch \"ab\" \"~a*\"))") == "(T nil nil)", "wcmatch: " + S("ZZ"));
         Ok(E("(list (/ 7 2) (/ 7 2.0) (rem 7 3) (fix 3.7) (atoi \"12abc\") (atof \"1.5e2\"))") == "(3 3.5 1 3 12 150.0)", "số học AutoLISP: " + S("ZZ"));
         Ok(E("(cdr (assoc \"b\" '((\"a\" . 1) (\"b\" . 2))))") == "2", "assoc: " + S("ZZ"));
         Ok(E("(subst 9 2 '(1 2 3 (2)))") == "(1 9 3 (2))", "subst: " + S("ZZ"));
-        Ok(E("(vl-string-search \"cad\" \"Lorlefen\")") == "1", "vl-string-search: " + S("ZZ"));
+        Ok(E("(vl-string-search \"cad\" \"Lorlefen\")") == "nil", "vl-string-search: " + S("ZZ"));
         Ok(E("(angtos (/ pi 4) 0 2)") == "\"45.00\"", "angtos: " + S("ZZ"));
         Ok(E("(polar '(0 0 0) (/ pi 2) 10)").StartsWith("(") && Near(LispLib.ToList(V("ZZ"))[1], 10), "polar: " + S("ZZ"));
         Ok(E("(inters '(0 0) '(10 10) '(0 10) '(10 0))") == "(5.0 5.0)", "inters: " + S("ZZ"));
