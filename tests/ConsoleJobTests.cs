@@ -136,4 +136,19 @@ public class ConsoleJobTests : IDisposable
         var grips = KcMembers.GripPts(KcMembers.Of(KcMembers.ProjectOf(doc), beam.E));
         Assert.Equal(7000, grips[1].X, 6);
     }
+
+    [Fact]
+    public void Kllop_keeps_millimetres_on_a_small_detail_whose_labels_match_there()
+    {
+        Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", dir);
+        try
+        {
+            // Lines of 400, 300 and 200 mm labelled in metres; the whole detail spans 200 mm.
+            string log = Core("/new", Path.Combine(dir, "q.dwg"), "/c", "-LAYER M A ", "/c", "LINE 0,0 0,400 ", "/c", "TEXT 20,50 10 0 L=0.4m ",
+                "/c", "-LAYER M B ", "/c", "LINE 100,0 100,300 ", "/c", "TEXT 120,50 10 0 L=0.3m ",
+                "/c", "-LAYER M C ", "/c", "LINE 200,0 200,200 ", "/c", "TEXT 220,50 10 0 L=0.2m ", "/c", "KLLOP T  C");
+            Assert.Contains("ĐỐI CHIẾU NHÃN: 3 khớp", log);
+        }
+        finally { Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", null); }
+    }
 }

@@ -291,7 +291,7 @@ namespace Dalmerix.Studio
                 && bestScore > 2 * nans;
             if (any && !suspect) { best = metric; bestScore = nans; }
             string note = null;
-            if (!suspect)
+            if (!suspect && !(nans >= 3 && nans >= 0.5 * nlabel))
             {
                 // Đơn vị khai báo không hợp lý với kích thước bản vẽ thì bỏ, dùng
                 // đơn vị đoán theo phạm vi hình.
