@@ -151,4 +151,16 @@ public class ConsoleJobTests : IDisposable
         }
         finally { Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", null); }
     }
+
+    [Fact]
+    public void Kllop_counts_an_open_polyline_in_metres_with_its_ends_3_m_apart_as_open()
+    {
+        Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", dir);
+        try
+        {
+            string log = Core("/new", Path.Combine(dir, "p.dwg"), "/c", "INSUNITS 6", "/c", "-LAYER M A ", "/c", "PLINE 0,0 10,0 10,10 0,10 0,3 ", "/c", "KLLOP T  C");
+            Assert.Matches(@"\nA +1 +37 +0 ", log);
+        }
+        finally { Environment.SetEnvironmentVariable("DALMERIX_OUTDIR", null); }
+    }
 }

@@ -585,7 +585,7 @@ namespace Dalmerix.Studio
                             double len = ScriptCmds.CurveLength(e);
                             if (double.IsNaN(len)) break;
                             len *= lin * nh;
-                            bool closed = IsClosed(e);
+                            bool closed = IsClosed(e, 0.005 / UnitOf(cx.Doc, out _) / lin);
                             bool poly = e is LwPolyline || e is Polyline2D || e is Polyline3D;
                             if (closed)
                             {
@@ -646,7 +646,7 @@ namespace Dalmerix.Studio
             L.Shapes.Add(new Shape { Area = area, Per = per, X = (i.X0 + i.X1) / 2, Y = (i.Y0 + i.Y1) / 2, H = e.Handle });
         }
 
-        static bool IsClosed(Entity e)
+        static bool IsClosed(Entity e, double tol)
         {
             switch (e)
             {
@@ -657,7 +657,7 @@ namespace Dalmerix.Studio
                     if (lw.Vertices.Count < 4) return false;
                     var p0 = lw.Vertices[0].Location;
                     var p1 = lw.Vertices[lw.Vertices.Count - 1].Location;
-                    return Math.Sqrt((p0.X - p1.X) * (p0.X - p1.X) + (p0.Y - p1.Y) * (p0.Y - p1.Y)) < 5;
+                    return Math.Sqrt((p0.X - p1.X) * (p0.X - p1.X) + (p0.Y - p1.Y) * (p0.Y - p1.Y)) < tol;
                 case Polyline2D pl2: return pl2.IsClosed;
                 case Polyline3D pl3: return pl3.IsClosed;
                 case Spline s: return s.IsClosed;
