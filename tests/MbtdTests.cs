@@ -93,6 +93,20 @@ public class TorvoLiaCmdTests
     }
 
     [Fact]
+    public void A_hand_cut_across_a_storey_reaches_down_to_its_region_bottom_and_no_further()
+    {
+        var (doc, ctl) = Open();
+        // The storey's axis 1-A lies 3000 in from the region's left edge and 1000 up from its bottom.
+        Type(ctl, "-TANG", "THEM", "T1", "0", "VUNG", "T1", "-3000,-1000", "8000,9000", "0,0", "");
+        var col = new LwPolyline { IsClosed = true, Layer = KtWalls.EnsureLayer(doc, "KT-COT") };
+        foreach (var (x, y) in new[] { (2390.0, 3890.0), (2610, 3890), (2610, 4110), (2390, 4110) }) col.Vertices.Add(new LwPolyline.Vertex(new CSMath.XY(x, y)));
+        ctl.Ed.AddEntities(new List<Entity> { col }, "cột");
+        Type(ctl, "MBTDMC", "2500,1000", "2500,7000", "1000,4000", "A", "0,-30000");
+        var cut = KtSection.Parse(KtStair.All(doc).Single(v => v.Kind == "MCAT").Input);
+        Assert.Equal((-700.0, 8700.0), (cut.P1[1], cut.P2[1]));
+    }
+
+    [Fact]
     public void The_town_house_package_packs_its_structural_sheets_and_writes_the_estimate()
     {
         string dir = Directory.CreateTempSubdirectory("nhapho").FullName;

@@ -49,7 +49,7 @@ namespace Dalmerix.Studio
             else
             {
                 foreach (var t in sts) if (t.HasRegion && t != s0) faces.Add(new[] { t.Ox - s0.Ox, t.Oy - s0.Oy });
-                double cz = s0.Ox - s0.X0 - 300;
+                double cz = s0.Oy - s0.Y0 - 300;
                 if (Math.Abs(p1[1] - p2[1]) <= 1)
                 {
                     double x0 = Math.Min(Math.Min(p1[0], p2[0]), s0.X0 + 300), x1 = Math.Max(Math.Max(p1[0], p2[0]), s0.X1 - 300);
