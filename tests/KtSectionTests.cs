@@ -54,4 +54,12 @@ public class KtSectionTests
         Assert.Equal(6600.5, r.ZWall, 6);
         Assert.NotEmpty(r.Faces);
     }
+
+    [Fact]
+    public void Close_axes_pushed_to_the_second_row_each_drop_one_step()
+    {
+        // At 1:100 the step is 1100: the axes at 1500 and 5500 sit within it of their neighbours.
+        var stag = KtSection.AxStagger(new List<double> { 1000, 1500, 5000, 5500 }, new List<string> { "1", "2", "3", "4" }, 100);
+        Assert.Equal(new[] { 0, 1100, 0, 1100.0 }, stag);
+    }
 }

@@ -26,7 +26,7 @@ namespace Dalmerix.Studio
                 while (placed.Any(p => Math.Abs(xs[i] - xs[p]) < minD && lvOf[p] == lv)) lv++;
                 lvOf[i] = lv;
                 // Từ tầng 2 trở lên xếp theo bước minD để không làm loạn tầng 1.
-                pos[i] = lv == 1 ? placed.Where(p => lvOf[p] == 1).Select(p => xs[p]).DefaultIfEmpty(minD).Max()
+                pos[i] = lv == 1 ? placed.Where(p => lvOf[p] == 1).Select(p => pos[p]).DefaultIfEmpty(minD).Max()
                                  : lv > 1 ? lv * minD : 0;
                 placed.Add(i);
             }
