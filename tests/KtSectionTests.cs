@@ -62,4 +62,21 @@ public class KtSectionTests
         var stag = KtSection.AxStagger(new List<double> { 1000, 1500, 5000, 5500 }, new List<string> { "1", "2", "3", "4" }, 100);
         Assert.Equal(new[] { 0, 1100, 0, 1100.0 }, stag);
     }
+
+    [Fact]
+    public void A_cut_starting_in_the_neighbouring_storeys_region_is_taken_on_the_storey_of_its_midpoint()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ctl = new EditController();
+        ctl.Attach(new CadEditor(doc, CadScene.From(doc, "t")), new ViewXf { W = 1000, H = 800 });
+        // Two storey plans side by side, regions touching; a column only on T1, at 5000.
+        TorvoLiaCmdTests.Type(ctl, "-TANG", "THEM", "T1", "0", "VUNG", "T1", "0,0", "10000,8000", "",
+            "THEM", "T2", "3.3", "VUNG", "T2", "10000,0", "20000,8000", "", "");
+        var col = new ACadSharp.Entities.LwPolyline { IsClosed = true, Layer = KtWalls.EnsureLayer(doc, "KT-COT") };
+        foreach (var (x, y) in new[] { (4890.0, 3890.0), (5110, 3890), (5110, 4110), (4890, 4110) }) col.Vertices.Add(new ACadSharp.Entities.LwPolyline.Vertex(new CSMath.XY(x, y)));
+        ctl.Ed.AddEntities(new List<ACadSharp.Entities.Entity> { col }, "cột");
+        // Drawn across T2 from 1000 short of its region: T1 is cut at -1000 … 9000 and meets the column.
+        var pm = new KtSection.In { V = KtSection.Defaults(), P1 = new[] { 9000, 4000.0 }, P2 = new[] { 19000, 4000.0 }, VV = new[] { 0, 1.0 }, PZ = new[] { 0, -30000.0 } };
+        Assert.Null(KtSection.Build(doc, pm).Err);
+    }
 }

@@ -488,10 +488,10 @@ public static partial class KtSection
             string steps = input?.S("frontsteps");
             if (steps == null)
                 continue;
-            // The view start point is tried first, then the midpoint of the view line, so a line
-            // starting outside the house can still find its storey.
-            var st = storeyAt(input.P1[0], input.P1[1])
-                ?? storeyAt((input.P1[0] + input.P2[0]) / 2, (input.P1[1] + input.P2[1]) / 2);
+            // The midpoint of the view line is tried first, as Build does, then the start point, so
+            // a start lying in a neighbouring storey's region does not pick that storey.
+            var st = storeyAt((input.P1[0] + input.P2[0]) / 2, (input.P1[1] + input.P2[1]) / 2)
+                ?? storeyAt(input.P1[0], input.P1[1]);
             // A view whose line falls inside a storey region replaces any earlier one, while
             // unlocated views only win until a located one is seen; among located views the last
             // one wins.
