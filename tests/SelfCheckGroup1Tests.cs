@@ -65,4 +65,19 @@ public class SelfCheckGroup1Tests
     [Fact]
     public void Team2_sync_keeps_an_associative_hatch_and_a_deleted_paper_space_layout_stays_deleted()
         => Assert.Equal(0, Start("--headless", "Team2", Scratch()));
+
+    [Fact]
+    public void Restoring_the_oldest_backup_of_a_full_backup_folder_brings_it_back()
+    {
+        // each sync keeps the central file it replaces as a backup, as DONGBO does
+        var central = Path.Combine(Scratch(), "tt.dwg");
+        for (int v = 0; v <= KtTeam.MaxBackups; v++)
+        {
+            if (v > 0) KtTeam.Backup(central, v - 1);
+            File.WriteAllText(central, "v" + v);
+            KtTeam.AppendLog(central, new TeamLogEntry { Ver = v, User = "An" });
+        }
+        Assert.Null(KtTeam.Restore(central, "An", 0, out _));
+        Assert.Equal("v0", File.ReadAllText(central));
+    }
 }

@@ -1076,13 +1076,14 @@ namespace Dalmerix.Studio
             {
                 if (l == null) return (who ?? "người khác") + " đang đồng bộ — thử lại sau.";
                 int cur = CentralVersion(central);
+                var tmp = central + ".khoiphuc.tmp.dwg";
+                // The backup is copied to a temporary file first, so the backup file isn't held
+                // open while the central file is overwritten, and Backup's pruning below may
+                // delete it.
+                WithRetry(() => File.Copy(f, tmp, true));
                 // The current central file is saved as a backup of its current version before it
                 // is overwritten, so the restore itself can be undone.
                 Backup(central, cur);                                // bản hiện tại cũng vào bản lưu
-                var tmp = central + ".khoiphuc.tmp.dwg";
-                // The backup is copied to a temporary file first, so the backup file isn't held
-                // open while the central file is overwritten.
-                WithRetry(() => File.Copy(f, tmp, true));
                 File.Copy(tmp, central, true);
                 try { File.Delete(tmp); } catch { }
                 // A restore always produces a new, higher version rather than reusing the old
