@@ -1,4 +1,5 @@
 using ACadSharp.Entities;
+using Avalonia.Headless.XUnit;
 using Xunit;
 
 namespace Dalmerix.Studio.Tests;
@@ -44,5 +45,24 @@ public class LeaderArrowTests : IDisposable
         Run("LINE 0,0 5000,0 ", "LINE 0,0 4000,3000 ", "DIMANGULAR 3500,0 3000,2250 4500,1500", "CIRCLE 10000,0 2000", "DIMDIAMETER 11414,1414 14000,4000");
         Assert.Contains("Đã vẽ kích thước góc 37° ", log);
         Assert.Contains("Đã vẽ kích thước Ø4000 ", log);
+    }
+
+    [AvaloniaFact]
+    public void The_style_form_applied_to_another_style_left_as_filled_keeps_that_styles_numbers()
+    {
+        var doc = DalmerixCad.NewDocument();
+        var ed = new CadEditor(doc, CadScene.From(doc, "t"));
+        var ctl = new EditController();
+        ctl.Attach(ed, new ViewXf { W = 1600, H = 1000 });
+        ScriptCmds.MLeaderStyleApply(ed, "B", 5, 8, 2, 3.5, 50, false);
+        ScriptCmds.CurrentMLeaderStyle = "Standard";
+        var (ui, hook) = (ScriptCmds.MLeaderStyleUi, SimpleForm.UiHook);
+        // The form's pick goes to B and every number is applied as the form filled it.
+        (ScriptCmds.MLeaderStyleUi, SimpleForm.UiHook) = (false, (t, f, vals, n, ok) =>
+            new(vals) { ["style"] = Array.IndexOf(f[0].Choices, "B").ToString() });
+        try { ctl.Submit("MLEADERSTYLE"); }
+        finally { (ScriptCmds.MLeaderStyleUi, SimpleForm.UiHook) = (ui, hook); }
+        doc.MLeaderStyles.TryGet("B", out var b);
+        Assert.Equal((5.0, 8.0, 2.0, 3.5, 50.0), (b.ArrowheadSize, b.LandingDistance, b.LandingGap, b.TextHeight, b.ScaleFactor));
     }
 }

@@ -177,6 +177,16 @@ public static partial class ScriptCmds
 			name = (si >= 0 && si < names.Count) ? names[si] : v.S("newname").Trim();
 			arrow = v.N("arrow", 2.5); dog = v.N("dog", 4.0); gap = v.N("gap", 1.0);
 			txt = v.N("txt", 2.5); scale = v.N("scale", 100);
+			// The numbers were filled from the current style, so for another existing style each one
+			// left as filled takes that style's own value.
+			if (st0 != null && styles.TryGet(name, out var st1) && st1 != st0)
+			{
+				if (arrow == st0.ArrowheadSize) arrow = st1.ArrowheadSize;
+				if (dog == st0.LandingDistance) dog = st1.LandingDistance;
+				if (gap == st0.LandingGap) gap = st1.LandingGap;
+				if (txt == st0.TextHeight) txt = st1.TextHeight;
+				if (scale == st0.ScaleFactor) scale = st1.ScaleFactor;
+			}
 		}
 		else
 		{
