@@ -85,6 +85,13 @@ public class TorvoLiaTests
     }
 
     [Fact]
+    public void Fixture_reading_types_a_bedside_table_as_such_and_not_as_the_bed_its_name_holds()
+    {
+        Assert.Equal("TAB", DnText.ItemType("Tab đầu giường", null));
+        Assert.Equal("GIUONG", DnText.ItemType("Giường đôi", null));
+    }
+
+    [Fact]
     public void Plan_generator_fills_a_5_by_20_m_lot_with_rooms_and_a_stair_on_every_floor()
     {
         var o = PgOpt.TypicalFor(3, false, 5000, 20000, 0, 0, 220);

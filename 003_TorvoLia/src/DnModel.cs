@@ -418,8 +418,8 @@ namespace TorvoLia
             if (Has(p, "VACH TAM DUNG", "SEN TAM", "CABIN")) return "SEN";
             if (Has(p, "TIEU NAM", "BON TIEU")) return "TIEU";
             if (Has(p, "PHEU THU")) return "PHEU";
-            if (Has(p, "GIUONG")) return "GIUONG";
             if (Has(p, "TAB DAU GIUONG")) return "TAB";
+            if (Has(p, "GIUONG")) return "GIUONG";
             if (Has(p, "BAN HOC", "BAN LAM VIEC", "BAN TRANG DIEM", "CUM BAN LAM VIEC")) return "BANHOC";
             if (Has(p, "KE TIVI", "VACH TIVI", "TIVI", "KE TIVI TREO")) return "TV";
             if (Has(p, "SOFA")) return "SOFA";
