@@ -47,7 +47,7 @@ public static partial class PlanGen
             switch (c.Kind)
             {
                 case "KHACH":
-                    amin = MissTerr; wmin = 12;
+                    amin = 20; wmin = 12;
                     // Without a stair beside it the living room must be as wide as the plot minus
                     // both side walls less 1 mm, capped at 2800 mm; with a stair the bound is 2400
                     // mm.
