@@ -144,10 +144,9 @@ namespace Dalmerix.Studio
             // Tầng có mặt bằng được nạp từ CAD — không chép một bản khác rồi để hai bên lệch nhau.
             Storey0 ta = null;
             var floors = lv.Where(t => t.HasRegion).ToList();
-            {   // điểm giữa trước: nhà ép khít mặt bằng buộc mép của chính nó vào tầng xa nên bắt điểm cuối sẽ khớp nhầm tầng.
-                double mx1 = (p1x + p2x) / 2, my1 = (p1y + p2y) / 2;
-                foreach (var t in floors) if (t.X0 <= mx1 && mx1 <= t.X1 && t.Y0 <= my1 && my1 <= t.Y1) { ta = new Storey0 { T = t }; break; }
-            }
+            // điểm giữa trước: nhà ép khít mặt bằng buộc mép của chính nó vào tầng xa nên bắt điểm cuối sẽ khớp nhầm tầng.
+            double mx1 = (p1x + p2x) / 2, my1 = (p1y + p2y) / 2;
+            foreach (var t in floors) if (t.X0 <= mx1 && mx1 <= t.X1 && t.Y0 <= my1 && my1 <= t.Y1) { ta = new Storey0 { T = t }; break; }
             if (ta == null)
                 foreach (var t in floors)
                     if (t.X0 <= p1x && p1x <= t.X1 && t.Y0 <= p1y && p1y <= t.Y1) { ta = new Storey0 { T = t }; break; }
